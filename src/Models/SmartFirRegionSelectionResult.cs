@@ -1,0 +1,64 @@
+namespace MineLix.Models;
+
+public sealed class SmartFirRegionSelectionResult
+{
+    public bool Success { get; init; }
+
+    public string Reason { get; init; } = string.Empty;
+
+    public string DetailedUserMessage { get; init; } = string.Empty;
+
+    public PhaseRegionBounds Bounds { get; init; }
+
+    public double Score { get; init; }
+
+    public bool IsLabFallback { get; init; }
+
+    public string BestCandidateBandLabel { get; init; }
+
+    public string BestRejectReason { get; init; }
+
+    public IReadOnlyList<SmartFirRegionCandidateDiagnostic> CandidateDiagnostics { get; init; }
+        = Array.Empty<SmartFirRegionCandidateDiagnostic>();
+
+    /// <summary>
+    /// On success this always returns Reason. On failure it prefers DetailedUserMessage unless that
+    /// is blank or whitespace.
+    /// </summary>
+    public string ResolveUserMessage()
+    {
+        if (Success)
+        {
+            return Reason;
+        }
+
+        if (!string.IsNullOrWhiteSpace(DetailedUserMessage))
+        {
+            return DetailedUserMessage;
+        }
+
+        return Reason;
+    }
+
+    /// <summary>
+    /// Falls back to reason for the detailed message, and turns null diagnostics into an empty
+    /// array, so CandidateDiagnostics is never null here.
+    /// </summary>
+    public static SmartFirRegionSelectionResult Fail(
+        string reason,
+        string bestBand = null,
+        string bestReject = null,
+        IReadOnlyList<SmartFirRegionCandidateDiagnostic> diagnostics = null,
+        string detailedUserMessage = null)
+    {
+        return new SmartFirRegionSelectionResult
+        {
+            Success = false,
+            Reason = reason,
+            BestCandidateBandLabel = bestBand,
+            BestRejectReason = bestReject,
+            DetailedUserMessage = detailedUserMessage ?? reason,
+            CandidateDiagnostics = diagnostics ?? Array.Empty<SmartFirRegionCandidateDiagnostic>()
+        };
+    }
+}

@@ -1,0 +1,7 @@
+namespace MineLix.Services.Audio;
+
+public enum PinkNoiseMode
+{
+    RandomKellet = 0,
+    PseudorandomPeriodic = 1
+}

@@ -1,0 +1,42 @@
+namespace MineLix.ViewModels;
+
+/// <summary>
+/// Single QA-facing snapshot for "passed enough to move to measurement" vs failed.
+/// </summary>
+public sealed record IoTestCenterSnapshot(
+    string Fingerprint,
+    bool RoutingApplied,
+    bool RoutingValid,
+    bool UsesInternalRef,
+    bool RequiresPhysicalRef,
+    bool CheckIoPassed,
+    bool CheckIoFingerprintValid,
+    bool OutOk,
+    bool MicOk,
+    bool RefOk,
+    bool Tone1kOk,
+    bool ClipDetected,
+    bool OutInPassed,
+    bool OutInFingerprintValid,
+    bool BaselineCalibrated,
+    bool BaselineRequiredForMeasure,
+    bool BaselineBlocksMeasure,
+    string CheckIoMicStatus,
+    string CheckIoOutStatus,
+    string CheckIoRefStatus,
+    string OutInVerdict,
+    string BaselineStatus,
+    string CableLoopbackAnalyzerLine,
+    string CableLoopbackFrequencySanityLine,
+    string CableLoopbackChannelSwapHint,
+    bool MicUsableForMeasurement = false,
+    bool MicIsHardFail = false,
+    string LastMicTestStatus = "NotTested",
+    string MicReadinessMessage = null,
+    Models.IoTestCenterChannelProbeState MicProbeState = Models.IoTestCenterChannelProbeState.NotTested,
+    Models.IoTestCenterChannelProbeState OutProbeState = Models.IoTestCenterChannelProbeState.NotTested,
+    Models.IoTestCenterChannelProbeState RefProbeState = Models.IoTestCenterChannelProbeState.NotTested,
+    string MicProbeStatus = null,
+    string OutProbeStatus = null,
+    string RefProbeStatus = null,
+    string CurrentIoTestName = null);

@@ -1,0 +1,1239 @@
+using System.ComponentModel;
+using System.Buffers.Binary;
+using System.Diagnostics.CodeAnalysis;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Channels;
+using System.Runtime.InteropServices;
+using System.Windows;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Win32;
+using NAudio.CoreAudioApi;
+using NAudio.Wave;
+using OxyPlot;
+using OxyPlot.Axes;
+using OxyPlot.Legends;
+using OxyPlot.Series;
+using System.Windows.Threading;
+using MineLix.AI;
+using MineLix.Services;
+using MineLix.Models;
+using MineLix.Services.Acoustic;
+using MineLix.Services.Analysis;
+using MineLix.Services.Analyzer;
+using MineLix.Services.Audio;
+using MineLix.Services.Audio.IoRouting;
+using MineLix.Services.Diagnostics;
+using MineLix.Services.Calibration;
+using MineLix.Services.Delay;
+using MineLix.Services.Diagnosis;
+using MineLix.Services.Loopback;
+using MineLix.Services.Measurement;
+using MineLix.Services.Sweep;
+using MineLix.Services.Ui;
+using MineLix.Tools;
+using MineLix.ViewModels;
+using MineLix.Services.IoTestCenter;
+using MineLix.Services.Rta;
+using MineLix.Services.StudioReleaseMeasurement;
+
+namespace MineLix.ViewModels;
+
+public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCenterHost, IIoConfigRoutingSink
+{
+    /// <summary>Đánh dấu hoàn tất phát sweep và bắt đầu phân tích năng nề trên nền.</summary>
+    private void BeginTryFinalizeSweepMeasurement(Action onComplete)
+    {
+        if (!string.Equals(SelectedSignalType, "Sweep", StringComparison.OrdinalIgnoreCase))
+        {
+            onComplete();
+            return;
+        }
+
+        MarkMeasureDisplaySweepEnd();
+
+        long wallMs = _measureWallClock?.ElapsedMilliseconds ?? 0;
+        MineLix.Services.Diagnostics.DiagnosticLog.Measure(
+            $"finalize begin wallMs≈{wallMs} queueSamples≈{_audioEngine.CaptureSampleQueue.AvailableSamples}");
+        DiagnosticLog.SweepTiming($"StandardSweep finalize begin wallMs≈{wallMs} (từ StartPlayback)");
+        DiagnosticLog.MeasureGate(
+            $"ref_mic_ready_ok={_lastMeasureReadinessRefMicOk} capture_started=true analysis_attempt=queued");
+        // The session token ties this analysis to the measurement that started it. Every
+        // dispatcher callback below checks IsSweepAnalysisSessionActive with it, so a result
+        // arriving after a newer session began is logged as stale and not applied.
+        var analysisUserToken = BeginSweepAnalysisSession(out _);
+        // The linked token fires on user cancellation or when SweepAnalysisSoftTimeoutMs elapses.
+        // The UI callbacks read analysisToken.IsCancellationRequested to tell a timed-out analysis
+        // from a finished one.
+        using var analysisTimeoutCts = new CancellationTokenSource(SweepAnalysisSoftTimeoutMs);
+        using var analysisCancellation = CancellationTokenSource.CreateLinkedTokenSource(
+            analysisUserToken,
+            analysisTimeoutCts.Token);
+        var analysisToken = analysisCancellation.Token;
+        StatusMessage = "Đang phân tích sweep — xem Analysis stage bên I/O Setup.";
+
+        // The count is compared in floats, 256 per capture channel. For example, with 2 capture
+        // channels fewer than 512 floats is rejected before any analysis starts.
+        int count;
+        lock (_sweepCaptureLock)
+            count = _sweepCaptureBuffer.Count;
+        if (count < _measureCaptureChannels * 256)
+        {
+            // Each early rejection follows the same order: mark invalid, record the buffer size,
+            // close the session as a user-visible failure, then call onComplete.
+            MarkSweepInvalid(
+                "Chưa đủ dữ liệu thu — đo đủ lâu hoặc kiểm tra mic.",
+                $"buffer_floats={count} min_floats={_measureCaptureChannels * 256}");
+            NoteSweepCaptureBufferSize(count);
+            CompleteSweepAnalysisSession(success: false, falseNegativeAbort: false, userVisibleFailure: true, flushStaleQueue: false, flushReason: LastSweepErrorSummary);
+            onComplete();
+            if (onComplete != null)
+                ResumeMonitorAfterMeasureIfNeeded();
+            return;
+        }
+
+        // Rates more than 1 Hz apart are rejected. The playback-generated reference below is
+        // synthesised at the capture rate, so the two rates have to agree.
+        if (Math.Abs(_measurePlaybackSampleRate - _measureCaptureSampleRate) > 1)
+        {
+            MarkSweepInvalid(
+                $"Sample-rate mismatch: playback {_measurePlaybackSampleRate} capture {_measureCaptureSampleRate}. Please set both to 48 kHz.",
+                $"playbackSR={_measurePlaybackSampleRate} captureSR={_measureCaptureSampleRate}");
+            NoteSweepCaptureBufferSize(count);
+            CompleteSweepAnalysisSession(success: false, falseNegativeAbort: false, userVisibleFailure: true, flushStaleQueue: false, flushReason: LastSweepErrorSummary);
+            onComplete();
+            if (onComplete != null)
+                ResumeMonitorAfterMeasureIfNeeded();
+            return;
+        }
+
+        MapSweepReferenceSelection(out var refKind, out int refCh);
+        int micCh = ResolveActiveMicCaptureChannelIndex();
+        // An external reference needs its own capture channel beside the mic, so a device with one
+        // capture channel cannot provide both.
+        if (refKind == SweepReferenceSourceKind.ExternalInputChannel && _measureCaptureChannels < 2)
+        {
+            MarkSweepInvalid(
+                "Cần soundcard thu ít nhất 2 kênh khi dùng tham chiếu ngoài (loopback + mic).",
+                $"captureChannels={_measureCaptureChannels} need>=2");
+            NoteSweepCaptureBufferSize(count);
+            CompleteSweepAnalysisSession(success: false, falseNegativeAbort: false, userVisibleFailure: true, flushStaleQueue: false, flushReason: LastSweepErrorSummary);
+            onComplete();
+            if (onComplete != null)
+                ResumeMonitorAfterMeasureIfNeeded();
+            return;
+        }
+
+        // Using the same channel for reference and mic would compare the signal with itself.
+        if (refKind == SweepReferenceSourceKind.ExternalInputChannel && refCh == micCh)
+        {
+            MarkSweepInvalid(
+                "Ref và mic không được trùng kênh — chọn Input 1 và Input 2 khác nhau.",
+                $"refCh={refCh} micCh={micCh}");
+            NoteSweepCaptureBufferSize(count);
+            CompleteSweepAnalysisSession(success: false, falseNegativeAbort: false, userVisibleFailure: true, flushStaleQueue: false, flushReason: LastSweepErrorSummary);
+            onComplete();
+            if (onComplete != null)
+                ResumeMonitorAfterMeasureIfNeeded();
+            return;
+        }
+
+        NoteSweepCaptureBufferSize(count);
+        // Settings are copied to locals on the UI thread. The worker then analyses with the values
+        // armed for this measurement even if the UI changes them meanwhile.
+        int capCh = _measureCaptureChannels;
+        int playCh = _measurePlaybackChannels;
+        int playSr = _measurePlaybackSampleRate;
+        int capSr = _measureCaptureSampleRate;
+        var sweepQuality = _lastMeasureSweepQuality;
+        var playbackSettings = SweepQualityProfile.Get(sweepQuality);
+        double sweepDur = SweepPlaybackReferenceGenerator.DurationSeconds(playbackSettings, capSr);
+        int requestedSr = (int)ParseSampleRateHz(SelectedSampleRate);
+        var gen = _signalGenerator;
+        var micProfileSnap = _micCalibrationProfile;
+        var deconvT0 = Environment.TickCount64;
+        MeasureDisplayTimingDiagnostics? measureDisplayTiming = _measureDisplayTiming;
+        SweepTestMeasurementMode selectedProfileSnap = _armedMeasureSelectedProfile;
+        // The DSP-path delay hint is passed only when the readiness check passed and produced a
+        // finite IR peak delay. Otherwise null is passed.
+        double? dspPathDelayHintSnap = null;
+        if (_readinessState.DspPath.Status is ValidationStatusKind.Pass or ValidationStatusKind.LabPass
+            && _readinessState.DspPath.IrPeakDelayMs is { } irDel
+            && double.IsFinite(irDel))
+        {
+            dspPathDelayHintSnap = irDel;
+        }
+
+        // Acoustic reference preference applies only in SmartAuto mode.
+        bool preferAcousticSnap = selectedProfileSnap == SweepTestMeasurementMode.SmartAuto && IsAcousticSmartAutoPreferred();
+        var smartMeasureContextSnap = BuildSmartMeasureResolveContext(selectedProfileSnap);
+        var delayLockSnap = BuildDelayLockContext();
+        bool refMeterInternalSnap = RefMeterIsInternal;
+        // An invalid phase region is passed as null rather than as bounds.
+        PhaseRegionBounds? phaseRegionSnap =
+            _phaseRegionBounds is { IsValid: true } ? _phaseRegionBounds : null;
+        _measurementFlowTracker.Finalizing = true;
+        SyncMeasurementFlowState();
+
+        _ = Task.Run(() =>
+        {
+            try
+            {
+                try
+                {
+                    analysisToken.ThrowIfCancellationRequested();
+                    // The worker analyses its own array. Later writes to the shared capture buffer
+                    // do not reach this analysis.
+                    var capturedSnap = (float[])_sweepCaptureBuffer.ToArray().Clone();
+                    DiagnosticLog.SweepTiming($"WAV float[] {capturedSnap.Length} elapsedMs≈{Environment.TickCount64 - deconvT0}");
+
+                    // The profile is detected from the capture. Choosing External replaces only Id
+                    // and DisplayName through the with-expression; the detected settings stay.
+                    var profileForAnalyze = SweepMeasurementProfiles.Resolve(capturedSnap, playCh, capCh);
+                    if (selectedProfileSnap == SweepTestMeasurementMode.External)
+                    {
+                        profileForAnalyze = profileForAnalyze with
+                        {
+                            Id = SweepMeasurementProfileId.ExternalScarlettRef,
+                            DisplayName = SweepMeasurementProfiles.DisplayLabel(SweepMeasurementProfileId.ExternalScarlettRef)
+                        };
+                    }
+
+                    SweepMeasurementResult res;
+                    // The playback-generated path synthesises the played sweep, mixes it to mono
+                    // and passes it as the reference. Only this overload also receives the
+                    // delayLock context.
+                    if (profileForAnalyze.UsesPlaybackGeneratedReference)
+                    {
+                        // This guard runs before analysis on both branches. If it throws, the
+                        // exception lands in the outer catch, not the cancellation catch.
+                        DiagnosticLog.ThrowIfForbiddenSameSampleRefCapture(profileForAnalyze, refKind, playCh, capCh);
+                        float[] refWave = SweepPlaybackReferenceGenerator.Generate(gen, playbackSettings, capSr, playCh);
+                        float[] refMono = SweepMeasurementAnalyzer.MixdownToMono(refWave, playCh);
+                        res = SweepMeasurementAnalyzer.Analyze(
+                            capturedSnap,
+                            refMono,
+                            playCh,
+                            capCh,
+                            capSr,
+                            requestedSr,
+                            0.05,
+                            profileForAnalyze,
+                            4096,
+                            playbackSettings.F1Hz,
+                            playbackSettings.F2Hz,
+                            capSr,
+                            sweepDur,
+                            _responseErrorAnalyzer,
+                            smoothMeasuredDisplayResponse: true,
+                            targetCurveService: _targetCurveService,
+                            phaseRegionBounds: phaseRegionSnap,
+                            measureBoostDb: playbackSettings.PlaybackPreGainDb,
+                            suppressUserVisibleFailureLog: false,
+                            micCalibration: micProfileSnap,
+                            refMeterIsInternal: refMeterInternalSnap,
+                            dspRealignExpectedDelayMs: dspPathDelayHintSnap,
+                            externalScarlettRefPreferred: true,
+                            preferAcousticReference: preferAcousticSnap,
+                            requireSilentGuardOnSuccess: profileForAnalyze.IsManualLoopbackLabel,
+                            cancellationToken: analysisToken,
+                            timingDiag: measureDisplayTiming,
+                            smartMeasure: smartMeasureContextSnap,
+                            delayLock: delayLockSnap);
+                    }
+                    else
+                    {
+                        DiagnosticLog.ThrowIfForbiddenSameSampleRefCapture(profileForAnalyze, refKind, playCh, capCh);
+                        res = SweepMeasurementAnalyzer.Analyze(
+                            capturedSnap,
+                            playCh,
+                            capCh,
+                            capSr,
+                            requestedSr,
+                            0.05,
+                            profileForAnalyze,
+                            4096,
+                            playbackSettings.F1Hz,
+                            playbackSettings.F2Hz,
+                            capSr,
+                            sweepDur,
+                            _responseErrorAnalyzer,
+                            smoothMeasuredDisplayResponse: true,
+                            targetCurveService: _targetCurveService,
+                            phaseRegionBounds: phaseRegionSnap,
+                            measureBoostDb: playbackSettings.PlaybackPreGainDb,
+                            suppressUserVisibleFailureLog: false,
+                            micCalibration: micProfileSnap,
+                            refMeterIsInternal: refMeterInternalSnap,
+                            dspRealignExpectedDelayMs: dspPathDelayHintSnap,
+                            externalScarlettRefPreferred: true,
+                            preferAcousticReference: preferAcousticSnap,
+                            requireSilentGuardOnSuccess: profileForAnalyze.IsManualLoopbackLabel,
+                            cancellationToken: analysisToken,
+                            timingDiag: measureDisplayTiming,
+                            smartMeasure: smartMeasureContextSnap);
+                    }
+
+                    // A cancellation seen here goes to the OperationCanceledException path. One
+                    // that fires after this check still reaches the UI callbacks, which treat it
+                    // as a timeout and publish what is available.
+                    analysisToken.ThrowIfCancellationRequested();
+                    DiagnosticLog.SweepTiming($"deconv+post elapsedMs≈{Environment.TickCount64 - deconvT0}");
+                    var measured = BuildMeasuredSpectrumFromSweep(res);
+
+                    // For an invalid result the worker queues the UI update and returns, skipping
+                    // the valid-result processing below.
+                    if (!res.IsValid)
+                    {
+                        if (res.AbortedForSevereSignalToNoise)
+                        {
+                            DiagnosticLog.SweepTiming(
+                                $"StandardSweep finalize → AbortedForSevereSignalToNoise wallMs≈{_measureWallClock?.ElapsedMilliseconds} deconvMs≈{Environment.TickCount64 - deconvT0}");
+                        }
+
+                        Application.Current.Dispatcher.BeginInvoke(() =>
+                        {
+                            try
+                            {
+                                if (!IsSweepAnalysisSessionActive(analysisUserToken))
+                                {
+                                    DiagnosticLog.StaleSweepResultIgnored(analysisUserToken, _sweepSessionId, "invalid_res_ui_skipped");
+                                    onComplete();
+                                    // Here the monitor resumes only when _isMonitorPlaying is set,
+                                    // unlike the early rejections above.
+                                    if (_isMonitorPlaying)
+                                        ResumeMonitorAfterMeasureIfNeeded();
+                                    return;
+                                }
+                                var msg =
+                                    $"Đo không hợp lệ: {res.ErrorMessage} Capture {capturedSnap.Length}f · {capSr} Hz · {capCh}ch · playback {playSr} Hz · {playCh}ch · route {playbackRigRoute}";
+                                StatusMessage = msg;
+                                // The diagnostics preview is shown for a severe signal-to-noise
+                                // abort or a final_validation_failed code, compared
+                                // case-insensitively. Any other failure shows the error message.
+                                StatusDetail =
+                                    res.AbortedForSevereSignalToNoise ||
+                                    string.Equals(res.ErrorCode, "final_validation_failed", StringComparison.OrdinalIgnoreCase)
+                                        ? res.DiagnosticsPreview
+                                        : res.ErrorMessage;
+                                LastSweepValid = false;
+                                _lastSweepPlotRawPointCount = 0;
+                                _lastSweepPlotDisplayPointCount = 0;
+                                // Loopback-check profiles show their own diagnostics text. Other
+                                // profiles get a note saying the earlier successful alignment
+                                // panel is not overwritten.
+                                ReferenceAlignmentDetail = string.Equals(profileForAnalyze.Id, SweepMeasurementProfileId.ManualLoopbackWav, StringComparison.OrdinalIgnoreCase) ||
+                                                           string.Equals(profileForAnalyze.Id, SweepMeasurementProfileId.LoopbackVerification, StringComparison.OrdinalIgnoreCase)
+                                    ? profileForAnalyze.DiagnosticsText ?? "Manual WAV/Scarlett loopback check"
+                                    : "Không hợp lệ — không ghi đè panel alignment thành công trước đó (kèm lý do invalid).";
+                                ExternalTfImpulseStrip = $"Không hiển thị IR cross-correlation — sweep không hợp lệ ({res.ErrorCode}). Kiểm tra REF/MIC và log đo.";
+                                // The response strip reuses the impulse strip text with one phrase
+                                // swapped, so both strips carry the same error code.
+                                ExternalTfResponseStrip = ExternalTfImpulseStrip.Replace("IR cross-correlation", "EXTERNAL TF", StringComparison.Ordinal);
+                                ExternalTfMethodStrip = "";
+                                ExternalTfChartTrustStrip = "";
+                                _lastSweepUsedExternalTfPath = false;
+                                RefreshMeasurementDiagnosticsSnapshot($"Sweep — {res.ErrorCode}");
+                                RefreshMeasurementHealth();
+                                CaptureQualityGrade = GradeCaptureForAutoEq(capturedSnap, capSr, null);
+                                bool timedOutInvalid = analysisToken.IsCancellationRequested;
+                                if (timedOutInvalid)
+                                    ClearAnalysisChartPending();
+                                TryWriteSweepSpectrumTsvForAnalysis(res, playSr);
+                                CaptureQualityHint = CaptureQualityEvaluator.Assess(capturedSnap, capSr, MicSignalLive);
+                                SweepDiagnosticsSummary = DiagnosticsReportBuilder.TryBuildSweepReport(
+                                    res.DiagnosticsPreview,
+                                    capturedSnap,
+                                    capSr,
+                                    playSr,
+                                    capCh,
+                                    playCh,
+                                    playbackRigRoute,
+                                    passSchedule,
+                                    _reliableHigherOctaveHintCache);
+                                NoteSweepCaptureBufferSize(capturedSnap.Length);
+                                // A timeout is not reported as a user-visible failure.
+                                // falseNegativeAbort is set only for a severe signal-to-noise
+                                // abort that did not time out.
+                                CompleteSweepAnalysisSession(
+                                    success: false,
+                                    falseNegativeAbort: res.AbortedForSevereSignalToNoise && !timedOutInvalid,
+                                    userVisibleFailure: !timedOutInvalid,
+                                    flushStaleQueue: false,
+                                    flushReason: LastSweepErrorSummary);
+                                if (timedOutInvalid)
+                                    TryPublishPartialAnalysisAfterTimeout(_lastSweepPlotFailure);
+
+                                PushToast(LastMeasurementQualityDisplayHelper.FormatSweepMeasureOutcomeToast(
+                                    LastSweepValid,
+                                    _lastMeasurementQualitySnapshot,
+                                    LastSweepErrorSummary));
+                            onComplete();
+                            if (_isMonitorPlaying)
+                                ResumeMonitorAfterMeasureIfNeeded();
+                        }
+                        catch (Exception ex)
+                        {
+                            DiagnosticLog.Ui("sweep accepted UI failed: " + ShortError(ex));
+                            HandleSweepResultFatal("accepted_ui", ex, onComplete);
+                        }
+                        }, DispatcherPriority.Normal);
+                        return;
+                    }
+
+                    double[] rawFreq = P(res.FrequencyHz);
+                    double[] rawSweepDb = P(res.MagnitudeDb);
+                    // The uncalibrated curve is a clone, so later in-place changes to rawSweepDb
+                    // do not reach it. An empty array is not cloned.
+                    double[] uncalibratedSweepDb = rawSweepDb.Length > 0 ? (double[])rawSweepDb.Clone() : rawSweepDb;
+                    int operationalWindowMs = SweepAnalysisWindowDetector.ResolveWindowMs(
+                        requestedDurationSeconds: 0.05,
+                        irPeakDelayMs: (float)res.IrPeakDelayMs,
+                        transitional: profileForAnalyze.IsArrivalSeedTransitionalSuspect(res.IrPeakDelayMs),
+                        estimatedOperationalWindowMs: (int)Math.Round(res.AlignmentEarlyArrivalWindowMs > 0 ? res.AlignmentEarlyArrivalWindowMs : AcousticAlignmentResolver.EarlyArrivalCapMs),
+                        trackingMode: res.ExternalScarlettRefPreferred,
+                        trackingStrength: res.AlignmentCorrelation);
+                    double[] liveFreq = P(lastLiveRtaFrequencyHz);
+                    // An empty grid logs "n/a" and NaN edges instead of indexing into an empty
+                    // array.
+                    string freqGridRaw = rawFreq.Length > 0 ? rawFreq.Length.ToString() : "n/a";
+                    double firstFreqRaw = rawFreq.Length > 0 ? rawFreq[0] : double.NaN;
+                    double lastFreqRaw = rawFreq.Length > 0 ? rawFreq[^1] : double.NaN;
+                    string smoothingSrcRaw = ToneGeneratorOverlapHelper.DescribeSmoothingSource(rawFreq, rawSweepDb, liveFreq, capSr);
+                    _ = DisplayMeasurementPipeline.CalibrationPhysicallyAppliesAtPlotDisplay(
+                        plotHasMicCalPackLoaded: MicSignalLive && IsMicCalibrationLoaded);
+                    // calibratedDb and displayDbSmoothed refer to the same array as rawSweepDb.
+                    // The aliased flag logged below reports this.
+                    double[] calibratedDb = rawSweepDb;
+                    double[] displayFreq = rawFreq;
+                    double[] displayDbSmoothed = calibratedDb;
+                    if (preferAcousticSnap
+                        && !res.UsedExternalScarlettRefPath
+                        && !res.ExternalScarlettRefPreferred
+                        && profileForAnalyze.Id == SweepMeasurementProfileId.InternalSweep)
+                    {
+                        DiagnosticLog.Line("SweepTF", "TF measured vs synthetic SSOT risk — internal SA/REF-MIC path must not be treamed as real external acoustic IR");
+                    }
+
+                    var agreement = CurveAgreement.Compare(rawSweepDb, liveRtaViz);
+                    if (agreement.Offending.Count > 0)
+                    {
+                        DiagnosticLog.SweepSmoothingCoincidence(
+                            freqSameContainer: ReferenceEquals(rawFreq, displayFreq),
+                            freqLen: rawFreq.Length,
+                            dbLen: rawSweepDb.Length,
+                            dbClone: uncalibratedSweepDb.Length > 0 && ReferenceEquals(uncalibratedSweepDb, rawSweepDb),
+                            aliased: ReferenceEquals(rawSweepDb, displayDbSmoothed));
+                        DiagnosticLog.Line("SweepTF",
+                            $"TF smoothing mismatch pct~{agreement.MismatchFraction * 100:F0}% bandwaveLow={agreement.BandWaveLowBins} smoothingSource={smoothingSrcRaw}");
+                    }
+                    else
+                    {
+                        DiagnosticLog.SweepSmoothingCoincidence(
+                            freqSameContainer: ReferenceEquals(rawFreq, displayFreq),
+                            freqLen: rawFreq.Length,
+                            dbLen: rawSweepDb.Length,
+                            dbClone: uncalibratedSweepDb.Length > 0 && ReferenceEquals(uncalibratedSweepDb, rawSweepDb),
+                            aliased: ReferenceEquals(rawSweepDb, displayDbSmoothed));
+                        // The cent figure is the log-frequency step per bin. For example, 20 Hz to
+                        // 20480 Hz is 10 octaves, or 12000 cents; over 1001 bins that is 12 cents
+                        // per bin. Max(n-1,1) keeps a one-bin grid from dividing by zero.
+                        DiagnosticLog.Line("SweepTF",
+                            $"TF smoothing check ok ref↔measured mismatchPct={agreement.MismatchFraction * 100:F0}% grid={freqGridRaw} first~{firstFreqRaw:F1}Hz last~{lastFreqRaw:F0}Hz sr={capSr}HznbinGridApprox={(rawFreq.Length > 0 && firstFreqRaw > 0 ? $"{Math.Log(lastFreqRaw/firstFreqRaw)/Math.Max(rawFreq.Length-1,1)*1200/Math.Log(2):F2}cent" : "n/a")} smoothingSource={smoothingSrcRaw}");
+                    }
+
+                    Application.Current.Dispatcher.BeginInvoke(() =>
+                    {
+                        try
+                        {
+                            if (!IsSweepAnalysisSessionActive(analysisUserToken))
+                            {
+                                DiagnosticLog.StaleSweepResultIgnored(analysisUserToken, _sweepSessionId, "valid_ui_skipped");
+                                onComplete();
+                                if (_isMonitorPlaying)
+                                    ResumeMonitorAfterMeasureIfNeeded();
+                                return;
+                            }
+                            bool plotOk = ApplySweepMeasurementSuccessUi(
+                                res,
+                                rawFreq,
+                                uncalibratedSweepDb,
+                                calibratedDb,
+                                displayFreq,
+                                displayDbSmoothed,
+                                rawPointCount: rawFreq.Length,
+                                displayPointCount: displayFreq.Length,
+                                analysisTimedOut: analysisToken.IsCancellationRequested);
+                            if (analysisToken.IsCancellationRequested)
+                                ClearAnalysisChartPending();
+                            CaptureQualityGrade = GradeCaptureForAutoEq(capturedSnap, capSr, res);
+                            CaptureQualityHint = string.Concat(
+                                CaptureQualityEvaluator.Assess(capturedSnap, capSr, MicSignalLive),
+                                $"  |  Loại cắt: {res.ErrorCode}");
+                            SweepDiagnosticsSummary = DiagnosticsReportBuilder.TryBuildSweepReport(
+                                res.DiagnosticsPreview,
+                                capturedSnap,
+                                capSr,
+                                playSr,
+                                capCh,
+                                playCh,
+                                playbackRigRoute,
+                                passSchedule);
+
+                            try
+                            {
+                                byte[] wav = SweepMeasurementAnalyzer.GetLastCapturedMonoWav();
+                                // A WAV of 44 bytes or less is no larger than a bare PCM header
+                                // and holds no samples to report.
+                                if (wav.Length > 44)
+                                {
+                                    CaptureQualityHint += $" · WAV mono {wav.Length} B";
+                                }
+
+                            }
+                            catch (Exception ex)
+                            {
+                                DiagnosticLog.Ui("WAV snapshot skipped: " + ex.Message);
+                            }
+
+                            DiagnosticLog.Ui($"sweep pipeline: capCh={capCh} playCh={playCh} playSr={playSr} → score ok");
+                            _lastSweepCaptureWav = capturedSnap;
+                            // The merge needs an overlap range of positive width.
+                            if (res.OverlapDenomStartHz > 0 && res.OverlapDenomEndHz > res.OverlapDenomStartHz)
+                            {
+                                bool tgtPreseed = false;
+                                if (!_harmonicGuardOverlapStableForSpuriousFilter)
+                                {
+                                    double spanOverlap = res.OverlapDenomEndHz - res.OverlapDenomStartHz;
+                                    // The outer check already guarantees End > Start. This branch
+                                    // catches a span that is infinite or NaN and clears the
+                                    // measured curve.
+                                    if (!double.IsFinite(spanOverlap) || spanOverlap <= 0)
+                                    {
+                                        _lastMeasuredDb = Array.Empty<double>();
+                                        _harmonicGuardOverlapStableForSpuriousFilter = false;
+                                        tgtPreseed = true;
+                                    }
+                                    else
+                                    {
+                                        double startGl = res.OverlapDenomStartHz;
+                                        _lastMeasuredFreq = AcousticOctaveBucket.FractionalOctaveShareBins(displayFreq.Length);
+                                        _lastMeasuredDb = displayDbSmoothed;
+                                        // The merge starts at the overlap start frequency and uses
+                                        // fracOctWidth 6.
+                                        _lastMeasuredDb = AcousticOctaveBucket.WindowedMergeStructuralHeadingFrequencyDb(
+                                            _lastMeasuredFreq,
+                                            displayDbSmoothed,
+                                            uncalibratedSweepDb,
+                                            mergeLowCutoffHz: startGl,
+                                            AcousticOctaveBucket.HfThreshold,
+                                            fracOctWidth: 6);
+                                    }
+                                }
+
+                                ApplyMeasurementOverlayVariantsAfterMeasuredChange();
+                                // The flag is true when the merge branch above was taken.
+                                LastPlotMeasuredWasAcousticBucketMerged = !_harmonicGuardOverlapStableForSpuriousFilter;
+                            }
+
+                            ManualEq.ResetOptionalOverlayDirtyFlags();
+                            CurrentWizardStep = 3;
+                            RefreshAcousticAlignmentPanel();
+                            _lastSweepCaptureBuffer = null;
+                            // A timed-out analysis that still plotted is closed as not successful,
+                            // but not as a user-visible failure.
+                            if (analysisToken.IsCancellationRequested)
+                                CompleteSweepAnalysisSession(success: false, falseNegativeAbort: false, userVisibleFailure: false, flushStaleQueue: false);
+                            else
+                                CompleteSweepAnalysisSession(success: true, falseNegativeAbort: false, userVisibleFailure: false, flushStaleQueue: false);
+                            // IR export and daily autosave run off the UI thread. Each has its own
+                            // try, so a failure in one does not skip the other.
+                            _ = Task.Run(() =>
+                            {
+                                try
+                                {
+                                    // The tag has one-second resolution in local time. Two sweeps
+                                    // finishing in the same second produce the same file name.
+                                    string tag = DateTime.Now.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture);
+                                    string folder = MineLix.Services.Ui.GalbevelPaths.GetDirectory("MeasurementsSession");
+                                    string targetIrWav = Path.Combine(folder, $"sweep_{tag}_ref_as_ir.wav");
+                                    // The impulse response is written as IEEE-float mono at the
+                                    // capture rate.
+                                    IrWavFileLoader.WriteIeeeFloatMonoWav(targetIrWav, res.ImpulseResponse, capSr);
+                                    DiagnosticLog.Line("SweepIR", $"saved target IR wav → {targetIrWav}");
+                                }
+                                catch (Exception ex)
+                                {
+                                    DiagnosticLog.Line("SweepIR", "target IR save skipped " + ex.Message);
+                                }
+                                try
+                                {
+                                    var persistedSessionState = BuildSessionStateSnapshot(
+                                        lastMeasurementFolder: SessionPersistence.LastMeasurementFolder,
+                                        measurementMethodologyKey: res.MeasurementMethodologyKey);
+                                    var persistedResults = CaptureSessionResultsDto();
+                                    SessionPersistence.AutoSaveDaily(persistedSessionState, persistedResults);
+                                }
+                                catch (Exception ex)
+                                {
+                                    DiagnosticLog.Line("SessionPersist", "Daily autosave failed (measurement IR export intact) → " + ex.Message);
+                                }
+                            });
+
+                            onComplete();
+                            if (_isMonitorPlaying)
+                                ResumeMonitorAfterMeasureIfNeeded();
+                        }
+                        catch (Exception ex)
+                        {
+                            DiagnosticLog.Ui("sweep apply UI failed: " + ShortError(ex));
+                            HandleSweepResultFatal("apply_ui", ex, onComplete);
+                        }
+                    }, DispatcherPriority.Normal);
+                }
+                catch (OperationCanceledException oex)
+                {
+                    DiagnosticLog.Ui("sweep worker canceled: " + oex.Message);
+                    // Cancellation by the user and by the soft timeout both arrive here. The toast
+                    // and chart reset apply only when the session is still current.
+                    Application.Current.Dispatcher.BeginInvoke(() =>
+                    {
+                        try
+                        {
+                            if (IsSweepAnalysisSessionActive(analysisUserToken))
+                            {
+                                PushToast("Sweep analysis bị hủy — xem log stage.");
+                                ClearAnalysisChartPending();
+                            }
+                            else
+                            {
+                                DiagnosticLog.StaleSweepResultIgnored(analysisUserToken, _sweepSessionId, "cancel_ui_suppressed");
+                            }
+                            onComplete();
+                            if (_isMonitorPlaying)
+                                ResumeMonitorAfterMeasureIfNeeded();
+                        }
+                        catch (Exception ex)
+                        {
+                            DiagnosticLog.Ui("sweep cancel UI failed: " + ShortError(ex));
+                            HandleSweepResultFatal("cancel_ui", ex, onComplete);
+                        }
+                    }, DispatcherPriority.Normal);
+                }
+                finally
+                {
+                    analysisTimeoutCts.Dispose();
+                }
+            }
+            catch (Exception ex)
+            {
+                DiagnosticLog.Ui("sweep Task.Run failed: " + ShortError(ex));
+                // Local catch bắt mọi lỗi trước khi marshal về UI — không để Dispatcher reraise
+                // TargetInvocationException qua RunUnhandledExceptionHandler (double-fault shutdown).
+                try
+                {
+                    Application.Current.Dispatcher.BeginInvoke(() =>
+                    {
+                        try
+                        {
+                            if (IsSweepAnalysisSessionActive(analysisUserToken))
+                            {
+                                HandleSweepResultFatal("task_run", ex, onComplete);
+                                PushToast("Sweep analysis lỗi — xem log stage/diagnostic.");
+                                StatusMessage = "Sweep pipeline lỗi — xem log (TA_Trace.log).";
+                            }
+                            else
+                            {
+                                DiagnosticLog.StaleSweepResultIgnored(analysisUserToken, _sweepSessionId, "local_close_suppressed");
+                            }
+                        }
+                        catch (Exception uiEx)
+                        {
+                            DiagnosticLog.Ui("sweep Task.Run → HandleSweepResultFatal failed: " + ShortError(uiEx));
+                        }
+                        finally
+                        {
+                            // onComplete is in finally, so it runs whether the session was stale
+                            // or fatal handling threw.
+                            onComplete();
+                            if (_isMonitorPlaying)
+                                ResumeMonitorAfterMeasureIfNeeded();
+                        }
+                    }, DispatcherPriority.Normal);
+                }
+                catch (Exception dispatchEx)
+                {
+                    // Dispatcher đã ngừng / shutdown — không thể marshal UI; chỉ log, không rethrow.
+                    DiagnosticLog.Ui("sweep Task.Run → dispatcher marshal failed (shutdown?): " + ShortError(dispatchEx));
+                }
+            }
+        });
+    }
+
+    /// <summary>
+    /// This variant updates counters, the trust label, toasts and status without drawing the plot.
+    /// The chart view refresh is routed to the UI thread.
+    /// </summary>
+    private void ApplySweepMeasurementSuccessUiLight(
+        SweepMeasurementResult result,
+        int rawPointCount,
+        int displayPointCount,
+        bool plotOk,
+        bool analysisTimedOut = false)
+    {
+        _lastSweepPlotRawPointCount = rawPointCount;
+        _lastSweepPlotDisplayPointCount = displayPointCount;
+
+        ApplyExternalTfChartTrustLabel(result);
+        // Low correlation counts as unreliable only when the external TF path was not used.
+        bool unreliableCorrelation = !_lastSweepUsedExternalTfPath
+                                     && AlignmentCorrelationSemantics.IsDelayStrengthBelow(
+                                         result.AlignmentCorrelation,
+                                         SweepUnreliableCorrelationThreshold);
+
+        DiagnosticLog.Ui(
+            $"apply sweep success (fast): raw_bins={rawPointCount} display_bins={displayPointCount} delayMs={result.TotalMeasuredDelayMs:0.##} samples={result.UsedSampleCount} plotOk={plotOk}");
+        if (plotOk)
+            PushToast(
+                $"Sweep hợp lệ · tổng trễ đo ref→mic ~{result.TotalMeasuredDelayMs:0.##} ms · {result.UsedSampleCount} mẫu · chart cập nhật.");
+        else
+            PushToast("Sweep capture OK · plot chưa vẽ — xem Analysis stage / Last sweep plot failure.");
+
+        _measurementFlowTracker.LastOutcome = MeasurementOutcomeKind.Success;
+        LogRepeatSweepEnd(result, plotOk);
+        TryRunRefPathDiagnostic(result);
+
+        // Status priority: timeout first, then low correlation, then plot failure, then normal
+        // success.
+        if (analysisTimedOut)
+            StatusMessage = plotOk
+                ? "Analysis timed out — chart đã cập nhật phần có sẵn."
+                : "Analysis timed out — capture OK nhưng plot chưa vẽ.";
+        else if (unreliableCorrelation)
+            StatusMessage = plotOk
+                ? "Sweep xong · correlation thấp — delay/phase đang cập nhật nền."
+                : "Sweep capture OK · correlation thấp · plot chưa vẽ.";
+        else if (!plotOk)
+            StatusMessage = "Sweep capture OK · plot failed — xem Last sweep plot failure.";
+        else
+            StatusMessage = "Measurement displayed — deep analysis running…";
+
+        var dispatcher = Application.Current?.Dispatcher;
+        // Runs directly on the UI thread; otherwise the refresh is queued at Render priority.
+        if (dispatcher?.CheckAccess() == true)
+        {
+            NotifyModeSeparationUiChanged();
+            RestoreSweepResultChartView();
+        }
+        else
+        {
+            dispatcher?.BeginInvoke(() =>
+            {
+                NotifyModeSeparationUiChanged();
+                RestoreSweepResultChartView();
+            }, DispatcherPriority.Render);
+        }
+    }
+
+    /// <summary>
+    /// Returns whether the chart accepted the measured curve. Capture state is stored before the
+    /// plot attempt, so it is kept even when plotting fails.
+    /// </summary>
+    private bool ApplySweepMeasurementSuccessUi(
+        SweepMeasurementResult result,
+        double[] rawFreq,
+        double[] rawSweepDbUncalibrated,
+        double[] calibratedDb,
+        double[] displayFreq,
+        double[] displayDbSmoothed,
+        int rawPointCount,
+        int displayPointCount,
+        bool analysisTimedOut = false)
+    {
+        ApplySweepCaptureStateBeforePlot(result, rawFreq, rawSweepDbUncalibrated, calibratedDb, displayFreq, displayDbSmoothed);
+        _lastSweepPlotRawPointCount = rawPointCount;
+        _lastSweepPlotDisplayPointCount = displayPointCount;
+        // Resample gamma² từ lưới FFT thô sang lưới hiển thị theo log-frequency.
+        double[] gammaForChart = null;
+        // Coherence is resampled only when its length matches the raw grid. Otherwise null is
+        // passed and the chart is drawn without it.
+        if (result.MagnitudeCoherenceGamma2.Length == rawFreq.Length && displayFreq.Length > 0)
+            gammaForChart = SpectrumPlotDisplayPipeline.ResampleLinearLogMagnitude(
+                rawFreq, result.MagnitudeCoherenceGamma2, displayFreq);
+        bool plotOk = TryUpdateSweepPlotAfterMeasurement(displayFreq, displayDbSmoothed, gammaForChart,
+            rawPointCount, displayPointCount);
+        ApplyExternalTfChartTrustLabel(result);
+        // A failing delay overlay is logged and does not stop the success UI.
+        try { RefreshAnalyzerSweepDelayOverlay(); }
+        catch (Exception exDelayOverlay)
+        {
+            DiagnosticLog.Ui("sweep RefreshAnalyzerSweepDelayOverlay skipped: " + ShortError(exDelayOverlay));
+        }
+        bool unreliableCorrelation = !_lastSweepUsedExternalTfPath
+                                     && AlignmentCorrelationSemantics.IsDelayStrengthBelow(
+                                         result.AlignmentCorrelation,
+                                         SweepUnreliableCorrelationThreshold);
+
+        RefreshMeasurementDiagnosticsSnapshot("Sweep thường · Measured = FFT sau .cal (hiển thị làm mượt nhẹ)");
+
+        DiagnosticLog.Ui(
+            $"apply sweep success: raw_bins={rawPointCount} display_bins={displayPointCount} delayMs={result.TotalMeasuredDelayMs:0.##} samples={result.UsedSampleCount} plotOk={plotOk}");
+        if (plotOk)
+        {
+            PushToast(
+                $"Sweep hợp lệ · tổng trễ đo ref→mic ~{result.TotalMeasuredDelayMs:0.##} ms · {result.UsedSampleCount} mẫu · đã cập nhật Measured.");
+        }
+        else
+        {
+            PushToast("Sweep capture OK · plot chưa vẽ — xem Analysis stage / Last sweep plot failure.");
+        }
+
+        RefreshMeasurementHealth();
+        RefreshResultSummaryDashboard();
+        _measurementFlowTracker.LastOutcome = MeasurementOutcomeKind.Success;
+        // Only abnormal outcomes overwrite StatusMessage. A normal successful sweep leaves the
+        // status text set earlier in the flow.
+        if (analysisTimedOut)
+            StatusMessage = plotOk
+                ? "Analysis timed out — xem log stage. Chart đã cập nhật phần có sẵn."
+                : "Analysis timed out — capture OK nhưng plot chưa vẽ; xem log stage.";
+        else if (unreliableCorrelation)
+            StatusMessage = plotOk
+                ? "Sweep xong · correlation thấp — delay/phase chưa tin cậy. Chart đã cập nhật; kiểm tra routing/gain hoặc Internal sweep."
+                : "Sweep capture OK · correlation thấp · plot chưa vẽ — xem failure reason.";
+        else if (!plotOk)
+            StatusMessage = "Sweep capture OK · plot failed — xem Last sweep plot failure / Analysis timing log.";
+
+        return plotOk;
+    }
+
+    private void StopMeasureProgressUiTimer() => StopMeasureProgressHost();
+
+    /// <summary>
+    /// Progress scales elapsed time against the target duration and is capped at
+    /// AutoEqPreflightRampMs. Finalization starts once progress reaches 99.99. For example, half
+    /// the target duration gives half the cap.
+    /// </summary>
+    private void OnMeasureProgressTick(object? sender, EventArgs e)
+    {
+        // With no usable target duration (0.05 s or less), progress grows 2.4 per tick. From zero
+        // it passes 99.99 on the 42nd tick (41 × 2.4 = 98.4), provided the cap is at least 99.99.
+        if (_measureWallClock != null && _measureTargetDurationSeconds > 0.05)
+        {
+            double fromElapsed = AutoEqPreflightRampMs * _measureWallClock.Elapsed.TotalSeconds / _measureTargetDurationSeconds;
+            MeasurementProgress = Math.Min(AutoEqPreflightRampMs, fromElapsed);
+        }
+        else
+        {
+            MeasurementProgress = Math.Min(AutoEqPreflightRampMs, MeasurementProgress + 2.4);
+        }
+        // In triple-sweep mode the tick returns before the 99.99 check, so this timer never starts
+        // sweep finalization in that mode.
+        if (IsGalbevelTripleSweepMode)
+            return;
+        if (string.Equals(SelectedSignalType, "Sweep", StringComparison.OrdinalIgnoreCase) && IsMeasuring)
+        {
+            DisplayPipelineStatus = $"Sweeping… {MeasurementProgress:0}%";
+            StatusMessage = DisplayPipelineStatus;
+        }
+
+        if (MeasurementProgress < 99.99)
+            return;
+
+        // Stop the timer first so later ticks do not start a second finalization. Then stop live
+        // RTA and audio, so capture has ended before the buffer size is read.
+        StopMeasureProgressUiTimer();
+        StopLiveRta(skipUiLoopTimers: true);
+
+        TryStopAudioForMeasure();
+        BeginTryFinalizeSweepMeasurement(() =>
+        {
+            IsMeasuring = false;
+            CurrentWizardStep = 3;
+            AudioDeviceStatus = SelectedMic != null && SelectedOutput != null
+                ? "I/O · " + TrimDevName(SelectedMic.DisplayName) + " · " + TrimDevName(SelectedOutput.DisplayName)
+                : "I/O · sẵn sàng";
+            StatusMessage = LastSweepValid ? "Đo xong — xem Analysis View." : string.IsNullOrWhiteSpace(LastSweepErrorSummary) ? "Đo không hợp lệ — kiểm tra REF/MIC và thử lại." : LastSweepErrorSummary;
+            PushToast(LastMeasurementQualityDisplayHelper.FormatSweepMeasureOutcomeToast(
+                LastSweepValid,
+                _lastMeasurementQualitySnapshot,
+                LastSweepErrorSummary));
+            bool isSweepFlow = string.Equals(SelectedSignalType, "Sweep", StringComparison.OrdinalIgnoreCase);
+            // A non-sweep flow redraws the stored measured curve, but only when frequency and dB
+            // arrays have equal, nonzero length.
+            if (!isSweepFlow && AnalysisPlot != null &&
+                _lastMeasuredFreq is { Length: > 0 } mf &&
+                _lastMeasuredDb is { Length: > 0 } md && mf.Length == md.Length)
+            {
+                TryUpdateMeasuredSpectrumOnChart(mf, md, clearStitch: true);
+            }
+
+            // A valid sweep has already been plotted by ApplySweepMeasurementSuccessUi. Only an
+            // invalid sweep redraws the stored measured curve here.
+            if (isSweepFlow && AnalysisPlot != null &&
+                _lastMeasuredFreq is { Length: > 0 } sf &&
+                _lastMeasuredDb is { Length: > 0 } sd && sf.Length == sd.Length &&
+                !LastSweepValid)
+            {
+                TryUpdateMeasuredSpectrumOnChart(sf, sd, clearStitch: true);
+            }
+            if (IsVocalMicAutoEqMode)
+                ApplyVocalTargetToPlot();
+            if (IsGalbevelTripleSweepMode && AnalysisPlot != null)
+                RefreshGalbevelLockedTargetOverlay();
+            if (AnalysisPlot != null)
+                ManualEq.RefreshAllOverlays();
+            SyncAudioHardwareStatus();
+            // For sweeps the analysis paths set LastOutcome. Non-sweep flows are marked successful
+            // here.
+            if (!isSweepFlow)
+                _measurementFlowTracker.LastOutcome = MeasurementOutcomeKind.Success;
+            SyncMeasurementFlowState();
+        });
+    }
+
+    [RelayCommand(CanExecute = nameof(CanSuggestEq))]
+    private async Task SuggestEqAsync()
+    {
+        if (!GuardBetaAutoEq(nameof(SuggestEqAsync)))
+            return;
+
+        if (IsGalbevelTripleSweepMode)
+        {
+            StatusMessage = "Galbevel 3-pass: correction đã tự tính sau 3 sweep — không dùng Suggest EQ thủ công ở chế độ này.";
+            return;
+        }
+
+        // Acoustic-focused gate: Classic Suggest EQ phải dừng nếu response chưa tin cậy.
+        if (IsEqBlockedByUntrustedAcousticMeasurement(out string untrustedReason))
+        {
+            LogClassicSuggestEqBlocked(MeasurementTrustGateHelper.GetClassicSuggestEqBlockReason(
+                IsSuggestEqBusy,
+                IsInputLevelAcceptableForSuggestEq,
+                LastSweepValid,
+                _lastAcousticMeasurementUntrusted,
+                _lastAcousticUntrustedReason) ?? "acoustic_untrusted");
+            StatusMessage = untrustedReason;
+            PushToast(untrustedReason);
+            return;
+        }
+
+        // Classic Suggest EQ needs a valid sweep. Pink noise measurements do not qualify.
+        if (!LastSweepValid)
+        {
+            LogClassicSuggestEqBlocked("no_valid_sweep");
+            StatusMessage = IsPinkNoiseSignalType(SelectedSignalType)
+                ? "Classic Suggest EQ requires a valid Sweep measurement — Pink Noise is for Room EQ only."
+                : "Chưa có sweep hợp lệ — chạy Measure với Sweep trước khi Suggest EQ.";
+            PushToast(StatusMessage);
+            return;
+        }
+
+        bool vocalEq = IsVocalMicAutoEqMode;
+        if (vocalEq)
+        {
+            if (!LastSweepValid)
+            {
+                StatusMessage = "Vocal Mic Auto EQ: chạy Measure với Sweep — cần sweep hợp lệ thu bằng mic.";
+                CurrentWizardStep = 2;
+                return;
+            }
+
+            if (SelectedVocalTargetProfileItem == null)
+            {
+                StatusMessage = "Chọn đường chuẩn vocal (preset hoặc Custom).";
+                return;
+            }
+        }
+        else if (SelectedTargetPreset == null)
+        {
+            StatusMessage = "Chọn Target Curve trước khi Suggest EQ.";
+            return;
+        }
+
+        // Without a usable measured spectrum the wizard goes back to the measure step.
+        if (!TryGetMeasuredSpectrum(out var freqHz, out var measuredDb))
+        {
+            StatusMessage = HasDiagnosticPreviewOnly
+                ? "Chỉ có diagnostic preview (untrusted) — không dùng Suggest EQ. Sửa loopback/routing rồi đo lại."
+                : vocalEq
+                    ? "Chưa có đo sweep đủ điểm — hoàn tất Measure (Sweep) rồi Suggest EQ."
+                    : "Chưa có dữ liệu đo đủ để Suggest EQ — chạy Measure và đợi RTA (ít nhất vài giây có đường Measured).";
+            CurrentWizardStep = 2;
+            return;
+        }
+
+        // The user can cancel here when capture quality is low.
+        if (!TryConfirmLowQualitySuggestEq())
+        {
+            StatusMessage = "Suggest EQ đã hủy — cải thiện mic/correlation/routing rồi thử lại.";
+            return;
+        }
+
+        if (!IsMicCalibrationLoaded)
+            PushToast("HF accuracy may be incorrect without mic calibration (.cal).");
+
+        // The worker gets its own copies, so the UI may replace the measured arrays while the
+        // solver runs.
+        var freqCopy = (double[])freqHz.Clone();
+        var measCopy = (double[])measuredDb.Clone();
+        var presetSnap = SelectedTargetPreset?.Preset ?? TargetCurvePreset.Flat;
+        var vProfSnap = SelectedVocalTargetProfileItem?.Profile ?? VocalTargetProfile.Flat;
+
+        // Anchor points are used only for the vocal Custom profile. They are copied into a list on
+        // the UI thread before the worker starts.
+        IReadOnlyList<(double FrequencyHz, double GainDb)>? vAnchors =
+            vocalEq && vProfSnap == VocalTargetProfile.Custom
+                ? VocalCustomTargetPoints.Select(r => (r.FrequencyHz, r.GainDb)).ToList()
+                : null;
+        bool preferCut = PreferCutPeaks;
+        // The live capture format rate is preferred. The selected rate is used only when no
+        // capture format is available.
+        double sr = ResolveSampleRateForEq();
+        int bandCap = ParseUiMaxBands(MaxBands);
+        double maxBoost = ParseUiMaxBoost(MaxBoostDb);
+        double maxCut = ParseUiMaxCut(MaxCutDb);
+        double maxQ = ParseUiMaxQ(MaxQ);
+        var hfCheck = EvaluateHighFrequencyReliability();
+
+        IsSuggestEqBusy = true;
+        StatusMessage = "Đang chạy Suggest EQ (target nội suy → error → solver → mô phỏng)…";
+        try
+        {
+            var vocalEqRun = vocalEq;
+            var vProfRun = vProfSnap;
+            var vAnchorsRun = vAnchors;
+            var presetRun = presetSnap;
+
+            var (eqResult, simulatedDb, insightPeak, insightReg) = await Task.Run(() =>
+            {
+                TargetSpectrumResult target;
+                try
+                {
+                    // A vocal target is built on the measured grid. Otherwise the target is a
+                    // 180-point log-spaced grid from 20 Hz to 20 kHz, about 10 octaves over 179
+                    // steps, or about 67 cents per step.
+                    target = vocalEqRun
+                        ? VocalTargetCurveBuilder.BuildOnMeasuredGrid(freqCopy, vProfRun, vAnchorsRun, _targetCurveService)
+                        : _targetCurveService.BuildLogSpaced(presetRun, 20.0, 20000.0, 180);
+                }
+                catch (Exception ex)
+                {
+                    throw new InvalidOperationException("Không tạo được target curve: " + ex.Message, ex);
+                }
+
+                var error = _responseErrorAnalyzer.Analyze(freqCopy, measCopy, target.FrequenciesHz, target.MagnitudeDb);
+                // The solver receives freqCopy, so the error curve must lie on the measured grid
+                // and not on the target grid.
+                if (error.ErrorDb.Length != freqCopy.Length)
+                    throw new InvalidOperationException("Lưới error không khớp đường đo.");
+
+                // The solver fits the wide-smoothed error. When HF reliability is suspect, HF
+                // boost bands go to zero and both HF trust values are lowered.
+                var eq = _eqSolver.Solve(
+                    freqCopy,
+                    error.WideSmoothedErrorDb,
+                    new EqSolverOptions
+                    {
+                        MaxBands = bandCap,
+                        MaxBoostDb = maxBoost,
+                        MaxCutDb = maxCut,
+                        MaxQ = maxQ,
+                        PreferCutPeaks = preferCut,
+                        SampleRate = sr,
+                        HasMicCalibration = IsMicCalibrationLoaded,
+                        MaxHfBoostBands = hfCheck.Suspected ? 0 : 1,
+                        HfTrustWithoutMicCal = hfCheck.Suspected ? 0.22 : 0.35,
+                        HfTrustWithMicCal = hfCheck.Suspected ? AdvisorCorrLowThreshold : 0.80
+                    });
+
+                var sim = _eqSimulation.SimulateMeasured(freqCopy, measCopy, eq.Bands, sr);
+                var dFrRunForInsight = DiagnosticFrequencyRangeHelper.Compute(
+                    mainCaptureHzOrZero: _measureCaptureSampleRate > 0 ? _measureCaptureSampleRate : sr,
+                    hfReliabilitySuspected: hfCheck.Suspected,
+                    hasMicCalibration: IsMicCalibrationLoaded,
+                    lastGalbevelInterPassHfMeanDeltaDb: _lastGalbevelInterPassHfMeanAbsDiffDb);
+                string peakLine = ResponseErrorInsightFormatter.FormatTopPeakInsight(
+                    error,
+                    dFrRunForInsight);
+                string regLine = ResponseErrorInsightFormatter.FormatBroadRegionInsight(
+                    error,
+                    dFrRunForInsight);
+                return (eq, sim, peakLine, regLine);
+            }).ConfigureAwait(true);
+
+            PeqBands.Clear();
+            // Bands are numbered from 1.
+            for (int i = 0; i < eqResult.Bands.Count; i++)
+                PeqBands.Add(eqResult.Bands[i].ToBandRow(i + 1));
+
+            if (AnalysisPlot != null)
+                AnalysisPlotFactory.UpdateSimulatedSpectrum(AnalysisPlot, freqCopy, simulatedDb);
+            if (insightPeak is not null)
+                InsightPeakError = insightPeak;
+            if (insightReg is not null)
+                InsightPriorityRegion = insightReg;
+
+            InsightDiagnosticRangeNote = ComputeInsightDiagnosticRange().SummaryNote;
+
+            string targetName = vocalEq
+                ? SelectedVocalTargetProfileItem!.DisplayName
+                : SelectedTargetPreset!.DisplayName;
+            StatusMessage = eqResult.Bands.Count > 0
+                ? $"Suggest EQ — {eqResult.Bands.Count} băng PEQ (đo thật vs {targetName})."
+                : "Suggest EQ — không còn peak đủ lớn trên đường error (thử giảm Min peak trong solver hoặc đo lại).";
+            if (hfCheck.Suspected)
+                StatusMessage += " HF reliability thấp: đã hạn chế/khóa boost dải trép để tránh bù sai.";
+            CurrentWizardStep = 4;
+            PushToast(eqResult.Bands.Count > 0
+                ? "Đã áp dụng gợi ý PEQ — xem Simulated trên chart."
+                : "Solver không thêm băng — kiểm tra đường đo / target.");
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = "Suggest EQ: " + ShortError(ex);
+            PushToast(StatusMessage);
+        }
+        finally
+        {
+            // The busy flag is cleared on success and on failure.
+            IsSuggestEqBusy = false;
+        }
+    }
+
+    private bool CanSuggestEq() => false;
+
+    private double ResolveSampleRateForEq()
+    {
+        var fmt = _audioEngine.CaptureWaveFormat;
+        if (fmt?.SampleRate > 0)
+            return fmt.SampleRate;
+        return ParseSampleRateHz(SelectedSampleRate);
+    }
+
+    /// <summary>
+    /// Sources are tried in a fixed order: the solver spectrum, then the stored measured curve,
+    /// then the "Measured" plot line. Each needs at least 24 points, matching lengths and only
+    /// finite values. A preview-only state always returns false.
+    /// </summary>
+    private bool TryGetMeasuredSpectrum(out double[] freqHz, out double[] measuredDb)
+    {
+        freqHz = Array.Empty<double>();
+        measuredDb = Array.Empty<double>();
+
+        if (HasDiagnosticPreviewOnly)
+            return false;
+
+        if (_lastSolverMeasuredFreq is { Length: >= 24 } sf &&
+            _lastSolverMeasuredDb is { Length: >= 24 } sd &&
+            sf.Length == sd.Length &&
+            IsFiniteSpectrum(sd))
+        {
+            freqHz = (double[])sf.Clone();
+            measuredDb = (double[])sd.Clone();
+            return true;
+        }
+
+        if (_lastMeasuredFreq is { Length: >= 24 } fStored &&
+            _lastMeasuredDb is { Length: >= 24 } rawDb &&
+            fStored.Length == rawDb.Length &&
+            IsFiniteSpectrum(rawDb))
+        {
+            // The stored arrays are returned without a copy, unlike the solver source above.
+            // SuggestEqAsync clones whatever it receives before handing it to the worker.
+            freqHz = fStored;
+            measuredDb = rawDb;
+            return true;
+        }
+
+        if (!TryReadMeasuredFromPlot(out var freqPlot, out var rawDbPlot))
+            return false;
+
+        if (freqPlot.Length < 24 ||
+            freqPlot.Length != rawDbPlot.Length ||
+            !IsFiniteSpectrum(rawDbPlot))
+        {
+            return false;
+        }
+
+        // Only the curve read back from the plot gets mic calibration applied here, and it is
+        // applied to a copy. The solver and stored sources are returned as they are.
+        var db = (double[])rawDbPlot.Clone();
+        _micCalibration.ApplyToMeasuredSpectrum(_micCalibrationProfile, freqPlot, db);
+        freqHz = freqPlot;
+        measuredDb = db;
+        return true;
+    }
+
+    /// <summary>
+    /// The series is found by its exact title "Measured". Renaming that series makes this lookup
+    /// fail.
+    /// </summary>
+    private bool TryReadMeasuredFromPlot(out double[] freqHz, out double[] measuredDb)
+    {
+        freqHz = Array.Empty<double>();
+        measuredDb = Array.Empty<double>();
+        var plot = AnalysisPlot;
+        if (plot == null)
+            return false;
+
+        var line = plot.Series.OfType<LineSeries>().FirstOrDefault(s => s.Title == "Measured");
+        if (line == null || line.Points.Count < 24)
+            return false;
+
+        int n = line.Points.Count;
+        freqHz = new double[n];
+        measuredDb = new double[n];
+        for (int i = 0; i < n; i++)
+        {
+            freqHz[i] = line.Points[i].X;
+            measuredDb[i] = line.Points[i].Y;
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// An empty list counts as finite. Callers enforce their own minimum length.
+    /// </summary>
+    private static bool IsFiniteSpectrum(IReadOnlyList<double> db)
+    {
+        for (int i = 0; i < db.Count; i++)
+        {
+            double v = db[i];
+            if (double.IsNaN(v) || double.IsInfinity(v))
+                return false;
+        }
+
+        return true;
+    }
+
+    private static HfReliabilityCheck EvaluateHighFrequencyReliabilityCore(
+        double[] f,
+        double[] d,
+        int liveCaptureSampleRateOrZero,
+        int measureCaptureSampleRateFallback)
+    {
+        // The live capture rate wins when positive. The Nyquist frequency is half the chosen rate,
+        // for example 24000 Hz at 48000 Hz, and 0 when neither rate is known.
+        int effectiveSampleRate = liveCaptureSampleRateOrZero > 0
+            ? liveCaptureSampleRateOrZero
+            : measureCaptureSampleRateFallback;
+        double nyquistHz = effectiveSampleRate > 0 ? effectiveSampleRate * 0.5 : 0.0;
+        var core = HighFrequencyReliability.Evaluate(
+            f,
+            d,
+            liveCaptureSampleRateOrZero,
+            measureCaptureSampleRateFallback,
+            nyquistHz,
+            -1.0);
+        return new HfReliabilityCheck(
+            core.Suspected,
+            core.Reason,
+            core.HfReliabilityText,
+            core.PlacementNote,
+            core.ConfidenceScore);
+    }
+}
