@@ -33,6 +33,13 @@ namespace MineLix
             DispatcherUnhandledException += OnDispatcherUnhandledException;
             AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
             base.OnStartup(e);
+            // A measurement package or preset passed on the command line (a double-clicked file)
+            // is left for the startup coordinator, which opens it once the main window is ready.
+            if (StartupMeasurementPackageContext.TryParseFromArgs(e.Args) is { } packagePath)
+                StartupMeasurementPackageContext.SetPendingPackagePath(packagePath);
+            else if (StartupPresetContext.TryParseFromArgs(e.Args) is { } presetPath)
+                StartupPresetContext.SetPendingPresetPath(presetPath);
+            PresetFileAssociationRegistrar.EnsureRegisteredForCurrentUser();
             SafeShellThemeResources.EnsureMergedIntoApplicationResources();
 
             SplashWindow? splash = null;

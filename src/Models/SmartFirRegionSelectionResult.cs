@@ -46,19 +46,19 @@ public sealed class SmartFirRegionSelectionResult
     /// </summary>
     public static SmartFirRegionSelectionResult Fail(
         string reason,
-        string bestBand = null,
-        string bestReject = null,
-        IReadOnlyList<SmartFirRegionCandidateDiagnostic> diagnostics = null,
-        string detailedUserMessage = null)
+        string bestCandidateBand = null,
+        string bestRejectReason = null,
+        IReadOnlyList<SmartFirRegionCandidateDiagnostic> candidateDiagnostics = null,
+        string detailedFailReason = null)
     {
         return new SmartFirRegionSelectionResult
         {
             Success = false,
             Reason = reason,
-            BestCandidateBandLabel = bestBand,
-            BestRejectReason = bestReject,
-            DetailedUserMessage = detailedUserMessage ?? reason,
-            CandidateDiagnostics = diagnostics ?? Array.Empty<SmartFirRegionCandidateDiagnostic>()
+            BestCandidateBandLabel = bestCandidateBand,
+            BestRejectReason = bestRejectReason,
+            DetailedUserMessage = detailedFailReason ?? reason,
+            CandidateDiagnostics = candidateDiagnostics ?? Array.Empty<SmartFirRegionCandidateDiagnostic>()
         };
     }
 }

@@ -15,7 +15,7 @@ public sealed class SplMonitorDefinition
     /// <summary>
     /// Holds the enum member's name as text, not its numeric value.
     /// </summary>
-    public string MeasureModeName { get; set; } = nameof(MeasureSoundMetric.SplASlow);
+    public string MeasureModeName { get; set; } = nameof(MineLix.Services.Spl.BandSplMeasureMode.SplASlow);
 
     /// <summary>
     /// NaN until a calibration offset is assigned.

@@ -73,12 +73,12 @@ public sealed class SweepPostAnalysisQualitySnapshot
 
     // --- Convenience predicates used by the parent mapping code ---
     public bool AllowsMagnitudePlot =>
-        MagnitudeValidity is SweepValidityKind.Valid or SweepValidityKind.ValidWithWarnings;
+        MagnitudeValidity is SweepValidityKind.Valid or SweepValidityKind.Warning;
 
     /// <summary>
-    /// Both plot predicates accept only Valid and ValidWithWarnings. Any other verdict, including
+    /// Both plot predicates accept only Valid and Warning. Any other verdict, including
     /// the NoData default, hides the plot.
     /// </summary>
     public bool AllowsPhasePlot =>
-        PhaseValidity is SweepValidityKind.Valid or SweepValidityKind.ValidWithWarnings;
+        PhaseValidity is SweepValidityKind.Valid or SweepValidityKind.Warning;
 }

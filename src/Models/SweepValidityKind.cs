@@ -18,5 +18,10 @@ public enum SweepValidityKind
     /// <summary>
     /// Capture is rejected and unusable.
     /// </summary>
-    Invalid
+    Invalid,
+
+    /// <summary>
+    /// No analysis has produced a verdict yet.
+    /// </summary>
+    NoData
 }

@@ -1,15 +1,6 @@
 namespace MineLix.Models;
 
 /// <summary>
-/// Member names are written as trace-type strings, so renaming one changes exported files.
-/// </summary>
-public enum TransferFunctionSourceKind
-{
-    NoiseTransferFunction,
-    SweepTransferFunction
-}
-
-/// <summary>
 /// Immutable snapshot for export.
 /// </summary>
 public sealed class TransferFunctionExportSnapshot

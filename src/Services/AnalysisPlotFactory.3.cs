@@ -300,9 +300,7 @@ public static partial class AnalysisPlotFactory
             SeriesMeasuredRawTitle,
             frequenciesHz,
             magnitudeDb,
-            adjustDbAxisToFit,
-            forceSharpEdges: false,
-            alignValueAxis: false);
+            adjustDbAxisToFit);
     }
 
     /// <summary>
@@ -342,9 +340,7 @@ public static partial class AnalysisPlotFactory
             SeriesMeasuredSolverTitle,
             frequenciesHz,
             magnitudeDb,
-            adjustDbAxisToFit,
-            forceSharpEdges: false,
-            alignValueAxis: false);
+            adjustDbAxisToFit);
     }
 
     public static void SetMeasuredSolverSeriesVisible(PlotModel model, bool visible)

@@ -363,7 +363,7 @@ public static partial class AnalysisPlotFactory
                     xsCoh,
                     xsCoh != null ? magnitudeCoherenceGamma2 : null,
                     adjustDbAxisToFit,
-                    useLightChartInvalidation: true);
+                    deferPlotInvalidation: true);
             }
 
             if (!deferPlotInvalidation)
@@ -383,7 +383,7 @@ public static partial class AnalysisPlotFactory
                 xsCoh,
                 xsCoh != null ? magnitudeCoherenceGamma2 : null,
                 adjustDbAxisToFit,
-                useLightChartInvalidation: false);
+                deferPlotInvalidation: false);
             // No fixed-range call on this branch, because the non-deferred snapshot already
             // applies it after a successful update.
             return clearedFull;

@@ -147,10 +147,10 @@ public static partial class AnalysisPlotFactory
         bool operatorCleanView = false,
         bool forceLineWhenBarsEmpty = false)
     {
-        // SmoothLineWithPoints shows both bars and line. BarsOnly hides the line. Any other mode
+        // SmoothLineWithPoints shows both bars and line. BandedPoints hides the line. Any other mode
         // falls to the last branch below, which styles a thick line with no bars.
-        var showBars = mode is RtaDisplayLineMode.BarsOnly or RtaDisplayLineMode.SmoothLineWithPoints;
-        var showLine = mode is RtaDisplayLineMode.SmoothLineOnly or RtaDisplayLineMode.SmoothLineWithPoints;
+        var showBars = mode is RtaDisplayLineMode.BandedPoints or RtaDisplayLineMode.SmoothLineWithPoints;
+        var showLine = mode is RtaDisplayLineMode.SmoothLineWithPoints;
 
         var measured = model.Series.OfType<LineSeries>()
             .FirstOrDefault(s => s.Title == SeriesMeasuredTitle);
@@ -292,8 +292,8 @@ public static partial class AnalysisPlotFactory
                 ? RtaChartAxisScaleHelper.ResolveSmaartLiveVisualScale()
                 : RtaChartAxisScaleHelper.Resolve(mode));
         var view = RtaChartAxisScaleHelper.ResolveViewRange(scale, scrollDb);
-        var minY = view.MinY;
-        var maxY = view.MaxY;
+        var minY = view.Min;
+        var maxY = view.Max;
         var (major, minorStep) = RtaChartAxisScaleHelper.SanitizeSteps(
             scale.MajorStep,
             scale.MinorStep,

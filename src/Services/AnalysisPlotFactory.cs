@@ -517,7 +517,7 @@ public static partial class AnalysisPlotFactory
             valid ? frequenciesHz : null,
             valid ? magnitudeCoherenceGamma2 : null,
             valid,
-            applyColorPolicy: true);
+            deferPlotInvalidation: true);
 
         if (adjustDbAxisToFit)
             AdjustDbAxisToAllLineSeries(model);

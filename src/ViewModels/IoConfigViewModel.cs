@@ -414,14 +414,14 @@ public sealed partial class IoConfigViewModel : ObservableObject, IDisposable
         // The combo is synced after applying, so it shows what the host kept. The guard prevents a
         // second apply.
         SyncSelectedSampleRateFromHost();
-        // The snapshot always uses input device index 0. The buffer size is -1 when the host
-        // resolves none.
+        // Generation 0 lets the host advance its own apply counter. The buffer size is -1 when
+        // the host resolves none.
         var snapshot = IoConfigChannelRoutingHelper.BuildCommittedRoutingSnapshot(
             _host,
             SelectedInputDeviceChannels,
             SelectedOutputDeviceChannels,
-            selectedInputDeviceIndex: 0,
-            preferredSampleRateHz: preferredHz,
+            applyGeneration: 0,
+            sampleRateHz: preferredHz,
             bufferSizeSamples: _host.ResolveIoBufferSizeSamples() ?? -1);
         _host.ApplyIoConfigRoutingCommit(snapshot);
         RefreshSmartHints();
@@ -599,13 +599,13 @@ public sealed partial class IoConfigViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// ASIO devices are excluded from this discovery, while the driver name and the
-    /// unavailable-driver flag are still passed.
+    /// Only the selected ASIO driver is probed, not every installed one; the unavailable-driver
+    /// flag is passed on.
     /// </summary>
     private AudioDeviceDiscoverySnapshot DiscoverSnapshot() =>
         _discovery.DiscoverAll(new AudioDeviceDiscoveryOptions(
-            IncludeAsio: false,
-            AsioDriverName: _host.SelectedAsioDriverName,
+            ProbeAllAsioDrivers: false,
+            ProbeAsioDriverName: _host.SelectedAsioDriverName,
             IncludeUnavailableAsioDrivers: _host.ShowUnavailableAsioDrivers));
 
     private void ApplyRefreshFromSnapshot(
@@ -1130,7 +1130,7 @@ public sealed partial class IoConfigViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(ActiveDeviceChannels));
 
         if (device == null
-            || device.Status != ChannelUiStatus.Available)
+            || device.Status != AudioDeviceStatus.OK)
         {
             return;
         }
@@ -1529,7 +1529,7 @@ public sealed partial class IoConfigViewModel : ObservableObject, IDisposable
             var selected = SelectedInputDevice ?? SelectedOutputDevice;
             if (selected != null
                 && string.Equals(selected.Api, "ASIO", StringComparison.OrdinalIgnoreCase)
-                && selected.Status == ChannelUiStatus.Available)
+                && selected.Status == AudioDeviceStatus.OK)
             {
                 var inCh = ResolveAsioChannelCountForDriver(selected.DriverName, isInput: true);
                 var outCh = ResolveAsioChannelCountForDriver(selected.DriverName, isInput: false);
@@ -1816,7 +1816,7 @@ public sealed partial class IoConfigViewModel : ObservableObject, IDisposable
         _host.LogIoCheckButtonClick(IsInputTab ? "Input" : "Output");
         if (!wasRunning)
         {
-            var preflight = _host.EvaluateIoCheckStartPreflight(verboseLog: false);
+            var preflight = _host.EvaluateIoCheckStartPreflight(sessionAlreadyRunning: false);
             IoCheckStartPreflightHelper.LogResult(preflight);
             if (!preflight.Pass)
             {
@@ -1980,13 +1980,13 @@ public sealed partial class IoConfigViewModel : ObservableObject, IDisposable
         // Input is preferred. A device qualifies only when it is in use and its status is
         // Available.
         var input = SelectedInputDevice;
-        if (input is { IsInUse: true, Status: ChannelUiStatus.Available })
+        if (input is { IsInUse: true, Status: AudioDeviceStatus.OK })
         {
             return SelectedInputDevice;
         }
 
         var output = SelectedOutputDevice;
-        if (output is { IsInUse: true, Status: ChannelUiStatus.Available })
+        if (output is { IsInUse: true, Status: AudioDeviceStatus.OK })
         {
             return SelectedOutputDevice;
         }
@@ -2064,10 +2064,10 @@ public sealed partial class IoConfigViewModel : ObservableObject, IDisposable
             outputValidation);
         _testCenterEvaluation = IoTestCenterStatusHelper.Evaluate(_testCenterSnapshot);
 
-        // Preflight logs verbosely only while the check runs. The block reason is shown only when
+        // A check that is already running passes preflight. The block reason is shown only when
         // the check is idle and preflight fails.
         var preflight = _host.EvaluateIoCheckStartPreflight(
-            verboseLog: _host.IsIo1kHzCheckRunning);
+            sessionAlreadyRunning: _host.IsIo1kHzCheckRunning);
         if (!_host.IsIo1kHzCheckRunning && !preflight.Pass)
         {
             // The prefix is the same as in TestCenterToggleIoCheckAsync, so both paths show the
@@ -2257,7 +2257,7 @@ public sealed partial class IoConfigViewModel : ObservableObject, IDisposable
                     : h.MicRmsDbfs;
                 return (h.MicRmsDbfs, micDb);
             },
-            zone => IoConfigSmartMeterHelper.ResolveMicBadge(zone, outTesting: false));
+            zone => IoConfigSmartMeterHelper.ResolveMicBadge(zone, testing: false));
 
         var refReading = SimplifyRefReading(
             BuildLiveRoleReading(
@@ -2279,7 +2279,7 @@ public sealed partial class IoConfigViewModel : ObservableObject, IDisposable
                 zone => IoConfigSmartMeterHelper.ResolveRefBadge(
                     zone,
                     _host.UsesInternalRefPlayback,
-                    holding: false)));
+                    testing: false)));
 
         var outReading = FinalizeOutReading(
             BuildLiveRoleReading(
@@ -2392,10 +2392,8 @@ public sealed partial class IoConfigViewModel : ObservableObject, IDisposable
             {
                 return processor.Process(
                     wet.Db,
-                    meterVisualDb: wet.Rms,
-                    badgeFactory,
-                    clipOverride: null,
-                    lastSampleUtc: null);
+                    wet.Rms,
+                    badgeFactory);
             }
 
             // A live snapshot exists but this role has no finite RMS. While the 1 kHz check runs,
@@ -2405,17 +2403,15 @@ public sealed partial class IoConfigViewModel : ObservableObject, IDisposable
             {
                 return processor.Process(
                     -90d,
-                    meterVisualDb: -90d,
-                    badgeFactory,
-                    clipOverride: null,
-                    lastSampleUtc: null);
+                    -90d,
+                    badgeFactory);
             }
         }
 
-        // With no channel for the role, or an unknown or missing meter state, a fixed floor
+        // With no channel for the role, or a meter that is unavailable or still on standby, a fixed floor
         // reading is returned without touching the processor, so its held state is kept for later.
         if (channel == null
-            || channel.MeterState is IoConfigMeterState.Missing or IoConfigMeterState.Unknown)
+            || channel.MeterState is IoConfigMeterState.Unavailable or IoConfigMeterState.Standby)
         {
             return new IoConfigSmartMeterHelper.Reading(
                 -90d,

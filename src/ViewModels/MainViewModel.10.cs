@@ -308,7 +308,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
     }
 
-    private UserAppSettings CaptureUserAppSettings()
+    internal UserAppSettings CaptureUserAppSettings()
     {
         // The properties here are read when the save runs. The Capture calls after this
         // initializer may add to or overwrite fields.

@@ -387,7 +387,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                     chartBaseFreqs = displayFrequencies;
                     chartDbInterpolated = (double[])displayDbFs.Clone();
                 }
-                else if (rtaResolutionSnap == RtaDisplayResolution.Native)
+                else if (rtaResolutionSnap == RtaDisplayResolution.Raw)
                 {
                     chartBaseFreqs = displayFrequencies;
                     chartDbInterpolated = fractionalFraction > 0
@@ -724,7 +724,14 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         int playCh,
         bool preferAcousticSnap,
         MineLix.Models.SmartMeasureResolveContext smartMeasureContextSnap,
-        Action? onComplete)
+        Action? onComplete,
+        MicCalibrationProfile? micProfileSnap,
+        long deconvT0,
+        MineLix.Services.Ui.MeasureDisplayTimingTracker measureDisplayTiming,
+        double? dspPathDelayHintSnap,
+        DelayLockContext? delayLockSnap,
+        bool refMeterInternalSnap,
+        PhaseRegionBounds? phaseRegionSnap)
     {
         var css = this;
 
@@ -735,6 +742,41 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             onComplete?.Invoke();
             return;
         }
+
+        // The sweep is analysed off the UI thread. RunAnalysis posts its result to the dispatcher
+        // at Render priority before it returns.
+        var work = new SweepAnalysisWork
+        {
+            css = css,
+            selectedProfileSnap = selectedProfileSnap,
+            analysisToken = analysisToken,
+            analysisTimeoutCts = analysisTimeoutCts,
+            analysisUserToken = analysisUserToken,
+            capCh = capCh,
+            capSr = capSr,
+            requestedSr = requestedSr,
+            playSr = playSr,
+            playbackSettings = playbackSettings,
+            sweepDur = sweepDur,
+            sweepQuality = sweepQuality,
+            gen = gen,
+            refKind = refKind,
+            refCh = refCh,
+            micCh = micCh,
+            playCh = playCh,
+            preferAcousticSnap = preferAcousticSnap,
+            smartMeasureContextSnap = smartMeasureContextSnap,
+            onComplete = onComplete,
+            micProfileSnap = micProfileSnap,
+            deconvT0 = deconvT0,
+            measureDisplayTiming = measureDisplayTiming,
+            dspPathDelayHintSnap = dspPathDelayHintSnap,
+            delayLockSnap = delayLockSnap,
+            refMeterInternalSnap = refMeterInternalSnap,
+            phaseRegionSnap = phaseRegionSnap,
+            measureRunSessionId = css._measureRunSessionId,
+        };
+        await Task.Run(work.RunAnalysis).ConfigureAwait(true);
         css.CompleteMeasureRun("finalize complete");
         if (onComplete != null)
         {

@@ -297,7 +297,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                                          out res,
                                          out var failText,
                                          null,
-                                         refKind == SweepReferenceSourceKind.SameInterleavedStreamMonoSum ? referenceMono : null))
+                                         refKind == SweepReferenceSourceKind.InternalSoftware ? referenceMono : null))
                             {
                                 fail = string.IsNullOrWhiteSpace(failText)
                                     ? "Phân tích sweep (căn chỉnh ref/mic hoặc deconvolution) không trả về kết quả — xem log [MeasureGate] / TryAnalyze; thường do corr thấp, mic/ref yếu sau căn chỉnh, hoặc SNR quá thấp."
@@ -333,21 +333,16 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                                 else
                                 {
                                     // Non-acoustic results go through the post-analysis evaluator.
-                                    // NaN marks bridge confidence and synthetic contribution as
-                                    // unknown for this real capture, and each evaluation gets a
-                                    // fresh id.
+                                    // Each evaluation gets a fresh id.
                                     var postAnalysis = SweepPostAnalysisQualityEvaluator.Evaluate(
                                         new SweepPostAnalysisQualityEvaluator.EvaluateInput(
                                             res,
-                                            refMeterInternal: refMeterInternalSnap || refKind == SweepReferenceSourceKind.InternalSoftware,
-                                            capture: capSnap,
-                                            correlation: corrDiag,
-                                            captureSweepLowEdgeActualHz: SweepPostAnalysisQualityEvaluator.ResolveSweepStartHz(sweepQuality),
-                                            totalCaptureCoverageHz: 20000,
-                                            alignmentBridgeConfidence: double.NaN,
-                                            syntheticContribution: double.NaN,
-                                            measurementId: Guid.NewGuid().ToString("N"),
-                                            isActualCapture: true));
+                                            ReferenceIsInternal: refMeterInternalSnap || refKind == SweepReferenceSourceKind.InternalSoftware,
+                                            CaptureSnapshot: capSnap,
+                                            Diagnostics: corrDiag,
+                                            SweepStartHz: SweepPostAnalysisQualityEvaluator.ResolveSweepStartHz(sweepQuality),
+                                            SweepEndHz: 20000,
+                                            SessionId: Guid.NewGuid().ToString("N")));
                                     postAnalysisUiSnapshot = postAnalysis;
                                     if (!postAnalysis.AllowsMagnitudePlot)
                                     {
@@ -539,8 +534,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 var sessionTrueDelayMs = resultSnap?.TotalMeasuredDelayMs ?? double.NaN;
                 var sessionRefMicCorr = resultSnap?.AlignmentCorrelation ?? double.NaN;
                 var sessionForcedTfCorr = externalTfMetricsSnap?.AlignmentCorrelationAtForcedDelay;
-                var sessionRefRms = MainViewModel.RmsLinearToDb(captureSnapshotSnap.RefRmsLinear);
-                var sessionMicRms = MainViewModel.RmsLinearToDb(captureSnapshotSnap.MicRmsLinear);
+                var sessionRefRms = MainViewModel.LinearToDbfs(captureSnapshotSnap.RefRmsLinear);
+                var sessionMicRms = MainViewModel.LinearToDbfs(captureSnapshotSnap.MicRmsLinear);
                 var sessionRefGen = correlationDiagnosticsSnap?.RefVsGeneratedSweepCorrelation;
                 var sessionMicGen = correlationDiagnosticsSnap?.MicVsGeneratedSweepCorrelation;
                 // The ref/mic correlation taken after the best delay is preferred, and the raw
@@ -588,7 +583,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                     css.CompleteSweepAnalysisSession(
                         false,
                         timedOutSnap,
-                        analysisPipelineFinished: true,
+                        plotSuccess: true,
                         cancelled: !timedOutSnap,
                         cancelledSnap
                             ? (timedOutSnap ? "Analysis timed out — xem log stage." : "Analysis cancelled.")
@@ -703,12 +698,12 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                      Application.Current?.Dispatcher.BeginInvoke(() =>
                      {
                          css.CompleteSweepAnalysisSession(
-                             success: true,
+                             analysisSuccess: true,
                              timedOut: timedOutDeferred,
-                             analysisPipelineFinished: plotOkDeferred,
+                             plotSuccess: plotOkDeferred,
                              cancelled: false,
                              failureReason: null,
-                             previewPlotSaved: false);
+                             diagnosticPreviewSuccess: false);
                          css.QueueDelayFinderEtcRefresh(measureSeqDeferred, "after-fastplot");
                          css.QueueDeferredPostMeasureUi(measureSeqDeferred, resultDeferred, "after-fastplot");
                          css.QueueDeepMeasurementDisplayRefresh(measureSeqDeferred, resultDeferred, "measure-complete");
@@ -728,22 +723,22 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
                     css.MarkSweepFailedWithOptionalPreview(
                         failSnap,
-                        statusSuffix: $"TryAnalyze/finalize: {failSnap}",
-                        previewPlotSaved: previewSaved);
+                        diagnosticDetail: $"TryAnalyze/finalize: {failSnap}",
+                        previewApplied: previewSaved);
                     css.CompleteSweepAnalysisSession(
                         false,
                         timedOutSnap,
-                        analysisPipelineFinished: false,
+                        plotSuccess: false,
                         cancelled: cancelledSnap && !timedOutSnap,
                         failureReason: failSnap,
-                        previewPlotSaved: previewSaved);
+                        diagnosticPreviewSuccess: previewSaved);
                 }
                 else
                 {
                     css.CompleteSweepAnalysisSession(
                         false,
                         timedOutSnap,
-                        analysisPipelineFinished: true,
+                        plotSuccess: true,
                         cancelled: cancelledSnap,
                         failureReason: timedOutSnap
                             ? "Analysis timed out — xem log stage."

@@ -85,8 +85,8 @@ public partial class MainViewModel
         double totalDelayMs = resultSnap?.TotalMeasuredDelayMs ?? double.NaN;
         double alignmentCorrelation = resultSnap?.AlignmentCorrelation ?? double.NaN;
         double? forcedDelayCorrelation = externalTfMetricsSnap?.AlignmentCorrelationAtForcedDelay;
-        double refRmsDb = LinearToDbFs(captureSnapshotSnap.RefRmsLinear);
-        double micRmsDb = LinearToDbFs(captureSnapshotSnap.MicRmsLinear);
+        double refRmsDb = LinearToDbfs(captureSnapshotSnap.RefRmsLinear);
+        double micRmsDb = LinearToDbfs(captureSnapshotSnap.MicRmsLinear);
         double? refVsGeneratedCorrelation = correlationDiagnosticsSnap?.RefVsGeneratedSweepCorrelation;
         double? micVsGeneratedCorrelation = correlationDiagnosticsSnap?.MicVsGeneratedSweepCorrelation;
         // The correlation after the best delay is preferred, with the raw correlation as the

@@ -168,7 +168,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
     }
 
-    private async Task ReturnToLiveMeasurementAsync(bool clearMeasurements)
+    private async Task ReturnToLiveMeasurementAsync(bool clearMeasurements = true)
     {
         // Timeout zero makes this a try-acquire. A second request while a switch runs returns at
         // once instead of queueing behind it.

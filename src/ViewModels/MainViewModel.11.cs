@@ -251,10 +251,10 @@ public partial class MainViewModel : IDisposable
         }
         else
             SelectedPinkRtaCaptureMode = PinkRtaCaptureMode.Infinite;
-        // Runs after the profile is applied, which may have changed the line mode. The Technician
+        // Runs after the profile is applied, which may have changed the line mode. The Smooth + Points
         // line mode is downgraded outside technician mode.
         if (!IsTechnicianMode
-            && SelectedRtaDisplayLineMode == RtaDisplayLineMode.Technician)
+            && SelectedRtaDisplayLineMode == RtaDisplayLineMode.SmoothLineWithPoints)
             SelectedRtaDisplayLineMode = RtaDisplayLineMode.SmoothLine;
 
         // The name is parsed case-insensitively and must also be in the preset list, otherwise the

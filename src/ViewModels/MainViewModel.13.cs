@@ -30,7 +30,6 @@ using MineLix.Services.Locked;
 using MineLix.Services.Measure;
 using MineLix.Services.Measurement;
 using MineLix.Services.Safety;
-using MineLix.Services.UI;
 using MineLix.Services.Hda8.IoTest;
 
 namespace MineLix.ViewModels;

@@ -95,7 +95,7 @@ public partial class MainViewModel
         {
             var handoffOutcome =
                 await AcquireMonitorHandoffForMeasureAsync(_measureHandoffCts!.Token).ConfigureAwait(true);
-            if (handoffOutcome != MonitorHandoffResult.Completed)
+            if (handoffOutcome != MonitorHandoffResult.Success)
             {
                 FailMeasureHandoff(handoffOutcome);
                 return;

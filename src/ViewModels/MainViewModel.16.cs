@@ -373,7 +373,7 @@ public partial class MainViewModel
         _ioBadgeInput.Kind = MicInputs.Count == 0
             ? StatusBadgeKind.Error
             : SelectedMic == null
-                ? StatusBadgeKind.Warn
+                ? StatusBadgeKind.Warning
                 : StatusBadgeKind.Ok;
         _ioBadgeOutput.Label = Outputs.Count == 0
             ? "Output: không có thiết bị"
@@ -383,7 +383,7 @@ public partial class MainViewModel
         _ioBadgeOutput.Kind = Outputs.Count == 0
             ? StatusBadgeKind.Error
             : SelectedOutput == null
-                ? StatusBadgeKind.Warn
+                ? StatusBadgeKind.Warning
                 : StatusBadgeKind.Ok;
 
         if (IsMeasuring)

@@ -697,7 +697,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                         rtaChartFreq = rtaFreqCopy;
                         rtaChartMag = (double[])magForPeakDetect.Clone();
                     }
-                    else if (rtaResolutionSnap == RtaDisplayResolution.Native)
+                    else if (rtaResolutionSnap == RtaDisplayResolution.Raw)
                     {
                         rtaChartMag = gaussSigma > 0d
                             ? rtaMagSmoothed

@@ -44,11 +44,11 @@ namespace MineLix.ViewModels;
 public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCenterHost, IIoConfigRoutingSink
 {
     /// <summary>Đánh dấu hoàn tất phát sweep và bắt đầu phân tích năng nề trên nền.</summary>
-    private void BeginTryFinalizeSweepMeasurement(Action onComplete)
+    private void BeginTryFinalizeSweepMeasurement(Action? onComplete)
     {
         if (!string.Equals(SelectedSignalType, "Sweep", StringComparison.OrdinalIgnoreCase))
         {
-            onComplete();
+            onComplete?.Invoke();
             return;
         }
 
@@ -60,18 +60,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         DiagnosticLog.SweepTiming($"StandardSweep finalize begin wallMs≈{wallMs} (từ StartPlayback)");
         DiagnosticLog.MeasureGate(
             $"ref_mic_ready_ok={_lastMeasureReadinessRefMicOk} capture_started=true analysis_attempt=queued");
-        // The session token ties this analysis to the measurement that started it. Every
-        // dispatcher callback below checks IsSweepAnalysisSessionActive with it, so a result
-        // arriving after a newer session began is logged as stale and not applied.
+        // The session token ties this analysis to the measurement that started it; Stop and a new
+        // measurement cancel it.
         var analysisUserToken = BeginSweepAnalysisSession(out _);
-        // The linked token fires on user cancellation or when SweepAnalysisSoftTimeoutMs elapses.
-        // The UI callbacks read analysisToken.IsCancellationRequested to tell a timed-out analysis
-        // from a finished one.
-        using var analysisTimeoutCts = new CancellationTokenSource(SweepAnalysisSoftTimeoutMs);
-        using var analysisCancellation = CancellationTokenSource.CreateLinkedTokenSource(
-            analysisUserToken,
-            analysisTimeoutCts.Token);
-        var analysisToken = analysisCancellation.Token;
         StatusMessage = "Đang phân tích sweep — xem Analysis stage bên I/O Setup.";
 
         // The count is compared in floats, 256 per capture channel. For example, with 2 capture
@@ -87,8 +78,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 "Chưa đủ dữ liệu thu — đo đủ lâu hoặc kiểm tra mic.",
                 $"buffer_floats={count} min_floats={_measureCaptureChannels * 256}");
             NoteSweepCaptureBufferSize(count);
-            CompleteSweepAnalysisSession(success: false, falseNegativeAbort: false, userVisibleFailure: true, flushStaleQueue: false, flushReason: LastSweepErrorSummary);
-            onComplete();
+            CompleteSweepAnalysisSession(false, false, plotSuccess: false, failureReason: LastSweepErrorSummary);
+            onComplete?.Invoke();
             if (onComplete != null)
                 ResumeMonitorAfterMeasureIfNeeded();
             return;
@@ -102,8 +93,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 $"Sample-rate mismatch: playback {_measurePlaybackSampleRate} capture {_measureCaptureSampleRate}. Please set both to 48 kHz.",
                 $"playbackSR={_measurePlaybackSampleRate} captureSR={_measureCaptureSampleRate}");
             NoteSweepCaptureBufferSize(count);
-            CompleteSweepAnalysisSession(success: false, falseNegativeAbort: false, userVisibleFailure: true, flushStaleQueue: false, flushReason: LastSweepErrorSummary);
-            onComplete();
+            CompleteSweepAnalysisSession(false, false, plotSuccess: false, failureReason: LastSweepErrorSummary);
+            onComplete?.Invoke();
             if (onComplete != null)
                 ResumeMonitorAfterMeasureIfNeeded();
             return;
@@ -119,8 +110,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 "Cần soundcard thu ít nhất 2 kênh khi dùng tham chiếu ngoài (loopback + mic).",
                 $"captureChannels={_measureCaptureChannels} need>=2");
             NoteSweepCaptureBufferSize(count);
-            CompleteSweepAnalysisSession(success: false, falseNegativeAbort: false, userVisibleFailure: true, flushStaleQueue: false, flushReason: LastSweepErrorSummary);
-            onComplete();
+            CompleteSweepAnalysisSession(false, false, plotSuccess: false, failureReason: LastSweepErrorSummary);
+            onComplete?.Invoke();
             if (onComplete != null)
                 ResumeMonitorAfterMeasureIfNeeded();
             return;
@@ -133,8 +124,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 "Ref và mic không được trùng kênh — chọn Input 1 và Input 2 khác nhau.",
                 $"refCh={refCh} micCh={micCh}");
             NoteSweepCaptureBufferSize(count);
-            CompleteSweepAnalysisSession(success: false, falseNegativeAbort: false, userVisibleFailure: true, flushStaleQueue: false, flushReason: LastSweepErrorSummary);
-            onComplete();
+            CompleteSweepAnalysisSession(false, false, plotSuccess: false, failureReason: LastSweepErrorSummary);
+            onComplete?.Invoke();
             if (onComplete != null)
                 ResumeMonitorAfterMeasureIfNeeded();
             return;
@@ -154,7 +145,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         var gen = _signalGenerator;
         var micProfileSnap = _micCalibrationProfile;
         var deconvT0 = Environment.TickCount64;
-        MeasureDisplayTimingDiagnostics? measureDisplayTiming = _measureDisplayTiming;
+        MeasureDisplayTimingTracker measureDisplayTiming = _measureDisplayTiming;
         SweepTestMeasurementMode selectedProfileSnap = _armedMeasureSelectedProfile;
         // The DSP-path delay hint is passed only when the readiness check passed and produced a
         // finite IR peak delay. Otherwise null is passed.
@@ -177,499 +168,47 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         _measurementFlowTracker.Finalizing = true;
         SyncMeasurementFlowState();
 
-        _ = Task.Run(() =>
-        {
-            try
+        // The linked token fires on user cancellation or when SweepAnalysisSoftTimeoutMs elapses.
+        // The analysis reads it to tell a timed-out analysis from a finished one.
+        var analysisTimeoutCts = new CancellationTokenSource(SweepAnalysisSoftTimeoutMs);
+        var analysisCancellation = CancellationTokenSource.CreateLinkedTokenSource(
+            analysisUserToken,
+            analysisTimeoutCts.Token);
+        var analysisToken = analysisCancellation.Token;
+        // The analysis runs on the thread pool in FinalizeLiveMeasurementAsync. The two token
+        // sources live until it has finished, so the timeout and a user cancel still reach it.
+        _ = FinalizeLiveMeasurementAsync(
+                selectedProfileSnap,
+                analysisToken,
+                analysisTimeoutCts,
+                analysisUserToken,
+                capCh,
+                capSr,
+                requestedSr,
+                playSr,
+                playbackSettings,
+                sweepDur,
+                sweepQuality,
+                gen,
+                refKind,
+                refCh,
+                micCh,
+                playCh,
+                preferAcousticSnap,
+                smartMeasureContextSnap,
+                onComplete,
+                micProfileSnap,
+                deconvT0,
+                measureDisplayTiming,
+                dspPathDelayHintSnap,
+                delayLockSnap,
+                refMeterInternalSnap,
+                phaseRegionSnap)
+            .ContinueWith(_ =>
             {
-                try
-                {
-                    analysisToken.ThrowIfCancellationRequested();
-                    // The worker analyses its own array. Later writes to the shared capture buffer
-                    // do not reach this analysis.
-                    var capturedSnap = (float[])_sweepCaptureBuffer.ToArray().Clone();
-                    DiagnosticLog.SweepTiming($"WAV float[] {capturedSnap.Length} elapsedMs≈{Environment.TickCount64 - deconvT0}");
-
-                    // The profile is detected from the capture. Choosing External replaces only Id
-                    // and DisplayName through the with-expression; the detected settings stay.
-                    var profileForAnalyze = SweepMeasurementProfiles.Resolve(capturedSnap, playCh, capCh);
-                    if (selectedProfileSnap == SweepTestMeasurementMode.External)
-                    {
-                        profileForAnalyze = profileForAnalyze with
-                        {
-                            Id = SweepMeasurementProfileId.ExternalScarlettRef,
-                            DisplayName = SweepMeasurementProfiles.DisplayLabel(SweepMeasurementProfileId.ExternalScarlettRef)
-                        };
-                    }
-
-                    SweepMeasurementResult res;
-                    // The playback-generated path synthesises the played sweep, mixes it to mono
-                    // and passes it as the reference. Only this overload also receives the
-                    // delayLock context.
-                    if (profileForAnalyze.UsesPlaybackGeneratedReference)
-                    {
-                        // This guard runs before analysis on both branches. If it throws, the
-                        // exception lands in the outer catch, not the cancellation catch.
-                        DiagnosticLog.ThrowIfForbiddenSameSampleRefCapture(profileForAnalyze, refKind, playCh, capCh);
-                        float[] refWave = SweepPlaybackReferenceGenerator.Generate(gen, playbackSettings, capSr, playCh);
-                        float[] refMono = SweepMeasurementAnalyzer.MixdownToMono(refWave, playCh);
-                        res = SweepMeasurementAnalyzer.Analyze(
-                            capturedSnap,
-                            refMono,
-                            playCh,
-                            capCh,
-                            capSr,
-                            requestedSr,
-                            0.05,
-                            profileForAnalyze,
-                            4096,
-                            playbackSettings.F1Hz,
-                            playbackSettings.F2Hz,
-                            capSr,
-                            sweepDur,
-                            _responseErrorAnalyzer,
-                            smoothMeasuredDisplayResponse: true,
-                            targetCurveService: _targetCurveService,
-                            phaseRegionBounds: phaseRegionSnap,
-                            measureBoostDb: playbackSettings.PlaybackPreGainDb,
-                            suppressUserVisibleFailureLog: false,
-                            micCalibration: micProfileSnap,
-                            refMeterIsInternal: refMeterInternalSnap,
-                            dspRealignExpectedDelayMs: dspPathDelayHintSnap,
-                            externalScarlettRefPreferred: true,
-                            preferAcousticReference: preferAcousticSnap,
-                            requireSilentGuardOnSuccess: profileForAnalyze.IsManualLoopbackLabel,
-                            cancellationToken: analysisToken,
-                            timingDiag: measureDisplayTiming,
-                            smartMeasure: smartMeasureContextSnap,
-                            delayLock: delayLockSnap);
-                    }
-                    else
-                    {
-                        DiagnosticLog.ThrowIfForbiddenSameSampleRefCapture(profileForAnalyze, refKind, playCh, capCh);
-                        res = SweepMeasurementAnalyzer.Analyze(
-                            capturedSnap,
-                            playCh,
-                            capCh,
-                            capSr,
-                            requestedSr,
-                            0.05,
-                            profileForAnalyze,
-                            4096,
-                            playbackSettings.F1Hz,
-                            playbackSettings.F2Hz,
-                            capSr,
-                            sweepDur,
-                            _responseErrorAnalyzer,
-                            smoothMeasuredDisplayResponse: true,
-                            targetCurveService: _targetCurveService,
-                            phaseRegionBounds: phaseRegionSnap,
-                            measureBoostDb: playbackSettings.PlaybackPreGainDb,
-                            suppressUserVisibleFailureLog: false,
-                            micCalibration: micProfileSnap,
-                            refMeterIsInternal: refMeterInternalSnap,
-                            dspRealignExpectedDelayMs: dspPathDelayHintSnap,
-                            externalScarlettRefPreferred: true,
-                            preferAcousticReference: preferAcousticSnap,
-                            requireSilentGuardOnSuccess: profileForAnalyze.IsManualLoopbackLabel,
-                            cancellationToken: analysisToken,
-                            timingDiag: measureDisplayTiming,
-                            smartMeasure: smartMeasureContextSnap);
-                    }
-
-                    // A cancellation seen here goes to the OperationCanceledException path. One
-                    // that fires after this check still reaches the UI callbacks, which treat it
-                    // as a timeout and publish what is available.
-                    analysisToken.ThrowIfCancellationRequested();
-                    DiagnosticLog.SweepTiming($"deconv+post elapsedMs≈{Environment.TickCount64 - deconvT0}");
-                    var measured = BuildMeasuredSpectrumFromSweep(res);
-
-                    // For an invalid result the worker queues the UI update and returns, skipping
-                    // the valid-result processing below.
-                    if (!res.IsValid)
-                    {
-                        if (res.AbortedForSevereSignalToNoise)
-                        {
-                            DiagnosticLog.SweepTiming(
-                                $"StandardSweep finalize → AbortedForSevereSignalToNoise wallMs≈{_measureWallClock?.ElapsedMilliseconds} deconvMs≈{Environment.TickCount64 - deconvT0}");
-                        }
-
-                        Application.Current.Dispatcher.BeginInvoke(() =>
-                        {
-                            try
-                            {
-                                if (!IsSweepAnalysisSessionActive(analysisUserToken))
-                                {
-                                    DiagnosticLog.StaleSweepResultIgnored(analysisUserToken, _sweepSessionId, "invalid_res_ui_skipped");
-                                    onComplete();
-                                    // Here the monitor resumes only when _isMonitorPlaying is set,
-                                    // unlike the early rejections above.
-                                    if (_isMonitorPlaying)
-                                        ResumeMonitorAfterMeasureIfNeeded();
-                                    return;
-                                }
-                                var msg =
-                                    $"Đo không hợp lệ: {res.ErrorMessage} Capture {capturedSnap.Length}f · {capSr} Hz · {capCh}ch · playback {playSr} Hz · {playCh}ch · route {playbackRigRoute}";
-                                StatusMessage = msg;
-                                // The diagnostics preview is shown for a severe signal-to-noise
-                                // abort or a final_validation_failed code, compared
-                                // case-insensitively. Any other failure shows the error message.
-                                StatusDetail =
-                                    res.AbortedForSevereSignalToNoise ||
-                                    string.Equals(res.ErrorCode, "final_validation_failed", StringComparison.OrdinalIgnoreCase)
-                                        ? res.DiagnosticsPreview
-                                        : res.ErrorMessage;
-                                LastSweepValid = false;
-                                _lastSweepPlotRawPointCount = 0;
-                                _lastSweepPlotDisplayPointCount = 0;
-                                // Loopback-check profiles show their own diagnostics text. Other
-                                // profiles get a note saying the earlier successful alignment
-                                // panel is not overwritten.
-                                ReferenceAlignmentDetail = string.Equals(profileForAnalyze.Id, SweepMeasurementProfileId.ManualLoopbackWav, StringComparison.OrdinalIgnoreCase) ||
-                                                           string.Equals(profileForAnalyze.Id, SweepMeasurementProfileId.LoopbackVerification, StringComparison.OrdinalIgnoreCase)
-                                    ? profileForAnalyze.DiagnosticsText ?? "Manual WAV/Scarlett loopback check"
-                                    : "Không hợp lệ — không ghi đè panel alignment thành công trước đó (kèm lý do invalid).";
-                                ExternalTfImpulseStrip = $"Không hiển thị IR cross-correlation — sweep không hợp lệ ({res.ErrorCode}). Kiểm tra REF/MIC và log đo.";
-                                // The response strip reuses the impulse strip text with one phrase
-                                // swapped, so both strips carry the same error code.
-                                ExternalTfResponseStrip = ExternalTfImpulseStrip.Replace("IR cross-correlation", "EXTERNAL TF", StringComparison.Ordinal);
-                                ExternalTfMethodStrip = "";
-                                ExternalTfChartTrustStrip = "";
-                                _lastSweepUsedExternalTfPath = false;
-                                RefreshMeasurementDiagnosticsSnapshot($"Sweep — {res.ErrorCode}");
-                                RefreshMeasurementHealth();
-                                CaptureQualityGrade = GradeCaptureForAutoEq(capturedSnap, capSr, null);
-                                bool timedOutInvalid = analysisToken.IsCancellationRequested;
-                                if (timedOutInvalid)
-                                    ClearAnalysisChartPending();
-                                TryWriteSweepSpectrumTsvForAnalysis(res, playSr);
-                                CaptureQualityHint = CaptureQualityEvaluator.Assess(capturedSnap, capSr, MicSignalLive);
-                                SweepDiagnosticsSummary = DiagnosticsReportBuilder.TryBuildSweepReport(
-                                    res.DiagnosticsPreview,
-                                    capturedSnap,
-                                    capSr,
-                                    playSr,
-                                    capCh,
-                                    playCh,
-                                    playbackRigRoute,
-                                    passSchedule,
-                                    _reliableHigherOctaveHintCache);
-                                NoteSweepCaptureBufferSize(capturedSnap.Length);
-                                // A timeout is not reported as a user-visible failure.
-                                // falseNegativeAbort is set only for a severe signal-to-noise
-                                // abort that did not time out.
-                                CompleteSweepAnalysisSession(
-                                    success: false,
-                                    falseNegativeAbort: res.AbortedForSevereSignalToNoise && !timedOutInvalid,
-                                    userVisibleFailure: !timedOutInvalid,
-                                    flushStaleQueue: false,
-                                    flushReason: LastSweepErrorSummary);
-                                if (timedOutInvalid)
-                                    TryPublishPartialAnalysisAfterTimeout(_lastSweepPlotFailure);
-
-                                PushToast(LastMeasurementQualityDisplayHelper.FormatSweepMeasureOutcomeToast(
-                                    LastSweepValid,
-                                    _lastMeasurementQualitySnapshot,
-                                    LastSweepErrorSummary));
-                            onComplete();
-                            if (_isMonitorPlaying)
-                                ResumeMonitorAfterMeasureIfNeeded();
-                        }
-                        catch (Exception ex)
-                        {
-                            DiagnosticLog.Ui("sweep accepted UI failed: " + ShortError(ex));
-                            HandleSweepResultFatal("accepted_ui", ex, onComplete);
-                        }
-                        }, DispatcherPriority.Normal);
-                        return;
-                    }
-
-                    double[] rawFreq = P(res.FrequencyHz);
-                    double[] rawSweepDb = P(res.MagnitudeDb);
-                    // The uncalibrated curve is a clone, so later in-place changes to rawSweepDb
-                    // do not reach it. An empty array is not cloned.
-                    double[] uncalibratedSweepDb = rawSweepDb.Length > 0 ? (double[])rawSweepDb.Clone() : rawSweepDb;
-                    int operationalWindowMs = SweepAnalysisWindowDetector.ResolveWindowMs(
-                        requestedDurationSeconds: 0.05,
-                        irPeakDelayMs: (float)res.IrPeakDelayMs,
-                        transitional: profileForAnalyze.IsArrivalSeedTransitionalSuspect(res.IrPeakDelayMs),
-                        estimatedOperationalWindowMs: (int)Math.Round(res.AlignmentEarlyArrivalWindowMs > 0 ? res.AlignmentEarlyArrivalWindowMs : AcousticAlignmentResolver.EarlyArrivalCapMs),
-                        trackingMode: res.ExternalScarlettRefPreferred,
-                        trackingStrength: res.AlignmentCorrelation);
-                    double[] liveFreq = P(lastLiveRtaFrequencyHz);
-                    // An empty grid logs "n/a" and NaN edges instead of indexing into an empty
-                    // array.
-                    string freqGridRaw = rawFreq.Length > 0 ? rawFreq.Length.ToString() : "n/a";
-                    double firstFreqRaw = rawFreq.Length > 0 ? rawFreq[0] : double.NaN;
-                    double lastFreqRaw = rawFreq.Length > 0 ? rawFreq[^1] : double.NaN;
-                    string smoothingSrcRaw = ToneGeneratorOverlapHelper.DescribeSmoothingSource(rawFreq, rawSweepDb, liveFreq, capSr);
-                    _ = DisplayMeasurementPipeline.CalibrationPhysicallyAppliesAtPlotDisplay(
-                        plotHasMicCalPackLoaded: MicSignalLive && IsMicCalibrationLoaded);
-                    // calibratedDb and displayDbSmoothed refer to the same array as rawSweepDb.
-                    // The aliased flag logged below reports this.
-                    double[] calibratedDb = rawSweepDb;
-                    double[] displayFreq = rawFreq;
-                    double[] displayDbSmoothed = calibratedDb;
-                    if (preferAcousticSnap
-                        && !res.UsedExternalScarlettRefPath
-                        && !res.ExternalScarlettRefPreferred
-                        && profileForAnalyze.Id == SweepMeasurementProfileId.InternalSweep)
-                    {
-                        DiagnosticLog.Line("SweepTF", "TF measured vs synthetic SSOT risk — internal SA/REF-MIC path must not be treamed as real external acoustic IR");
-                    }
-
-                    var agreement = CurveAgreement.Compare(rawSweepDb, liveRtaViz);
-                    if (agreement.Offending.Count > 0)
-                    {
-                        DiagnosticLog.SweepSmoothingCoincidence(
-                            freqSameContainer: ReferenceEquals(rawFreq, displayFreq),
-                            freqLen: rawFreq.Length,
-                            dbLen: rawSweepDb.Length,
-                            dbClone: uncalibratedSweepDb.Length > 0 && ReferenceEquals(uncalibratedSweepDb, rawSweepDb),
-                            aliased: ReferenceEquals(rawSweepDb, displayDbSmoothed));
-                        DiagnosticLog.Line("SweepTF",
-                            $"TF smoothing mismatch pct~{agreement.MismatchFraction * 100:F0}% bandwaveLow={agreement.BandWaveLowBins} smoothingSource={smoothingSrcRaw}");
-                    }
-                    else
-                    {
-                        DiagnosticLog.SweepSmoothingCoincidence(
-                            freqSameContainer: ReferenceEquals(rawFreq, displayFreq),
-                            freqLen: rawFreq.Length,
-                            dbLen: rawSweepDb.Length,
-                            dbClone: uncalibratedSweepDb.Length > 0 && ReferenceEquals(uncalibratedSweepDb, rawSweepDb),
-                            aliased: ReferenceEquals(rawSweepDb, displayDbSmoothed));
-                        // The cent figure is the log-frequency step per bin. For example, 20 Hz to
-                        // 20480 Hz is 10 octaves, or 12000 cents; over 1001 bins that is 12 cents
-                        // per bin. Max(n-1,1) keeps a one-bin grid from dividing by zero.
-                        DiagnosticLog.Line("SweepTF",
-                            $"TF smoothing check ok ref↔measured mismatchPct={agreement.MismatchFraction * 100:F0}% grid={freqGridRaw} first~{firstFreqRaw:F1}Hz last~{lastFreqRaw:F0}Hz sr={capSr}HznbinGridApprox={(rawFreq.Length > 0 && firstFreqRaw > 0 ? $"{Math.Log(lastFreqRaw/firstFreqRaw)/Math.Max(rawFreq.Length-1,1)*1200/Math.Log(2):F2}cent" : "n/a")} smoothingSource={smoothingSrcRaw}");
-                    }
-
-                    Application.Current.Dispatcher.BeginInvoke(() =>
-                    {
-                        try
-                        {
-                            if (!IsSweepAnalysisSessionActive(analysisUserToken))
-                            {
-                                DiagnosticLog.StaleSweepResultIgnored(analysisUserToken, _sweepSessionId, "valid_ui_skipped");
-                                onComplete();
-                                if (_isMonitorPlaying)
-                                    ResumeMonitorAfterMeasureIfNeeded();
-                                return;
-                            }
-                            bool plotOk = ApplySweepMeasurementSuccessUi(
-                                res,
-                                rawFreq,
-                                uncalibratedSweepDb,
-                                calibratedDb,
-                                displayFreq,
-                                displayDbSmoothed,
-                                rawPointCount: rawFreq.Length,
-                                displayPointCount: displayFreq.Length,
-                                analysisTimedOut: analysisToken.IsCancellationRequested);
-                            if (analysisToken.IsCancellationRequested)
-                                ClearAnalysisChartPending();
-                            CaptureQualityGrade = GradeCaptureForAutoEq(capturedSnap, capSr, res);
-                            CaptureQualityHint = string.Concat(
-                                CaptureQualityEvaluator.Assess(capturedSnap, capSr, MicSignalLive),
-                                $"  |  Loại cắt: {res.ErrorCode}");
-                            SweepDiagnosticsSummary = DiagnosticsReportBuilder.TryBuildSweepReport(
-                                res.DiagnosticsPreview,
-                                capturedSnap,
-                                capSr,
-                                playSr,
-                                capCh,
-                                playCh,
-                                playbackRigRoute,
-                                passSchedule);
-
-                            try
-                            {
-                                byte[] wav = SweepMeasurementAnalyzer.GetLastCapturedMonoWav();
-                                // A WAV of 44 bytes or less is no larger than a bare PCM header
-                                // and holds no samples to report.
-                                if (wav.Length > 44)
-                                {
-                                    CaptureQualityHint += $" · WAV mono {wav.Length} B";
-                                }
-
-                            }
-                            catch (Exception ex)
-                            {
-                                DiagnosticLog.Ui("WAV snapshot skipped: " + ex.Message);
-                            }
-
-                            DiagnosticLog.Ui($"sweep pipeline: capCh={capCh} playCh={playCh} playSr={playSr} → score ok");
-                            _lastSweepCaptureWav = capturedSnap;
-                            // The merge needs an overlap range of positive width.
-                            if (res.OverlapDenomStartHz > 0 && res.OverlapDenomEndHz > res.OverlapDenomStartHz)
-                            {
-                                bool tgtPreseed = false;
-                                if (!_harmonicGuardOverlapStableForSpuriousFilter)
-                                {
-                                    double spanOverlap = res.OverlapDenomEndHz - res.OverlapDenomStartHz;
-                                    // The outer check already guarantees End > Start. This branch
-                                    // catches a span that is infinite or NaN and clears the
-                                    // measured curve.
-                                    if (!double.IsFinite(spanOverlap) || spanOverlap <= 0)
-                                    {
-                                        _lastMeasuredDb = Array.Empty<double>();
-                                        _harmonicGuardOverlapStableForSpuriousFilter = false;
-                                        tgtPreseed = true;
-                                    }
-                                    else
-                                    {
-                                        double startGl = res.OverlapDenomStartHz;
-                                        _lastMeasuredFreq = AcousticOctaveBucket.FractionalOctaveShareBins(displayFreq.Length);
-                                        _lastMeasuredDb = displayDbSmoothed;
-                                        // The merge starts at the overlap start frequency and uses
-                                        // fracOctWidth 6.
-                                        _lastMeasuredDb = AcousticOctaveBucket.WindowedMergeStructuralHeadingFrequencyDb(
-                                            _lastMeasuredFreq,
-                                            displayDbSmoothed,
-                                            uncalibratedSweepDb,
-                                            mergeLowCutoffHz: startGl,
-                                            AcousticOctaveBucket.HfThreshold,
-                                            fracOctWidth: 6);
-                                    }
-                                }
-
-                                ApplyMeasurementOverlayVariantsAfterMeasuredChange();
-                                // The flag is true when the merge branch above was taken.
-                                LastPlotMeasuredWasAcousticBucketMerged = !_harmonicGuardOverlapStableForSpuriousFilter;
-                            }
-
-                            ManualEq.ResetOptionalOverlayDirtyFlags();
-                            CurrentWizardStep = 3;
-                            RefreshAcousticAlignmentPanel();
-                            _lastSweepCaptureBuffer = null;
-                            // A timed-out analysis that still plotted is closed as not successful,
-                            // but not as a user-visible failure.
-                            if (analysisToken.IsCancellationRequested)
-                                CompleteSweepAnalysisSession(success: false, falseNegativeAbort: false, userVisibleFailure: false, flushStaleQueue: false);
-                            else
-                                CompleteSweepAnalysisSession(success: true, falseNegativeAbort: false, userVisibleFailure: false, flushStaleQueue: false);
-                            // IR export and daily autosave run off the UI thread. Each has its own
-                            // try, so a failure in one does not skip the other.
-                            _ = Task.Run(() =>
-                            {
-                                try
-                                {
-                                    // The tag has one-second resolution in local time. Two sweeps
-                                    // finishing in the same second produce the same file name.
-                                    string tag = DateTime.Now.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture);
-                                    string folder = MineLix.Services.Ui.GalbevelPaths.GetDirectory("MeasurementsSession");
-                                    string targetIrWav = Path.Combine(folder, $"sweep_{tag}_ref_as_ir.wav");
-                                    // The impulse response is written as IEEE-float mono at the
-                                    // capture rate.
-                                    IrWavFileLoader.WriteIeeeFloatMonoWav(targetIrWav, res.ImpulseResponse, capSr);
-                                    DiagnosticLog.Line("SweepIR", $"saved target IR wav → {targetIrWav}");
-                                }
-                                catch (Exception ex)
-                                {
-                                    DiagnosticLog.Line("SweepIR", "target IR save skipped " + ex.Message);
-                                }
-                                try
-                                {
-                                    var persistedSessionState = BuildSessionStateSnapshot(
-                                        lastMeasurementFolder: SessionPersistence.LastMeasurementFolder,
-                                        measurementMethodologyKey: res.MeasurementMethodologyKey);
-                                    var persistedResults = CaptureSessionResultsDto();
-                                    SessionPersistence.AutoSaveDaily(persistedSessionState, persistedResults);
-                                }
-                                catch (Exception ex)
-                                {
-                                    DiagnosticLog.Line("SessionPersist", "Daily autosave failed (measurement IR export intact) → " + ex.Message);
-                                }
-                            });
-
-                            onComplete();
-                            if (_isMonitorPlaying)
-                                ResumeMonitorAfterMeasureIfNeeded();
-                        }
-                        catch (Exception ex)
-                        {
-                            DiagnosticLog.Ui("sweep apply UI failed: " + ShortError(ex));
-                            HandleSweepResultFatal("apply_ui", ex, onComplete);
-                        }
-                    }, DispatcherPriority.Normal);
-                }
-                catch (OperationCanceledException oex)
-                {
-                    DiagnosticLog.Ui("sweep worker canceled: " + oex.Message);
-                    // Cancellation by the user and by the soft timeout both arrive here. The toast
-                    // and chart reset apply only when the session is still current.
-                    Application.Current.Dispatcher.BeginInvoke(() =>
-                    {
-                        try
-                        {
-                            if (IsSweepAnalysisSessionActive(analysisUserToken))
-                            {
-                                PushToast("Sweep analysis bị hủy — xem log stage.");
-                                ClearAnalysisChartPending();
-                            }
-                            else
-                            {
-                                DiagnosticLog.StaleSweepResultIgnored(analysisUserToken, _sweepSessionId, "cancel_ui_suppressed");
-                            }
-                            onComplete();
-                            if (_isMonitorPlaying)
-                                ResumeMonitorAfterMeasureIfNeeded();
-                        }
-                        catch (Exception ex)
-                        {
-                            DiagnosticLog.Ui("sweep cancel UI failed: " + ShortError(ex));
-                            HandleSweepResultFatal("cancel_ui", ex, onComplete);
-                        }
-                    }, DispatcherPriority.Normal);
-                }
-                finally
-                {
-                    analysisTimeoutCts.Dispose();
-                }
-            }
-            catch (Exception ex)
-            {
-                DiagnosticLog.Ui("sweep Task.Run failed: " + ShortError(ex));
-                // Local catch bắt mọi lỗi trước khi marshal về UI — không để Dispatcher reraise
-                // TargetInvocationException qua RunUnhandledExceptionHandler (double-fault shutdown).
-                try
-                {
-                    Application.Current.Dispatcher.BeginInvoke(() =>
-                    {
-                        try
-                        {
-                            if (IsSweepAnalysisSessionActive(analysisUserToken))
-                            {
-                                HandleSweepResultFatal("task_run", ex, onComplete);
-                                PushToast("Sweep analysis lỗi — xem log stage/diagnostic.");
-                                StatusMessage = "Sweep pipeline lỗi — xem log (TA_Trace.log).";
-                            }
-                            else
-                            {
-                                DiagnosticLog.StaleSweepResultIgnored(analysisUserToken, _sweepSessionId, "local_close_suppressed");
-                            }
-                        }
-                        catch (Exception uiEx)
-                        {
-                            DiagnosticLog.Ui("sweep Task.Run → HandleSweepResultFatal failed: " + ShortError(uiEx));
-                        }
-                        finally
-                        {
-                            // onComplete is in finally, so it runs whether the session was stale
-                            // or fatal handling threw.
-                            onComplete();
-                            if (_isMonitorPlaying)
-                                ResumeMonitorAfterMeasureIfNeeded();
-                        }
-                    }, DispatcherPriority.Normal);
-                }
-                catch (Exception dispatchEx)
-                {
-                    // Dispatcher đã ngừng / shutdown — không thể marshal UI; chỉ log, không rethrow.
-                    DiagnosticLog.Ui("sweep Task.Run → dispatcher marshal failed (shutdown?): " + ShortError(dispatchEx));
-                }
-            }
-        });
+                analysisCancellation.Dispose();
+                analysisTimeoutCts.Dispose();
+            }, TaskScheduler.Default);
     }
 
     /// <summary>

@@ -340,6 +340,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
     }
 
+    /// <summary>
+    /// Binding enablement follows CanSavePhaseToolsExpandedSnapshot, which is re-queried only when
+    /// the command is told that its state changed.
+    /// </summary>
     [RelayCommand(CanExecute = nameof(CanSavePhaseToolsExpandedSnapshot))]
     private void SavePhaseToolsExpandedSnapshot()
     {
@@ -398,6 +402,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [RelayCommand]
     private void TogglePhaseToolsSnapshotOverlay(Guid snapshotId)
     {
+        // The id comes from a bound row. If that snapshot was already removed from the list, the
+        // lookup finds nothing and the command is ignored.
         var item = PhaseToolsExpandedSnapshots.FirstOrDefault(x => x.Id == snapshotId);
         if (item is null)
         {
@@ -514,15 +520,15 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                          ?? Dispatcher.CurrentDispatcher;
         if (dispatcher.CheckAccess())
         {
-            OpenPhaseToolsExpandedCore();
+            OpenPhaseToolsExpandedWindowOnDispatcher(dispatcher);
         }
         else
         {
-            dispatcher.Invoke(OpenPhaseToolsExpandedCore);
+            dispatcher.Invoke(() => OpenPhaseToolsExpandedWindowOnDispatcher(dispatcher));
         }
     }
 
-    private WorkspaceTemplateDocument BuildWorkspaceTemplateDocument()
+    internal WorkspaceTemplateDocument BuildWorkspaceTemplateDocument()
     {
         return new WorkspaceTemplateDocument
         {
@@ -547,7 +553,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         };
     }
 
-    private void ApplyWorkspaceTemplate(WorkspaceTemplateDocument doc)
+    internal void ApplyWorkspaceTemplate(WorkspaceTemplateDocument doc)
     {
         // Each field is applied only when present and recognised; otherwise the current value
         // stays. The enum is matched by name, ignoring case, so renaming a member makes older

@@ -49,7 +49,7 @@ namespace MineLix.ViewModels
         /// supplies both timestamps as ISO strings, so a re-save can keep the original creation
         /// time and only advance the update time.
         /// </summary>
-        GalbevelSessionDocument BuildSessionDocument(string createdAtIso, string updatedAtIso)
+        internal GalbevelSessionDocument BuildSessionDocument(string createdAtIso, string updatedAtIso)
         {
             var plot = AnalysisPlot;
             // In triple-sweep mode the analysis mode name stands in for the target preset. Each

@@ -336,7 +336,7 @@ public partial class MainViewModel
             // Six chunks (about 480 ms of tone) are queued up front so playback has a cushion
             // before the paced loop starts.
             for (var i = 0; i < 6 && !token.IsCancellationRequested; i++)
-                FillCalTonePhysicalChunk(mono, sr, ch);
+                SendCalToneChunk(sr, ch, mono, wf);
 
             var sw = Stopwatch.StartNew();
             var nextMs = 0L;
@@ -344,7 +344,7 @@ public partial class MainViewModel
             // timing errors do not accumulate.
             while (!token.IsCancellationRequested)
             {
-                FillCalTonePhysicalChunk(mono, sr, ch);
+                SendCalToneChunk(sr, ch, mono, wf);
                 nextMs += chunkMs;
                 var now = sw.ElapsedMilliseconds;
                 var drift = nextMs - now;

@@ -157,7 +157,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             NotifyDelayFinderUiChanged();
     }
 
-    internal void RefreshDelayFinderFromMeasurement(bool notifyUi = true)
+    internal void RefreshDelayFinderFromMeasurement(bool notifyUi = true, bool suppressPlotSync = false)
     {
         // The candidate trust must be refreshed first because the build input reads
         // _operatorDelayCandidateTrust. UI notification is suppressed here so callers get a single
@@ -174,7 +174,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             _operatorMeasuredDelayLockTrust,
             _operatorDelayCandidateTrust,
             _operatorDelayInsertSource));
-        UpdateDelayFinderEtcPlot();
+        // With suppressPlotSync the ETC chart keeps its curve until a later full refresh.
+        if (!suppressPlotSync)
+            UpdateDelayFinderEtcPlot();
         if (notifyUi)
             NotifyDelayFinderUiChanged();
     }

@@ -76,8 +76,8 @@ namespace MineLix.ViewModels
                         // the report decides.
                         exportAsLatencyTestOnly =
                             _autoFirPreviewSafety?.PhasePreviewStatus != AutoFirPhasePreviewStatus.Failed
-                            && (report.EffectType == FirPhaseEffectType.LatencyTestOnly
-                                || report.EffectType == FirPhaseEffectType.ShapeOnly
+                            && (report.EffectType == FirPhaseEffectType.LatencyOnly
+                                || report.EffectType == FirPhaseEffectType.NearIdentity
                                 || report.ActualFirCorrectionMedianDeg < 10d);
                         return true;
                     }
@@ -296,10 +296,10 @@ namespace MineLix.ViewModels
                 return;
             }
 
-            // Only technicians choose the mode; everyone else always gets Double.
+            // Only technicians choose the mode; everyone else always gets Standard.
             var mode = IsTechnicianMode
                 ? FirVerifyModePrompt.Prompt(Application.Current?.MainWindow)
-                : FirVerifyMode.Double;
+                : FirVerifyMode.Standard;
 
             var passCount = FirVerifyModeCatalog.ResolvePassCount(mode);
             // A non-positive pass count ends the command without starting a run.
@@ -406,6 +406,10 @@ namespace MineLix.ViewModels
             PushToast($"{pack.Message} · {packFolder}");
         }
 
+        /// <summary>
+        /// This calls the method rather than VerifyFirCommand, so CanVerifyFir is not consulted on this
+        /// path.
+        /// </summary>
         [RelayCommand]
         private async Task MiniToolbarVerifyFirAsync()
         {

@@ -30,6 +30,7 @@ using MineLix.Services.Local;
 using MineLix.Services.PhaseMatch;
 using MineLix.Services.Qa;
 using MineLix.Services.Ui;
+using MineLix.Services.Verification;
 
 namespace MineLix.ViewModels;
 

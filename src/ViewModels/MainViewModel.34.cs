@@ -29,6 +29,7 @@ using MineLix.Services.Io;
 using MineLix.Services.Measurement;
 using MineLix.Services.Update;
 using MineLix.Services.Ui;
+using MineLix.Services.Verification;
 using MineLix.Services.MeasurementUiModes.StatusRouting.Source;
 
 namespace MineLix.ViewModels;
@@ -79,12 +80,12 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                        ?? sweep.AlignmentCorrelation;
             // The locked delay is used only when some lock trust is set and the value is finite.
             // Otherwise the sweep's total measured delay feeds the prompt and the status text.
-            var delayMs = _operatorMeasuredDelayLockTrust != MeasuredLockTrust.None && double.IsFinite(_operatorLockedDelayMs)
+            var delayMs = _operatorMeasuredDelayLockTrust != MeasuredDelayLockTrust.None && double.IsFinite(_operatorLockedDelayMs)
                 ? _operatorLockedDelayMs
                 : sweep.TotalMeasuredDelayMs;
             // This is read once here, before the prompt below, and the readiness check after the
             // prompt uses this same value.
-            var delayInserted = IsOperatorDelayInsertedForWorkflowUi() || _operatorMeasuredDelayLockTrust != MeasuredLockTrust.None;
+            var delayInserted = IsOperatorDelayInsertedForWorkflowUi() || _operatorMeasuredDelayLockTrust != MeasuredDelayLockTrust.None;
 
             if (SmartAutoLabFirWorkflowHelper.ShouldPromptDelayInsert(
                     _operatorMeasuredDelayLockTrust,
@@ -99,7 +100,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                         MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
                     // Delay is inserted without auto-lock. Declining cancels the whole run.
-                    InsertOperatorDelayCore(autoLock: false, skipDalvevoRunRepair: true);
+                    InsertOperatorDelayCore();
                 }
                 else
                 {
@@ -424,8 +425,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         var corr = AlignmentCorrelationSemantics.Abs(
             _lastExternalTfMetrics?.AlignmentCorrelationAtForcedDelay
             ?? sweep.AlignmentCorrelation);
-        var delayInserted = IsOperatorDelayInsertedForWorkflowUi() || _operatorMeasuredDelayLockTrust != MeasuredLockTrust.None;
-        var delayStable = delayInserted || _operatorMeasuredDelayLockTrust != MeasuredLockTrust.None;
+        var delayInserted = IsOperatorDelayInsertedForWorkflowUi() || _operatorMeasuredDelayLockTrust != MeasuredDelayLockTrust.None;
+        var delayStable = delayInserted || _operatorMeasuredDelayLockTrust != MeasuredDelayLockTrust.None;
 
         var sc = _lastSweepCorrelationDiagnostics;
         // Coherence is ready only after a successful correlation diagnostic with a reference or

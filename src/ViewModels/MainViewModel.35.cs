@@ -83,7 +83,7 @@ namespace MineLix.ViewModels
 
             if (_lastSweepUsedAcousticTfPath && analysisSuccess &&
                 plotStatus.StartsWith("Acoustic TF updated", StringComparison.OrdinalIgnoreCase) &&
-                (finalMode == SweepTestMeasurementMode.Auto || finalMode == SweepTestMeasurementMode.SmartAuto))
+                (finalMode == SweepTestMeasurementMode.NormalRoomMic || finalMode == SweepTestMeasurementMode.SmartAuto))
             {
                 bool warn = _lastSweepMeasurementResult is { } acousticResult &&
                             ExternalTfMeasurementService.IsDelayTrustWarning(_lastExternalTfMetrics, acousticResult);
@@ -98,7 +98,7 @@ namespace MineLix.ViewModels
             }
 
             if (_lastAcousticMeasurementUntrusted &&
-                (finalMode == SweepTestMeasurementMode.Auto ||
+                (finalMode == SweepTestMeasurementMode.NormalRoomMic ||
                  finalMode == SweepTestMeasurementMode.SmartAuto) &&
                 analysisSuccess)
             {
@@ -603,7 +603,7 @@ namespace MineLix.ViewModels
         {
             try
             {
-                await Task.Delay(MonitorHandoffSlowWarnMs, cancellationToken).ConfigureAwait(false);
+                await Task.Delay(MonitorHandoffSlowStatusMs, cancellationToken).ConfigureAwait(false);
                 // Returns if the measure ended during the delay, so no stale warning is written.
                 if (cancellationToken.IsCancellationRequested || !IsMeasuring)
                     return;
@@ -707,7 +707,7 @@ namespace MineLix.ViewModels
                 // Checked again after the delay, because a new measure, preparation or cable
                 // routine may have started in the meantime.
                 if (resumeGen != Volatile.Read(ref _inputMonitorGeneration) ||
-                    _measureWorkflowState == MeasureWorkflowState.Preparing ||
+                    _measurementFlowTracker.Preparing ||
                     IsMeasuring ||
                     IsCableTestRunning ||
                     IsCableLoopbackCalibrationRunning)
@@ -769,52 +769,17 @@ namespace MineLix.ViewModels
             ZenveTecDiag.Log($"[Progress] host started signal={SelectedSignalType ?? "?"} pinkInfinite={pinkInfinite} " +
                                $"targetSec={targetSeconds:0.###} watchdogMs={watchdogMs}");
 
+            // The host shows progress and, once the target time or the watchdog is reached,
+            // starts the sweep finalize.
             _ = Task.Run(async () =>
             {
                 try
                 {
-                    // Progress stays put while the prepare ring is shown, so the capture phase
-                    // starts from its own start value.
-                    while (!token.IsCancellationRequested && IsMeasuring && MeasurePrepareRingActive)
-                        await Task.Delay(MeasureProgressTickMs, token).ConfigureAwait(false);
-
-                    while (!token.IsCancellationRequested && IsMeasuring)
-                    {
-                        double elapsedSeconds = _measureWallClock?.Elapsed.TotalSeconds ?? 0.0;
-                        double ui;
-                        if (pinkInfinite)
-                        {
-                            ui = FormatInfiniteMeasureProgress(elapsedSeconds);
-                        }
-                        else
-                        {
-                            // Maps elapsed time linearly onto the capture range. With a range of
-                            // 10 to 90, a 10 s target and 5 s elapsed, the result is 50.
-                            double raw = MeasureCaptureProgressRanges.CapturePhaseStartUi +
-                                         (elapsedSeconds / targetSeconds) *
-                                         (MeasureCaptureProgressRanges.CapturePhaseEndUi -
-                                          MeasureCaptureProgressRanges.CapturePhaseStartUi);
-                            // Clamped between the phase start and 0.5 below the phase end, so
-                            // elapsed time alone never completes the capture phase.
-                            ui = Math.Min(
-                                MeasureCaptureProgressRanges.CapturePhaseEndUi - 0.5,
-                                Math.Max(MeasureCaptureProgressRanges.CapturePhaseStartUi, raw));
-                        }
-
-                        await ApplyMeasureProgressUiAsync(ui).ConfigureAwait(false);
-                        await Task.Delay(MeasureProgressTickMs, token).ConfigureAwait(false);
-                    }
-                }
-                catch (OperationCanceledException)
-                {
-                }
-                catch (Exception ex)
-                {
-                    DiagnosticLog.Measure("progress_tick_failed: " + ex);
+                    await RunMeasureProgressHostAsync(pinkInfinite, targetSeconds, watchdogMs, token).ConfigureAwait(false);
                 }
                 finally
                 {
-                    ZenveTecDiag.Log($"[Progress] host stopped ui={MeasureProgress:0.00} elapsedSec={_measureWallClock?.Elapsed.TotalSeconds ?? -1:0.###}");
+                    ZenveTecDiag.Log($"[Progress] host stopped ui={MeasurementProgress:0.00} elapsedSec={_measureWallClock?.Elapsed.TotalSeconds ?? -1:0.###}");
                 }
             }, token);
         }

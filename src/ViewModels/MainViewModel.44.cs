@@ -234,7 +234,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     {
         if (CanOperatorInsertDelay)
         {
-            InsertOperatorDelayCore(deferSweepRedraw: false, updateOperatorChart: true);
+            InsertOperatorDelayCore(deferSweepRedraw: false);
             return;
         }
 
@@ -289,7 +289,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 return;
             }
 
-            InsertOperatorDelayCore(deferSweepRedraw: true, updateOperatorChart: true);
+            InsertOperatorDelayCore(deferSweepRedraw: true);
             // The insert can refuse without throwing, so the state is checked again. The trust
             // block reason is shown when there is one, and a generic message otherwise.
             if (!IsOperatorDelayInsertedForWorkflowUi())

@@ -125,7 +125,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [RelayCommand(CanExecute = nameof(CanOperatorInsertDelay))]
     private void LockOperatorDelay()
     {
-        InsertOperatorDelayCore(autoInsert: false, fromLockButton: true);
+        InsertOperatorDelayCore();
     }
 
     internal void ClearOperatorMeasuredDelayLock()
@@ -139,7 +139,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // NaN marks "no locked delay". Readers check both the trust level and double.IsFinite.
         _operatorLockedDelayMs = double.NaN;
         _operatorDelayInsertSource = DelayInsertSource.None;
-        RefreshDelayFinderFromMeasurement(force: true);
+        RefreshDelayFinderFromMeasurement();
         NotifyOperatorDelayLockUiChanged();
     }
 
@@ -179,7 +179,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         RefreshOperatorDelayCandidateDiagnostics();
         RefreshOperatorWorkflowSteps();
         NotifyOperatorAutoToolsStateChanged();
-        RefreshDelayFinderFromMeasurement(force: true);
+        RefreshDelayFinderFromMeasurement();
         RequestPhaseToolsUiRefresh(forceOperatorRefresh: true);
     }
 
@@ -539,10 +539,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         var levelOk = PhaseRegionTrustValidator.IsRefMicLevelOk(sweep) || HasLastSweepCaptureSnapshot;
         var referencePathUsable = levelOk;
         var gateDynamics = _lastExternalTfMetrics?.GateDynamicsSuspected == true;
-        // VeryTrusted and UsableButNeedsCheck count as trusted. A missing trust result counts as
-        // untrusted.
-        var regionTrusted = _phaseRegionTrust?.Quality is PhaseRegionQuality.VeryTrusted
-            or PhaseRegionQuality.UsableButNeedsCheck;
+        // Excellent and Good count as trusted. A missing trust result counts as untrusted.
+        var regionTrusted = _phaseRegionTrust?.Quality is PhaseRegionQuality.Excellent
+            or PhaseRegionQuality.Good;
         var decision = OperatorAutoDelayCoordinator.Evaluate(
             sweep.TotalMeasuredDelayMs,
             sweep.AlignmentCorrelation,
@@ -550,9 +549,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             referencePathUsable,
             gateDynamics,
             smartLockActive: IsSmartDelayLockActive,
-            lockedDelayMs: SmartDelayLockState.LockedDelayMs,
-            lockIsProvisional: SmartDelayLockState.IsProvisional,
-            sampleHistory: _smartDelaySampleHistory,
+            smartLockDelayMs: SmartDelayLockState.LockedDelayMs,
+            smartLockProvisional: SmartDelayLockState.IsProvisional,
+            delayHistory: _smartDelaySampleHistory,
             regionTrusted: regionTrusted);
         OperatorDelayStatusLine = decision.DisplayLine;
     }

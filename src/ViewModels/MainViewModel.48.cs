@@ -234,7 +234,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         {
             // Prefer the operator-locked delay, fall back to the measurement
             // total, then null.
-            double? measuredForLog = _operatorMeasuredDelayLockTrust != OperatorMeasuredDelayLockTrust.None
+            double? measuredForLog = _operatorMeasuredDelayLockTrust != MeasuredDelayLockTrust.None
                                          && double.IsFinite(_operatorLockedDelayMs)
                 ? _operatorLockedDelayMs
                 : _lastSweepMeasurementResult?.TotalMeasuredDelayMs;

@@ -622,7 +622,7 @@ namespace MineLix.ViewModels
             bool micSplOffset = MicSplCalibrationEnabled;
             var lvl = MicLiveBand;
             // A level reading counts as clean only when the mic is neither silent nor clipping.
-            bool cleanLevel = lvl != LiveSignalBand.NoSound && lvl != LiveSignalBand.Clip;
+            bool cleanLevel = lvl != LiveSignalBand.NoSignal && lvl != LiveSignalBand.Clip;
             var peakLin = _lastLiveMeterSnapshot.MicPeak;
             // Peaks at or below 1e-10 (-200 dBFS) become NaN, which avoids log10(0). Example: a
             // peak of 0.5 gives about -6.02 dBFS.
@@ -728,7 +728,7 @@ namespace MineLix.ViewModels
         /// <summary>Một dòng kết quả REF cho inspector.</summary>
         public string BetaIoCheckRefResultLine =>
             BetaIoCheckUsesInternalRefPlayback()
-                && _betaIoCheckState != BetaIoCheckState.Idle
+                && _betaIoCheckState != BetaIoCheckState.NotChecked
                     ? $"REF: {BetaIoCheckRefPillText}"
                     : BetaIoCheckDisplayHelper.FormatChannelResultLine("REF", _betaIoCheckRefDisplayStatus);
 
@@ -754,12 +754,12 @@ namespace MineLix.ViewModels
         /// result.
         /// </summary>
         public string BetaIoCheckMicPillText =>
-            _betaIoCheckState == BetaIoCheckState.Idle
+            _betaIoCheckState == BetaIoCheckState.NotChecked
                 ? "—"
                 : BetaIoCheckDisplayHelper.FormatChannelPill(_betaIoCheckMicDisplayStatus);
 
         public OperatorStatusKind BetaIoCheckMicPillKind =>
-            _betaIoCheckState == BetaIoCheckState.Idle
+            _betaIoCheckState == BetaIoCheckState.NotChecked
                 ? OperatorStatusKind.Unknown
                 : BetaIoCheckDisplayHelper.MapChannelKind(_betaIoCheckMicDisplayStatus);
 
@@ -768,14 +768,14 @@ namespace MineLix.ViewModels
         /// check state and the output result.
         /// </summary>
         public string BetaIoCheckRefPillText =>
-            _betaIoCheckState == BetaIoCheckState.Idle
+            _betaIoCheckState == BetaIoCheckState.NotChecked
                 ? "—"
                 : BetaIoCheckUsesInternalRefPlayback()
                     ? BetaIoCheckDiagnosticsHelper.ResolveInternalRefPillText(_betaIoCheckState, _betaIoCheckOutputOk)
                     : BetaIoCheckDisplayHelper.FormatChannelPill(_betaIoCheckRefDisplayStatus);
 
         public OperatorStatusKind BetaIoCheckRefPillKind =>
-            _betaIoCheckState == BetaIoCheckState.Idle
+            _betaIoCheckState == BetaIoCheckState.NotChecked
                 ? OperatorStatusKind.Unknown
                 : BetaIoCheckUsesInternalRefPlayback()
                     ? BetaIoCheckDiagnosticsHelper.ResolveInternalRefPillKind(_betaIoCheckState, _betaIoCheckOutputOk)

@@ -503,9 +503,9 @@ namespace MineLix.ViewModels
             AutoFirPreviewActive = true;
             AutoFirPhaseChartViewMode = AutoFirPhaseChartViewMode.RelativeRegion;
             OnPropertyChanged(nameof(AutoFirPhaseViewModeLabel));
-            // The preview counts as untrusted for every export status except Allowed, including
-            // the lab-only ones.
-            AutoFirPreviewUntrusted = safety.ExportStatus != AutoFirExportStatus.Allowed;
+            // The preview counts as untrusted for every export status except OfficialReady,
+            // including the lab-only ones.
+            AutoFirPreviewUntrusted = safety.ExportStatus != AutoFirExportStatus.OfficialReady;
 
             if (AnalysisPhasePlot != null)
             {

@@ -149,7 +149,7 @@ namespace MineLix.ViewModels
             // Debug.Assert runs only in debug builds. Release builds do not check the tap count
             // here.
             System.Diagnostics.Debug.Assert(
-                !(options.Mode == PhaseFirExportMode.PhaseOnlySafe && autoFirTrust.PhasePlan.Taps != 512),
+                !(options.Mode == PhaseFirExportMode.PhaseOnlySafe && options.TapCount != 512),
                 "Auto FIR 0° dialog export must use 512 taps.");
 
             PhaseZeroFirPlan? plan;
@@ -210,7 +210,7 @@ namespace MineLix.ViewModels
                 // exports and phase-failed lab exports skip it.
                 var showLatencyOnly = !nearIdentityLab
                     && !phaseFailedLab
-                    && (phaseReport.EffectType == FirPhaseEffectType.ZeroCorrection
+                    && (phaseReport.EffectType == FirPhaseEffectType.NearIdentity
                         || phaseReport.EffectType == FirPhaseEffectType.LatencyOnly);
                 // For example, a LatencyOnly report with a 7° median correction is blocked here,
                 // while 12° goes on to the summary dialog.

@@ -212,7 +212,7 @@ namespace MineLix.ViewModels
                     rtaHardDrawn = TryPinkRtaFinalizeHardDraw(
                         chartFreq, chartMag, _lastMeasuredCoherenceGamma2, chartFreq);
                 }
-                else if (MicLiveBand is LiveSignalBand.Strong or LiveSignalBand.Clipping
+                else if (MicLiveBand is LiveSignalBand.Good or LiveSignalBand.High
                          && TryBuildPinkRtaFallbackFloorLine(ResolvePinkRtaAxisMinY(), out var floorFreq, out var floorMag))
                 {
                     rtaHardDrawn = HardDrawPinkRtaChart(
@@ -474,7 +474,7 @@ namespace MineLix.ViewModels
             var frames = _rtaMeasureAccumulator.ValidFrameCount;
             var invalid = _rtaMeasureAccumulator.DroppedInvalidFrameCount;
             var targetSec = PinkRtaCaptureModeHelper.GetTargetCaptureSeconds(_activePinkCaptureMode);
-            var micOk = MicLiveBand is LiveSignalBand.Strong or LiveSignalBand.Clipping;
+            var micOk = MicLiveBand is LiveSignalBand.Good or LiveSignalBand.High;
             string line;
             // The mic-low message takes priority only once frames exist. Before the first frame,
             // one of the normal capture lines is shown instead.
@@ -484,7 +484,7 @@ namespace MineLix.ViewModels
                 line = $"Infinite RTA average running — {trusted:0.0} s, {frames} frames";
             else if (double.IsFinite(targetSec) && PinkRtaCaptureModeHelper.HasFixedTargetDuration(_activePinkCaptureMode))
                 line = $"Capturing Pink RTA average… {trusted:0.0} / {targetSec:0.0} s";
-            else if (_activePinkCaptureMode == PinkRtaCaptureMode.QuickFast)
+            else if (_activePinkCaptureMode == PinkRtaCaptureMode.Quick)
                 line = frames > 0
                     ? $"Pink RTA quick measure… {trusted:0.0} s, {frames} frames"
                     : "Pink RTA quick measure…";
@@ -530,8 +530,8 @@ namespace MineLix.ViewModels
             PinkNoiseMode mode,
             int alreadyEnqueuedFrames)
         {
-            // QuickFast runs without a playback loop and plays only what was already enqueued.
-            if (_activePinkCaptureMode == PinkRtaCaptureMode.QuickFast)
+            // Quick runs without a playback loop and plays only what was already enqueued.
+            if (_activePinkCaptureMode == PinkRtaCaptureMode.Quick)
                 return;
 
             var format = _audioEngine.PlaybackWaveFormat;
@@ -690,7 +690,7 @@ namespace MineLix.ViewModels
         internal bool ShouldForcePinkRtaHardDrawNow()
         {
             return IsPinkNoiseMeasureActive()
-                   && (MicLiveBand is LiveSignalBand.Strong or LiveSignalBand.Clipping
+                   && (MicLiveBand is LiveSignalBand.Good or LiveSignalBand.High
                        || HasPinkRtaAccumulatorFrames());
         }
 

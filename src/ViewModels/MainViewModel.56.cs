@@ -263,7 +263,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             return true;
         }
 
-        if (MicLiveBand is LiveSignalBand.Good or LiveSignalBand.Hot &&
+        if (MicLiveBand is LiveSignalBand.Good or LiveSignalBand.High &&
             TryBuildPinkRtaFallbackFloorLine(ResolvePinkRtaAxisMinY(), out var floorFreq, out var floorDb) &&
             HardDrawPinkRtaChart(floorFreq, floorDb, null, SplOffsetDb, analyzerMs: 0, "FinalizeFloorMicGood"))
         {
@@ -397,7 +397,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
 
         // The bars-mode note is logged once. Styling still follows the selected mode.
-        if (SelectedRtaDisplayLineMode == RtaDisplayLineMode.Bars &&
+        if (SelectedRtaDisplayLineMode == RtaDisplayLineMode.BandedPoints &&
             !_pinkRtaForceLineInBarsModeLogged)
         {
             _pinkRtaForceLineInBarsModeLogged = true;
@@ -818,7 +818,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             $"lastRtaUpdateAgeMs={rtaLastChartMs} " +
             $"ioRefreshInFlight={ioRefreshInFlight} " +
             $"ioRefreshGateHeld={ioRefreshInFlight} " +
-            $"asioSessionAlive={AudioSessionOwner != ZenveTecSessionOwner.None || _audioEngine.IsCapturing} " +
+            $"asioSessionAlive={AudioSessionOwner != AudioSessionOwner.None || _audioEngine.IsCapturing} " +
             $"meterGeneration={meterGeneration} " +
             $"activeGeneration={Volatile.Read(ref _inputMonitorGeneration)} " +
             $"uiMicState={OperatorMicSmartStatusText} " +

@@ -499,8 +499,6 @@ public partial class MainViewModel
         };
     }
 
-    public bool IsDeepMeasurementDisplayReady => _isDeepMeasurementDisplayReady;
-
     public string DisplayPipelineStatus
     {
         get => _displayPipelineStatus;

@@ -39,20 +39,13 @@ namespace MineLix.ViewModels;
 
 public partial class MainViewModel
 {
-    private readonly PreArmedMeasurementDisplayPipeline _preArmedDisplayPipeline = new();
-    private readonly MeasurementDisplayTiming _measureDisplayTiming = new();
-    /// <summary>
-    /// The latest display sequence. Deferred display work compares its own seq with this value and
-    /// drops itself when they differ.
-    /// </summary>
-    private int _measurementDisplaySeq;
     private CancellationTokenSource? _deepDisplayCts;
     /// <summary>
     /// Set by the fast plot and read by the deep apply, so the magnitude series is made visible
     /// again after the phase rebuild.
     /// </summary>
     private bool _fastMagnitudePlotApplied;
-    private bool _isDeepMeasurementDisplayReady;
+    private bool _isDeepMeasurementDisplayReady = true;
     public bool IsDeepMeasurementDisplayReady => _isDeepMeasurementDisplayReady;
 
     /// <summary>
@@ -734,7 +727,7 @@ public partial class MainViewModel
             rawRefMicCorr,
             BuildBetaIoRoutingLogText(),
             betaFingerprintOk,
-            spectrumAnalysis is { Verdict: not RefMicSpectrumVerdict.Ok },
+            spectrumAnalysis is { Bands: { RefMidBandDb: not null, MicMidBandDb: not null } },
             spectrumAnalysis?.Verdict,
             spectrumAnalysis?.Bands,
             spectrumAnalysis?.Reason);

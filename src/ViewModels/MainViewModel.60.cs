@@ -433,7 +433,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         int inputBands = bandFreqHz.Length;
         // Dense octave input of 340 or more bands is only lightly smoothed. The frequency array
         // stays the band array, and the log records no interpolation.
-        if (SelectedRtaDisplayResolution == RtaDisplayResolution.Octave
+        if (SelectedRtaDisplayResolution == RtaDisplayResolution.Octave48
             && inputBands >= 340)
         {
             plotDb = RtaDisplayLineInterpolator.ApplyLightVisualSmooth(bandFreqHz, levelNormalizedDb);
@@ -588,9 +588,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // Only the three finest resolutions are checked, against a fixed 48 kHz rate and a 20 Hz
         // lower limit.
         if (SelectedRtaDisplayResolution
-            is RtaDisplayResolution.ThirtySecondOctave
-            or RtaDisplayResolution.NinthOctave
-            or RtaDisplayResolution.TwelfthOctave)
+            is RtaDisplayResolution.Octave48
+            or RtaDisplayResolution.Octave24
+            or RtaDisplayResolution.Octave12)
         {
             int fraction = RtaDisplayResolutionHelper.ToFraction(SelectedRtaDisplayResolution);
             if (!RtaFftResolutionGuard.IsResolutionAcceptable(
@@ -612,7 +612,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // Operator live monitoring repaints from the last live frame instead of stored bands.
         if (IsOperatorLiveRtaMode() && LiveRtaMonitorRequested)
         {
-            TryRepaintLiveRtaChartFromLastFrame(forceRedraw: true);
+            TryRepaintLiveRtaChartFromLastFrame(force: true);
             return;
         }
 

@@ -587,10 +587,10 @@ public partial class MainViewModel
     }
 
     /// <summary>
-    /// Only TrackWithSignal and NearClipping frames feed the room average.
+    /// Only Good and High frames feed the room average.
     /// </summary>
     private static bool IsMicBandTrustedForRoomEqAccumulation(LiveSignalBand band) =>
-        band is LiveSignalBand.TrackWithSignal or LiveSignalBand.NearClipping;
+        band is LiveSignalBand.Good or LiveSignalBand.High;
 
     private void TryPushPinkRoomEqAccumulatorFrame(
         double[] frequenciesHz,

@@ -128,9 +128,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         if (sourceFreqHz.Length < 2 || sourceFreqHz.Length != sourceDb.Length)
             return false;
 
-        // In FiftyHz mode the source is passed through unbanded. Success depends only on its point
+        // In Raw mode the source is passed through unbanded. Success depends only on its point
         // count compared with AsioChannelOptionCount.
-        if (SelectedRtaDisplayResolution == RtaDisplayResolution.FiftyHz)
+        if (SelectedRtaDisplayResolution == RtaDisplayResolution.Raw)
         {
             return sourceFreqHz.Length >= AsioChannelOptionCount;
         }

@@ -511,7 +511,7 @@ public partial class MainViewModel
         // The region source records whether the selector fell back. It is also shown to the user
         // as a status and a toast above.
         FirLabRegionSource regionSource = selectionResult?.IsLabFallback == true
-            ? FirLabRegionSource.LabFallback
+            ? FirLabRegionSource.SmartAutoFallback
             : FirLabRegionSource.SmartAutoSelected;
         await RunDalvevoLabFirPipelineAsync(region, regionSource).ConfigureAwait(true);
     }

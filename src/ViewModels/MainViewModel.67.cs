@@ -595,5 +595,5 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         && !IsDspPathValidationPass()
         && !IsElectricalLoopbackValidationPass()
         && (_lastSweepCaptureCorrelation < AdvisorCorrGoodThreshold
-            || _lastSweepCaptureMicBand is LiveSignalBand.Moderate or LiveSignalBand.Weak or LiveSignalBand.Clip);
+            || _lastSweepCaptureMicBand is LiveSignalBand.NoSignal or LiveSignalBand.Low or LiveSignalBand.Clip);
 }

@@ -383,18 +383,6 @@ namespace MineLix.ViewModels
             }
         }
 
-        private async Task ReturnToLiveMeasurementAsync(bool clearMeasurements = true)
-        {
-            // The active measurement is aborted before StopAsync. It is aborted again inside the
-            // reset below.
-            AbortActiveMeasurementForSessionReset();
-            await StopAsync().ConfigureAwait(true);
-            // StopAsync clears TubeRtaPoints and resets DSP meters, but Display* ObservableCollections and
-            // bounds mode can remain stale — reset analysis UI groups and bump session so RTA reattaches cleanly.
-            ApplyLiveSessionResetAfterOfflineExit();
-            await EnsureLiveAudioEngineReadyAsync().ConfigureAwait(true);
-        }
-
         private void ApplyLiveSessionResetAfterOfflineExit()
         {
             try

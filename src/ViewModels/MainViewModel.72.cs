@@ -48,12 +48,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private string _aboutUpdateLastCheckedLine = "—";
 
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _aboutUpdateStatusText = "";
-
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private bool _aboutUpdateIsChecking;
-
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
     private bool _aboutUpdateShowDownloadActions;
 
     /// <summary>
@@ -66,12 +60,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     #endregion
 
     /// <summary>
-    /// Starts at the enum's default value until settings assign one.
-    /// </summary>
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private AppThemeKind _selectedAppTheme;
-
-    /// <summary>
     /// Defaults to channel index 0.
     /// </summary>
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
@@ -79,6 +67,5 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
 
     // ==== Verified After phase overlay (read-only UI; mutators in VerifiedAfter.cs) =======
-    private VerifiedAfterPhaseViewState _verifiedAfterPhase = VerifiedAfterPhaseViewState.Empty;
     // ==== End Verified After phase overlay ================================================
 }

@@ -20,7 +20,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 {
     /// <summary>0-based ASIO source channel index into interleaved <c>inputBuffers</c>; reference playback path only (<see cref="RequestReferencePlaybackStart"/> / <see cref="LoopReferenceSingleCycle"/>). Not persisted. SilkWay mic / routing are untouched.</summary>
     [ObservableProperty]
-    private int _asioReferenceOutputChannelIndex;
+    private int _asioReferenceOutputChannelIndex = 1;
 
     /// <summary>0-based ASIO capture channel for reference line during AutoEQ cycles. Resolved via <see cref="ResolveAsioReferenceCaptureChannel"/> as configured index, else highest mono input index, else legacy min(1, max) fallback.</summary>
     [ObservableProperty]
@@ -28,35 +28,19 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
     /// <summary>0-based ASIO capture channel for mic feed during AutoEQ cycles (per active <see cref="AudioBackendMode"/> driver). Resolved via <see cref="ResolveAsioMicCaptureChannel"/> as configured index, else max(1, N−1), else legacy capture default for empty driver channel counts.</summary>
     [ObservableProperty]
-    private int _asioMicInputChannelIndex;
+    private int _asioMicInputChannelIndex = 1;
 
     /// <summary>Outer clamp for Route Output ComboBoxes; set when ASIO channel lists refresh from the selected driver.</summary>
     [ObservableProperty]
-    private int _asioChannelMapMaxOutputs = 512;
+    private int _asioChannelMapMaxOutputs = 32;
 
     /// <summary>Outer clamp for Route Input ComboBoxes; set when ASIO channel lists refresh from the selected driver.</summary>
     [ObservableProperty]
-    private int _asioChannelMapMaxInputs = 512;
+    private int _asioChannelMapMaxInputs = 32;
 
     /// <summary>Route validation footer: PortAudio lists no ASIO (driver busy or not installed) vs routing/ping outcome.</summary>
     [ObservableProperty]
     private string _asioChannelMapValidationLine = "";
-
-    /// <summary>Include NAudio ASIO entries with <c>&lt;busy&gt;</c> sentinel channel counts in combobox populate (USB6 case, uninstalled probes removed by PortAudio).</summary>
-    [ObservableProperty]
-    private bool _showUnavailableAsioDrivers;
-
-    /// <summary>Hardware-test UI backend only (Shared / WASAPI / ASIO), separate from routing <see cref="AudioBackendMode"/>.</summary>
-    [ObservableProperty]
-    private AudioBackendUiOption _selectedAudioBackendUiOption = AudioBackendUiOption.Shared;
-
-    /// <summary>
-    /// Null means no ASIO driver is selected. Like every [ObservableProperty] field here, assign
-    /// through the generated property, because writing the field directly skips change
-    /// notification.
-    /// </summary>
-    [ObservableProperty]
-    private string? _selectedAsioDriverName;
 
     /// <summary>Hardware Safety: driver label, stream active, last probe time, fallback (never parsed from logs).</summary>
     [ObservableProperty]
@@ -94,10 +78,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [ObservableProperty]
     private string _audioIoAlertDeviceLabel = "";
 
-    /// <summary>Hardware Safety quick preset only. Does not alter <see cref="AudioRoutingPresetKind"/> or Channel Map routing (see CHANNEL_MAP_SOP.md).</summary>
-    [ObservableProperty]
-    private AudioRoutingPresetKind _selectedAudioRoutingPreset = AudioRoutingPresetKind.Manual;
-
     /// <summary>
     /// All three preview curves start visible. Each toggle is independent, so any combination can
     /// be shown, including none.
@@ -116,21 +96,11 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private AutoEqPeqFilterRowViewModel? _autoEqPreviewSelectedFilter;
 
     /// <summary>
-    /// A new session starts in FullChain mode until the user picks another.
-    /// </summary>
-    [ObservableProperty]
-    private CableTestMode _selectedCableTestMode = CableTestMode.FullChain;
-
-    /// <summary>
     /// Tracked separately from ShowCableTestOverlay, so a running test and the intro splash are
     /// independent states.
     /// </summary>
     [ObservableProperty]
     private bool _isCableTestRunning;
-
-    /// <summary>True while the animated intro splash should occupy the window (see <see cref="Views.MainWindow.OnCableTestIntroFinished"/>).</summary>
-    [ObservableProperty]
-    private bool _showCableTestOverlay;
 
     /// <summary>
     /// This is a window-wide flag, independent of the noise/TF right-rail compact and drawer flags.
@@ -151,24 +121,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     /// drawer mode is off.
     /// </summary>
     [ObservableProperty]
-    private bool _isNoiseTfRightPanelDrawerOpen;
-
-    /// <summary>Kept in sync with ListBox selection; Hardware tab no longer offers profile import/export (removed for simplicity).</summary>
-    [ObservableProperty]
-    private GalbevelEqPresetListEntry? _selectedGalbevelEqPresetEntry;
-
-    /// <summary>
-    /// Starts at 0, the int default, before any step change.
-    /// </summary>
-    [ObservableProperty]
-    private int _currentWizardStep;
+    private bool _isNoiseTfRightPanelDrawerOpen = true;
 
     [ObservableProperty]
     private bool _hasSuggestedEqBands;
-
-    /// <summary>
-    /// Default name for a new session until the user renames it.
-    /// </summary>
-    [ObservableProperty]
-    private string _sessionName = "Training Session";
 }

@@ -49,33 +49,17 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
         + "tone before the measured delay-recovery interval. If the tone remains active, avoid unintended WASAPI Loopback or "
         + "Spectralyzer/Analyzer feedback feeding Galbevel as if it were live playback.";
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _phasePreviewLine = "No measurement yet";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
     private string _delayBaselineStatusLine = "";
     /// <summary>
     /// Held as the raw entered text rather than a number, so a blank or partly typed entry can be
     /// stored.
     /// </summary>
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _delayBaselineKnownDistanceInput = "";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private int _sweepReferenceSelectionIndex;
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private int _sweepMicInputChannelIndex;
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _selectedSweepDisplaySmoothing = "None";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private bool _isSweepDisplayMicCalibrationEnabled;
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _selectedSweepDisplayComparisonMode = "Coherent Difference";
+    private string _delayBaselineKnownDistanceInput = "0.04";
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
     private bool _isSmaartCompareViewEnabled;
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
     private bool _isSweepComparisonModeEnabled;
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private bool _showSweepPhase = true;
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _selectedSweepMagnitudePhaseDisplayMode = SweepMagnitudePhaseDisplayModes.Correlated;
     /// <summary>
     /// These panels start expanded.
     /// </summary>
@@ -87,46 +71,4 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
 
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
     private bool _isWorkspaceDashboardExpanded = true;
-
-    /// <summary>
-    /// Shown until a level is measured. It pairs with RefMeterNormalized starting at 0, so text and
-    /// bar both read as silent.
-    /// </summary>
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _refLevelDbText = "-∞ dB";
-
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _micLevelDbText = "-∞ dB";
-
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _micPeakHoldText = "Mic peak -∞ dB";
-
-    /// <summary>
-    /// Defaults to 0, the empty bar, matching the "-∞ dB" text.
-    /// </summary>
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private double _refMeterNormalized;
-
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private double _micMeterNormalized;
-
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private LiveSignalBand _refLiveBand = LiveSignalBand.Unknown;
-
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private LiveSignalBand _micLiveBand = LiveSignalBand.Unknown;
-
-    /// <summary>
-    /// Starts from the same Unknown band as RefLiveBand so the label and band agree before the
-    /// first reading. Changing one default without the other shows a label that contradicts the
-    /// band.
-    /// </summary>
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _refStatusLabel = LiveSignalBand.Unknown.ToStatusLabel();
-
-    /// <summary>
-    /// Kept in step with MicLiveBand's Unknown default for the same reason.
-    /// </summary>
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _micStatusLabel = LiveSignalBand.Unknown.ToStatusLabel();
 }

@@ -7,121 +7,19 @@ namespace MineLix.ViewModels;
 public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCenterHost, IIoConfigRoutingSink
 {
     [ObservableProperty]
-    private string _performanceHudRamText;
-
-    [ObservableProperty]
-    private Brush _performanceHudRamBrush;
-
-    [ObservableProperty]
-    private string _performanceHudDropText;
-
-    [ObservableProperty]
-    private Brush _performanceHudDropBrush;
-
-    [ObservableProperty]
-    private string _performanceHudHeavyText;
-
-    [ObservableProperty]
-    private Brush _performanceHudHeavyBrush;
-
-    [ObservableProperty]
-    private string _sweepPhaseDisplayLabel;
-
-    [ObservableProperty]
     private bool _isFineDelayRunning;
-
-    partial void OnIsFineDelayRunningChanged(bool value)
-    {
-        _ioTestCenter?.SetFineDelayRunning(value);
-    }
-
-    /// <summary>传递结果弹窗：输入低频 Hz。</summary>
-    [ObservableProperty]
-    private string _phaseRegionLowHzInput;
-
-    /// <summary>
-    /// Editing either edge re-validates the whole pair.
-    /// </summary>
-    partial void OnPhaseRegionLowHzInputChanged(string value) => TryApplyPhaseRegionBandInputs();
-
-    /// <summary>传递结果弹窗：输入高频 Hz。</summary>
-    [ObservableProperty]
-    private string _phaseRegionHighHzInput;
-
-    partial void OnPhaseRegionHighHzInputChanged(string value) => TryApplyPhaseRegionBandInputs();
-
-    [ObservableProperty]
-    private string _phaseRegionInfoLine;
-
-    [ObservableProperty]
-    private string _phaseRegionTrustBanner;
-
-    [ObservableProperty]
-    private bool _phaseRegionTrustIsError;
-
-    [ObservableProperty]
-    private bool _phaseRegionAllowUntrustedExport;
-
-    partial void OnPhaseRegionAllowUntrustedExportChanged(bool value)
-    {
-        // Only enabling posts the warning. Disabling leaves the status line unchanged.
-        if (value)
-            StatusMessage = "已允许将不安全 FIR 导出到 AutoEQ。请务必核对边界耳机、重叠/层间或仅幅值骨干等标记（参考文档《FIR 校正》5.4）。";
-    }
-
-    [ObservableProperty]
-    private int _phaseFirTapCountIndex;
-
-    [ObservableProperty]
-    private int _phaseFirExportModeIndex;
-
-    [ObservableProperty]
-    private int _phaseFirExportFormatIndex;
-
-    [ObservableProperty]
-    private int _selectedFirSpeakerWayTypeIndex;
-
-    [ObservableProperty]
-    private bool _showFirImportGuide;
-
-    [ObservableProperty]
-    private bool _showPhaseRegionMiniToolbar;
-
-    [ObservableProperty]
-    private System.Windows.Thickness _phaseRegionMiniToolbarMargin;
 
     [ObservableProperty]
     private bool _isAutoFirDialogOpen;
 
     [ObservableProperty]
-    private string _autoFirPreviewStatsLine;
-
-    [ObservableProperty]
-    private string _autoFirLatencyLine;
-
-    [ObservableProperty]
-    private string _autoFirExportBlockedReason;
-
-    [ObservableProperty]
     private bool _autoFirCanExport;
-
-    [ObservableProperty]
-    private bool _autoFirCanPreview;
-
-    [ObservableProperty]
-    private bool _showAutoFirDelayAdvisor;
-
-    [ObservableProperty]
-    private string _autoFirDelayAdvisorLine;
 
     [ObservableProperty]
     private bool _autoFirPreviewActive;
 
     [ObservableProperty]
     private bool _autoFirPreviewUntrusted;
-
-    [ObservableProperty]
-    private string _autoFirExportWarningLine;
 
     /// <summary>
     /// hz is 0 whenever this returns false. Leading BOM, zero-width space, brackets and blanks are

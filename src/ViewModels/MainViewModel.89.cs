@@ -52,39 +52,6 @@ namespace MineLix.ViewModels
     [ObservableProperty]
     private string lastSweepDelayMsText = "—";
 
-    [ObservableProperty]
-    private string lastSweepQualityStatus = "";
-
-    [ObservableProperty]
-    private string safeShellLiveRefLine = "";
-
-    [ObservableProperty]
-    private string safeShellLiveMicLine = "";
-
-    [ObservableProperty]
-    private string safeShellLastRefLine = "";
-
-    [ObservableProperty]
-    private string safeShellLastMicLine = "";
-
-    [ObservableProperty]
-    private string safeShellLastCorrLine = "";
-
-    [ObservableProperty]
-    private bool showSafeShellLowCorrelationWarning;
-
-    [ObservableProperty]
-    private string safeShellLowCorrelationWarningText = "";
-
-    [ObservableProperty]
-    private bool showRefPathFilteredWarning;
-
-    [ObservableProperty]
-    private string refPathFilteredWarningText = "";
-
-    [ObservableProperty]
-    private bool sweepCoherenceOverlayEnabled;
-
     /// <summary>
     /// The toolkit raises change notifications for the status text, brush and tooltip whenever this
     /// flag changes, so bindings to those derived properties refresh with it. Any new property that
@@ -94,15 +61,7 @@ namespace MineLix.ViewModels
     [NotifyPropertyChangedFor(nameof(NoiseTfCoherenceOverlayStatusText))]
     [NotifyPropertyChangedFor(nameof(NoiseTfCoherenceOverlayStatusBrush))]
     [NotifyPropertyChangedFor(nameof(NoiseTfCoherenceOverlayTooltip))]
-    private bool isNoiseTfCoherenceOverlayVisible;
-
-    /// <summary>
-    /// Only the tooltip is re-notified when the summary changes. The status text and brush are
-    /// refreshed only by the visibility flag above.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(NoiseTfCoherenceOverlayTooltip))]
-    private string noiseTfCoherenceRenderDiagSummary = "—";
+    private bool isNoiseTfCoherenceOverlayVisible = true;
 
     [ObservableProperty]
     private string analyzerSweepDelayOverlayMeasuredLine = "—";
@@ -121,12 +80,5 @@ namespace MineLix.ViewModels
 
     [ObservableProperty]
     private string analyzerSweepDelayOverlayWarningLine = "—";
-
-    /// <summary>
-    /// The warning line has its own visibility flag, separate from its text, which starts as "—"
-    /// like the other overlay lines.
-    /// </summary>
-    [ObservableProperty]
-    private bool showAnalyzerSweepDelayOverlayWarningLine;
 }
 }

@@ -40,50 +40,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private UpdateSettings _aboutUpdateSettings = UpdateSettings.CreateDefault();
 
     [ObservableProperty]
-    private string _aboutUpdateCurrentVersionLine = string.Empty;
-
-    [ObservableProperty]
-    private string _aboutUpdateChannelLine = string.Empty;
-
-    [ObservableProperty]
-    private string _aboutUpdateManifestLine = string.Empty;
-
-    [ObservableProperty]
-    private string _aboutUpdateAppProductIdLine = string.Empty;
-
-    [ObservableProperty]
-    private string _aboutUpdateManifestProductIdLine = string.Empty;
-
-    [ObservableProperty]
-    private string _aboutUpdateLastCheckedLine = "Lần kiểm tra cuối: Chưa kiểm tra";
-
-    [ObservableProperty]
     private string _aboutUpdateStatusText = "Chưa kiểm tra cập nhật.";
 
-    /// <summary>
-    /// Setting this flag re-queries AboutCheckForUpdatesCommand's CanExecute. The string has to
-    /// match the generated command name exactly, or the button state will not follow the flag.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor("AboutCheckForUpdatesCommand")]
-    private bool _aboutUpdateCanCheck = true;
-
     private string _asioCaptureDiagnosticMessageVi = string.Empty;
-
-    [ObservableProperty]
-    private int _asioReferenceOutputChannelIndex = 1;
-
-    [ObservableProperty]
-    private int _asioMicInputChannelIndex = 1;
-
-    [ObservableProperty]
-    private int _asioChannelMapMaxOutputs = 32;
-
-    [ObservableProperty]
-    private int _asioChannelMapMaxInputs = 32;
-
-    [ObservableProperty]
-    private string _asioChannelMapValidationLine = string.Empty;
 
     private readonly AsioControlPanelService _asioControlPanelService = new();
 
@@ -97,22 +56,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
     public ObservableCollection<string> AsioDriverNames { get; } = new();
 
-    [ObservableProperty]
-    private string _asioDriverStatusLine = string.Empty;
-
-    [ObservableProperty]
-    private string _backendMismatchBannerText = string.Empty;
-
     private string _audioIoWatchDeviceLabel = "Soundcard";
-
-    [ObservableProperty]
-    private string _audioIoAlertTitle = string.Empty;
-
-    [ObservableProperty]
-    private string _audioIoAlertMessage = string.Empty;
-
-    [ObservableProperty]
-    private string _audioIoAlertDeviceLabel = string.Empty;
 
     /// <summary>
     /// Volatile so a write from the I/O watch thread becomes visible to readers on other threads
@@ -143,15 +87,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     public string AutoEqWizardCaptureStatusLine { get; private set; } = string.Empty;
 
     private readonly AutoEqPeqExportService _autoEqPeqExportService = new();
-
-    [ObservableProperty]
-    private bool _autoEqPreviewShowBefore = true;
-
-    [ObservableProperty]
-    private bool _autoEqPreviewShowTarget = true;
-
-    [ObservableProperty]
-    private bool _autoEqPreviewShowAfter = true;
 
     /// <summary>
     /// Empty diagnostics until the first readiness check replaces them.
@@ -229,9 +164,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     public string CableInSmartStatusText { get; private set; } = "Idle";
 
     public string OperatorCleanChartStatusLine { get; private set; } = "Ready";
-
-    [ObservableProperty]
-    private bool _isNoiseTfRightPanelDrawerOpen = true;
 
     private double _lastWorkAreaHeight = 1080;
     private double _lastLayoutWidth = 1280;
@@ -393,9 +325,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private string _updateStatusLine = "Update: not checked";
 
     [ObservableProperty]
-    private string _licenseStatusLine = "License: Pro offline mode (activation pending)";
-
-    [ObservableProperty]
     private string _calibrationMicFile = "(chưa chọn file .cal)";
 
     public ObservableCollection<string> WeightingOptions { get; } = new()
@@ -451,23 +380,15 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private string _resultSummaryQualityLine = string.Empty;
 
     [ObservableProperty]
-    private int _chartExportWidthPx = 3200;
-
-    [ObservableProperty]
-    private int _chartExportHeightPx = 1800;
-
-    [ObservableProperty]
-    private bool _chartExportIncludeMetadata = true;
-
-    [ObservableProperty]
-    private bool _chartExportIncludeBranding = true;
-
-    [ObservableProperty]
     private string _spectrogramStatusLine = "Idle";
 
     [ObservableProperty]
     private double _spectrogramSmoothing = 0.45;
 
+    /// <summary>
+    /// The dB bounds are held as text, so any reader must parse them and cope with input that is
+    /// not a number.
+    /// </summary>
     [ObservableProperty]
     private string _spectrogramMinDb = "-110";
 
@@ -517,27 +438,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
     [ObservableProperty]
     private string _phasePreviewLine = "Phase preview: —";
-
-    [ObservableProperty]
-    private string _analyzerSweepDelayOverlayTitle = string.Empty;
-
-    [ObservableProperty]
-    private string _analyzerSweepDelayOverlayPrimary = string.Empty;
-
-    [ObservableProperty]
-    private string _analyzerSweepDelayOverlayDetail = string.Empty;
-
-    [ObservableProperty]
-    private string _analyzerSweepDelayOverlayLine2 = string.Empty;
-
-    [ObservableProperty]
-    private string _analyzerSweepDelayOverlayLine3 = string.Empty;
-
-    [ObservableProperty]
-    private string _delayBaselineKnownDistanceInput = "0.04";
-
-    [ObservableProperty]
-    private string _delayBaselineStatusLine = string.Empty;
 
     public IReadOnlyList<string> SweepReferenceModeLabels { get; } =
     [
@@ -625,25 +525,18 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [ObservableProperty]
     private string _splWorkflowStatusUi = "Trạng thái SPL: chưa hiệu chuẩn — nên chạy tone 1 kHz + Mic Cal (5s).";
 
+    /// <summary>
+    /// Assigning through the generated property also raises PropertyChanged for
+    /// HasSplSuggestEqGateHint, so bindings to that flag refresh without their own notification.
+    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor("HasSplSuggestEqGateHint")]
     private string _splSuggestEqGateHint = string.Empty;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor("HasHfAccuracyWarning")]
-    private string _hfAccuracyWarning = string.Empty;
-
-    [ObservableProperty]
-    private string _inputSrNyquistLine = "Input SR thực: — | Nyquist: —";
 
     /// <summary>
     /// −1 matches no real sample rate, so the first low-rate warning is never treated as a repeat.
     /// </summary>
     private int _lastLowSrWarningSampleRate = -1;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor("HasChartHfReliabilityBanner")]
-    private string _chartHfReliabilityBanner = string.Empty;
 
     [ObservableProperty]
     private string _measurementDiagnosticsText = "Chưa có snapshot — chạy Measure (Sweep / Galbevel Locked).";
@@ -746,25 +639,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [ObservableProperty]
     private string _sweepMeasureFailureDetail = string.Empty;
 
-    [ObservableProperty]
-    private string _averagingCount = "8";
-
     public ObservableCollection<GalbevelSpeakerModelUiItem> GalbevelSpeakerModelItems { get; } = new();
 
     [ObservableProperty]
-    private string _galbevelFamilyProfileSummaryLine = string.Empty;
-
-    [ObservableProperty]
     private string _galbevelLockedCustomTargetDisplayLabel = "—";
-
-    [ObservableProperty]
-    private string _galbevelLockedCustomTargetDetailLine = string.Empty;
-
-    [ObservableProperty]
-    private string _galbevelLockedTargetStatusLine = string.Empty;
-
-    [ObservableProperty]
-    private string _galbevelLockedPhaseSummary = string.Empty;
 
     [ObservableProperty]
     private string _galbevelLockedPass1Status = "Pass 1: —";
@@ -786,9 +664,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
     [ObservableProperty]
     private string _galbevelLockedNextActionText = "Next action: Bấm Measure để đo lần 1.";
-
-    [ObservableProperty]
-    private string _galbevelLockedMeasurementDiagnosticsLine = "I/O: —";
 
     [ObservableProperty]
     private string _galbevelLockedHfReliabilityBanner = string.Empty;
@@ -1144,6 +1019,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [NotifyPropertyChangedFor("NoiseTfFindModeHint")]
     private NoiseTfFindMode _selectedNoiseTfFindMode = NoiseTfFindMode.Robust;
 
+    /// <summary>
+    /// The default text matches the name of the enum default above.
+    /// </summary>
     [ObservableProperty]
     private string _selectedNoiseTfFindModeOption = "Robust";
 
@@ -1250,12 +1128,17 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [NotifyPropertyChangedFor("NoiseTfCandidateConfidenceText")]
     private NoiseTfDelayState _noiseTfDelayState = NoiseTfDelayState.Empty;
 
+    // Confidence-gated Noise TF coherence blanking: 0 = off.
+    // Values above 0 only blank magnitude for high-distance / low-averaged-coherence bins.
     [ObservableProperty]
     private double _noiseTfCoherenceBlankingThreshold = 0.65;
 
     [ObservableProperty]
     private bool _noiseTfBlankPhaseByCoherence = true;
 
+    /// <summary>
+    /// Changing the mode re-raises its label, so the label has to be computed from this field.
+    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor("NoiseTfPhaseChartReadabilityModeLabel")]
     private NoiseTfPhaseChartReadabilityMode _noiseTfPhaseChartReadabilityMode = NoiseTfPhaseChartReadabilityMode.Oct16;
@@ -1298,6 +1181,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [NotifyPropertyChangedFor("NoiseTfQuickGuideKind")]
     private double _noiseTfMicLevelDbfs = double.NaN;
 
+    /// <summary>
+    /// Also re-raises the post-trim meter display, which depends on this reading as well as on the
+    /// trim.
+    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor("NoiseTfMicMeterDisplayText")]
     [NotifyPropertyChangedFor("NoiseTfMicPostMeterDisplayDbfs")]
@@ -1315,6 +1202,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [ObservableProperty]
     private int _noiseTfAveragingDepth = 16;
 
+    /// <summary>Editable absolute delay (ms) in Noise TF workspace for phase preview and manual lock.</summary>
     [ObservableProperty]
     private string _noiseTfManualDelayMsInput = "0.00";
 
@@ -1425,6 +1313,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         new(false, false, false, false, false, string.Empty);
 
     public string OperatorDspLoopbackDiagnosticLine { get; private set; } = string.Empty;
+
+    public bool ShowOperatorDspLoopbackDiagnosticLine => !string.IsNullOrWhiteSpace(OperatorDspLoopbackDiagnosticLine);
 
     [ObservableProperty]
     private string _operatorFinePhaseStatusLine = string.Empty;
@@ -1630,22 +1520,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private string _autoFirMagnitudeSafetyBadge = string.Empty;
 
     [ObservableProperty]
-    private string _autoFirDelayGateStatusLine = string.Empty;
-
-    [ObservableProperty]
     private string _autoFirMagnitudeStatusLine = string.Empty;
 
     [ObservableProperty]
-    private string _autoFirPhaseImprovementStatusLine = string.Empty;
-
-    [ObservableProperty]
     private string _autoFirPhasePreviewStatusLine = string.Empty;
-
-    [ObservableProperty]
-    private string _autoFirExportStatusLine = string.Empty;
-
-    [ObservableProperty]
-    private string _autoFirUserSummaryLine = string.Empty;
 
     private FirMagnitudeSafetyBadge _autoFirMagnitudeBadge = FirMagnitudeSafetyBadge.LabOnly;
 
@@ -1657,9 +1535,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
     [ObservableProperty]
     private string _compactPhaseToolsCohLine = "—";
-
-    [ObservableProperty]
-    private string _compactPhaseToolsStatusBadge = "IDLE";
 
     [ObservableProperty]
     private string _compactPhaseToolsStatusTooltip = string.Empty;
@@ -1723,7 +1598,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
     private readonly PreArmedMeasurementDisplayPipeline _preArmedDisplayPipeline = new();
     private readonly MeasureDisplayTimingTracker _measureDisplayTiming = new();
-    private bool _isDeepMeasurementDisplayReady = true;
     private string _displayPipelineStatus = string.Empty;
     private int _lastRefPathDiagnosticRunId = -1;
     private readonly RoomEqPlanBuilder _roomEqPlanBuilder = new();
@@ -1737,7 +1611,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private string _roomEqStatusMessage = string.Empty;
 
     /// <summary>
-    /// The play button text and active state are derived from this flag and re-notified with it.
+    /// Ambient RTA: live overlay; NAudio tears down when <c>false</c>. The play button text and
+    /// active state are derived from this flag and re-notified with it.
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor("RtaDisplayStatusLine")]
@@ -1745,6 +1620,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [NotifyPropertyChangedFor("OperatorPinkRtaPlayIsActive")]
     private bool _ambientRtaLiveEnabled = true;
 
+    /// <summary>
+    /// This flag and AmbientRtaLiveEnabled both feed the pink-RTA button text and active state.
+    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor("OperatorPinkRtaPlayButtonText")]
     [NotifyPropertyChangedFor("OperatorPinkRtaPlayIsActive")]
@@ -1861,9 +1739,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private readonly RtaMeasureAccumulator _rtaMeasureAccumulator = new();
 
     [ObservableProperty]
-    private string _activeAudioBackendDisplay = "—";
-
-    [ObservableProperty]
     private string _safeShellRoutingSummaryLine = string.Empty;
 
     private FinePhaseViewState _finePhaseViewState = FinePhaseViewState.Disabled;
@@ -1883,30 +1758,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private string _feedbackWatchWarningLine = string.Empty;
     private double _feedbackWatchPeakHz = double.NaN;
     private readonly StringBuilder _sweepAnalysisTimingLog = new();
-
-    [ObservableProperty]
-    private string _analysisStageDisplay = "Idle";
-
-    [ObservableProperty]
-    private string _analysisTimingLog = string.Empty;
-
-    [ObservableProperty]
-    private string _lastSweepRefRmsDbfs = "—";
-
-    [ObservableProperty]
-    private string _lastSweepRefPeakDbfs = "—";
-
-    [ObservableProperty]
-    private string _lastSweepMicRmsDbfs = "—";
-
-    [ObservableProperty]
-    private string _lastSweepMicPeakDbfs = "—";
-
-    [ObservableProperty]
-    private string _lastSweepCorrelationText = "—";
-
-    [ObservableProperty]
-    private string _lastSweepDelayMsText = "—";
 
     [ObservableProperty]
     private string _lastSweepQualityStatus = "—";
@@ -1935,48 +1786,15 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [ObservableProperty]
     private bool _sweepCoherenceOverlayEnabled = true;
 
-    /// <summary>
-    /// The coherence overlay status, brush and tooltip follow this flag.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor("NoiseTfCoherenceOverlayStatusText")]
-    [NotifyPropertyChangedFor("NoiseTfCoherenceOverlayStatusBrush")]
-    [NotifyPropertyChangedFor("NoiseTfCoherenceOverlayTooltip")]
-    private bool _isNoiseTfCoherenceOverlayVisible = true;
-
     [ObservableProperty]
     [NotifyPropertyChangedFor("NoiseTfCoherenceOverlayTooltip")]
     private string _noiseTfCoherenceRenderDiagSummary = string.Empty;
-
-    [ObservableProperty]
-    private string _analyzerSweepDelayOverlayMeasuredLine = string.Empty;
-
-    [ObservableProperty]
-    private string _analyzerSweepDelayOverlayDistanceLine = string.Empty;
-
-    [ObservableProperty]
-    private string _analyzerSweepDelayOverlayTrustLine = string.Empty;
-
-    [ObservableProperty]
-    private string _analyzerSweepDelayOverlayInsertedDelayLine = string.Empty;
-
-    [ObservableProperty]
-    private string _analyzerSweepDelayOverlayInsertedDistanceLine = string.Empty;
-
-    [ObservableProperty]
-    private string _analyzerSweepDelayOverlayWarningLine = string.Empty;
-
-    [ObservableProperty]
-    private string _chartTrustLabel = string.Empty;
 
     private SweepIrPolarityChartSnapshot _lastIrPolarityChartSnapshot = SweepIrPolarityChartSnapshot.Empty;
     /// <summary>
     /// Guid.Empty means no impulse-response plot model has been built yet.
     /// </summary>
     private Guid _irPlotModelId = Guid.Empty;
-
-    [ObservableProperty]
-    private string _irChartDirectArrivalText = "—";
 
     [ObservableProperty]
     private string _irChartDiagRawDirectSample = "—";
@@ -2054,9 +1872,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private string _irChartDiagPolaritySource = "—";
 
     [ObservableProperty]
-    private string _irChartDiagConfidence = "—";
-
-    [ObservableProperty]
     private string _irChartDiagDecisionReason = "—";
 
     [ObservableProperty]
@@ -2072,9 +1887,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private string _sweepPolarityCalibrationStatusText = "Cực tính tương đối theo chuỗi đo";
 
     public string SweepMagnitudeInvariantStatusLine { get; private set; } = string.Empty;
-
-    [ObservableProperty]
-    private string _lastSweepPlotFailureStage = string.Empty;
 
     [ObservableProperty]
     private string _lastSweepPlotFailureReason = string.Empty;
@@ -2126,6 +1938,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
     public IReadOnlyList<string> TfPhaseDisplayModeOptions { get; } = ["Raw", "Delay-Comp", "Zero-Ref"];
 
+    /// <summary>
+    /// This string and PhaseDisplayConvention below are separate fields; setting one does not
+    /// change the other here.
+    /// </summary>
     [ObservableProperty]
     private string _selectedTfPhaseDisplayMode = "Zero-Ref";
 

@@ -26,45 +26,11 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     /// readouts show a placeholder, not a blank, until a result is written.
     /// </summary>
     [ObservableProperty] private string _irChartDirectArrivalText = "—";
-    [ObservableProperty] private string _irChartDiagRawDirectSample = "—";
-    [ObservableProperty] private string _irChartDiagPolarityDirectSample = "—";
-    [ObservableProperty] private string _irChartDiagSampleOffset = "—";
 
-    [ObservableProperty] private string _irChartDiagRawSignedPeak = "—";
-    [ObservableProperty] private string _irChartDiagPolaritySignedPeak = "—";
-    [ObservableProperty] private string _irChartDiagFirstExcursionSign = "—";
-
-    [ObservableProperty] private string _irChartDiagPositivePeak = "—";
-    [ObservableProperty] private string _irChartDiagNegativePeak = "—";
-    [ObservableProperty] private string _irChartDiagCentralDirectPeak = "—";
-    [ObservableProperty] private string _irChartDiagOppositeRingingPeak = "—";
-    [ObservableProperty] private string _irChartDiagDominance = "—";
-    [ObservableProperty] private string _irChartDiagDirectToOpposite = "—";
-    [ObservableProperty] private string _irChartDiagDirectToLocalRms = "—";
-
-    [ObservableProperty] private string _irChartDiagPreArrivalEnergy = "—";
-    [ObservableProperty] private string _irChartDiagPostArrivalEnergy = "—";
-
-    [ObservableProperty] private string _irChartDiagBand300To800 = "—";
-    [ObservableProperty] private string _irChartDiagBand800To2000 = "—";
-    [ObservableProperty] private string _irChartDiagBand2000To6000 = "—";
-
-    [ObservableProperty] private string _irChartDiagIrResult = "—";
-    [ObservableProperty] private string _irChartDiagPhaseResult = "—";
-    [ObservableProperty] private string _irChartDiagFinalResult = "—";
-
-    [ObservableProperty] private string _irChartDiagCalibratedSignedPeak = "—";
-    [ObservableProperty] private string _irChartDiagBaselineSign = "—";
-    [ObservableProperty] private string _irChartDiagFinalSign = "—";
     /// <summary>
     /// Starts false until set.
     /// </summary>
     [ObservableProperty] private bool _hasDiagnosticPreviewOnly;
-
-    /// <summary>
-    /// Starts false, so the sweep-delay overlay's trust line stays hidden until set.
-    /// </summary>
-    [ObservableProperty] private bool _showAnalyzerSweepDelayOverlayTrustLine;
 
     /// <summary>
     /// Starts at the Default accent, so no polarity state is shown before a result exists.

@@ -39,68 +39,9 @@ namespace MineLix.ViewModels;
 
 public partial class MainViewModel
 {
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowTwoSpeakerAutoAlignUi))]
-    private bool _enableTwoSpeakerAutoAlign;
-        /// <summary>
-        /// The visibility notification is raised before the guard, so the UI updates even while
-        /// settings or a session are being applied. The helper and persistence are touched only for
-        /// user changes.
-        /// </summary>
-        partial void OnEnableTwoSpeakerAutoAlignChanged(bool value)
-    {
-        OnPropertyChanged(nameof(ShowTwoSpeakerAutoAlignUi));
-        if (_applyingUserAppSettings || _mainViewModelInitializing || _restoringSession)
-        {
-            return;
-        }
-
-        _twoSpeakerAutoAlignHelper.Enabled = value;
-        DiagnosticLog.AudioWarn(value
-            ? "[TWO-SPEAKER ALIGN] Auto Align Speakers enabled."
-            : "[TWO-SPEAKER ALIGN] Auto Align Speakers disabled.");
-        // The state text resets only when alignment is off and no alignment is in progress, so a
-        // running pass keeps its status.
-        if (!value && !_twoSpeakerAutoAlignHelper.IsActive)
-        {
-            TwoSpeakerAutoAlignState = "Sẵn sàng";
-        }
-
-        NotifyTwoSpeakerAlignPropertiesChanged();
-        SchedulePersistUserAppSettings();
-    }
-
-    [ObservableProperty] private string _uiPerformanceModeDisplay = "";
-
-    [ObservableProperty] private string _uiPerformanceStatusLine = "";
-    [ObservableProperty] private string _renderModeDisplay = "";
     [ObservableProperty] private bool _isNextStepPanelExpanded;
-        /// <summary>
-        /// IsNextStepPanelExpanded and IsStatusBarExpertMode mirror each other. Each side skips the
-        /// write when values already match, which ends the ping-pong after one round.
-        /// </summary>
-        partial void OnIsNextStepPanelExpandedChanged(bool value)
-    {
-        if (IsStatusBarExpertMode == value)
-        {
-            return;
-        }
-
-        IsStatusBarExpertMode = value;
-    }
 
     [ObservableProperty] private bool _isStatusBarExpertMode;
-        partial void OnIsStatusBarExpertModeChanged(bool value)
-    {
-        if (IsNextStepPanelExpanded != value)
-        {
-            IsNextStepPanelExpanded = value;
-        }
-
-        OnPropertyChanged(nameof(StatusBarExpertModeButtonText));
-        OnPropertyChanged(nameof(StatusBarExpertModeButtonToolTip));
-        OnPropertyChanged(nameof(StatusBarViewportHeight));
-    }
 
 
         /// <summary>
@@ -246,8 +187,6 @@ public partial class MainViewModel
         RefreshOperatorCleanChartStatus();
         NotifyCableTestSnapshotCaptureChanged();
     }
-
-    [ObservableProperty] private bool _isNoiseTfRightPanelDrawerOpen;
 
         partial void OnIsNoiseTfRightPanelDrawerOpenChanged(bool value)
     {
@@ -538,9 +477,6 @@ public partial class MainViewModel
             TouchMeasurementReadinessOnIoChange();
             RefreshWasapiOperatorChannelUi();
     }
-    [ObservableProperty] private string? _selectedMicDeviceId;
-    [ObservableProperty] private string? _selectedOutputDeviceId;
-    [ObservableProperty] private string _selectedSampleRate = "48000";
 
         /// <summary>
         /// The FFT analyzer is dropped because it was set up for the previous rate.
@@ -581,8 +517,6 @@ public partial class MainViewModel
             _ = AppSettingsStore.TrySave(CaptureUserAppSettings());
         }
     }
-
-    [ObservableProperty] private string _selectedBuffer = "512";
 
         /// <summary>
         /// A buffer change by the user invalidates the I/O snapshot and beta check. Routing must be
@@ -692,7 +626,6 @@ public partial class MainViewModel
         }
     }
 
-    [ObservableProperty] private bool _isAnalyzerSweepDelayOverlayVisible;
         partial void OnIsAnalyzerSweepDelayOverlayVisibleChanged(bool value)
     {
         OnPropertyChanged(nameof(ShowMainWindowSweepResultMiniCard));

@@ -753,6 +753,9 @@ namespace MineLix.ViewModels
             OnPropertyChanged(nameof(ShowPhaseFineStatusLine));
         }
 
+        /// <summary>
+        /// Editing either edge re-validates the whole pair.
+        /// </summary>
         partial void OnPhaseRegionLowHzInputChanged(string value)
         {
             TryApplyManualPhaseRegion();

@@ -55,21 +55,13 @@ namespace MineLix.ViewModels;
 /// <summary>Main window state: application-step workflow, Dashboard, Signal, Audio Device, Speaker, Microphone, Calibration &amp; Correction, Save Folder, Estimated Measurement Time, Measurement Plan, Measurement Results, and Next Step.</summary>
 public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCenterHost, IIoConfigRoutingSink
 {
-    [ObservableProperty]
-    private string _phaseRegionHighHzInput = "12500";
-
     /// <summary>
     /// Runs on every text change, so partially typed values also reach the apply path.
     /// </summary>
     partial void OnPhaseRegionHighHzInputChanged(string value) => TryApplyManualPhaseRegion();
 
-    [ObservableProperty] private bool _phaseRegionAllowUntrustedExport;
     partial void OnPhaseRegionAllowUntrustedExportChanged(bool value) => RefreshPhaseRegionTrust();
-    /// <summary>Index into <see cref="AutoFirTapCountChoices"/> (default index 1 → 8190 taps).</summary>
-    [ObservableProperty] private int _phaseFirTapCountIndex = 1;
     partial void OnPhaseFirTapCountIndexChanged(int value) => RefreshAutoFirDialogState();
-    /// <summary>0 = CSV only; 1 = WAV only; 2 = Both.</summary>
-    [ObservableProperty] private int _phaseFirExportFormatIndex = 1;
 
     partial void OnPhaseFirExportFormatIndexChanged(int value)
     {
@@ -88,10 +80,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             PreviewAutoFirZero();
     }
 
-    [ObservableProperty]
-    private PinkNoiseMode _selectedPinkNoiseMode = PinkNoiseMode.PeriodicExcitation;
-
-    private bool _pinkNoiseModeUserOverride;
     partial void OnSelectedPinkNoiseModeChanged(PinkNoiseMode value)
     {
         // Set on every change, including ones made from code. The periodic pink cache is dropped
@@ -128,9 +116,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         OnPropertyChanged(nameof(ShowPinkRtaCaptureModeSelector));
         NotifyOperatorExcitationSignalUi();
     }
-
-    [ObservableProperty]
-    private bool _ambientRtaLiveEnabled = true;
 
     partial void OnAmbientRtaLiveEnabledChanged(bool value)
     {
@@ -169,9 +154,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             $"lastSweep={LastSweepValid}");
     }
 
-    [ObservableProperty]
-    private RtaAnalysisProfile _selectedRtaAnalysisProfile = RtaAnalysisProfile.RoomApproximate;
-
     partial void OnSelectedRtaAnalysisProfileChanged(RtaAnalysisProfile value)
     {
         // While the wizard is capturing, the property takes the new value, but the effective
@@ -198,9 +180,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // Output-only regeneration: capture runs independently — do not restart analysis.
     }
 
-    [ObservableProperty]
-    private string _selectedRtaChartTemporalSpeed = RtaChartTemporalSpeedPreset.DefaultLabel;
-
     partial void OnSelectedRtaChartTemporalSpeedChanged(string value)
     {
         ApplyChartCornerTemporalAveraging();
@@ -214,9 +193,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             RedrawRtaChartFromStoredBands();
     }
 
-    [ObservableProperty]
-    private RtaChartDisplayStyle _selectedRtaChartDisplayStyle = RtaChartDisplayStyle.CoreSmoothBars;
-
     /// <summary>
     /// Style and line mode mirror each other. The line-mode handler redraws the chart and re-syncs
     /// the style, so it is only set when the mapped mode actually differs.
@@ -228,18 +204,12 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             SelectedRtaDisplayLineMode = lineMode;
     }
 
-    [ObservableProperty]
-    private string _selectedRtaLiveSourceId = InputMonitoringAudioRoutingService.RtaLiveChannelPostFader;
-
     partial void OnSelectedRtaLiveSourceIdChanged(string value)
     {
         ResetRtaDisplaySmoothState(clearChartBuffer: false);
         RedrawRtaChartFromStoredBands();
         OnPropertyChanged(nameof(RtaDisplayStatusLine));
     }
-
-    [ObservableProperty]
-    private bool _technicianRtaCoherenceOverlayEnabled;
 
     partial void OnTechnicianRtaCoherenceOverlayEnabledChanged(bool value)
     {
@@ -249,9 +219,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         ApplySweepCoherenceOverlayVisibility(false);
         ZenveTecDiag.Log($"[RTA] technicianCoherenceOverlay={value}");
     }
-
-    [ObservableProperty]
-    private RtaDisplayLevelMode _selectedRtaDisplayLevelMode = RtaDisplayLevelMode.AudioFixedVertical;
 
     partial void OnSelectedRtaDisplayLevelModeChanged(RtaDisplayLevelMode value)
     {
@@ -263,9 +230,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         RedrawRtaChartFromStoredBands();
         ReapplyAllMeasurementSnapshotOverlays();
     }
-
-    [ObservableProperty]
-    private RtaDisplayLineMode _selectedRtaDisplayLineMode = RtaDisplayLineMode.SmoothCurve;
 
     partial void OnSelectedRtaDisplayLineModeChanged(RtaDisplayLineMode value)
     {
@@ -359,13 +323,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
     }
 
-    /// <summary>
-    /// Phase 43 — chart trace legend / selection (persistent multi-trace comparison).
-    /// Capture session rows remain in the measurement history list below the chart.
-    /// </summary>
-    [ObservableProperty]
-    private MeasurementSnapshotItemViewModel? _selectedMeasurementSnapshot;
-
     partial void OnSelectedMeasurementSnapshotChanged(MeasurementSnapshotItemViewModel? value)
     {
         // Selection is mirrored by reference, so exactly one item (or none, for null) has
@@ -386,12 +343,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
     }
 
-    [ObservableProperty]
-    private bool _showSubAlignOverlay = true;
-
     partial void OnShowSubAlignOverlayChanged(bool value) => SyncSubAlignChartOverlay();
-
-    [ObservableProperty] private bool _isSweepAnalysisRunning;
 
     partial void OnIsSweepAnalysisRunningChanged(bool value)
     {
@@ -409,9 +361,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         else
             RefreshSweepPolarityVisualCard();
     }
-
-    [ObservableProperty]
-    private Models.SweepQuality _selectedSweepQuality = Models.SweepQuality.Standard;
 
     partial void OnSelectedSweepQualityChanged(Models.SweepQuality value)
     {
@@ -432,14 +381,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
     }
 
-    [ObservableProperty]
-    private SweepTestMeasurementModeUiItem? _selectedSweepTestMeasurementModeItem;
-
     partial void OnSelectedSweepTestMeasurementModeItemChanged(SweepTestMeasurementModeUiItem? value) =>
         UpdateSweepTestMeasurementModeHint();
-
-    [ObservableProperty]
-    private string _selectedTfPhaseDisplayMode = TfPhaseDisplayModeKeys.ModeCombined;
 
     partial void OnSelectedTfPhaseDisplayModeChanged(string value)
     {
@@ -452,8 +395,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             $"PhaseMode={value}",
             PhaseDisplayToolbarRefreshKind.TfPhaseModeChanged);
     }
-
-    [ObservableProperty] private bool _enableTwoSpeakerAutoAlign;
 
     partial void OnEnableTwoSpeakerAutoAlignChanged(bool value)
     {
@@ -468,9 +409,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             CloseTwoSpeakerAutoAlignWindow();
     }
 
-    [ObservableProperty]
-    private bool _isNextStepPanelExpanded;
-
     partial void OnIsNextStepPanelExpandedChanged(bool value)
     {
         // Unlike the handler above, this one also persists during view-model initialization unless
@@ -479,143 +417,13 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             SchedulePersistUserAppSettings();
     }
 
-    [ObservableProperty]
-    private bool _isStatusBarExpertMode = true;
-
     partial void OnIsStatusBarExpertModeChanged(bool value)
     {
+        OnPropertyChanged(nameof(StatusBarExpertModeButtonText));
+        OnPropertyChanged(nameof(StatusBarExpertModeButtonToolTip));
+        OnPropertyChanged(nameof(StatusBarViewportHeight));
         RefreshPerformanceHudDebugLogging();
         if (!_suppressAppSettingsPersist && !_applyingUserAppSettings)
             SchedulePersistUserAppSettings();
     }
-
-    [RelayCommand(CanExecute = nameof(AboutUpdateCanCheck))]
-    private async Task AboutCheckForUpdates()
-    {
-        // The command can still be invoked directly while a check is running or not allowed; it
-        // then only shows the current status.
-        if (!AboutUpdateCanCheck)
-        {
-            AboutUpdateStatusText = AboutUpdateDisplayStatus;
-            return;
-        }
-
-        // The busy flag feeds CanExecute. The finally block clears it and re-queries commands even
-        // when the check throws, so the button cannot stay disabled.
-        _aboutUpdateCheckBusy = true;
-        NotifyCommandStates();
-
-        try
-        {
-            // ConfigureAwait(true) resumes on the UI thread, where the result is applied to bound
-            // state.
-            _aboutUpdateLastResult = await AppUpdateCheckService.CheckForUpdatesAsync().ConfigureAwait(true);
-            ApplyAboutUpdateResultToState(_aboutUpdateLastResult);
-        }
-        finally
-        {
-            _aboutUpdateCheckBusy = false;
-            NotifyCommandStates();
-        }
-    }
-
-    [RelayCommand]
-    private void AboutDownloadUpdate()
-    {
-        // There is nothing to open until a check has returned a download URL.
-        var url = _aboutUpdateLastResult?.DownloadUrl;
-        if (string.IsNullOrWhiteSpace(url))
-            return;
-
-        try
-        {
-            UpdateDownloadHelper.OpenDownloadUrl(url);
-        }
-        catch (Exception ex)
-        {
-            // A failure to open the link is shown as a warning instead of escaping the command.
-            System.Windows.MessageBox.Show(
-                $"Could not open the download link.\n\n{ex.Message}",
-                UpdateDownloadHelper.WindowTitle,
-                MessageBoxButton.OK,
-                MessageBoxImage.Warning);
-        }
-    }
-
-    [RelayCommand]
-    private void AboutViewReleaseNotes()
-    {
-        // No dialog is shown when there are no release notes.
-        if (string.IsNullOrWhiteSpace(AboutReleaseNotesSummary))
-            return;
-
-        System.Windows.MessageBox.Show(
-            AboutReleaseNotesSummary,
-            $"What's new · v{AboutVersionText}",
-            MessageBoxButton.OK,
-            MessageBoxImage.Information);
-    }
-
-    [RelayCommand]
-    private void AboutCopyUpdateDiagnostics()
-    {
-        // Clipboard.SetText can throw when the clipboard is held by another process; this is
-        // reported instead of crashing.
-        try
-        {
-            System.Windows.Clipboard.SetText(BuildAboutUpdateDiagnostics());
-            AddAudioIo(AudioIoSeverity.Ok, AppUpdateCheckService.DiagnosticsCopiedStatusText);
-        }
-        catch (Exception ex)
-        {
-            MessageBox.Show(ex.Message, AppStrings.WindowTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
-        }
-    }
-
-    [RelayCommand]
-    private void SetAppThemeGalbevelDark() => ApplyAppThemeSelection(AppThemeKind.GalbevelDark);
-
-    [RelayCommand]
-    private void SetAppThemeGalbevelLight() => ApplyAppThemeSelection(AppThemeKind.GalbevelLight);
-
-    [RelayCommand]
-    private void SetAppThemeFollowWindows() => ApplyAppThemeSelection(AppThemeKind.FollowWindows);
-
-    [RelayCommand]
-    private void ResetSmaartRouting() => ResetSmaartRoutingDdn();
-
-    [RelayCommand(CanExecute = nameof(CanOpenAsioControlPanel))]
-    private async Task OpenAsioControlPanelAsync() => await ExecuteOpenAsioControlPanelAsync();
-
-    [RelayCommand]
-    private void DismissAudioIoAlert() => DismissAudioIoAlertCore();
-
-    [RelayCommand(CanExecute = nameof(CanAutoEqWizardBuildPlan))]
-    private void AutoEqWizardBuildPlan() => ExecuteAutoEqWizardBuildPlan();
-
-    [RelayCommand]
-    private void AutoEqWizardLoadTarget() => ExecuteAutoEqWizardLoadTarget();
-
-    [RelayCommand]
-    private void AutoEqWizardSaveTarget() => ExecuteAutoEqWizardSaveTarget();
-
-    [RelayCommand]
-    private void AutoEqWizardDrawEditTarget() => ExecuteAutoEqWizardDrawEditTarget();
-
-    [RelayCommand]
-    private void AutoEqWizardUseDefaultTarget() => ExecuteAutoEqWizardUseDefaultTarget();
-
-    [RelayCommand]
-    private void AutoEqWizardClearTarget() => ExecuteAutoEqWizardClearTarget();
-
-    [RelayCommand(CanExecute = nameof(CanAutoEqWizardAcceptPartialCandidate))]
-    private void AutoEqWizardAcceptPartialCandidate(AutoEqWizardStep step) =>
-        ExecuteAutoEqWizardAcceptPartialCandidate(step);
-
-    [RelayCommand(CanExecute = nameof(CanAutoEqWizardAcceptWarning))]
-    private void AutoEqWizardAcceptWarning(AutoEqWizardStep step) =>
-        ExecuteAutoEqWizardAcceptWarning(step);
-
-    [RelayCommand(CanExecute = nameof(CanAutoEqWizardRetakeStep))]
-    private void AutoEqWizardRetakeStep(AutoEqWizardStep step) => ExecuteAutoEqWizardRetakeStep(step);
 }

@@ -25,10 +25,6 @@ namespace MineLix.ViewModels
 {
     public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCenterHost, IIoConfigRoutingSink
     {
-        public sealed partial record LiveRtaSpectrumBandUiItem(
-            RtaDisplayResolution Resolution,
-            string Label);
-
         public sealed record LiveRtaSpectrumAverageUiItem(int Depth, string Label);
 
         internal sealed record LabFirBuildResult(

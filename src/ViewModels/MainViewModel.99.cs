@@ -103,15 +103,4 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         bool RoutingApplied,
         IoRoutingSnapshot CommittedRouting);
     #endregion
-    #region Phase Tools preparation
-    private sealed partial record PhaseToolsPreparedDisplay(
-        double[] Freq,
-        double[] Mag,
-        double[] Coh,
-        double[] Relative,
-        double[] PhaseDeg,
-        double[] IrMs,
-        double[] Ir,
-        int IrSourceLength);
-    #endregion
 }

@@ -537,7 +537,7 @@ public partial class MainViewModel
 
     private void SyncSelectedAudioBackendUiOptionFromName()
     {
-        var kind = AudioBackendDisplayHelper.ParseOrDefault(SelectedAudioBackendName);
+        var kind = AudioBackendFactory.ParseOrDefault(SelectedAudioBackendName);
         // Falls back to the first option, or null when the option list is empty.
         SelectedAudioBackendUiOption = AudioBackendUiOptions.FirstOrDefault(o => o.Kind == kind)
                                        ?? AudioBackendUiOptions.FirstOrDefault();

@@ -435,7 +435,7 @@ public partial class MainViewModel
         if (IsSidebarLiveRtaMonitorActive()
             || (IsOperatorLiveRtaMode() && LiveRtaMonitorRequested))
         {
-            TryRepaintLiveRtaChartFromLastFrame(forceMagnitudeRedraw: true);
+            TryRepaintLiveRtaChartFromLastFrame(force: true);
             ApplyRtaMagnitudeAxisForLiveRtaSpl();
             AnalysisPlot.InvalidatePlot(false);
             return;

@@ -230,6 +230,9 @@ public partial class MainViewModel
     [RelayCommand]
     private void FullSubAlignSetFullReference(MeasurementSnapshotItemViewModel? item)
     {
+        // A row button passes its own snapshot. A toolbar button passes nothing and falls back to
+        // the current selection. With neither, no role changes.
+        item ??= SelectedMeasurementSnapshot;
         if (item == null || !NoiseTfSnapshotFactory.IsNoiseTfSnapshot(item.Payload))
             return;
 
@@ -250,6 +253,7 @@ public partial class MainViewModel
     [RelayCommand]
     private void FullSubAlignSetSubAdjust(MeasurementSnapshotItemViewModel? item)
     {
+        item ??= SelectedMeasurementSnapshot;
         if (item == null || !NoiseTfSnapshotFactory.IsNoiseTfSnapshot(item.Payload))
             return;
 
@@ -272,6 +276,7 @@ public partial class MainViewModel
     {
         // Only the role is cleared. MeasurementProfile stays, so the profile fallback in
         // TryResolveFullSubSnapshots can still pick this snapshot.
+        item ??= SelectedMeasurementSnapshot;
         if (item == null)
             return;
         item.Payload.DisplayRole = SnapshotDisplayRole.None;

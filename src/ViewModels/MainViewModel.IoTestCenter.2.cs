@@ -71,7 +71,7 @@ public partial class MainViewModel
                 string.IsNullOrWhiteSpace(_micReadinessMessageVi) ? null : _micReadinessMessageVi);
         }
 
-        if (_betaIoCheckMicDisplayStatus != AutoEqSignalChannelStatus.NOT_TESTED)
+        if (_betaIoCheckMicDisplayStatus != AutoEqSignalChannelStatus.NotTested)
         {
             return IoMicReadinessHelper.EvaluateChannelStatus(_betaIoCheckMicDisplayStatus);
         }
@@ -84,7 +84,7 @@ public partial class MainViewModel
         // Only copies a beta-check verdict when no probe has run, so a real probe result is never
         // overwritten. Probe state, probe text and _micProbeOk stay untouched, and no UI
         // notification is raised here.
-        if (_betaIoCheckMicDisplayStatus == AutoEqSignalChannelStatus.NOT_TESTED)
+        if (_betaIoCheckMicDisplayStatus == AutoEqSignalChannelStatus.NotTested)
         {
             return;
         }

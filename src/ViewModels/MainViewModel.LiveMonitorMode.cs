@@ -636,7 +636,7 @@ public partial class MainViewModel
         }
 
         if (MicLiveBand is LiveSignalBand.NoSignal
-            or LiveSignalBand.VeryWeak
+            or LiveSignalBand.Low
             or LiveSignalBand.Clip)
         {
             LiveRtaAutoFitDiagnostics.LogMicBandPausedThrottled(MicLiveBand);

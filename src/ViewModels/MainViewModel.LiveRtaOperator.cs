@@ -386,7 +386,7 @@ namespace MineLix.ViewModels
                     _freezeMeasuredUntilNextMeasure = false;
                     ApplyLiveRtaSplChartPresentation();
                     NotifyLiveRtaFastDisplayChanged();
-                    TryRepaintLiveRtaChartFromLastFrame(forceWhileMeasuring: true);
+                    TryRepaintLiveRtaChartFromLastFrame(force: true);
                     return;
                 }
 
@@ -644,7 +644,7 @@ namespace MineLix.ViewModels
         private bool IsLiveSplMicLevelTrusted()
         {
             var band = MicLiveBand;
-            return band != LiveSignalBand.NoMic && band != LiveSignalBand.Clip;
+            return band != LiveSignalBand.NoSignal && band != LiveSignalBand.Clip;
         }
 
         private LiveSplDisplayHelper.DisplaySnapshot BuildLiveSplDisplaySnapshot()

@@ -656,6 +656,6 @@ public partial class MainViewModel
     private bool RequiresBetaIoCheckBeforeMeasure()
         => BetaIoCheckGateHelper.RequiresCheckBeforeSweep(SelectedSignalType);
 
-    private string BuildBetaIoCheckRoutingFingerprint()
+    internal string BuildBetaIoCheckRoutingFingerprint()
         => AutoEqSignalPreflightEvaluator.BuildRoutingFingerprint(BuildAutoEqSignalPreflightRoutingContext());
 }

@@ -280,14 +280,14 @@ namespace MineLix.ViewModels
         }
 
         /// <summary>
-        /// "Idle" is returned only when idle after a sweep and the band is Unknown or Off. Any
-        /// other band is still reported, so Clip while idle gives "Clip". Unknown or Off when not
-        /// idle falls to "Off".
+        /// "Idle" is returned only when idle after a sweep and the band is NoSignal. Any other band
+        /// is still reported, so Clip while idle gives "Clip". NoSignal when not idle gives
+        /// "Missing".
         /// </summary>
         private static string ResolveSidebarMeterStatusLabel(LiveSignalBand band, bool idleAfterSweep)
         {
             if (idleAfterSweep
-                && band is LiveSignalBand.Unknown or LiveSignalBand.Off)
+                && band == LiveSignalBand.NoSignal)
             {
                 return "Idle";
             }

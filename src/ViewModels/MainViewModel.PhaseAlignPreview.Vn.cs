@@ -137,5 +137,9 @@ namespace MineLix.ViewModels
         public bool CanPhaseAlignResetPreview =>
             IsNoiseTfOperatorMode()
             && (_phaseAlignPreview.IsActive || Math.Abs(PhaseAlignPreviewDelayMs) >= 1e-6);
+
+        /// <summary>Copying needs a preview delay of at least 1e-6 ms in pink-noise TF operator mode.</summary>
+        public bool CanPhaseAlignCopyPreviewDelay =>
+            IsNoiseTfOperatorMode() && Math.Abs(PhaseAlignPreviewDelayMs) >= 1e-6;
     }
 }

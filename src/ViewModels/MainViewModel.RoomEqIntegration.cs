@@ -466,7 +466,7 @@ namespace MineLix.ViewModels
                 _roomEqMeasurement,
                 _roomEqTarget,
                 _roomEqPlan,
-                MicLiveBand is LiveSignalBand.Good or LiveSignalBand.Attenuated);
+                MicLiveBand is LiveSignalBand.Good or LiveSignalBand.High);
             if (blocked != null)
             {
                 RoomEqStatusMessage = $"Export blocked — {blocked}.";

@@ -9,6 +9,7 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
+using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Audio;
@@ -165,7 +166,7 @@ public partial class MainViewModel
     /// </summary>
     internal bool ResolveInspectorDspLabDelayTrusted()
     {
-        if (_operatorMeasuredDelayLockTrust != OperatorMeasuredDelayLockTrust.None)
+        if (_operatorMeasuredDelayLockTrust != MeasuredDelayLockTrust.None)
         {
             return false;
         }

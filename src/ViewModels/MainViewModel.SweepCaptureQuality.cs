@@ -1,5 +1,6 @@
 using System.Globalization;
 using MineLix.Models;
+using MineLix.Services;
 using MineLix.Services.Audio;
 using MineLix.Services.Diagnostics;
 using MineLix.Services.Measurement;

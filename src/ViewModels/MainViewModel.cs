@@ -42,9 +42,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [ObservableProperty]
     private bool _aboutUpdateIsChecking;
 
-    [ObservableProperty]
-    private bool _aboutUpdateShowDownloadActions;
-
+    /// <summary>
+    /// Starts at the enum's default value until settings assign one.
+    /// </summary>
     [ObservableProperty]
     private AppThemeKind _selectedAppTheme;
 
@@ -58,15 +58,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     /// </summary>
     public const int AsioChannelOptionCount = 32;
 
-    [ObservableProperty]
-    private int _asioExcitationOutputChannelIndex;
-
-    [ObservableProperty]
-    private int _asioRefInputChannelIndex;
-
     private bool _suppressAsioRoutingMemory;
     private int _audioSessionOwner;
 
+    /// <summary>Include NAudio ASIO entries with <c>&lt;busy&gt;</c> sentinel channel counts in combobox populate (USB6 case, uninstalled probes removed by PortAudio).</summary>
     [ObservableProperty]
     private bool _showUnavailableAsioDrivers;
 
@@ -74,9 +69,15 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private string _lastStableAsioDriverName;
     private int _asioDriverReconcileDepth;
 
+    /// <summary>Hardware-test UI backend only (Shared / WASAPI / ASIO), separate from routing <see cref="AudioBackendMode"/>.</summary>
     [ObservableProperty]
     private AudioBackendUiOption _selectedAudioBackendUiOption;
 
+    /// <summary>
+    /// Null means no ASIO driver is selected. Like every [ObservableProperty] field here, assign
+    /// through the generated property, because writing the field directly skips change
+    /// notification.
+    /// </summary>
     [ObservableProperty]
     private string _selectedAsioDriverName;
 
@@ -93,12 +94,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     /// properties without marshaling.
     /// </summary>
     private DispatcherTimer _audioIoAlertDismissTimer;
-
-    [ObservableProperty]
-    private bool _isAudioIoAlertVisible;
-
-    [ObservableProperty]
-    private AudioIoAlertKind _audioIoAlertKind;
 
     /// <summary>
     /// Health polling runs every 250 ms when active and every 1000 ms when idle. Two confirming
@@ -161,9 +156,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private double[] _autoEqLivePreviewRawFreq;
     private double[] _autoEqLivePreviewRawMag;
     private PlotModel _autoEqWizardPreviewPlot;
-
-    [ObservableProperty]
-    private AutoEqPeqFilterRowViewModel _autoEqPreviewSelectedFilter;
 
     /// <summary>
     /// A level of -12 dBFS is a peak of 10^(-12/20), about 0.251 of full scale. At 48 kHz the 100
@@ -239,9 +231,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private CableTestMode _selectedCableTestMode;
 
     [ObservableProperty]
-    private bool _isCableTestRunning;
-
-    [ObservableProperty]
     private bool _showCableTestOverlay;
 
     private bool _cableTestMainChartSeriesSuppressed;
@@ -253,15 +242,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private bool _cableTestShowRawDebugResponse;
 
     private double _chartVerticalDisplayOffsetDb;
-
-    [ObservableProperty]
-    private bool _isCompactLayout;
-
-    [ObservableProperty]
-    private bool _isNoiseTfRightPanelCompact;
-
-    [ObservableProperty]
-    private bool _isNoiseTfRightPanelDrawerMode;
 
     private PhaseToolsExpandedWindow _phaseToolsExpandedWindow;
     private bool _isOpeningPhaseToolsExpanded;
@@ -325,7 +305,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private int _rtaSuccessTicks;
     private int _rtaSilentStreak;
     private bool _rtaNoDataMessageShown;
-    private bool _isNormalizingPeqBands;
 
     private CancellationTokenSource _calToneCts;
     private Task _calToneFeedTask;
@@ -376,15 +355,13 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private int _galbevelLockedLastMonoFrames;
     private PlotModel _analysisPlot;
 
+    /// <summary>Kept in sync with ListBox selection; Hardware tab no longer offers profile import/export (removed for simplicity).</summary>
     [ObservableProperty]
     private GalbevelEqPresetListEntry _selectedGalbevelEqPresetEntry;
 
-    [ObservableProperty]
-    private bool _hasSuggestedEqBands;
-
-    [ObservableProperty]
-    private HeaderIoHealth _headerIoHealth;
-
+    /// <summary>
+    /// Both device items can be null, because having no device selected is a valid state.
+    /// </summary>
     [ObservableProperty]
     private AudioDeviceItem _selectedMic;
 
@@ -414,6 +391,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [ObservableProperty]
     private bool _resultSummaryIsSuccess;
 
+    /// <summary>
+    /// This separate flag lets the view hide the delay line instead of showing an empty string.
+    /// </summary>
     [ObservableProperty]
     private bool _resultSummaryHasDelayLine;
 
@@ -426,6 +406,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [ObservableProperty]
     private bool _phaseUnwrapEnabled;
 
+    /// <summary>
+    /// Each plot has an Expanded twin because an OxyPlot PlotModel can be hosted by only one
+    /// PlotView at a time, so the expanded view needs its own instance.
+    /// </summary>
     [ObservableProperty]
     private PlotModel _phaseToolsMagnitudePlot;
 
@@ -460,9 +444,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private PlotModel _phaseToolsImpulsePlotDetail;
 
     [ObservableProperty]
-    private bool _isPhaseToolsExpanded;
-
-    [ObservableProperty]
     private int _selectedInspectorTabIndex;
 
     /// <summary>
@@ -471,17 +452,15 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     /// </summary>
     private const int InspectorTabIndexPhaseTools = 6;
 
+    /// <summary>
+    /// Change notification fires only when a new array is assigned; writing into the existing
+    /// array's elements does not refresh bindings.
+    /// </summary>
     [ObservableProperty]
     private double[] _phaseToolsAcousticWaveProfile;
 
     private bool _isRefreshingPhaseToolsUi;
     private DispatcherTimer _phaseToolsRefreshDebounceTimer;
-
-    [ObservableProperty]
-    private OperatorStatusKind _analyzerSweepDelayOverlayLine2StatusKind;
-
-    [ObservableProperty]
-    private bool _isAnalyzerSweepDelayOverlayVisible;
 
     [ObservableProperty]
     private int _sweepReferenceSelectionIndex;
@@ -490,25 +469,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private int _sweepMicInputChannelIndex;
 
     [ObservableProperty]
-    private bool _isSmaartCompareViewEnabled;
-
-    [ObservableProperty]
-    private bool _isSweepComparisonModeEnabled;
-
-    [ObservableProperty]
     private bool _showSweepPhase;
 
     private bool _applyingSweepMagnitudePhaseDisplayMode;
     private bool _applyingSweepComparisonModePreset;
-
-    [ObservableProperty]
-    private bool _isMeasurementSetupExpanded;
-
-    [ObservableProperty]
-    private bool _isEqControlPanelExpanded;
-
-    [ObservableProperty]
-    private bool _isWorkspaceDashboardExpanded;
 
     [ObservableProperty]
     private double _refMeterNormalized;
@@ -526,22 +490,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private double _splOffsetDb;
 
     [ObservableProperty]
-    private bool _isMicCalibrationLoaded;
-
-    [ObservableProperty]
     private MicCalibrationState _micCalibrationState;
 
     [ObservableProperty]
     private bool _splWorkflowCalibrated;
-
-    [ObservableProperty]
-    private bool _isCalTonePlaying;
-
-    [ObservableProperty]
-    private bool _isMicCal5sBusy;
-
-    [ObservableProperty]
-    private int _actualSampleRate;
 
     [ObservableProperty]
     private bool _showRawMeasuredOverlay;
@@ -553,19 +505,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private bool _showTargetReferenceCurve;
 
     [ObservableProperty]
-    private bool _lastSweepValid;
-
-    [ObservableProperty]
-    private int _lastSweepSampleCount;
-
-    [ObservableProperty]
     private string _selectedSignalType;
 
     [ObservableProperty]
     private bool _useHiResSweep;
-
-    [ObservableProperty]
-    private bool _isMeasuring;
 
     [ObservableProperty]
     private MeasurementFlowState _measurementFlowState;
@@ -575,12 +518,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
     [ObservableProperty]
     private double _measurementProgress;
-
-    [ObservableProperty]
-    private bool _isToastVisible;
-
-    [ObservableProperty]
-    private bool _isSweepMeasureFailureOverlayVisible;
 
     [ObservableProperty]
     private string _selectedSmoothing;
@@ -601,36 +538,12 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private GalbevelLockedTargetModeUiItem _selectedGalbevelLockedTargetModeItem;
 
     [ObservableProperty]
-    private string _galbevelLockedCustomTargetFilePath;
-
-    [ObservableProperty]
-    private string _galbevelLockedCustomTargetLoadError;
-
-    [ObservableProperty]
-    private string _galbevelLockedCustomTargetQualityWarning;
-
-    [ObservableProperty]
     private TargetPresetListItem _selectedGalbevelLockedPresetItem;
 
     private bool _suppressGalbevelLockedPresetSelection;
 
     [ObservableProperty]
-    private int _galbevelLockedPassDisplay;
-
-    [ObservableProperty]
-    private bool _galbevelLockedTripleCompleted;
-
-    [ObservableProperty]
-    private GalbevelLockedMeasureStep _galbevelLockedMeasureStep;
-
-    [ObservableProperty]
-    private int _galbevelLockedCompletedPassCount;
-
-    [ObservableProperty]
     private bool _showGalbevelLockedAdvancedOverlays;
-
-    [ObservableProperty]
-    private bool _isSuggestEqBusy;
 
     private const int InputMonitorGateTimeoutMs = 5000;
     /// <summary>
@@ -670,27 +583,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private FullSubPhaseAlignResult _fullSubAlignResult;
     private FullSubPhaseAlignSelection _fullSubAlignSelection;
 
-    [ObservableProperty]
-    private bool _isFullSubPhaseAlignOverlayVisible;
-
-    [ObservableProperty]
-    private bool _fullSubAlignCanPreview;
-
-    [ObservableProperty]
-    private bool _fullSubAlignShowCompare;
-
     private ImpulseAnalysisWindow _impulseAnalysisWindow;
     private ImpulseAnalysisViewModel _impulseAnalysisVm;
     private DispatcherTimer _impulseAnalysisRefreshTimer;
-
-    /// <summary>
-    /// NotifyPropertyChangedFor raises a change notification for each listed computed property
-    /// whenever this field's generated property changes. A new property derived from this field
-    /// must be added to the list, or its binding will go stale.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowImpulseAnalysisUi))]
-    private bool _enableImpulseAnalysisPanel;
 
     private bool _isIo1kHzCheckRunning;
     private bool _isIo1kHzCheckTransitioning;
@@ -798,21 +693,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private LiveSplLedFullscreenWindow _liveSplLedWindow;
     private bool _liveRtaMonitorRequestedBeforeMeasure;
 
-    /// <summary>
-    /// Any new property derived from this request flag must be added to the list.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowLiveRtaBarCanvasOverlay))]
-    [NotifyPropertyChangedFor(nameof(LiveRtaToggleButtonText))]
-    [NotifyPropertyChangedFor(nameof(OperatorMeasureRowLiveRtaButtonText))]
-    [NotifyPropertyChangedFor(nameof(IsLiveRtaMonitorRunning))]
-    [NotifyPropertyChangedFor(nameof(IsLiveRtaMonitorEnabled))]
-    [NotifyPropertyChangedFor(nameof(LiveRtaStatusLine))]
-    [NotifyPropertyChangedFor(nameof(ShowLiveRtaSpectrumViewControls))]
-    [NotifyPropertyChangedFor(nameof(ShowLiveRtaSpectrumViewControlsInSidebar))]
-    [NotifyPropertyChangedFor(nameof(ShowLiveRtaSpectrumViewControlsInLeftPanel))]
-    private bool _liveRtaMonitorRequested;
-
     private bool _reconcilingLiveRtaPipeline;
     private long _lastLiveRtaReconcileAttemptTicks;
 
@@ -838,9 +718,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private bool _lastSweepAnalysisCancelled;
     private bool _lastSweepAnalysisDiagnosticPreviewSuccess;
     private string _lastSweepAnalysisFailureReason;
-
-    [ObservableProperty]
-    private bool _isMeasurementReportVisible;
 
     private bool _applyingMeasurementSetup;
 
@@ -920,6 +797,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private const double RtaAutoLevelSoftStepDb = 8d;
     private const double RtaAutoLevelStuckDriftDb = 16d;
 
+    /// <summary>
+    /// A preset change raises notices for four derived members that depend on it.
+    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsNoiseTfSubProfileActive))]
     [NotifyPropertyChangedFor(nameof(IsNoiseTfFullProfileActive))]
@@ -966,14 +846,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private DispatcherTimer _noiseTfChartThrottleTimer;
     private DispatcherTimer _noiseTfMeterTimer;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(OperatorNoiseTfPlayIsActive))]
-    [NotifyPropertyChangedFor(nameof(NoiseTfQuickGuideStatusText))]
-    [NotifyPropertyChangedFor(nameof(NoiseTfQuickGuideHintText))]
-    [NotifyPropertyChangedFor(nameof(NoiseTfQuickGuideDotBrush))]
-    [NotifyPropertyChangedFor(nameof(NoiseTfQuickGuideKind))]
-    private bool _isNoiseTfRunning;
-
     /// <summary>
     /// Each change to the coherence mean re-raises all twenty listed properties, so every update
     /// fans out into twenty notifications.
@@ -1001,15 +873,15 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [NotifyPropertyChangedFor(nameof(NoiseTfBasicResultNote))]
     private double _noiseTfCoherenceMean;
 
+    /// <summary>
+    /// This field has no dependent notifications, so a change raises PropertyChanged only for its
+    /// own property. Computed text that reads it will not refresh through this change alone.
+    /// </summary>
     [ObservableProperty]
     private bool _noiseTfBlankMagnitudeByCoherence;
 
     [ObservableProperty]
     private NoiseTfCoherenceDisplayMode _noiseTfCoherenceDisplayMode;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(NoiseTfFrequencyFocusLabel))]
-    private bool _isNoiseTfLfFocusEnabled;
 
     /// <summary>
     /// Any new property derived from the mic trim must join this list.
@@ -1047,14 +919,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private bool _operatorAutoPhaseTrackingActive;
     private CancellationTokenSource _operatorAutoPhaseReapplyCts;
 
+    /// <summary>0 Setup, 1 Find Delay, 2 Detected(section), 3 Reset Mic/Ref, 4 IO Test.</summary>
     [ObservableProperty]
     private int _operatorInspectorTabIndex;
-
-    [ObservableProperty]
-    private bool _isOperatorDelayFinderOpen;
-
-    [ObservableProperty]
-    private bool _isDelayFinderAdvancedOpen;
 
     private PlotModel _delayFinderEtcPlot;
     private MeasuredDelayLockTrust _operatorMeasuredDelayLockTrust;
@@ -1062,16 +929,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private bool _operatorDelayInsertInProgress;
 
     [ObservableProperty]
-    private bool _isTechnicianMode;
-
-    [ObservableProperty]
-    private bool _isTechnicianToolsActive;
-
-    [ObservableProperty]
     private bool _operatorRegionUnstableWarning;
-
-    [ObservableProperty]
-    private bool _isOperatorInspectorDrawerOpen;
 
     private int _operatorIoRefreshCoalesce;
     private int _pendingMonitorAfterIoRefresh;
@@ -1087,9 +945,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private int _cachedAsioProbeOutputs;
     private string _lastLabFirExportPath;
     private bool _suppressOperatorModeSwitch;
-
-    [ObservableProperty]
-    private bool _isAdvancedSetupOpen;
 
     [ObservableProperty]
     private OperatorStatusKind _operatorDeviceStatusKind;
@@ -1110,9 +965,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private int _operatorExportFormatIndex;
 
     public const string PhaseRegionSweepBandHintText = "Phase Region chỉ dùng cho phân tích phase/FIR. Không giới hạn sweep phát. Sweep đo chính vẫn 20 Hz – 20 kHz.";
-
-    [ObservableProperty]
-    private bool _isOperatorSmartFirGuideOpen;
 
     private AudioDeviceDiscoverySnapshot _operatorIoDiscoverySnapshot;
     private bool _refreshingWasapiOperatorChannelUi;
@@ -1158,9 +1010,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private bool _hasFinePreview;
     private bool _previewUsesInternalUnwrap;
 
-    [ObservableProperty]
-    private bool _isFineDelayRunning;
-
     private bool _isPhaseMatchResultOverlayVisible;
     private bool _isPhaseMatchOverlayDetailsVisible;
     private string _phaseMatchStatusLiteral;
@@ -1204,31 +1053,13 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private Thickness _phaseRegionMiniToolbarMargin;
 
     [ObservableProperty]
-    private bool _isAutoFirDialogOpen;
-
-    [ObservableProperty]
-    private bool _autoFirCanExport;
-
-    [ObservableProperty]
     private bool _showAutoFirDelayAdvisor;
-
-    [ObservableProperty]
-    private bool _autoFirPreviewActive;
-
-    [ObservableProperty]
-    private bool _autoFirPreviewUntrusted;
 
     [ObservableProperty]
     private bool _showAutoFirExportWarning;
 
     [ObservableProperty]
     private bool _showAutoFirWideBandWarning;
-
-    [ObservableProperty]
-    private AutoFirPhaseChartViewMode _autoFirPhaseChartViewMode;
-
-    [ObservableProperty]
-    private bool _autoFirPreviewQualityPass;
 
     private AutoFirPreviewQualityReport _autoFirPreviewQualityReport;
     private AutoFirPreviewSafetySnapshot _autoFirPreviewSafety;
@@ -1281,11 +1112,13 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private bool _showOperatorPolarityWarning;
 
     private const int DeepDisplayDebounceMs = 150;
+    /// <summary>
+    /// The latest display sequence. Deferred display work compares its own seq with this value and
+    /// drops itself when they differ.
+    /// </summary>
     private int _measurementDisplaySeq;
-    private CancellationTokenSource _deepDisplayCts;
     private CancellationTokenSource _deferredRawStateCts;
     private bool _suppressSweepDisplayPreferenceChanges;
-    private bool _fastMagnitudePlotApplied;
     private string _lastRefPathWarningCodeForSession;
     private SweepRefMicSpectrumDiagnostic _lastRefMicSpectrumDiagnostic;
 
@@ -1364,29 +1197,26 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [NotifyPropertyChangedFor(nameof(CanSuggestRoomEqPeq))]
     private bool _lastRtaMeasurementValid;
 
+    /// <summary>
+    /// This gates both saving the room average and suggesting PEQ.
+    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanSaveRoomAverage))]
     [NotifyPropertyChangedFor(nameof(CanSuggestRoomEqPeq))]
     private bool _roomAverageReady;
 
-    [ObservableProperty]
-    private double _lastRtaAverageSeconds;
-
-    [ObservableProperty]
-    private int _lastRtaAverageFrameCount;
-
     private double[] _pinkMeasureVisualDisplayDb;
     private int _pinkMeasureVisualModeLoggedSession;
 
-    [ObservableProperty]
-    private bool _isAudioBackendPendingRestart;
-
+    /// <summary>Blocking red ribbon on Operator tab — same conditions as safe-shell status strip; also shown here so Safe shell does not require reading the diagnostics popup.</summary>
     [ObservableProperty]
     private bool _showSafeShellAsioActiveWarning;
 
+    /// <summary>Amber ribbon that App Check did not open an external RR shortcut (not an ASIO lock).</summary>
     [ObservableProperty]
     private bool _showSafeShellExternalRefWarning;
 
+    /// <summary>Extra RR build hints under the ribbon — off by default; the External RR ribbon already says open the PDF.</summary>
     [ObservableProperty]
     private bool _showSafeShellRefDetailHint;
 
@@ -1396,6 +1226,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private bool _smartFirDalvevoImportAcknowledged;
     private SmartMeasureResolution _lastSmartMeasureResolution;
 
+    /// <summary>
+    /// Phase 43 — chart trace legend / selection (persistent multi-trace comparison).
+    /// Capture session rows remain in the measurement history list below the chart.
+    /// </summary>
     [ObservableProperty]
     private MeasurementSnapshotItemViewModel _selectedMeasurementSnapshot;
 
@@ -1437,9 +1271,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private CancellationTokenSource _sweepAnalysisCts;
     private Stopwatch _sweepAnalysisStopwatch;
 
-    [ObservableProperty]
-    private bool _isSweepAnalysisRunning;
-
     /// <summary>
     /// 0.2 sits well below both advisor correlation thresholds of 0.55 and 0.75.
     /// </summary>
@@ -1463,17 +1294,11 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [ObservableProperty]
     private bool _showAnalyzerSweepDelayOverlayWarningLine;
 
-    [ObservableProperty]
-    private OperatorStatusKind _analyzerSweepDelayOverlayTrustStatusKind;
-
+    /// <summary>
+    /// Starts false, so the sweep-delay overlay's trust line stays hidden until set.
+    /// </summary>
     [ObservableProperty]
     private bool _showAnalyzerSweepDelayOverlayTrustLine;
-
-    [ObservableProperty]
-    private SweepDelayOverlayPolarityAccentKind _analyzerSweepDelayOverlayPolarityAccent;
-
-    [ObservableProperty]
-    private bool _hasDiagnosticPreviewOnly;
 
     private PlotModel _analysisIrPlot;
     private AnalysisChartLayoutHelper.IrChartViewportPreset _irChartViewport;
@@ -1488,9 +1313,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private const string SweepPlotStageName = "Updating plot";
     private int _lastSweepPlotRawPointCount;
     private int _lastSweepPlotDisplayPointCount;
-
-    [ObservableProperty]
-    private bool _hasLastSweepPlotFailure;
 
     [ObservableProperty]
     private SweepPolarityTargetModeUiItem _selectedSweepPolarityTargetModeItem;
@@ -1563,12 +1385,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private const int InspectorTabIndexSpectrogram = 4;
     private bool _isSpectrogramPanelActive;
     private bool _isInspectorPanelActive;
-
-    [ObservableProperty]
-    private bool _isNextStepPanelExpanded;
-
-    [ObservableProperty]
-    private bool _isStatusBarExpertMode;
 
     private UserFacingError _lastUserFacingError;
     private string _lastSweepUserErrorCodeForSession;

@@ -44,7 +44,7 @@ public partial class MainViewModel
         if (state == BetaIoCheckState.Pass)
         {
             _betaIoCheckMicDisplayStatus = AutoEqSignalChannelStatus.Ok;
-            _betaIoCheckRefDisplayStatus = requiresRef ? AutoEqSignalChannelStatus.Ok : AutoEqSignalChannelStatus.Skipped;
+            _betaIoCheckRefDisplayStatus = requiresRef ? AutoEqSignalChannelStatus.Ok : AutoEqSignalChannelStatus.NotTested;
         }
         else if (_betaIoCheckMicRmsSamples.Count > 0 || _betaIoCheckMicWaveform.Count > 0)
         {
@@ -66,7 +66,7 @@ public partial class MainViewModel
             _betaIoCheckMicDisplayStatus = AutoEqSignalPreflightEvaluator.EvaluateChannel(mic, false, out _);
             _betaIoCheckRefDisplayStatus = requiresRef
                 ? AutoEqSignalPreflightEvaluator.EvaluateChannel(refm, true, out _)
-                : AutoEqSignalChannelStatus.Skipped;
+                : AutoEqSignalChannelStatus.NotTested;
         }
 
         // Readiness is synced before the status refresh and notifications, so the UI reads the
@@ -86,7 +86,7 @@ public partial class MainViewModel
         }
 
         // Other non-pass states leave a previously saved pass on disk.
-        if (state is BetaIoCheckState.FailMic or BetaIoCheckState.Failed)
+        if (state is BetaIoCheckState.Fail or BetaIoCheckState.Error)
         {
             ClearBetaIoCheckPassInSettings();
         }
@@ -628,7 +628,7 @@ public partial class MainViewModel
         // required and the saved pass recorded it as Ok.
         _betaIoCheckRefDisplayStatus = requiresRef && snap.RefOk
             ? AutoEqSignalChannelStatus.Ok
-            : AutoEqSignalChannelStatus.Skipped;
+            : AutoEqSignalChannelStatus.NotTested;
         _betaIoCheckResult = new BetaIoCheckResult
         {
             State = BetaIoCheckState.Pass,
@@ -744,8 +744,8 @@ public partial class MainViewModel
             this,
             micChannels,
             outChannels,
-            settingsLoadId: 0,
-            activeSessionSampleRateHz: sampleRate);
+            applyGeneration: 0,
+            sampleRateHz: sampleRate);
         _ioRoutingApplyGeneration = pending.ApplyGeneration > 0 ? pending.ApplyGeneration : _ioRoutingApplyGeneration + 1;
         _committedIoRoutingSnapshot = pending with { ApplyGeneration = _ioRoutingApplyGeneration };
         IoConfigChannelRoutingHelper.LogCommittedRoutingSnapshot(_committedIoRoutingSnapshot);

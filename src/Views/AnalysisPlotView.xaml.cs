@@ -773,7 +773,7 @@ namespace MineLix.Views
                 margins,
                 widthPx,
                 heightPx,
-                paddingPx: 6);
+                inset: 6);
 
             // Placement is by top-left margin, so both alignments are forced to Left/Top whatever
             // the XAML sets.
@@ -1025,11 +1025,11 @@ namespace MineLix.Views
                     interpMag,
                     magModel,
                     PhasePlot.Model,
-                    includeGrayPhase: true,
-                    signalQualityReadoutLabel: signalQualityReadoutLabel,
-                    magnitudeIsNoiseTfLinearRatio: isNoiseTf,
-                    hoveredPlotIsPhaseChart: false,
-                    hoveredPhaseRelativeY: relY);
+                    includePhase: true,
+                    signalQualityLabel: signalQualityReadoutLabel,
+                    isNoiseTfMode: isNoiseTf,
+                    cursorOnPhasePlot: false,
+                    magPlotRelativeYFromTop01: relY);
             }
 
             // The horizontal line snaps to the plotted magnitude at that frequency. It stays at
@@ -1111,11 +1111,11 @@ namespace MineLix.Views
                     interpMag,
                     Plot.Model,
                     phaseModel,
-                    includeGrayPhase: true,
-                    signalQualityReadoutLabel: signalQualityReadoutLabel,
-                    magnitudeIsNoiseTfLinearRatio: isNoiseTf,
-                    hoveredPlotIsPhaseChart: true,
-                    hoveredPhaseRelativeY: double.NaN));
+                    includePhase: true,
+                    signalQualityLabel: signalQualityReadoutLabel,
+                    isNoiseTfMode: isNoiseTf,
+                    cursorOnPhasePlot: true,
+                    magPlotRelativeYFromTop01: double.NaN));
         }
 
         private void ShowMagCrosshair(double x, double y)
@@ -1207,11 +1207,11 @@ namespace MineLix.Views
                 magnitudeDb,
                 magModel,
                 phaseModel,
-                includeGrayPhase: true,
-                signalQualityReadoutLabel: null,
-                magnitudeIsNoiseTfLinearRatio: false,
-                hoveredPlotIsPhaseChart: false,
-                hoveredPhaseRelativeY: double.NaN);
+                includePhase: true,
+                signalQualityLabel: null,
+                isNoiseTfMode: false,
+                cursorOnPhasePlot: false,
+                magPlotRelativeYFromTop01: double.NaN);
         }
 
         private void SetHoverReadout(string text)

@@ -3,13 +3,6 @@ using MineLix.Services.Ui;
 
 namespace MineLix.Views;
 
-public enum ExitSessionDialogResult
-{
-    SaveAndExit,
-    Discard,
-    Cancel,
-}
-
 public partial class ExitSessionDialog : Window
 {
     /// <summary>

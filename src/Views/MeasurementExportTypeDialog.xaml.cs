@@ -42,7 +42,7 @@ namespace MineLix.Views
 
             SourceInfoText.Text =
                 "Nguồn dữ liệu:\n" + source.DataSourceDescription +
-                "\n\nNguồn đo: " + (source.SourceKind == TfSourceKind.PinkNoise ? "Pink Noise TF" : "Sweep TF");
+                "\n\nNguồn đo: " + (source.SourceKind == TransferFunctionSourceKind.NoiseTf ? "Pink Noise TF" : "Sweep TF");
 
             // Coherence is mentioned only when the snapshot has true coherence, so the export is
             // never described with a column it lacks.

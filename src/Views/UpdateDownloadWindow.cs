@@ -109,7 +109,7 @@ public partial class UpdateDownloadWindow : Window
             verify = await _integrityService.VerifySha256Async(
                 installerPath,
                 _manifest.Sha256,
-                requireExpectedHash: true,
+                deleteOnMismatch: true,
                 cancellationToken).ConfigureAwait(true);
         }
         else

@@ -126,8 +126,8 @@ public sealed class AudioChannelInfo : INotifyPropertyChanged
 {
     private bool _isSelected;
     private bool _isChannelInUse;
-    private IoInputChannelRole _inputRole = IoInputChannelRole.NotConfigured;
-    private IoOutputChannelRole _outputRole = IoOutputChannelRole.NotConfigured;
+    private IoInputChannelRole _inputRole = IoInputChannelRole.None;
+    private IoOutputChannelRole _outputRole = IoOutputChannelRole.None;
     private string _friendlyName = string.Empty;
     /// <summary>
     /// Starts at SilenceDb, so LevelMeterPercent is 0 until the first reading.
@@ -227,10 +227,10 @@ public sealed class AudioChannelInfo : INotifyPropertyChanged
         set => SetField(ref _isChannelInUse, value);
     }
 
-    /// <summary>True when either role is not <see cref="IoInputChannelRole.NotConfigured"/> / <see cref="IoOutputChannelRole.NotConfigured"/>.</summary>
+    /// <summary>True when either role is not <see cref="IoInputChannelRole.None"/> / <see cref="IoOutputChannelRole.None"/>.</summary>
     public bool IsRoleAssigned =>
-        InputRole != IoInputChannelRole.NotConfigured ||
-        OutputRole != IoOutputChannelRole.NotConfigured;
+        InputRole != IoInputChannelRole.None ||
+        OutputRole != IoOutputChannelRole.None;
 
     /// <summary>Current VU meter state (Live for open input ASIO only).</summary>
     public IoConfigMeterState MeterState

@@ -416,7 +416,7 @@ public static class AcousticDelayInsertGate
             return EtcMetrics.None;
         }
 
-        var (_, _, noiseFloorDb) = DelayFinderEtcAnalyzer.AnalyzePeak(
+        var (_, _, noiseFloorDb, _) = DelayFinderEtcAnalyzer.AnalyzePeak(
             ir,
             result.SampleRate,
             result.ImpulsePeakSampleIndex);

@@ -107,10 +107,11 @@ public static class AutoFirDiagnosticLogger
         }
 
         // Warns only if both residual maxima are under 60°, scoring still reports failure, and the
-        // region is not already flat. Flatness is passed as false here and checked separately.
+        // region is not already flat. Strength is taken as sufficient here; flatness is checked
+        // separately.
         if (metrics.MeasuredResidualMaxAbsDeg < 60d
             && metrics.PredictedResidualMaxAbsDeg < 60d
-            && PhaseFirResidualPreviewHelper.IsExportFailed(metrics, alreadyFlat: false)
+            && PhaseFirResidualPreviewHelper.IsExportFailed(metrics, strengthTooLowForPhase: false)
             && !PhaseFirResidualPreviewHelper.IsAlreadyFlat(metrics))
         {
             ZenveTecDiag.Log(

@@ -62,9 +62,9 @@ public static class AutoFirPreviewSafetyEvaluator
         var magnitudeStatus = ResolveMagnitudeSafetyStatus(plan.MagnitudeSafety);
         var phaseStatus = quality.PhasePreviewStatus;
         var delayStatus = ResolveDelayTrustStatus(trustGatePass, planDelayTrusted, trustGateReason);
-        // A verification passed in by the caller is used as is. Otherwise it is computed with a
-        // zero acoustic group delay median.
-        var phaseEffect = phaseEffectVerification ?? FirPhaseEffectVerifier.Verify(plan, region, acousticGroupDelayMedianMs: 0);
+        // A verification passed in by the caller is used as is. Otherwise it is computed against
+        // a 0° target phase.
+        var phaseEffect = phaseEffectVerification ?? FirPhaseEffectVerifier.Verify(plan, region, targetPhaseDeg: 0);
         var firEffect = FirPhaseEffectReportAdapter.FromVerification(plan, phaseEffect, quality.ImprovementPercent);
         // The phase preview policy is applied after conversion, so the effect report reflects the
         // preview status.
@@ -109,8 +109,8 @@ public static class AutoFirPreviewSafetyEvaluator
 
         var summary = BuildUserSummary(phaseStatus, magnitudeStatus, delayStatus, export, quality, firEffect, safetyContext, verifyState);
         var firEffectLine = firEffect.FormatOverlayLine();
-        // The taps suggestion is shown for every value except SmallLab.
-        if (plan.TapsSuggestion != TapsSuggestion.SmallLab)
+        // The taps suggestion is shown when one is set and it is not CurrentOk.
+        if (plan.TapsSuggestion is not (null or AutoFirTapsSuggestion.CurrentOk))
             firEffectLine += $" · Taps suggestion: {AutoFirSynthesisDiagnosticLogger.FormatTapsSuggestion(plan.TapsSuggestion)}";
         var firEffectWarningLine = BuildFirEffectWarningLine(firEffect);
 
@@ -366,10 +366,10 @@ public static class AutoFirPreviewSafetyEvaluator
                 IsPhaseFailedLabExport: true);
         }
 
-        // When the caller gives no verification, it is computed here with a zero acoustic group
-        // delay median. The region comes from the plan's own bounds, not from the region passed to
+        // When the caller gives no verification, it is computed here against a 0° target phase.
+        // The region comes from the plan's own bounds, not from the region passed to
         // Evaluate.
-        phaseEffect ??= FirPhaseEffectVerifier.Verify(plan, RegionFromPlan(plan), acousticGroupDelayMedianMs: 0);
+        phaseEffect ??= FirPhaseEffectVerifier.Verify(plan, RegionFromPlan(plan), targetPhaseDeg: 0);
         var phaseEffectFir = FirPhaseEffectReportAdapter.FromVerification(plan, phaseEffect, quality.ImprovementPercent);
         phaseEffectFir = ExportedFirEffectAnalyzer.ApplyPhasePreviewPolicy(phaseEffectFir, phaseStatus);
         firEffect ??= phaseEffectFir;
@@ -404,7 +404,7 @@ public static class AutoFirPreviewSafetyEvaluator
             // least 0.10 and the FIR actually corrects phase.
             if (phaseStatus == AutoFirPhasePreviewStatus.Weak
                 && plan.CorrectionStrengthUsed >= 0.10
-                && firEffect.EffectStatus == FirEffectStatus.PhaseCorrecting)
+                && firEffect.EffectStatus == FirEffectStatus.Meaningful)
             {
                 return new ExportResolution(AutoFirExportStatus.LabOnly,
                     "Delay is not trusted — lab export only for phase-weak preview.");
@@ -443,7 +443,7 @@ public static class AutoFirPreviewSafetyEvaluator
                 || (plan.CorrectionStrengthUsed >= 0.10 && firEffect.UsefulForPhaseCorrection))
             && (phaseEffect.AllowsDefaultLabExport
                 || (plan.CorrectionStrengthUsed >= 0.10 && firEffect.UsefulForPhaseCorrection))
-            && (firEffect.EffectStatus == FirEffectStatus.PhaseCorrecting
+            && (firEffect.EffectStatus == FirEffectStatus.Meaningful
                 || (plan.CorrectionStrengthUsed >= 0.10 && firEffect.UsefulForPhaseCorrection))
             && firEffect.UsefulForPhaseCorrection
             && (!firEffect.IsPureDelayLike || phaseStatus == AutoFirPhasePreviewStatus.AlreadyFlat)
@@ -790,18 +790,19 @@ public static class AutoFirPreviewSafetyEvaluator
         string? trustGateReason,
         bool magnitudeOfficialAllowed)
     {
-        // IsDangerousMagnitude for lab routes comes from the caller's flag, not from the snapshot.
+        // MagnitudeFailed for lab routes comes from the caller's flag, not from the snapshot.
         // The abort route uses the snapshot's magnitude status.
         return safety.ExportStatus switch
         {
             AutoFirExportStatus.OfficialReady => new FirExportFlowHelper.ExportDecision(
-                FirExportFlowHelper.ExportRoute.Official),
+                FirExportFlowHelper.ExportRoute.Official,
+                MagnitudeFailed: false),
             AutoFirExportStatus.LabOnly => new FirExportFlowHelper.ExportDecision(
                 FirExportFlowHelper.ExportRoute.OfferLabPreview,
-                IsDangerousMagnitude: !magnitudeOfficialAllowed,
-                DialogMessage: BuildLabPreviewDialogMessage(safety, trustGateReason, magnitudeOfficialAllowed),
-                LockReason: string.IsNullOrWhiteSpace(safety.ExportLockReason) ? trustGateReason : safety.ExportLockReason,
-                FileSuffix: safety.IsPhaseFailedLabExport
+                MagnitudeFailed: !magnitudeOfficialAllowed,
+                UserMessage: BuildLabPreviewDialogMessage(safety, trustGateReason, magnitudeOfficialAllowed),
+                GateReason: string.IsNullOrWhiteSpace(safety.ExportLockReason) ? trustGateReason : safety.ExportLockReason,
+                DialogTitle: safety.IsPhaseFailedLabExport
                     ? "Lab Preview FIR only"
                     : safety.IsNearIdentityLabExport
                         ? "Lab Latency Test FIR only"
@@ -810,18 +811,18 @@ public static class AutoFirPreviewSafetyEvaluator
                 IsNearIdentityLabExport: safety.IsNearIdentityLabExport),
             AutoFirExportStatus.LabOnlyLatencyTest => new FirExportFlowHelper.ExportDecision(
                 FirExportFlowHelper.ExportRoute.OfferLabPreview,
-                IsDangerousMagnitude: !magnitudeOfficialAllowed,
-                DialogMessage: BuildLabPreviewDialogMessage(safety, trustGateReason, magnitudeOfficialAllowed),
-                LockReason: string.IsNullOrWhiteSpace(safety.ExportLockReason) ? trustGateReason : safety.ExportLockReason,
-                FileSuffix: "Lab Latency Test FIR only",
+                MagnitudeFailed: !magnitudeOfficialAllowed,
+                UserMessage: BuildLabPreviewDialogMessage(safety, trustGateReason, magnitudeOfficialAllowed),
+                GateReason: string.IsNullOrWhiteSpace(safety.ExportLockReason) ? trustGateReason : safety.ExportLockReason,
+                DialogTitle: "Lab Latency Test FIR only",
                 IsNearIdentityLabExport: true),
             _ => new FirExportFlowHelper.ExportDecision(
                 FirExportFlowHelper.ExportRoute.Abort,
-                IsDangerousMagnitude: safety.MagnitudeSafetyStatus == AutoFirMagnitudeSafetyStatus.Dangerous,
-                DialogMessage: string.IsNullOrWhiteSpace(safety.ExportLockReason)
+                MagnitudeFailed: safety.MagnitudeSafetyStatus == AutoFirMagnitudeSafetyStatus.Dangerous,
+                UserMessage: string.IsNullOrWhiteSpace(safety.ExportLockReason)
                     ? "Auto FIR preview failed: predicted residual phase did not improve enough."
                     : safety.ExportLockReason,
-                LockReason: safety.ExportLockReason),
+                GateReason: safety.ExportLockReason),
         };
     }
 
@@ -886,9 +887,9 @@ public static class AutoFirPreviewSafetyEvaluator
         if (context.IrPeakUnstable)
             return context.IrPeakBlockReason ?? "IR peak unstable";
 
-        // Passed shows nothing. Any other kind reaching this point shows a bare warning, including
+        // Trusted shows nothing. Any other kind reaching this point shows a bare warning, including
         // Warning with an empty list when the IR peak is stable.
-        return context.AcousticQualityKind == AcousticResponseQualityGateHelper.QualityKind.Passed
+        return context.AcousticQualityKind == AcousticResponseQualityGateHelper.QualityKind.Trusted
             ? string.Empty
             : "Acoustic quality: WARNING";
     }

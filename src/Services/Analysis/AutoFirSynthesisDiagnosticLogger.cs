@@ -73,7 +73,7 @@ public static class AutoFirSynthesisDiagnosticLogger
     /// <summary>
     /// Any value other than Try1024 or Try2048 is logged as "512 OK".
     /// </summary>
-    public static string FormatTapsSuggestion(AutoFirTapsSuggestion suggestion) => suggestion switch
+    public static string FormatTapsSuggestion(AutoFirTapsSuggestion? suggestion) => suggestion switch
     {
         AutoFirTapsSuggestion.Try1024 => "Try 1024",
         AutoFirTapsSuggestion.Try2048 => "Try 2048",

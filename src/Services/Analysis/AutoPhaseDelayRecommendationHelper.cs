@@ -3,8 +3,9 @@ using System.Globalization;
 using System.Linq;
 using MineLix.Models;
 using MineLix.Services.Audio;
+using MineLix.Services.Analysis;
 
-namespace MineLix.Services.Analysis;
+namespace MineLix.Services.Ui;
 
 /// <summary>
 /// Auto Phase delay recommendation state.

@@ -114,8 +114,7 @@ public static class DelayFinderEtcAnalyzer
 
         var display = SpectrumPlotDisplayPipeline.BuildDisplaySpectrum(
             result.FrequenciesHz,
-            result.MagnitudeDb,
-            correctionScaleDb: 0d);
+            result.MagnitudeDb);
         return (display.FrequenciesHz, display.MagnitudeDb);
     }
 

@@ -262,11 +262,11 @@ public static class ExportedFirEffectAnalyzer
         // Without a supplied audit, the plan is verified over its own region here.
         var verification = phaseAudit ?? FirPhaseEffectVerifier.Verify(plan, new PhaseRegionBounds(plan.RegionLowHz, plan.RegionHighHz), 0);
         var fromVerification = FirPhaseEffectReportAdapter.FromVerification(plan, verification);
-        // When the lab run did not fail, Meaningful is passed only so the preview policy leaves
+        // When the lab run did not fail, Ok is passed only so the preview policy leaves
         // the report as it is. With the default status, a lab failure downgrades it.
         fromVerification = ApplyPhasePreviewPolicy(
             fromVerification,
-            phaseFailedLab ? phaseStatus : AutoFirPhasePreviewStatus.Meaningful);
+            phaseFailedLab ? phaseStatus : AutoFirPhasePreviewStatus.Ok);
 
         // The near-identity lab flag takes precedence over the phase-failure branch and labels the
         // result latency-test-only.

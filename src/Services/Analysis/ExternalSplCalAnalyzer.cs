@@ -97,10 +97,10 @@ public static class ExternalSplCalAnalyzer
         var dominant = DetectDominantFrequencyHz(bandDbfs, freqHz);
         var invalid = ResolveInvalidReason(level, stable, validReference);
         var canSave = CanAutoSave(level, stable, validReference);
-        // SignalPresent is always true here, even for a Low frame.
+        // ToneValid is always true here, even for a Low frame.
         return new MicCal94DbAnalyzer.FrameAnalysis(
             level,
-            SignalPresent: true,
+            ToneValid: true,
             dominant,
             rmsDbfs,
             peakDbfs,

@@ -80,7 +80,7 @@ public sealed class FftAnalyzer
             _spectrum[i] = new Complex32(_mono[i], 0f);
         }
 
-        Fourier.Forward(_spectrum);
+        Fourier.Forward(_spectrum, FourierOptions.NoScaling);
 
         var half = _fftSize / 2;
 

@@ -52,7 +52,7 @@ public static class FinePhaseChartDisplayHelper
 
         // The mode follows DisplayZeroAnchorApplied, not which source array was chosen above.
         var mode = state.DisplayZeroAnchorApplied
-            ? PhaseDisplayNormalizer.PhaseDisplayMode.WrappedZeroReference
+            ? PhaseDisplayNormalizer.PhaseDisplayMode.ZeroReference
             : PhaseDisplayNormalizer.PhaseDisplayMode.Wrapped;
 
         var normalized = PhaseDisplayNormalizer.NormalizeForChart(

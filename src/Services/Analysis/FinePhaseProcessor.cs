@@ -75,11 +75,11 @@ public static class FinePhaseProcessor
             input.DisplayFrequenciesHz,
             input.DelayMs,
             input.DelayTrusted,
-            unwrapDisplay: true,
+            unwrap: true,
             input.SmoothingHalfWidthOct,
             input.PhaseSource,
-            compensateInterFrameDelay: false,
-            phaseIsAlreadyRelativeOverride: false,
+            normalizeToReference: false,
+            applyDelayCompensation: false,
             PhaseCompensationConvention.AddDelayPhase);
 
         if (!rawBuild.PhaseAvailable)
@@ -135,11 +135,11 @@ public static class FinePhaseProcessor
             input.DisplayFrequenciesHz,
             input.DelayMs,
             input.DelayTrusted,
-            unwrapDisplay: true,
+            unwrap: true,
             input.SmoothingHalfWidthOct,
             input.PhaseSource,
-            compensateInterFrameDelay: false,
-            phaseIsAlreadyRelativeOverride: hasDelay,
+            normalizeToReference: false,
+            applyDelayCompensation: hasDelay,
             convention);
 
         if (!correctedBuild.PhaseAvailable)

@@ -9,8 +9,8 @@ public static class FirExportFilenameHelper
     public const string LabNotOfficialMarker = "_LAB_NOT_OFFICIAL";
     public const string OfficialVerifiedMarker = "_OFFICIAL_VERIFIED";
     private const string UntrustedPreviewMarker = "_UNTRUSTED_PREVIEW_ONLY";
-    private const string PhaseFailedLabMarker = "_PHASE_FAILED_LAB_ONLY";
-    private const string LatencyTestMarker = "_LATENCY_TEST_ONLY";
+    internal const string PhaseFailedLabMarker = "_PHASE_FAILED_LAB_ONLY";
+    internal const string LatencyTestMarker = "_LATENCY_TEST_ONLY";
 
     /// <summary>Apply route markers after stripping existing route markers from the file name.</summary>
     public static string ApplyRouteMarker(string filePath, bool isLabPreview, bool isOfficialVerified)

@@ -91,7 +91,7 @@ public static class FirGuardedExportService {
         string finalPath = FirExportFilenameHelper.ApplyRouteMarker(
             request.FilePath,
             request.IsLabPreview,
-            routeActive: !request.IsLabPreview);
+            isOfficialVerified: !request.IsLabPreview);
 
         // Writer exceptions become a failed Result carrying the exception message instead of
         // propagating.
@@ -126,7 +126,7 @@ public static class FirGuardedExportService {
                 request.Taps.Length,
                 "DALVEVO_48K_512TAP",
                 "HeaderlessOneColumn",
-                AdvancedProfileRequested: false);
+                UsedAdvanced1024: false);
 
         // The DALVEVO layout can still yield no coefficients, even though the input taps were
         // non-empty.

@@ -14,7 +14,7 @@ public static class FirOfficialVerifyGateHelper
     /// </summary>
     public static bool IsVerifyPassForOfficialExport(FirVerifyMultiPassResult? multi)
     {
-        if (multi is null || multi.Status != FirVerifyMultiPassStatus.Completed)
+        if (multi is null || multi.Status != FirVerifyMultiPassStatus.FirWorking)
         {
             return false;
         }
@@ -178,13 +178,13 @@ public static class FirOfficialVerifyGateHelper
     }
 
     /// <summary>
-    /// Forced exports are labelled Lab. Any status other than Official, Lab or Forced reads Locked.
+    /// Both lab statuses are labelled Lab. Any status other than OfficialReady or a lab status reads Locked.
     /// </summary>
     public static string FormatExportTypeLine(AutoFirExportStatus exportStatus)
         => exportStatus switch
         {
-            AutoFirExportStatus.Official => "Export type: Official",
-            AutoFirExportStatus.Lab or AutoFirExportStatus.Forced => "Export type: Lab",
+            AutoFirExportStatus.OfficialReady => "Export type: Official",
+            AutoFirExportStatus.LabOnly or AutoFirExportStatus.LabOnlyLatencyTest => "Export type: Lab",
             _ => "Export type: Locked",
         };
 

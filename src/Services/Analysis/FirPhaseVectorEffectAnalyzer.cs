@@ -78,7 +78,6 @@ public static class FirPhaseEffectChartRebuildHelper
             out plan,
             out error,
             allow2048TapProbe,
-            progress: null,
             safetyOptions: safety);
     }
 }

@@ -141,14 +141,14 @@ public static class FirStrongerRebuildService
                 request.DelayMs,
                 request.DelayTrusted,
                 request.DelaySource,
-                fixedDelaySamples: 0,
+                targetPhaseDegrees: 0,
                 request.DisplayFrequenciesHz,
                 request.DisplayPhaseDegrees,
                 request.ChartPhaseUnwrap,
                 request.ChartSmoothingHalfWidthOct,
                 out plan,
                 out _,
-                allow2048Probe: request.Allow2048Probe))
+                allow2048TapProbe: request.Allow2048Probe))
             return false;
 
         effect = AnalyzePlan(plan!);

@@ -41,7 +41,7 @@ public static class FirVerifyEvaluator
     /// </summary>
     public static double ResolveDelayToleranceMs(FirVerifyExportMode exportMode, FirVerifyMeasurementQuality? quality = null)
     {
-        if (exportMode == FirVerifyExportMode.Official)
+        if (exportMode == FirVerifyExportMode.StablePhaseOnlySafe)
             return OfficialDelayToleranceMs;
 
         var qualityReducesTrust = quality is { GateSuspected: true } ||

@@ -37,8 +37,7 @@ public static class FirVerifyStrongerRebuildPolicy
 
         if (multi.Status is not (
             FirVerifyMultiPassStatus.LatencyVerified
-            or FirVerifyMultiPassStatus.MeaningfulCorrectionNeedsRemeasure
-            or FirVerifyMultiPassStatus.StrongCorrectionNeedsRemeasure))
+            or FirVerifyMultiPassStatus.FirActivePhaseNotImproved))
         {
             return false;
         }
@@ -71,8 +70,7 @@ public static class FirVerifyStrongerRebuildPolicy
         var latencyOk = validPassCount > 0 && latencyDetectedCount > 0 && magnitudePassOnMedian;
         if (latencyOk && status is not (
                 FirVerifyMultiPassStatus.LatencyVerified
-                or FirVerifyMultiPassStatus.MeaningfulCorrectionNeedsRemeasure
-                or FirVerifyMultiPassStatus.StrongCorrectionNeedsRemeasure))
+                or FirVerifyMultiPassStatus.FirActivePhaseNotImproved))
         {
             latencyOk = false;
         }

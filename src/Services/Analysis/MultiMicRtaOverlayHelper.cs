@@ -31,7 +31,7 @@ public static class MultiMicRtaOverlayHelper
     /// uses the default Y axis.
     /// </summary>
     private static bool UsesOverlayAxis(MultiMicRtaDisplayMode mode)
-        => mode is MultiMicRtaDisplayMode.AbsoluteDbfs or MultiMicRtaDisplayMode.RelativeDb;
+        => mode is MultiMicRtaDisplayMode.AbsoluteDbfs or MultiMicRtaDisplayMode.RelativeCommon;
 
     public static void EnsureDisplayAxis(PlotModel model, MultiMicRtaDisplayMode mode)
     {

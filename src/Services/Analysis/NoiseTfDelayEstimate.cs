@@ -1,3 +1,5 @@
+using MineLix.Models;
+
 namespace MineLix.Services.Analysis;
 
 public sealed record NoiseTfDelayEstimate(
@@ -15,5 +17,5 @@ public sealed record NoiseTfDelayEstimate(
     /// </summary>
     public bool IsCandidateEligible =>
         HasFiniteDelay &&
-        Trust is NoiseTfDelayTrust.CrossCorrelation or NoiseTfDelayTrust.MagnitudeFallback;
+        Trust is NoiseTfDelayTrust.Trusted or NoiseTfDelayTrust.Preview;
 }

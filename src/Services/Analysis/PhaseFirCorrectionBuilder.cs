@@ -103,7 +103,10 @@ public static class PhaseFirCorrectionBuilder
                 }
             }
 
-            spectrum[k] = Complex.FromPolarCoordinates(mag, deltaPhi);
+            // A pure delay of taps / 2 samples centres the impulse in the kept taps, under the
+            // Hann window; without it the main lobe sits at tap 0, where the window is zero.
+            double centreDelayPhi = -2 * Math.PI * k * (taps / 2) / (double)nfft;
+            spectrum[k] = Complex.FromPolarCoordinates(mag, deltaPhi + centreDelayPhi);
             if (k < half)
             {
                 // The mirrored conjugate bins keep the spectrum Hermitian, so the inverse
@@ -145,11 +148,11 @@ public static class PhaseFirCorrectionBuilder
         var analysis = PhaseRegionAnalyzer.Analyze(
             phaseRadians,
             frequenciesHz,
-            referenceMagnitudeDb: null,
-            testMagnitudeDb: null,
+            magnitudeDb: null,
+            coherenceGamma2: null,
             region,
             delayCompensationMs,
-            applyDelayCompensation: true);
+            delayCompensationOn: true);
         if (analysis is null)
         {
             return 0;

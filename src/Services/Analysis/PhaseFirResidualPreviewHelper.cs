@@ -229,8 +229,7 @@ public static class PhaseFirResidualPreviewHelper
         AutoFirMagnitudeSafetyStatus magnitudeStatus)
     {
         // Weak = capped headroom only; magnitude must remain trustworthy.
-        bool magnitudeSafe = magnitudeStatus is AutoFirMagnitudeSafetyStatus.Safe
-            or AutoFirMagnitudeSafetyStatus.NearFlatError;
+        bool magnitudeSafe = magnitudeStatus is AutoFirMagnitudeSafetyStatus.Safe;
 
         // Inside ResolvePhasePreview this ratio check cannot trip while both ratios are 1.15,
         // since the gate already rejected it. It matters for direct callers.

@@ -20,7 +20,7 @@ public static class PhaseRegionAnalyzer
     public static PhaseRegionAnalysisResult? Analyze(
         IReadOnlyList<double> phaseRadians,
         IReadOnlyList<double> frequenciesHz,
-        IReadOnlyList<double> magnitudeDb,
+        IReadOnlyList<double>? magnitudeDb,
         IReadOnlyList<double>? coherenceGamma2,
         PhaseRegionBounds bounds,
         double delayCompensationMs,

@@ -81,8 +81,8 @@ public static class PhaseZeroFirPhaseReference
             unwrap,
             smoothingHalfWidthOct,
             phaseSource,
-            adaptiveSmoothingEnabled: true,
-            manualSmoothingMode: null,
+            normalizeToReference: true,
+            applyDelayCompensation: null,
             PhaseCompensationConvention.AddDelayPhase);
         if (!built.PhaseAvailable)
             return new PreparedReference(displayFrequenciesHz.ToArray(), Array.Empty<double>(), new BaselineFit(0, 0, double.PositiveInfinity, 0), delayMs, delayTrusted);

@@ -397,16 +397,16 @@ public static class PhaseZeroFirPlanBuilder
             MagnitudeSafety = attempt.SafetyReport,
             RequestedRegionLowHz = requestedLowHz,
             RequestedRegionHighHz = requestedHighHz,
+            // Limiter values take precedence over the safety report. Boost and cut are NaN when
+            // neither is available.
+            CorrectionBandStartHz = limiter?.CorrectionBandStartHz ?? region.LowHz,
+            CorrectionBandEndHz = limiter?.CorrectionBandEndHz ?? region.HighHz,
+            MaxBoostDbApplied = limiter?.MaxBoostDbApplied ?? attempt.SafetyReport?.MaxBoostDbInRegion ?? double.NaN,
+            MaxCutDbApplied = limiter?.MaxCutDbApplied ?? attempt.SafetyReport?.MaxCutDbInRegion ?? double.NaN,
+            LimiterApplied = limiter?.LimiterApplied ?? false,
+            LimiterReasons = limiter?.LimiterReasons ?? Array.Empty<string>(),
+            SafeBandSummaryLine = bandSummaryLine,
         };
-        // Limiter values take precedence over the safety report. Boost and cut are NaN when
-        // neither is available.
-        plan.CorrectionBandStartHz = limiter?.CorrectionBandStartHz ?? region.LowHz;
-        plan.CorrectionBandEndHz = limiter?.CorrectionBandEndHz ?? region.HighHz;
-        plan.MaxBoostDbApplied = limiter?.MaxBoostDbApplied ?? attempt.SafetyReport?.MaxBoostDbInRegion ?? double.NaN;
-        plan.MaxCutDbApplied = limiter?.MaxCutDbApplied ?? attempt.SafetyReport?.MaxCutDbInRegion ?? double.NaN;
-        plan.LimiterApplied = limiter?.LimiterApplied ?? false;
-        plan.LimiterReasons = limiter?.LimiterReasons ?? Array.Empty<string>();
-        plan.SafeBandSummaryLine = bandSummaryLine;
 
         return true;
     }

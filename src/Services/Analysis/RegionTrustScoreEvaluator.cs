@@ -188,7 +188,7 @@ public static class RegionTrustScoreEvaluator
             result.FrequenciesHz,
             idxs,
             compDelayMs,
-            zeroMeanWrappedDeltas: true);
+            delayCompensationOn: true);
 
         if (ph.Length < 2)
             return (double.NaN, double.NaN);

@@ -7,21 +7,18 @@ public static class RtaDisplaySignalGateHelper
 {
     /// <summary>Pink spectrum — điều kiện tối thiểu để vẽ đường RTA.</summary>
     public static bool IsMicTrustedForRtaDisplay(LiveSignalBand micBand) =>
-        micBand is LiveSignalBand.OptimalStrong or LiveSignalBand.OptimalWeak;
+        micBand == LiveSignalBand.Good;
 
     /// <summary>Tiếng ồn phòng — cho vẽ khi mic hữu dụng (Low trở lên, dưới HIGH).</summary>
     public static bool IsMicTrustedForAmbientRtaDisplay(LiveSignalBand micBand) =>
-        micBand is LiveSignalBand.OptimalStrong
-            or LiveSignalBand.OptimalWeak
-            or LiveSignalBand.Low;
+        micBand is LiveSignalBand.Good or LiveSignalBand.Low;
 
     /// <summary>Tạm dừng RTA (analysis thoáng qua) — chưa áp dụng cho vẽ bám mic.</summary>
     public static bool IsMicInvalidForRtaDisplay(LiveSignalBand micBand) =>
         micBand is LiveSignalBand.NoSignal or LiveSignalBand.Clip;
 
     /// <summary>
-    /// Only NoSignal, Low, Clip and High get their own tags. The optimal bands and anything else
-    /// log "OK".
+    /// Only NoSignal, Low, Clip and High get their own tags. Good and anything else log "OK".
     /// </summary>
     public static string ToLogMicState(LiveSignalBand micBand) =>
         micBand switch

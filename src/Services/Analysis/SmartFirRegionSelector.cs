@@ -437,9 +437,8 @@ public static class SmartFirRegionSelector
         if (!double.IsFinite(input.CorrelationAbs) ||
             AlignmentCorrelationSemantics.Abs(input.CorrelationAbs) < MinFallbackCorrelationAbs)
             return false;
-        // The default LabPass tier never reaches the fallback. Only HardBlock and
-        // UsableWithWarning measurements do.
-        if (input.GateTier is not (MeasurementFirGateTier.HardBlock or MeasurementFirGateTier.UsableWithWarning))
+        // The default LabPass tier never reaches the fallback. Only Fail measurements do.
+        if (input.GateTier is not MeasurementFirGateTier.Fail)
             return false;
         // Data must cover at least 600–1800 Hz.
         return dataMin <= 600 && dataMax >= 1800;

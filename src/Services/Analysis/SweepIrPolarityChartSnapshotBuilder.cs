@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using MineLix.Models;
 using MineLix.Services.Audio;
+using MineLix.Services.Ui;
 
 namespace MineLix.Services.Analysis
 {

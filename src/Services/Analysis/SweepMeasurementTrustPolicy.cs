@@ -51,7 +51,7 @@ public static class SweepMeasurementTrustPolicy
         // whatever the bins.
         var overall = tierC switch
         {
-            SweepCorrelationTrustTier.Low => SweepOverallTrustLevel.Low,
+            SweepCorrelationTrustTier.Poor => SweepOverallTrustLevel.Low,
             SweepCorrelationTrustTier.Good when validPhase >= 0.5 && validMag >= 0.5 => SweepOverallTrustLevel.Good,
             _ => SweepOverallTrustLevel.Medium,
         };
@@ -61,7 +61,7 @@ public static class SweepMeasurementTrustPolicy
         string reason = tierC switch
         {
             SweepCorrelationTrustTier.Good => "correlation_good",
-            SweepCorrelationTrustTier.Medium => "correlation_medium",
+            SweepCorrelationTrustTier.Moderate => "correlation_medium",
             _ => "correlation_low",
         };
         return new SweepMeasurementTrust
@@ -86,16 +86,16 @@ public static class SweepMeasurementTrustPolicy
         }
         if (absCorrelation >= CorrelationMediumMin)
         {
-            return SweepCorrelationTrustTier.Medium;
+            return SweepCorrelationTrustTier.Moderate;
         }
-        return SweepCorrelationTrustTier.Low;
+        return SweepCorrelationTrustTier.Poor;
     }
 
     public static string FormatCorrelationTierVi(SweepCorrelationTrustTier tier) =>
         tier switch
         {
             SweepCorrelationTrustTier.Good => "Tốt",
-            SweepCorrelationTrustTier.Medium => "Trung bình",
+            SweepCorrelationTrustTier.Moderate => "Trung bình",
             _ => "Thấp",
         };
 
@@ -116,12 +116,12 @@ public static class SweepMeasurementTrustPolicy
     {
         // A known polarity with Good correlation matches none of these branches and returns an
         // empty string, so no alert is shown.
-        if (polarity.IsKnown && trust.CorrelationTier == SweepCorrelationTrustTier.Medium)
+        if (polarity.IsKnown && trust.CorrelationTier == SweepCorrelationTrustTier.Moderate)
         {
             return "Đã xác định cực tính — tương quan phép đo ở mức trung bình. Có thể đo lại để kiểm tra thêm.";
         }
 
-        if (polarity.IsKnown && trust.CorrelationTier == SweepCorrelationTrustTier.Low)
+        if (polarity.IsKnown && trust.CorrelationTier == SweepCorrelationTrustTier.Poor)
         {
             return "Đã xác định cực tính — tương quan thấp. Nên đo lại nếu cần độ chính xác cao hơn.";
         }

@@ -66,7 +66,7 @@ public static class SweepPolarityBandConsensus
         // tLo and tHi bind to the first pair and outS and outE to the last pair.
         foreach (var (label, tLo, tHi, uLo, uHi, outS, outE) in Bands)
         {
-            var cand = ws.AnalyzeTaperedBand(tLo, tHi, uLo, uHi, outS, outE, injectHardFcBandPeakIr: false, out _);
+            var cand = ws.AnalyzeTaperedBand(tLo, tHi, uLo, uHi, outS, outE, isPrimary: false, out _);
 
             var onset = cand.OnsetDetail;
             // With no onset detail, the peaks and ratio fall back to 0 and the central value falls

@@ -919,11 +919,11 @@ public static class SweepPolarityScoreBuilder
         for (var i = 0; i < centers.Count; i++)
         {
             // The primary is searched in the centers with a 1e-6 Hz tolerance. If it is absent it
-            // is still analyzed and counted. Only the primary is analyzed with evalFloor.
+            // is still analyzed and counted. Only the primary is analyzed as primary.
             if (Math.Abs(centers[i] - primaryHz) <= 1e-6)
             {
                 bandsEvaluated++;
-                primaryCand = ws.AnalyzeOctave(centers[i], evalFloor: true, out primaryWindow);
+                primaryCand = ws.AnalyzeOctave(centers[i], isPrimary: true, out primaryWindow);
                 primaryFound = true;
                 break;
             }
@@ -932,7 +932,7 @@ public static class SweepPolarityScoreBuilder
         if (!primaryFound)
         {
             bandsEvaluated++;
-            primaryCand = ws.AnalyzeOctave(primaryHz, evalFloor: true, out primaryWindow);
+            primaryCand = ws.AnalyzeOctave(primaryHz, isPrimary: true, out primaryWindow);
         }
 
         // An invalid or Unset primary ends the vote at once. No other band is tried, so a good
@@ -974,7 +974,7 @@ public static class SweepPolarityScoreBuilder
             }
 
             bandsEvaluated++;
-            var cand = ws.AnalyzeOctave(centers[i], evalFloor: false, out var window);
+            var cand = ws.AnalyzeOctave(centers[i], isPrimary: false, out var window);
             if (!cand.IsValid || cand.Polarity == MeasuredPolarityKind.Unset)
                 continue;
 

@@ -1,14 +1,5 @@
 namespace MineLix.Services.Analysis;
 
-public enum TargetCurvePreset
-{
-    Flat,
-    House,
-    Vocal,
-    Galbevel,
-    Custom,
-}
-
 /// <summary>
 /// Equality and hashing use only Preset and ignore DisplayName, so two items with the same preset
 /// compare equal whatever their names.

@@ -14,5 +14,5 @@ public sealed record AsioDriverAvailability(
     string? Reason)
 {
     /// <summary>True when the driver is safe to show and select in configuration.</summary>
-    public bool IsOk => Status == AudioDeviceStatus.Ok && CanOpen;
+    public bool IsOk => Status == AudioDeviceStatus.OK && CanOpen;
 }

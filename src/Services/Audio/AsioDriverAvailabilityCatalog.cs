@@ -51,9 +51,9 @@ public static class AsioDriverAvailabilityCatalog
             var inCount = Math.Max(0, channels.InputChannels);
             var outCount = Math.Max(0, channels.OutputChannels);
             // A driver needs both directions. Inputs without outputs, or the reverse, marks it
-            // NotConfigured even when the query succeeded.
+            // NC (no capability) even when the query succeeded.
             var canOpen = channels.Success && inCount > 0 && outCount > 0;
-            var status = canOpen ? AudioDeviceStatus.Ok : AudioDeviceStatus.NotConfigured;
+            var status = canOpen ? AudioDeviceStatus.OK : AudioDeviceStatus.NC;
             // "no_channels" covers both a successful query with a zero count and a failure that
             // gave no message.
             var reason = canOpen

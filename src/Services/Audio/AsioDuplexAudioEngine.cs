@@ -696,12 +696,12 @@ public sealed class AsioDuplexAudioEngine : IAudioEngine
         // Multiplication binds before the OR, so the low bits hold frames × output channels and
         // bit 62 flags capture. For example, 512 × 2 while capturing gives 0x4000_0000_0000_0400.
         long payload = (long)frames * Math.Max(1, _playbackChannels) | (capturing ? 0x4000_0000_0000_0000L : 0L);
-        ZenveTecDiag.TryEnqueue(AudioDiagSeverity.Info, AudioDiagTemplate.CallbackHeartbeat,
+        ZenveTecDiag.TryEnqueue(AudioDiagSeverity.Info, AudioDiagTemplate.AsioCallbackHeartbeat,
             _duplexSessionGeneration, callbackCount, callbackChannels, payload);
         if (now - _lastCallbackCountLogTicks >= 1000)
         {
             _lastCallbackCountLogTicks = now;
-            ZenveTecDiag.TryEnqueue(AudioDiagSeverity.Info, AudioDiagTemplate.CallbackCount,
+            ZenveTecDiag.TryEnqueue(AudioDiagSeverity.Info, AudioDiagTemplate.AsioCallbackCount,
                 _duplexSessionGeneration, callbackCount, CaptureAsioCallbackCount, callbackCount);
         }
     }
@@ -719,7 +719,7 @@ public sealed class AsioDuplexAudioEngine : IAudioEngine
         // queueBefore fills the high 32 bits. The uint cast stops a sign extension of queueAfter
         // from overwriting them.
         long packed = ((long)queueBefore << 32) | (uint)queueAfter;
-        ZenveTecDiag.TryEnqueue(AudioDiagSeverity.Info, AudioDiagTemplate.CapFeed,
+        ZenveTecDiag.TryEnqueue(AudioDiagSeverity.Info, AudioDiagTemplate.AsioCapFeed,
             _duplexSessionGeneration, frames, channels, packed);
     }
 
@@ -733,7 +733,7 @@ public sealed class AsioDuplexAudioEngine : IAudioEngine
         if (now - _lastQueuePressureLogTicks < 2000)
             return;
         _lastQueuePressureLogTicks = now;
-        ZenveTecDiag.TryEnqueue(AudioDiagSeverity.Warn, AudioDiagTemplate.CapQueuePressure,
+        ZenveTecDiag.TryEnqueue(AudioDiagSeverity.Warning, AudioDiagTemplate.AsioQueuePressure,
             _duplexSessionGeneration, queueAfter, cap, 0);
     }
 

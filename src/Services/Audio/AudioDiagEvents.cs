@@ -1,14 +1,5 @@
 namespace MineLix.Services.Audio;
 
-/// <summary>Severità degli eventi diag audio.</summary>
-public enum AudioDiagSeverity
-{
-    /// <summary>Informativo.</summary>
-    Info,
-    /// <summary>Avviso.</summary>
-    Warn
-}
-
 /// <summary>Evento diagnostico audio: severità + timestamp + thread + template + 4 slot generici Int64 + messaggio.</summary>
 public readonly record struct AudioDiagEvent(
     AudioDiagSeverity Severity,

@@ -50,15 +50,15 @@ public static class AudioIoWatchPolicyHelper
     {
         if (probe.IsHealthy)
             return false;
-        // During a cable test or a measurement, only Disconnected and StreamError are surfaced.
-        // Mute and other faults are held back.
+        // During a cable test or a measurement, only a lost device/driver and engine errors are
+        // surfaced. Stalled streams and other faults are held back.
         if (cableTestRunning)
-            return probe.FaultKind is AudioIoFaultKind.Disconnected or AudioIoFaultKind.StreamError;
+            return probe.FaultKind is AudioIoFaultKind.DriverMissing or AudioIoFaultKind.EngineError;
         if (measureLifecycleBusy)
-            return probe.FaultKind is AudioIoFaultKind.Disconnected or AudioIoFaultKind.StreamError;
-        // Mute faults matter only while the input monitor runs. Every other unhealthy kind is
-        // actionable.
-        if (probe.FaultKind is AudioIoFaultKind.MuteAmbiguous or AudioIoFaultKind.MuteLikely)
+            return probe.FaultKind is AudioIoFaultKind.DriverMissing or AudioIoFaultKind.EngineError;
+        // A stalled (silent) monitor stream matters only while the input monitor runs. Every other
+        // unhealthy kind is actionable.
+        if (probe.FaultKind is AudioIoFaultKind.CaptureStalled)
             return inputMonitorActive;
         return true;
     }
@@ -66,6 +66,6 @@ public static class AudioIoWatchPolicyHelper
     public static bool ShouldConfirmHardwareReconnect(AudioIoFaultKind lastConfirmedFaultKind)
     {
         // Only faults that lost the connection need a reconnect confirmation.
-        return lastConfirmedFaultKind is AudioIoFaultKind.Disconnected or AudioIoFaultKind.StreamError;
+        return lastConfirmedFaultKind is AudioIoFaultKind.DriverMissing or AudioIoFaultKind.EngineError;
     }
 }

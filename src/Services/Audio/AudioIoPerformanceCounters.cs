@@ -290,8 +290,8 @@ public sealed class AudioIoPerformanceCounters
             return;
         _lastDropLogTicks = now;
         ZenveTecDiag.TryEnqueue(
-            AudioDiagSeverity.Warn,
-            AudioDiagTemplate.IoInputDropBurst,
+            AudioDiagSeverity.Warning,
+            AudioDiagTemplate.AudioIoDrop,
             count,
             Interlocked.Read(ref _droppedBuffers),
             0L,

@@ -295,7 +295,7 @@ public sealed class IoConfigLevelMeterSession : IDisposable
         return channel.InputRole switch
         {
             IoInputChannelRole.Mic => IoConfigSmartMeterHelper.ResolveMicBadge(zone),
-            IoInputChannelRole.Ref => IoConfigSmartMeterHelper.ResolveRefBadge(zone),
+            IoInputChannelRole.Ref => IoConfigSmartMeterHelper.ResolveRefBadge(zone, usesInternalRef: false),
             _ => channel.OutputRole switch
             {
                 IoOutputChannelRole.ExcitationOut or IoOutputChannelRole.RefOut =>

@@ -161,7 +161,7 @@ public sealed class LiveMicInputMonitorService
                 RefPeakDbfs: refPeak,
                 RefRmsDbfs: refRms,
                 HasInputFrames: true,
-                InputCallbackCount: _callbackCount,
+                CallbackCount: _callbackCount,
                 LastFrameUtc: DateTime.UtcNow,
                 MicState: micState,
                 RefState: refState,

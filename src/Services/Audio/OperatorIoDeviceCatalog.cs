@@ -40,7 +40,7 @@ public static class OperatorIoDeviceCatalog
         {
             if (!IsAsioApi(device.Api) || string.IsNullOrWhiteSpace(device.DriverName))
                 continue;
-            if (device.Status != AudioEndpointAvailabilityStatus.Available)
+            if (device.Status != AudioDeviceStatus.OK)
                 continue;
             names.Add(device.DriverName);
         }

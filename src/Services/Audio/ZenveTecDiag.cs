@@ -111,7 +111,7 @@ public static class ZenveTecDiag
             Environment.CurrentManagedThreadId,
             template,
             a0, a1, a2, a3,
-            message: null));
+            Message: null));
 
     public static bool TryEnqueue(AudioDiagEvent evt)
     {
@@ -252,7 +252,8 @@ public static class ZenveTecDiag
             DateTime.UtcNow.Ticks,
             Environment.CurrentManagedThreadId,
             AudioDiagTemplate.None,
-            message: message));
+            0, 0, 0, 0,
+            Message: message));
 
     private static bool IsFlushSentinel(AudioDiagEvent evt) =>
         evt.Template == AudioDiagTemplate.None

@@ -1,6 +1,7 @@
 namespace MineLix.Services.Delay;
 
 using MineLix.Models;
+using MineLix.Services.Analysis;
 
 /// <summary>
 /// Tracks a short history of inserted-mode candidate-delay estimates and decides which one to

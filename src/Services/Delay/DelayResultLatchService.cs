@@ -27,11 +27,11 @@ public static class DelayResultLatchService
         double found = state.FoundDelayMs ?? coarse;
         return new LockedAutoResult(
             FoundDelayMs: found,
-            CoarseLagMs: coarse,
-            FineCorrectionMs: fine,
-            EffectiveInsertedDelayMs: eff,
+            InsertedDelayMs: coarse,
+            FineDelayMs: fine,
+            EffectiveDelayMs: eff,
             LockedConfidence01: Clamp01(lockedConfidence01),
-            UtcTicks: utcTicks ?? DateTimeOffset.UtcNow.UtcTicks,
+            LockTimestampUtcTicks: utcTicks ?? DateTimeOffset.UtcNow.UtcTicks,
             CandidateSource: candidateSource ?? "",
             FindMode: findMode,
             FindBandLoHz: findBandLoHz,

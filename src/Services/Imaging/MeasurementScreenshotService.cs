@@ -2,6 +2,7 @@ using System.IO;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media;
+using MineLix.Models;
 using MineLix.Models.MeasurementPackage;
 using MineLix.Views;
 

@@ -39,7 +39,7 @@ public static class AlignmentCorrelationSemantics
 
     public static double Abs(double signed) => Parse(signed).Abs;
 
-    public static bool IsDelayStrengthPass(double signed, double threshold)
+    public static bool IsDelayStrengthPass(double signed, double threshold = 0.75)
         => Parse(signed).IsDelayStrengthPass(threshold);
 
     /// <summary>
@@ -110,7 +110,7 @@ public static class AlignmentCorrelationSemantics
     }
 
     /// <summary>Quality-gate status copy — does not imply failure when |correlation| &gt;= threshold.</summary>
-    public static string FormatBelowThresholdMessage(double signed, double threshold)
+    public static string FormatBelowThresholdMessage(double signed, double threshold = 0.75)
     {
         var p = Parse(signed);
         if (!p.IsFinite)

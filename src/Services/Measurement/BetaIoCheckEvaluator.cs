@@ -123,8 +123,8 @@ public static class BetaIoCheckEvaluator
         if (hardFail)
             return BetaIoCheckState.Fail;
 
-        bool badSignal = mic is AutoEqSignalChannelStatus.WrongTone or AutoEqSignalChannelStatus.Noisy
-                         || (requiresRef && reference is AutoEqSignalChannelStatus.WrongTone or AutoEqSignalChannelStatus.Noisy);
+        bool badSignal = mic is AutoEqSignalChannelStatus.WrongTone or AutoEqSignalChannelStatus.Unstable
+                         || (requiresRef && reference is AutoEqSignalChannelStatus.WrongTone or AutoEqSignalChannelStatus.Unstable);
         if (badSignal)
             return BetaIoCheckState.Fail;
 

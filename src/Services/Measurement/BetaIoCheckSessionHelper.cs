@@ -37,7 +37,7 @@ public static class BetaIoCheckSessionHelper
                 mono,
                 outputChannelCount,
                 mapping,
-                isSmaartAsio: true);
+                referenceMirrorsExcitation: true);
 
         // With a single output channel the mono samples are copied unchanged and the mapping is
         // ignored.

@@ -28,7 +28,7 @@ public static class CapturedReferenceTfGateHelper
     public static bool IsAcousticTfContext(
         SweepTestMeasurementMode selectedProfile,
         SweepReferenceSourceKind refSource) =>
-        selectedProfile == SweepTestMeasurementMode.AcousticTfLoopback &&
+        selectedProfile == SweepTestMeasurementMode.NormalRoomMic &&
         refSource == SweepReferenceSourceKind.ExternalInputChannel;
 
     /// <summary>
@@ -59,13 +59,13 @@ public static class CapturedReferenceTfGateHelper
     public static bool IsCapturedRefLevelOk(SweepCorrelationDiagnostics diagnostics)
     {
         var peakLinear = DbfsToPeakLinear(diagnostics.RefPeakDbfs);
-        return LiveSignalClassifier.ClassifyCold(diagnostics.RefRmsDbfs, peakLinear) != LiveSignalBand.None;
+        return LiveSignalClassifier.ClassifyCold(diagnostics.RefRmsDbfs, peakLinear) != LiveSignalBand.NoSignal;
     }
 
     public static bool IsCapturedMicLevelOk(SweepCorrelationDiagnostics diagnostics)
     {
         var peakLinear = DbfsToPeakLinear(diagnostics.MicPeakDbfs);
-        return LiveSignalClassifier.ClassifyCold(diagnostics.MicRmsDbfs, peakLinear) != LiveSignalBand.None;
+        return LiveSignalClassifier.ClassifyCold(diagnostics.MicRmsDbfs, peakLinear) != LiveSignalBand.NoSignal;
     }
 
     /// <summary>Orthogonal: mic-vs-generated is diagnostics only — not required to be high.</summary>

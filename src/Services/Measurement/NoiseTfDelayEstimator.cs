@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using MineLix.Models;
+using MineLix.Services.Analysis;
 
 namespace MineLix.Services.Measurement;
 
@@ -227,5 +228,5 @@ public static class NoiseTfDelayEstimator
                 ? result.Reason + " | Candidates: " + result.AlternateCandidatesSummary
                 : result.Reason,
             CoherenceMean: coherenceMean,
-            PeakScore: result.GccPeakScore);
+            Score: result.GccPeakScore);
 }

@@ -58,7 +58,7 @@ public static class SubLowBandQualityGateHelper
         // Once the policy has rejected the region, the low-band check is only tried when the
         // broadband mic level is NoSignal or Weak. A healthy broadband level keeps full-range
         // mode.
-        if (micBroadbandBand is not (LiveSignalBand.NoSignal or LiveSignalBand.Weak))
+        if (micBroadbandBand is not (LiveSignalBand.NoSignal or LiveSignalBand.Low))
             return PhaseDisplaySubModePolicy.Context.NotSub;
 
         if (!PhaseDisplaySubModePolicy.Analyze(result.FrequenciesHz, result.MagnitudeDb, null).IsSubMode

@@ -288,15 +288,15 @@ public static class SweepCorrelationDiagnosticsService
     }
 
     /// <summary>
-    /// Skipping is off unless SkipGccWhenBulkStrong is set. FastScan, Normal and Loopback skip once
-    /// bulk reaches 0.15. Other modes need 0.75.
+    /// Skipping is off unless SkipGccWhenBulkStrong is set. Room-mic and electrical loopback skip
+    /// once bulk reaches 0.15. Other modes need 0.75.
     /// </summary>
     private static bool ShouldSkipDiagnosticGccRefinement(SweepCorrelationDiagnosticsOptions options, double refVsMicBest)
     {
         if (!options.SkipGccWhenBulkStrong)
             return false;
-        if (options.ProfileHint is SweepTestMeasurementMode.FastScan or SweepTestMeasurementMode.Normal
-            or SweepTestMeasurementMode.Loopback)
+        if (options.ProfileHint is SweepTestMeasurementMode.NormalRoomMic
+            or SweepTestMeasurementMode.ElectricalLoopback)
             return AlignmentCorrelationSemantics.IsDelayStrengthPass(refVsMicBest, LowCorrelation);
         return AlignmentCorrelationSemantics.IsDelayStrengthPass(refVsMicBest, 0.75);
     }

@@ -59,14 +59,14 @@ public static class SweepPlaybackReferenceGenerator
             throw new ArgumentOutOfRangeException(nameof(endHz), "Sweep end Hz must be > start Hz.");
 
         return generator.GenerateLogSweep(
-            startHz: start,
-            endHz: end,
+            startFreqHz: start,
+            endFreqHz: end,
             durationSeconds: durationSeconds,
             sampleRate: sampleRate,
             channels: 1,
             fadeInMs: settings.FadeInMs,
             fadeOutMs: settings.FadeOutMs,
-            amplitude: amplitude,
+            peakLinear: amplitude,
             exactSampleCount: durationSamples);
     }
 

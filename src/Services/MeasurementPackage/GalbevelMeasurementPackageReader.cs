@@ -1,3 +1,4 @@
+using System.IO;
 using System.Buffers;
 using System.IO.Compression;
 using System.Text.Json;

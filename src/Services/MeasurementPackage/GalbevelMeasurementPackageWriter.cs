@@ -252,7 +252,7 @@ public static class GalbevelMeasurementPackageWriter
             DisplayName = s.DisplayName,
             TimestampUtc = s.TimestampUtc,
             MeasurementType = s.MeasurementType,
-            MeasurementProfile = s.MeasurementProfile,
+            MeasurementProfile = s.MeasurementProfile ?? GalbevelMeasurementProfileDto.Unknown,
             SnapshotRole = s.SnapshotRole,
             ColorArgb = s.ColorArgb,
             IsVisible = s.IsVisible,

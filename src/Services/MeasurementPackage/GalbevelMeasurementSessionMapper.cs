@@ -170,7 +170,7 @@ public static class GalbevelMeasurementSessionMapper
 
     /// <summary>
     /// Null or empty phase and coherence arrays both become null. Without explicit delay metadata,
-    /// only Sub uses SubCoherence; Full and FullSub use MainCoherence.
+    /// only Sub uses the Sub finder type; Full and FullSub use Full.
     /// </summary>
     public static GalbevelMeasurementDto FromLiveNoiseTfArrays(
         double[] freqHz,
@@ -195,7 +195,7 @@ public static class GalbevelMeasurementSessionMapper
             Coherence01 = coherence is { Length: > 0 } ? (double[])coherence.Clone() : null,
             Delay = delay ?? new GalbevelDelayMetadataDto
             {
-                DelayFinderType = profile == GalbevelMeasurementProfileDto.Sub ? GalbevelDelayFinderTypeDto.SubCoherence : GalbevelDelayFinderTypeDto.MainCoherence
+                DelayFinderType = profile == GalbevelMeasurementProfileDto.Sub ? GalbevelDelayFinderTypeDto.Sub : GalbevelDelayFinderTypeDto.Full
             },
             Settings = settings ?? new GalbevelMeasurementSettingsDto
             {

@@ -79,12 +79,12 @@ public sealed class SessionSaveCoordinator
         try
         {
             bool routingComplete = Owner.EvaluateRoutingCompleteForSessionSave();
-            string fingerprint = Owner.BuildSessionRoutingFingerprint();
+            string fingerprint = Owner.BuildBetaIoCheckRoutingFingerprint();
             string nowIso = DateTime.UtcNow.ToString("o");
             // A session with no creation time yet takes the current time, so on a first save the
             // created and updated stamps are the same.
             string createdIso = Owner.WorkingSessionCreatedAtIso ?? nowIso;
-            GalbevelSessionDocument document = Owner.BuildWorkingSessionDocument(createdIso, nowIso);
+            GalbevelSessionDocument document = Owner.BuildSessionDocument(createdIso, nowIso);
             var wrapper = new WorkingSessionDocument
             {
                 SchemaVersion = 1,
@@ -113,7 +113,7 @@ public sealed class SessionSaveCoordinator
                             SchemaVersion = 1,
                             SavedAtUtc = DateTime.UtcNow,
                             RoutingFingerprint = fingerprint,
-                            Routing = Owner.CaptureUserAppSettingsForPersistence()
+                            Routing = Owner.CaptureUserAppSettings()
                         },
                         out string ioError))
                 {

@@ -6,6 +6,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using OxyPlot;
 using OxyPlot.Wpf;
+using FontWeights = System.Windows.FontWeights;
 
 namespace MineLix.Services.Reporting;
 

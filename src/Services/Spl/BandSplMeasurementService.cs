@@ -418,7 +418,7 @@ public sealed class BandSplMeasurementService
     }
 
     /// <summary>
-    /// DbfsFast passes the band level through and PeakC applies only calibration. Leq and
+    /// FsPeak passes the band level through and PeakC applies only calibration. Leq and
     /// time-weighted modes average in power, and calibration is added after averaging.
     /// </summary>
     private double ProcessChannel(
@@ -437,7 +437,7 @@ public sealed class BandSplMeasurementService
             state.ConfigureForMode(_mode);
         }
 
-        if (_mode == BandSplMeasureMode.DbfsFast)
+        if (_mode == BandSplMeasureMode.FsPeak)
         {
             return bandDb;
         }
@@ -498,9 +498,9 @@ public sealed class BandSplMeasurementService
         bool calibrated,
         double splOffsetDb)
     {
-        if (_mode == BandSplMeasureMode.DbfsFast)
+        if (_mode == BandSplMeasureMode.FsPeak)
         {
-            // In DbfsFast the total shows the broadband peak when it is available.
+            // In FsPeak the total shows the broadband peak when it is available.
             return double.IsFinite(broadbandPeakDbfs) ? broadbandPeakDbfs : totalAllBandsDbFs;
         }
 

@@ -6,6 +6,7 @@ using System.Windows.Shapes;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Wpf;
+using FontWeights = System.Windows.FontWeights;
 
 namespace MineLix.Services.Ui;
 

@@ -1,7 +1,7 @@
 using OxyPlot;
 using OxyPlot.Series;
 
-namespace MineLix.Services.UI;
+namespace MineLix.Services.Ui;
 
 /// <summary>
 /// Builds time-domain stem markers from a contiguous sample range (no subsampling).

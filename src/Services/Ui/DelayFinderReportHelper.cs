@@ -34,8 +34,8 @@ public static class DelayFinderReportHelper
 
     public static double GetRequiredThreshold(SweepReferenceSourceKind referenceSource)
     {
-        // Any source other than InternalOutput2 uses the external-reference preset.
-        return referenceSource == SweepReferenceSourceKind.InternalOutput2
+        // Any source other than InternalSoftware uses the external-reference preset.
+        return referenceSource == SweepReferenceSourceKind.InternalSoftware
             ? SweepAnalyzeOptions.ForInternalReference().MinAlignmentCorrelation
             : SweepAnalyzeOptions.ForExternalReference().MinAlignmentCorrelation;
     }

@@ -25,7 +25,7 @@ public static class DspElectronicLoopbackDiagnosticHelper
     public const string NoTrustedAcousticDelayCandidate = "No trusted acoustic delay candidate";
 
     public static bool IsDspElectronicLoopbackContext(SweepTestMeasurementMode? mode) =>
-        mode is SweepTestMeasurementMode.ElectronicLoopback or SweepTestMeasurementMode.ElectronicFlatCheck;
+        mode is SweepTestMeasurementMode.ElectricalLoopback or SweepTestMeasurementMode.ExternalTfDsp;
 
     /// <summary>
     /// Trust for the Insert button: DSP loopback contexts use the delay-candidate rules; other modes go through

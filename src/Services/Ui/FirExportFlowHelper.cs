@@ -83,8 +83,8 @@ public static class FirExportFlowHelper
     public sealed record ExportDecision(
         ExportRoute Route,
         bool MagnitudeFailed,
-        string? UserMessage,
-        string? GateReason,
+        string? UserMessage = null,
+        string? GateReason = null,
         string? DialogTitle = null,
         bool IsPhaseFailedLabExport = false,
         bool IsNearIdentityLabExport = false);

@@ -80,7 +80,7 @@ public static class IoCheckStartPreflightHelper
                 return Fail("no_applied_routing", "Apply Routing trước khi bật 1 kHz CHECK.");
 
             var ioInputs = IoConfigChannelRoutingHelper.ValidateInputRouting(
-                host.BuildIoConfigChannelListForValidation(inputSide: true),
+                host.BuildIoConfigChannelListForValidation(isInput: true),
                 host);
             if (!ioInputs.IsValid)
             {
@@ -90,7 +90,7 @@ public static class IoCheckStartPreflightHelper
             }
 
             var ioOutputs = IoConfigChannelRoutingHelper.ValidateOutputRouting(
-                host.BuildIoConfigChannelListForValidation(inputSide: false),
+                host.BuildIoConfigChannelListForValidation(isInput: false),
                 host);
             if (!ioOutputs.IsValid)
             {
@@ -112,7 +112,7 @@ public static class IoCheckStartPreflightHelper
                     host.ResolveAppliedExcitationOutputChannelIndex(),
                     host.ResolveAppliedRefSendOutputChannelIndex(),
                     host.IsCurrentAsioDriverAvailable(),
-                    includeRefCapture: true))
+                    isAsioMode: true))
             {
                 return Fail("stale_generation", "bấm Apply routing lại trước khi Check I/O");
             }

@@ -49,7 +49,7 @@ public static class IoConfigChannelRoutingHelper
         AudioApiDeviceInfo device,
         AudioDeviceDiscoveryService discovery)
     {
-        if (device.Status != AudioDeviceStatus.Active)
+        if (device.Status != AudioDeviceStatus.OK)
         {
             return Array.Empty<AudioChannelInfo>();
         }
@@ -397,7 +397,7 @@ public static class IoConfigChannelRoutingHelper
             case IoConfigRoutingPreset.InternalRefQuick:
                 // The push reads UsesInternalRefPlayback to choose internal or external REF, so
                 // the loopback flag is set before it.
-                routing.ApplyIoConfigGalbevelLoopback(isEnabled: true);
+                routing.ApplyIoConfigGalbevelLoopback(enabled: true);
                 if (inputChannels.Count > 0)
                 {
                     AssignInputRole(inputChannels, 0, IoInputChannelRole.Mic);
@@ -423,7 +423,7 @@ public static class IoConfigChannelRoutingHelper
                 break;
 
             case IoConfigRoutingPreset.StereoLrExternalRef:
-                routing.ApplyIoConfigGalbevelLoopback(isEnabled: false);
+                routing.ApplyIoConfigGalbevelLoopback(enabled: false);
                 routing.ApplyIoConfigExternalRef();
                 if (inputChannels.Count > 0)
                 {
@@ -455,7 +455,7 @@ public static class IoConfigChannelRoutingHelper
                 break;
 
             case IoConfigRoutingPreset.AsioProfessional:
-                routing.ApplyIoConfigGalbevelLoopback(isEnabled: false);
+                routing.ApplyIoConfigGalbevelLoopback(enabled: false);
                 if (inputChannels.Count > 0)
                 {
                     // ASIO preset is the reverse of stereo L/R: REF on IN index 0, MIC on index 1.

@@ -44,8 +44,8 @@ public static class IoMicReadinessHelper
         string probeStatus,
         AutoEqSignalChannelStatus? channelStatus = null)
     {
-        // A detailed channel status overrides the probe state unless it is null or Unknown.
-        if (channelStatus is { } detailed and not AutoEqSignalChannelStatus.Unknown)
+        // A detailed channel status overrides the probe state unless it is null or NotTested.
+        if (channelStatus is { } detailed and not AutoEqSignalChannelStatus.NotTested)
             return EvaluateChannelStatus(detailed);
 
         // Testing and unlisted states block without counting as a hard fail.

@@ -16,7 +16,7 @@ public static class LabFirTraceHelper
     /// </summary>
     public static string BuildRegionExportSnapshotName(FirLabRegionSource source, PhaseRegionBounds region)
     {
-        if (source is FirLabRegionSource.Manual or FirLabRegionSource.ManualOverride)
+        if (FirLabRegionSourceMeta.IsUserSelected(source))
             return $"MANUAL_{FormatCompactBand(region)}";
         return source is FirLabRegionSource.SmartAutoFallback
             ? "SMART_AUTO_REGION_FALLBACK"

@@ -41,8 +41,7 @@ public static class LabPhaseExportGateHelper
         // Failed, a null status and any other status all refuse export here, before the report is
         // looked at.
         if (phaseStatus is not (
-            AutoFirPhasePreviewStatus.Visible or
-            AutoFirPhasePreviewStatus.MeasurableButSmall or
+            AutoFirPhasePreviewStatus.Ok or
             AutoFirPhasePreviewStatus.Weak))
         {
             return false;
@@ -92,8 +91,8 @@ public static class LabPhaseExportGateHelper
         // The is-pattern binds before ||, so a median under 10° blocks whatever the effect type
         // is.
         if (report.EffectType is
-                FirPhaseEffectType.MeasurableButInsufficient or
-                FirPhaseEffectType.NoMeaningfulPhaseCorrection ||
+                FirPhaseEffectType.NearIdentity or
+                FirPhaseEffectType.LatencyOnly ||
             report.ActualFirCorrectionMedianDeg < 10.0d)
         {
             // Invariant culture keeps "." as the decimal mark. With "0.#", a median of 9.96 prints

@@ -62,7 +62,7 @@ public static class ManualLabFirWorkflowHelper
         // locale.
         string core = string.Create(CultureInfo.InvariantCulture,
             $"Manual Lab FIR exported — region {band}, delay strength {AlignmentCorrelationSemantics.FormatAbs(correlation)}, delay {delayMs:0.##} ms. " +
-            "Official DALVEVO locked until OfficialPass + Verify PASS.");
+            $"Official DALVEVO locked until OfficialPass + Verify PASS.");
         // A null or blank warning leaves the message without a trailing space.
         return string.IsNullOrWhiteSpace(manualWarning) ? core : core + " " + manualWarning;
     }

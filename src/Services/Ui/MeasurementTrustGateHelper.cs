@@ -50,7 +50,7 @@ public static class MeasurementTrustGateHelper
     {
         // A missing, low or clipped mic signal blocks first, even when a trusted saved measurement
         // exists.
-        if (micBand is LiveSignalBand.None or LiveSignalBand.Low or LiveSignalBand.Clip)
+        if (micBand is LiveSignalBand.NoSignal or LiveSignalBand.Low or LiveSignalBand.Clip)
             return false;
         if (!hasTarget)
             return false;
@@ -74,7 +74,7 @@ public static class MeasurementTrustGateHelper
         // None and Clip each get their own key.
         if (micBand == LiveSignalBand.Low)
             return "mic_low";
-        if (micBand == LiveSignalBand.None)
+        if (micBand == LiveSignalBand.NoSignal)
             return "mic_no_signal";
         if (micBand == LiveSignalBand.Clip)
             return "mic_clip";

@@ -114,9 +114,9 @@ public static class NoiseTfQuickGuidePolicy
                 BrushYellow);
         }
 
-        // The pattern tests only fineStatus. A good result needs Accepted or NoDelta and also
+        // The pattern tests only fineStatus. A good result needs Applied or Converged and also
         // Trusted; otherwise the card asks for Fine.
-        if (fineStatus is NoiseTfFineRunStatus.Accepted or NoiseTfFineRunStatus.NoDelta
+        if (fineStatus is NoiseTfFineRunStatus.Applied or NoiseTfFineRunStatus.Converged
             && trust == NoiseTfDelayTrust.Trusted)
         {
             return new Snapshot(

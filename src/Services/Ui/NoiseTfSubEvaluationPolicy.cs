@@ -162,9 +162,9 @@ public static class NoiseTfSubEvaluationPolicy
                 "#F59E0B");
         }
 
-        // Only the Found and Locked fine statuses can reach a good result. Any other status ends
+        // Only the Applied and Converged fine statuses can reach a good result. Any other status ends
         // at the amber Inserted state, however high the coherence.
-        var fineOpen = fineStatus == NoiseTfFineRunStatus.Found || fineStatus == NoiseTfFineRunStatus.Locked;
+        var fineOpen = fineStatus == NoiseTfFineRunStatus.Applied || fineStatus == NoiseTfFineRunStatus.Converged;
 
         // The 0.9 check must come before the 0.75 check, or "very good" is never shown. Example:
         // 0.8 gives "good", 0.92 gives "very good".

@@ -93,7 +93,7 @@ public static class OperatorAutoPanelUiHelper
 
         // The pattern binds to band only, so this means idle after sweep and band is NoSignal or
         // Missing. That case shows Idle rather than a Missing warning.
-        if (isIdleAfterSweep && band is LiveSignalBand.NoSignal or LiveSignalBand.Missing)
+        if (isIdleAfterSweep && band == LiveSignalBand.NoSignal)
             return new SmartMeterDisplay(string.Empty, OperatorSmartMeterVisualKind.Idle);
 
         // A routing failure overrides the live band reading.
@@ -107,7 +107,7 @@ public static class OperatorAutoPanelUiHelper
         LiveSignalBand band,
         bool isIdleAfterSweep)
     {
-        if (isIdleAfterSweep && band is LiveSignalBand.NoSignal or LiveSignalBand.Missing)
+        if (isIdleAfterSweep && band == LiveSignalBand.NoSignal)
             return new SmartMeterDisplay(string.Empty, OperatorSmartMeterVisualKind.Idle);
 
         return FormatBandSmartMeterDisplay(band);
@@ -292,8 +292,8 @@ public static class OperatorAutoPanelUiHelper
             return new AutoEqSmartAction(AutoEqSmartActionKind.TestSignal, "Check Signal", true);
         if (planBuilt)
             return new AutoEqSmartAction(AutoEqSmartActionKind.Export, "Export", session.AutoEqReady);
-        // Any step that is Measured or Warning is enough to offer an enabled Build EQ.
-        if (session.Steps.Any(s => s.Status is AutoEqStepStatus.Measured or AutoEqStepStatus.Warning))
+        // Any step that passed or passed with a warning is enough to offer an enabled Build EQ.
+        if (session.Steps.Any(s => s.Status is AutoEqStepStatus.Pass or AutoEqStepStatus.Warning))
             return new AutoEqSmartAction(AutoEqSmartActionKind.BuildPlan, "Build EQ", true);
         // An unrecognised non-blank action gives a disabled Continue Setup. A blank action gives a
         // disabled Build EQ.

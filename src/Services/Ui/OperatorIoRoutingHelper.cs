@@ -74,7 +74,7 @@ public static class OperatorIoRoutingHelper
             OutLabel: outLabel,
             RefOutLabel: refOutLabel,
             IsValid: error is null,
-            ErrorMessage: error);
+            InvalidReason: error);
     }
 
     public static OperatorIoRoutingSnapshot BuildWasapiSnapshot(
@@ -154,7 +154,7 @@ public static class OperatorIoRoutingHelper
             OutLabel: outLabel,
             RefOutLabel: refOutLabel,
             IsValid: error is null,
-            ErrorMessage: error);
+            InvalidReason: error);
     }
 
     public static AudioChannelMapping BuildWasapiOperatorChannelMapping(

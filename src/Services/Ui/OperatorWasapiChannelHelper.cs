@@ -40,7 +40,7 @@ public static class OperatorWasapiChannelHelper
     }
 
     public static IReadOnlyList<string> BuildMicLabels(int channelCount) =>
-        IoChannelLabelHelper.BuildWasapiInputLabels(channelCount, isStereoSignalLine: channelCount >= 2);
+        IoChannelLabelHelper.BuildWasapiInputLabels(channelCount, stereoCapable: channelCount >= 2);
 
     public static IReadOnlyList<string> BuildOutputLabels(int channelCount) =>
         IoChannelLabelHelper.BuildWasapiOutputLabels(channelCount);

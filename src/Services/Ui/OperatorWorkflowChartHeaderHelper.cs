@@ -137,7 +137,7 @@ public static class OperatorWorkflowChartHeaderHelper
         }
         for (int i = steps.Count - 1; i >= 0; i--)
         {
-            if (steps[i].Status == SmartFirWorkflowStepStatus.Completed)
+            if (steps[i].Status == SmartFirWorkflowStepStatus.Done)
             {
                 return Math.Min(i + 2, 6);
             }
@@ -279,7 +279,7 @@ public static class OperatorWorkflowChartHeaderHelper
         }
         // Trust comes from the safety snapshot or from a case-insensitive substring match on the
         // status line, so either source alone is enough.
-        if (safety?.DelayTrustStatus == MeasurementDelayTrustStatus.DelayTrusted
+        if (safety?.DelayTrustStatus == AutoFirDelayTrustStatus.Trusted
             || delayStatusLine.Contains("Locked", StringComparison.OrdinalIgnoreCase)
             || delayStatusLine.Contains("Trusted", StringComparison.OrdinalIgnoreCase))
         {

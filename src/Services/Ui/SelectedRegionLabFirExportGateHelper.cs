@@ -60,7 +60,7 @@ public static class SelectedRegionLabFirExportGateHelper
     {
         // A missing report is treated as identity, so export stays blocked.
         if (report is null
-            || report.EffectType is FirPhaseEffectType.NoPhaseCorrection or FirPhaseEffectType.LatencyOnly)
+            || report.EffectType is FirPhaseEffectType.NearIdentity or FirPhaseEffectType.LatencyOnly)
         {
             return true;
         }

@@ -93,7 +93,7 @@ public static class SmartAutoLabFirWorkflowHelper
         if (!input.PolarityKnown)
         {
             var polarityReason = MeasurementPolarityGateHelper.ResolveLabPolarityBlockReason(
-                resultPolarityKnown: false,
+                polarityKnownForGate: false,
                 overlayPolarityKnown: input.OverlayPolarityKnown);
             // The helper may return null; the generic polarity-unknown message is the fallback.
             return new GateResult(false, polarityReason ?? BlockedPolarityUnknown);
@@ -287,8 +287,8 @@ public static class SmartAutoLabFirWorkflowHelper
         SweepCorrelationDiagnostics? diagnostics,
         MeasuredDelayLockTrust operatorDelayTrust)
     {
-        // A persisted lab-pass tier is kept as is unless it is Blocked.
-        if (persistedDspLabPass && persistedTier != MeasurementFirGateTier.Blocked)
+        // A persisted lab-pass tier is kept as is unless it is Fail.
+        if (persistedDspLabPass && persistedTier != MeasurementFirGateTier.Fail)
             return persistedTier;
 
         if (metrics is not null

@@ -379,7 +379,7 @@ public static class SmartFirRecommendationEngine
             FirEffectBadge = badges.FirEffect,
             DalvevoBadge = badges.Dalvevo,
             VerifyBadge = badges.Verify,
-            CanExportLab = input.PreviewSafety?.ExportStatus is AutoFirExportStatus.OfficialReady or AutoFirExportStatus.LabOnlyReady,
+            CanExportLab = input.PreviewSafety?.ExportStatus is AutoFirExportStatus.OfficialReady or AutoFirExportStatus.LabOnly,
             CanVerify = input.VerifySession != null && input.DalvevoImportAcknowledged,
             SuggestedTaps = suggestedTaps,
             WorkflowInfoLine = workflowInfo,
@@ -567,7 +567,7 @@ public static class SmartFirRecommendationEngine
                     ? $"{flat:0.0} dB flatness"
                     : "—",
                 TimestampLine = "Preview",
-                PassBadge = effect?.EffectStatus == FirEffectStatus.Strong ? "OK" : "WEAK"
+                PassBadge = effect?.EffectStatus == FirEffectStatus.Meaningful ? "OK" : "WEAK"
             });
         }
 

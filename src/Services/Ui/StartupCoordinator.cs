@@ -43,6 +43,7 @@ public sealed class StartupCoordinator
 
     public void Begin()
     {
+        StartupLayoutDiagnosticHelper.LogBuildInfo();
         ReportStage("load_settings", "Đang khởi động...");
 
         _minimumTimer = new DispatcherTimer
@@ -227,7 +228,11 @@ public sealed class StartupCoordinator
             _main.Activate();
 
             if (_main.DataContext is MainViewModel vm)
+            {
                 vm.NotifyApplicationReadyAfterFadeIn();
+                // Logged once the window is laid out and visible, so the measured width is real.
+                StartupLayoutDiagnosticHelper.LogRightPanelLayout(_main, vm);
+            }
 
             DiagnosticLog.Startup($"fade_in_complete elapsedMs={_elapsed.ElapsedMilliseconds}");
             ZenveTecDiag.FlushPendingFileLines();

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace MineLix.Services.Ui;
 
 /// <summary>CLI/Explorer path to .titanmeasure before MainWindow load.</summary>

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace MineLix.Services.Ui;
 
 /// <summary>Helps restore chart when a preset path is passed on the command line before UI load.</summary>

@@ -72,7 +72,7 @@ public static class SweepCorrelationDiagnosticsFormatter
             sb.AppendLine(CultureInfo.InvariantCulture, $"MIC level OK but sweep correlation low: {(d.MicSweepCorrelationLow ? "yes" : "no")}");
 
         var hintsOut = acousticTfDiagnosticWording
-            ? AcousticTfDiagnosticsDisplayHelper.FilterAdvisorHints(d.Hints, omitLowMicDuplicate: true).ToList()
+            ? AcousticTfDiagnosticsDisplayHelper.FilterAdvisorHints(d.Hints, useAcousticTfDiagnosticWording: true).ToList()
             : d.Hints;
         // With acoustic wording, the Hints section is always written. It ends with a fixed hint
         // even when the filtered list is empty.

@@ -57,7 +57,7 @@ public static class TechnicianForceLabInsertHelper
                     input.HasCaptureSnapshot,
                     input.SelectedRegion,
                     input.MeasurementMode,
-                    candidateState: state.HasMeasurement ? state : null))
+                    DelayFinderState: state.HasMeasurement ? state : null))
             : null;
         // Any one of three sources counts as a finite delay: a state measurement, a positive delay
         // in the captured result, or a positive delay stored in the state.

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace MineLix.Services.Update;
 
 public static class UpdatePathsHelper

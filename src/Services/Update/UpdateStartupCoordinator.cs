@@ -59,7 +59,7 @@ public sealed class UpdateStartupCoordinator
             await owner.Dispatcher.InvokeAsync(() =>
             {
                 // The About snapshot is refreshed after every check, even when no dialog follows.
-                viewModel.ApplyAboutUpdateSnapshot(_coordinator.LastSnapshot);
+                viewModel.ApplyAboutUpdateSnapshot(_coordinator.LastSnapshot, isChecking: false);
 
                 if (!result.IsUpdateAvailable || result.Manifest is null)
                 {

@@ -9,6 +9,8 @@ public partial class BandSplDashboardWindow : Window
     public BandSplDashboardWindow()
     {
         InitializeComponent();
+        // The markup names no types of this assembly, so the dashboard view is placed here.
+        DashboardRoot.Content = new BandSplDashboardView();
     }
 
     /// <summary>

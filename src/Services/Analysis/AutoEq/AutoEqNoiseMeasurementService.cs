@@ -780,7 +780,7 @@ public sealed class AutoEqNoiseMeasurementService
     /// Off and Clip are always refused. Low passes only above -52 dBFS.
     /// </summary>
     private static bool IsFrameMicLevelAcceptable(LiveSignalBand micBand, double micDbfs) =>
-        (micBand is not LiveSignalBand.Off and not LiveSignalBand.Clip)
+        (micBand is not LiveSignalBand.NoSignal and not LiveSignalBand.Clip)
         && (micBand != LiveSignalBand.Low || (double.IsFinite(micDbfs) && micDbfs > -52.0));
 
     private static bool HasEnoughFinitePoints(IReadOnlyList<double> magnitudeDb, int minCount)

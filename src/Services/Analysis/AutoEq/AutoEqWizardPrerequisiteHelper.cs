@@ -44,7 +44,7 @@ public static class AutoEqWizardPrerequisiteHelper
         }
 
         // With no aggregate RMS (the default), an Unavailable band counts as TooLow.
-        return micBand is LiveSignalBand.Unavailable or LiveSignalBand.Low
+        return micBand is LiveSignalBand.NoSignal or LiveSignalBand.Low
             ? AutoEqMicLevelDuringMeasurementStatus.TooLow
             : AutoEqMicLevelDuringMeasurementStatus.Good;
     }

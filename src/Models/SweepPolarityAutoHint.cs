@@ -1,0 +1,8 @@
+namespace MineLix.Models;
+
+/// <summary>Which polarity target the Auto target mode resolves to.</summary>
+public enum SweepPolarityAutoHint
+{
+    FullTwoWay,
+    Sub
+}

@@ -1,0 +1,107 @@
+using MineLix.Models;
+using MineLix.Services;
+using MineLix.Services.Ui;
+
+namespace MineLix.Tests;
+
+/// <summary>Preferences (job 2) and the settings the start (job 1) reads before any window exists.</summary>
+[Collection("AppSettingsStore")]
+public class AppSettingsTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), $"app-settings-{Guid.NewGuid():N}");
+
+    public AppSettingsTests() => AppSettingsStore.SetDirectoryForTests(_dir);
+
+    public void Dispose()
+    {
+        AppSettingsStore.SetDirectoryForTests(null);
+        if (Directory.Exists(_dir))
+            Directory.Delete(_dir, recursive: true);
+    }
+
+    [Fact]
+    public void SavedPreferencesLoadBackAndBecomeCurrent()
+    {
+        AppSettingsStore.Initialize();
+        Assert.Null(AppSettingsStore.LoadIfExists());
+
+        var settings = UserAppSettings.CreateDefault();
+        settings.AppThemeName = nameof(AppThemeKind.GalbevelLight);
+        settings.AppLanguageName = LocalizationManager.FormatLanguageStorageName(AppLanguageKind.English);
+        settings.UiForceSoftwareRendering = true;
+        settings.UiChartFps = 30;
+        settings.LastUserPresetFilePath = @"C:\presets\hall.titanaeq";
+        Assert.True(AppSettingsStore.TrySave(settings));
+
+        var loaded = AppSettingsStore.LoadIfExists();
+        Assert.NotNull(loaded);
+        Assert.Equal(AppThemeKind.GalbevelLight, GalbevelThemeManager.ParseThemeName(loaded!.AppThemeName));
+        Assert.Equal(AppLanguageKind.English, LocalizationManager.ParseLanguageName(loaded.AppLanguageName));
+        Assert.True(loaded.UiForceSoftwareRendering);
+        Assert.Equal(30, loaded.UiChartFps);
+        Assert.Equal(@"C:\presets\hall.titanaeq", AppSettingsStore.Current.LastUserPresetFilePath);
+        Assert.StartsWith(_dir, AppSettingsStore.SettingsFilePath);
+    }
+
+    [Theory]
+    [InlineData("{ \"AppThemeName\": ")]
+    [InlineData("not json at all")]
+    [InlineData("{ \"CableTestCalibrationsByMode\": null }")]
+    public void DamagedSettingsFileReadsAsMissingAndCurrentFallsBackToDefaults(string content)
+    {
+        Directory.CreateDirectory(_dir);
+        File.WriteAllText(AppSettingsStore.SettingsFilePath, content);
+
+        Assert.Null(AppSettingsStore.LoadIfExists());
+        Assert.Equal("GalbevelDark", AppSettingsStore.Current.AppThemeName);
+
+        // The next save replaces the damaged file with a readable one.
+        Assert.True(AppSettingsStore.TrySave(AppSettingsStore.Current));
+        Assert.NotNull(AppSettingsStore.LoadIfExists());
+    }
+
+    [Fact]
+    public void OutOfRangeSavedValuesAreReplacedByDefaultsOnLoad()
+    {
+        Directory.CreateDirectory(_dir);
+        File.WriteAllText(AppSettingsStore.SettingsFilePath,
+            "{ \"SchemaVersion\": 2, \"UiChartFps\": 500, \"PreferredSampleRateHz\": 96000, \"AppThemeName\": \"\" }");
+
+        var loaded = AppSettingsStore.LoadIfExists();
+
+        Assert.NotNull(loaded);
+        Assert.Equal(20, loaded!.UiChartFps);
+        Assert.Equal(48000, loaded.PreferredSampleRateHz);
+        Assert.Equal("GalbevelDark", loaded.AppThemeName);
+        Assert.Equal(4, loaded.SchemaVersion);
+    }
+
+    [Fact]
+    public void ResetDeletesTheFileAndCurrentReturnsToDefaults()
+    {
+        var settings = UserAppSettings.CreateDefault();
+        settings.AppThemeName = nameof(AppThemeKind.FollowWindows);
+        Assert.True(AppSettingsStore.TrySave(settings));
+
+        AppSettingsStore.DeleteSettingsFile();
+
+        Assert.False(File.Exists(AppSettingsStore.SettingsFilePath));
+        Assert.Null(AppSettingsStore.LoadIfExists());
+        Assert.Equal("GalbevelDark", AppSettingsStore.Current.AppThemeName);
+    }
+
+    [Theory]
+    [InlineData("galbevellight", AppThemeKind.GalbevelLight)]
+    [InlineData("FollowWindows", AppThemeKind.FollowWindows)]
+    [InlineData("", AppThemeKind.GalbevelDark)]
+    [InlineData("Purple", AppThemeKind.GalbevelDark)]
+    public void ThemeNamesParseIgnoringCaseAndFallBackToDark(string name, AppThemeKind expected) =>
+        Assert.Equal(expected, GalbevelThemeManager.ParseThemeName(name));
+
+    [Theory]
+    [InlineData(AppLanguageKind.Vietnamese)]
+    [InlineData(AppLanguageKind.English)]
+    [InlineData(AppLanguageKind.FollowWindows)]
+    public void LanguageStorageNameRoundTrips(AppLanguageKind language) =>
+        Assert.Equal(language, LocalizationManager.ParseLanguageName(LocalizationManager.FormatLanguageStorageName(language)));
+}

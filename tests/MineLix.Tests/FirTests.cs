@@ -1,0 +1,265 @@
+using MineLix.Models;
+using MineLix.Services;
+using MineLix.Services.Analysis;
+
+namespace MineLix.Tests;
+
+public class FirTests
+{
+    private static readonly PhaseRegionBounds Region = new(300, 3000);
+
+    /// <summary>Log grid 20 Hz–20 kHz with a smooth phase bump of ±<paramref name="bumpDeg"/> inside 300–3000 Hz.</summary>
+    private static (double[] F, double[] PhaseRad) KnownPhaseError(double bumpDeg = 60)
+    {
+        const int n = 800;
+        var f = new double[n];
+        var p = new double[n];
+        for (int i = 0; i < n; i++)
+        {
+            f[i] = 20 * Math.Pow(1000, i / (double)(n - 1));
+            double x = Math.Log(f[i] / Region.LowHz) / Math.Log(Region.HighHz / Region.LowHz);
+            double deg = x is > 0 and < 1 ? bumpDeg * Math.Sin(2 * Math.PI * x) : 0;
+            p[i] = deg * Math.PI / 180;
+        }
+
+        return (f, p);
+    }
+
+    private static SweepMeasurementResult Sweep(double[] f, double[] phaseRad) => new()
+    {
+        SampleRate = 48000,
+        FrequenciesHz = f,
+        PhaseRadians = phaseRad,
+        MagnitudeDb = new double[f.Length],
+        MagnitudeCoherenceGamma2 = Enumerable.Repeat(0.99, f.Length).ToArray(),
+        ImpulseResponse = [1.0, 0],
+        GatedImpulseResponse = [1.0, 0],
+        AlignmentCorrelation = 0.95,
+        TotalMeasuredDelayMs = 0,
+        CorrelationAlignmentDelayMsInteger = 0,
+        CorrelationAlignmentDelayMsRefined = 0,
+        IrPeakTimeMsInWindow = 0,
+        AlignmentDelaySamplesRefined = 0,
+        DeconvolutionFftSize = 4096,
+        CorrelationSearchMaxDelaySamples = 2048
+    };
+
+    private static PhaseZeroFirPlan BuildAutoFirPlan()
+    {
+        var (f, p) = KnownPhaseError();
+        Assert.True(PhaseZeroFirPlanBuilder.TryBuild(
+            Sweep(f, p), Region.LowHz, Region.HighHz, 1024, 48000, 0, true, "test", 0,
+            null, null, true, 1.0 / 12, out var plan, out var error), error);
+        return plan!;
+    }
+
+    private static string TempDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "fir-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    [Fact]
+    public void PhaseRegionAnalysisFindsTheDelayOfALinearPhase()
+    {
+        var (f, _) = KnownPhaseError();
+        // 1 ms of delay, wrapped to ±180° as measured.
+        var wrapped = f.Select(x => Math.IEEERemainder(-2 * Math.PI * x * 0.001, 2 * Math.PI)).ToArray();
+
+        var analysis = PhaseRegionAnalyzer.Analyze(
+            wrapped, f, new double[f.Length], Enumerable.Repeat(0.99, f.Length).ToArray(), Region, 0, false);
+
+        Assert.NotNull(analysis);
+        Assert.Equal(1.0, analysis!.EstimatedDelayCorrectionMs, 2);
+        Assert.False(analysis.UnwrapJumpSuspected);
+    }
+
+    [Fact]
+    public void CorrectionFirForAKnownPhaseErrorFlattensItInTheRegion()
+    {
+        var (f, p) = KnownPhaseError();
+        var options = new PhaseFirExportOptions { TapCount = 2048, Mode = PhaseFirExportMode.PhaseOnly };
+
+        var build = PhaseFirCorrectionBuilder.TryBuildToTargetDegrees(f, p, new double[f.Length], Region, 0, 0, options);
+        Assert.True(build.Success, build.Message);
+
+        // The FIR is linear phase around tap 1024; remove that delay and add the FIR phase to the
+        // measured phase: the bump must be gone inside the region.
+        var response = FirFrequencyResponse.Compute(build.Taps, 48000, 512);
+        double before = 0, after = 0;
+        int count = 0;
+        for (int i = 0; i < response.FrequenciesHz.Length; i++)
+        {
+            double hz = response.FrequenciesHz[i];
+            if (hz < 500 || hz > 2500)
+                continue;
+            double measured = Interp(f, p, hz) * 180 / Math.PI;
+            double fir = response.PhaseDegrees[i] + 360 * hz * 1024 / 48000;
+            double total = Math.IEEERemainder(measured + fir, 360);
+            before += measured * measured;
+            after += total * total;
+            count++;
+        }
+
+        Assert.True(count > 20);
+        Assert.True(Math.Sqrt(after / count) < 0.2 * Math.Sqrt(before / count),
+            $"RMS before {Math.Sqrt(before / count):0.0}°, after {Math.Sqrt(after / count):0.0}°");
+    }
+
+    [Fact]
+    public void AutoFirPlanForAKnownPhaseErrorPredictsAFlatRegion()
+    {
+        var plan = BuildAutoFirPlan();
+        var report = FirPhaseEffectVerifier.Verify(plan, Region, 0);
+
+        Assert.Equal(FirPhaseEffectType.MeaningfulPhaseCorrection, report.EffectType);
+        Assert.True(report.AfterMedianAbsPhaseDeg < 0.5 * report.BeforeMedianAbsPhaseDeg,
+            $"median before {report.BeforeMedianAbsPhaseDeg:0.0}°, after {report.AfterMedianAbsPhaseDeg:0.0}°");
+    }
+
+    [Fact]
+    public void LabDalvevoExportWritesTapsThatPassTheValidatorAndTheSidecar()
+    {
+        var plan = BuildAutoFirPlan();
+        var dir = TempDir();
+        try
+        {
+            var result = FirGuardedExportService.Execute(new FirGuardedExportService.Request
+            {
+                Taps = plan.FirCoefficients,
+                Plan = plan,
+                Region = Region,
+                Options = new PhaseFirExportOptions { Format = PhaseFirExportFormat.DalvevoGalbevelFirHeaderless },
+                FilePath = Path.Combine(dir, "mix.fir"),
+                IsLabPreview = true,
+                VerifyState = FirOfficialVerifyState.NotVerified(),
+                PhaseStatus = AutoFirPhasePreviewStatus.Ok,
+                PhaseEffectReport = FirPhaseEffectVerifier.Verify(plan, Region, 0)
+            });
+
+            Assert.True(result.Success, result.Message);
+            Assert.Equal(512, result.TapCount);
+            Assert.EndsWith(FirExportFilenameHelper.LabNotOfficialMarker + ".fir", result.FilePath);
+            Assert.True(DalvevoFirHeaderlessFileValidator.Validate(result.FilePath!, 512).Success);
+            var meta = FirExportMetaReader.TryRead(result.FilePath);
+            Assert.Equal(FirExportSidecarMetadataWriter.ExportModeLabPreview, meta!.ExportMode);
+            Assert.True(meta.ExpectPhaseImprovement);
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Theory]
+    [InlineData("count")]
+    [InlineData("header")]
+    [InlineData("text")]
+    [InlineData("zeros")]
+    [InlineData("causal")]
+    public void HeaderlessFirValidatorRefusesBadFiles(string fault)
+    {
+        var dir = TempDir();
+        try
+        {
+            var path = Path.Combine(dir, "bad.fir");
+            var taps = new double[512];
+            taps[256] = 0.9;
+            taps[300] = -0.2;
+            if (fault == "causal")
+                (taps[0], taps[256]) = (0.9, 0);
+            if (fault == "zeros")
+                Array.Clear(taps);
+            DalvevoGalbevelFirExportFormat.WriteHeaderlessFirFile(taps, path);
+            var lines = File.ReadAllLines(path);
+            if (fault == "header")
+                lines[0] = "# header";
+            if (fault == "text")
+                lines[10] = "abc";
+            File.WriteAllLines(path, lines);
+
+            var result = DalvevoFirHeaderlessFileValidator.Validate(path, fault == "count" ? 1024 : 512);
+
+            Assert.False(result.Success);
+            Assert.False(string.IsNullOrWhiteSpace(result.FailureReason));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public void OfficialExportWithoutVerifyIsRefused()
+    {
+        var plan = BuildAutoFirPlan();
+        var result = FirGuardedExportService.Execute(new FirGuardedExportService.Request
+        {
+            Taps = plan.FirCoefficients,
+            Plan = plan,
+            Region = Region,
+            Options = new PhaseFirExportOptions { Format = PhaseFirExportFormat.DalvevoGalbevelFirHeaderless },
+            FilePath = Path.Combine(Path.GetTempPath(), "never-written.fir"),
+            IsLabPreview = false,
+            VerifyState = FirOfficialVerifyState.NotVerified()
+        });
+
+        Assert.False(result.Success);
+        Assert.Contains("verification required", result.Message);
+    }
+
+    [Theory]
+    [InlineData(true, true, FirVerifyOverallStatus.FirWorking)]
+    [InlineData(false, true, FirVerifyOverallStatus.DelayMismatch)]
+    [InlineData(true, false, FirVerifyOverallStatus.PhaseNotImproved)]
+    public void VerifyOfABeforeAfterPairReportsTheImprovement(bool firLatencySeen, bool phaseFlattened, FirVerifyOverallStatus expected)
+    {
+        var plan = BuildAutoFirPlan();
+        var (f, p) = KnownPhaseError();
+        var beforeDeg = p.Select(x => x * 180 / Math.PI).ToArray();
+        var flat = new double[f.Length];
+        var before = FirVerifySnapshotBuilder.Build("test", Region, plan, 2.0, f, new double[f.Length], f, beforeDeg);
+        var after = new FirVerifyEvaluator.AfterMeasurementInput(
+            firLatencySeen ? before.ExpectedDelayAfterMs : before.DelayBeforeMs,
+            f, new double[f.Length], f, phaseFlattened ? flat : beforeDeg);
+
+        var result = FirVerifyEvaluator.Evaluate(before, after, FirVerifyExportMode.StablePhaseOnlySafe);
+
+        Assert.Equal(expected, result.Status);
+        Assert.Equal(expected == FirVerifyOverallStatus.FirWorking, result.VerifyPass);
+        if (phaseFlattened)
+            Assert.True(result.ImprovementPercent > 80, $"improvement {result.ImprovementPercent:0}%");
+    }
+
+    [Fact]
+    public void DalvevoDspPresetRoundTripsPeqBandsAndRefusesABrokenRow()
+    {
+        var bands = new List<PeqBandDto>
+        {
+            new() { Band = 1, FrequencyHz = 120, GainDb = -3.5, Q = 1.41 },
+            new() { Band = 3, FrequencyHz = 2500, GainDb = 2, Q = 4, Enabled = false }
+        };
+        var text = DalvevoDspPresetFormat.BuildExportText("Show", "OUT2", bands);
+
+        Assert.True(DalvevoDspPresetFormat.TryParseImport(text, out var read, out _));
+        Assert.Equal(bands.Select(b => (b.Band, b.FrequencyHz, b.GainDb, b.Q, b.Enabled)),
+            read.Select(b => (b.Band, b.FrequencyHz, b.GainDb, b.Q, b.Enabled)));
+        Assert.False(DalvevoDspPresetFormat.TryParseImport(text + "4,PEQ,abc,1,1,1\n", out _, out var error));
+        Assert.Contains("Line", error);
+    }
+
+    private static double Interp(double[] xs, double[] ys, double x)
+    {
+        int i = Array.BinarySearch(xs, x);
+        if (i >= 0)
+            return ys[i];
+        i = ~i;
+        if (i == 0)
+            return ys[0];
+        if (i >= xs.Length)
+            return ys[^1];
+        double t = (x - xs[i - 1]) / (xs[i] - xs[i - 1]);
+        return ys[i - 1] + t * (ys[i] - ys[i - 1]);
+    }
+}
