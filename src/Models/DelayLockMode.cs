@@ -1,10 +1,13 @@
 namespace MineLix.Models;
 
-/// <summary>How the sweep delay is chosen and held between measurements.</summary>
+/// <summary>
+/// How the sweep delay is chosen and held between measurements. Auto is the default value
+/// (DelayLockContext.AutoDefault).
+/// </summary>
 public enum DelayLockMode
 {
-    SmartAuto,
     Auto,
+    SmartAuto,
     HoldLastGood,
     Manual,
     Off

@@ -58,27 +58,27 @@ public sealed class SmaartExportResult
     /// </summary>
     public static SmaartExportResult Succeeded(
         string path,
-        int rowsWritten,
-        int rowsSkipped,
+        int outputRowCount,
+        int skippedRowCount,
         SmaartExportResolution resolution = SmaartExportResolution.Compact,
         int sourceRowCount = 0,
-        long originalEstimatedBytes = 0,
-        long compactFileBytes = 0,
+        long estimatedFullBytes = 0,
+        long outputFileBytes = 0,
         SmaartFullResolutionExportAudit fullResolutionAudit = null)
     {
         return new SmaartExportResult
         {
             Success = true,
             OutputPath = path,
-            RowsWritten = rowsWritten,
-            RowsSkipped = rowsSkipped,
+            RowsWritten = outputRowCount,
+            RowsSkipped = skippedRowCount,
             Resolution = resolution,
             SourceRowCount = sourceRowCount,
-            ExportedRowCount = rowsWritten,
-            OriginalEstimatedBytes = originalEstimatedBytes,
-            CompactFileBytes = compactFileBytes,
-            ReductionPercent = originalEstimatedBytes > 0
-                ? Math.Max(0, 100.0 * (1.0 - ((double)compactFileBytes / originalEstimatedBytes)))
+            ExportedRowCount = outputRowCount,
+            OriginalEstimatedBytes = estimatedFullBytes,
+            CompactFileBytes = outputFileBytes,
+            ReductionPercent = estimatedFullBytes > 0
+                ? Math.Max(0, 100.0 * (1.0 - ((double)outputFileBytes / estimatedFullBytes)))
                 : 0,
             FullResolutionAudit = fullResolutionAudit
         };

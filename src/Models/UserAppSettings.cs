@@ -1,3 +1,4 @@
+using MineLix.Services.Analysis;
 using MineLix.Services.Ui;
 
 namespace MineLix.Models;

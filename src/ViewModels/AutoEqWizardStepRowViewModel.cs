@@ -37,10 +37,10 @@ public sealed class AutoEqWizardStepRowViewModel : ObservableObject
         PassSummary = state.PassSummary ?? string.Empty;
         ShowPassSummary = !string.IsNullOrWhiteSpace(state.PassSummary);
         WarningMessage = state.WarningMessage ?? string.Empty;
-        // A warning shows only for the two passed-with-caveat statuses, even if the state carries
+        // A warning shows only for the Warning status, even if the state carries
         // a message otherwise.
         ShowWarningMessage = !string.IsNullOrWhiteSpace(state.WarningMessage) &&
-                             (state.Status is AutoEqStepStatus.PassedWarning or AutoEqStepStatus.PassedWithAdaptiveCap);
+                             (state.Status == AutoEqStepStatus.Warning);
         MismatchDetail = state.MismatchDetail ?? string.Empty;
         ShowMismatchDetail = state.ShowMismatchDetail;
         // A missing progress value shows as 0.

@@ -35,6 +35,11 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             return;
         }
 
+        // Settings still waiting in the scheduler, the working session and the snapshots are
+        // written before any teardown, so the next start restores them. Each step catches its own
+        // failure.
+        _sessionCoordinator.SaveCoordinator.TrySaveFullSession("shutdown", overwriteLastGoodRouting: true);
+
         // This is set before the persist scheduler is drained. A queued save then fails its
         // `!_disposed` guard and is skipped instead of writing settings in mid-teardown.
         _disposed = true;

@@ -203,7 +203,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             if (token.IsCancellationRequested)
                 return;
 
-            if (result.Status == RtaAnalyzeStatus.InvalidBuffer)
+            if (result.Status == RtaAnalyzeStatus.NotEnoughSamples)
                 return;
 
             if (result.Status == RtaAnalyzeStatus.Silent)

@@ -472,7 +472,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                     return;
                 }
 
-                if (rtaAnalyzeResult.Status == RtaAnalyzeStatus.Cancelled)
+                if (rtaAnalyzeResult.Status == RtaAnalyzeStatus.NotEnoughSamples)
                 {
                     return;
                 }

@@ -170,7 +170,7 @@ public partial class MainViewModel
         }
 
         VocalTargetProfile profile = SelectedVocalTargetProfileItem.Profile;
-        IReadOnlyList<(double f, double g)>? custom = profile == VocalTargetProfile.CustomAnchors
+        IReadOnlyList<(double f, double g)>? custom = profile == VocalTargetProfile.CustomPoints
             ? VocalCustomTargetPoints.Select(r => (r.FrequencyHz, r.GainDb)).ToList()
             : null;
 

@@ -48,6 +48,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     {
         if (!string.Equals(SelectedSignalType, "Sweep", StringComparison.OrdinalIgnoreCase))
         {
+            CompleteMeasureRun("finalize complete");
             onComplete?.Invoke();
             return;
         }
@@ -73,12 +74,13 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         if (count < _measureCaptureChannels * 256)
         {
             // Each early rejection follows the same order: mark invalid, record the buffer size,
-            // close the session as a user-visible failure, then call onComplete.
+            // close the session as a user-visible failure, end the run, then call onComplete.
             MarkSweepInvalid(
                 "Chưa đủ dữ liệu thu — đo đủ lâu hoặc kiểm tra mic.",
                 $"buffer_floats={count} min_floats={_measureCaptureChannels * 256}");
             NoteSweepCaptureBufferSize(count);
             CompleteSweepAnalysisSession(false, false, plotSuccess: false, failureReason: LastSweepErrorSummary);
+            CompleteMeasureRun("sweep capture rejected");
             onComplete?.Invoke();
             if (onComplete != null)
                 ResumeMonitorAfterMeasureIfNeeded();
@@ -94,6 +96,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 $"playbackSR={_measurePlaybackSampleRate} captureSR={_measureCaptureSampleRate}");
             NoteSweepCaptureBufferSize(count);
             CompleteSweepAnalysisSession(false, false, plotSuccess: false, failureReason: LastSweepErrorSummary);
+            CompleteMeasureRun("sweep capture rejected");
             onComplete?.Invoke();
             if (onComplete != null)
                 ResumeMonitorAfterMeasureIfNeeded();
@@ -111,6 +114,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 $"captureChannels={_measureCaptureChannels} need>=2");
             NoteSweepCaptureBufferSize(count);
             CompleteSweepAnalysisSession(false, false, plotSuccess: false, failureReason: LastSweepErrorSummary);
+            CompleteMeasureRun("sweep capture rejected");
             onComplete?.Invoke();
             if (onComplete != null)
                 ResumeMonitorAfterMeasureIfNeeded();
@@ -125,6 +129,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 $"refCh={refCh} micCh={micCh}");
             NoteSweepCaptureBufferSize(count);
             CompleteSweepAnalysisSession(false, false, plotSuccess: false, failureReason: LastSweepErrorSummary);
+            CompleteMeasureRun("sweep capture rejected");
             onComplete?.Invoke();
             if (onComplete != null)
                 ResumeMonitorAfterMeasureIfNeeded();
@@ -406,7 +411,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 _lastMeasuredFreq is { Length: > 0 } mf &&
                 _lastMeasuredDb is { Length: > 0 } md && mf.Length == md.Length)
             {
-                TryUpdateMeasuredSpectrumOnChart(mf, md, clearStitch: true);
+                TryUpdateMeasuredSpectrumOnChart(mf, md, adjustDbAxisToFit: true, _measuredSeriesSource);
             }
 
             // A valid sweep has already been plotted by ApplySweepMeasurementSuccessUi. Only an
@@ -416,7 +421,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 _lastMeasuredDb is { Length: > 0 } sd && sf.Length == sd.Length &&
                 !LastSweepValid)
             {
-                TryUpdateMeasuredSpectrumOnChart(sf, sd, clearStitch: true);
+                TryUpdateMeasuredSpectrumOnChart(sf, sd, adjustDbAxisToFit: true, MeasuredSeriesSourceKind.SweepMeasured);
             }
             if (IsVocalMicAutoEqMode)
                 ApplyVocalTargetToPlot();
@@ -524,7 +529,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // Anchor points are used only for the vocal Custom profile. They are copied into a list on
         // the UI thread before the worker starts.
         IReadOnlyList<(double FrequencyHz, double GainDb)>? vAnchors =
-            vocalEq && vProfSnap == VocalTargetProfile.Custom
+            vocalEq && vProfSnap == VocalTargetProfile.CustomPoints
                 ? VocalCustomTargetPoints.Select(r => (r.FrequencyHz, r.GainDb)).ToList()
                 : null;
         bool preferCut = PreferCutPeaks;

@@ -145,7 +145,7 @@ public partial class MainViewModel
             GalbevelLockedCustomTargetFilePath = dest;
             RefreshGalbevelLockedPresetList();
             SyncGalbevelLockedPresetSelectionFromState();
-            RefreshGalbevelLockedCustomTargetMetadata(refreshDryRunSummary: false);
+            RefreshGalbevelLockedCustomTargetMetadata(silent: true);
             PushToast("Đã lưu preset: " + Path.GetFileName(dest));
         }
         catch (Exception ex)

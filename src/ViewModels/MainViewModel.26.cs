@@ -30,18 +30,16 @@ namespace MineLix.ViewModels;
 public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCenterHost, IIoConfigRoutingSink
 {
     /// <summary>
-    /// A NaN measured delay with no trust, no insert and no reference click asks the helper for the
-    /// empty panel.
+    /// A NaN measured delay with no trust and no insert asks the helper for the empty panel.
     /// </summary>
     private void ClearChartDelayDistancePanel()
     {
         _chartDelayDistancePanel = DelayDistanceDisplayHelper.BuildPanel(new DelayDistanceDisplayHelper.Input(
             MeasuredDelayMs: double.NaN,
             InsertedDelayMs: null,
-            DelayLockTrust: MeasuredDelayLockTrust.None,
-            DelayCandidateTrusted: false,
-            IsAnalysisInProgress: false,
-            HasReferenceClick: false));
+            InsertedTrust: MeasuredDelayLockTrust.None,
+            IsInternalLoopbackRef: false,
+            IsSeparateWaveEndpoints: false));
         NotifyChartDelayDistancePanelChanged();
     }
 
@@ -420,7 +418,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             SafeBand = safeBand,
             LimiterMode = (IsTechnicianMode || labMode)
                 ? SafeFirCorrectionLimiter.Mode.LabExtended
-                : SafeFirCorrectionLimiter.Mode.ProductionSafe,
+                : SafeFirCorrectionLimiter.Mode.OperatorSafe,
             DriverRangeSource = safeBand.DriverRangeSource,
             DriverProfileNote = driver.UsesDefaultProfile ? driver.SourceNote : null,
             WayType = driver.WayType,

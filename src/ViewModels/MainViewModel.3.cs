@@ -273,10 +273,10 @@ namespace MineLix.ViewModels
                 $"[AudioIoWatch] disconnected kind={probe.FaultKind} reason={reason} latencyMs={ComputeAudioIoFaultLatencyMs()} immediate={confirmedImmediately}");
 
             var wasMeasuring = IsMeasuring || IsMeasureRunGateBusy;
-            // Only a missing driver or a transport failure aborts a running measurement. Other
-            // fault kinds leave it running.
+            // Only a missing driver or an engine (transport) error aborts a running measurement.
+            // Other fault kinds leave it running.
             var shouldAbortMeasure = wasMeasuring
-                && probe.FaultKind is AudioIoFaultKind.DriverMissing or AudioIoFaultKind.TransportFailure;
+                && probe.FaultKind is AudioIoFaultKind.DriverMissing or AudioIoFaultKind.EngineError;
 
             // The alert is shown once per disconnect episode, even if this method runs again.
             if (!_audioIoDisconnectNotified)
@@ -292,10 +292,10 @@ namespace MineLix.ViewModels
             else
             {
                 // `is` binds tighter than `&&`, so this means monitor active AND the kind is one
-                // of the four listed.
+                // of the three listed.
                 var stopMonitor = _inputMonitorActive
-                    && probe.FaultKind is AudioIoFaultKind.DriverMissing or AudioIoFaultKind.TransportFailure or
-                        AudioIoFaultKind.SelectionInvalid or AudioIoFaultKind.EngineError;
+                    && probe.FaultKind is AudioIoFaultKind.DriverMissing or AudioIoFaultKind.StreamStopped or
+                        AudioIoFaultKind.EngineError;
                 if (stopMonitor)
                 {
                     _inputMonitorActive = false;
@@ -549,7 +549,7 @@ namespace MineLix.ViewModels
         public string AutoEqWizardTargetStatusLine =>
             "Target status: " + AutoEqWizardDisplayHelper.FormatTargetCurveStatusLabel(_autoEqTargetCurveManager.Status);
         public bool ShowAutoEqWizardTargetDetail =>
-            _autoEqTargetCurveManager.Status != AutoEqTargetCurveStatus.NotConfigured
+            _autoEqTargetCurveManager.Status != AutoEqTargetCurveStatus.Missing
             || !string.IsNullOrWhiteSpace(_autoEqTargetCurveManager.LastErrorMessage);
         /// <summary>
         /// The error line appears only in the Invalid status, while the target detail also shows
@@ -577,10 +577,10 @@ namespace MineLix.ViewModels
             get
             {
                 var plan = _autoEqWizardSession.CurrentPlan;
-                // The summary is shown only for the Solved, Partial and Invalidated solver
+                // The summary is shown only for the Built, BuiltWithWarnings and Invalidated solver
                 // statuses.
                 return plan != null
-                       && plan.SolverStatus is AutoEqSolverStatus.Solved or AutoEqSolverStatus.Partial
+                       && plan.SolverStatus is AutoEqSolverStatus.Built or AutoEqSolverStatus.BuiltWithWarnings
                            or AutoEqSolverStatus.Invalidated;
             }
         }

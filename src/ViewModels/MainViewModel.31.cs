@@ -276,7 +276,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         if (elapsed >= Stopwatch.Frequency * 2L)
         {
             var hz = _liveRtaMeterUiUpdatesInWindow * Stopwatch.Frequency / (double)elapsed;
-            LiveRtaMeterUiDiagnostics.LogThrottled(hz, bindingApplied, dispatcherCoalesced: true);
+            LiveRtaMeterUiDiagnostics.LogThrottled(hz, bindingApplied, coalesced: true);
             _liveRtaMeterUiWindowStartTicks = now;
             _liveRtaMeterUiUpdatesInWindow = 0;
         }

@@ -477,14 +477,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         // "MIC" is used when editing. MultiSplChangeInput then replaces it with the card's name.
         return new AddSplMonitorDialogViewModel(
-            name: editingId.HasValue ? "MIC" : $"MIC {_multiSpl.Count + 1}",
-            deviceText: dev,
+            defaultName: editingId.HasValue ? "MIC" : $"MIC {_multiSpl.Count + 1}",
+            deviceName: dev,
             channels: channelOptions,
             colors: colorOptions,
-            defaultChannel: defaultChannel,
-            defaultColor: colorOptions.FirstOrDefault(c => c.Index == preferredColorIndex)
+            selectedChannel: defaultChannel,
+            selectedColor: colorOptions.FirstOrDefault(c => c.Index == preferredColorIndex)
                            ?? colorOptions.FirstOrDefault(),
-            calibrationText: calStr);
+            calProfileText: calStr);
     }
 
     [RelayCommand]

@@ -397,11 +397,11 @@ public partial class MainViewModel
             eff,
             NoiseTfDelayState.FineCorrectionMs,
             convention,
-            analysisLowHz: band.LowHz,
-            analysisHighHz: band.HighHz,
-            passbandMinCoherence: 0.45,
+            bandLowHz: band.LowHz,
+            bandHighHz: band.HighHz,
+            minBinCoherence: 0.45,
             foundDelayMs: NoiseTfDelayState.FoundEstimate?.DelayMs,
-            acceptedDelayMs: NoiseTfDelayState.AcceptedCandidate?.DelayMs);
+            candidateDelayMs: NoiseTfDelayState.AcceptedCandidate?.DelayMs);
 
         // The frame may have been replaced while Evaluate ran. A result from an older measurement
         // generation is then discarded rather than committed. A generation id of zero skips this
@@ -553,11 +553,11 @@ public partial class MainViewModel
             eff,
             NoiseTfDelayState.FineCorrectionMs,
             convention,
-            analysisLowHz: band.LowHz,
-            analysisHighHz: band.HighHz,
-            passbandMinCoherence: 0.45,
+            bandLowHz: band.LowHz,
+            bandHighHz: band.HighHz,
+            minBinCoherence: 0.45,
             foundDelayMs: NoiseTfDelayState.FoundEstimate?.DelayMs,
-            acceptedDelayMs: NoiseTfDelayState.AcceptedCandidate?.DelayMs);
+            candidateDelayMs: NoiseTfDelayState.AcceptedCandidate?.DelayMs);
 
         return true;
     }

@@ -530,6 +530,9 @@ public partial class MainViewModel
     public bool ShowAutoEqWizardCaptureStatusLine =>
         IsAutoEqWizardCapturing && !string.IsNullOrWhiteSpace(AutoEqWizardCaptureStatusLine);
 
+    /// <summary>True from the start of a wizard step capture until its session is cleared.</summary>
+    public bool IsAutoEqWizardCapturing => _autoEqWizardCapturingStep.HasValue;
+
     /// <summary>
     /// True only while a wizard step is capturing, a measurement is running and the signal is pink
     /// noise.

@@ -60,13 +60,13 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 ? latched.LockedConfidencePercent
                 : ResolveNoiseTfBasicResult().ConfidencePercent;
             complete = NoiseTfAutoPipelinePolicy.BuildComplete(
-                ready: false,
+                ok: false,
                 delayMs: insertedDelay,
-                fineMs: NoiseTfDelayState.FineCorrectionMs,
-               residualMs: double.NaN,
+                fineDeltaMs: NoiseTfDelayState.FineCorrectionMs,
+                residualDeg: double.NaN,
                 confidencePercent: confidencePercent,
                 statusDetail: message,
-                steps);
+                steps: steps);
         }
 
         PublishNoiseTfAutoComplete(complete);
@@ -613,17 +613,17 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             ?? ds.AcceptedCandidate
             ?? ds.CurrentEstimate)?.Trust ?? NoiseTfDelayTrust.Untrusted;
         return NoiseTfQuickGuidePolicy.Resolve(
-            isMeasuringNoiseTf: IsNoiseTfRunning,
+            isNoiseTfRunning: IsNoiseTfRunning,
             refLevelDbfs: NoiseTfRefLevelDbfs,
             micLevelDbfs: NoiseTfMicLevelDbfs,
-            coherenceMean: NoiseTfCoherenceMean,
-            delayFound: ds.FoundEstimate is { HasFiniteDelay: true },
-            delayInserted: ds.IsInserted,
+            coherenceMeanGamma2: NoiseTfCoherenceMean,
+            hasFound: ds.FoundEstimate is { HasFiniteDelay: true },
+            isInserted: ds.IsInserted,
             fineStatus: ds.FineStatus,
-            foundTrust: foundGrade,
-            operatorPreset: SelectedNoiseTfOperatorPreset,
+            trust: foundGrade,
+            preset: SelectedNoiseTfOperatorPreset,
             subBand: _noiseTfSubBandStats,
-            hasPhaseData: HasNoiseTfPhaseDisplayData);
+            hasPhaseDisplayData: HasNoiseTfPhaseDisplayData);
     }
 
     private void NotifyNoiseTfQuickGuideChanged()

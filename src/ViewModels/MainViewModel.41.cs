@@ -334,9 +334,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 (int)Math.Round(sampleRateHz),
                 meterSnap.RefDbfs,
                 meterSnap.MicDbfs,
-                updateFullGridCache: true,
+                hasExternalRef: true,
                 out var snap,
-                minPointCount: 4) || snap is null)
+                minFrameCount: 4) || snap is null)
         {
             return false;
         }
@@ -900,7 +900,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             NoiseTfCoherenceDisplayMode,
             smoothingHalfWidthOct,
             MineLix.Services.Ui.NoiseTfPhaseSmoothingPolicy.ResolveHalfWidthOct(NoiseTfPhaseChartReadabilityMode),
-            options: CreateNoiseTfPhaseDisplayBuildOptions());
+            phaseDisplayOptions: CreateNoiseTfPhaseDisplayBuildOptions());
     }
 
     /// <summary>

@@ -126,7 +126,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // explicit refresh on the next line covers it.
         if (ok)
         {
-            LatchNoiseTfLockedAutoResult(refreshCharts: false);
+            LatchNoiseTfLockedAutoResult(fineRejectedAsComplete: false);
             PublishNoiseTfDisplayRefresh(gainOnly: false);
         }
     }

@@ -147,7 +147,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 region,
                 null,
                 autoFirPreviewActive: false,
-                dangerousExport: OperatorSmartExportFirUiHelper.ShouldBlockDangerousExport(_autoFirMagnitudeBadge));
+                exportBlockedByMagnitudeSafety: OperatorSmartExportFirUiHelper.ShouldBlockDangerousExport(_autoFirMagnitudeBadge));
             StatusMessage = msg;
             PushToast(msg);
             return;
@@ -158,7 +158,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         RefreshFirPhaseEffectReport(region);
         if (!TryResolveLabPhaseEffectExportGate(
                 region,
-                blockIfDangerousMagnitude: true,
+                userSelectedRegionWorkflow: FirLabRegionSourceMeta.IsUserSelected(_lastLabFirRegionSource),
                 out var exportGateFailureReason,
                 out var exportManualRegionWarning))
         {

@@ -350,13 +350,13 @@ namespace MineLix.ViewModels
                 var phaseLocal = phase;
                 for (var f = 0; f < framesThisChunk && _autoEqPreflightToneSampleIndex < totalSamples; f++)
                 {
-                    // Linear fade-in and fade-out over AutoEqPreflightFadeMs at each end. Where
+                    // Linear fade-in and fade-out over AutoEqPreflightRampMs at each end. Where
                     // both would apply, the smaller gain wins.
-                    var fadeIn = _autoEqPreflightToneSampleIndex < (long)(sr * AutoEqPreflightFadeMs / 1000d)
-                        ? (double)_autoEqPreflightToneSampleIndex / Math.Max(1, sr * AutoEqPreflightFadeMs / 1000d)
+                    var fadeIn = _autoEqPreflightToneSampleIndex < (long)(sr * AutoEqPreflightRampMs / 1000d)
+                        ? (double)_autoEqPreflightToneSampleIndex / Math.Max(1, sr * AutoEqPreflightRampMs / 1000d)
                         : 1d;
-                    var fadeOut = _autoEqPreflightToneSampleIndex > totalSamples - (long)(sr * AutoEqPreflightFadeMs / 1000d)
-                        ? (double)(totalSamples - _autoEqPreflightToneSampleIndex) / Math.Max(1, sr * AutoEqPreflightFadeMs / 1000d)
+                    var fadeOut = _autoEqPreflightToneSampleIndex > totalSamples - (long)(sr * AutoEqPreflightRampMs / 1000d)
+                        ? (double)(totalSamples - _autoEqPreflightToneSampleIndex) / Math.Max(1, sr * AutoEqPreflightRampMs / 1000d)
                         : 1d;
                     var amp = Math.Min(fadeIn, fadeOut);
                     phaseLocal += 2d * Math.PI * 1000d / sr;

@@ -247,11 +247,11 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         var state = BuildPhaseDelayDisplayState(result);
         SweepPhaseDisplayLabel = PhaseDelayDisplayLabelHelper.BuildPhaseAxisTitle(
             new PhaseDelayDisplayLabelHelper.LabelInput(
-                DelayState: state,
+                State: state,
                 DelayMode: SelectedDelayLockModeItem?.Mode ?? DelayLockMode.SmartAuto,
-                AutoDelayTrusted: !QualityAdvisorDelayPhaseUntrusted,
-                CompensationApplied: ShouldApplyDelayCompensationToPhaseChart(),
-                SmartDelayLocked: IsSmartDelayLockActive));
+                MeasurementDelayTrusted: !QualityAdvisorDelayPhaseUntrusted,
+                CompensationEnabled: ShouldApplyDelayCompensationToPhaseChart(),
+                SmartDelayLockActive: IsSmartDelayLockActive));
     }
 
     /// <summary>

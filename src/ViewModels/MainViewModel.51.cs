@@ -95,7 +95,7 @@ public partial class MainViewModel
     {
         // Refuses in the same states in which ShowPhaseMatchResultOverlay refuses to open.
         if (_subAlignAnalysisResult is not { } result ||
-            result.Status == SubAlignAnalysisStatus.NotEnoughSweep)
+            result.Status == SubAlignMatchStatus.InsufficientData)
             return;
 
         // Clipboard.SetText can throw when the clipboard is unavailable. The failure is logged and
@@ -145,9 +145,9 @@ public partial class MainViewModel
 
     internal void ShowPhaseMatchResultOverlay()
     {
-        // Opens only for a non-null result whose status is not NotEnoughSweep. Any other state
+        // Opens only for a non-null result whose status is not InsufficientData. Any other state
         // hides the overlay, so a panel from an earlier result does not stay up.
-        if (_subAlignAnalysisResult is not { Status: not SubAlignAnalysisStatus.NotEnoughSweep } result)
+        if (_subAlignAnalysisResult is not { Status: not SubAlignMatchStatus.InsufficientData } result)
         {
             HidePhaseMatchResultOverlay();
             return;

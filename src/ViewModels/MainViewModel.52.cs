@@ -181,9 +181,9 @@ namespace MineLix.ViewModels
 
                 if (result is not null)
                 {
-                    // HardCrossoverNoOverlap is a returned result but counts as a failure.
-                    // PublishPhaseMatchAnalysisResult routes it the same way.
-                    var resultType = result.Status == SubAlignAnalysisStatus.HardCrossoverNoOverlap
+                    // InsufficientData (no FULL/SUB overlap in the band) is a returned result but
+                    // counts as a failure. PublishPhaseMatchAnalysisResult routes it the same way.
+                    var resultType = result.Status == SubAlignMatchStatus.InsufficientData
                         ? "Fail"
                         : "Success";
                     LogPhaseMatch(
@@ -306,7 +306,7 @@ namespace MineLix.ViewModels
         {
             // A no-overlap result becomes a failure message and is never stored as the
             // recommendation.
-            if (result.Status == SubAlignAnalysisStatus.HardCrossoverNoOverlap)
+            if (result.Status == SubAlignMatchStatus.InsufficientData)
             {
                 PublishPhaseMatchAnalysisFailure(
                     BuildPhaseMatchFailureReason(result, bandLowHz, bandHighHz));

@@ -290,7 +290,7 @@ namespace MineLix.ViewModels
 
             // Both edges are passed as null, so this always clears the region overlay on the phase
             // chart.
-            AnalysisPlotFactory.SetPhaseRegionOverlay(AnalysisPhasePlot, null, null);
+            AnalysisPlotFactory.SetPhaseRegionOverlay(AnalysisPhasePlot, null, null, visible: false);
         }
 
         /// <summary>
@@ -660,11 +660,11 @@ namespace MineLix.ViewModels
                         ExportAutoFirZeroInternal(
                             exportRegion,
                             showFormatPicker,
-                            labOnly: true,
+                            labPreview: true,
                             gateReason: decision.GateReason ?? autoGateReason,
                             magnitudeFailed: decision.MagnitudeFailed,
-                            labPhaseLabOnly: decision.IsPhaseFailedLabExport,
-                            isNearIdentityLabExport: decision.IsNearIdentityLabExport);
+                            phaseFailedLab: decision.IsPhaseFailedLabExport,
+                            nearIdentityLab: decision.IsNearIdentityLabExport);
                     }
                     else if (isLabPhase)
                     {
@@ -775,9 +775,9 @@ namespace MineLix.ViewModels
                     delaySource,
                     out plan,
                     out error,
-                    logPhaseDelayTargetWindow: false,
+                    useCache: false,
                     exportContext,
-                    exportRegion: region))
+                    requestedRegion: region))
             {
                 return false;
             }

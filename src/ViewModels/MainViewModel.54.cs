@@ -477,7 +477,7 @@ namespace MineLix.ViewModels
                     _firOfficialVerifyState,
                     verifyKey,
                     options.Format,
-                    exportRouteDecision: routeDecision,
+                    route: routeDecision,
                     sidecarCreated: exportResult.SidecarCreated);
             }
 
@@ -681,7 +681,7 @@ namespace MineLix.ViewModels
                     delaySource,
                     out plan,
                     out var firstNote,
-                    forPreview: true,
+                    useCache: true,
                     safetyContext: safetyContext,
                     requestedRegion: requestedRegion))
             {
@@ -696,7 +696,7 @@ namespace MineLix.ViewModels
             if (!FirPhaseEffectChartRebuildHelper.ShouldRebuildFromChartPhase(phaseEffect))
                 return true;
 
-            var chartPhase = ResolveAutoFirChartPhaseDegrees(forPreview: true);
+            var chartPhase = ResolveAutoFirChartPhaseDegrees(preferDelayCompensatedChartOnly: true);
             // A plan already built from chart phase is not rebuilt again. This stops a rebuild
             // from repeating on every call.
             if (chartPhase == null || plan!.PhaseReferenceSource == "ChartDisplayPhase")

@@ -576,7 +576,7 @@ namespace MineLix.ViewModels
                 },
                 loopSampleRate,
                 chunkFrames,
-                sweepMonitorPollMs: 25);
+                pollDelayMs: 25);
         }
 
         internal bool PinkRtaLiveChartPlotted => _pinkRtaLiveChartPlotted;

@@ -562,14 +562,14 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             IsFinePhaseActive,
             IsFinePhaseTrusted,
             FinePhaseWarningLine);
-        // latencyTestMode exports the identity-impulse test filter described in the tooltip, not
+        // exportAsLatencyTestOnly exports the identity-impulse test filter described in the tooltip, not
         // the correction.
         if (!ExportLabFirForDalvevo(
                 bounds,
                 FirLabRegionSource.SelectedRegionOneClick,
                 _pendingManualLabRegionWarning,
                 finePhaseStatus,
-                latencyTestMode: true))
+                exportAsLatencyTestOnly: true))
         {
             ReportSmartAutoLabFirExportNotCompleted();
         }

@@ -263,22 +263,22 @@ public partial class MainViewModel
             result.MagnitudeDb);
 
         return FinePhaseProcessor.Process(new FinePhaseProcessor.Input(
-            SweepFrequenciesHz: result.FrequenciesHz,
-            SweepPhaseRadians: result.PhaseRadians,
+            FrequenciesHz: result.FrequenciesHz,
+            PhaseRadians: result.PhaseRadians,
             DisplayFrequenciesHz: displayFreq,
-            DelaySamples: plannedDelay,
-            DelayActive: delayLockTrusted,
-            TotalMeasuredDelayMs: null,
-            AppliedDelay: null,
-            HighSignificance: true,
-            UserSmoothingHalfWidthOct: ResolveSweepDisplaySmoothingHalfWidthOct(),
+            DelayMs: plannedDelay,
+            DelayTrusted: delayLockTrusted,
+            BandLowHz: null,
+            BandHighHz: null,
+            Unwrap: true,
+            SmoothingHalfWidthOct: ResolveSweepDisplaySmoothingHalfWidthOct(),
             PhaseSource: phaseSource,
             AlignmentCorrelation: gateInput.AlignmentCorrelation,
             DelayLockTrust: _operatorMeasuredDelayLockTrust,
-            PhaseRegionBounds: _phaseRegionBounds is { IsValid: true } ? _phaseRegionBounds : null,
+            AnchorRegion: _phaseRegionBounds is { IsValid: true } ? _phaseRegionBounds : null,
             CompensationConvention: null,
-            DspPathNeedsHpfLike: dspShape.HpfLike,
-            DisplayConvention: PhaseDisplayConvention));
+            HpfDetected: dspShape.HpfLike,
+            PhaseConvention: PhaseDisplayConvention));
     }
 
     /// <summary>
@@ -363,22 +363,22 @@ public partial class MainViewModel
             _operatorMeasuredDelayLockTrust);
 
         return new SmartAutoLabFirWorkflowHelper.GateInput(
-            HasFreshSweep: LastSweepValid && result is not null,
-            LabEligible: labEligible,
-            DspPathPass: IsDspPathOfficialPass(),
-            EffectiveGateTier: effectiveTier,
-            DelayTrust: _operatorMeasuredDelayLockTrust,
-            DelayActive: CanOperatorInsertDelay,
-            DelayTrustedForTf: _delayFinderState.IsDelayInserted
+            HasMeasurement: LastSweepValid && result is not null,
+            IsDspLabPass: labEligible,
+            IsDspOfficialPass: IsDspPathOfficialPass(),
+            GateTier: effectiveTier,
+            DelayLockTrust: _operatorMeasuredDelayLockTrust,
+            CanInsertDelay: CanOperatorInsertDelay,
+            DelayInserted: _delayFinderState.IsDelayInserted
                 || _operatorMeasuredDelayLockTrust != MeasuredDelayLockTrust.Untrusted,
             AlignmentCorrelation: _lastExternalTfMetrics?.AlignmentCorrelationAtForcedDelay
                                   ?? result?.AlignmentCorrelation
                                   ?? double.NaN,
-            IsBusy: IsExternalPhaseToolsBusy,
+            IsPhaseToolsBusy: IsExternalPhaseToolsBusy,
             IsMeasuring: IsMeasuring,
-            HasKnownPolarity: IsCurrentMeasuredPolarityKnownForFirGate(),
-            OverlayShowsKnownPolarity: OverlayShowsKnownPolarity,
-            SelectedSweepDelayMs: delayMs);
+            PolarityKnown: IsCurrentMeasuredPolarityKnownForFirGate(),
+            OverlayPolarityKnown: OverlayShowsKnownPolarity,
+            DelayCandidateMs: delayMs);
     }
 
     private SmartAutoLabFirWorkflowHelper.DetailedGateSnapshot BuildSmartAutoLabFirGateSnapshot() =>
@@ -649,8 +649,8 @@ public partial class MainViewModel
             string failureMessage = ManualLabFirWorkflowHelper.ResolveExportPlanFailureMessage(
                 region,
                 selection,
-                usedFallbackPlan: false,
-                inversionClimb: false);
+                autoFirPreviewActive: false,
+                exportBlockedByMagnitudeSafety: false);
             return new LabFirBuildResult(false, selection, failureMessage);
         }
 
@@ -672,8 +672,8 @@ public partial class MainViewModel
                 ManualLabFirWorkflowHelper.ResolveExportPlanFailureMessage(
                     region,
                     selection,
-                    usedFallbackPlan: false,
-                    inversionClimb: false));
+                    autoFirPreviewActive: false,
+                    exportBlockedByMagnitudeSafety: false));
         }
 
         return new LabFirBuildResult(true, selection, null);
@@ -708,15 +708,15 @@ public partial class MainViewModel
             || _autoFirPreviewSafety?.ExportStatus == AutoFirExportStatus.LabOnlyLatencyTest;
         return ExportAutoFirZeroInternal(
             region,
-            allowOfficial: false,
-            labDiagnosticExport: true,
-            officialExportLockReason: exportLockReason,
-            rtaIllustrativeOnly: rtaLab,
-            phaseQualityPoor: phaseFailedLab,
-            grossMagnitudeLabTest: grossMagLabTest,
-            regionSource: regionSource,
+            showMultiFormatPicker: false,
+            labPreview: true,
+            gateReason: exportLockReason,
+            magnitudeFailed: rtaLab,
+            phaseFailedLab: phaseFailedLab,
+            nearIdentityLab: grossMagLabTest,
+            labRegionSource: regionSource,
             manualRegionWarning: manualRegionWarning,
-            finePhaseStatus: finePhaseStatus);
+            finePhaseStatusLabel: finePhaseStatus);
     }
 
 

@@ -211,12 +211,12 @@ namespace MineLix.ViewModels
         {
             get
             {
-                // Phase is shown either when curve data exists or when the status is Polarity or
-                // InPhase without a curve.
+                // Phase is shown either when curve data exists or when the status is Normal or
+                // Reverse without a curve.
                 if (_lastCableTestResult?.ResponsePhaseDeg is { Length: > 0 })
                     return true;
                 return _lastCableTestResult?.PhaseStatus is
-                    CablePhaseStatus.Polarity or CablePhaseStatus.InPhase;
+                    CablePhaseStatus.Normal or CablePhaseStatus.Reverse;
             }
         }
 
@@ -558,9 +558,9 @@ namespace MineLix.ViewModels
                         capWf.SampleRate,
                         plan,
                         CableTestResponseSmoothEnabled,
-                        useCableOverlayCurveGrid: true,
-                        interfaceDelayBaselineMs: interfaceBaselineMs,
-                        capturedReferenceMono: capturedRefMono),
+                        includeRawDebug: true,
+                        interfaceBaselineDelayMs: interfaceBaselineMs,
+                        capturedRefMono: capturedRefMono),
                     token).ConfigureAwait(true);
 
                 DiagnosticLog.CableTest($"analyze_done result={result.Result}");

@@ -1064,7 +1064,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     /// tell estimates from an earlier session apart from current ones. ConcurrentQueue allows
     /// enqueueing from a thread other than the one draining it.
     /// </summary>
-    private readonly ConcurrentQueue<(long, NoiseTfDelayEstimate)> _noiseTfDelayEstimateQueue = new();
+    private readonly ConcurrentQueue<(long SessionId, NoiseTfDelayEstimate Estimate)> _noiseTfDelayEstimateQueue = new();
     /// <summary>
     /// Started when the view model is built and never reset here. It gives a monotonic time base
     /// that does not jump when the wall clock is changed.

@@ -590,7 +590,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         {
             RefreshGalbevelLockedPresetList();
             SyncGalbevelLockedPresetSelectionFromState();
-            RefreshGalbevelLockedCustomTargetMetadata(applyLoadStatus: false);
+            RefreshGalbevelLockedCustomTargetMetadata(silent: true);
         }
 
         OnPropertyChanged(nameof(ShowGalbevelLockedCustomTargetControls));
@@ -605,7 +605,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
         RefreshGalbevelLockedPresetList();
         SyncGalbevelLockedPresetSelectionFromState();
-        RefreshGalbevelLockedCustomTargetMetadata(applyLoadStatus: false);
+        RefreshGalbevelLockedCustomTargetMetadata(silent: true);
     }
 
     partial void OnGalbevelLockedCustomTargetLoadErrorChanged(string? value)
@@ -641,7 +641,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             GalbevelLockedCustomTargetFilePath = value.FilePath;
         }
 
-        RefreshGalbevelLockedCustomTargetMetadata(applyLoadStatus: false);
+        RefreshGalbevelLockedCustomTargetMetadata(silent: true);
     }
 
     partial void OnGalbevelLockedTripleCompletedChanged(bool value)

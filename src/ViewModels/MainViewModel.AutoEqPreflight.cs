@@ -18,10 +18,10 @@ public partial class MainViewModel
     public string AutoEqPreflightRefMeterLabel => "REF LEVEL";
 
     public string AutoEqPreflightMicOkRangeLine =>
-        AutoEqSignalPreflightLevelHelper.FormatOkRangeLine(refChannel: false);
+        AutoEqSignalPreflightLevelHelper.FormatOkRangeLine(isReference: false);
 
     public string AutoEqPreflightRefOkRangeLine =>
-        AutoEqSignalPreflightLevelHelper.FormatOkRangeLine(refChannel: true);
+        AutoEqSignalPreflightLevelHelper.FormatOkRangeLine(isReference: true);
 
     public double AutoEqPreflightMicMeterNormalized =>
         AutoEqSignalPreflightLevelHelper.NormalizeLevel(ResolvePreflightMicRmsForMeter());
@@ -39,13 +39,13 @@ public partial class MainViewModel
         AutoEqSignalPreflightLevelHelper.FormatLevelDetailLineForOperator(
             ResolvePreflightMicRmsForMeter(),
             ResolvePreflightMicPeakForMeter(),
-            BuildAutoEqOperatorLevelDisplayContext(refChannel: false));
+            BuildAutoEqOperatorLevelDisplayContext(isReferenceChannel: false));
 
     public string AutoEqPreflightRefMeterDetailLine =>
         AutoEqSignalPreflightLevelHelper.FormatLevelDetailLineForOperator(
             ResolvePreflightRefRmsForMeter(),
             ResolvePreflightRefPeakForMeter(),
-            BuildAutoEqOperatorLevelDisplayContext(refChannel: true));
+            BuildAutoEqOperatorLevelDisplayContext(isReferenceChannel: true));
 
     public string AutoEqPreflightLiveToneLine =>
         AutoEqSignalPreflightLevelHelper.FormatToneDetectedLine(
@@ -136,12 +136,12 @@ public partial class MainViewModel
         _autoEqWizardSnapshot.SignalPreflightResult?.FailReason;
 
     /// <summary>
-    /// The fail reason is shown only when status is Fail or Stale, so a reason on any other status
+    /// The fail reason is shown only when status is Fail, so a reason on any other status
     /// stays hidden.
     /// </summary>
     public bool ShowAutoEqWizardSignalPreflightFailLine =>
         !string.IsNullOrWhiteSpace(AutoEqWizardSignalPreflightFailLine)
-        && _autoEqWizardSnapshot.SignalPreflightStatus is AutoEqSignalPreflightStatus.Fail or AutoEqSignalPreflightStatus.Stale;
+        && _autoEqWizardSnapshot.SignalPreflightStatus == AutoEqSignalPreflightStatus.Fail;
 
     public bool CanAutoEqWizardRunSignalPreflight =>
         !_isAutoEqSignalPreflightBusy

@@ -219,7 +219,7 @@ public partial class MainViewModel
 
     /// <summary>
     /// Built from live view-model state rather than the cached snapshot. Capture-only fields fall
-    /// back when idle: the mic level becomes NotAvailable and PinkNoiseDetected becomes null.
+    /// back when idle: the mic level becomes Idle and PinkNoiseDetected becomes null.
     /// </summary>
     private AutoEqWizardPrerequisites BuildAutoEqWizardPrerequisitesCore()
     {
@@ -228,7 +228,7 @@ public partial class MainViewModel
             SelectedMic is not null);
         var micLevelDuringMeasurement = capturing
             ? _autoEqWizardLiveMicLevel
-            : AutoEqMicLevelDuringMeasurementStatus.NotAvailable;
+            : AutoEqMicLevelDuringMeasurementStatus.Idle;
         var pinkNoiseSourceReady = ResolveAutoEqWizardPinkNoiseSourceReady();
         var micCalibrationReady = IsMicCalibrationLoaded;
         var micCalibrationBypassAccepted = _autoEqWizardSession.MicCalibrationBypassAccepted;

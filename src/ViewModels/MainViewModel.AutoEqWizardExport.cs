@@ -44,6 +44,8 @@ public partial class MainViewModel
         }
     }
 
+    public bool ShowAutoEqWizardLastExportLine => AutoEqWizardLastExportLine != null;
+
     /// <summary>
     /// Built fresh each time, so validation always compares against the current session and target
     /// fingerprints.

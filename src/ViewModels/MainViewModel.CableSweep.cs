@@ -255,8 +255,8 @@ public partial class MainViewModel
             sr,
             peakL,
             peakR,
-            micChannelIndex: micCh,
-            outputExcludeChannel: outExc);
+            selectedMicChannelIndex: micCh,
+            excitationOutputChannelIndex: outExc);
     }
 
     /// <summary>

@@ -74,7 +74,7 @@ public sealed partial class MainViewModel
         // path; any answer but Yes cancels before any audio I/O.
         if (CableTestDspBaselineWorkflowHelper.UsesInterfaceBaselineOnly(mode))
         {
-            CableTestDspBaselineWorkflowHelper.LogCalibrationWarning(interfaceBaseline: true);
+            CableTestDspBaselineWorkflowHelper.LogCalibrationWarning(directLoopbackRequired: true);
             if (MessageBox.Show(
                     "Chỉ nối OUT trực tiếp vào IN2. Không đi qua DSP. (Tuỳ chọn — để trừ latency soundcard.)",
                     "Interface baseline calibration",
@@ -288,13 +288,13 @@ public sealed partial class MainViewModel
             AnalysisPhasePlot,
             result.ResponseFrequencyHz,
             result.ResponseMagnitudeDb,
-            frequenciesHz: result.ResponseFrequencyHz,
-            phasesDeg: result.ResponsePhaseDeg is { Length: > 0 } ? result.ResponsePhaseDeg : null,
+            phaseFreqHz: result.ResponseFrequencyHz,
+            phaseDegrees: result.ResponsePhaseDeg is { Length: > 0 } ? result.ResponsePhaseDeg : null,
             showRawDebug: CableTestShowRawDebugResponse,
-            rawFrequenciesHz: result.RawResponseFrequencyHz,
+            rawMagnitudeFreqHz: result.RawResponseFrequencyHz,
             rawMagnitudeDb: result.RawResponseMagnitudeDb,
-            rawPhaseFrequenciesHz: result.RawResponseFrequencyHz,
-            rawPhaseDeg: result.RawResponsePhaseDeg is { Length: > 0 } ? result.RawResponsePhaseDeg : null);
+            rawPhaseFreqHz: result.RawResponseFrequencyHz,
+            rawPhaseDegrees: result.RawResponsePhaseDeg is { Length: > 0 } ? result.RawResponsePhaseDeg : null);
         DiagnosticLog.CableTest(
             $"chart_uses_result_response points={result.ResponseFrequencyHz.Length} rawDebug={CableTestShowRawDebugResponse}");
         DiagnosticLog.CableTest($"chart_view mode={result.Mode}");
@@ -332,7 +332,7 @@ public sealed partial class MainViewModel
         if (HasCableCompareChartContent())
             return;
         if (AnalysisPlot != null && LastSweepValid)
-            ApplySweepMagnitudeSeriesToChart(logDiagnostics: false, bumpPlotModel: true);
+            ApplySweepMagnitudeSeriesToChart(adjustDbAxis: false);
         RefreshSweepPhaseDisplay();
         // The flag is cleared only after the restore, so a blocked restore can be retried later.
         _cableTestMainChartSeriesSuppressed = false;

@@ -220,7 +220,7 @@ public sealed partial class MainViewModel
                 GalbevelLockedCustomTargetFilePath = doc.GalbevelLockedCustomTargetFilePath;
             // The custom target path must be set before metadata and the preset list are
             // refreshed. The preset selection is synced from that refreshed state last.
-            RefreshGalbevelLockedCustomTargetMetadata(alsoRefreshPresetList: true);
+            RefreshGalbevelLockedCustomTargetMetadata(silent: true);
             RefreshGalbevelLockedPresetList();
             SyncGalbevelLockedPresetSelectionFromState();
 

@@ -360,7 +360,7 @@ public partial class MainViewModel
             return;
         }
 
-        if (openResult.Kind != AsioControlPanelOpenResultKind.Closed)
+        if (openResult.Kind != AsioControlPanelOpenResultKind.Ok)
         {
             if (openResult.Kind == AsioControlPanelOpenResultKind.NotSupported)
             {

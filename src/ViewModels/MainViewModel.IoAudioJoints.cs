@@ -8,9 +8,6 @@ public partial class MainViewModel
     /// <summary>Identity of the running input session, as the pink-stop watchdog checks it.</summary>
     internal sealed record InputSessionState(string? DeviceId, int? DeviceIndex, bool IdentityValid);
 
-    /// <summary>True while the mic capture delivers fresh frames (see <see cref="IsOperatorMicCaptureLiveForDisplay"/>).</summary>
-    private bool MicSignalLive => IsOperatorMicCaptureLiveForDisplay();
-
     /// <summary>
     /// Null while nothing captures. The identity is valid when the engine captures from the
     /// selected mic endpoint and no other pinned input is waiting to be applied.

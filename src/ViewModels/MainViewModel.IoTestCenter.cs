@@ -52,7 +52,7 @@ public partial class MainViewModel
         // compared case-insensitively. Re-picking the same driver in ASIO mode skips the reinit.
         if (!wasSmaartAsio || changed)
         {
-            ApplySmaartAsioMeasurementSetup(forceReinit: false);
+            ApplySmaartAsioMeasurementSetup(showToast: false);
         }
 
         TouchMeasurementReadinessOnIoChange();
@@ -233,7 +233,7 @@ public partial class MainViewModel
             return;
         }
 
-        ApplyStandardWasapiMeasurementSetup(forceReinit: false);
+        ApplyStandardWasapiMeasurementSetup(showToast: false);
     }
 
     public void ApplyIoConfigRoutingCommit(IoRoutingSnapshot snapshot)

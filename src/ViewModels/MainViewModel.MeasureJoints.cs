@@ -212,6 +212,33 @@ public partial class MainViewModel
     }
 
     /// <summary>
+    /// After a sweep run the live RTA and monitor stop and the chart returns to the measured
+    /// response (FinalizeSweepIdleAfterMeasure queues this as a parameterless action).
+    /// </summary>
+    private void FinalizeSweepIdleAfterMeasureCore() => ApplySweepCompleteUiState("measure_complete");
+
+    /// <summary>Operator export "Copy PEQ text": the suggested EQ as plain text on the clipboard.</summary>
+    [RelayCommand]
+    private void ExportCopyText()
+    {
+        try
+        {
+            System.Windows.Clipboard.SetText(MineLix.Services.Orchestration.ExportCoordinator.BuildExportText(this));
+            MineLix.Services.Orchestration.ExportCoordinator.LogClipboardCopy();
+            PushToast("PEQ text copied to clipboard.");
+        }
+        catch (Exception ex)
+        {
+            // The clipboard can be held by another process.
+            PushToast("Copy failed: " + ShortError(ex));
+        }
+    }
+
+    /// <summary>Operator export "Export center": the chooser between the internal and the Smaart export.</summary>
+    [RelayCommand]
+    private Task OpenExportCenterAsync() => ShowNoiseTfExportChooserAsync();
+
+    /// <summary>
     /// Undoes a start that failed after the handoff: stops audio, clears the measuring and
     /// preparing flags, shows the reason (when given), resumes the monitor and ends the run.
     /// </summary>

@@ -43,11 +43,9 @@ public partial class MainViewModel
             fftSize,
             sampleRate);
 
-        // Duplicate frames skip the live preview, because the chart already shows that spectrum.
-        // Rejected frames that are not duplicates still refresh the preview. The preview also
-        // needs non-empty frequency bins with matching magnitude bins.
-        if (outcome != AutoEqCapturePushOutcome.DiscardedDuplicate &&
-            rawFrequencyHz is { Length: > 0 } &&
+        // Every frame refreshes the preview, rejected ones included, as long as it has non-empty
+        // frequency bins with matching magnitude bins.
+        if (rawFrequencyHz is { Length: > 0 } &&
             rawMagnitudeDb.Length == rawFrequencyHz.Length)
         {
             ScheduleAutoEqWizardLivePreviewUpdate(rawFrequencyHz, rawMagnitudeDb);

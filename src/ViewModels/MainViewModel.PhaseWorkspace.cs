@@ -325,8 +325,7 @@ namespace MineLix.ViewModels
             // change after the user picks a path.
             var defaultName = PhaseFirExportService.BuildDefaultFileName(
                 exportOptions,
-                _phaseRegionBounds,
-                isPhaseRegionTap: true);
+                _phaseRegionBounds);
 
             var dlg = new SaveFileDialog
             {

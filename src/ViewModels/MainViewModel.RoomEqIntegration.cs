@@ -201,10 +201,16 @@ namespace MineLix.ViewModels
             (RoomAverageReady || _roomEqPinkCaptureReady) &&
             IsRoomEqPinkCaptureReady(MicLiveBand, out _);
 
-        public bool CanLoadRoomEqTarget => false;
-        public bool CanSuggestRoomEqPeq => false;
-        public bool CanExportRoomEqDsp => false;
-        public bool CanPreviewRoomEq => false;
+        public bool CanLoadRoomEqTarget => HasRoomEqMeasurement;
+        public bool CanSuggestRoomEqPeq => MeasurementTrustGateHelper.CanRoomEqPeqSuggest(
+            _lastRtaMeasurementUntrusted,
+            LastRtaMeasurementValid,
+            RoomAverageReady,
+            _roomEqMeasurement?.IsTrustedForEq == true,
+            _roomEqTarget != null,
+            MicLiveBand);
+        public bool CanExportRoomEqDsp => _roomEqPlan is { Bands.Count: > 0 };
+        public bool CanPreviewRoomEq => _roomEqPlan != null;
 
         private RoomEqPlanOptions BuildRoomEqPlanOptions()
         {
@@ -301,7 +307,7 @@ namespace MineLix.ViewModels
                 SmoothedDb = smoothed,
                 AverageSeconds = averageSeconds,
                 MicLevelStatus = micStatus,
-                IsTrustedForEq = micStatus is RoomEqMicLevelStatus.Good or RoomEqMicLevelStatus.Attenuated,
+                IsTrustedForEq = micStatus is RoomEqMicLevelStatus.Good or RoomEqMicLevelStatus.High,
                 CaptureResolution = SelectedRtaDisplayResolution,
                 BandPowerMode = RtaBandPowerMode.ToString(),
                 AccumulatorInput = fromAccumulator
@@ -352,16 +358,16 @@ namespace MineLix.ViewModels
                 return;
             }
 
-            // The target is sampled on the room average's own frequency grid, with headroom,
-            // pre-gain and trim all at 0 dB.
+            // The target is sampled on the room average's own frequency grid, with tilt, bass
+            // shelf and treble shelf all at 0 dB.
             _roomEqTarget = RoomEqTargetCurveBuilder.FromPreset(
                 _targetCurveService,
                 SelectedTargetPreset.Preset,
                 SelectedTargetPreset.DisplayName,
                 _roomEqMeasurement.FrequenciesHz,
-                headroomDb: 0d,
-                preGainDb: 0d,
-                roomTrimDb: 0d);
+                tiltDbPerOctave: 0d,
+                bassShelfDb: 0d,
+                trebleShelfDb: 0d);
 
             ZenveTecDiag.Log(
                 $"[RoomEQ] targetGrid=MatchedRoomAverageGrid points={_roomEqMeasurement.PointCount} " +
@@ -491,10 +497,10 @@ namespace MineLix.ViewModels
             // generic CSV and every other choice gives Galbevel CSV. For example, filter 3 with a
             // name ending in .txt still writes the FIR Designer text.
             RoomEqExportFormat format = string.Equals(ext, ".txt", StringComparison.OrdinalIgnoreCase)
-                ? RoomEqExportFormat.FirDesignerTxt
+                ? RoomEqExportFormat.GalbevelFirDesignerPeqTable
                 : dlg.FilterIndex == 3
                     ? RoomEqExportFormat.GenericPeqCsv
-                    : RoomEqExportFormat.GalbevelDspCsv;
+                    : RoomEqExportFormat.GalbevelDspPeqCsv;
 
             string text = RoomEqExportFormatter.Format(format, _roomEqPlan!.Bands, _roomEqTarget?.Name ?? "Room EQ");
             try

@@ -215,7 +215,7 @@ public partial class MainViewModel
             || _lastSweepMeasurementResult == null
             || !TryGetSweepMagnitudeSeriesForSelectedMode(out traceFreq, out traceDb, out _))
         {
-            // The pink-noise path builds its snapshot with its own phase and returns early, so the
+            // The pink-noise path builds its snapshot with its own raw spectrum and returns early, so the
             // sweep-derived fields below are never attached to it.
             if (IsPinkNoiseSignalType(SelectedSignalType)
                 && !IsNoiseTfOperatorMode()
@@ -231,12 +231,12 @@ public partial class MainViewModel
                     traceFreq,
                     traceDb,
                     pinkModeLabel,
-                    measuredDelayMs: null,
-                    alignmentCorrelation: null,
-                    irPolarityLine: string.Empty,
-                    sweepMeasFreqCount: pinkRev,
-                    phaseFrequencies: pinkPhaseHz,
-                    phaseDegrees: pinkPhaseDeg);
+                    delayMs: null,
+                    correlation: null,
+                    polarity: string.Empty,
+                    rawPointCount: pinkRev,
+                    rawF: pinkPhaseHz,
+                    rawDb: pinkPhaseDeg);
                 pinkSnap.Name = snapshotName.Trim();
                 var pinkItem = new MeasurementSnapshotItemViewModel(pinkSnap);
                 MeasurementSnapshots.Add(pinkItem);

@@ -604,7 +604,7 @@ public partial class MainViewModel
     private static string FormatRecommendedDelayLine(SubAlignAnalysisResult result)
     {
         var delay = AutoPhaseDelayRecommendationHelper.ResolveFromResult(result);
-        var targetLabel = delay.TargetChannelToDelay == SubAlignDelayTarget.FullTarget
+        var targetLabel = delay.TargetChannelToDelay == SubAlignDelayTarget.Full
             ? "FULL/TOP"
             : "SUB";
         if (delay.IsMatched)

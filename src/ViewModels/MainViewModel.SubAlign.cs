@@ -138,7 +138,7 @@ public partial class MainViewModel
 
     private string BuildPhaseMatchRecommendationStatus(SubAlignAnalysisResult result)
     {
-        if (result is null || result.Status == SubAlignAnalysisStatus.NotEnoughSweep)
+        if (result is null || result.Status == SubAlignMatchStatus.InsufficientData)
             return Loc.T(L10nKeys.PhaseMatch_Status_Incomplete);
 
         var primary = PhaseMatchOverlayPresentationHelper.FormatWorkflowStatusLine(result);

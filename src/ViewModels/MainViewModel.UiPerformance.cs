@@ -134,8 +134,8 @@ namespace MineLix.ViewModels
             {
                 Owner = Application.Current?.MainWindow
             };
-            // A closed dialog or a None choice exports nothing.
-            if (dialog.ShowDialog() != true || dialog.Choice == MeasurementExportTypeDialog.ExportChoice.None)
+            // A closed dialog or a Cancel choice exports nothing.
+            if (dialog.ShowDialog() != true || dialog.Choice == MeasurementExportTypeDialog.ExportChoice.Cancel)
                 return;
 
             if (dialog.Choice == MeasurementExportTypeDialog.ExportChoice.GalbevelInternal)

@@ -109,9 +109,9 @@ namespace MineLix.ViewModels
                 ZenveTecDiag.Log($"[RoomEQ] targetGrid=MatchedRoomAverageGrid points={meas.PointCount}");
             }
 
-            // The level-fit offset is logged only in RangeFit mode; the range printed is the
+            // The level-fit offset is logged only in ShapeRelative mode; the range printed is the
             // configured correction range rounded to whole Hz.
-            if (options.LevelFitMode == RoomEqOptimizationLevelMode.RangeFit)
+            if (options.LevelFitMode == RoomEqTargetLevelFitMode.ShapeRelative)
             {
                 ZenveTecDiag.Log($"[RoomEQ] targetLevelFit offsetDb={plan.TargetLevelFitOffsetDb:0.##} " +
                     "method=median " +

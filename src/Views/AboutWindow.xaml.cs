@@ -104,6 +104,9 @@ public partial class AboutWindow : Window
     private void OpenGuide_Click(object sender, RoutedEventArgs e) => OpenExternalUrlAsync("https://eq-helper.example/huong-dan-su-dung.html");
     private void OpenSupport_Click(object sender, RoutedEventArgs e) => OpenExternalUrlAsync("https://eq-helper.example/lien-he-ho-tro.html");
 
+    private void OpenDeveloperSupport_Click(object sender, RoutedEventArgs e) =>
+        new DeveloperSupportWindow { Owner = this }.ShowDialog();
+
     private static async Task OpenExternalUrlAsync(string url)
     {
         try

@@ -93,6 +93,41 @@ public class AppSessionTests : IDisposable
     }
 
     [Fact]
+    public void SnapshotStripIsStoredAndReadBack()
+    {
+        var id = Guid.NewGuid();
+        var doc = new WorkingSnapshotsDocument
+        {
+            SavedAtUtc = DateTime.UtcNow,
+            SelectedSnapshotId = id,
+            Snapshots =
+            {
+                new WorkingMeasurementSnapshotDto
+                {
+                    Id = id,
+                    Name = "Sub + top",
+                    ColorArgb = 0xFF3DA5FF,
+                    DelayMs = 12.5,
+                    MagnitudeFrequenciesHz = [40, 80, 160],
+                    MagnitudeDb = [-6, -1, 0.5],
+                    PhaseFrequenciesHz = [40, 80, 160],
+                    PhaseDegrees = [170, 90, -20],
+                },
+            },
+        };
+
+        Assert.True(WorkingSessionStore.TrySaveSnapshots(doc, out var error), error);
+        Assert.True(WorkingSessionStore.TryLoadSnapshots(out var loaded));
+
+        var snap = Assert.Single(loaded!.Snapshots);
+        Assert.Equal(id, loaded.SelectedSnapshotId);
+        Assert.Equal("Sub + top", snap.Name);
+        Assert.Equal(0xFF3DA5FF, snap.ColorArgb);
+        Assert.Equal(new[] { -6, -1, 0.5 }, snap.MagnitudeDb);
+        Assert.Equal(new[] { 170.0, 90, -20 }, snap.PhaseDegrees!);
+    }
+
+    [Fact]
     public void DamagedOrMissingWorkingSessionIsNotRestored()
     {
         Assert.False(WorkingSessionStore.TryLoadSession(out var none));

@@ -84,9 +84,12 @@ public class FirTests
         var build = PhaseFirCorrectionBuilder.TryBuildToTargetDegrees(f, p, new double[f.Length], Region, 0, 0, options);
         Assert.True(build.Success, build.Message);
 
-        // The FIR is linear phase around tap 1024; remove that delay and add the FIR phase to the
-        // measured phase: the bump must be gone inside the region.
+        // The FIR is linear phase around tap 1024: its correction is its phase against a unit
+        // impulse at that tap. Added to the measured phase, the bump must be gone in the region.
+        var identity = new double[build.Taps.Length];
+        identity[1024] = 1;
         var response = FirFrequencyResponse.Compute(build.Taps, 48000, 512);
+        var delay = FirFrequencyResponse.Compute(identity, 48000, 512);
         double before = 0, after = 0;
         int count = 0;
         for (int i = 0; i < response.FrequenciesHz.Length; i++)
@@ -95,7 +98,7 @@ public class FirTests
             if (hz < 500 || hz > 2500)
                 continue;
             double measured = Interp(f, p, hz) * 180 / Math.PI;
-            double fir = response.PhaseDegrees[i] + 360 * hz * 1024 / 48000;
+            double fir = response.PhaseDegrees[i] - delay.PhaseDegrees[i];
             double total = Math.IEEERemainder(measured + fir, 360);
             before += measured * measured;
             after += total * total;

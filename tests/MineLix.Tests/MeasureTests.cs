@@ -54,4 +54,56 @@ public class MeasureTests
         Assert.Null(res);
         Assert.False(string.IsNullOrWhiteSpace(error));
     }
+    [Fact]
+    public void PlaybackReferenceChainPassesPostAnalysisQuality()
+    {
+        // As the measurement does: the played sweep and the reference come from the same
+        // generator and quality profile; the result then goes through the post-analysis check.
+        var gen = new SignalGeneratorService(default(int?));
+        var settings = SweepQualityProfile.Get(SweepQuality.Fast64k);
+        var played = SweepPlaybackReferenceGenerator.GenerateMonoReference(gen, settings, Sr);
+        var reference = SweepPlaybackReferenceGenerator.GenerateMonoReference(gen, SweepPlaybackReferenceGenerator.ResolveSettings(SweepQuality.Fast64k, 0, Sr), Sr);
+        var capture = Capture(played, delaySamples: 480, gain: 0.3f);
+        var dur = SweepPlaybackReferenceGenerator.DurationSeconds(settings, Sr);
+
+        Assert.True(SweepMeasurementService.TryAnalyzeInterleavedCapture(
+            capture, 1, 1, Sr, Sr, dur, gen, 280d, SweepReferenceSourceKind.InternalSoftware, 0, 0,
+            out var res, out var error, null, reference), error);
+        Assert.InRange(res!.TotalMeasuredDelayMs, 9.9, 10.1);
+
+        var quality = SweepPostAnalysisQualityEvaluator.Evaluate(new SweepPostAnalysisQualityEvaluator.EvaluateInput(
+            res, ReferenceIsInternal: true,
+            SweepStartHz: SweepPostAnalysisQualityEvaluator.ResolveSweepStartHz(SweepQuality.Fast64k), SweepEndHz: 20000));
+        Assert.True(quality.AllowsMagnitudePlot, quality.PrimaryFailureMessage);
+    }
+
+    [Theory]
+    [InlineData(44100, 1, SweepReferenceSourceKind.InternalSoftware, 0, 0)] // playback/capture rates differ
+    [InlineData(Sr, 1, SweepReferenceSourceKind.ExternalInputChannel, 0, 0)] // external ref needs two inputs
+    [InlineData(Sr, 2, SweepReferenceSourceKind.ExternalInputChannel, 1, 1)] // ref and mic on one channel
+    [InlineData(Sr, 2, SweepReferenceSourceKind.ExternalInputChannel, 0, 5)] // mic channel out of range
+    public void CaptureSetupErrorsAreRefusedWithReason(int playSr, int capCh, SweepReferenceSourceKind refKind, int refCh, int micCh)
+    {
+        var sweep = SweepMeasurementService.GenerateLogSweep(20, 20000, SweepSeconds, Sr, 1);
+        var mono = Capture(sweep, 100, 0.5f);
+        var capture = new float[mono.Length * capCh];
+        for (var i = 0; i < mono.Length; i++)
+            for (var c = 0; c < capCh; c++)
+                capture[i * capCh + c] = mono[i];
+
+        Assert.False(SweepMeasurementService.TryAnalyzeInterleavedCapture(
+            capture, capCh, 1, playSr, Sr, SweepSeconds, new SignalGeneratorService(default(int?)), 280d,
+            refKind, refCh, micCh, out var res, out var error));
+        Assert.Null(res);
+        Assert.False(string.IsNullOrWhiteSpace(error));
+    }
+
+    [Theory]
+    [InlineData(DspPaValidationStepKind.DirectLoopback, 1.5, 0.97, true)]
+    [InlineData(DspPaValidationStepKind.DirectLoopback, 3.0, 0.99, false)]
+    [InlineData(DspPaValidationStepKind.DspElectrical, 12.0, 0.90, true)]
+    [InlineData(DspPaValidationStepKind.DspElectrical, 12.0, -0.90, false)]
+    [InlineData(DspPaValidationStepKind.AcousticPa, 8.0, 0.70, false)]
+    public void DspPathValidationStepsUseTheirLimits(DspPaValidationStepKind step, double delayMs, double corr, bool pass) =>
+        Assert.Equal(pass, DspPaPathValidationWizard.MeetsStepExpectations(step, delayMs, corr));
 }

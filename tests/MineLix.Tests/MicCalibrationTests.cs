@@ -1,3 +1,4 @@
+using MineLix.Models;
 using MineLix.Services.Measurement;
 
 namespace MineLix.Tests;
@@ -48,5 +49,16 @@ public class MicCalibrationTests
         {
             File.Delete(path);
         }
+    }
+
+    [Fact]
+    public void MicCalibrationCorrectsSpectrumByInterpolatedPoints()
+    {
+        var profile = new MicCalibrationProfile(new[] { new CalibrationPoint(100, -2), new CalibrationPoint(1000, 0), new CalibrationPoint(10000, 3) });
+        double[] freq = { 50, 100, 1000, 10000, 20000 };
+        var db = new double[freq.Length];
+        new MicCalibrationService().ApplyToMeasuredSpectrum(profile, freq, db);
+        // Below and above the file the end corrections hold.
+        Assert.Equal(new[] { -2.0, -2.0, 0.0, 3.0, 3.0 }, db.Select(d => Math.Round(d, 6)));
     }
 }

@@ -52,5 +52,5 @@ public sealed class AutoEqSignalPreflightResult
 
     public IReadOnlyList<string> WarningMessages { get; init; } = Array.Empty<string>();
 
-    public string Fingerprint { get; init; }
+    public string Fingerprint { get; set; }
 }

@@ -115,17 +115,17 @@ public sealed class AutoEqWizardPrerequisites
     /// <summary>Internal pink noise is routed to the active ASIO output reference.</summary>
     public bool PinkNoiseSourceReady { get; init; }
 
-    public AutoEqPinkNoiseSourceStatus PinkNoiseSourceStatus { get; init; } = AutoEqPinkNoiseSourceStatus.NotAttempted;
+    public AutoEqPinkNoiseSourceStatus PinkNoiseSourceStatus { get; init; } = AutoEqPinkNoiseSourceStatus.SourceMissing;
 
     /// <summary>True when Guided PEQ pink noise is active at the last probe.</summary>
     public bool? PinkNoiseDetected { get; init; }
 
     public bool MicDeviceReady { get; init; }
 
-    public AutoEqMicDeviceStatus MicDeviceStatus { get; init; } = AutoEqMicDeviceStatus.NotSelected;
+    public AutoEqMicDeviceStatus MicDeviceStatus { get; init; } = AutoEqMicDeviceStatus.InputNotSelected;
 
     public AutoEqMicLevelDuringMeasurementStatus MicLevelDuringMeasurement { get; init; } =
-        AutoEqMicLevelDuringMeasurementStatus.NotAttempted;
+        AutoEqMicLevelDuringMeasurementStatus.Idle;
 
     public bool MicCalibrationReady { get; init; }
 
@@ -136,7 +136,7 @@ public sealed class AutoEqWizardPrerequisites
     public bool MicCalibrationSatisfied => MicCalibrationReady || MicCalibrationBypassAccepted;
 
     public AutoEqMicCalibrationStatus MicCalibrationStatus { get; init; } =
-        AutoEqMicCalibrationStatus.NotLoadedOrProcessingInactive;
+        AutoEqMicCalibrationStatus.Missing;
 
     public bool FirVerified { get; init; }
 
@@ -146,18 +146,18 @@ public sealed class AutoEqWizardPrerequisites
     /// <summary>FIR for verification is verified JSON on an enabled chain slot or explicit wizard bypass.</summary>
     public bool FirVerifiedOrBypassed => FirVerified || FirBypassAcceptedForAutoEq;
 
-    public AutoEqFirPrerequisiteStatus FirStatus { get; init; } = AutoEqFirPrerequisiteStatus.NotVerified;
+    public AutoEqFirPrerequisiteStatus FirStatus { get; init; } = AutoEqFirPrerequisiteStatus.Missing;
 
     /// <summary>True while Guided PEQ capture owns the audio pipeline.</summary>
     public bool WizardCaptureActive { get; init; }
 
-    public AutoEqSignalPreflightStatus SignalPreflightStatus { get; init; } = AutoEqSignalPreflightStatus.NotRun;
+    public AutoEqSignalPreflightStatus SignalPreflightStatus { get; init; } = AutoEqSignalPreflightStatus.NotTested;
 
     public bool SignalPreflightPass { get; init; }
 
-    public AutoEqSignalChannelStatus SignalPreflightMicStatus { get; init; } = AutoEqSignalChannelStatus.NotMeasured;
+    public AutoEqSignalChannelStatus SignalPreflightMicStatus { get; init; } = AutoEqSignalChannelStatus.NotTested;
 
-    public AutoEqSignalChannelStatus SignalPreflightRefStatus { get; init; } = AutoEqSignalChannelStatus.NotMeasured;
+    public AutoEqSignalChannelStatus SignalPreflightRefStatus { get; init; } = AutoEqSignalChannelStatus.NotTested;
 
     public AutoEqSignalPreflightResult? SignalPreflightResult { get; init; }
 

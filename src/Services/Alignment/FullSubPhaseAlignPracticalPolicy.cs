@@ -288,7 +288,7 @@ public static class FullSubPhaseAlignPracticalPolicy
         if (invertPhaseClearlyBetter && inv.PracticalCost + 0.010 < normalS.PracticalCost && coverageOk && !invertNearBoundary)
         {
             return Finish(
-                FullSubPolarityRecommendation.Invert,
+                FullSubPolarityRecommendation.CheckInvert,
                 winner: inv,
                 normal: normalS,
                 invert: inv,
@@ -317,7 +317,7 @@ public static class FullSubPhaseAlignPracticalPolicy
             }
 
             return Finish(
-                FullSubPolarityRecommendation.Invert,
+                FullSubPolarityRecommendation.CheckInvert,
                 winner: inv,
                 normal: normalS,
                 invert: inv,
@@ -359,7 +359,7 @@ public static class FullSubPhaseAlignPracticalPolicy
         // 実用コストが低い方を選択
         var practicalWinner = PreferLowerPractical(normalS, inv);
         var practicalPolarity = practicalWinner.Candidate.InvertPolarity
-            ? FullSubPolarityRecommendation.Invert
+            ? FullSubPolarityRecommendation.CheckInvert
             : FullSubPolarityRecommendation.Keep;
         string practicalKey = practicalWinner.Candidate.InvertPolarity
             ? "FullSubAlign_Reason_InvertPractical"

@@ -153,15 +153,16 @@ public static class FullSubPhaseAlignService
             cycleAmbiguous, polarityUncertain, selected.DiffersFromDelayPrior);
         // An additional 0.88 factor applies when normal polarity is chosen with a large delay that
         // also differs from the arrival prior.
-        if (polarity == FullSubPolarityRecommendation.NormalPolarity &&
+        if (polarity == FullSubPolarityRecommendation.Keep &&
             selected.LargeDelayWarning && selected.DiffersFromDelayPrior)
             confidence01 *= 0.88;
 
         var tier = FullSubPhaseAlignConfidencePolicy.ResolveTier(
             best.Coverage, sel.MeanAbs, confidence01, cycleAmbiguous, polarityUncertain);
 
-        // A Refused tier is reported as insufficient phase rather than as a low-confidence result.
-        if (tier == FullSubConfidenceTier.Refused)
+        // An Insufficient tier is reported as insufficient phase rather than as a low-confidence
+        // result.
+        if (tier == FullSubConfidenceTier.Insufficient)
             return Fail("FullSubAlign_Err_InsufficientPhase", selection);
 
         BuildDelayAdvice(best.DelayMs,

@@ -10,9 +10,9 @@ public static class LiveRtaCursorDiagnostics
     public static void LogCursorThrottled(
         double bandCenterHz,
         double rawLevelDb,
-        bool rejected,
-        string reason,
-        string sourceBuffer)
+        bool levelMissing,
+        string levelMissingReason,
+        string levelSource)
     {
         var now = Environment.TickCount64;
         // Logs at most once per 2000 ms. A zero timestamp means nothing has been logged yet, so
@@ -22,21 +22,21 @@ public static class LiveRtaCursorDiagnostics
 
         _lastLogTicks = now;
 
-        if (rejected)
+        if (levelMissing)
         {
             // A non-finite raw level prints as "nan" rather than through the numeric format.
             var rawText = LiveRtaDisplayBandLevelPolicy.IsFiniteDb(rawLevelDb)
                 ? rawLevelDb.ToString("0.0")
                 : "nan";
             DiagnosticLog.LiveRta(
-                $"[LiveRTA.Cursor] bandCenter={bandCenterHz:0.#} level=-- rejected=true reason={reason} " +
-                $"rawLevel={rawText} source={sourceBuffer}");
+                $"[LiveRTA.Cursor] bandCenter={bandCenterHz:0.#} level=-- rejected=true reason={levelMissingReason} " +
+                $"rawLevel={rawText} source={levelSource}");
         }
         else
         {
             DiagnosticLog.LiveRta(
                 $"[LiveRTA.Cursor] bandCenter={bandCenterHz:0.#} level={rawLevelDb:0.0} rejected=false " +
-                $"source={sourceBuffer}");
+                $"source={levelSource}");
         }
     }
 }

@@ -21,18 +21,18 @@ public static class PhaseAnalysisTools
 
         for (var i = 1; i < wrapped.Length; i++)
         {
+            // Each step is folded into ±π and the fold is added to the running offset.
             var delta = wrapped[i] - wrapped[i - 1];
-            var adjusted = delta + offset;
-            while (adjusted > Math.PI)
+            while (delta > Math.PI)
             {
                 offset -= 2d * Math.PI;
-                adjusted = delta + offset;
+                delta -= 2d * Math.PI;
             }
 
-            while (adjusted < -Math.PI)
+            while (delta < -Math.PI)
             {
                 offset += 2d * Math.PI;
-                adjusted = delta + offset;
+                delta += 2d * Math.PI;
             }
 
             output[i] = wrapped[i] + offset;

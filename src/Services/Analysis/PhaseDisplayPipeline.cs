@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using MineLix.Services.Audio;
-using MineLix.Services.Signal;
 
 namespace MineLix.Services.Analysis;
 

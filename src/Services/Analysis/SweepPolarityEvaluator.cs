@@ -273,7 +273,7 @@ public static class SweepPolarityEvaluator
             ConfidenceTier = decision.Tier,
             CanAutoApply = canAutoApplyOverride && decision.IsKnown,
             SelectedTargetMode = scores?.SelectedMode ?? SweepPolarityTargetMode.Auto,
-            ResolvedTargetMode = scores?.ResolvedMode ?? SweepPolarityTargetMode.Tweeter,
+            ResolvedTargetMode = scores?.ResolvedMode ?? SweepPolarityTargetMode.FullTwoWay,
             CrossoverStatus = scores?.CrossoverStatus ?? SweepPolarityCrossoverStatus.None,
             PrimarySignedPeak = scores?.PrimarySignedPeak ?? 0,
             PrimaryDirectIrPreview = scores?.PrimaryDirectIrPreview ?? SweepPolarityDirectIrPreview.Empty,

@@ -153,9 +153,9 @@ public static class TransferFunctionPhaseDisplayBuilder
                     chartPhaseDeg,
                     MeasuredPolarityKind.Negative,
                     input.MagnitudeCoherenceGamma2,
-                    PhaseTrustLowHz: 0,
-                    ZeroReferenceMode: true,
-                    SubModeFull: subMode));
+                    SmoothingHalfWidthOct: 0,
+                    ApplyPolarityNormalization: true,
+                    SubMode: subMode));
                 chartPhaseDeg = polarity.DisplayPhaseDegrees;
                 zeroAnchorApplied = true;
             }
@@ -183,23 +183,23 @@ public static class TransferFunctionPhaseDisplayBuilder
                 input.SelectedRegion,
                 evalBand.LowHz,
                 evalBand.HighHz,
-                Decimals: 4,
-                Enabled: true));
+                MinAnchorPoints: 4,
+                WrapToPrincipalRange: true));
             chartPhaseDeg = anchored.DisplayPhaseDegrees;
             zeroAnchorApplied = anchored.AnchorApplied;
         }
         else if (applyDelay && !skippedPostAlignmentComp)
         {
-            // The zero-anchor flag comes from the normalizer in either mode. It can be true in
-            // delay-comp mode, but the axis title ignores it there.
+            // The normalizer shifts the band centre onto the polarity target only in zero-ref mode;
+            // in delay-comp mode it only folds the curve near the target.
             var polarity = PhaseDisplayPolarityNormalizer.Apply(new PhaseDisplayPolarityNormalizer.Input(
                 input.DisplayFrequenciesHz,
                 chartPhaseDeg,
                 input.MeasuredPolarity,
                 input.MagnitudeCoherenceGamma2,
-                PhaseTrustLowHz: 0,
-                ZeroReferenceMode: effectiveMode == TfPhaseDisplayMode.ZeroReference,
-                SubModeFull: subMode));
+                SmoothingHalfWidthOct: 0,
+                ApplyPolarityNormalization: effectiveMode == TfPhaseDisplayMode.ZeroReference,
+                SubMode: subMode));
             chartPhaseDeg = polarity.DisplayPhaseDegrees;
             zeroAnchorApplied = polarity.NormalizationApplied;
         }
@@ -243,8 +243,7 @@ public static class TransferFunctionPhaseDisplayBuilder
             chartPhaseDeg = PhaseDisplaySubModePolicy.MaskOutsideValidBand(
                 input.DisplayFrequenciesHz,
                 chartPhaseDeg,
-                subMode,
-                maskNearHpfRollOff: true);
+                subMode);
         }
 
         var phaseOut = chartPhaseDeg;

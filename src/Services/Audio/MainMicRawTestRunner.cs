@@ -72,8 +72,9 @@ public static class MainMicRawTestRunner
                 }
                 else
                 {
+                    // Outside ASIO the index is the selected capture endpoint's.
                     await engine.InitInputAsync(
-                            0,
+                            asioDriverIndex,
                             routing.SampleRateHz > 0 ? routing.SampleRateHz : 48000,
                             null,
                             null,

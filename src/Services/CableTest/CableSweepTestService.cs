@@ -181,8 +181,8 @@ public static class CableSweepTestService
         DiagnosticLog.CableTest(
             $"verdict_uses_result_response ripple={(double.IsFinite(quality.ResponseRippleDb) ? quality.ResponseRippleDb : double.NaN):F1} " +
             $"hfRipple={(double.IsFinite(quality.HighFreqRippleDb) ? quality.HighFreqRippleDb : double.NaN):F1}");
-        // A severe response turns a Good input into Noisy. Noisy is neither NoSignal nor Quiet, so
-        // the signal status stays Ok.
+        // A severe response turns a Good input into Noisy. Noisy is not Missing, so the signal
+        // status stays Ok.
         if (inChannel == CableTestSignalChannelStatus.Good
             && quality.ResponseQuality == CableResponseQuality.Severe)
         {
@@ -210,7 +210,7 @@ public static class CableSweepTestService
             quality.ResponseQuality);
 
         CableSignalStatus signal = CableSignalStatus.Ok;
-        if (inChannel is CableTestSignalChannelStatus.NoSignal or CableTestSignalChannelStatus.Quiet)
+        if (inChannel is CableTestSignalChannelStatus.Missing)
         {
             signal = CableSignalStatus.NoSignal;
         }
@@ -389,9 +389,9 @@ public static class CableSweepTestService
             return CableShortStatus.Suspect;
         }
 
-        // Combo4Wire needs all three conditions together: weak or noisy, band loss, and a
-        // correlation magnitude below 0.35.
-        if (mode == CableTestMode.Combo4Wire
+        // Xlr123 (a 2-3 short) needs all three conditions together: weak or noisy, band loss,
+        // and a correlation magnitude below 0.35.
+        if (mode == CableTestMode.Xlr123
             && (level == CableLevelStatus.Weak || noise == CableNoiseStatus.Noisy)
             && bandwidth == CableBandwidthStatus.Loss
             && Math.Abs(corr) < 0.35)
@@ -459,8 +459,9 @@ public static class CableSweepTestService
 
     /// <summary>
     /// No delay was measured, so -1 samples and a fixed 48000 Hz rate are passed for presentation.
+    /// The view model also commits it when a run fails before analysis.
     /// </summary>
-    private static CableSweepTestResult EmptyFail(CableTestMode mode, string note) =>
+    public static CableSweepTestResult EmptyFail(CableTestMode mode, string note) =>
         CableTestDisplayHelper.WithPresentation(
             new CableSweepTestResult
         {

@@ -14,8 +14,8 @@ public static class CableTestChartDisplayHelper
     {
         if (magnitudePlot != null)
         {
-            AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(magnitudePlot, visible: false, hasTransferModel: true, false);
-            AnalysisPlotFactory.SetSweepDisplaySeriesVisibility(magnitudePlot, showFinalTarget: false, showRawLegacy: false, showGridLegacy: false);
+            AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(magnitudePlot, visible: false, deferPlotInvalidation: true);
+            AnalysisPlotFactory.SetSweepDisplaySeriesVisibility(magnitudePlot, showMagnitudeSeries: false, showCoherenceSeries: false);
             SetLineSeriesVisible(magnitudePlot, "Target", false);
             SetLineSeriesVisible(magnitudePlot, "Measured (raw)", false);
             SetLineSeriesVisible(magnitudePlot, "Measured (solver grid)", false);

@@ -41,7 +41,7 @@ public static class CableTestChartOverlayHelper
         double[] magnitudeFreqHz,
         double[] magnitudeDb,
         double[] phaseFreqHz,
-        double[] phaseDegrees,
+        double[]? phaseDegrees,
         bool showRawDebug = false,
         double[]? rawMagnitudeFreqHz = null,
         double[]? rawMagnitudeDb = null,

@@ -29,7 +29,7 @@ public static class CableTestDelayCalibrationHelper
         "Cần Calibrate Loopback lại để đo delay chính xác.";
 
     public static bool IsPassiveCableMode(CableTestMode mode) =>
-        mode is CableTestMode.Speaker or CableTestMode.Xlr or CableTestMode.Passive;
+        mode is CableTestMode.Xlr123 or CableTestMode.Signal2Wire or CableTestMode.Speaker12;
 
     /// <summary>Refresh derived net delay / display fields immediately after measurement.</summary>
     public static CableSweepTestResult EnrichDelayPresentation(
@@ -62,15 +62,14 @@ public static class CableTestDelayCalibrationHelper
                       (isPassiveMode
                           ? CableTestCalibrationStore.MatchesSession(
                               resolvedCal,
-                              isPassiveMode ? core.Mode : CableTestMode.Passive,
+                              isPassiveMode ? core.Mode : CableTestMode.Xlr123,
                               backend,
                               outputDeviceId,
                               inputDeviceId,
-                              core.SampleRateHz,
-                              deviceIdsEnforced: true)
+                              core.SampleRateHz)
                           : CableTestCalibrationStore.MatchesSessionForBaselineMs(
                               resolvedCal,
-                              CableTestMode.Passive,
+                              CableTestMode.Xlr123,
                               backend,
                               outputDeviceId,
                               inputDeviceId,

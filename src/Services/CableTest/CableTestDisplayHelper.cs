@@ -113,7 +113,7 @@ public static class CableTestDisplayHelper
         double midDb,
         double highDb,
         CableNoiseStatus noise = CableNoiseStatus.Good,
-        CableResponseQuality quality = CableResponseQuality.Real)
+        CableResponseQuality quality = CableResponseQuality.Good)
     {
         // Noise is checked first, so a noisy capture never reports band loss. Severe quality drops
         // the "Tốt" prefix even when NoiseStatus is Noisy.

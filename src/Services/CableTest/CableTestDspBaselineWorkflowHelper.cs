@@ -30,6 +30,9 @@ public static class CableTestDspBaselineWorkflowHelper
 
     public const string CalibrateButtonText = "Calibrate Interface Baseline";
 
+    /// <summary>Method name of the DSP delay measured REF↔MIC in one capture, the way a sweep measures it.</summary>
+    public const string SweepDspMethod = "REF↔MIC";
+
     public const string CalibrateConfirmTitle = "Interface baseline calibration";
 
     public const string CalibrateConfirmMessage =

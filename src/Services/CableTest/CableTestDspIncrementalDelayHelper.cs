@@ -58,7 +58,7 @@ public static class CableTestDspIncrementalDelayHelper
             referenceMono,
             capturedFromBaseline,
             sampleRate,
-            maxDelayMs: MaxIncrementalSearchMs);
+            maxSearchMsOverride: MaxIncrementalSearchMs);
         incrementalMs = gccResult.ChosenDelayMs;
         var bestTotal = baselineStart + gccResult.ChosenDelaySamples;
 
@@ -126,12 +126,12 @@ public static class CableTestDspRefMicDelayHelper
             capturedRefMono,
             capturedMicMono,
             sampleRate,
-            maxDelayMs: MaxSearchMs);
+            maxSearchMsOverride: MaxSearchMs);
 
         var bestDelay = r.ChosenDelaySamples;
         delayMs = r.ChosenDelayMs;
         correlation = r.ChosenPeakCorrelation;
-        method = "REF↔MIC";
+        method = CableTestDspBaselineWorkflowHelper.SweepDspMethod;
 
         var refinementWindow = Math.Min(capturedRefMono.Length, capturedMicMono.Length) - 256;
         // A negative GCC delay skips refinement. It is then rejected by the range check below.

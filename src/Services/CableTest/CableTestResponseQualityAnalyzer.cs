@@ -103,7 +103,7 @@ public static class CableTestResponseQualityAnalyzer
         if (highMidRipple || highHfRipple)
             return CableResponseQuality.Noisy;
 
-        return CableResponseQuality.Real;
+        return CableResponseQuality.Good;
     }
 
     private static string BuildNoiseVerdictReason(

@@ -227,10 +227,10 @@ public static class CableTestVerdict
         IsSevereBandwidthLoss(result);
 
     /// <summary>
-    /// Phase counts only in CableAbsolute and CableRelative. In other modes a reversed phase
-    /// neither fails nor blocks AllMainLinesOk.
+    /// Phase counts in the passive cable modes, where a reversed polarity is a wiring fault. The
+    /// DSP mode has its own verdict.
     /// </summary>
-    private static bool PhaseRequired(CableTestMode mode) => mode is CableTestMode.CableAbsolute or CableTestMode.CableRelative;
+    private static bool PhaseRequired(CableTestMode mode) => CableTestDelayCalibrationHelper.IsPassiveCableMode(mode);
 
     private static bool HasCalibrationMismatch(CableSweepTestResult result) =>
         result.IsInterfaceDelayCalibrated && !result.IsCalibrationMatched;

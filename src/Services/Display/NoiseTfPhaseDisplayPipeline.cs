@@ -93,7 +93,7 @@ public static class NoiseTfPhaseDisplayPipeline
                 preferActiveBand,
                 activeBandLoHz,
                 activeBandHiHz,
-                micCalibrationPending: false,
+                clipping: false,
                 subFindBandMode);
             qualitySum += q;
             qualityCount++;

@@ -25,9 +25,7 @@ public static class SmaartCompareMagnitudeDisplayBuilder
             sourceFreqHz,
             sourceMagDb,
             sourceCoherence,
-            sampleRateHz,
-            excludedVisualFreqHz: null,
-            applyCoherenceMaskWithoutGeneratorBand: true);
+            sampleRateHz);
     }
 
     public static string ClampCompareSmoothingLabel(string? smoothingLabel)

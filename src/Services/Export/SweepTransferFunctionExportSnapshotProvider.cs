@@ -130,7 +130,7 @@ public static class SweepTransferFunctionExportSnapshotProvider
         // any case. Everything else is exported as Sweep.
         var source = stripSnapshot.NoiseTfSessionId.HasValue ||
                      stripSnapshot.MeasurementMode.Contains("Noise TF", StringComparison.OrdinalIgnoreCase)
-            ? TransferFunctionSourceKind.NoiseArmed
+            ? TransferFunctionSourceKind.NoiseTf
             : TransferFunctionSourceKind.Sweep;
 
         // The phase grid may differ from the magnitude grid. Phase is resampled onto the magnitude
@@ -141,7 +141,7 @@ public static class SweepTransferFunctionExportSnapshotProvider
 
         double[]? coherence = null;
         var hasCoherence = false;
-        var isNoiseCapture = source == TransferFunctionSourceKind.NoiseArmed;
+        var isNoiseCapture = source == TransferFunctionSourceKind.NoiseTf;
         if (isNoiseCapture)
         {
             var gamma2 = stripSnapshot.CoherenceGamma2;
@@ -161,7 +161,7 @@ public static class SweepTransferFunctionExportSnapshotProvider
         snapshot = new TransferFunctionExportSnapshot
         {
             SourceKind = source,
-            DataSourceDescription = $"Snapshot {name} — {(source == TransferFunctionSourceKind.NoiseArmed ? "Noise TF" : "Sweep")}",
+            DataSourceDescription = $"Snapshot {name} — {(source == TransferFunctionSourceKind.NoiseTf ? "Noise TF" : "Sweep")}",
             TraceName = name,
             SessionId = stripSnapshot.NoiseTfSessionId?.ToString(System.Globalization.CultureInfo.InvariantCulture)
                         ?? stripSnapshot.Id.ToString("N"),

@@ -410,14 +410,14 @@ public static class ExternalTfMeasurementService
             return false;
         }
 
-        const double fHigh = 2100;
+        const double maxSearchMs = AcousticTfDelayFinder.MaxSearchMsExternalTf;
 
         var acousticDelay = AcousticTfDelayFinder.FindDelay(
             refMono,
             micMono,
             captureSampleRate,
             dspPathDelayMsHint,
-            fHighHz: fHigh);
+            maxSearchMsOverride: maxSearchMs);
 
         var candidates = acousticDelay.TopCandidates;
         var gateSuspected = GateDynamicsDetector.Evaluate(

@@ -165,8 +165,8 @@ public static class NoiseTfDelayEstimator
         var sub = AcousticSubTfDelayFinder.FindDelay(
             refMono, micMono, sampleRateHz, coherenceMean,
             subTracker, frequenciesHz, rawPhaseDegrees,
-            bandLoHzOverride: bandLoHz,
-            bandHiHzOverride: bandHiHz,
+            bandLoHz: bandLoHz,
+            bandHiHz: bandHiHz,
             allowLowCoherencePreview: allowLowCoherencePreview);
 
         // Trust and reason come straight from the sub finder; no extra coherence gating is applied

@@ -371,7 +371,7 @@ public static class NoiseTfDelayStatePolicy
     public static (bool Success, NoiseTfDelayState Next, string Message) TrySetManualDelayMs(
         NoiseTfDelayState state,
         double delayMs,
-        PhaseCompensationConvention? convention)
+        PhaseCompensationConvention? convention = null)
     {
         if (!double.IsFinite(delayMs))
         {

@@ -14,7 +14,7 @@ public static class AutoEqWizardDisplayHelper
     public static string FormatMicDeviceLabel(AutoEqMicDeviceStatus status) =>
         status switch
         {
-            AutoEqMicDeviceStatus.NotSelected => "Input Not Selected",
+            AutoEqMicDeviceStatus.InputNotSelected => "Input Not Selected",
             AutoEqMicDeviceStatus.Ready => "Ready",
             _ => "Missing",
         };
@@ -243,7 +243,7 @@ public static class AutoEqWizardDisplayHelper
     {
         // A null report and severity None both give an empty string, so a caller can hide the
         // detail when the text is empty.
-        if (report == null || report.Severity == AutoEqSpeakerPairMismatchSeverity.None)
+        if (report == null || report.Severity == AutoEqSpeakerMismatchSeverity.None)
             return string.Empty;
         return $"{report.Message} Δmed {report.MedianDifferenceDb:0.0} dB · max {report.MaxBroadbandDifferenceDb:0.0} dB · " +
                $"L/M/H {report.LowBandDifferenceDb:0.0}/{report.MidBandDifferenceDb:0.0}/{report.HighBandDifferenceDb:0.0} dB";

@@ -102,7 +102,7 @@ public static class GalbevelThemeManager
     }
 
     /// <summary>
-    /// Null, blank or unknown names fall back to GalbevelDark. Matching ignores case, so "titanlight"
+    /// Null, blank or unknown names fall back to GalbevelDark. Matching ignores case, so "galbevellight"
     /// gives GalbevelLight.
     /// </summary>
     public static AppThemeKind ParseThemeName(string name)

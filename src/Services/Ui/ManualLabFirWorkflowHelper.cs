@@ -70,17 +70,17 @@ public static class ManualLabFirWorkflowHelper
     public static string ResolveExportPlanFailureMessage(
         PhaseRegionBounds bounds,
         OperatorAutoTapSelection? tapSelection,
-        bool previewActive,
-        bool magnitudeDangerous)
+        bool autoFirPreviewActive,
+        bool exportBlockedByMagnitudeSafety)
     {
         // A dangerous magnitude takes precedence over any tap-selection reason, so the operator is
         // told to narrow the region or add taps first.
-        if (magnitudeDangerous)
+        if (exportBlockedByMagnitudeSafety)
         {
             return "Auto FIR export blocked: magnitude safety is DANGEROUS. Narrow the region or increase taps.";
         }
 
-        string reason = ResolvePlanFailureReason(tapSelection, previewActive);
+        string reason = ResolvePlanFailureReason(tapSelection, autoFirPreviewActive);
         return string.Create(CultureInfo.InvariantCulture,
             $"Manual Region FIR failed — Auto FIR did not produce exportable plan. Reason: {reason}. {RegionSuggestionHint}");
     }

@@ -108,8 +108,8 @@ public static partial class NoiseTfDisplayFrameBuilder
             measurement.Coherence,
             compensationDelayMs.HasValue && double.IsFinite(compensationDelayMs.Value),
             NoiseTfPhaseViewSpanMode.Span360,
-            useComfortPolicy: true,
-            state: phaseDisplayOptions?.State);
+            autoExpand: true,
+            displayState: phaseDisplayOptions?.State);
         displayPhase = polarityDisplay.DisplayPhaseDegrees;
 
         // Clipping on either channel counts as clipping for the comfort pipeline.
@@ -192,8 +192,8 @@ public static partial class NoiseTfDisplayFrameBuilder
                 stableHi,
                 clipping,
                 options.NowTicks,
-                bypassSmoothing: sourceIsLf,
-                bypassCoherenceBlanking: bypassComfortBlanking);
+                applyVisualSmoothing: !sourceIsLf,
+                subFindBandMode: bypassComfortBlanking);
             phaseSeriesOpacity = comfortResult.SeriesOpacity;
             // An LF status line is taken from the pipeline as is. A broadband one gets a default
             // text when the pipeline reports nothing.
@@ -217,8 +217,8 @@ public static partial class NoiseTfDisplayFrameBuilder
                 measurement.Coherence,
                 displayPhase,
                 coherenceBlankingThreshold,
-                microphoneLevelClipping: refClip,
-                measurementLevelClipping: micClip);
+                refClipping: refClip,
+                micClipping: micClip);
             phaseStatus = stableKind == PhaseDisplaySourceKind.Broadband
                 ? "Phase visible (broadband)"
                 : "";
@@ -252,7 +252,7 @@ public static partial class NoiseTfDisplayFrameBuilder
             displayPhase,
             coherenceBlankingThreshold,
             blankMagnitudeByCoherence,
-            blankPhaseByCoherence: false,
+            blankPhase: false,
             out var outMag,
             out _,
             out var baseCoherence);

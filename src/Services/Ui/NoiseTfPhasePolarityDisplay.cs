@@ -163,7 +163,7 @@ public static class NoiseTfPhasePolarityDisplay
         return new NoiseTfPhaseViewportState(
             centerDeg - half,
             centerDeg + half,
-            isCustom: false);
+            IsUserZoomed: false);
     }
 
     /// <summary>

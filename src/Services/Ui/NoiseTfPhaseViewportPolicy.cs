@@ -84,7 +84,7 @@ public static class NoiseTfPhaseViewportPolicy
 
         // Pan skips Clamp, so the span is preserved and the state is always marked user-zoomed,
         // even at the default position.
-        return new NoiseTfPhaseViewportState(newMin, newMax, markUserZoomed: true);
+        return new NoiseTfPhaseViewportState(newMin, newMax, IsUserZoomed: true);
     }
 
     /// <summary>

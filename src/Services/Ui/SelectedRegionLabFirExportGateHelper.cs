@@ -128,11 +128,11 @@ public static class SelectedRegionLabFirExportGateHelper
 
         if (!IsPhaseCorrectionExportAllowed(report))
         {
-            // With previewActive true and magnitudeDangerous false, the reason is always "phase
-            // not improved". The zero bounds and null selection are not read on that path.
+            // With the preview active and no magnitude block, the reason is always "phase not
+            // improved". The zero bounds and null selection are not read on that path.
             blockMessage = SelectedRegionLabFirWorkflowHelper.ResolveExportPlanFailureMessage(
                 new PhaseRegionBounds(0d, 0d), null,
-                previewActive: true, magnitudeDangerous: false);
+                autoFirPreviewActive: true, exportBlockedByMagnitudeSafety: false);
             PhaseBuildDiagnosticLogger.LogFirBuildOutput(report, blockMessage);
             return false;
         }

@@ -65,14 +65,14 @@ public static class SelectedRegionLabFirWorkflowHelper
     public static string ResolveExportPlanFailureMessage(
         PhaseRegionBounds? bounds,
         OperatorAutoTapSelection? tapSelection,
-        bool previewActive,
-        bool magnitudeDangerous)
+        bool autoFirPreviewActive,
+        bool exportBlockedByMagnitudeSafety)
     {
         // A dangerous magnitude result overrides every plan-failure reason.
-        if (magnitudeDangerous)
+        if (exportBlockedByMagnitudeSafety)
             return "Auto FIR export blocked: magnitude safety is DANGEROUS. Narrow the region or increase taps.";
 
-        string reason = ResolvePlanFailureReason(tapSelection, previewActive);
+        string reason = ResolvePlanFailureReason(tapSelection, autoFirPreviewActive);
 
         return string.Format(
             System.Globalization.CultureInfo.InvariantCulture,

@@ -38,7 +38,7 @@ public static class SmartAutoLabFirDiagnosticHelper
         bool success,
         string message,
         string? filePath,
-        string? metaPath) =>
+        string? metaPath = null) =>
         ZenveTecDiag.Log(
             $"{LogTag} export service result=success={success} message={message} file={filePath ?? "—"} meta={metaPath ?? "—"}");
 

@@ -152,7 +152,7 @@ public sealed class StartupCoordinator
 
             // The package opens only after CompleteStartupGate has run.
             if (offlineBoot)
-                await vm.OpenGalbevelMeasurementFileFromPathAsync(cliMeasure!, startupOfflineBoot: true)
+                await vm.OpenGalbevelMeasurementFileFromPathAsync(cliMeasure!, isStartupOpen: true)
                     .ConfigureAwait(true);
 
             ReportStage("ready", "Sẵn sàng");

@@ -11,6 +11,10 @@ public sealed class UpdateSettings
     /// </summary>
     public string CurrentVersion { get; set; } = ResolveCurrentVersion();
     public string ManifestUrl { get; set; } = "https://www.audio-vendor.example/updates/toolsanalyzer/stable/update.json";
+
+    /// <summary>Names the environment variable that, when set, replaces ManifestUrl in CreateDefault.</summary>
+    public const string ManifestUrlEnvironmentVariable = "GALBEVEL_UPDATE_MANIFEST_URL";
+
     public bool IsEnabled { get; set; } = true;
     /// <summary>
     /// Plain construction waits 12 s. CreateDefault overrides this to 18 s.
@@ -38,6 +42,12 @@ public sealed class UpdateSettings
 
         // Runs after the object initializer, so anything it writes replaces the values set there.
         UpdateChannelResolver.ApplyBuildChannel(settings);
+
+        // An address given in the environment (e.g. a local update server) replaces the vendor's
+        // manifest address as it stands, after the channel has been applied.
+        var manifestUrlOverride = Environment.GetEnvironmentVariable(ManifestUrlEnvironmentVariable);
+        if (!string.IsNullOrWhiteSpace(manifestUrlOverride))
+            settings.ManifestUrl = manifestUrlOverride.Trim();
         return settings;
     }
 

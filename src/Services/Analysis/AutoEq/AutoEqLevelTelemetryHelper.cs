@@ -54,7 +54,7 @@ public static class AutoEqLevelTelemetryHelper
     }
 
     /// <summary>Normalizes RMS (dB) and clip detector peak (linear) onto a shared dBFS scale.</summary>
-    public static (double RmsDbFs, double PeakDbFs) NormalizeLiveMicLevels(double rawMicDbfs, float micPeakRaw)
+    public static (double RmsLive, double PeakLive) NormalizeLiveMicLevels(double rawMicDbfs, float micPeakRaw)
     {
         var rms = NormalizeMicRmsDbFs(rawMicDbfs);
         // A positive peak is treated as linear amplitude. Zero or negative values go through the

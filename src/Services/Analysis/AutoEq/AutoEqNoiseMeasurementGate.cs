@@ -72,7 +72,7 @@ public static class AutoEqNoiseMeasurementGate
             clipping,
             noiseFloorOk,
             metrics.PinkNoiseDetected,
-            applyResponseSanity ? AutoEqResponseSanityStatus.Pass : AutoEqResponseSanityStatus.NotChecked,
+            applyResponseSanity ? AutoEqResponseSanityStatus.Pass : AutoEqResponseSanityStatus.NotApplied,
             warningAccepted: false);
 
         // Scores within 0.000001 below the threshold still pass, so 69.9999995 does not warn. A

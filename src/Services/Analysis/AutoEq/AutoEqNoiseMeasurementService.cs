@@ -505,11 +505,11 @@ public sealed class AutoEqNoiseMeasurementService
             IsWarmingAverage = !isAccumulatedAverage
                                && acceptedSeconds + 1e-9 < AccumulatedPreviewMinSeconds,
             MicLevelDuringMeasurement = AutoEqWizardMicLevelHelper.MapLiveCaptureStatus(
-                capturing: true,
-                pinkDetected: pink,
+                isCapturing: true,
+                pinkNoiseDetected: pink,
                 rmsDbFs: rms,
                 peakDbFs: _peakDbFs,
-                clipping: _clippingDetected),
+                clippingDetected: _clippingDetected),
         };
         return true;
     }
@@ -518,7 +518,7 @@ public sealed class AutoEqNoiseMeasurementService
     /// Every other step is evaluated as near-field.
     /// </summary>
     private static bool IsFarFieldStep(AutoEqWizardStep step) =>
-        step is AutoEqWizardStep.Doa or AutoEqWizardStep.Dou or AutoEqWizardStep.Dep;
+        step is AutoEqWizardStep.Center or AutoEqWizardStep.Left or AutoEqWizardStep.Right;
 
     /// <summary>
     /// The finally block always clears the request and profile, even if evaluation throws.

@@ -9,12 +9,12 @@ public static class AutoEqPreviewStateHelper
     public const string OutdatedMessage = "Auto EQ plan is outdated. Rebuild plan before export.";
 
     /// <summary>
-    /// Order matters. Empty wins over invalidated, and invalidated, from either the status or the
+    /// Order matters. NotBuilt wins over invalidated, and invalidated, from either the status or the
     /// flag, wins over Failed.
     /// </summary>
     public static AutoEqPreviewDisplayState Resolve(AutoEqPlan? plan, bool planInvalidated)
     {
-        if (plan is null || plan.SolverStatus == AutoEqSolverStatus.Empty)
+        if (plan is null || plan.SolverStatus == AutoEqSolverStatus.NotBuilt)
         {
             return AutoEqPreviewDisplayState.NoPlan;
         }
@@ -33,11 +33,11 @@ public static class AutoEqPreviewStateHelper
     }
 
     /// <summary>
-    /// Outdated still draws the predicted trace; Invalidated, Failed, Empty and null do not.
+    /// Only a built plan (with or without warnings) draws the predicted trace; Invalidated, Failed, NotBuilt and null do not.
     /// </summary>
     public static bool ShouldDrawAfterTrace(AutoEqPlan? plan)
     {
-        return plan?.SolverStatus is AutoEqSolverStatus.Success or AutoEqSolverStatus.Outdated;
+        return plan?.SolverStatus is AutoEqSolverStatus.Built or AutoEqSolverStatus.BuiltWithWarnings;
     }
 
     public static string? ResolveFailedReason(AutoEqPlan? plan)

@@ -93,7 +93,7 @@ public static class AutoEqSignalPreflightEvaluator
         var warnings = micWarnings.Concat(refWarnings).Distinct(StringComparer.Ordinal).ToArray();
         var overall = ResolveOverallStatus(micStatus, refStatus);
         // Warning results keep FailReason null; their guidance travels in WarningMessages only.
-        string? failReason = overall is AutoEqSignalPreflightStatus.Fail or AutoEqSignalPreflightStatus.Interrupted
+        string? failReason = overall is AutoEqSignalPreflightStatus.Fail
             ? BuildFailReason(micStatus, refStatus)
             : null;
 

@@ -81,7 +81,7 @@ public sealed class AutoEqSolverService
         if (filters.Any(f => !string.IsNullOrWhiteSpace(f.SafetyWarning)))
             solverWarnings.Add("Some filters were limited by Auto EQ safety rules.");
         // Any warning, including the deep-dip cap, marks the plan Limited instead of Ready.
-        var status = solverWarnings.Count > 0 ? AutoEqSolverStatus.Limited : AutoEqSolverStatus.Ready;
+        var status = solverWarnings.Count > 0 ? AutoEqSolverStatus.BuiltWithWarnings : AutoEqSolverStatus.Built;
         return new AutoEqPlan
         {
             CreatedAtUtc = DateTime.UtcNow,

@@ -41,17 +41,17 @@ public sealed class AutoEqTargetCurveManager
             return false;
         }
 
-        // The extension is lower-cased, so ".CSV" and ".TXT" also map to ImportedCsv. Every other
-        // extension is recorded as ImportedJson.
+        // The extension is lower-cased, so ".CSV" and ".TXT" also map to Imported. Every other
+        // extension (the JSON this manager saves) is recorded as Loaded.
         var ext = Path.GetExtension(filePath).ToLowerInvariant();
         var source = ext is ".csv" or ".txt"
-            ? AutoEqTargetCurveSourceType.ImportedCsv
-            : AutoEqTargetCurveSourceType.ImportedJson;
+            ? AutoEqTargetCurveSourceType.Imported
+            : AutoEqTargetCurveSourceType.Loaded;
 
         return TrySetCurve(
-            curve.Name ?? Path.GetFileNameWithoutExtension(filePath),
-            curve.Anchors.Select(a => a.FrequencyHz).ToArray(),
-            curve.Anchors.Select(a => a.TargetDb).ToArray(),
+            curve!.Name ?? Path.GetFileNameWithoutExtension(filePath),
+            curve.Anchors.Select(a => a.freq).ToArray(),
+            curve.Anchors.Select(a => a.gainDb).ToArray(),
             source,
             notes: $"Loaded from {Path.GetFileName(filePath)}");
     }

@@ -1,0 +1,100 @@
+using MineLix.Models;
+using MineLix.Services;
+using MineLix.Services.Analysis;
+using MineLix.Services.Audio;
+using MineLix.Services.Export;
+using MineLix.Services.Impulse;
+using MineLix.Services.Import;
+using MineLix.Services.Measurement;
+
+namespace MineLix.Tests;
+
+public class MeasureDelayTests
+{
+    private const int Sr = 48000;
+
+    private static SweepMeasurementResult Measure(int delaySamples, float gain)
+    {
+        var sweep = SweepMeasurementService.GenerateLogSweep(20, 20000, 1.0, Sr, 1);
+        var cap = new float[delaySamples + sweep.Length + Sr / 4];
+        for (var i = 0; i < sweep.Length; i++)
+            cap[delaySamples + i] = sweep[i] * gain;
+        Assert.True(SweepMeasurementService.TryAnalyzeInterleavedCapture(
+            cap, 1, 1, Sr, Sr, 1.0, new SignalGeneratorService(default(int?)), 280d,
+            SweepReferenceSourceKind.InternalSoftware, 0, 0, out var res, out var error, null, sweep), error);
+        return res!;
+    }
+
+    [Fact]
+    public void DelayFinderReadsMeasuredDelayAndPolarityFromTheSweep()
+    {
+        var normal = DelayFinderEtcAnalyzer.Build(new DelayFinderEtcAnalyzer.BuildInput(
+            Measure(480, 0.5f), double.NaN, false, MeasuredDelayLockTrust.None));
+        Assert.InRange(normal.MeasuredDelayMs, 9.9, 10.1);
+        Assert.True(normal.HasMeasurement);
+        Assert.NotEmpty(normal.EtcPoints);
+
+        var inverted = Measure(480, -0.5f);
+        Assert.Equal(MeasuredPolarityKind.Negative,
+            MeasuredPolarityEvaluator.Evaluate(inverted, inverted.AlignmentCorrelation).Kind);
+    }
+
+    [Theory]
+    [InlineData(DelayLockMode.Manual, 0.20, DelayLockAction.UseManual, 3.0)]       // a manual delay wins
+    [InlineData(DelayLockMode.HoldLastGood, 0.95, DelayLockAction.HoldLastGood, 10.0)]
+    [InlineData(DelayLockMode.Auto, 0.40, DelayLockAction.HoldLastGood, 10.0)]     // weak jump keeps the last good delay
+    [InlineData(DelayLockMode.Auto, 0.95, DelayLockAction.AcceptCandidate, 25.0)]  // a strong candidate replaces it
+    public void DelayLockPolicyHoldsOrReplacesTheTrustedDelay(DelayLockMode mode, double corr, DelayLockAction action, double effectiveMs)
+    {
+        var last = new TrustedDelayState { DelayMs = 10.0, Correlation = 0.9, RecordedAtUtc = DateTimeOffset.UtcNow };
+        var decision = DelayTrustPolicy.Evaluate(25.0, corr, 1200, Sr, last, mode, manualDelayMs: 3.0);
+        Assert.Equal(action, decision.Action);
+        Assert.Equal(effectiveMs, decision.EffectiveDelayMs, 6);
+    }
+
+    [Fact]
+    public void SnapshotCopiesTheTraceAndDropsMismatchedPhase()
+    {
+        double[] f = { 100, 1000, 10000 };
+        double[] m = { -1, 0, 1 };
+        var snap = MeasurementSnapshotCaptureHelper.Build(
+            f, m, new double[] { 100, 1000 }, new double[] { 0, 10, 20 }, "Sweep", double.NaN, "(+)", 0.9,
+            3, MeasurementSnapshotCaptureHelper.DefaultName(2), MeasurementSnapshotColorPalette.NextArgb());
+        m[0] = 99;
+
+        Assert.Equal("Snapshot 3", snap.Name);
+        Assert.Equal(-1, snap.MagnitudeDb[0]);
+        Assert.Null(snap.PhaseDegrees);
+        Assert.Null(snap.DelayMs);
+        Assert.Equal(0.9, snap.Correlation);
+    }
+
+    [Fact]
+    public void ImpulseSnapshotNormalisesTheIrToItsPeak()
+    {
+        var res = Measure(480, 0.5f);
+        var snap = ImpulseSnapshotService.Capture(res, 10.0, 10.0);
+        Assert.True(snap.HasRealImpulseData);
+        Assert.Equal(1.0, snap.AmplitudeNormalized.Max(Math.Abs), 6);
+        var etc = ImpulseSnapshotService.BuildEtc(snap);
+        Assert.InRange(etc.Max(p => p.LevelDb), -1.0, 0.0);
+
+        var none = ImpulseSnapshotService.Capture(null, 10.0, double.NaN);
+        Assert.False(none.HasRealImpulseData);
+        Assert.Equal(10.0, none.CandidateDelayMs);
+    }
+
+    [Fact]
+    public void SweepTraceCsvReadsBackThroughTheTraceImporter()
+    {
+        var res = Measure(240, 0.5f);
+        var payload = SweepTraceExportService.BuildSmaartCompatiblePayload(res, false);
+        var meta = new TraceExportMetadata { MeasurementMode = "Sweep", SampleRateHz = Sr, DateUtc = DateTime.UtcNow, AppVersion = "test" };
+        var imported = SmaartAsciiTraceImportService.ImportAsciiText(SweepTraceExportService.BuildCsv(payload, meta));
+
+        Assert.Null(imported.ErrorMessage);
+        Assert.Equal(payload.FrequencyHz.Length, imported.Trace!.FrequencyHz.Length);
+        Assert.All(imported.Trace.FrequencyHz, f => Assert.InRange(f, 20, 20000));
+        Assert.NotNull(imported.Trace.PhaseDegrees);
+    }
+}
