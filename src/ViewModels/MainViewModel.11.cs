@@ -3,16 +3,13 @@ using CommunityToolkit.Mvvm.Input;
 using MathNet.Numerics;
 using MathNet.Numerics.Interpolation;
 using NAudio.CoreAudioApi;
-using GoniometryDisplayCurveService = MineLix.Services.Analysis.GoniometryDisplayCurveService;
 using MineLix.Services.Analysis;
 using MineLix.Services.Audio.Backends;
 using MineLix.Services.Diagnostics;
 using MineLix.Services.Measurement;
 using MineLix.Services.Ui;
-using MineLix.Services.Utilities;
 using OxyPlot.Axes;
 using MineLix.Models;
-using MineLix.Resources;
 using MineLix.Services;
 using MineLix.Services.Audio;
 using NAudio.Wave;
@@ -221,7 +218,7 @@ public partial class MainViewModel : IDisposable
         {
             SelectedRtaAnalysisProfile = rap;
             // A restored profile keeps the display modes restored above.
-            ApplyRtaAnalysisProfileSettings(rap, resetRtaDisplayModes: false);
+            ApplyRtaAnalysisProfileSettings(rap, forceResolution: false);
             _effectiveRtaAnalysisProfile = rap;
         }
         else
@@ -231,7 +228,7 @@ public partial class MainViewModel : IDisposable
             // restored above.
             ApplyRtaAnalysisProfileSettings(
                 SelectedRtaAnalysisProfile,
-                resetRtaDisplayModes: true);
+                forceResolution: true);
             _effectiveRtaAnalysisProfile = SelectedRtaAnalysisProfile;
         }
 

@@ -29,7 +29,6 @@ using MineLix.Services.Audio;
 using MineLix.Services.Diagnostics;
 using MineLix.Services.Ui;
 using MineLix.Services.Updates;
-using MineLix.Services.Vocal;
 using MineLix.Views;
 
 namespace MineLix.ViewModels;
@@ -302,12 +301,12 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // any other mode gets a fixed ±24 dB view.
         if (IsPinkNoiseSignalType(SelectedSignalType))
         {
-            ApplyRtaMagnitudeAxisForCurrentMode(forceDefault: true);
+            ApplyRtaMagnitudeAxisForCurrentMode(force: true);
         }
         else if (IsSweepMagnitudeYScrollContext())
         {
             _rtaMagnitudeAxisScrollDb = 0;
-            ApplySweepMagnitudeAxisView(forceDefault: true);
+            ApplySweepMagnitudeAxisView(force: true);
         }
         else if (DbAxis != null)
         {
@@ -524,7 +523,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         NotifyReadinessMeasureCommands();
         ResetCommand.NotifyCanExecuteChanged();
         SyncMeasurementFlowState();
-        RefreshStatusBarSummaries(immediate: true);
+        RefreshStatusBarSummaries();
         RequestPhaseToolsUiRefresh(false);
         RefreshOperatorCleanUi();
         NotifyCableTestStartGateChanged();
@@ -544,7 +543,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             : string.Equals(SelectedBuffer, "Auto", StringComparison.OrdinalIgnoreCase)
                 ? "Auto"
                 : SelectedBuffer + " spl";
-        RefreshStatusBarSummaries(immediate: true);
+        RefreshStatusBarSummaries();
     }
 
     private void RefreshNextStep()
@@ -705,7 +704,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
 
         StopMeasureProgressHost();
-        StopLiveRta(recordFatalPerf: true);
+        StopLiveRta();
         DiagnosticLog.Ui($"Stop_after_stopLiveRta +{Environment.TickCount64 - t0} ms");
         TryStopAudioForMeasure();
         DiagnosticLog.Ui($"Stop_after_tryStopAudio +{Environment.TickCount64 - t0} ms");
@@ -774,11 +773,11 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             // Stopped mid-capture: still seal the UI so the user sees a result from whatever data was accumulated.
             if (IsNoiseTfOperatorMode())
             {
-                FinalizeNoiseTfMeasurementUi(action: true);
+                FinalizeNoiseTfMeasurementUi(stoppedEarly: true);
             }
             else
             {
-                FinalizePinkNoiseMeasurementUi(action: true);
+                FinalizePinkNoiseMeasurementUi(stoppedEarly: true);
             }
 
             LogPinkRoomEqAccumulatorSession();

@@ -21,16 +21,9 @@ using MineLix.Models;
 using System.Text.Json;
 using MineLix.Services;
 using MineLix.Services.Audio;
-using MineLix.Services.Calibration;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.ExternalEq;
-using MineLix.Services.Hda8;
-using MineLix.Services.Hda8.IoConfig;
 using MineLix.Services.Locked;
-using MineLix.Services.Measure;
 using MineLix.Services.Measurement;
-using MineLix.Services.Safety;
-using MineLix.Services.Hda8.IoTest;
 
 namespace MineLix.ViewModels;
 

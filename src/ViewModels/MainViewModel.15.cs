@@ -19,10 +19,6 @@ using MineLix.Services.Analysis;
 using MineLix.Services.Audio;
 using MineLix.Services.Diagnostics;
 using MineLix.Services.OperatorMeasurement;
-using MineLix.Services.OperatorMeasurement.DecisionEngine;
-using MineLix.Services.OperatorMeasurement.LiveDisplay;
-using MineLix.Services.Pipeline;
-using MineLix.Services.ProfessionalMeasurement;
 using MineLix.Services.Ui;
 using OxyPlot;
 using OxyPlot.Axes;
@@ -78,7 +74,7 @@ namespace MineLix.ViewModels
                     _rtaProfileLoggedSession = 0;
                     LogPinkRtaCaptureStartOnce();
                 }
-                ApplyRtaMagnitudeAxisForCurrentMode(reseedMarkers: true);
+                ApplyRtaMagnitudeAxisForCurrentMode(force: true);
                 NotifyPinkRtaLiveFastDisplayChanged();
             }
             CancelDeferredLiveMeterClear();
@@ -120,7 +116,7 @@ namespace MineLix.ViewModels
         private void StopLiveRta(bool clearCaptureQueue = true)
         {
             StopLiveRtaRenderPipeline();
-            ResetRtaDisplaySmoothState(shouldOpenStandardSweepSmoothGate: true);
+            ResetRtaDisplaySmoothState();
             _rtaTimer?.Stop();
             if (_rtaTimer != null)
                 _rtaTimer.Tick -= OnLiveRtaTick;

@@ -637,7 +637,7 @@ public partial class MainViewModel
         MeasurementFlowStateDisplay = FormatMeasurementFlowStateDisplay(mapped);
         GalbevelWorkflowStatusLine = BuildGalbevelWorkflowStatusLine();
 
-        RefreshStatusBarSummaries(logMeasure: true);
+        RefreshStatusBarSummaries();
         // GalbevelLockedPassWorkflowState is computed, so change notification has to be raised
         // explicitly after the inputs it reads are updated.
         OnPropertyChanged(nameof(GalbevelLockedPassWorkflowState));

@@ -18,11 +18,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using MineLix.Commands;
 using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Audio;
-using MineLix.Utils;
 using MineLix.Views;
 using PlotPoint = OxyPlot.DataPoint;
 using WpfColor = System.Windows.Media.Color;
@@ -78,6 +76,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
         // Mirroring and status summaries come last so they pick up the cleared values.
         MirrorMainMetersToCableTestIfNeeded();
-        RefreshStatusBarSummaries(openLargeElapsedTick: true);
+        RefreshStatusBarSummaries();
     }
 }

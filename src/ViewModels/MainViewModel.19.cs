@@ -56,10 +56,10 @@ public partial class MainViewModel
         // format. With neither, 0 is passed on to the range helper.
         int activeSr = _measureCaptureSampleRate > 0 ? _measureCaptureSampleRate : _audioEngine.CaptureWaveFormat?.SampleRate ?? 0;
         return DiagnosticFrequencyRangeHelper.Compute(
-            sampleRateHz: activeSr,
-            hfUnsafe: EvaluateHighFrequencyReliability().Suspected,
-            micCalibrationApplied: IsMicCalibrationLoaded,
-            lastTripleHfMeanDiffDb: _lastGalbevelInterPassHfMeanAbsDiffDb);
+            captureSampleRateHz: activeSr,
+            hfReliabilitySuspected: EvaluateHighFrequencyReliability().Suspected,
+            hasMicCalibration: IsMicCalibrationLoaded,
+            interPassHfMeanAbsDiffDb: _lastGalbevelInterPassHfMeanAbsDiffDb);
     }
 
     private void ClearMeasuredRtaDisplaySnapshot(PlotModel plotModel)

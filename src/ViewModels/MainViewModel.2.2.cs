@@ -13,9 +13,7 @@ using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Audio;
-using MineLix.Services.AutoEq;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.Eq;
 using MineLix.Services.Measurement;
 using MineLix.Services.Ui;
 

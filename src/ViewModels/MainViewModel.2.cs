@@ -19,7 +19,6 @@ using MineLix.Services;
 using MineLix.Services.Audio;
 using MineLix.Services.Audio.Backends;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.IO;
 using MineLix.Services.Measurement;
 using MineLix.Services.Ui;
 

@@ -21,18 +21,9 @@ using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Audio;
-using MineLix.Services.BatchPipeline;
-using MineLix.Services.Dsp;
-using MineLix.Services.Geometry;
 using MineLix.Services.Measurement;
-using MineLix.Services.Network;
-using MineLix.Services.Room;
-using MineLix.Services.Session;
 using MineLix.Services.Ui;
 using MineLix.Services.Update;
-using MineLix.Services.Wizard;
-using EqBand = MineLix.Services.ParametricEqRenderer.EqBand;
-using UserEqPreset = MineLix.Models.UserEqPreset;
 
 namespace MineLix.ViewModels
 {
@@ -323,15 +314,16 @@ namespace MineLix.ViewModels
             bool adjustDbAxisToFit,
             MeasuredSeriesSourceKind source,
             IReadOnlyList<double>? magnitudeCoherenceGamma2 = null,
-            bool useLightInvalidation = false)
+            bool useLightInvalidation = false,
+            bool ignoreFreeze = false)
         {
             if (AnalysisPlot == null)
                 return false;
 
             // A locked sweep blocks an RTA redraw unless pink-noise measuring or the sidebar live
-            // RTA monitor is active. When blocked, nothing is drawn and the recorded source stays
-            // as it was.
-            if (source == MeasuredSeriesSourceKind.RtaMeasured && IsSweepMeasuredSeriesLocked())
+            // RTA monitor is active, or the caller passes ignoreFreeze. When blocked, nothing is
+            // drawn and the recorded source stays as it was.
+            if (source == MeasuredSeriesSourceKind.RtaMeasured && !ignoreFreeze && IsSweepMeasuredSeriesLocked())
             {
                 if (!IsPinkNoiseMeasureActive())
                 {
@@ -456,7 +448,7 @@ namespace MineLix.ViewModels
                     null,
                     false);
                 if (source == MeasuredSeriesSourceKind.SweepMeasured)
-                    ApplySweepMagnitudeAxisView(adjustToView: false);
+                    ApplySweepMagnitudeAxisView();
             }
 
             // Recorded only after a successful draw, so later lock checks see the series actually
@@ -681,7 +673,7 @@ namespace MineLix.ViewModels
             var trust = _lastSweepUsedAcousticTfPath
                 ? DspElectronicLoopbackDiagnosticHelper.EvaluateOverlayDelayTrust(
                     result,
-                    usedAcousticTfPath: true,
+                    isAcousticTf: true,
                     _lastExternalTfMetrics)
                 : DspElectronicLoopbackDiagnosticHelper.EvaluateDelayCandidateTrust(result);
 

@@ -17,27 +17,15 @@ using OxyPlot.Axes;
 using OxyPlot.Legends;
 using OxyPlot.Series;
 using System.Windows.Threading;
-using MineLix.AI;
 using MineLix.Services;
 using MineLix.Models;
-using MineLix.Services.Acoustic;
 using MineLix.Services.Analysis;
-using MineLix.Services.Analyzer;
 using MineLix.Services.Audio;
-using MineLix.Services.Audio.IoRouting;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.Calibration;
 using MineLix.Services.Delay;
-using MineLix.Services.Diagnosis;
-using MineLix.Services.Loopback;
 using MineLix.Services.Measurement;
-using MineLix.Services.Sweep;
 using MineLix.Services.Ui;
-using MineLix.Tools;
 using MineLix.ViewModels;
-using MineLix.Services.IoTestCenter;
-using MineLix.Services.Rta;
-using MineLix.Services.StudioReleaseMeasurement;
 
 namespace MineLix.ViewModels;
 
@@ -389,7 +377,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // Stop the timer first so later ticks do not start a second finalization. Then stop live
         // RTA and audio, so capture has ended before the buffer size is read.
         StopMeasureProgressUiTimer();
-        StopLiveRta(skipUiLoopTimers: true);
+        StopLiveRta();
 
         TryStopAudioForMeasure();
         BeginTryFinalizeSweepMeasurement(() =>
@@ -595,10 +583,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
                 var sim = _eqSimulation.SimulateMeasured(freqCopy, measCopy, eq.Bands, sr);
                 var dFrRunForInsight = DiagnosticFrequencyRangeHelper.Compute(
-                    mainCaptureHzOrZero: _measureCaptureSampleRate > 0 ? _measureCaptureSampleRate : sr,
+                    captureSampleRateHz: _measureCaptureSampleRate > 0 ? _measureCaptureSampleRate : sr,
                     hfReliabilitySuspected: hfCheck.Suspected,
                     hasMicCalibration: IsMicCalibrationLoaded,
-                    lastGalbevelInterPassHfMeanDeltaDb: _lastGalbevelInterPassHfMeanAbsDiffDb);
+                    interPassHfMeanAbsDiffDb: _lastGalbevelInterPassHfMeanAbsDiffDb);
                 string peakLine = ResponseErrorInsightFormatter.FormatTopPeakInsight(
                     error,
                     dFrRunForInsight);

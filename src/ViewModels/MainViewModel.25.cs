@@ -17,7 +17,6 @@ using MineLix.Models;
 using MineLix.Services.Analysis;
 using MineLix.Services.Audio;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.Eq;
 using MineLix.Services.Measurement;
 using MineLix.Services.Ui;
 using MineLix.Views;

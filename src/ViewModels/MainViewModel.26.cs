@@ -14,14 +14,11 @@ using System.Collections.Concurrent;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MathNet.Numerics.LinearAlgebra.Double;
-using MineLix.Helpers;
 using Microsoft.Win32;
 using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Analysis;
-using MineLix.Services.Analysis.Chart;
 using MineLix.Services.Audio;
-using MineLix.Services.Devices;
 using MineLix.Services.Measurement;
 using MineLix.Services.Ui;
 
@@ -275,7 +272,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
 
         RefreshAdvancedDelayLockUi();
-        RequestPhaseToolsUiRefresh(force: true);
+        RequestPhaseToolsUiRefresh(immediate: true);
         PushToast($"Manual delay applied: {ms:0.###} ms");
         ZenveTecDiag.Log($"[DelayLock] Manual delay applied {ms:0.###} ms — region re-analyzed");
     }

@@ -15,25 +15,12 @@ using OxyPlot.Series;
 using MineLix.Models;
 using System.Windows.Threading;
 using MineLix.Services.Analysis;
-using MineLix.Services.Analysis.Routing;
-using MineLix.Services.Analysis.Simulation;
 using MineLix.Services.Audio;
 using MineLix.Services.Audio.Backends;
 using MineLix.Services.Orchestration;
-using MineLix.Services.Support;
-using MineLix.Services.Sweep;
 using MineLix.Services.Ui;
-using MineLix.Services.Presets;
-using MineLix.Services.Hardware;
-using MineLix.ViewModels.Models;
 using MineLix.Views;
 using MineLix.Services.Measurement;
-using MineLix.Services.Measurement.Capture;
-using MineLix.Services.Measurement.Runners;
-using MineLix.Services.Measurement.Preview;
-using MineLix.Services.Sweep.Compare;
-using MineLix.Services.DspChain.Safety;
-using MineLix.Services.DspChain.Preview;
 
 namespace MineLix.ViewModels
 {
@@ -566,7 +553,7 @@ namespace MineLix.ViewModels
             _firVerifyMultiPassRun = null;
             FirVerifyProgressLine = string.Empty;
             SetPhaseToolsBusy(false);
-            RequestPhaseToolsUiRefresh(force: true);
+            RequestPhaseToolsUiRefresh(immediate: true);
         }
 
         private void ApplyMultiPassVerifyUi(FirVerifyMultiPassResult multi)
@@ -599,7 +586,7 @@ namespace MineLix.ViewModels
             SetPhaseToolsBusy(false);
             PushToast(message);
             StatusMessage = message;
-            RequestPhaseToolsUiRefresh(force: true);
+            RequestPhaseToolsUiRefresh(immediate: true);
             NotifyFirVerifyStateChanged();
         }
 

@@ -20,7 +20,7 @@ namespace MineLix.ViewModels;
 
 public partial class MainViewModel
 {
-        private void UpdateFullSubAlignBandAnnotation(double aHz, double bHz, bool provisional)
+        private void UpdateFullSubAlignBandAnnotation(double aHz, double bHz, bool showHint)
         {
             if (AnalysisPhasePlot is null)
                 return;
@@ -58,9 +58,9 @@ public partial class MainViewModel
             MineLix.Services.AnalysisPlotFactory.BindStackedPhaseChartAnnotationAxes(fill);
             AnalysisPhasePlot.Annotations.Add(fill);
 
-            // A provisional band gets a plain numeric label, while a final band uses the localized
-            // text.
-            var labelText = provisional
+            // A band still being dragged (showHint) gets a plain numeric label, while a final band
+            // uses the localized text.
+            var labelText = showHint
                 ? $"{lo:0.#}–{hi:0.#} Hz"
                 : MineLix.Services.Ui.Loc.T("FullSubAlign_BandLabel", lo, hi);
             var label = new OxyPlot.Annotations.TextAnnotation

@@ -300,7 +300,7 @@ namespace MineLix.ViewModels
                 {
                     _inputMonitorActive = false;
                     TryStopCaptureSafe();
-                    StopLiveRta(unloadPlugin: true);
+                    StopLiveRta();
                     UpdateAudioIoWatchTimerInterval();
                 }
                 else if (probe.FaultKind == AudioIoFaultKind.DriverMissing)
@@ -331,7 +331,7 @@ namespace MineLix.ViewModels
             _measureHandoffCts?.Cancel();
             _inputMonitorActive = false;
             StopMeasureProgressHost();
-            StopLiveRta(unloadPlugin: true);
+            StopLiveRta();
             TryStopAudioForMeasure();
             UpdateAudioIoWatchTimerInterval();
 
@@ -345,7 +345,7 @@ namespace MineLix.ViewModels
                 IsMeasuring = false;
                 if (!TryFinalizeAutoEqWizardCaptureOnPinkComplete())
                 {
-                    FinalizePinkNoiseMeasurementUi(wasCancel: true);
+                    FinalizePinkNoiseMeasurementUi(stoppedEarly: true);
                     LogPinkRoomEqAccumulatorSession();
                 }
 

@@ -30,24 +30,13 @@ using OxyPlot.Series;
 using MineLix;
 using MineLix.Models;
 using MineLix.Models.Audio;
-using MineLix.Models.Correction;
-using MineLix.Models.Curves;
 using MineLix.Services;
 using MineLix.Services.Audio;
 using MineLix.Services.Audio.Backends;
 using MineLix.Services.Analysis;
-using MineLix.Services.Analysis.FeaturePlugins;
-using MineLix.Services.Curves;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.Filters;
 using MineLix.Services.Measurement;
-using MineLix.Services.Parsing;
 using MineLix.Services.Ui;
-using MineLix.Services.UpdateAndMarketplace;
-using MineLix.Software_Update___và__Marketplace;
-using MineLix.Views.Dialogs;
-using MineLix.Views.Windows;
-using MineLix.Services.Analysis.FeedbackWatch.Infrastructure;
 
 namespace MineLix.ViewModels;
 

@@ -13,13 +13,11 @@ using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using OxyPlot.Wpf;
-using MineLix.Controls;
 using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Diagnostics;
 using MineLix.Services.Measurement;
-using MineLix.Services.Preview;
 using MineLix.Services.Ui;
 
 namespace MineLix.ViewModels
@@ -312,19 +310,17 @@ namespace MineLix.ViewModels
                 _measuredSeriesSource = MeasuredSeriesSourceKind.RtaMeasured;
                 if (!_liveRtaMeasuredLineHidden)
                 {
-                    AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, false,
-                        invalidate: true, logReset: true);
+                    AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, false);
                     _liveRtaMeasuredLineHidden = true;
                 }
             }
             else if (_liveRtaMeasuredLineHidden)
             {
-                AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, true,
-                    invalidate: true, logReset: true);
+                AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, true);
                 _liveRtaMeasuredLineHidden = false;
             }
             var invalidateSw = Stopwatch.StartNew();
-            InvalidatePlotWithTelemetry(AnalysisPlot, updateAxesAndAnnotations: false,
+            InvalidatePlotWithTelemetry(AnalysisPlot, fullRedraw: false,
                 UiPlotInvalidateKind.LiveRta);
             invalidateSw.Stop();
             plotInvalidateMs = invalidateSw.Elapsed.TotalMilliseconds;
@@ -468,7 +464,7 @@ namespace MineLix.ViewModels
             StoreDisplayedRtaPlotSeries(centerHz, chartMags);
             _measuredSeriesSource = MeasuredSeriesSourceKind.RtaMeasured;
             var invalidateSw = Stopwatch.StartNew();
-            InvalidatePlotWithTelemetry(AnalysisPlot, updateAxesAndAnnotations: false,
+            InvalidatePlotWithTelemetry(AnalysisPlot, fullRedraw: false,
                 UiPlotInvalidateKind.LiveRta);
             invalidateSw.Stop();
             plotInvalidateMs = invalidateSw.Elapsed.TotalMilliseconds;

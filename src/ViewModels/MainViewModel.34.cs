@@ -11,26 +11,13 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MathNet.Numerics.LinearAlgebra.Double;
 using MineLix.Models;
-using MineLix.Models.Auto;
 using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Audio;
-using MineLix.Services.Audio.Asio;
-using MineLix.Services.Audio.Wasapi;
-using MineLix.Services.Architecture;
-using MineLix.Services.CrossGenerator.Generation;
-using MineLix.Services.Dsp;
-using MineLix.Services.Eac;
-using MineLix.Services.Eq;
-using MineLix.Services.Eq.PeqToolPack21;
-using MineLix.Services.Fir;
-using MineLix.Services.Headroom;
-using MineLix.Services.Io;
 using MineLix.Services.Measurement;
 using MineLix.Services.Update;
 using MineLix.Services.Ui;
 using MineLix.Services.Verification;
-using MineLix.Services.MeasurementUiModes.StatusRouting.Source;
 
 namespace MineLix.ViewModels;
 

@@ -12,22 +12,14 @@ using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Audio;
 using MineLix.Services.Audio.Backends;
-using MineLix.Services.CableCalibration;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.Hardware;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using MineLix.Services.Measurement;
-using MineLix.Services.Measurement.Startup;
 using MineLix.Services.OperatorMeasurement;
-using MineLix.Services.PinkNoise;
-using MineLix.Services.Profiles;
-using MineLix.Services.Quality;
-using MineLix.Services.Quality.FailureExport;
-using MineLix.Services.Signals;
 using MineLix.Services.Ui;
 using MineLix.Views;
 
@@ -513,7 +505,7 @@ namespace MineLix.ViewModels
             // cannot reopen the device while Measure is waiting for the gate.
             Volatile.Write(ref _monitorPauseRequested, 1);
             Interlocked.Increment(ref _inputMonitorGeneration);
-            StopLiveRta(persistMonitorGate: true);
+            StopLiveRta();
 
             handoff.MarkMeterLoopExit();
 

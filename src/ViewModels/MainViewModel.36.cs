@@ -168,7 +168,7 @@ namespace MineLix.ViewModels
                         // Audio then stops before the captured buffer is finalized.
                         StopMeasureProgressHost();
                         MarkMeasureDisplaySweepEnd();
-                        StopLiveRta(keepMonitorCapture: true);
+                        StopLiveRta();
                         TryStopAudioForMeasure();
                         BeginTryFinalizeSweepMeasurement(OnStandardSweepMeasureComplete);
                     },
@@ -224,9 +224,9 @@ namespace MineLix.ViewModels
                 if (!wizardFinalized)
                 {
                     if (IsNoiseTfOperatorMode())
-                        FinalizeNoiseTfMeasurementUi(retakeReplay: false);
+                        FinalizeNoiseTfMeasurementUi();
                     else
-                        FinalizePinkNoiseMeasurementUi(retakeReplay: false);
+                        FinalizePinkNoiseMeasurementUi();
                 }
             }
 
@@ -411,7 +411,7 @@ namespace MineLix.ViewModels
             Interlocked.Increment(ref _inputMonitorGeneration);
             Volatile.Write(ref _monitorPauseRequested, 1);
 
-            StopLiveRta(keepMonitorCapture: true);
+            StopLiveRta();
             _inputMonitorActive = false;
 
             _measureHandoffCts?.Cancel();

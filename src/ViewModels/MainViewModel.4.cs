@@ -13,35 +13,17 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using NAudio.CoreAudioApi;
 using OxyPlot;
-using MineLix.Commands;
-using MineLix.Dsp;
 using MineLix.Models;
 using MineLix.Models.AutoEq;
 using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Analysis.AutoEq;
 using MineLix.Services.Ui;
-using MineLix.Services.Config;
 using MineLix.Services.Audio;
-using MineLix.Services.AutoEq;
-using MineLix.Services.AutoEq.Solver;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.Integrations;
-using MineLix.Services.Io;
-using MineLix.Services.ManualEq;
-using MineLix.Services.Prerequisites;
-using MineLix.Models.ManualEq;
-using MineLix.Services.Safety;
-using MineLix.Services.Session;
-using MineLix.Services.Support;
-using MineLix.Services.Ux;
 using MineLix.Services.Update;
-using MineLix.Services.WavFirCompare;
-using MineLix.Services.WavFir;
 using MineLix.ViewModels;
-using MineLix.ViewModels.ManualEq;
 using MineLix.Views;
-using MineLix.ViewModels.Auto;
 
 namespace MineLix.ViewModels;
 
@@ -494,7 +476,7 @@ public partial class MainViewModel
             _freezeMeasuredUntilNextMeasure = !AmbientRtaLiveEnabled;
             _measuredSeriesSource = MeasuredSeriesSourceKind.RtaMeasured;
             NotifyRtaChartOctaveSelectorChanged();
-            ApplyRtaMagnitudeAxisForCurrentMode(forceRefresh: true);
+            ApplyRtaMagnitudeAxisForCurrentMode(force: true);
             AnalysisPlot?.InvalidatePlot(updateData: false);
             ManualEq.RefreshAllOverlays();
             StatusMessage = $"Auto EQ — viewing {snapshot.Step} on chart (relative 0 dB).";
@@ -649,11 +631,10 @@ public partial class MainViewModel
         ClearMeasuredRtaDisplaySnapshot(AnalysisPlot);
         MineLix.Services.AnalysisPlotFactory.SetSweepDisplaySeriesVisibility(
             AnalysisPlot,
-            showMagnitude: true,
-            showCoherence: false,
-            showGroupDelay: true);
+            showMagnitudeSeries: true,
+            showCoherenceSeries: false);
         RefreshRtaMeasuredChartStyle();
-        ApplyRtaMagnitudeAxisForCurrentMode(forceRefresh: true);
+        ApplyRtaMagnitudeAxisForCurrentMode(force: true);
         AnalysisPlot.InvalidatePlot(updateData: true);
 
         var steps = _autoEqWizardSnapshot.Steps;
@@ -713,7 +694,7 @@ public partial class MainViewModel
             SelectedRtaAnalysisProfile = RtaAnalysisProfile.Smooth;
             SelectedRtaDisplayResolution = RtaDisplayResolutionHelper.DefaultFractionalOctave;
             _effectiveRtaAnalysisProfile = RtaAnalysisProfile.Smooth;
-            ApplyRtaAnalysisProfileSettings(RtaAnalysisProfile.Smooth, notifyPipeline: true);
+            ApplyRtaAnalysisProfileSettings(RtaAnalysisProfile.Smooth, forceResolution: false);
         }
         finally
         {

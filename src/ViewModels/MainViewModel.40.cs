@@ -11,15 +11,8 @@ using OxyPlot;
 using OxyPlot.Axes;
 using MineLix.Models;
 using MineLix.Services;
-using MineLix.Services.Adaptive;
 using MineLix.Services.Delay;
-using MineLix.Services.Advanced;
 using MineLix.Services.Audio;
-using MineLix.Services.Loudspeaker;
-using MineLix.Services.Noise;
-using MineLix.Services.Rta;
-using MineLix.Services.Sweep;
-using MineLix.Services.Sweep.Hardware;
 using MineLix.Services.Ui;
 using MineLix.Views;
 
@@ -480,7 +473,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private void ResetNoiseTfPhaseView()
     {
         ResetPhaseDisplayStateForSourceChange("manual_reset_phase_view");
-        PublishNoiseTfDisplayRefresh(forceClear: false);
+        PublishNoiseTfDisplayRefresh();
         StatusMessage = "Phase View reset — hysteresis/hold cleared (Delay/Snapshot giữ nguyên).";
     }
 

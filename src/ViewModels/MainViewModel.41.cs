@@ -137,7 +137,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         ResetNoiseTfSession("play_start", clearLastDisplay: false);
         IsNoiseTfRunning = true;
         ApplyNoiseTfChartLayout();
-        ApplyNoiseTfMagnitudeAxisView(resetViewport: true);
+        ApplyNoiseTfMagnitudeAxisView(force: true);
         EnsureNoiseTfInputMonitor(source);
         EnsureNoiseTfMeterTimer();
         if (LiveRtaMonitorRequested)
@@ -206,25 +206,25 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // actually rendered (or the neutral waiting range if there's no capture to show).
         if (AnalysisPlot is { } plot)
         {
-            AnalysisPlotFactory.ClearLiveRtaBarsOnly(plot, clearHistogram: true);
+            AnalysisPlotFactory.ClearLiveRtaBarsOnly(plot);
             ClearLiveRtaBarCanvasOverlay();
             if (rendered)
             {
-                AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(plot, visible: true, invalidatePlot: true);
-                ApplyNoiseTfMagnitudeAxisView(resetViewport: true);
+                AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(plot, visible: true);
+                ApplyNoiseTfMagnitudeAxisView(force: true);
             }
             else
             {
-                ApplyNoiseTfOrWaitingRtaMagnitudeAxis(resetViewport: true);
+                ApplyNoiseTfOrWaitingRtaMagnitudeAxis(force: true);
             }
         }
         else
         {
-            ApplyNoiseTfOrWaitingRtaMagnitudeAxis(resetViewport: true);
+            ApplyNoiseTfOrWaitingRtaMagnitudeAxis(force: true);
         }
 
         // The phase viewport is rebuilt without resetting its range.
-        ApplyNoiseTfPhaseAxisView(resetViewport: false);
+        ApplyNoiseTfPhaseAxisView();
         AnalysisPlot?.InvalidatePlot(false);
         AnalysisPhasePlot?.InvalidatePlot(false);
 

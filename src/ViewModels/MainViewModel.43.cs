@@ -18,15 +18,12 @@ using Microsoft.Win32;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using MineLix.Assets;
 using MineLix.Models;
-using MineLix.Resources;
 using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Measurement;
 using MineLix.Services.Ui;
 using WpfControls = System.Windows.Controls;
-using MineLix.Services.Afs.Performance;
 
 namespace MineLix.ViewModels;
 
@@ -258,13 +255,13 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // render shows a consistent frame.
         if (paintMagnitude)
         {
-            InvalidatePlotWithTelemetry(plot, invalidateData: false, UiPlotInvalidateKind.NoiseTfMagnitude);
+            InvalidatePlotWithTelemetry(plot, fullRedraw: false, UiPlotInvalidateKind.NoiseTfMagnitude);
             NoiseTfPerformanceCounters.RecordPlotInvalidate();
         }
 
         if (AnalysisPhasePlot is not null && paintPhase)
         {
-            InvalidatePlotWithTelemetry(AnalysisPhasePlot, invalidateData: false, UiPlotInvalidateKind.NoiseTfPhase);
+            InvalidatePlotWithTelemetry(AnalysisPhasePlot, fullRedraw: false, UiPlotInvalidateKind.NoiseTfPhase);
             NoiseTfPerformanceCounters.RecordPlotInvalidate();
         }
 
@@ -472,7 +469,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
     private void RequestNoiseTfTrimChartRefresh()
     {
-        PublishNoiseTfDisplayRefresh(force: true);
+        PublishNoiseTfDisplayRefresh();
     }
 
     /// <summary>

@@ -9,11 +9,8 @@ using CommunityToolkit.Mvvm.Input;
 using OxyPlot;
 using MineLix.Models;
 using MineLix.Models.Audio;
-using MineLix.Models.Setup;
 using MineLix.Services;
 using MineLix.Services.Audio;
-using MineLix.Services.DeviceApi;
-using MineLix.Services.IoConfig;
 using MineLix.Services.Measurement;
 using MineLix.Services.Ui;
 

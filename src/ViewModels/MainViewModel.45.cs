@@ -14,14 +14,7 @@ using NAudio.Wave;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using MineLix.Helpers;
 
-using MineLix.Services.DspLab;
-using MineLix.Services.Smaart;
-using MineLix.Services.Smaart.Delay;
-using MineLix.Services.Smaart.Eq;
-using MineLix.Services.Smaart.Preview;
-using MineLix.Services.Smaart.Simulation;
 
 namespace MineLix.ViewModels;
 

@@ -180,7 +180,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         RefreshOperatorWorkflowSteps();
         NotifyOperatorAutoToolsStateChanged();
         RefreshDelayFinderFromMeasurement();
-        RequestPhaseToolsUiRefresh(forceOperatorRefresh: true);
+        RequestPhaseToolsUiRefresh(immediate: true);
     }
 
     internal void NotifyOperatorDelayLockUiChanged()
@@ -638,7 +638,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
 
         RefreshOperatorDelayStatus();
-        RequestPhaseToolsUiRefresh(forceOperatorRefresh: true);
+        RequestPhaseToolsUiRefresh(immediate: true);
     }
 
     internal async Task RunOperatorAutoFirWorkflowAsync()
@@ -731,7 +731,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         finally
         {
             SetPhaseToolsBusy(false, null, "OperatorAutoFir");
-            RequestPhaseToolsUiRefresh(forceOperatorRefresh: true);
+            RequestPhaseToolsUiRefresh(immediate: true);
         }
     }
 

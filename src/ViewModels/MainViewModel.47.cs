@@ -22,9 +22,6 @@ using MineLix.Services.Analysis;
 using MineLix.Services.Audio;
 using MineLix.Services.Audio.Backends;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.Measurements;
-using MineLix.Services.Rew;
-using MineLix.Services.Rew.Bridge;
 using MineLix.Services.Ui;
 
 namespace MineLix.ViewModels

@@ -471,7 +471,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         ClearLiveRtaBarCanvasOverlay();
         if (clearMeasured)
         {
-            AnalysisPlotFactory.ClearMeasuredMagnitudeSeriesPoints(AnalysisPlot, redraw: true);
+            AnalysisPlotFactory.ClearMeasuredMagnitudeSeriesPoints(AnalysisPlot);
         }
     }
 
@@ -682,7 +682,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
 
         StopMeasureProgressHost();
-        StopLiveRta(keepFrozenView: true);
+        StopLiveRta();
         TryStopAudioForMeasure();
         IsMeasuring = false;
         // A wizard capture takes over completion. When it finalizes, the normal result UI and the
@@ -693,11 +693,11 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             {
                 // The run is finalized as a success, so a stopped run keeps the average captured
                 // so far.
-                FinalizeNoiseTfMeasurementUi(success: true);
+                FinalizeNoiseTfMeasurementUi();
             }
             else
             {
-                FinalizePinkNoiseMeasurementUi(success: true);
+                FinalizePinkNoiseMeasurementUi();
             }
 
             LogPinkRoomEqAccumulatorSession();

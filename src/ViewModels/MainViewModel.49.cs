@@ -20,21 +20,8 @@ using OxyPlot.Series;
 using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Analysis;
-using MineLix.Services.Analysis.SurfaceScan;
-using MineLix.Services.App;
 using MineLix.Services.OperatorMeasurement;
-using MineLix.Services.Domain;
-using MineLix.Services.Devices;
-using MineLix.Services.Devices.Plugins;
-using MineLix.Services.Features;
-using MineLix.Services.Configuration;
-using MineLix.Services.Io;
-using MineLix.Services.I18n;
 using MineLix.Services.Ui;
-using MineLix.Services.Audio.App;
-using MineLix.Services.Audio.Dsp;
-using MineLix.Services.Audio.Playback;
-using MineLix.Services.Channel;
 
 namespace MineLix.ViewModels;
 
@@ -63,8 +50,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             next = PhaseAlignPreviewPolicy.ApplyWheelDelta(
                 _phaseAlignPreview.GetPreviewDelayMs(id),
                 wheelDelta,
-                fine: false,
-                coarse: true);
+                shift: false,
+                ctrl: true);
         }
         else if (IsNoiseTfSubProfileActive || PhaseAlignAnchorFrequencyHz <= 200d)
         {
@@ -85,8 +72,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             next = PhaseAlignPreviewPolicy.ApplyWheelDelta(
                 _phaseAlignPreview.GetPreviewDelayMs(id),
                 wheelDelta,
-                fine: shift,
-                coarse: false);
+                shift: shift,
+                ctrl: false);
         }
 
         _phaseAlignPreview.SetPreviewDelayMs(id, next);
@@ -353,7 +340,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // Live data is re-published only in Noise TF operator mode and once a measurement frame
         // exists. Snapshot overlays are reapplied in every case.
         if (_noiseTfLastMeasurementFrame != null && IsNoiseTfOperatorMode())
-            PublishNoiseTfDisplayRefresh(rebuildFromFrame: false);
+            PublishNoiseTfDisplayRefresh();
         ReapplyAllMeasurementSnapshotOverlays();
         RefreshPhaseAlignCrossoverBandAnnotation();
         NotifyPhaseAlignPreviewUiChanged();

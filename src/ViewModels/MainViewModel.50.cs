@@ -9,16 +9,8 @@ using OxyPlot.Series;
 using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Analysis;
-using MineLix.Services.Analysis.IoTestCenter;
-using MineLix.Services.Analysis.Smoothing;
 using MineLix.Services.Audio;
-using MineLix.Services.Dsp;
-using MineLix.Services.Filter;
-using MineLix.Services.Operator;
 using MineLix.Services.Export;
-using MineLix.Services.Interop;
-using MineLix.Services.Profiles;
-using MineLix.Services.Smart;
 using MineLix.Services.Ui;
 
 namespace MineLix.ViewModels;
@@ -474,7 +466,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         RefreshSweepPhaseDisplay();
         AnalysisPhasePlot?.InvalidatePlot(true);
         NotifyPhaseFineWorkflowChanged();
-        RequestPhaseToolsUiRefresh(fullSentence: true);
+        RequestPhaseToolsUiRefresh();
     }
 
     private void NotifyPhaseFineWorkflowChanged()

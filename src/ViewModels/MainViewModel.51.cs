@@ -22,8 +22,6 @@ using Application = System.Windows.Application;
 using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Audio;
-using MineLix.Services.Eq;
-using MineLix.Services.House;
 
 namespace MineLix.ViewModels;
 

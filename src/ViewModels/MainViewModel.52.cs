@@ -18,27 +18,10 @@ using OxyPlot;
 
 using MineLix.Models;
 using MineLix.Services.Analysis;
-using MineLix.Models.IoTools;
-using MineLix.Services.IoTools;
 using MineLix.Services.Audio;
-using MineLix.Services.Filters;
-using MineLix.Services.Safety;
-using MineLix.Services.Wasapi;
-using MineLix.Services.Targets;
-using MineLix.Services.Wizards;
 using MineLix.Services.Ui;
-using MineLix.Services.Ux;
 using MineLix.Services.Measurement;
-using MineLix.Services.Eq;
-using MineLix.Services.Profiles;
-using MineLix.Services.Deltaspace;
 using MineLix.Services.SubAlign;
-using MineLix.Models.Wasapi;
-using MineLix.Services.Acoustics;
-using Measurement = MineLix.Models.MeasurementData;
-using PhaseAnalysis = MineLix.Models.PhaseAnalysisData;
-using MineLix.Services.Services;
-using MineLix.Services.Licensing;
 using SystemPath = System.IO.Path;
 using WpfMedia = System.Windows.Media;
 using WpfApp = System.Windows.Application;
@@ -49,7 +32,6 @@ using WpfBrush = System.Windows.Media.Brush;
 using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
 using WpfImageSource = System.Windows.Media.ImageSource;
 using WpfMouseEventArgs = System.Windows.Input.MouseEventArgs;
-using AlignmentPolicy = MineLix.Services.Wasapi.MeasurementAlignmentPolicy;
 
 namespace MineLix.ViewModels
 {
@@ -315,7 +297,7 @@ namespace MineLix.ViewModels
 
             _subAlignAnalysisResult = result;
             _isPhaseMatchAnalyzing = false;
-            SetPhaseMatchRecommendationStatus(result, preserveVirtualDelayPreview: true);
+            SetPhaseMatchRecommendationStatus(result);
             LogPhaseMatch(
                 $"recommendation target={result.RecommendedDelayTarget} " +
                 $"delayMs={result.RecommendedDelayMs:0.##} " +
@@ -334,7 +316,7 @@ namespace MineLix.ViewModels
             LogPhaseMatch("overlayStart");
             try
             {
-                ApplyPhaseMatchVirtualDelayPreview(force: true);
+                ApplyPhaseMatchVirtualDelayPreview(useRecommendation: true);
                 ShowSubAlignOverlay = true;
                 LogPhaseMatch("overlaySuccess");
             }

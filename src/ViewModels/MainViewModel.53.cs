@@ -17,8 +17,6 @@ using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Audio;
-using MineLix.Services.Core;
-using MineLix.Services.Eq;
 using MineLix.Services.Ui;
 
 namespace MineLix.ViewModels

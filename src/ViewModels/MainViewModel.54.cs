@@ -22,7 +22,6 @@ using PlotModel = OxyPlot.PlotModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using NoiseType = MineLix.Services.Audio.NoiseType;
 namespace MineLix.ViewModels
 {
     public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCenterHost, IIoConfigRoutingSink

@@ -226,7 +226,7 @@ namespace MineLix.ViewModels
             // The measured curve is frozen only if something was drawn and ambient live RTA is
             // off.
             _freezeMeasuredUntilNextMeasure = rtaHardDrawn && !AmbientRtaLiveEnabled;
-            _measuredSeriesSource = rtaHardDrawn ? MeasuredSeriesSourceKind.LivePinkRta : MeasuredSeriesSourceKind.None;
+            _measuredSeriesSource = rtaHardDrawn ? MeasuredSeriesSourceKind.RtaMeasured : MeasuredSeriesSourceKind.None;
             NotifyRtaChartOctaveSelectorChanged();
             // The outcome is Success even when nothing was drawn; the status lines below report
             // the no-data case.
@@ -707,7 +707,7 @@ namespace MineLix.ViewModels
                 chartCohSnapshot,
                 splOffsetSnap,
                 analyzerMs,
-                logTag: "LiveFft");
+                reason: "LiveFft");
         }
     }
 }

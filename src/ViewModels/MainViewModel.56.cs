@@ -16,19 +16,11 @@ using CommunityToolkit.Mvvm.Input;
 using OxyPlot.Axes;
 using MineLix.Models;
 using MineLix.Models.Audio;
-using MineLix.Models.Connection;
-using MineLix.Models.Measurement;
-using MineLix.Models.Measurement.Sweep;
-using MineLix.Models.Physics;
 using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Audio;
-using MineLix.Services.Connection;
-using MineLix.Services.Asio;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.IoRouting;
 using MineLix.Services.Ui;
-using MineLix.Models.Asio;
 using MineLix.ViewModels;
 
 namespace MineLix.ViewModels;
@@ -185,8 +177,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             AnalysisPlotFactory.SetSweepDisplaySeriesVisibility(
                 AnalysisPlot,
                 ShouldShowRtaMeasuredLineTrace(),
-                ShouldShowLiveRtaCoherenceOnChart(true) && chartCohSnapshot != null && chartCohSnapshot.Length > 0,
-                refreshMeasurementSnapshotOverlays: true);
+                ShouldShowLiveRtaCoherenceOnChart(true) && chartCohSnapshot != null && chartCohSnapshot.Length > 0);
             AnalysisPlotFactory.LogPinkRtaMeasuredVisibilityGuard(AnalysisPlot);
             // A full-invalidate draw reapplies the overlays with no throttle (0). Other draws pass
             // 500.
@@ -744,7 +735,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
         // Makes the measured series visible again after the reset without refreshing the scene
         // here.
-        AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, visible: true, reportWarning: true, refreshScene: false);
+        AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, visible: true, deferPlotInvalidation: true);
         _liveRtaMeasuredLineHidden = false;
     }
 

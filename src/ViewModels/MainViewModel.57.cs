@@ -20,7 +20,6 @@ using MineLix.Services.Audio;
 using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.Processing;
 using MineLix.Services.Ui;
 
 namespace MineLix.ViewModels;

@@ -11,23 +11,15 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using MineLix.Localization;
 using MineLix.Models;
 using MineLix.Models.Diagnostics;
 using MineLix.Services;
-using MineLix.Services.AcousticTF;
-using MineLix.Services.AdminLogs;
 using MineLix.Services.Analysis;
 using MineLix.Services.Audio;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.IoTest;
-using MineLix.Services.IoTest.Castle;
-using MineLix.Services.Routing;
 using MineLix.Services.Measurement;
-using MineLix.Services.RtaNative;
 using MineLix.Services.Ui;
 using MathNet.Numerics.LinearAlgebra.Double;
-using MicrophoneDeviceInfo = MineLix.Services.MicrophoneDeviceInfo;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
@@ -132,7 +124,7 @@ public partial class MainViewModel
                 return false;
             }
 
-            ApplySweepMeasureDefaultOctaveDisplay(applyComparisonPreset: true);
+            ApplySweepMeasureDefaultOctaveDisplay();
 
             if (TryGetSweepMagnitudeSeriesForSelectedMode(
                     out var userMagFreq,
@@ -147,8 +139,7 @@ public partial class MainViewModel
                     userPlotDb,
                     true,
                     MeasuredSeriesSourceKind.SweepMeasured,
-                    coh,
-                    userSweepOctaveChart: true);
+                    coh);
                 magnitudePoints = userPlotFreq.Length;
                 if (magnitudeApplied)
                 {
@@ -182,8 +173,7 @@ public partial class MainViewModel
                         fastPlotDb,
                         true,
                         MeasuredSeriesSourceKind.SweepMeasured,
-                        snapshot.CoherenceGamma2,
-                        userSweepOctaveChart: true);
+                        snapshot.CoherenceGamma2);
                     magnitudePoints = fastPlotFreq.Length;
 
                     if (magnitudeApplied)
@@ -569,7 +559,7 @@ public partial class MainViewModel
         _applyingSweepComparisonModePreset = true;
         try
         {
-            ApplySweepMeasureDefaultOctaveDisplay(applyComparisonPreset: true);
+            ApplySweepMeasureDefaultOctaveDisplay();
             IsSweepDisplayMicCalibrationEnabled = false;
             ShowRawMeasuredOverlay = false;
             ShowSolverMeasuredOverlay = false;

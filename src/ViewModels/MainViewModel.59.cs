@@ -14,7 +14,6 @@ using OxyPlot.Series;
 using OxyPlot.Wpf;
 using MineLix.Models;
 using MineLix.Models.Audio;
-using MineLix.Models.OperatorMeasurement;
 using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Audio;
@@ -207,7 +206,7 @@ namespace MineLix.ViewModels
             PinkRtaPlayActive = true;
             _freezeMeasuredUntilNextMeasure = false;
             ClearRtaDisplayPauseMessage();
-            ApplyRtaMagnitudeAxisForCurrentMode(resetZoom: true);
+            ApplyRtaMagnitudeAxisForCurrentMode(force: true);
 
             // Enabling the flag returns at once, without trying capture reuse or scheduling a
             // start.
@@ -591,9 +590,7 @@ namespace MineLix.ViewModels
             if (TryRedrawAmbientRtaFromStoredBands())
                 return true;
 
-            if (MineLix.Services.AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(
-                    AnalysisPlot, visible: true, invalidatePlot: true,
-                    hasLastRtaMeasurementValid: false))
+            if (MineLix.Services.AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, visible: true))
             {
                 ZenveTecDiag.Log("[RTA] ambient unhide existing measured series");
                 return true;
@@ -624,12 +621,11 @@ namespace MineLix.ViewModels
                 true,
                 true,
                 false);
-            ApplyRtaMagnitudeAxisForCurrentMode(resetZoom: false);
+            ApplyRtaMagnitudeAxisForCurrentMode();
             RefreshRtaMeasuredChartStyle();
             _measuredSeriesSource = MeasuredSeriesSourceKind.RtaMeasured;
             NotifyRtaChartOctaveSelectorChanged();
-            Services.AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(
-                AnalysisPlot, visible: true, invalidatePlot: true, hasLastRtaMeasurementValid: false);
+            Services.AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, visible: true);
             ZenveTecDiag.Log($"[RTA] ambient redraw from stored bands points={plotFreq.Length}");
             return true;
         }
@@ -670,12 +666,11 @@ namespace MineLix.ViewModels
                 true,
                 true,
                 false);
-            ApplyRtaMagnitudeAxisForCurrentMode(resetZoom: false);
+            ApplyRtaMagnitudeAxisForCurrentMode();
             RefreshRtaMeasuredChartStyle();
             _measuredSeriesSource = MeasuredSeriesSourceKind.RtaMeasured;
             NotifyRtaChartOctaveSelectorChanged();
-            Services.AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(
-                AnalysisPlot, visible: true, invalidatePlot: true, hasLastRtaMeasurementValid: false);
+            Services.AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, visible: true);
             ZenveTecDiag.Log($"[RTA] ambient snapshot painted points={plotFreq.Length}");
             return true;
         }
@@ -685,7 +680,7 @@ namespace MineLix.ViewModels
             if (AnalysisPlot == null)
                 return;
 
-            Services.AnalysisPlotFactory.HideLivePinkRtaChartVisuals(AnalysisPlot, invalidatePlot: true);
+            Services.AnalysisPlotFactory.HideLivePinkRtaChartVisuals(AnalysisPlot);
             ZenveTecDiag.Log("[PinkRTA] live_hidden reason=AmbientOff bars_cleared");
         }
 
@@ -713,7 +708,7 @@ namespace MineLix.ViewModels
             _measuredSeriesSource = MeasuredSeriesSourceKind.RtaMeasured;
             var freqArr = BuildRtaChartDisplayMagnitudes(displayMag, displayFreq, SplOffsetDb, out _);
             ApplyRtaChartPlotPoints(displayFreq, freqArr, out var plotFreq, out var plotDb);
-            ApplyRtaMagnitudeAxisForCurrentMode(resetZoom: true);
+            ApplyRtaMagnitudeAxisForCurrentMode(force: true);
             if (!TryPinkRtaFinalizeHardDraw(plotFreq, plotDb, resolution, displayFreq))
             {
                 Services.AnalysisPlotFactory.UpdateMeasuredSpectrum(
@@ -748,8 +743,7 @@ namespace MineLix.ViewModels
             RefreshSweepPhaseDisplay();
             _measuredSeriesSource = MeasuredSeriesSourceKind.SweepMeasured;
             NotifyRtaChartOctaveSelectorChanged();
-            Services.AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(
-                AnalysisPlot, visible: true, invalidatePlot: true, hasLastRtaMeasurementValid: false);
+            Services.AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, visible: true);
             ZenveTecDiag.Log("[RTA] restored sweep measurement display after ambient off");
         }
     }

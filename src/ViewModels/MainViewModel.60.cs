@@ -215,8 +215,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         if (IsNoiseTfPipelineActive())
         {
             ApplyNoiseTfMagnitudeAxisView(false);
-            AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(
-                AnalysisPlot, visible: true, isRtaMeasuredTrace: true);
+            AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, visible: true);
             _liveRtaMeasuredLineHidden = false;
             RefreshStackedAnalysisChartSeam();
             return;
@@ -229,8 +228,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             ApplyLiveRtaPostNoiseTfViewport();
             if (IsLiveRtaBarOnlyChartPaint())
             {
-                AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(
-                    AnalysisPlot, visible: false, isRtaMeasuredTrace: true);
+                AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, visible: false);
                 _liveRtaMeasuredLineHidden = true;
             }
             else
@@ -258,10 +256,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         OnPropertyChanged(nameof(ShowRtaMagnitudeAxisScrollControls));
         if (IsLiveRtaBarOnlyChartPaint())
         {
-            AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(
-                AnalysisPlot,
-                visible: false,
-                isRtaMeasuredTrace: true);
+            AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, visible: false);
             _liveRtaMeasuredLineHidden = true;
         }
         else
@@ -523,9 +518,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
             AnalysisPlotFactory.SetSweepDisplaySeriesVisibility(
                 AnalysisPlot,
-                showMeasuredTrace: showRtaLine,
-                showCoherenceTrace: showCoh,
-                isRtaMeasuredTrace: true);
+                showMagnitudeSeries: showRtaLine,
+                showCoherenceSeries: showCoh);
 
             EnsurePinkRtaMeasuredVisibleWhenMeasuring();
             if (IsPinkNoiseMeasureActive())
@@ -639,9 +633,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         TryUpdateMeasuredSpectrumOnChart(
             plotFreq,
             plotDb,
-            autoFit: false,
-            MeasuredSeriesSourceKind.RtaMeasured,
-            magnitudesAreAbsoluteDb: true);
+            adjustDbAxisToFit: false,
+            MeasuredSeriesSourceKind.RtaMeasured);
         // The axis is forced after the data update so the range matches the new points; the style
         // refresh then reapplies the line or bars.
         ApplyRtaMagnitudeAxisForCurrentMode(force: true);
@@ -813,7 +806,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
     }
 
-    internal RtaBandPowerMode RtaBandPowerMode { get; set; } = RtaBandPowerMode.Avg;
+    internal RtaBandPowerMode RtaBandPowerMode { get; set; } = RtaBandPowerMode.NormalizedAverage;
 
     public string RtaDisplayStatusLine => BuildRtaDisplayStatusLine();
 

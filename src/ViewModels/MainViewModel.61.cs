@@ -247,7 +247,7 @@ public partial class MainViewModel
 
         var sw = Stopwatch.StartNew();
         // Phase smoothing is left out here; the queued refresh applies it.
-        ApplySweepMagnitudeSeriesToChart(refreshPhaseSmoothing: false, applyOctaveDisplay: true);
+        ApplySweepMagnitudeSeriesToChart(adjustDbAxis: false, useLightInvalidation: true);
         AnalysisPlot.InvalidatePlot(updateData: false);
         sw.Stop();
         ZenveTecDiag.Log(
@@ -500,7 +500,7 @@ public partial class MainViewModel
         Interlocked.Increment(ref _rtaUiDispatchGeneration);
         _freezeMeasuredUntilNextMeasure = false;
         ClearRtaDisplayPauseMessage();
-        ResetRtaDisplaySmoothState(clearMeasuredSeries: false);
+        ResetRtaDisplaySmoothState();
 
         ResetPinkRtaChartPaintSession();
         ClearPinkRtaAveragedRawCapture();
@@ -584,7 +584,7 @@ public partial class MainViewModel
     {
         ApplyEffectiveRtaTemporalSmoothingForDisplay();
         ResetRtaChartRedrawThrottle();
-        ResetRtaDisplaySmoothState(clearMeasuredSeries: false);
+        ResetRtaDisplaySmoothState();
         ApplyUiRenderThrottleIntervals();
     }
 
@@ -592,7 +592,7 @@ public partial class MainViewModel
     {
         ApplyEffectiveRtaTemporalSmoothingForDisplay();
         ResetRtaChartRedrawThrottle();
-        ResetRtaDisplaySmoothState(clearMeasuredSeries: false);
+        ResetRtaDisplaySmoothState();
         ApplyUiRenderThrottleIntervals();
         // Only a running timer gets the new interval. A stopped timer keeps its old one until it
         // is next set.

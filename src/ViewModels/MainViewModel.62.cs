@@ -179,7 +179,7 @@ public partial class MainViewModel
                         // set survives the redraw.
                         InvalidatePlotWithTelemetry(
                             AnalysisPlot,
-                            updateAxesFromData: false,
+                            fullRedraw: false,
                             UiPlotInvalidateKind.LiveRta);
                         LogRtaChartApplied(cFreqs.Length, Volatile.Read(ref _rtaLastAnalyzerElapsedMs));
                     }
@@ -461,7 +461,7 @@ public partial class MainViewModel
         if (IsSweepMagnitudeYScrollContext())
         {
             ApplySweepMagnitudeAxisView(force: true);
-            ApplySweepMagnitudeDisplayModeToChart(false, resetAutoFit: false);
+            ApplySweepMagnitudeDisplayModeToChart(false);
             AnalysisPlot.InvalidatePlot(updateAxesFromData: false);
             return;
         }
@@ -1002,7 +1002,7 @@ public partial class MainViewModel
             return;
         }
 
-        ApplyRtaAnalysisProfileSettings(SelectedRtaAnalysisProfile, logChange: true);
+        ApplyRtaAnalysisProfileSettings(SelectedRtaAnalysisProfile, forceResolution: true);
     }
 
     internal bool IsPinkRtaMeasureVisualActive() =>

@@ -13,12 +13,8 @@ using MineLix.Services;
 using MineLix.Services.Audio.Backends;
 using MineLix.Services.Analysis;
 using MineLix.Services.Audio;
-using MineLix.Services.Dsp;
 using MineLix.Services.Export;
 using MineLix.Services.Ui;
-using MineLix.Services.AutoEq;
-using MineLix.Services.Legal;
-using MineLix.Services.Audio.IoTest;
 using MineLix.Services.CableTest;
 using MineLix.Services.Diagnostics;
 using MineLix.Services.Display;
@@ -292,7 +288,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             out var chartFreqPoints,
             out var plotDbPoints);
         // The axis is set without animation before drawing, so the curve lands on its final scale.
-        ApplyRtaMagnitudeAxisForCurrentMode(animate: false);
+        ApplyRtaMagnitudeAxisForCurrentMode();
 
         if (IsPinkNoiseMeasureActive())
         {
@@ -301,8 +297,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 plotDbPoints,
                 coherence,
                 SplOffsetDb,
-                diagnosticsTick: 0,
-                stage: "OctaveChange");
+                analyzerMs: 0,
+                reason: "OctaveChange");
         }
         else if (LastRtaMeasurementValid ||
                  (AmbientRtaLiveEnabled &&
@@ -319,11 +315,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             TryUpdateMeasuredSpectrumOnChart(
                 chartFreqPoints,
                 plotDbPoints,
-                replaceSeries: false,
-                measuredSource: MeasuredSeriesSourceKind.RtaMeasured,
-                opacityOverride: null,
-                asCurrentOverlay: true);
-            ApplyRtaMagnitudeAxisForCurrentMode(animate: true);
+                adjustDbAxisToFit: false,
+                MeasuredSeriesSourceKind.RtaMeasured);
+            ApplyRtaMagnitudeAxisForCurrentMode();
             RefreshRtaMeasuredChartStyle();
         }
 
@@ -636,7 +630,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         {
             try
             {
-                StopLiveRta(force: true);
+                StopLiveRta();
             }
             catch
             {
@@ -660,7 +654,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         _measureHandoffCts?.Dispose();
         _measureHandoffCts = null;
         StopMeasureProgressHost();
-        StopLiveRta(force: true);
+        StopLiveRta();
         StopPinkPlaybackLoop();
         TryStopAudioForMeasure();
         _sweepCaptureActive = false;

@@ -14,22 +14,12 @@ using OxyPlot.Series;
 using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Audio;
-using MineLix.Services.Acoustics;
-using MineLix.Services.Eq;
-using MineLix.Services.EqPhilosophy;
 using MineLix.Services.Diagnostics;
 using MineLix.Services.Measurement;
-using MineLix.Services.Filter;
-using MineLix.Services.NoiseSignals;
-using MineLix.Services.Rendering;
-using MineLix.Services.Measurement.Critical;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using MineLix.Services.Analysis;
 using MineLix.Services.Ui;
-using MineLix.ViewModels.RoomModes;
-using MineLix.ViewModels.Pathways;
-using MineLix.ViewModels.Theme;
 using MineLix.ViewModels;
 using MineLix;
 
@@ -83,8 +73,8 @@ namespace MineLix.ViewModels
                     AnalysisPlot,
                     freq,
                     gamma,
-                    refreshZoom: false,
-                    useLightInvalidation: useLightInvalidation);
+                    adjustDbAxisToFit: false,
+                    deferPlotInvalidation: true);
             }
             else if (coherenceVisible)
             {
@@ -99,8 +89,8 @@ namespace MineLix.ViewModels
                         AnalysisPlot,
                         hz,
                         lastGamma,
-                        refreshZoom: false,
-                        useLightInvalidation: useLightInvalidation);
+                        adjustDbAxisToFit: false,
+                        deferPlotInvalidation: true);
                 }
             }
 
@@ -557,14 +547,13 @@ namespace MineLix.ViewModels
             SyncMeasurementFlowState();
             RefreshResultSummaryDashboard();
 
-            // A capture correlation of exactly zero is passed as null and treated as no value. The
-            // snapshot is preserved only when no preview replaced it. shouldLog is false because
+            // A capture correlation of exactly zero is passed as null and treated as no value.
+            // shouldLog is false because
             // the failure was logged above.
             TryEmitSweepUserError(
                 BuildSweepUserErrorContext(
                     userMessage,
-                    _lastSweepCaptureCorrelation != 0 ? _lastSweepCaptureCorrelation : null,
-                    preserveCaptureSnapshot: !previewApplied),
+                    _lastSweepCaptureCorrelation != 0 ? _lastSweepCaptureCorrelation : null),
                 shouldAutoPopup: true,
                 shouldLog: false);
         }

@@ -21,15 +21,8 @@ using MineLix.Services.Analysis;
 using MineLix.Services.Diagnostics;
 using MineLix.Services.Export;
 using MineLix.Services.Measurement;
-using AudioAcquisitionParams = MineLix.Models.AudioAcquisitionParams;
-using AudioAnalysisParams = MineLix.Models.AudioAnalysisParams;
-using MineLix.Services.Profile;
-using MineLix.Services.Safety;
-using MineLix.Services.Tone;
 using MineLix.Services.Ui;
-using MineLix.Services.Upload;
 using MineLix.Services.Audio;
-using MineLix.Services.License;
 using MineLix.Services;
 
 namespace MineLix.ViewModels;
@@ -199,10 +192,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             if (!TryUpdateMeasuredSpectrumOnChart(
                     plotFreq,
                     plotDb,
-                    renderChart: true,
+                    adjustDbAxisToFit: true,
                     MeasuredSeriesSourceKind.SweepMeasured,
-                    magnitudeCoherenceGamma2,
-                    verboseStageLog: false))
+                    magnitudeCoherenceGamma2))
             {
                 RecordLastSweepPlotFailure(SweepPlotStageName, "TryUpdateMeasuredSpectrumOnChart returned false");
                 return false;
@@ -216,9 +208,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 StringComparison.Ordinal);
             AnalysisPlotFactory.SetSweepDisplaySeriesVisibility(
                 AnalysisPlot,
-                measuredMagnitudeVisible: phaseChartVisible,
-                coherenceVisible: ShouldShowSweepCoherenceOnChart(phaseChartVisible),
-                renderChart: false);
+                showMagnitudeSeries: phaseChartVisible,
+                showCoherenceSeries: ShouldShowSweepCoherenceOnChart(phaseChartVisible),
+                useLightInvalidation: true);
             RefreshSweepPhaseDisplay();
 
             if (IsGalbevelTripleSweepMode)
@@ -577,7 +569,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         Interlocked.Exchange(ref _sweepFinalizeInFlight, 0);
         StopMeasureProgressHost();
         MarkMeasureDisplaySweepEnd();
-        StopLiveRta(forLiveRtaSweepFinalizeHandoverUi: true);
+        StopLiveRta();
         TryStopAudioForMeasure();
         IsMeasuring = false;
         var message = SweepQualityProfile.FormatCaptureTimeoutUserMessage(SelectedSweepQuality);

@@ -29,7 +29,6 @@ using MineLix.Services.Diagnostics;
 using MineLix.Services.CableTest;
 using MineLix.Services.Measurement;
 using MineLix.Services.Ui;
-using MineLix.Services.Dsp;
 using System.Windows.Threading;
 
 namespace MineLix.ViewModels
@@ -429,11 +428,10 @@ namespace MineLix.ViewModels
             if (!LastSweepValid || AnalysisPlot == null)
                 return;
 
-            // Magnitude is applied without redraw. The coherence step passes redraw: true, so the
-            // plot redraws once at the end.
-            ApplySweepMagnitudeSeriesToChart(redraw: false, refreshPhase: true);
+            // Magnitude is applied with a light redraw; the coherence step redraws fully at the end.
+            ApplySweepMagnitudeSeriesToChart(adjustDbAxis: false, useLightInvalidation: true);
             RefreshSweepPhaseDisplay();
-            ApplySweepCoherenceOverlayVisibility(redraw: true);
+            ApplySweepCoherenceOverlayVisibility(useLightInvalidation: false);
             ZenveTecDiag.Log("[Snapshot] sweep live chart restored snapshots_cleared=true");
         }
 

@@ -400,20 +400,20 @@ namespace MineLix.ViewModels
                 Polarity = polarity,
                 ValidFrequencyMinHz = 20.0,
                 ValidFrequencyMaxHz = validMax,
-                DateUtc = DateTime.UtcNow
+                DateUtc = DateTime.UtcNow,
+                AppVersion = version?.ToString() ?? "unknown",
+                // Always true or null, never false; a sweep without a filtered DUT leaves all
+                // three filtered-DUT fields null.
+                FilteredDutDetected = result.FilteredDutDetected ? true : null,
+                // Invariant culture with no decimals: a band of 80.4 to 12000 Hz becomes "80-12000".
+                TrustedPassbandHz = result.FilteredDutDetected
+                    ? FormattableString.Invariant(
+                        $"{result.MagnitudeReferenceBandLowHz:0}-{result.MagnitudeReferenceBandHighHz:0}")
+                    : null,
+                MeasurementTrust = result.FilteredDutDetected
+                    ? FilteredDutTrustPolicy.FormatExportTrustLabel(result.FilteredDutTrust)
+                    : null
             };
-            meta.AppVersion = version?.ToString() ?? "unknown";
-            // Always true or null, never false; a sweep without a filtered DUT leaves all three
-            // filtered-DUT fields null.
-            meta.FilteredDutDetected = result.FilteredDutDetected ? true : null;
-            // Invariant culture with no decimals: a band of 80.4 to 12000 Hz becomes "80-12000".
-            meta.TrustedPassbandHz = result.FilteredDutDetected
-                ? FormattableString.Invariant(
-                    $"{result.MagnitudeReferenceBandLowHz:0}-{result.MagnitudeReferenceBandHighHz:0}")
-                : null;
-            meta.MeasurementTrust = result.FilteredDutDetected
-                ? FilteredDutTrustPolicy.FormatExportTrustLabel(result.FilteredDutTrust)
-                : null;
             return meta;
         }
 

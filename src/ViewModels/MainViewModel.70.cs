@@ -23,8 +23,6 @@ using MineLix.Services;
 using MineLix.Services.Audio;
 using MineLix.Services.Diagnostics;
 using MineLix.Services.Measurement;
-using MineLix.Services.Math;
-using MineLix.Services.Peq;
 using MineLix.Services.Ui;
 using MineLix.Services.MeasurementPackage;
 using MineLix.Models.MeasurementPackage;
@@ -35,11 +33,6 @@ using OxyPlot;
 using OxyPlot.Series;
 using OxyPlot.Axes;
 using OxyPlot.Annotations;
-using NoiseWaveProvider = MineLix.Services.Audio.NoiseWaveProvider;
-using BasicSignalGenerator = MineLix.Services.Audio.BasicSignalGenerator;
-using MeasurementFile = MineLix.Services.IO.MeasurementFile;
-using ProjectIoService = MineLix.Services.IO.ProjectIoService;
-using ModelTypesMic = MineLix.Models.MeasurementMicType;
 using IOPath = System.IO.Path;
 
 namespace MineLix.ViewModels

@@ -325,7 +325,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             if (model != null)
             {
                 ClearMeasuredRtaDisplaySnapshot(model);
-                AnalysisPlotFactory.ClearLiveRtaBarsOnly(model, redraw: true);
+                AnalysisPlotFactory.ClearLiveRtaBarsOnly(model);
                 ClearLiveRtaBarCanvasOverlay();
                 AnalysisPlotFactory.ApplySpectrumSnapshot(model, "Simulated", null, null, false, true, false);
                 AnalysisPlotFactory.UpdateSweepPhaseSpectrum(
@@ -447,7 +447,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             }
 
             ApplyNoiseTfChartLayout();
-            ApplyNoiseTfMagnitudeAxisView(forceReset: true);
+            ApplyNoiseTfMagnitudeAxisView(force: true);
         }
         catch (Exception ex)
         {
@@ -461,7 +461,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         {
             // The magnitude axis is reset a second time here because overlays have been reapplied
             // since the first reset in EnsureOfflineAnalysisChartChrome.
-            ApplyNoiseTfMagnitudeAxisView(forceReset: true);
+            ApplyNoiseTfMagnitudeAxisView(force: true);
             AnalysisPlot?.InvalidatePlot(true);
             AnalysisPhasePlot?.InvalidatePlot(true);
         }

@@ -10,10 +10,7 @@ using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Audio;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.DspEngines;
 using MineLix.Services.Analysis;
-using MineLix.Services.Spatial;
-using MineLix.Services.SampleRates;
 
 namespace MineLix.ViewModels;
 

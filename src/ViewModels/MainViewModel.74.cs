@@ -8,20 +8,13 @@ using System.Runtime.Versioning;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using MineLix.Audio;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NAudio.CoreAudioApi;
 using OxyPlot;
 using OxyPlot.Series;
-using MineLix.Calibration;
-using MineLix.Licensing;
 using MineLix.Models;
-using MineLix.Services.Io;
-using MineLix.Audio.Spl;
-using MineLix.Audio.LatencyCalibration;
 using MineLix.ViewModels;
-using MineLix.Diagnostics;
 
 namespace MineLix.ViewModels;
 

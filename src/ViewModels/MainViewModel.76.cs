@@ -8,7 +8,6 @@ using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Legends;
 using OxyPlot.Series;
-using MineLix.Infrastructure;
 using MineLix.Models;
 using MineLix.Services;
 

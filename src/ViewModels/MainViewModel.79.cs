@@ -9,19 +9,12 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MathNet.Numerics.LinearAlgebra.Double;
-using MineLix.Helpers;
 using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Audio;
-using SchroederAnalysisSnapshot = MineLix.Services.Analysis.SchroederAnalysisSnapshot;
 using MineLix.Services.Analysis;
-using MineLix.Services.Eq;
-using MineLix.Services.Licensing;
 using MineLix.Services.Measurement;
 using Application = System.Windows.Application;
-using DriverAnalysisResult = MineLix.Services.Analysis.DriverAnalysisResult;
-using DriverAnalysisService = MineLix.Services.Analysis.DriverAnalysisService;
-using MeasurementSanityCheckResult = MineLix.Services.Analysis.MeasurementSanityCheckResult;
 
 namespace MineLix.ViewModels;
 

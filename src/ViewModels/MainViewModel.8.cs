@@ -17,7 +17,6 @@ using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Audio;
 using MineLix.Services.Audio.Backends;
-using MineLix.Services.Ai;
 using MineLix.Services.Ui;
 
 namespace MineLix.ViewModels

@@ -3,9 +3,6 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MineLix.AcousticGalbevel;
-using MineLix.Analysis;
-using MineLix.Audio;
 using MineLix.Models;
 using MineLix.Services;
 

@@ -1,7 +1,6 @@
 using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using MineLix.App;
-using MineLix.Audio;
 using MineLix.Models;
 using MineLix.Services;
 

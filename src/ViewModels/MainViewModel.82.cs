@@ -12,7 +12,6 @@ using OxyPlot.Series;
 using ControlColor = System.Windows.Media.Color;
 using ControlColorConverter = System.Windows.Media.ColorConverter;
 using Microsoft.Win32;
-using MineLix.Audio;
 using MineLix.Models;
 using MineLix.Services;
 

@@ -8,8 +8,6 @@ using MathNet.Numerics.LinearAlgebra;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using MineLix.Controls;
-using MineLix.Dsp;
 using MineLix.Models;
 using MineLix.Services;
 using MessageBox = System.Windows.MessageBox;

@@ -3,16 +3,10 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MineLix.Models;
-using MineLix.Resources;
 using MineLix.Services;
-using MineLix.Services.Analysis.Dsp;
 using MineLix.Services.Analysis;
 using MineLix.Services.Audio;
-using MineLix.Services.Audio.Probe;
-using MineLix.Services.Txt;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.Html;
-using MineLix.Services.Profile;
 
 namespace MineLix.ViewModels
 {

@@ -13,7 +13,6 @@ using CommunityToolkit.Mvvm.Input;
 using NAudio.Wave;
 using MineLix.Models;
 using MineLix.Services;
-using MineLix.Utilities;
 using MineLix.Views;
 using WpfBrushes = System.Windows.Media.Brushes;
 

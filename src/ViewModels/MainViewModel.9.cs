@@ -22,14 +22,12 @@ using MineLix.Services.Analysis.AutoEq;
 using MineLix.Services.Analysis.RoomEq;
 using MineLix.Services.Locked;
 using MineLix.Services.Orchestration;
-using MineLix.Services.Timeline;
 using MineLix.Services.Audio;
 using MineLix.Services.Audio.Backends;
 using MineLix.Services.Delay;
 using MineLix.Services.Measurement;
 using MineLix.Services.Spectrogram;
 using MineLix.Services.Spl;
-using MineLix.Services.GameChat;
 using MineLix.Services.Ui;
 using MineLix.Services.Update;
 

@@ -18,7 +18,6 @@ using OxyPlot.Annotations;
 using OxyPlot.Series;
 using MineLix.Models;
 using MineLix.Services;
-using MineLix.Services.Backup;
 using MineLix.Views;
 
 namespace MineLix.ViewModels;

@@ -12,7 +12,6 @@ using CommunityToolkit.Mvvm.Input;
 using MathNet.Numerics;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
-using MineLix.Controls.Ruler;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
@@ -20,20 +19,13 @@ using OxyPlot.Wpf;
 using Microsoft.Win32;
 using MineLix.Models;
 using MineLix.Services;
-using MineLix.Services.App;
 using MineLix.Services.Audio;
 using MineLix.Services.Audio.Backends;
 
 using MineLix.Services.Measurement;
 
-using MineLix.Services.RoomCorrection;
-using MineLix.Services.StatusBar;
 using MineLix.Services.Update;
-using MineLix.Services.Naming;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.Tests;
-using MineLix.Services.Session;
-using MineLix.Services.Results;
 
 namespace MineLix.ViewModels;
 
@@ -328,7 +320,7 @@ public partial class MainViewModel
         MicCal5SecondsCommand.NotifyCanExecuteChanged();
         RunBetaIoCheckCommand.NotifyCanExecuteChanged();
         MeasureCommand.NotifyCanExecuteChanged();
-        RefreshStatusBarSummaries(graphDirty: true);
+        RefreshStatusBarSummaries();
         if (!_mainViewModelInitializing && !_restoringSession)
         {
             RefreshResultSummaryDashboard();
@@ -390,7 +382,7 @@ public partial class MainViewModel
         {
             StartOrRestartOutputRollbackWatch(value);
         }
-        RefreshStatusBarSummaries(graphDirty: true);
+        RefreshStatusBarSummaries();
         if (!_mainViewModelInitializing && !_restoringSession)
         {
             RefreshResultSummaryDashboard();
@@ -504,7 +496,7 @@ public partial class MainViewModel
         }
 
         TouchMeasurementReadinessOnIoChange();
-        RefreshStatusBarSummaries(graphDirty: true);
+        RefreshStatusBarSummaries();
         RefreshAdvancedIoStatusLines();
         OnPropertyChanged(nameof(IoConfigActualSampleRateLine));
         OnPropertyChanged(nameof(ShowIoConfigSampleRateFallbackWarning));

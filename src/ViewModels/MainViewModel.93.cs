@@ -9,16 +9,10 @@ using MineLix.Models;
 using MineLix.Services.Analysis;
 using MineLix.Services;
 using MineLix.Services.Audio;
-using MineLix.Services.Calibration;
-using MineLix.Services.Eq;
-using MineLix.Services.IO;
-using MineLix.Services.Signals;
 using MineLix.Services.Spl;
-using MineLix.Services.GalbevelLock;
 using MineLix.Services.Ui;
 using MineLix.Views;
 using MineLix.Services.Updates;
-using DiagLog = MineLix.Services.Core.DiagLog;
 using OxyPlot;
 using OxyPlot.Series;
 using OxyPlot.Wpf;
@@ -118,7 +112,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             return;
 
         UpdateSweepDisplayComparisonModeFromCurrentOptions();
-        ApplySweepMagnitudeDisplayModeToChart(preserveView: true, clearTrace: false);
+        ApplySweepMagnitudeDisplayModeToChart(adjustDbAxis: false);
     }
 
     partial void OnSelectedSweepDisplayComparisonModeChanged(string value)
@@ -133,7 +127,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
         ApplySweepDisplayComparisonModeSelection(value);
         NotifySmaartCompareDisplayUiChanged();
-        ApplySweepMagnitudeDisplayModeToChart(preserveView: true, clearTrace: false);
+        ApplySweepMagnitudeDisplayModeToChart(adjustDbAxis: false);
         RefreshOperatorCleanChartStatus();
         RefreshSweepTrebleWarningDisplay();
     }
@@ -179,7 +173,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             return;
 
         ApplySmaartCompareDisplayPreset();
-        ApplySweepMagnitudeDisplayModeToChart(preserveView: true, clearTrace: false);
+        ApplySweepMagnitudeDisplayModeToChart(adjustDbAxis: false);
         RefreshOperatorCleanChartStatus();
     }
 
@@ -227,7 +221,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
 
         UpdateSweepDisplayComparisonModeFromCurrentOptions();
-        ApplySweepMagnitudeDisplayModeToChart(preserveView: true, clearTrace: false);
+        ApplySweepMagnitudeDisplayModeToChart(adjustDbAxis: false);
     }
 
     partial void OnShowSweepPhaseChanged(bool value)
@@ -408,9 +402,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             RefreshAnalyzerSweepDelayOverlay();
         RefreshOperatorAutoPanelUi();
         if (!_mainViewModelInitializing && !_restoringSession)
-            ApplySweepMagnitudeDisplayModeToChart(preserveView: true, clearTrace: false);
+            ApplySweepMagnitudeDisplayModeToChart(adjustDbAxis: false);
         // The status is shown immediately only when the sweep has just become invalid.
-        RequestPhaseToolsUiRefresh(showImmediateStatus: !value);
+        RequestPhaseToolsUiRefresh(immediate: !value);
         SuggestEqCommand.NotifyCanExecuteChanged();
         NotifySweepTraceExportCommandsCanExecuteChanged();
     }
@@ -430,7 +424,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
         // A change of excitation signal discards the RTA smoothing and averaging state, so
         // readings from the old signal are not mixed in.
-        ResetRtaDisplaySmoothState(immediateDisplay: true);
+        ResetRtaDisplaySmoothState(resetChartThrottle: true);
         ResetRtaMeasureAccumulator("excitation_signal_change");
         RefreshNextStep();
         NotifyOperatorExcitationSignalUi();
@@ -455,7 +449,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         if (!_mainViewModelInitializing && !_restoringSession)
             RefreshResultSummaryDashboard();
         if (!_mainViewModelInitializing && !_restoringSession)
-            ApplySweepMagnitudeDisplayModeToChart(preserveView: true, clearTrace: false);
+            ApplySweepMagnitudeDisplayModeToChart(adjustDbAxis: false);
     }
 
     partial void OnIsMeasuringChanged(bool value)
@@ -487,7 +481,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
     partial void OnSelectedSmoothingChanged(string value)
     {
-        ResetRtaDisplaySmoothState(immediateDisplay: false);
+        ResetRtaDisplaySmoothState(resetChartThrottle: false);
         ResetRtaMeasureAccumulator("display_smoothing_change");
     }
 
@@ -556,7 +550,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         if (!_mainViewModelInitializing && !_restoringSession)
             RefreshAnalyzerSweepDelayOverlay();
         SyncMeasurementFlowState();
-        RefreshStatusBarSummaries(force: true);
+        RefreshStatusBarSummaries();
         if (!_mainViewModelInitializing && !_restoringSession)
             RefreshResultSummaryDashboard();
     }
@@ -648,7 +642,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     {
         GalbevelWorkflowStatusLine = BuildGalbevelWorkflowStatusLine();
         OnPropertyChanged(nameof(GalbevelLockedPassWorkflowState));
-        RefreshStatusBarSummaries(force: true);
+        RefreshStatusBarSummaries();
         if (!_mainViewModelInitializing && !_restoringSession)
             RefreshResultSummaryDashboard();
     }
@@ -657,7 +651,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     {
         GalbevelWorkflowStatusLine = BuildGalbevelWorkflowStatusLine();
         OnPropertyChanged(nameof(GalbevelLockedPassWorkflowState));
-        RefreshStatusBarSummaries(force: true);
+        RefreshStatusBarSummaries();
     }
 
     partial void OnShowGalbevelLockedAdvancedOverlaysChanged(bool value)

@@ -247,13 +247,13 @@ namespace MineLix.ViewModels
                 else
                 {
                     StopStartupMicRtaMonitor("request_changed_off");
-                    // The RTA timer and the capture device are stopped only when no other consumer
-                    // still needs them.
+                    // The RTA timer is stopped only when no other consumer still needs it; the
+                    // capture device is released below under the same rule.
                     if (!HasActiveRtaTimerConsumer())
                     {
-                        StopLiveRta(stopCaptureDevice: !ShouldKeepMicCaptureAlive());
+                        StopLiveRta();
                     }
-                    ApplyLiveRtaSidebarMonitorChartVisibility(active: false);
+                    ApplyLiveRtaSidebarMonitorChartVisibility(visible: false);
                     ReleaseInputMonitorIfNoConsumers("live_rta_request_off");
                 }
             }
@@ -443,7 +443,7 @@ namespace MineLix.ViewModels
                 SchedulePersistUserAppSettings();
             }
 
-            PublishNoiseTfDisplayRefresh(force: false);
+            PublishNoiseTfDisplayRefresh();
         }
 
         partial void OnSelectedNoiseTfPhaseDisplayComfortOptionChanged(string value)
@@ -467,7 +467,7 @@ namespace MineLix.ViewModels
             // Re-render only when a noise TF frame exists to redraw.
             if (_noiseTfLastMeasurementFrame != null)
             {
-                PublishNoiseTfDisplayRefresh(force: false);
+                PublishNoiseTfDisplayRefresh();
             }
             NotifyNoiseTfProfileUiChanged();
             NotifyPhaseAlignOnProfileMaybeChanged();
@@ -498,14 +498,14 @@ namespace MineLix.ViewModels
 
         partial void OnNoiseTfPhaseChartReadabilityModeChanged(NoiseTfPhaseChartReadabilityMode value)
         {
-            PublishNoiseTfDisplayRefresh(force: false);
+            PublishNoiseTfDisplayRefresh();
         }
 
         partial void OnIsNoiseTfBoldPhaseTraceEnabledChanged(bool value)
         {
             if (_noiseTfLastRenderedDisplayFrame != null)
             {
-                PublishNoiseTfDisplayRefresh(force: false);
+                PublishNoiseTfDisplayRefresh();
             }
         }
 
@@ -529,7 +529,7 @@ namespace MineLix.ViewModels
             }
 
             // Forced, because the trim changes displayed levels even when the frame is unchanged.
-            PublishNoiseTfDisplayRefresh(force: true);
+            PublishNoiseTfDisplayRefresh();
             ResetNoiseTfMicDigitalTrimCommand.NotifyCanExecuteChanged();
             OnPropertyChanged(nameof(NoiseTfMicPostMeterDisplayDbfs));
         }
@@ -543,7 +543,7 @@ namespace MineLix.ViewModels
                 return;
             }
 
-            PublishNoiseTfDisplayRefresh(force: true);
+            PublishNoiseTfDisplayRefresh();
             ResetNoiseTfRefDigitalTrimCommand.NotifyCanExecuteChanged();
             OnPropertyChanged(nameof(NoiseTfRefPostMeterDisplayDbfs));
         }

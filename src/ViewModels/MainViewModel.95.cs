@@ -4,51 +4,14 @@ using OxyPlot;
 using OxyPlot.Series;
 using OxyPlot.Wpf;
 using System.Windows;
-using MineLix.Classes.Math;
-using MineLix.Constants;
 using MineLix.Models;
 using MineLix.Models.AutoEq;
-using MineLix.Screenshots;
 using MineLix.Services.Audio;
 using MineLix.Services.Analysis;
-using MineLix.Services.Audio.Wizard;
-using MineLix.Services.Audio.Wizard.Stages;
-using MineLix.Services.Dsp;
-using MineLix.Services.Eq;
 using MineLix.Services.Export;
-using MineLix.Services.Calibration;
-using MineLix.Services.Calibration.UmikSidecar;
-using MineLix.Services.CarCalibration;
-using MineLix.Services.Crossover;
-using MineLix.Services.TestCenter;
-using MineLix.Services.Faq;
-using MineLix.Services.Onboarding;
-using MineLix.Services.Dsp.Filters;
-using MineLix.Services.ProFeatures;
-using MineLix.Services.HornPlanning.Haas;
-using MineLix.Services.Measurement.Paired45MeasurementController;
 using MineLix.Services.Measurement;
-using MineLix.Services.Room;
-using MineLix.Services.Room.MeasurementControllers;
-using MineLix.Services.Room.ReportImport;
-using MineLix.Services.Room.RoomComplete;
-using MineLix.Services.Pa;
-using MineLix.Services.Room.Stages;
-using MineLix.Services.Settings;
-using MineLix.Services.Storage;
-using MineLix.Services.Sweep;
-using MineLix.Services.Sweep.PhaseDisplay;
 using MineLix.Services.Updates;
-using MineLix.Services.Validation;
-using MineLix.Themes;
-using MineLix.Themes.AppThemeCatalog;
-using MineLix.Settings;
-using MineLix.ViewModels.Room;
-using MineLix.ViewModels.Wizard;
-using MineLix.ViewModels.Wizard.Stages;
 using MineLix.Views;
-using IoPhysicalPin = MineLix.Models.Room.IoPhysicalPin;
-using SweepQuality = MineLix.Sweep.SweepQuality;
 
 namespace MineLix.ViewModels;
 
@@ -167,8 +130,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         _effectiveRtaAnalysisProfile = value;
         _rtaProfileFallbackFrom = null;
 
-        ApplyRtaAnalysisProfileSettings(value, regenerateSignal: true);
-        ResetRtaDisplaySmoothState(clearChartBuffer: false);
+        ApplyRtaAnalysisProfileSettings(value, forceResolution: true);
+        ResetRtaDisplaySmoothState();
 
         OnPropertyChanged(nameof(RtaDisplayStatusLine));
         OnPropertyChanged(nameof(PinkNoiseStatusLine));
@@ -183,7 +146,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     partial void OnSelectedRtaChartTemporalSpeedChanged(string value)
     {
         ApplyChartCornerTemporalAveraging();
-        ResetRtaDisplaySmoothState(clearChartBuffer: false);
+        ResetRtaDisplaySmoothState();
         OnPropertyChanged(nameof(RtaDisplayStatusLine));
 
         // Redraw only when stored RTA bands drive the chart: pink noise selected, or the measured
@@ -206,7 +169,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
     partial void OnSelectedRtaLiveSourceIdChanged(string value)
     {
-        ResetRtaDisplaySmoothState(clearChartBuffer: false);
+        ResetRtaDisplaySmoothState();
         RedrawRtaChartFromStoredBands();
         OnPropertyChanged(nameof(RtaDisplayStatusLine));
     }
@@ -278,7 +241,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             }
 
             // The chart redraw is not forced synchronously here.
-            PublishNoiseTfDisplayRefresh(syncChartRedraw: false);
+            PublishNoiseTfDisplayRefresh();
             ZenveTecDiag.Log(
                 $"[NoiseTF] chart octave -> {RtaDisplayResolutionHelper.ToLogLabel(value)} " +
                 $"halfWidthOct={OctaveSmoothingHelper.ResolveHalfWidthOct(value):0.####}");
@@ -307,7 +270,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // The pink and sweep branches are not exclusive; both run when both flags are true.
         if (isPinkRta)
         {
-            ResetRtaDisplaySmoothState(clearChartBuffer: false);
+            ResetRtaDisplaySmoothState();
             _rtaBandingLoggedSession = 0;
             RefreshRoomEqResolutionMismatchWarning();
             ApplyPinkRtaOctaveDisplayImmediate();

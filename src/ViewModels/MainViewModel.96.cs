@@ -12,16 +12,7 @@ using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using Series = OxyPlot.Series.Series;
-using MineLix.Diagnostics;
-using MineLix.Dsp;
-using MineLix.Dsp.Fir;
-using MineLix.Dsp.DelayAlignment;
-using MineLix.Dsp.SumCorrection;
-using MineLix.Dsp.GalbevelEQ;
-using MineLix.Integrations.DalvevoDsp;
-using MineLix.Measurement;
 using MineLix.Services;
-using MineLix.Targets;
 using MineLix.Views;
 
 namespace MineLix.ViewModels;

@@ -12,14 +12,8 @@ using System.Windows.Threading;
 using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Audio;
-using MineLix.Services.Dsp;
-using MineLix.Services.Equalizer;
-using MineLix.Services.Integrations;
-using MineLix.Services.Research;
-using MineLix.Services.Storage;
 using MineLix.ViewModels;
 using MineLix.Views;
-using DspOut = MineLix.Services.Dsp.EqualizerCurveOutliers;
 
 namespace MineLix.ViewModels
 {

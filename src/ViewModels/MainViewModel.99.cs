@@ -15,11 +15,8 @@ using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Legends;
 using OxyPlot.Series;
-using MineLix.Helpers;
 using MineLix.Models;
 using MineLix.Models.Audio;
-using MineLix.Models.PrePostMic;
-using MineLix.Models.Wizard;
 using MineLix.Services;
 
 namespace MineLix.ViewModels;

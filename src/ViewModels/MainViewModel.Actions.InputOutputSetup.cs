@@ -6,15 +6,11 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using MineLix.Models;
 using MineLix.Models.Audio;
-using MineLix.Models.Curves;
 using MineLix.Services.Audio;
 using MineLix.Services.Analysis;
-using MineLix.Services.Analysis.FeaturePlugins;
 using MineLix.Services.Audio.Backends;
 using MineLix.Services.Diagnostics;
 using MineLix.Services.Ui;
-using MineLix.Views.Windows;
-using MineLix.Services.Analysis.FeedbackWatch.Infrastructure;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DebugLog = System.Diagnostics.Debug;
 

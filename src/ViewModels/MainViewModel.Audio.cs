@@ -658,7 +658,7 @@ public partial class MainViewModel
         IsNoiseTfRunning = true;
         ApplyNoiseTfChartLayout();
         // Force auto-range so the first frames of the new session set the magnitude scale.
-        ApplyNoiseTfMagnitudeAxisView(forceAutoRange: true);
+        ApplyNoiseTfMagnitudeAxisView(force: true);
         EnsureNoiseTfMeterTimer();
         // The RTA underlay is started only when live RTA monitoring was requested.
         if (LiveRtaMonitorRequested)
@@ -705,12 +705,12 @@ public partial class MainViewModel
             // never sees a hidden coherence curve during a NoiseTF session.
             IsNoiseTfCoherenceOverlayVisible = true;
             AnalysisPlotFactory.SetNoiseTfCoherenceOverlayVisible(AnalysisPlot, visible: true);
-            ApplyNoiseTfOrWaitingRtaMagnitudeAxis(forceAutoRange: true);
+            ApplyNoiseTfOrWaitingRtaMagnitudeAxis(force: true);
         }
 
         if (AnalysisPhasePlot is not null)
         {
-            ApplyNoiseTfPhaseAxisView(forceAutoRange: true);
+            ApplyNoiseTfPhaseAxisView(force: true);
         }
 
         // Refreshes and notifications run last so bindings read the fully reset state.

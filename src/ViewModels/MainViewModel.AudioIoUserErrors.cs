@@ -52,8 +52,7 @@ public partial class MainViewModel
         var detail = BuildAudioIoTechnicalDetail(context);
         ShowUserFacingError(
             UserFacingErrorAdvisor.BuildNoAudioDeviceSelected(technicalDetail: detail),
-            modal: modal,
-            toast: true);
+            modal: modal);
     }
 
     internal void EmitAudioInitFailure(
@@ -66,7 +65,7 @@ public partial class MainViewModel
         // resolved or inferred.
         var detail = BuildAudioIoTechnicalDetail(context, ex, kind.ToString());
         var error = AudioIoUserErrorResolver.ResolveInitFailure(kind, technicalDetail: detail);
-        ShowUserFacingError(error, modal: modal, toast: true);
+        ShowUserFacingError(error, modal: modal);
     }
 
     internal void EmitAudioInitFailureFromException(
@@ -93,7 +92,7 @@ public partial class MainViewModel
         var error = AudioIoUserErrorResolver.ResolvePreflightBlockingMessage(
             backendError,
             technicalDetail: detail);
-        ShowUserFacingError(error, modal: true, toast: true);
+        ShowUserFacingError(error, modal: true);
     }
 
     /// <summary>
@@ -254,7 +253,7 @@ public partial class MainViewModel
         // A null result means the check result needs no user error.
         if (error is not null)
         {
-            ShowUserFacingError(error, modal: false, toast: true);
+            ShowUserFacingError(error, modal: false);
         }
     }
 

@@ -8,7 +8,6 @@ using MineLix.Models.AutoEq;
 using MineLix.Services.Analysis.AutoEq;
 using MineLix.Services.Audio;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.Navigation;
 using MineLix.Services.Ui;
 
 namespace MineLix.ViewModels;

@@ -62,15 +62,11 @@ public partial class MainViewModel
         var previewMag = BuildAutoEqWizardLiveChartMagnitudes(freq, smoothed);
         ApplyRtaChartPlotPoints(freq, previewMag, out var plotFreq, out var plotMag);
 
-        // The built-in validity check is skipped because the point-count gate above already
-        // screened this frame.
         if (!TryUpdateMeasuredSpectrumOnChart(
                 plotFreq,
                 plotMag,
-                undelayedSpectrum: false,
-                seriesSource: MeasuredSeriesSourceKind.RtaMeasured,
-                seriesLabel: null,
-                skipValidityCheck: true))
+                adjustDbAxisToFit: false,
+                MeasuredSeriesSourceKind.RtaMeasured))
         {
             return false;
         }
@@ -80,11 +76,10 @@ public partial class MainViewModel
         _measuredSeriesSource = MeasuredSeriesSourceKind.RtaMeasured;
         AnalysisPlotFactory.SetSweepDisplaySeriesVisibility(
             AnalysisPlot,
-            showResponse: true,
-            showReference: false,
-            showIoMetrics: true);
+            showMagnitudeSeries: true,
+            showCoherenceSeries: false);
         RefreshRtaMeasuredChartStyle();
-        ApplyRtaMagnitudeAxisForCurrentMode(forceAutoScale: true);
+        ApplyRtaMagnitudeAxisForCurrentMode(force: true);
         AnalysisPlot.InvalidatePlot(updateData: true);
         return true;
     }

@@ -51,8 +51,7 @@ public partial class MainViewModel
         StopCalToneInternal();
         if (LiveRtaMonitorRequested || IsOperatorLiveRtaMode())
             StopLiveRtaMonitorInternal("check_io_session_prepare");
-        // Waits for capture to go quiet before the old session is torn down.
-        StopLiveRta(awaitCaptureQuiesce: true);
+        StopLiveRta();
         StopStartupMicRtaMonitor("check_io_session_prepare");
 
         var teardownSw = Stopwatch.StartNew();

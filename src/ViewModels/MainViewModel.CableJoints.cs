@@ -226,11 +226,16 @@ public partial class MainViewModel
         return true;
     }
 
+    /// <summary>
+    /// Lets go of the cable I/O gate; the monitor pause that the audio handoff raised is lifted
+    /// with it, so the live monitor may start again.
+    /// </summary>
     private void ReleaseCableTestIoGateIfHeld()
     {
         if (!_cableTestIoGateHeld)
             return;
         _cableTestIoGateHeld = false;
+        Volatile.Write(ref _monitorPauseRequested, 0);
         try
         {
             _cableTestIoGate.Release();
@@ -421,7 +426,7 @@ public partial class MainViewModel
         }
 
         IsCableTestRunning = false;
-        Volatile.Write(ref _monitorPauseRequested, 0);
+        ReleaseCableTestIoGateIfHeld();
 
         if (restoreMainCaptureEngine && _cableTestHadInputMonitor)
             TryStartInputMonitorIfDesired(requireGate: true);
@@ -432,7 +437,6 @@ public partial class MainViewModel
             RefreshWasapiOperatorChannelUi();
         }
 
-        ReleaseCableTestIoGateIfHeld();
         RefreshCableTestSignalMeters();
         NotifyCableTestUiChanged();
         NotifyCableTestMeasureGateChanged();

@@ -200,21 +200,21 @@ public partial class MainViewModel
             SelectedMicLabel: selectedMicLabel,
             InputChannel0Label: inputChannel0Label,
             InputChannel1Label: inputChannel1Label,
-            SelectedInputDeviceName: SelectedMic?.DisplayName,
-            SelectedInputDeviceId: SelectedMicDeviceId,
-            SelectedOutputDeviceName: SelectedOutput?.DisplayName,
-            SelectedOutputDeviceId: SelectedOutputDeviceId,
+            InputDeviceName: SelectedMic?.DisplayName,
+            InputDeviceId: SelectedMicDeviceId,
+            OutputDeviceName: SelectedOutput?.DisplayName,
+            OutputDeviceId: SelectedOutputDeviceId,
             OutputChannels: outputChannels,
-            CaptureShareModeLabel: _audioEngine.CaptureShareModeLabel,
+            WasapiMode: _audioEngine.CaptureShareModeLabel,
             Ch0Waveform: ch0Waveform,
             Ch1Waveform: ch1Waveform,
             Ch0PeakAbs: ch0PeakAbs,
             Ch1PeakAbs: ch1PeakAbs,
             GeneratedToneHz: generatedToneHz,
             OutputLevelDbFs: outputLevelDbFs,
-            PlaybackSampleRate: playbackFormat?.SampleRate ?? sampleRate,
-            BitsPerSample: bitsPerSample,
-            BytesPerSample: bytesPerSample));
+            ActualSampleRate: playbackFormat?.SampleRate ?? sampleRate,
+            CaptureBitsPerSample: bitsPerSample,
+            CaptureBytesPerSample: bytesPerSample));
 
         foreach (var line in diag.LogLines)
         {
@@ -458,25 +458,24 @@ public partial class MainViewModel
                     dbHighlight,
                     _lastMeasuredCoherenceGamma2,
                     SplOffsetDb,
-                    rtaFrameId: 0,
-                    source: "DisplayOffset");
+                    analyzerMs: 0,
+                    reason: "DisplayOffset");
             }
             else
             {
                 RedrawRtaChartFromStoredBands();
             }
 
-            // RTA views keep their vertical centre, whereas the sweep branch below recomputes it
-            // (preserveCenter: false).
-            ApplyRtaMagnitudeAxisForCurrentMode(preserveCenter: true);
+            // RTA views keep their vertical centre; the sweep branch below reapplies its fixed window.
+            ApplyRtaMagnitudeAxisForCurrentMode();
             AnalysisPlot.InvalidatePlot(false);
             return;
         }
 
         if (LastSweepValid || _measuredSeriesSource == MeasuredSeriesSourceKind.SweepMeasured)
         {
-            ApplySweepMagnitudeDisplayModeToChart(false, fitAxis: false);
-            ApplySweepMagnitudeAxisView(preserveCenter: false);
+            ApplySweepMagnitudeDisplayModeToChart(false);
+            ApplySweepMagnitudeAxisView();
             AnalysisPlot.InvalidatePlot(false);
         }
     }
@@ -623,7 +622,7 @@ public partial class MainViewModel
                                                     ? DspElectronicLoopbackDiagnosticHelper
                                                         .EvaluateOverlayDelayTrust(
                                                             _lastSweepMeasurementResult,
-                                                            acousticTfActive: true,
+                                                            isAcousticTf: true,
                                                             _lastExternalTfMetrics)
                                                         .IsTrustedCandidate
                                                     : DspElectronicLoopbackDiagnosticHelper

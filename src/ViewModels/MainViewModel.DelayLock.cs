@@ -14,17 +14,9 @@ using MineLix.Services.Audio;
 using MineLix.Services.Analysis;
 using MineLix.Models;
 using MineLix.Services.Measurement;
-using MineLix.Services.MeasurementHistory;
-using MineLix.Services.MeasurementSession;
 using MineLix.Services.OperatorMeasurement;
-using MineLix.Services.Rew;
 using MineLix.Services.Ui;
-using MineLix.Services.System;
-using MineLix.Services.Tf;
-using MineLix.Services.TfCommit;
-using MineLix.Services.Daten;
 using MineLix.Views;
-using MineLix.Services.DspFir;
 
 namespace MineLix.ViewModels;
 
@@ -92,7 +84,7 @@ public partial class MainViewModel
         RebuildLastSweepPhaseDisplaySeries();
         RefreshSweepPhaseDisplay();
         AnalysisPhasePlot?.InvalidatePlot(true);
-        RequestPhaseToolsUiRefresh(force: true);
+        RequestPhaseToolsUiRefresh(immediate: true);
         return true;
     }
 
@@ -119,7 +111,7 @@ public partial class MainViewModel
         RefreshPhaseRegionAnalysis();
         RefreshPhaseDisplayLabel(r);
         RefreshAdvancedDelayLockUi();
-        RequestPhaseToolsUiRefresh(force: true);
+        RequestPhaseToolsUiRefresh(immediate: true);
         PushToast($"Using measured delay {r.TotalMeasuredDelayMs:0.###} ms");
         ZenveTecDiag.Log($"[DelayLock] Use measured {r.TotalMeasuredDelayMs:0.###} ms");
     }
@@ -140,7 +132,7 @@ public partial class MainViewModel
         }
 
         RefreshAdvancedDelayLockUi();
-        RequestPhaseToolsUiRefresh(force: true);
+        RequestPhaseToolsUiRefresh(immediate: true);
         PushToast("Manual delay cleared — Smart Auto restored.");
         ZenveTecDiag.Log("[DelayLock] Manual delay cleared");
     }

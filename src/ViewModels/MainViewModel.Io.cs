@@ -11,37 +11,14 @@ using OxyPlot;
 using OxyPlot.Series;
 using MineLix.Models;
 using MineLix.Models.Audio;
-using MineLix.Models.Telemetry;
 using MineLix.Services;
 using MineLix.Services.Audio;
 using MineLix.Services.Audio.Backends;
-using MineLix.Services.Audio.Calibration;
-using MineLix.Services.Audio.Calibration.Sweep;
-using MineLix.Services.Audio.Diagnostics;
-using MineLix.Services.Audio.Stimulus;
-using MineLix.Services.Audio.Telemetry;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.Diagnostics.Validation;
-using MineLix.Services.Background;
-using MineLix.Services.Competitor;
-using MineLix.Services.Correction;
-using MineLix.Services.DeviceProcessing;
-using MineLix.Services.Diagnostics.Calibration;
-using MineLix.Services.Diagnostics.DataStudio;
 using MineLix.Services.Measurement;
-using MineLix.Services.Memory;
 using MineLix.Services.OperatorMeasurement;
-using MineLix.Services.OptionEEnhancer;
-using MineLix.Services.Operator;
-using MineLix.Services.PeqCorrection;
-using MineLix.Services.Session;
-using MineLix.Services.Setup;
-using MineLix.Services.Setup.Wizard;
-using MineLix.Services.Telemetry;
 using MineLix.Services.Ui;
 using MineLix.Services.Update;
-using MineLix.Services.Workbench;
-using MineLix.Services.Zen.Json;
 
 namespace MineLix.ViewModels;
 
@@ -404,7 +381,7 @@ public partial class MainViewModel
             StopPinkNoiseMeasureKeepAmbientRta(Environment.TickCount64);
         }
 
-        StopLiveRta(fireAndForgetRestart: true);
+        StopLiveRta();
         TryStopAudioForMeasure();
         TryStopCaptureSafe();
         TryStopPlaybackSafe();
@@ -454,7 +431,7 @@ public partial class MainViewModel
         }
 
         RefreshAdvancedIoStatusLines();
-        RefreshStatusBarSummaries(includeOptionE: true);
+        RefreshStatusBarSummaries();
         OnPropertyChanged(nameof(IoConfigActualSampleRateLine));
         IoTestCenterStatusChanged?.Invoke();
     }

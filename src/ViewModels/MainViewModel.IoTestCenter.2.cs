@@ -13,25 +13,13 @@ using OxyPlot.Axes;
 using OxyPlot.Series;
 using MineLix.Services;
 using MineLix.Services.Diagnostics;
-using MineLix.Services.Session;
 using MineLix.Services.Audio;
-using MineLix.Services.AutoEq;
 using MineLix.Services.Delay;
-using MineLix.Services.Eq;
 using MineLix.Services.Measurement;
-using MineLix.Services.PolarityAlignment;
-using MineLix.Services.Delay.StagedMeasurement;
-using MineLix.Services.Manual;
-using MineLix.Services.Operator;
-using MineLix.Services.Ai;
 using MineLix.Services.Ui;
 using MineLix.Models;
 using MineLix.Models.Audio;
 using MineLix.Models.AutoEq;
-using MineLix.Models.Delay;
-using MineLix.Models.Delay.StagedMeasurement;
-using MineLix.Models.Manual;
-using MineLix.Models.Operator;
 
 namespace MineLix.ViewModels;
 
@@ -385,7 +373,7 @@ public partial class MainViewModel
     {
         if (IsNoiseTfOperatorMode())
         {
-            ApplyNoiseTfPhaseAxisView(redraw: true);
+            ApplyNoiseTfPhaseAxisView(force: true);
             return;
         }
 

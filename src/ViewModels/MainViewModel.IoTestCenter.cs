@@ -639,9 +639,7 @@ public partial class MainViewModel
         var checkMessage = "Chưa sẵn sàng đo: " + blockMessage;
         ShowUserFacingError(
             UserFacingErrorAdvisor.BuildCheckIoFailed(checkMessage, checkMessage,
-                BuildBetaIoCheckGateTechnicalDetail(contextLabel)),
-            logCategory: true,
-            clearBusy: false);
+                BuildBetaIoCheckGateTechnicalDetail(contextLabel)));
         DiagnosticLog.Measure($"[MEASURE-GATE] blockReason={blockMessage} [{contextLabel}]");
         return false;
     }

@@ -8,7 +8,6 @@ using MineLix.Services.Analysis;
 using MineLix.Services.Diagnostics;
 using MineLix.Services.Measurement;
 using MineLix.Services.Ui;
-using MineLix.Views.Dialogs;
 using MathNet.Numerics.IntegralTransforms;
 using CommunityToolkit.Mvvm.ComponentModel;
 

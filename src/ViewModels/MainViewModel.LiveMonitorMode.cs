@@ -5,14 +5,11 @@ using Microsoft.Win32;
 using OxyPlot;
 using OxyPlot.Series;
 using MineLix.Models;
-using MineLix.Models.OperatorMeasurement;
 using MineLix.Services;
 using MineLix.Services.Analysis;
-using MineLix.Services.Analysis.LiveMonitor;
 using MineLix.Services.Diagnostics;
 using MineLix.Services.OperatorMeasurement;
 using MineLix.Services.Ui;
-using MineLix.Services.Ui.LiveMonitor;
 
 namespace MineLix.ViewModels;
 
@@ -184,7 +181,7 @@ public partial class MainViewModel
         }
 
         ApplyLiveRtaSplChartPresentation();
-        ResetRtaDisplaySmoothState(preservePinkCalibration: true);
+        ResetRtaDisplaySmoothState();
         ResetLiveRtaSpectrumHoldState();
         ResetLiveSplMaxHoldInternal();
         if (!_rtaAutoLevelPending)
@@ -239,7 +236,7 @@ public partial class MainViewModel
 
         if (LiveRtaMonitorRequested && !IsMeasuring)
         {
-            ApplyLiveRtaSidebarMonitorChartVisibility(applyVisuals: true);
+            ApplyLiveRtaSidebarMonitorChartVisibility(visible: true);
         }
 
         if (!_reconcilingLiveRtaPipeline)
@@ -312,7 +309,7 @@ public partial class MainViewModel
         Interlocked.Increment(ref _inputMonitorGeneration);
         if (_inputMonitorActive)
         {
-            StopLiveRta(preserveMeasuredChart: true);
+            StopLiveRta();
             TryStopCaptureSafe();
             _inputMonitorActive = false;
             _startupMicRtaActive = false;

@@ -12,7 +12,6 @@ using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Diagnostics;
 using MineLix.Services.OperatorMeasurement;
-using MineLix.Services.Sweep;
 using MineLix.Views.SafeShell;
 using IO = System.IO;
 
@@ -453,7 +452,7 @@ namespace MineLix.ViewModels
             Interlocked.Increment(ref _inputMonitorGeneration);
             Volatile.Write(ref _monitorPauseRequested, 1);
             _inputMonitorActive = false;
-            StopLiveRta(preserveVisual: true);
+            StopLiveRta();
             TryStopCaptureSafe();
             TryStopPlaybackSafe();
             ReleaseInputMonitorAsioSession(reason);
@@ -483,7 +482,7 @@ namespace MineLix.ViewModels
             _inputMonitorActive = false;
             if (!_isIo1kHzCheckRunning)
                 _liveMicMonitor.EndSession(reason);
-            StopLiveRta(preserveVisual: true);
+            StopLiveRta();
             TryStopCaptureSafe();
             TryStopPlaybackSafe();
             if (AudioSessionOwner is AudioSessionOwner.RtaLive

@@ -39,7 +39,9 @@ public partial class MainViewModel
         {
             await RunGalbevelLockedTripleSweepAsync().ConfigureAwait(true);
             FinalizeMeasureStartupTiming();
-            ReleaseMeasureRunGateIfHeld("galbevel pass ended");
+            // A pass that stopped before its own end left the gate and the monitor pause set.
+            if (Volatile.Read(ref _measureRunGateActive) != 0)
+                CompleteMeasureRun("galbevel pass ended");
             return;
         }
 

@@ -11,7 +11,6 @@ using AnalysisFailureStageClassifier = MineLix.Services.Ui.AnalysisFailureStageC
 using AudioBackendRoutingReportHelper = MineLix.Services.Ui.AudioBackendRoutingReportHelper;
 using DelayFinderReportHelper = MineLix.Services.Ui.DelayFinderReportHelper;
 using ElectricalLoopbackPassHelper = MineLix.Services.Ui.ElectricalLoopbackPassHelper;
-using FreshMeasurementAdvisorHelper = MineLix.Services.Ui.FreshMeasurementAdvisorHelper;
 using ExternalTfReportHelper = MineLix.Services.Ui.ExternalTfReportHelper;
 using MeasurementReportBuilder = MineLix.Services.Ui.MeasurementReportBuilder;
 using ModeAwareAdvisorHelper = MineLix.Services.Ui.ModeAwareAdvisorHelper;

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Input;
-using NAudio.Asio;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using OxyPlot;
@@ -7,27 +6,16 @@ using OxyPlot.Series;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows;
-using MineLix.Converters;
 using MineLix.Models;
 using MineLix.Models.AutoEq;
-using MineLix.Models.TryAtHome;
 using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Analysis.AutoEq;
-using MineLix.Services.Analysis.PhaseCorrelation;
-using MineLix.Services.Analysis.SmaartCompareComparison;
-using MineLix.Services.Analysis.SmaartCompareComparison.Core;
-using MineLix.Services.Analysis.SmaartCompareComparison.Resample;
 using MineLix.Services.Audio;
-using MineLix.Services.DataAnalysis;
 using MineLix.Services.Diagnostics;
 using MineLix.Services.Export;
-using MineLix.Services.FilterBuilder;
 using MineLix.Services.Measurement;
-using MineLix.Services.ProjectStorage;
-using MineLix.Services.Settings;
 using MineLix.Services.Ui;
-using MineLix.Services.Utilities;
 
 namespace MineLix.ViewModels;
 

@@ -507,7 +507,7 @@ public partial class MainViewModel
             double[]? coh = _lastMeasuredCoherenceGamma2 is { Length: > 0 } gL && gL.Length == rtaFreq.Length
                 ? _lastMeasuredCoherenceGamma2
                 : null;
-            TryUpdateMeasuredSpectrumOnChart(rtaFreq, magWithSpl, isPreview: true, sourceKind: MeasuredSeriesSourceKind.RtaMeasured, coherenceGamma2: coh, lightInvalidation: false);
+            TryUpdateMeasuredSpectrumOnChart(rtaFreq, magWithSpl, adjustDbAxisToFit: false, MeasuredSeriesSourceKind.RtaMeasured, coh, useLightInvalidation: false);
             if (IsGalbevelTripleSweepMode)
             {
                 RefreshGalbevelLockedTargetOverlay();
@@ -760,17 +760,17 @@ public partial class MainViewModel
         TryUpdateMeasuredSpectrumOnChart(
             f,
             magnitudeDb,
-            isPreview: false,
-            sourceKind: MeasuredSeriesSourceKind.SweepMeasured,
-            coherenceGamma2: sweepCoh,
-            lightInvalidation: useLightInvalidation);
+            adjustDbAxis,
+            MeasuredSeriesSourceKind.SweepMeasured,
+            sweepCoh,
+            useLightInvalidation);
         // Magnitude and coherence are hidden only in "Phase only".
         bool phaseVisible = !string.Equals(SelectedSweepMagnitudePhaseDisplayMode, "Phase only", StringComparison.Ordinal);
         AnalysisPlotFactory.SetSweepDisplaySeriesVisibility(
             AnalysisPlot,
-            showMagnitudeAndCoherence: phaseVisible,
-            showCoherence: ShouldShowSweepCoherenceOnChart(phaseVisible),
-            lightInvalidation: useLightInvalidation);
+            showMagnitudeSeries: phaseVisible,
+            showCoherenceSeries: ShouldShowSweepCoherenceOnChart(phaseVisible),
+            useLightInvalidation: useLightInvalidation);
         ApplySweepLiveChartSuppressionIfNeeded();
     }
 

@@ -324,7 +324,7 @@ public partial class MainViewModel
 
         if (plotted)
         {
-            ApplyRtaMagnitudeAxisForCurrentMode(fitAxes: true);
+            ApplyRtaMagnitudeAxisForCurrentMode(force: true);
             AnalysisPlot?.InvalidatePlot(false);
             var statusLine = RtaDisplayStatusLine;
             StatusMessage = evaluation.Outcome == AutoEqNoiseCaptureOutcome.Fail
@@ -389,17 +389,15 @@ public partial class MainViewModel
         var spectrumPublished = TryUpdateMeasuredSpectrumOnChart(
             chartF,
             chartM,
-            updateLastMeasured: false,
-            sourceKind: MeasuredSeriesSourceKind.RtaMeasured,
-            snapshotSmoothedDb: null,
+            adjustDbAxisToFit: false,
+            MeasuredSeriesSourceKind.RtaMeasured,
             ignoreFreeze: true);
         if (spectrumPublished)
         {
             AnalysisPlotFactory.SetSweepDisplaySeriesVisibility(
                 AnalysisPlot,
-                rawVisible: true,
-                smoothedVisible: false,
-                alignedVisible: true);
+                showMagnitudeSeries: true,
+                showCoherenceSeries: false);
             RefreshRtaMeasuredChartStyle();
             ReapplyAllMeasurementSnapshotOverlays();
         }

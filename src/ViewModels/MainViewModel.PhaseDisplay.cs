@@ -554,9 +554,7 @@ public partial class MainViewModel
                 case PhaseDisplayToolbarRefreshKind.SmoothingChanged:
                     if (tfBuilt is not null)
                         ApplyTfPhaseBuildResult(tfBuilt);
-                    ApplySweepMagnitudeDisplayModeToChart(
-                        keepMagnitudeYAxis: true,
-                        keepAnalysisPhaseYAxis: true);
+                    ApplySweepMagnitudeDisplayModeToChart(adjustDbAxis: false);
                     break;
 
                 case PhaseDisplayToolbarRefreshKind.TfPhaseModeChanged:

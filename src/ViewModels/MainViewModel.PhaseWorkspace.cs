@@ -16,27 +16,10 @@ using OxyPlot;
 
 using MineLix.Models;
 using MineLix.Services.Analysis;
-using MineLix.Models.IoTools;
-using MineLix.Services.IoTools;
 using MineLix.Services.Audio;
-using MineLix.Services.Filters;
-using MineLix.Services.Safety;
-using MineLix.Services.Wasapi;
-using MineLix.Services.Targets;
-using MineLix.Services.Wizards;
 using MineLix.Services.Ui;
-using MineLix.Services.Ux;
 using MineLix.Services.Measurement;
-using MineLix.Services.Eq;
-using MineLix.Services.Profiles;
-using MineLix.Services.Deltaspace;
 using MineLix.Services.SubAlign;
-using MineLix.Models.Wasapi;
-using MineLix.Services.Acoustics;
-using Measurement = MineLix.Models.MeasurementData;
-using PhaseAnalysis = MineLix.Models.PhaseAnalysisData;
-using MineLix.Services.Services;
-using MineLix.Services.Licensing;
 using SystemPath = System.IO.Path;
 using WpfMedia = System.Windows.Media;
 using WpfApp = System.Windows.Application;
@@ -47,7 +30,6 @@ using WpfBrush = System.Windows.Media.Brush;
 using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
 using WpfImageSource = System.Windows.Media.ImageSource;
 using WpfMouseEventArgs = System.Windows.Input.MouseEventArgs;
-using AlignmentPolicy = MineLix.Services.Wasapi.MeasurementAlignmentPolicy;
 
 namespace MineLix.ViewModels
 {
@@ -185,7 +167,7 @@ namespace MineLix.ViewModels
             OnPropertyChanged(nameof(PhaseRegionSelectionLabel));
             UpdatePhaseRegionOverlay();
             NotifyPhaseRegionCommands();
-            RequestPhaseToolsUiRefresh(forcePlotOverlay: true);
+            RequestPhaseToolsUiRefresh(immediate: true);
             QueuePhaseRegionPhaseDisplayRefresh();
         }
 

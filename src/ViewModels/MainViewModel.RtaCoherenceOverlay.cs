@@ -291,14 +291,12 @@ public partial class MainViewModel
         }
         else if (IsPinkNoiseSignalType(SelectedSignalType))
         {
-            ApplyRtaMagnitudeAxisForCurrentMode(isSweep: true);
+            ApplyRtaMagnitudeAxisForCurrentMode();
         }
 
         AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(
             AnalysisPlot,
-            ShouldShowRtaMeasuredLineTrace(),
-            invalidatePlot: true,
-            syncLegendVisibility: false);
+            ShouldShowRtaMeasuredLineTrace());
         RefreshRtaMeasuredChartStyle();
         // Coherence is shown only when the overlay is allowed and a resampled trace exists.
         AnalysisPlotFactory.SetSweepDisplaySeriesVisibility(

@@ -13,20 +13,9 @@ using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Audio;
-using MineLix.Services.Billing;
 using MineLix.Services.Measurement;
-using MineLix.Services.MeasurementHistory;
-using MineLix.Services.MeasurementSession;
 using MineLix.Services.OperatorMeasurement;
-using MineLix.Services.Rew;
-using MineLix.Services.Tf;
-using MineLix.Services.TfCommit;
-using MineLix.Services.Daten;
-using MineLix.Services.System;
-using MineLix.Services.SystemCheck;
 using MineLix.Services.Ui;
-using MineLix.Views.Premium;
-using MineLix.Services.DspFir;
 
 namespace MineLix.ViewModels;
 

@@ -5,7 +5,6 @@ using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Diagnostics;
 using MineLix.Services.CableTest;
-using MineLix.Services.FilterDesignerCompare;
 using MineLix.Services.OperatorMeasurement;
 
 namespace MineLix.ViewModels;

@@ -6,7 +6,6 @@ using MineLix.Services;
 using MineLix.Services.Audio;
 using MineLix.Services.Measurement;
 using MineLix.Services.OperatorMeasurement;
-using MineLix.Services.System;
 using MineLix.Services.Ui;
 using MineLix.Views;
 

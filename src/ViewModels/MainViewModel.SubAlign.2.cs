@@ -430,9 +430,9 @@ public partial class MainViewModel
             }).ConfigureAwait(true);
 
             _subAlignAnalysisResult = updated;
-            // This path always previews the recommended delay, target and polarity, and marks the
-            // status as if the delay had been physically applied.
-            SetPhaseMatchRecommendationStatus(updated, physicalDelayApplied: true);
+            // This path always previews the recommended delay, target and polarity; the status
+            // shows the previewed result.
+            SetPhaseMatchRecommendationStatus(updated);
             // The overlay flag must be set before SyncSubAlignChartOverlay, which otherwise
             // removes the overlay.
             ShowSubAlignOverlay = true;
@@ -484,7 +484,7 @@ public partial class MainViewModel
         _subAlignAnalysisResult = null;
         ShowSubAlignOverlay = false;
         SubAlignChartOverlayHelper.Remove(AnalysisPlot, AnalysisPhasePlot);
-        ResetPhaseMatchWorkflowState(clearInstruction: true);
+        ResetPhaseMatchWorkflowState(logReset: true);
         ResetPhaseMatchOverlayLayoutForClear();
         RefreshSubAlignUi();
     }
@@ -496,7 +496,7 @@ public partial class MainViewModel
         _subAlignAnalysisResult = null;
         ShowSubAlignOverlay = false;
         SubAlignChartOverlayHelper.Remove(AnalysisPlot, AnalysisPhasePlot);
-        ResetPhaseMatchWorkflowState(clearInstruction: true);
+        ResetPhaseMatchWorkflowState(logReset: true);
         ResetPhaseMatchOverlayLayoutForClear();
         RefreshSubAlignUi();
     }

@@ -258,9 +258,8 @@ public partial class MainViewModel
             return;
         }
 
-        // A manual analysis leaves the overlay closed. Only the automatic run after a SUB capture
-        // opens it.
-        await RunPhaseMatchAnalysisAsync(showOverlay: false).ConfigureAwait(true);
+        // A manual analysis; the automatic run after a SUB capture is logged as autoTriggered.
+        await RunPhaseMatchAnalysisAsync(autoTriggered: false).ConfigureAwait(true);
     }
 
     internal void HandlePhaseMatchSweepCompleted()
@@ -469,7 +468,7 @@ public partial class MainViewModel
         }
 
         // The task is stored and observed rather than awaited, so this method returns at once.
-        _phaseMatchAnalysisTask = RunPhaseMatchAnalysisAsync(showOverlay: true);
+        _phaseMatchAnalysisTask = RunPhaseMatchAnalysisAsync(autoTriggered: true);
         ObservePhaseMatchAnalysisTask(_phaseMatchAnalysisTask);
     }
 }

@@ -264,24 +264,24 @@ namespace MineLix.ViewModels;
                     SelectedOutputDeviceId);
                 return new MeasurementPreFlightSnapshot(
                     ioAsio,
-                    MicInputsCount: 0,
-                    OutputsCount: 0,
-                    MicSelected: false,
-                    OutputSelected: false,
-                    AsioDriversListedCount: AsioDriverNames.Count,
+                    MicDeviceListCount: 0,
+                    OutputDeviceListCount: 0,
+                    MicSelectionInList: false,
+                    OutputSelectionInList: false,
+                    AsioDriverListCount: AsioDriverNames.Count,
                     AsioDriverSelectionValid: driverOk,
                     AsioDuplexEndpointsResolved: epOk,
-                    SampleRateHz: ParseSampleRateHz(SelectedSampleRate),
-                    SignalIsSweep: string.Equals(SelectedSignalType, "Sweep", StringComparison.OrdinalIgnoreCase),
+                    RequestedSampleRateHz: ParseSampleRateHz(SelectedSampleRate),
+                    IsSweepSignalType: string.Equals(SelectedSignalType, "Sweep", StringComparison.OrdinalIgnoreCase),
                     refPick == SweepReferenceSourceKind.ExternalInputChannel,
                     RefChannelIndexUi: refChanUi,
                     MicChannelIndexUi: micChanUi,
-                    SplWasSampled: splAny,
-                    SplMeterActive: ShouldDriveSplLevelLamps,
+                    MeterHasFiniteSpl: splAny,
+                    UseStrictLevelThresholds: ShouldDriveSplLevelLamps,
                     DisplaySplDb: splAny ? spl.DisplaySplDb : double.NaN,
-                    SplLastBlockRms: spl.LastBlockRms,
-                    SplLastPeakAbs: spl.LastPeakAbsLinear,
-                    LiveInputReadinessOk: ComputeLiveInputReadinessForPreflight());
+                    LastBlockRms: spl.LastBlockRms,
+                    LastPeakAbsLinear: spl.LastPeakAbsLinear,
+                    LiveChannelMetersIndicateReadiness: ComputeLiveInputReadinessForPreflight());
             }
 
             var ioNonAsio = MeasurementPreflightIoKind.Unknown;
@@ -290,22 +290,22 @@ namespace MineLix.ViewModels;
                 ioNonAsio,
                 MicInputs.Count,
                 Outputs.Count,
-                MicSelected: SelectedMic != null && MicInputs.Any(m => m.DeviceId == SelectedMic.DeviceId),
-                OutputSelected: SelectedOutput != null && Outputs.Any(o => o.DeviceId == SelectedOutput.DeviceId),
-                AsioDriversListedCount: 0,
+                MicSelectionInList: SelectedMic != null && MicInputs.Any(m => m.DeviceId == SelectedMic.DeviceId),
+                OutputSelectionInList: SelectedOutput != null && Outputs.Any(o => o.DeviceId == SelectedOutput.DeviceId),
+                AsioDriverListCount: 0,
                 AsioDriverSelectionValid: false,
                 AsioDuplexEndpointsResolved: false,
-                SampleRateHz: ParseSampleRateHz(SelectedSampleRate),
-                SignalIsSweep: string.Equals(SelectedSignalType, "Sweep", StringComparison.OrdinalIgnoreCase),
+                RequestedSampleRateHz: ParseSampleRateHz(SelectedSampleRate),
+                IsSweepSignalType: string.Equals(SelectedSignalType, "Sweep", StringComparison.OrdinalIgnoreCase),
                 refPick == SweepReferenceSourceKind.ExternalInputChannel,
                 RefChannelIndexUi: refChanUi,
                 MicChannelIndexUi: micChanUi,
-                SplWasSampled: splAny,
-                SplMeterActive: ShouldDriveSplLevelLamps,
+                MeterHasFiniteSpl: splAny,
+                UseStrictLevelThresholds: ShouldDriveSplLevelLamps,
                 DisplaySplDb: splAny ? spl.DisplaySplDb : double.NaN,
-                SplLastBlockRms: spl.LastBlockRms,
-                SplLastPeakAbs: spl.LastPeakAbsLinear,
-                LiveInputReadinessOk: ComputeLiveInputReadinessForPreflight());
+                LastBlockRms: spl.LastBlockRms,
+                LastPeakAbsLinear: spl.LastPeakAbsLinear,
+                LiveChannelMetersIndicateReadiness: ComputeLiveInputReadinessForPreflight());
         }
 
         /// <summary>
@@ -367,8 +367,7 @@ namespace MineLix.ViewModels;
             {
                 ShowUserFacingError(
                     UserFacingErrorAdvisor.BuildCheckIoInProgress(BuildBetaIoCheckGateTechnicalDetail(contextLabel)),
-                    logToUi: true,
-                    showDialog: false);
+                    modal: false);
                 return false;
             }
 
@@ -386,14 +385,14 @@ namespace MineLix.ViewModels;
                     var dev = AudioIoUserErrorResolver.TryResolvePreFlightIssue(issue.Code, detailPf);
                     if (dev != null)
                     {
-                        ShowUserFacingError(dev, logToUi: true, showDialog: true);
+                        ShowUserFacingError(dev, modal: true);
                         return false;
                     }
 
                     var pfBeta = BetaIoCheckUserErrorResolver.TryResolvePreFlightIssue(issue.Code, detailPf);
                     if (pfBeta != null)
                     {
-                        ShowUserFacingError(pfBeta, logToUi: true, showDialog: false);
+                        ShowUserFacingError(pfBeta, modal: false);
                         return false;
                     }
                 }
@@ -425,7 +424,7 @@ namespace MineLix.ViewModels;
         }
 
         /// <summary>
-        /// EngineInitSuccess is passed as true because this runs after the device has opened. The
+        /// IsSweep is passed as true because this runs after the device has opened for a sweep. The
         /// check compares the mapped capture channel count with the selected mic and ref channels.
         /// </summary>
         private bool ApplyPreFlightAfterDeviceOpenForSweep()
@@ -434,11 +433,11 @@ namespace MineLix.ViewModels;
             var micChanUi = ResolveActiveMicCaptureChannelIndex(null);
             var devicePf = MeasurementPreFlightEvaluator.EvaluateAfterDeviceOpen(
                 new MeasurementPreFlightDeviceSnapshot(
-                    EngineInitSuccess: true,
+                    IsSweep: true,
                     refUi == SweepReferenceSourceKind.ExternalInputChannel,
-                    MappedCaptureChannelCount: _measureCaptureChannels,
-                    SweepReferenceChannelUi: refChanUi,
-                    MicChannelIndexUi: micChanUi));
+                    CaptureChannels: _measureCaptureChannels,
+                    RefChannelIndex: refChanUi,
+                    MicChannelIndex: micChanUi));
             DiagnosticLog.Measure("preflight_device standard: " + devicePf.FormatDiagnosticLine());
             if (devicePf.HasBlockingIssues)
             {
@@ -449,7 +448,7 @@ namespace MineLix.ViewModels;
                     var devPf = BetaIoCheckUserErrorResolver.TryResolvePreFlightIssue(blk.Code, detail);
                     if (devPf != null)
                     {
-                        ShowUserFacingError(devPf, logToUi: true, showDialog: false);
+                        ShowUserFacingError(devPf, modal: false);
                         return false;
                     }
                 }
@@ -476,11 +475,11 @@ namespace MineLix.ViewModels;
             var micChanUi = ResolveActiveMicCaptureChannelIndex(null);
             var devicePf = MeasurementPreFlightEvaluator.EvaluateAfterDeviceOpen(
                 new MeasurementPreFlightDeviceSnapshot(
-                    EngineInitSuccess: true,
+                    IsSweep: true,
                     refUi == SweepReferenceSourceKind.ExternalInputChannel,
-                    MappedCaptureChannelCount: _measureCaptureChannels,
-                    SweepReferenceChannelUi: refChanUi,
-                    MicChannelIndexUi: micChanUi));
+                    CaptureChannels: _measureCaptureChannels,
+                    RefChannelIndex: refChanUi,
+                    MicChannelIndex: micChanUi));
             DiagnosticLog.Measure("preflight_device galbevel: " + devicePf.FormatDiagnosticLine());
             if (devicePf.HasBlockingIssues)
             {
@@ -491,7 +490,7 @@ namespace MineLix.ViewModels;
                     var devPf = BetaIoCheckUserErrorResolver.TryResolvePreFlightIssue(blk.Code, detail);
                     if (devPf != null)
                     {
-                        ShowUserFacingError(devPf, logToUi: true, showDialog: false);
+                        ShowUserFacingError(devPf, modal: false);
                         GalbevelLockedPhaseSummary = devPf.MessageVi;
                         ShowSweepMeasureFailureOverlay(devPf.MessageVi);
                         return false;
@@ -618,17 +617,15 @@ namespace MineLix.ViewModels;
                 timeoutRequired = r;
             }
 
-            // The raw user message is passed here, without the readiness prefix. The two
-            // preference flags are always opposite.
+            // The raw user message is passed here, without the readiness prefix.
             TryEmitSweepUserError(
                 BuildSweepUserErrorContext(
                     userMessage,
-                    measuredDelayMs: null,
+                    correlation: null,
                     null,
                     timeoutHave,
                     timeoutRequired,
-                    preferProcessingOverTimeoutBuffer: isTimeout,
-                    preferTimeoutBufferOverProcessingIncomplete: !isTimeout),
+                    isCaptureTimeout: isTimeout),
                 logToUi: true,
                 showDialog: false);
         }

@@ -133,7 +133,7 @@ public partial class MainViewModel
             TryEmitSweepUserError(
                 BuildSweepUserErrorContext(
                     correlation: result.AlignmentCorrelation,
-                    kind: kind),
+                    qualityKind: kind),
                 allowRepeat: true);
             return;
         }
@@ -450,7 +450,7 @@ public partial class MainViewModel
         }
 
         SweepCoherenceOverlayEnabled = !SweepCoherenceOverlayEnabled;
-        ApplySweepCoherenceOverlayVisibility(render: false);
+        ApplySweepCoherenceOverlayVisibility();
         StatusMessage = SweepCoherenceOverlayEnabled
             ? "Đường coherence đỏ: BẬT — bấm C để ẩn, xem đáp tuyến xanh rõ hơn."
             : "Đường coherence đỏ: ẨN — bấm C để hiện lại.";

@@ -46,7 +46,7 @@ public partial class MainViewModel
         }
 
         var routingFingerprint = BuildBetaIoCheckRoutingFingerprint();
-        bool? routingMismatch = !string.IsNullOrWhiteSpace(_betaIoCheckRoutingFingerprint) &&
+        bool? routingMatch = !string.IsNullOrWhiteSpace(_betaIoCheckRoutingFingerprint) &&
                                 string.Equals(_betaIoCheckRoutingFingerprint, routingFingerprint, StringComparison.Ordinal);
 
         return new SweepUserErrorResolver.Context(
@@ -57,10 +57,10 @@ public partial class MainViewModel
             MicDbfs: micDb,
             CaptureSamples: captureSamples,
             ExpectedSamples: expectedSamples,
-            AnalysisMode: ResolveFinalAnalysisModeForDisplay().ToString(),
-            RoutingSummary: BuildBetaIoRoutingLogText(),
+            SmartMeasureMode: ResolveFinalAnalysisModeForDisplay().ToString(),
+            RoutingText: BuildBetaIoRoutingLogText(),
             CheckIoState: _betaIoCheckState.ToString(),
-            RoutingMismatch: routingMismatch,
+            FingerprintMatch: routingMatch,
             QualityKind: qualityKind ?? _lastMeasurementQualitySnapshot.Kind,
             IsCaptureTimeout: isCaptureTimeout,
             AnalysisFailed: analysisFailed,

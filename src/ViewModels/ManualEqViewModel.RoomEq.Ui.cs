@@ -6,7 +6,6 @@ using MineLix.Services.Analysis.RoomEq;
 using MineLix.Services.Audio;
 using MineLix.Services.Diagnostics;
 using MineLix.Models.Audio;
-using MineLix.Models.Measurement;
 using MineLix.Models.RoomEq;
 
 namespace MineLix.ViewModels

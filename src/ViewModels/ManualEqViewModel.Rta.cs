@@ -1,13 +1,11 @@
 using System.Numerics;
 using System.Windows.Threading;
 using MineLix.Models.Audio;
-using MineLix.Models.Measurement;
 using MineLix.Services;
 using MineLix.Services.Audio;
 using MineLix.Services.Diagnostics;
 using MineLix.Models;
 using OxyPlot.Series;
-using MineLix.Models.OperatorMeasurement;
 using MineLix.Services.Analysis;
 
 namespace MineLix.ViewModels

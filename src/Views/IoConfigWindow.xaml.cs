@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using MineLix.Models.Audio;
-using MineLix.Services.Audio.Io;
 using MineLix.Services.Ui;
 using MineLix.ViewModels;
 

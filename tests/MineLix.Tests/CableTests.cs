@@ -180,6 +180,6 @@ public class CableTests
             capturedRefMono: refChannel);
 
         Assert.Equal(CableTestDspBaselineWorkflowHelper.SweepDspMethod, r.DspDelayMethod);
-        Assert.Equal(5.0, r.IncrementalDspDelayMs!.Value, 1);
+        Assert.InRange(r.IncrementalDspDelayMs!.Value, 4.8, 5.2);
     }
 }

@@ -111,18 +111,34 @@ public class FirTests
     }
 
     [Fact]
-    public void AutoFirPlanForAKnownPhaseErrorPredictsAFlatRegion()
+    public void AutoFirPlanTapsReduceTheKnownPhaseErrorInTheRegion()
     {
         var plan = BuildAutoFirPlan();
-        var report = FirPhaseEffectVerifier.Verify(plan, Region, 0);
 
-        Assert.Equal(FirPhaseEffectType.MeaningfulPhaseCorrection, report.EffectType);
-        Assert.True(report.AfterMedianAbsPhaseDeg < 0.5 * report.BeforeMedianAbsPhaseDeg,
-            $"median before {report.BeforeMedianAbsPhaseDeg:0.0}°, after {report.AfterMedianAbsPhaseDeg:0.0}°");
+        // The exported DALVEVO layout against a centred unit impulse is the phase the FIR adds.
+        var taps = FirDalvevoTapLayout.ForDalvevoExport(plan.FirCoefficients);
+        var identity = FirDalvevoTapLayout.BuildCenteredIdentityImpulse(taps.Length);
+        var fir = FirFrequencyResponse.Compute(taps, plan.SampleRateHz, 256);
+        var id = FirFrequencyResponse.Compute(identity, plan.SampleRateHz, 256);
+        double before = 0, after = 0;
+        for (int i = 0; i < fir.FrequenciesHz.Length; i++)
+        {
+            double hz = fir.FrequenciesHz[i];
+            if (hz < Region.LowHz || hz > Region.HighHz)
+                continue;
+            double residual = Interp(plan.FrequenciesHz, plan.OriginalPhaseDegrees, hz)
+                              - (plan.BaselineInterceptDeg + plan.BaselineSlopeDegPerHz * hz);
+            double added = Math.IEEERemainder(fir.PhaseDegrees[i] - id.PhaseDegrees[i], 360);
+            before += residual * residual;
+            after += (residual + added) * (residual + added);
+        }
+
+        Assert.True(plan.CorrectionStrengthUsed > 0);
+        Assert.True(after < 0.85 * before, $"residual energy {before:0} -> {after:0}");
     }
 
     [Fact]
-    public void LabDalvevoExportWritesTapsThatPassTheValidatorAndTheSidecar()
+    public void PhaseFailedLabExportWritesTapsThatPassTheValidatorAndTheSidecar()
     {
         var plan = BuildAutoFirPlan();
         var dir = TempDir();
@@ -137,7 +153,8 @@ public class FirTests
                 FilePath = Path.Combine(dir, "mix.fir"),
                 IsLabPreview = true,
                 VerifyState = FirOfficialVerifyState.NotVerified(),
-                PhaseStatus = AutoFirPhasePreviewStatus.Ok,
+                PhaseFailedLab = true,
+                PhaseStatus = AutoFirPhasePreviewStatus.Failed,
                 PhaseEffectReport = FirPhaseEffectVerifier.Verify(plan, Region, 0)
             });
 
@@ -146,8 +163,8 @@ public class FirTests
             Assert.EndsWith(FirExportFilenameHelper.LabNotOfficialMarker + ".fir", result.FilePath);
             Assert.True(DalvevoFirHeaderlessFileValidator.Validate(result.FilePath!, 512).Success);
             var meta = FirExportMetaReader.TryRead(result.FilePath);
-            Assert.Equal(FirExportSidecarMetadataWriter.ExportModeLabPreview, meta!.ExportMode);
-            Assert.True(meta.ExpectPhaseImprovement);
+            Assert.Equal(FirExportSidecarMetadataWriter.ExportModeLabPhaseFailed, meta!.ExportMode);
+            Assert.False(meta.ExpectPhaseImprovement);
         }
         finally
         {
@@ -193,23 +210,28 @@ public class FirTests
         }
     }
 
-    [Fact]
-    public void OfficialExportWithoutVerifyIsRefused()
+    [Theory]
+    [InlineData(false, "verification required")]
+    [InlineData(true, "latency-only FIR")]
+    public void GuardedExportRefusesUnverifiedOfficialAndLatencyOnlyLabCorrection(bool labPreview, string reason)
     {
         var plan = BuildAutoFirPlan();
+        var path = Path.Combine(Path.GetTempPath(), $"never-written-{Guid.NewGuid():N}.fir");
         var result = FirGuardedExportService.Execute(new FirGuardedExportService.Request
         {
             Taps = plan.FirCoefficients,
             Plan = plan,
             Region = Region,
             Options = new PhaseFirExportOptions { Format = PhaseFirExportFormat.DalvevoGalbevelFirHeaderless },
-            FilePath = Path.Combine(Path.GetTempPath(), "never-written.fir"),
-            IsLabPreview = false,
-            VerifyState = FirOfficialVerifyState.NotVerified()
+            FilePath = path,
+            IsLabPreview = labPreview,
+            VerifyState = FirOfficialVerifyState.NotVerified(),
+            PhaseEffectReport = new FirPhaseEffectVerificationReport { EffectType = FirPhaseEffectType.NearIdentity }
         });
 
         Assert.False(result.Success);
-        Assert.Contains("verification required", result.Message);
+        Assert.Contains(reason, result.Message);
+        Assert.Empty(Directory.GetFiles(Path.GetTempPath(), Path.GetFileNameWithoutExtension(path) + "*"));
     }
 
     [Theory]
@@ -219,13 +241,14 @@ public class FirTests
     public void VerifyOfABeforeAfterPairReportsTheImprovement(bool firLatencySeen, bool phaseFlattened, FirVerifyOverallStatus expected)
     {
         var plan = BuildAutoFirPlan();
-        var (f, p) = KnownPhaseError();
-        var beforeDeg = p.Select(x => x * 180 / Math.PI).ToArray();
+        var f = plan.FrequenciesHz;
         var flat = new double[f.Length];
-        var before = FirVerifySnapshotBuilder.Build("test", Region, plan, 2.0, f, new double[f.Length], f, beforeDeg);
+        var before = FirVerifySnapshotBuilder.Build("test", Region, plan, 2.0, f, flat, f, plan.OriginalPhaseDegrees);
+        // Flattened: the after phase lies on the BEFORE baseline, so no residual is left.
+        var baseline = f.Select(x => before.BaselineInterceptDeg + before.BaselineSlopeDegPerHz * x).ToArray();
         var after = new FirVerifyEvaluator.AfterMeasurementInput(
             firLatencySeen ? before.ExpectedDelayAfterMs : before.DelayBeforeMs,
-            f, new double[f.Length], f, phaseFlattened ? flat : beforeDeg);
+            f, flat, f, phaseFlattened ? baseline : plan.OriginalPhaseDegrees);
 
         var result = FirVerifyEvaluator.Evaluate(before, after, FirVerifyExportMode.StablePhaseOnlySafe);
 

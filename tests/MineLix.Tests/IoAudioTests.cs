@@ -132,6 +132,22 @@ public class IoAudioTests
         Assert.Equal("OUT: FAIL", BetaIoCheckDisplayHelper.FormatOutputResultLine(result.OutputOk, result.State));
     }
 
+    // MIC level guide of the Check I/O log: hot peak, silence, low level, then a healthy tone.
+    [Theory]
+    [InlineData(1.0, BetaIoCheckLevelGuideHelper.MicLevelKind.TooHot)]
+    [InlineData(0.0, BetaIoCheckLevelGuideHelper.MicLevelKind.Silent)]
+    [InlineData(0.005, BetaIoCheckLevelGuideHelper.MicLevelKind.TooLow)]
+    [InlineData(0.2, BetaIoCheckLevelGuideHelper.MicLevelKind.Healthy)]
+    public void MicLevelGuideClassifiesTheCapture(double amplitude, BetaIoCheckLevelGuideHelper.MicLevelKind expected)
+    {
+        var metrics = ToneMetrics(amplitude);
+        var samples = Enumerable.Range(0, Rate).Select(i => (float)(amplitude * Math.Sin(2 * Math.PI * 1000.0 * i / Rate))).ToArray();
+        var tone = AutoEqSignalPreflightToneAnalyzer.MeasureTonePowerDbFs(samples, Rate, 1000.0);
+        Assert.Equal(expected, BetaIoCheckLevelGuideHelper.ClassifyMicLevel(metrics, tone));
+        Assert.Equal(expected == BetaIoCheckLevelGuideHelper.MicLevelKind.Healthy,
+            BetaIoCheckLevelGuideHelper.CollectLevelGuideHints(metrics, tone).Count == 0);
+    }
+
     // A saved pass survives a settings round trip; unreadable or fingerprint-less JSON does not.
     [Theory]
     [InlineData(null, false)]

@@ -223,7 +223,9 @@ public static class PhaseOnlyFirLeastSquaresDesigner
             sampleRateHz,
             region.LowHz,
             region.HighHz);
-        var response = FirFrequencyResponse.Compute(tapsCentered, sampleRateHz, pointCount: 256);
+        // The phase is read on the causal layout, as the iterations shape it; the centred layout
+        // adds the centre tap's bulk delay to every bin.
+        var response = FirFrequencyResponse.Compute(FirDalvevoTapLayout.ToCausalLayout(tapsCentered), sampleRateHz, pointCount: 256);
         var effect = ExportedFirEffectAnalyzer.Analyze(tapsCentered, sampleRateHz, region.LowHz, region.HighHz);
         var regionMag = CollectInBand(response.FrequenciesHz, response.MagnitudeDb, region.LowHz, region.HighHz);
         var outside = CollectInBand(response.FrequenciesHz, response.MagnitudeDb, 20, Math.Min(18_000, sampleRateHz * 0.49));
@@ -409,7 +411,7 @@ public static class PhaseOnlyFirLeastSquaresDesigner
         double sampleRateHz,
         double strength)
     {
-        var response = FirFrequencyResponse.Compute(tapsCentered.ToArray(), sampleRateHz, pointCount: 256);
+        var response = FirFrequencyResponse.Compute(FirDalvevoTapLayout.ToCausalLayout(tapsCentered), sampleRateHz, pointCount: 256);
         var phaseErr = MeasureRegionPhaseErrorDeg(
             response.FrequenciesHz, response.PhaseDegrees, reference, region, strength);
         var eff = ExportedFirEffectAnalyzer.Analyze(tapsCentered.ToArray(), sampleRateHz, region.LowHz, region.HighHz);

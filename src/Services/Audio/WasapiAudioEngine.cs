@@ -216,8 +216,17 @@ public sealed class WasapiAudioEngine : IAudioEngine
                 await Task.Delay(150 * attempt, cancellationToken).ConfigureAwait(false);
                 lock (_sync)
                 {
-                    if (_capture != null)
-                        OpenCapture_NoLock(_captureDeviceIndex);
+                    try
+                    {
+                        if (_capture != null)
+                            OpenCapture_NoLock(_captureDeviceIndex);
+                    }
+                    catch (Exception reopen)
+                    {
+                        // The next attempt then reports the missing capture.
+                        _lastError = "WASAPI input reopen failed: " + reopen.Message;
+                        DiagnosticLog.Audio("WasapiAudioEngine: " + _lastError);
+                    }
                 }
             }
         }

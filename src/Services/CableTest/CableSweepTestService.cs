@@ -736,10 +736,11 @@ public static class CableSweepTestService
         int sampleRate)
     {
         int n = Math.Min(reference.Length, captured.Length);
-        // For n from 512 to 65536, NextPow2(n) is at least n, so this only caps n at 65536
-        // samples. Below the cap n is left as is, so the FFT length need not be a power of two.
-        // Below 512 the method reports a band loss.
-        n = Math.Min(n, NextPow2(Math.Clamp(n, 512, 65536)));
+        // For n from 512 to 524288, NextPow2(n) is at least n, so this only caps n at 524288
+        // samples, enough for the whole 2.5 s sweep up to 192 kHz (a shorter window would end
+        // before the sweep reaches the high band). Below the cap n is left as is, so the FFT
+        // length need not be a power of two. Below 512 the method reports a band loss.
+        n = Math.Min(n, NextPow2(Math.Clamp(n, 512, 524288)));
         if (n < 512)
         {
             return (double.NaN, double.NaN, double.NaN, true);

@@ -218,7 +218,9 @@ public static class CableTestDelayCalibrationHelper
             $"delay_explain cableDelayMs={(netDelayMs ?? 0.0):F3} rawInterfaceMs={(double.IsFinite(rawDelayMs) ? rawDelayMs : double.NaN):F2} offsetMs={(interfaceOffsetMs ?? double.NaN):F2}");
 
         // This copy carries the Dsp* diagnostics from core unchanged. For active modes, the
-        // baseline-matched and calibration-matched flags are always true.
+        // baseline-matched and calibration-matched flags are always true. For passive modes a
+        // stored calibration that does not match still counts as calibrated, so the verdict's
+        // CalibrationMismatch check turns a Pass into Check.
         var enriched = core with
         {
             RawDelayMs = rawDelayMs,
@@ -230,7 +232,7 @@ public static class CableTestDelayCalibrationHelper
             IncrementalDspDelayMs = incrementalDspDelayMs,
             InterfaceBaselineMatched = isPassiveMode ? matched : true,
             InterfaceBaselineRequired = false,
-            IsInterfaceDelayCalibrated = isPassiveMode ? matched : interfaceBaselineMs is > 0,
+            IsInterfaceDelayCalibrated = isPassiveMode ? resolvedCal is not null : interfaceBaselineMs is > 0,
             IsCalibrationMatched = isPassiveMode ? matched : true,
             NetDelayMs = netDelayMs,
             Result = result,

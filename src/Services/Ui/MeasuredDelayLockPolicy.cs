@@ -1,5 +1,4 @@
 using MineLix.Models;
-using MineLix.Services.Acoustic;
 using MineLix.Services.Audio;
 using MineLix.Services.Measurement;
 
