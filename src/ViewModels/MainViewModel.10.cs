@@ -448,8 +448,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             InitializeUiPerformanceFromSettings(null);
             InitializeAppThemeFromSettings(null);
             InitializeAppLanguageFromSettings(null);
-            InitializeLiveRtaMonitorFromSettings(enabled: true, chartTickIdleUntilLedTelemetry: true);
-            SyncMeasurementReadinessWithCurrentIo(forceReadinessReset: false);
+            InitializeLiveRtaMonitorFromSettings(startWithLiveMicRta: false, ledViewSplOnlyWhenCalibrated: true);
+            SyncMeasurementReadinessWithCurrentIo(reloadFromDisk: false);
             // This clears any stale staged pass so `CaptureBetaIoCheckPassToSettings` does not
             // write it back.
             _pendingBetaIoCheckPassFromDisk = null;
@@ -475,15 +475,15 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         finally
         {
             // The flags are cleared before the Initialize calls, so changes those calls raise are
-            // filtered only by the remaining flags. Readiness is force-reset here, unlike the
-            // no-file path.
+            // filtered only by the remaining flags. Readiness is reloaded from the settings here,
+            // unlike the no-file path.
             _applyingUserAppSettings = false;
             _suppressAppSettingsPersist = false;
             InitializeUiPerformanceFromSettings(loaded);
             InitializeAppThemeFromSettings(loaded);
             InitializeAppLanguageFromSettings(loaded);
             InitializeAsioDriverRoutingMemory(loaded);
-            SyncMeasurementReadinessWithCurrentIo(forceReadinessReset: true);
+            SyncMeasurementReadinessWithCurrentIo(reloadFromDisk: true);
         }
     }
 }

@@ -453,7 +453,7 @@ public partial class MainViewModel : IDisposable
                         // context, so the property updates below run on the dispatcher thread.
                         wasapiBundle = await Task.Run(() =>
                             new WasapiOperatorRefreshBundle(
-                                _operatorIoDiscovery.DiscoverWaveOnly(forceRefresh: true),
+                                _operatorIoDiscovery.DiscoverWaveOnly(),
                                 _audioEngine.GetCaptureEndpoints(),
                                 _audioEngine.GetRenderEndpoints())).ConfigureAwait(true);
                         snapshot = wasapiBundle.Snapshot;
@@ -505,7 +505,7 @@ public partial class MainViewModel : IDisposable
                 else if (!IsMeasuring)
                     AudioDeviceStatus = AsioDriverNames.Count == 0 ? "I/O · không có ASIO driver" : "I/O · sẵn sàng";
                 SyncAudioHardwareStatus();
-                RefreshAudioBackendUiOptions(logChanges: false);
+                RefreshAudioBackendUiOptions(refreshAsioDriverList: false);
                 UpdateBackendMismatchBanner();
                 // The restore fallback check runs once, and only after initialization has
                 // finished. A toast appears only if a saved id was expected, the list is not
@@ -531,7 +531,7 @@ public partial class MainViewModel : IDisposable
                 // view model is still initializing.
                 if (!_mainViewModelInitializing)
                 {
-                    SyncMeasurementReadinessWithCurrentIo(resetBeta: true);
+                    SyncMeasurementReadinessWithCurrentIo(reloadFromDisk: true);
                     TryRestoreSavedRoutingFromSettings();
                     TryRestorePersistedBetaIoCheckPass();
                     RequestInputMonitorIfExplicitlyNeeded(nameof(RefreshAudioDevicesAsync));

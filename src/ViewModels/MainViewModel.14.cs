@@ -112,7 +112,7 @@ public partial class MainViewModel
         if (GalbevelLockedMeasureStep == GalbevelLockedMeasureStep.Completed
             || _galbevelLockedAccumulatedPasses.Count >= 3)
         {
-            ResetGalbevelLockedProgress(updateUi: true);
+            ResetGalbevelLockedProgress(resetUiLines: true);
         }
 
         // The next pass index equals the number of passes already stored. It is forced into 0..2
@@ -325,7 +325,7 @@ public partial class MainViewModel
                 sweepDur,
                 _measureCaptureSampleRate,
                 _measureCaptureChannels,
-                postSweepBufferSeconds: 0.30);
+                headroomSeconds: 0.30);
             DiagnosticLog.Locked(
                 $"requiredInterleaved={requiredInterleaved} (sweepDur={sweepDur:0.###} s, ch={_measureCaptureChannels}, SR={_measureCaptureSampleRate})");
 
@@ -437,9 +437,9 @@ public partial class MainViewModel
                 : null;
 
             float[]? galbevelPlaybackRefMono = null;
-            // For loopback reference, a mono reference sweep is generated at the capture rate so
-            // it matches the recorded samples.
-            if (refKind == SweepReferenceSourceKind.PlaybackLoopback)
+            // For the internal reference, a mono reference sweep is generated at the capture rate
+            // so it matches the recorded samples.
+            if (refKind == SweepReferenceSourceKind.InternalSoftware)
             {
                 var hi = ResolveActiveSweepQualitySettings();
                 galbevelPlaybackRefMono = SweepPlaybackReferenceGenerator.GenerateMonoReference(

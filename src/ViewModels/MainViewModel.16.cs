@@ -737,7 +737,7 @@ public partial class MainViewModel
             TryProcessMicCal94FromLiveRtaCoalescedMeter(s);
 
         // Peak holds may realign only while no measurement is running.
-        SyncLiveMeterLampUi(allowRealigningHolds: !IsMeasuring);
+        SyncLiveMeterLampUi(refreshOperatorClean: !IsMeasuring);
         RefreshOperatorSmartMeterDisplay();
         OnPropertyChanged(nameof(OperatorSidebarRefDbText));
         OnPropertyChanged(nameof(OperatorSidebarMicDbText));

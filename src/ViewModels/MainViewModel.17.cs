@@ -72,7 +72,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         MicHintLine = string.Empty;
         // Runs only after bands and labels are set to NoSignal, so the lamps show the cleared
         // state.
-        SyncLiveMeterLampUi(force: true);
+        SyncLiveMeterLampUi(refreshOperatorClean: true);
 
         // Mirroring and status summaries come last so they pick up the cleared values.
         MirrorMainMetersToCableTestIfNeeded();

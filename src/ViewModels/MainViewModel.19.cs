@@ -77,12 +77,9 @@ public partial class MainViewModel
 
         AnalysisPlotFactory.ApplySpectrumSnapshot(
             plotModel,
-            displayTitle: "Measured",
+            seriesTitle: AnalysisPlotFactory.SeriesMeasuredTitle,
             frequenciesHz: null,
-            magnitudeDb: null,
-            showFinalMeasured: true,
-            showFinalPredicted: true,
-            showFinalTarget: false);
+            magnitudeDb: null);
         AnalysisPlotFactory.ApplyCoherenceGamma2Snapshot(plotModel, null, null, true, false);
     }
 

@@ -42,8 +42,8 @@ namespace MineLix.ViewModels
 
             if (AnalysisChartLayoutHelper.IsIrChartMode(SelectedSweepMagnitudePhaseDisplayMode))
             {
-                // The last argument is isIrEmpty, as named in RefreshSweepPhaseDisplay; this
-                // method passes true on every path.
+                // The last argument asks for light invalidation; this method passes true on
+                // every path.
                 AnalysisPlotFactory.UpdateAnalysisPhaseChart(
                     AnalysisPhasePlot,
                     null,
@@ -126,7 +126,7 @@ namespace MineLix.ViewModels
                 _tfFineResidualOverlayDegrees,
                 ShouldShowTfFineResidualOverlay(),
                 true,
-                useNoiseStyleSweepPhase: ShouldUseNoiseStyleSweepPhaseTrace(),
+                smaartBoldLivePhase: ShouldUseNoiseStyleSweepPhaseTrace(),
                 isFrequencyVisible: f => AudioMeasurementDisplayFrequencyPolicy.IsSweepFrequencyVisible(f, displayQ, displaySr));
 
             ApplySweepLiveChartSuppressionIfNeeded();
@@ -266,8 +266,8 @@ namespace MineLix.ViewModels
                 maxPhase,
                 _tfFineResidualOverlayDegrees,
                 ShouldShowTfFineResidualOverlay(),
-                isIrEmpty: false,
-                useNoiseStyleSweepPhase: ShouldUseNoiseStyleSweepPhaseTrace(),
+                useLightInvalidation: false,
+                smaartBoldLivePhase: ShouldUseNoiseStyleSweepPhaseTrace(),
                 isFrequencyVisible: f => AudioMeasurementDisplayFrequencyPolicy.IsSweepFrequencyVisible(f, displayQ, displaySr));
             // Notified on every exit path so the unavailable message follows the chart state.
             OnPropertyChanged(nameof(ShowAnalysisPhaseUnavailableMessage));
@@ -314,16 +314,15 @@ namespace MineLix.ViewModels
             bool adjustDbAxisToFit,
             MeasuredSeriesSourceKind source,
             IReadOnlyList<double>? magnitudeCoherenceGamma2 = null,
-            bool useLightInvalidation = false,
-            bool ignoreFreeze = false)
+            bool useLightInvalidation = false)
         {
             if (AnalysisPlot == null)
                 return false;
 
             // A locked sweep blocks an RTA redraw unless pink-noise measuring or the sidebar live
-            // RTA monitor is active, or the caller passes ignoreFreeze. When blocked, nothing is
-            // drawn and the recorded source stays as it was.
-            if (source == MeasuredSeriesSourceKind.RtaMeasured && !ignoreFreeze && IsSweepMeasuredSeriesLocked())
+            // RTA monitor is active. When blocked, nothing is drawn and the recorded source stays
+            // as it was.
+            if (source == MeasuredSeriesSourceKind.RtaMeasured && IsSweepMeasuredSeriesLocked())
             {
                 if (!IsPinkNoiseMeasureActive())
                 {
@@ -401,16 +400,16 @@ namespace MineLix.ViewModels
                 }
             }
 
-            // The ensure-visible flag is cleared only when γ² data exists and the chart setting
-            // does not show coherence. Other sources always pass true.
-            bool magnitudeVisible = true;
+            // The coherence series is left alone only when γ² data exists and the chart setting
+            // does not show coherence. Other sources always update it.
+            bool updateCoherence = true;
             if (source == MeasuredSeriesSourceKind.SweepMeasured || source == MeasuredSeriesSourceKind.RtaMeasured)
             {
                 bool hasGammaForPlot = coherenceForPlot != null && coherenceForPlot.Count > 0;
                 if (hasGammaForPlot && !(source == MeasuredSeriesSourceKind.RtaMeasured
                         ? ShouldShowLiveRtaCoherenceOnChart(true)
                         : ShouldShowCoherenceOverlayForCurrentChart(true)))
-                    magnitudeVisible = false;
+                    updateCoherence = false;
             }
 
             // RTA always uses light invalidation, whatever the caller passed.
@@ -424,9 +423,9 @@ namespace MineLix.ViewModels
                 drawMag,
                 adjustDbAxisToFit,
                 coherenceForPlot,
-                useLightInvalidation: useLight,
-                ensureMagnitudeSeriesVisible: magnitudeVisible,
-                applyDisplaySmoothing: false);
+                useLightChartInvalidation: useLight,
+                updateCoherenceSeries: updateCoherence,
+                deferPlotInvalidation: false);
 
             if (source == MeasuredSeriesSourceKind.RtaMeasured)
             {
@@ -727,12 +726,12 @@ namespace MineLix.ViewModels
 
             // The trust line is shown only on Pass and only when the resolved text is non-blank.
             var model = new SweepDelayChartOverlayHelper.DisplayModel(
-                Title: aPrimary,
-                Detail: dLine,
-                Line2: polarityLine,
-                Line2StatusKind: polarityLine2Kind,
-                Line2AccentKind: polarityAccent,
-                Line3: AlignmentCorrelationSemantics.FormatCorrelationQualityLine(displayCorr),
+                MeasuredDelayLine: aPrimary,
+                DistanceLine: dLine,
+                PolarityLine: polarityLine,
+                PolarityStatusKind: polarityLine2Kind,
+                PolarityAccentKind: polarityAccent,
+                CorrelationLine: AlignmentCorrelationSemantics.FormatCorrelationQualityLine(displayCorr),
                 TrustLine: quality == LastMeasurementQualityKind.Pass
                     ? SweepDelayChartOverlayHelper.ResolveTrustStatusLine(
                         _operatorMeasuredDelayLockTrust,
@@ -750,7 +749,7 @@ namespace MineLix.ViewModels
                                    trust.IsTrustedCandidate)),
                 InsertedDelayLine: panel.OverlayInsertedDelayLine,
                 InsertedDistanceLine: panel.OverlayInsertedDistanceLine,
-                WarningLine: DelayDistanceDisplayHelper.FormatWarningBlock(panel.WarningLines));
+                WarningBlock: DelayDistanceDisplayHelper.FormatWarningBlock(panel.WarningLines));
             ApplyAnalyzerSweepDelayOverlayDisplay(model);
         }
     }

@@ -376,7 +376,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
         // Called before the early return, so the series is ensured even when the overlay is then
         // hidden.
-        _ = AnalysisPlotFactory.EnsureEqCorrectionSeries(AnalysisPlot);
+        AnalysisPlotFactory.EnsureEqCorrectionSeries(AnalysisPlot);
 
         // The magnitude sum needs a cached simulation grid of at least two points and at least one
         // enabled PEQ band.
@@ -435,7 +435,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             // Turned off before the Sync calls below, which read these flags.
             ShowRawMeasuredOverlay = false;
             ShowSolverMeasuredOverlay = false;
-            AnalysisPlotFactory.UpdateSimulatedSpectrum(AnalysisPlot, simFreq, simulatedDb, true, galbevelLockedAdvancedOverlays: false);
+            AnalysisPlotFactory.UpdateSimulatedSpectrum(AnalysisPlot, simFreq, simulatedDb, true, visibleWhenValid: false);
             // In simple mode the predicted overlay shows the simulated curve. Advanced mode hides
             // it instead.
             AnalysisPlotFactory.UpdatePredictedResponseOverlay(AnalysisPlot, simFreq, simulatedDb, true);
@@ -447,7 +447,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
         else
         {
-            AnalysisPlotFactory.UpdateSimulatedSpectrum(AnalysisPlot, simFreq, simulatedDb, true, galbevelLockedAdvancedOverlays: true);
+            AnalysisPlotFactory.UpdateSimulatedSpectrum(AnalysisPlot, simFreq, simulatedDb, true, visibleWhenValid: true);
             AnalysisPlotFactory.UpdatePredictedResponseOverlay(AnalysisPlot, null, null, false);
             RefreshGalbevelEqCorrectionOverlay();
             SyncRawMeasuredOverlay();
@@ -480,7 +480,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         {
             ShowRawMeasuredOverlay = false;
             ShowSolverMeasuredOverlay = false;
-            AnalysisPlotFactory.UpdateSimulatedSpectrum(AnalysisPlot, simFreq, simulatedDb, true, galbevelLockedAdvancedOverlays: false);
+            AnalysisPlotFactory.UpdateSimulatedSpectrum(AnalysisPlot, simFreq, simulatedDb, true, visibleWhenValid: false);
             AnalysisPlotFactory.UpdatePredictedResponseOverlay(AnalysisPlot, simFreq, simulatedDb, true);
             RefreshGalbevelEqCorrectionOverlay();
             SyncRawMeasuredOverlay();
@@ -490,7 +490,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
         else
         {
-            AnalysisPlotFactory.UpdateSimulatedSpectrum(AnalysisPlot, simFreq, simulatedDb, true, galbevelLockedAdvancedOverlays: true);
+            AnalysisPlotFactory.UpdateSimulatedSpectrum(AnalysisPlot, simFreq, simulatedDb, true, visibleWhenValid: true);
             AnalysisPlotFactory.UpdatePredictedResponseOverlay(AnalysisPlot, null, null, false);
             RefreshGalbevelEqCorrectionOverlay();
             SyncRawMeasuredOverlay();

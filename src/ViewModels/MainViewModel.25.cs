@@ -616,7 +616,7 @@ public partial class MainViewModel
     private void ClearDelayBaseline()
     {
         // The internal clear does not report to the UI because this command shows its own toast.
-        ClearDelayBaselineInternal(reportToUi: false);
+        ClearDelayBaselineInternal(showToast: false);
         PushToast("Đã xóa baseline Delay Finder.");
     }
 

@@ -686,7 +686,7 @@ namespace MineLix.ViewModels
                 : run.Orchestrator.ProgressLine;
             FirVerifyProgressLine = progress;
             StatusMessage = $"{progress} — measuring…";
-            SetPhaseToolsBusy(true, progressLine: progress);
+            SetPhaseToolsBusy(true, busyText: progress);
             // These properties are computed, so they need explicit change notification.
             OnPropertyChanged(nameof(IsFirVerifyRunning));
             OnPropertyChanged(nameof(CanCancelVerifyFir));

@@ -691,7 +691,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // Devices are re-enumerated first, and the ASIO list is rebuilt without re-applying a
         // selection, so the displays that follow read current lists.
         RequestRefreshAudioDevicesForced();
-        RefreshAsioDriverList(applySelection: false);
+        RefreshAsioDriverList(probeAvailability: false);
         RefreshOperatorCompactIoDisplay();
         RefreshMeasurementSetupUi();
         RefreshWasapiOperatorChannelUi();

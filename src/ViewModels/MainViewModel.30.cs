@@ -23,7 +23,6 @@ using MineLix.Services.Analysis.AutoEq;
 using MineLix.Services.Audio;
 using MineLix.Services.Diagnostics;
 using MineLix.Services.Measurement;
-using MineLix.Services.Publishing;
 using MineLix.Services.Ui;
 using MineLix.Views;
 
@@ -277,7 +276,7 @@ namespace MineLix.ViewModels
                     capture.SampleRate,
                     capture.PeakDbFs,
                     capture.PeakAbs),
-                isReferenceChannel: false,
+                isReference: false,
                 out _);
             var micDisplay = BetaIoCheckDisplayHelper.FormatChannelPill(micChannelStatus);
             var micReadiness = IoMicReadinessHelper.EvaluateChannelStatus(micChannelStatus);
@@ -353,7 +352,7 @@ namespace MineLix.ViewModels
             // With an internal reference outside the Smaart ASIO setup, there is no reference
             // input to record. Only tone playback is checked, and starting playback alone counts
             // as a pass.
-            if (kind == SweepReferenceSourceKind.Internal && !IsSmaartAsioMeasurementSetup)
+            if (kind == SweepReferenceSourceKind.InternalSoftware && !IsSmaartAsioMeasurementSetup)
             {
                 if (!TryResolveCheckIoEndpoints(out var refMissing))
                 {
@@ -413,7 +412,7 @@ namespace MineLix.ViewModels
                     capture.SampleRate,
                     capture.PeakDbFs,
                     capture.PeakAbs),
-                isReferenceChannel: true,
+                isReference: true,
                 out _);
             // For the reference channel only Ok passes. A warning status counts as Fail here,
             // unlike the MIC test.

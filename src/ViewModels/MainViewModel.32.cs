@@ -310,13 +310,13 @@ namespace MineLix.ViewModels
                 _measuredSeriesSource = MeasuredSeriesSourceKind.RtaMeasured;
                 if (!_liveRtaMeasuredLineHidden)
                 {
-                    AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, false);
+                    AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, false, deferPlotInvalidation: true);
                     _liveRtaMeasuredLineHidden = true;
                 }
             }
             else if (_liveRtaMeasuredLineHidden)
             {
-                AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, true);
+                AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, true, deferPlotInvalidation: true);
                 _liveRtaMeasuredLineHidden = false;
             }
             var invalidateSw = Stopwatch.StartNew();

@@ -189,7 +189,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
     private void ApplyAppLanguage(AppLanguageKind language, bool persist)
     {
-        LocalizationManager.Apply(language, persist: true);
+        LocalizationManager.Apply(language);
         // Saving is scheduled only when the caller asks for it and neither suppression flag is
         // set.
         if (persist && !_suppressAppSettingsPersist && !_applyingUserAppSettings)

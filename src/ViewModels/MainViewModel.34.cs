@@ -188,10 +188,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             SetPhaseToolsBusy(
                 true,
                 "Building Lab FIR…",
-                workflowScope: userSelectedRegion ? "SelectedRegionLabFir-build" : "SmartAutoLabFir-build");
-            // The gates above have already run, so the build context turns off its own preflight
-            // gate. The context lives only for this one build call.
-            ApplyDalvevoLabFirBuildContext(region, suppressPreflightGate: true);
+                source: userSelectedRegion ? "SelectedRegionLabFir-build" : "SmartAutoLabFir-build");
+            // The lab build context refuses a latency-only fallback, so the build yields a real
+            // correction or fails. The context lives only for this one build call.
+            ApplyDalvevoLabFirBuildContext(region, disallowLatencyOnlyFallback: true);
             LabFirBuildResult buildResult;
             try
             {
@@ -202,7 +202,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 ClearDalvevoLabFirBuildContext();
                 SetPhaseToolsBusy(
                     false,
-                    workflowScope: userSelectedRegion ? "SelectedRegionLabFir-build" : "SmartAutoLabFir-build");
+                    source: userSelectedRegion ? "SelectedRegionLabFir-build" : "SmartAutoLabFir-build");
             }
 
             if (!buildResult.Success)
@@ -578,17 +578,17 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     /// </summary>
     private MeasurementIoFingerprint CaptureCurrentIoFingerprint() =>
         new(
-            AudioBackend: SelectedAudioBackendName,
-            PlaybackDeviceId: SelectedOutput?.DeviceId ?? _pinnedOutputDeviceId,
-            CaptureDeviceId: SelectedMic?.DeviceId ?? _pinnedInputDeviceId,
-            CaptureSampleRate: (int)ParseSampleRateHz(SelectedSampleRate),
+            Backend: SelectedAudioBackendName,
+            OutputDeviceId: SelectedOutput?.DeviceId ?? _pinnedOutputDeviceId,
+            InputDeviceId: SelectedMic?.DeviceId ?? _pinnedInputDeviceId,
+            SampleRateHz: (int)ParseSampleRateHz(SelectedSampleRate),
             Buffer: SelectedBuffer,
             AsioExcitationOutputChannelIndex: IsSmaartAsioMeasurementSetup ? AsioExcitationOutputChannelIndex : null,
             AsioReferenceOutputChannelIndex: IsSmaartAsioMeasurementSetup ? AsioReferenceOutputChannelIndex : null,
             AsioRefInputChannelIndex: IsSmaartAsioMeasurementSetup ? AsioRefInputChannelIndex : null,
             AsioMicInputChannelIndex: IsSmaartAsioMeasurementSetup ? AsioMicInputChannelIndex : null,
-            MeasurementSetupKind: SelectedMeasurementSetupKind.ToString(),
-            AsioDriverFingerprint: IsSmaartAsioMeasurementSetup ? SelectedAsioDriverName : null);
+            MeasurementSetup: SelectedMeasurementSetupKind.ToString(),
+            AsioDriverName: IsSmaartAsioMeasurementSetup ? SelectedAsioDriverName : null);
 
     [RelayCommand]
     private void ClearMeasurementValidation()

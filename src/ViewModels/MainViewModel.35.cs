@@ -347,7 +347,7 @@ namespace MineLix.ViewModels
         {
             SelectedAudioRoutingPreset = AudioRoutingPresetKind.SmaartStyleAsioTf;
             SelectedAudioBackendName = AudioBackendKind.AsioExperimental.ToString();
-            RefreshAsioDriverList(quiet: false);
+            RefreshAsioDriverList(probeAvailability: false);
             if (!string.IsNullOrWhiteSpace(SelectedAsioDriverName))
                 SyncAsioDriverToPinnedDeviceIds(SelectedAsioDriverName);
             SyncSelectedAudioBackendUiOptionFromName();
@@ -360,7 +360,7 @@ namespace MineLix.ViewModels
             if (!string.IsNullOrWhiteSpace(SelectedAsioDriverName) &&
                 TryApplyAsioRoutingForDriver(SelectedAsioDriverName))
             {
-                ClampAsioChannelMapToHardware(announce: true);
+                ClampAsioChannelMapToHardware(resetToDefaultsIfInvalid: false);
             }
             else
             {

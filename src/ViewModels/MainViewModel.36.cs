@@ -722,10 +722,10 @@ namespace MineLix.ViewModels
         /// </summary>
         private async Task<bool> EnsureMeasureIoReadyAsync()
         {
-            _measureStartupTiming?.MarkIoInitStart(forceReinitializeRequired: false);
+            _measureStartupTiming?.MarkIoInitStart(reused: false);
             if (CanReuseMeasureIoForCurrentSelection())
             {
-                _measureStartupTiming?.MarkIoReuseCheckDone(reusable: true);
+                _measureStartupTiming?.MarkIoReuseCheckDone(reused: true);
                 StatusMessage = "Thiết bị audio sẵn sàng — đang chuẩn bị sweep…";
                 // Same rule as PrepareAudioForNewMeasureRun: a running pink or noise TF capture is
                 // kept.
@@ -743,7 +743,7 @@ namespace MineLix.ViewModels
                 return true;
             }
 
-            _measureStartupTiming?.MarkIoReuseCheckDone(reusable: false);
+            _measureStartupTiming?.MarkIoReuseCheckDone(reused: false);
 
             StatusMessage = "Đang mở thiết bị audio…";
             try

@@ -16,7 +16,6 @@ using MineLix.Services.Spl;
 using MineLix.Services.Ui;
 using MineLix.Views;
 using MineLix.Views.SafeShell;
-using Windows = System.Windows;
 
 namespace MineLix.ViewModels;
 
@@ -263,7 +262,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             DiagnosticLog.RtaTimer("still_running=false restarting=true");
         }
 
-        NotifyInputMonitorStartSuccess(restoredAfterMicCal94: true);
+        NotifyInputMonitorStartSuccess(_audioEngine.IsCapturing);
         return true;
     }
 
@@ -349,7 +348,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         var dialog = new AddSplMonitorDialog
         {
-            Owner = Windows.Application.Current?.MainWindow,
+            Owner = System.Windows.Application.Current?.MainWindow,
             DataContext = BuildAddSplMonitorDialogVm(maxCh)
         };
         if (dialog.ShowDialog() != true || dialog.ResultDefinition == null)
@@ -621,7 +620,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         var dialog = new TextPromptDialog(Loc.T("MultiSpl_MenuRename"), Loc.T("MultiSpl_Name"), card.DisplayName)
         {
-            Owner = Windows.Application.Current?.MainWindow
+            Owner = System.Windows.Application.Current?.MainWindow
         };
         // A cancelled or whitespace-only entry changes nothing. The name is stored trimmed.
         if (dialog.ShowDialog() != true || string.IsNullOrWhiteSpace(dialog.ResultText))
@@ -660,7 +659,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         vm.Name = card.DisplayName;
         var dialog = new AddSplMonitorDialog
         {
-            Owner = Windows.Application.Current?.MainWindow,
+            Owner = System.Windows.Application.Current?.MainWindow,
             DataContext = vm
         };
         if (dialog.ShowDialog() != true || dialog.ResultDefinition == null)

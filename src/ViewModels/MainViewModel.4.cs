@@ -632,7 +632,8 @@ public partial class MainViewModel
         MineLix.Services.AnalysisPlotFactory.SetSweepDisplaySeriesVisibility(
             AnalysisPlot,
             showMagnitudeSeries: true,
-            showCoherenceSeries: false);
+            showCoherenceSeries: false,
+            useLightInvalidation: true);
         RefreshRtaMeasuredChartStyle();
         ApplyRtaMagnitudeAxisForCurrentMode(force: true);
         AnalysisPlot.InvalidatePlot(updateData: true);

@@ -146,7 +146,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         if (latched is not null && latched.HasFiniteEffective && ds.IsInserted)
         {
             return NoiseTfBasicResultPolicy.Resolve(
-                advisoryActive: true,
+                hasFound: true,
                 ds.IsInserted,
                 latched.EffectiveDelayMs,
                 latched.FoundDelayMs,
@@ -155,7 +155,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
 
         var conf = ResolveNoiseTfConfidence01();
-        // The result counts as advisory only when the found estimate has a finite delay.
+        // A delay counts as found only when the found estimate has a finite delay.
         return NoiseTfBasicResultPolicy.Resolve(
             ds.FoundEstimate is { HasFiniteDelay: true },
             ds.IsInserted,
@@ -459,7 +459,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     /// <summary>Phase View reset — intentionally does NOT reset complex H, IR, Fine Delay, or AUTO state.</summary>
     internal void ResetPhaseDisplayStateForSourceChange(string reason)
     {
-        _noiseTfPhaseDisplayState.ResetRenderCachesForSourceChange(coherenceClearRequired: true);
+        _noiseTfPhaseDisplayState.ResetRenderCachesForSourceChange(seedVisible: true);
         NoiseTfPhaseDisplayStatusLine = "Phase display reset (source/view)";
     }
 
@@ -473,7 +473,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private void ResetNoiseTfPhaseView()
     {
         ResetPhaseDisplayStateForSourceChange("manual_reset_phase_view");
-        PublishNoiseTfDisplayRefresh();
+        PublishNoiseTfDisplayRefresh(gainOnly: false);
         StatusMessage = "Phase View reset — hysteresis/hold cleared (Delay/Snapshot giữ nguyên).";
     }
 

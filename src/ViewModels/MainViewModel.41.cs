@@ -82,7 +82,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // Any pending pause request is cleared, so the new monitor session is not paused straight
         // away.
         Volatile.Write(ref _monitorPauseRequested, 0);
-        _liveMicMonitor.BeginSession(ResolveAppliedRoutingSnapshot(), source, driveMonitorOutput: true);
+        _liveMicMonitor.BeginSession(ResolveAppliedRoutingSnapshot(), source);
         MarkInputMonitorStartRequested();
         _rtaTimerStartSource = "noise_tf_handoff";
         StartLiveRta();
@@ -134,7 +134,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
         // The session is reset before IsNoiseTfRunning is set, so worker ticks never see the flag
         // with the previous session's state. The last display is kept.
-        ResetNoiseTfSession("play_start", clearLastDisplay: false);
+        ResetNoiseTfSession("play_start", preserveDelayResults: false);
         IsNoiseTfRunning = true;
         ApplyNoiseTfChartLayout();
         ApplyNoiseTfMagnitudeAxisView(force: true);
@@ -189,8 +189,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                     magDb,
                     _noiseTfPhaseDeg,
                     _noiseTfCoherence,
-                    asFrozenMeasurement: true,
-                    gainPairedCoherenceDisplay: null,
+                    applyTrimAndPhase: true,
+                    coherenceDisplay: null,
                     phaseSeriesOpacity: 1.0);
             }
         }
@@ -574,7 +574,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                         currentSessionId,
                         _noiseTfLastRenderedGeneration,
                         _noiseTfLastRenderedDisplayRevision,
-                        forceRefreshDuringStartup: pipelineActive))
+                        modeAllowsRender: pipelineActive))
                 {
                     selected = refreshMeasurement;
                 }
@@ -596,7 +596,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                             currentSessionId,
                             _noiseTfLastRenderedGeneration,
                             _noiseTfLastRenderedDisplayRevision,
-                            forceRefreshDuringStartup: pipelineActive && IsNoiseTfOperatorMode()))
+                            modeAllowsRender: pipelineActive && IsNoiseTfOperatorMode()))
                     {
                         var timestampTicks = Environment.TickCount64;
                         var manualGainRefresh = forceTrimRefresh || forceGainRefresh;
@@ -659,7 +659,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                             currentSessionId,
                             _noiseTfLastRenderedGeneration,
                             _noiseTfLastRenderedDisplayRevision,
-                            forceRefreshDuringStartup: pipelineActive))
+                            modeAllowsRender: pipelineActive))
                     {
                         selected = measurementFrame;
                     }
@@ -684,15 +684,15 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 displayFrame.DisplayMagnitudeDb,
                 displayFrame.DisplayPhaseDegrees,
                 displayFrame.Coherence,
-                asFrozenMeasurement: false,
-                gainPairedCoherenceDisplay: displayFrame.CoherenceDisplay,
+                applyTrimAndPhase: false,
+                coherenceDisplay: displayFrame.CoherenceDisplay,
                 phaseSeriesOpacity: displayFrame.PhaseSeriesOpacity);
 
             // Mark the complete generation as rendered only when the charts actually updated.
             if (!NoiseTfChartReadiness.ShouldMarkCompleteGenerationRendered(
-                    applyTrimEveryMeasure: pipelineActive && IsNoiseTfOperatorMode(),
-                    chartReadyComplete: true,
-                    chartsReflectRequestedDisplay: chartsReflectRequestedDisplay))
+                    modeAllowsRender: pipelineActive && IsNoiseTfOperatorMode(),
+                    frameIsComplete: true,
+                    chartUpdateSucceeded: chartsReflectRequestedDisplay))
             {
                 return;
             }
@@ -845,8 +845,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             displayFrame.DisplayMagnitudeDb,
             displayFrame.DisplayPhaseDegrees,
             displayFrame.Coherence,
-            asFrozenMeasurement: false,
-            gainPairedCoherenceDisplay: displayFrame.CoherenceDisplay,
+            applyTrimAndPhase: false,
+            coherenceDisplay: displayFrame.CoherenceDisplay,
             phaseSeriesOpacity: displayFrame.PhaseSeriesOpacity);
         if (!chartsReflectRequestedDisplay)
         {
@@ -918,8 +918,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             frame.DisplayMagnitudeDb,
             frame.DisplayPhaseDegrees,
             frame.Coherence,
-            asFrozenMeasurement: false,
-            gainPairedCoherenceDisplay: frame.CoherenceDisplay,
+            applyTrimAndPhase: false,
+            coherenceDisplay: frame.CoherenceDisplay,
             phaseSeriesOpacity: frame.PhaseSeriesOpacity);
         return frame;
     }

@@ -223,17 +223,16 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 AnalysisPhasePlot,
                 phaseXSource,
                 phaseSeries,
-                phaseDifference: true,
-                traceColorKey: null,
-                yMin: -180,
-                yMax: 180,
-                efGuideCurves: null,
-                allowLinearMagnitudeY: false,
-                includeCleanSweepTraces: true,
-                reverseFrequencyAxisOrder: true,
-                boldPhaseTrace: IsNoiseTfBoldPhaseTraceEnabled,
-                phaseTraceOpacity: phaseSeriesOpacity,
-                phaseAlignAdjustedTrace: null);
+                visible: true,
+                phaseAxisTitle: null,
+                phaseAxisMinimum: -180,
+                phaseAxisMaximum: 180,
+                fineResidualDegrees: null,
+                showFineResidual: false,
+                useLightInvalidation: true,
+                deferPlotInvalidation: true,
+                smaartBoldLivePhase: IsNoiseTfBoldPhaseTraceEnabled,
+                seriesOpacity: phaseSeriesOpacity);
             ApplyNoiseTfPhaseAxisView(force: false);
             ApplyNoiseTfFrequencyFocusAxis();
             if (IsPhaseAlignPreviewActive)
@@ -325,12 +324,12 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         var waitingStyle = AnalysisPlotFactory.TryApplyRtaMagnitudeAxisStyle(
             AnalysisPlot,
             SelectedRtaDisplayLevelMode,
-            scrollOffsetDb: _rtaMagnitudeAxisScrollDb,
+            _rtaMagnitudeAxisScrollDb,
             out var visMin,
             out var visMax,
-            applyOnly: true,
-            usePersistedLiveRtaSplScale: RtaChartAxisScaleHelper.ResolveLiveRtaSplSpectrumScale());
-        AnalysisPlotFactory.TryApplyRtaSmaartLiveChartChrome(AnalysisPlot);
+            useSmaartBarsLevelScale: true,
+            axisScaleOverride: RtaChartAxisScaleHelper.ResolveLiveRtaSplSpectrumScale());
+        AnalysisPlotFactory.TryApplyRtaSmaartLiveChartChrome(AnalysisPlot, true);
         AnalysisPlotFactory.EnsureFixedFrequencyAxisRange(AnalysisPlot, "NoiseTF-Wait");
         AnalysisPlotFactory.EnsureMagnitudeFrequencyAxisKey(AnalysisPlot);
         AnalysisPlotFactory.EnsureNoiseTfCoherenceAxis(AnalysisPlot);
@@ -491,7 +490,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             return;
         }
 
-        var refreshContext = CaptureNoiseTfDisplayRefreshContext(updateTrimCache: true);
+        var refreshContext = CaptureNoiseTfDisplayRefreshContext();
         var displayFrame = BuildAndRenderNoiseTfDisplayFrame(frame, refreshContext);
         _noiseTfLastRenderedDisplayFrame = displayFrame;
         _noiseTfLastRenderedGeneration = frame.GenerationId;

@@ -19,7 +19,6 @@ using CommunityToolkit.Mvvm.Input;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using MetricPoint = MineLix.Models.MetricPoint;
 using OxyPlot.Wpf;
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
@@ -37,24 +36,9 @@ using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Audio;
-using MineLix.Services.Commands;
-using MineLix.Services.Dsp;
-using MineLix.Services.Filters;
 using MineLix.Services.Ui;
-using MineLix.Services.TestCenter;
-using MineLix.Output;
 using MineLix.Services.Export;
 using MineLix.Services.Measurement;
-using MineLix.Services.Modeling;
-using MineLix.Services.Results;
-using MineLix.Services.Storage;
-using MineLix.Services.Workspace;
-using MineLix.ViewModels.Commands;
-using MineLix.ViewModels.Diagnostics;
-using MineLix.ViewModels.FrequencyResponse;
-using MineLix.ViewModels.Inspector;
-using MineLix.ViewModels.Measurement;
-using MineLix.ViewModels.Wizard;
 
 namespace MineLix.ViewModels;
 
@@ -822,24 +806,24 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // The 512-tap probe always runs. The 1024 probe is skipped only for export when
         // allowAdvanced1024 is false. The 2048 probe runs only outside export in technician mode.
         // A failed probe leaves its effect null for the selector.
-        if (TryBuildPlanForTapProbe(sweep, region, 512, sampleRateHz, delayMs, hasDelay, delaySource, out var plan512, enableAccuracy2: false))
+        if (TryBuildPlanForTapProbe(sweep, region, 512, sampleRateHz, delayMs, hasDelay, delaySource, out var plan512, allow2048: false))
             effect512 = AnalyzePlanEffect(plan512);
 
         if (!forTalreLinExport || allowAdvanced1024)
         {
-            if (TryBuildPlanForTapProbe(sweep, region, 1024, sampleRateHz, delayMs, hasDelay, delaySource, out var plan1024, enableAccuracy2: false))
+            if (TryBuildPlanForTapProbe(sweep, region, 1024, sampleRateHz, delayMs, hasDelay, delaySource, out var plan1024, allow2048: false))
                 effect1024 = AnalyzePlanEffect(plan1024);
         }
 
         if (!forTalreLinExport && IsTechnicianMode)
         {
-            if (TryBuildPlanForTapProbe(sweep, region, 2048, sampleRateHz, delayMs, hasDelay, delaySource, out var plan2048, enableAccuracy2: true))
+            if (TryBuildPlanForTapProbe(sweep, region, 2048, sampleRateHz, delayMs, hasDelay, delaySource, out var plan2048, allow2048: true))
                 effect2048 = AnalyzePlanEffect(plan2048);
         }
 
         if (forTalreLinExport)
         {
-            OperatorAutoTapSelector.SelectForTalreLinExport(
+            OperatorAutoTapSelector.SelectForDalvevoLabExport(
                 effect512,
                 effect1024,
                 effect2048,

@@ -436,7 +436,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         SoftHideNoiseTfChartOverlays(clearMeasured: !LastSweepValid);
         // The delay cache and the ASIO input are kept, so returning to this mode does not need a
         // new delay lock or a device reopen.
-        ResetNoiseTfSession("mode_leave_soft", preserveDelayCache: true);
+        ResetNoiseTfSession("mode_leave_soft", preserveDelayResults: true);
         SoftParkInputMonitorKeepingAsio("mode_leave_noise_tf");
         RefreshPinkRtaPlayUi();
         RefreshOperatorCleanChartStatus();
@@ -590,7 +590,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         _liveRtaLeveledViewportActive = false;
         ApplyNoiseTfChartLayout();
         // The delay cache is kept, so re-entering the mode does not lose a measured delay.
-        ResetNoiseTfSession("mode_enter", preserveDelayCache: true);
+        ResetNoiseTfSession("mode_enter", preserveDelayResults: true);
         NotifyModeSeparationUiChanged();
         NotifySweepQualityUiChanged();
         RefreshOperatorChartWorkflowHeader();

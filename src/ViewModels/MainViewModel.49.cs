@@ -60,7 +60,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             // ignored.
             var step = PhaseAlignPreviewPolicy.ResolveKeyboardDelayStepMs(
                 PhaseAlignAnchorFrequencyHz,
-                coarse: false);
+                ctrl: false);
             if (shift)
                 step *= 3d;
             var signed = wheelDelta > 0 ? step : -step;
@@ -92,7 +92,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // the same anchor.
         var msPerPixel = PhaseAlignPreviewPolicy.ResolveKeyboardDelayStepMs(
             PhaseAlignAnchorFrequencyHz,
-            coarse: false) / 5d;
+            ctrl: false) / 5d;
         var next = PhaseAlignPreviewPolicy.ClampPreviewDelayMs(
             _phaseAlignPreview.GetPreviewDelayMs(id) + deltaXPixels * msPerPixel);
         _phaseAlignPreview.SetPreviewDelayMs(id, next);
@@ -340,7 +340,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // Live data is re-published only in Noise TF operator mode and once a measurement frame
         // exists. Snapshot overlays are reapplied in every case.
         if (_noiseTfLastMeasurementFrame != null && IsNoiseTfOperatorMode())
-            PublishNoiseTfDisplayRefresh();
+            PublishNoiseTfDisplayRefresh(gainOnly: false);
         ReapplyAllMeasurementSnapshotOverlays();
         RefreshPhaseAlignCrossoverBandAnnotation();
         NotifyPhaseAlignPreviewUiChanged();

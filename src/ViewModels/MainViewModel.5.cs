@@ -11,29 +11,16 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MineLix.Models;
 using MineLix.Models.AutoEq;
-using MineLix.Operator;
-using MineLix.Operator.Commands;
-using MineLix.RunnerCli;
 using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Analysis.AutoEq;
 using MineLix.Services.Audio;
-using MineLix.Services.Calibration;
-using MineLix.Services.Crossover;
 using MineLix.Services.Measurement;
-using MineLix.Services.Measurement.BandSpl;
-using MineLix.Services.Measurement.BandSpl.Bands;
-using MineLix.Services.Operator;
-using MineLix.Services.OperatorUi;
-using MineLix.Services.PresetApply;
-using MineLix.Services.Shell;
 using MineLix.Services.Spl;
 using MineLix.Services.Ui;
-using MineLix.ViewModels.Shell;
 using MineLix.Views.SafeShell;
 using NAudio.Wave;
 using OxyPlot;
-using MineLix.Services.Routing;
 using MineLix.Services.Diagnostics;
 
 namespace MineLix.ViewModels
@@ -369,7 +356,9 @@ namespace MineLix.ViewModels
                 }
 
                 phase = phaseLocal;
-                _autoEqPreflightToneFeed.EnqueueMono(mono.AsSpan(0, framesThisChunk), ch);
+                var chunk = mono.AsSpan(0, framesThisChunk).ToArray();
+                _audioEngine.EnqueuePlayback(
+                    SignalGeneratorService.InterleavedFloatToPlaybackBytes(ExpandMonoToInterleavedCal(chunk, ch), wf, out _));
             }
 
             try

@@ -466,7 +466,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         RefreshSweepPhaseDisplay();
         AnalysisPhasePlot?.InvalidatePlot(true);
         NotifyPhaseFineWorkflowChanged();
-        RequestPhaseToolsUiRefresh();
+        RequestPhaseToolsUiRefresh(immediate: true);
     }
 
     private void NotifyPhaseFineWorkflowChanged()

@@ -19,7 +19,6 @@ using OxyPlot.Axes;
 using OxyPlot.Series;
 using OxyPlot.Wpf;
 using MineLix.Models;
-using MineLix.Models.Analyzer;
 using MineLix.Models.AutoEq;
 using MineLix.Services;
 using MineLix.Services.Audio;

@@ -177,7 +177,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             AnalysisPlotFactory.SetSweepDisplaySeriesVisibility(
                 AnalysisPlot,
                 ShouldShowRtaMeasuredLineTrace(),
-                ShouldShowLiveRtaCoherenceOnChart(true) && chartCohSnapshot != null && chartCohSnapshot.Length > 0);
+                ShouldShowLiveRtaCoherenceOnChart(true) && chartCohSnapshot != null && chartCohSnapshot.Length > 0,
+                useLightInvalidation: true);
             AnalysisPlotFactory.LogPinkRtaMeasuredVisibilityGuard(AnalysisPlot);
             // A full-invalidate draw reapplies the overlays with no throttle (0). Other draws pass
             // 500.
@@ -335,7 +336,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // falling back to the defaults, until a successful apply.
         _rtaMagnitudeAxisAppliedMin = axisMin;
         _rtaMagnitudeAxisAppliedMax = axisMax;
-        AnalysisPlotFactory.TryApplyRtaSmaartLiveChartChrome(AnalysisPlot, technicianMode: true);
+        AnalysisPlotFactory.TryApplyRtaSmaartLiveChartChrome(AnalysisPlot, active: true);
         RefreshStackedAnalysisChartSeam();
         var mag = AnalysisPlot.Axes.OfType<LinearAxis>().FirstOrDefault(a => a.Position == AxisPosition.Left);
         if (mag != null)
@@ -733,9 +734,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             return;
         }
 
-        // Makes the measured series visible again after the reset without refreshing the scene
-        // here.
-        AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, visible: true, deferPlotInvalidation: true);
+        // Makes the measured series visible again after the reset.
+        AnalysisPlotFactory.TrySetMeasuredMagnitudeSeriesVisible(AnalysisPlot, visible: true);
         _liveRtaMeasuredLineHidden = false;
     }
 

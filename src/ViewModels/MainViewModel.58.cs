@@ -139,7 +139,8 @@ public partial class MainViewModel
                     userPlotDb,
                     true,
                     MeasuredSeriesSourceKind.SweepMeasured,
-                    coh);
+                    coh,
+                    useLightInvalidation: true);
                 magnitudePoints = userPlotFreq.Length;
                 if (magnitudeApplied)
                 {
@@ -173,7 +174,8 @@ public partial class MainViewModel
                         fastPlotDb,
                         true,
                         MeasuredSeriesSourceKind.SweepMeasured,
-                        snapshot.CoherenceGamma2);
+                        snapshot.CoherenceGamma2,
+                        useLightInvalidation: true);
                     magnitudePoints = fastPlotFreq.Length;
 
                     if (magnitudeApplied)
@@ -310,7 +312,7 @@ public partial class MainViewModel
                     false,
                     false,
                     1d,
-                    plotFrequency: freq => AudioMeasurementDisplayFrequencyPolicy.IsSweepFrequencyVisible(
+                    isFrequencyVisible: freq => AudioMeasurementDisplayFrequencyPolicy.IsSweepFrequencyVisible(
                         freq,
                         plotQuality,
                         plotSampleRate));
@@ -345,7 +347,7 @@ public partial class MainViewModel
             false,
             false,
             1d,
-            plotFrequency: freq => AudioMeasurementDisplayFrequencyPolicy.IsSweepFrequencyVisible(
+            isFrequencyVisible: freq => AudioMeasurementDisplayFrequencyPolicy.IsSweepFrequencyVisible(
                 freq,
                 quality,
                 sampleRate));

@@ -84,7 +84,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     {
         // The logged-session marker is shared with LogRtaDisplayLevelAbsoluteOnce, so whichever of
         // the two runs first in a session suppresses the other until _rtaSessionId changes.
-        int sid = Volatile.Read(ref _rtaSessionId);
+        int sid = (int)Volatile.Read(ref _rtaSessionId);
         if (sid == _rtaDisplayLevelLoggedSession)
             return;
         _rtaDisplayLevelLoggedSession = sid;
@@ -244,11 +244,11 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             _rtaMagnitudeAxisScrollDb,
             out var axisMin,
             out var axisMax,
-            forceRtaPinkAxis: true,
-            snapSplHiResYAxisTo: RtaChartAxisScaleHelper.ResolveLiveRtaSplSpectrumScale());
+            useSmaartBarsLevelScale: true,
+            axisScaleOverride: RtaChartAxisScaleHelper.ResolveLiveRtaSplSpectrumScale());
         bool chromeApplied = AnalysisPlotFactory.TryApplyRtaSmaartLiveChartChrome(
             AnalysisPlot,
-            forceRtaPinkAxis: true);
+            active: true);
         // The out values are stored even when neither style call applied anything.
         // RefreshRtaMeasuredChartStyle later passes the min to the line style as its floor.
         _rtaMagnitudeAxisAppliedMin = axisMin;
@@ -324,10 +324,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             _rtaMagnitudeAxisScrollDb,
             out var axisMin,
             out var axisMax,
-            forceRtaPinkAxis: pinkRtaActive);
+            useSmaartBarsLevelScale: pinkRtaActive);
         bool chromeApplied = AnalysisPlotFactory.TryApplyRtaSmaartLiveChartChrome(
             AnalysisPlot,
-            forceRtaPinkAxis: pinkRtaActive);
+            active: pinkRtaActive);
         // With force, the applied range and style refresh run even when neither style call changed
         // anything.
         if (!axisApplied && !chromeApplied && !force)
@@ -349,19 +349,19 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
     private void LogRtaDisplayLevelAbsoluteOnce()
     {
-        int sid = Volatile.Read(ref _rtaSessionId);
+        int sid = (int)Volatile.Read(ref _rtaSessionId);
         if (sid == _rtaDisplayLevelLoggedSession)
             return;
 
         _rtaDisplayLevelLoggedSession = sid;
         // Absolute mode logs a different label when the live-mic rule skips normalization.
         if (RtaMicAmplitudeDisplayHelper.ShouldSkipRelativeNormalizationForLiveMicRta(
-                pinkPauseVisual: IsPinkNoiseSignalType(SelectedSignalType),
-                pinkRtaMeasureActive: IsPinkNoiseMeasureActive(),
-                pinkRtaLiveDisplay: IsPinkRtaLiveDisplayActive(),
-                ambientMonitoring: AmbientRtaLiveEnabled,
-                activeRtaListen: IsRtaListening,
-                frozenOperatorHold: HasFrozenPinkRtaOperatorDisplay()))
+                isPinkNoiseSignal: IsPinkNoiseSignalType(SelectedSignalType),
+                isPinkMeasureActive: IsPinkNoiseMeasureActive(),
+                isPinkRtaLiveDisplayActive: IsPinkRtaLiveDisplayActive(),
+                ambientRtaLiveEnabled: AmbientRtaLiveEnabled,
+                isRtaListening: IsRtaListening,
+                hasFrozenPinkRtaResult: HasFrozenPinkRtaOperatorDisplay()))
         {
             ZenveTecDiag.Log("[RTA] liveMicLevelTracking=true normalization=false");
             return;
@@ -443,7 +443,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 CurrentRtaDisplayPointCount,
                 out var interpFreq,
                 out var interpDb,
-                allowEndpointExtrapolation: true))
+                applyLightVisualSmooth: true))
         {
             return;
         }
@@ -519,7 +519,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             AnalysisPlotFactory.SetSweepDisplaySeriesVisibility(
                 AnalysisPlot,
                 showMagnitudeSeries: showRtaLine,
-                showCoherenceSeries: showCoh);
+                showCoherenceSeries: showCoh,
+                useLightInvalidation: true);
 
             EnsurePinkRtaMeasuredVisibleWhenMeasuring();
             if (IsPinkNoiseMeasureActive())
@@ -562,7 +563,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     {
         // This marker is separate from the display-level one, so each of these logs appears once
         // per session.
-        int sid = Volatile.Read(ref _rtaSessionId);
+        int sid = (int)Volatile.Read(ref _rtaSessionId);
         if (sid == _rtaDisplayLineLoggedSession)
             return;
 
@@ -771,7 +772,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
     private void LogRtaDisplaySmoothSessionStart()
     {
-        int sid = Volatile.Read(ref _rtaSessionId);
+        int sid = (int)Volatile.Read(ref _rtaSessionId);
         if (sid == _rtaDisplaySmoothLoggedSession)
             return;
 

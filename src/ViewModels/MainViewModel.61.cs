@@ -500,7 +500,7 @@ public partial class MainViewModel
         Interlocked.Increment(ref _rtaUiDispatchGeneration);
         _freezeMeasuredUntilNextMeasure = false;
         ClearRtaDisplayPauseMessage();
-        ResetRtaDisplaySmoothState();
+        ResetRtaDisplaySmoothState(resetChartThrottle: false);
 
         ResetPinkRtaChartPaintSession();
         ClearPinkRtaAveragedRawCapture();
@@ -584,7 +584,7 @@ public partial class MainViewModel
     {
         ApplyEffectiveRtaTemporalSmoothingForDisplay();
         ResetRtaChartRedrawThrottle();
-        ResetRtaDisplaySmoothState();
+        ResetRtaDisplaySmoothState(resetChartThrottle: false);
         ApplyUiRenderThrottleIntervals();
     }
 
@@ -592,7 +592,7 @@ public partial class MainViewModel
     {
         ApplyEffectiveRtaTemporalSmoothingForDisplay();
         ResetRtaChartRedrawThrottle();
-        ResetRtaDisplaySmoothState();
+        ResetRtaDisplaySmoothState(resetChartThrottle: false);
         ApplyUiRenderThrottleIntervals();
         // Only a running timer gets the new interval. A stopped timer keeps its old one until it
         // is next set.

@@ -173,7 +173,7 @@ public partial class MainViewModel
                         var mCopy = mags;
                         var y = BuildRtaChartDisplayMagnitudes(mCopy, fCopy, spl, out _);
                         ApplyRtaChartPlotPoints(fCopy, y, out var cFreqs, out var cDb);
-                        ApplyRtaMeasuredChartWithCoherence(cFreqs, cDb, chartCoh, chartFreqs, paintChart: true);
+                        ApplyRtaMeasuredChartWithCoherence(cFreqs, cDb, chartCoh, chartFreqs);
                         ReapplyAllMeasurementSnapshotOverlaysThrottled();
                         // Axes are not refit from data, so any Y scroll or fixed range the user
                         // set survives the redraw.
@@ -446,7 +446,7 @@ public partial class MainViewModel
         if (IsNoiseTfMagnitudeViewportContext())
         {
             ApplyNoiseTfMagnitudeAxisView(force: true);
-            AnalysisPlot.InvalidatePlot(updateAxesFromData: false);
+            AnalysisPlot.InvalidatePlot(updateData: false);
             return;
         }
 
@@ -462,13 +462,13 @@ public partial class MainViewModel
         {
             ApplySweepMagnitudeAxisView(force: true);
             ApplySweepMagnitudeDisplayModeToChart(false);
-            AnalysisPlot.InvalidatePlot(updateAxesFromData: false);
+            AnalysisPlot.InvalidatePlot(updateData: false);
             return;
         }
 
         ApplyRtaMagnitudeAxisForCurrentMode(force: true);
         RedrawRtaChartFromStoredBands();
-        AnalysisPlot.InvalidatePlot(updateAxesFromData: false);
+        AnalysisPlot.InvalidatePlot(updateData: false);
     }
 
     /// <summary>Legacy RTA-only magnitude scroll entry (delegates to chart navigation).</summary>
@@ -727,7 +727,7 @@ public partial class MainViewModel
                 out measuredDb,
                 out frameCount,
                 out averageSeconds,
-                minSeconds: ResolvePinkMinReadySecondsForReadiness()))
+                minAverageSeconds: ResolvePinkMinReadySecondsForReadiness()))
         {
             fromAccumulator = true;
             // The raw average is stored before banding, even if banding then fails. In that case

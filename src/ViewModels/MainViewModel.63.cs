@@ -603,7 +603,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             }
 
             IsNoiseTfRunning = false;
-            ResetNoiseTfSession("session_reset", removeMeasureMarker: false);
+            ResetNoiseTfSession("session_reset", preserveDelayResults: false);
         }
 
         if (IsPinkNoiseMeasureInFlight())
@@ -669,7 +669,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         var ioSnapshot = CaptureSessionResetIoReadySnapshot();
         ClearLastMeasurementQuality();
         ClearPolarityVerdictForSessionReset();
-        ClearImportedSweepTraceInternal(notifyStatus: false);
+        ClearImportedSweepTraceInternal(updateStatus: false);
         ApplySessionResetSavedPreferencesPreservingIo();
         EnsureDefaultNoiseTfOperatorModeForReset();
         _phasePreviewPolarityInverted = false;
@@ -707,11 +707,11 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             AnalysisPlotFactory.UpdateAnalysisPhaseChart(
                 AnalysisPhasePlot,
                 frequenciesHz: null,
-                phaseDeg: null,
-                twoBox: false,
-                alignment: null,
-                phaseMinDeg: -180d,
-                phaseMaxDeg: 180d);
+                phaseDegrees: null,
+                visible: false,
+                phaseAxisTitle: null,
+                phaseAxisMinimum: -180d,
+                phaseAxisMaximum: 180d);
         }
 
         RestoreSessionResetIoReadySnapshot(ioSnapshot);

@@ -127,7 +127,7 @@ public partial class MainViewModel
 
         // Busy is set before the try so that every return inside it, including the early ones,
         // passes through the finally that clears it.
-        SetPhaseToolsBusy(busy: true, label: "Fine Phase…", commandName: "FinePhase");
+        SetPhaseToolsBusy(busy: true, busyText: "Fine Phase…", source: "FinePhase");
 
         try
         {
@@ -188,7 +188,7 @@ public partial class MainViewModel
         }
         finally
         {
-            SetPhaseToolsBusy(busy: false, label: null, commandName: "FinePhase");
+            SetPhaseToolsBusy(busy: false, busyText: null, source: "FinePhase");
             RequestPhaseToolsUiRefresh(immediate: true);
         }
     }
@@ -282,7 +282,7 @@ public partial class MainViewModel
     }
 
     /// <summary>
-    /// The same residual RMS is passed for both the aligned and unaligned values, and the baseline
+    /// The same residual RMS is passed as the before and after values, and the delay correction
     /// is reported as zero.
     /// </summary>
     private void RefreshOperatorFinePhaseFromViewState(FinePhaseViewState state)
@@ -293,9 +293,9 @@ public partial class MainViewModel
         }
 
         RefreshOperatorFinePhaseStatus(
-            baselineRmsDeg: 0,
-            residualRmsUnaligned: state.FineResidualRmsDeg,
-            residualRmsAligned: state.FineResidualRmsDeg);
+            delayCorrectionMs: 0,
+            residualRmsBeforeDeg: state.FineResidualRmsDeg,
+            residualRmsAfterDeg: state.FineResidualRmsDeg);
     }
 
     /// <summary>
@@ -643,7 +643,7 @@ public partial class MainViewModel
 
         // The selector may nudge the tap count for DALVEVO. The chosen index is written back below,
         // so the UI shows what was actually built.
-        bool selectedPlanValid = TrySelectOperatorAutoTaps(region, out OperatorAutoTapSelection selection, nudgeTapCountForDalvevo: true, allowDalvevoAdvancedTaps: allowAdvanced1024);
+        bool selectedPlanValid = TrySelectOperatorAutoTaps(region, out OperatorAutoTapSelection selection, forTalreLinExport: true, allowAdvanced1024: allowAdvanced1024);
         if (!selectedPlanValid)
         {
             string failureMessage = ManualLabFirWorkflowHelper.ResolveExportPlanFailureMessage(

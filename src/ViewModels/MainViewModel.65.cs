@@ -467,13 +467,11 @@ namespace MineLix.ViewModels
                 if (AnalysisPlot == null)
                     return false;
 
-                // Linear axes are reset because the preview spectrum can span a different range
-                // than the previous measured curve.
                 AnalysisPlotFactory.UpdateDiagnosticPreviewSpectrum(
                     AnalysisPlot,
                     pf,
                     pd,
-                    resetLinearAxes: true);
+                    visible: true);
                 AnalysisPlot.InvalidatePlot(true);
 
                 // The untrusted flags are set only after the plot update succeeded. An exception
@@ -548,14 +546,13 @@ namespace MineLix.ViewModels
             RefreshResultSummaryDashboard();
 
             // A capture correlation of exactly zero is passed as null and treated as no value.
-            // shouldLog is false because
-            // the failure was logged above.
+            // The status message is left as set above.
             TryEmitSweepUserError(
                 BuildSweepUserErrorContext(
                     userMessage,
                     _lastSweepCaptureCorrelation != 0 ? _lastSweepCaptureCorrelation : null),
-                shouldAutoPopup: true,
-                shouldLog: false);
+                toast: true,
+                replaceStatusMessage: false);
         }
 
         public OxyPlot.PlotModel? AnalysisIrPlot
@@ -616,7 +613,7 @@ namespace MineLix.ViewModels
                 build = AnalysisPlotFactory.UpdateAnalysisIrChart(
                     AnalysisIrPlot,
                     snap,
-                    recreateModel: polarityMode || AnalysisChartLayoutHelper.IsIrChartMode(SelectedSweepMagnitudePhaseDisplayMode),
+                    showPolarityOverlay: polarityMode,
                     viewport: _irChartViewport);
                 // The audit copies render metadata from this build into the snapshot, so the
                 // diagnostics describe what was actually drawn.

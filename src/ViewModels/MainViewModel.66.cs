@@ -708,7 +708,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // that case.
         var hashBefore = _sweepMagnitudeLock?.ComputeMagnitudeHash(IsSweepDisplayMicCalibrationEnabled);
         SweepMagnitudeInvariantPolicy.LogInvariantBefore(hashBefore);
-        SweepMagnitudeInvariantPolicy.LogFinePhaseUpdate(acceptsDisplayedPhase: true);
+        SweepMagnitudeInvariantPolicy.LogFinePhaseUpdate(phaseOnly: true);
 
         double[]? preMeasured;
         var preDb = _lastMeasuredDb;

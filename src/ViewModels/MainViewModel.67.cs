@@ -209,8 +209,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             AnalysisPlotFactory.SetSweepDisplaySeriesVisibility(
                 AnalysisPlot,
                 showMagnitudeSeries: phaseChartVisible,
-                showCoherenceSeries: ShouldShowSweepCoherenceOnChart(phaseChartVisible),
-                useLightInvalidation: true);
+                showCoherenceSeries: ShouldShowSweepCoherenceOnChart(phaseChartVisible));
             RefreshSweepPhaseDisplay();
 
             if (IsGalbevelTripleSweepMode)
@@ -273,18 +272,14 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         double[] displayFreq,
         double[] displayDbSmoothed)
     {
-        // The frequency-response extras are passed as null on this path.
+        // The optional display extras are left null on this path.
         ApplySweepCaptureStateFastLight(
             result,
             rawFreq,
             rawSweepDbUncalibrated,
             calibratedDb,
             displayFreq,
-            displayDbSmoothed,
-            freqResponseFrequencyPoints: null,
-            freqResponseMagnitudeDbPoints: null,
-            freqResponseMagnitudeCoherence: null,
-            freqResponseBlockCountUsed: null);
+            displayDbSmoothed);
     }
 
     private void InitializeSweepPolarityTargetModeOptions()

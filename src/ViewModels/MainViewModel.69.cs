@@ -432,12 +432,12 @@ namespace MineLix.ViewModels
             var result = _lastSweepMeasurementResult;
             // Without a sweep result, correlation and HF coherence are passed as NaN.
             var display = SweepTrebleWarningDisplayHelper.Build(new SweepTrebleWarningDisplayHelper.Input(
-                Applicable: applicable,
-                ProvisionalAlignmentCorrelation: result?.AlignmentCorrelation ?? double.NaN,
-                Quality: _lastMeasureSweepQuality,
+                ShowForSweepResult: applicable,
+                AlignmentCorrelation: result?.AlignmentCorrelation ?? double.NaN,
+                MeasureSweepQuality: _lastMeasureSweepQuality,
                 HfMagnitudeCoherenceMean: result?.HfMagnitudeCoherenceMean ?? double.NaN,
-                HfReliabilityTrebleWarning: hfReliabilityTrebleWarning,
-                DisplaySmoothingSelection: SelectedSweepDisplaySmoothing));
+                HfReliabilitySuspected: hfReliabilityTrebleWarning,
+                SweepDisplaySmoothing: SelectedSweepDisplaySmoothing));
 
             SweepTrebleWarningBanner = display.TrebleWarningBanner;
             SweepChartSmoothingStatusLine = display.ChartSmoothingStatusLine;
@@ -493,7 +493,7 @@ namespace MineLix.ViewModels
                 return requested;
             if (ShouldApplyDelayCompensationToPhaseChart()
                 && _lastSweepMeasurementResult is { } result
-                && double.IsFinite(ResolvePhaseDisplayDelayMs(result, applyFineResidual: false)))
+                && double.IsFinite(ResolvePhaseDisplayDelayMs(result, includePreview: false)))
             {
                 return requested;
             }
@@ -517,7 +517,7 @@ namespace MineLix.ViewModels
             if (IsOperatorDelayInsertedForTfDisplay())
                 return _operatorLockedDelayMs;
 
-            return ResolvePhaseDisplayDelayMs(result, applyFineResidual: false);
+            return ResolvePhaseDisplayDelayMs(result, includePreview: false);
         }
 
         /// <summary>

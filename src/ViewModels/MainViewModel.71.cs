@@ -22,39 +22,14 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using MineLix.Models;
 using MineLix.Models.Audio;
-using MineLix.Models.Benchmark;
-using MineLix.Models.CablePhaseManager;
-using MineLix.Models.DelayFinder;
-using MineLix.Models.Eq;
-using MineLix.Models.LiveRta;
 using MineLix.Models.MeasurementPackage;
-using MineLix.Models.Smaart;
-using MineLix.Models.NoiseTf;
-using MineLix.Models.Recording;
-using MineLix.Models.RoomAnalysis;
-using MineLix.Models.SessionLog;
-using MineLix.Models.Sweep;
 using MineLix.Services;
-using MineLix.Services.Acoustics;
 using MineLix.Services.Audio;
 using MineLix.Services.Diagnostics;
 using MineLix.Services.Ui;
-using MineLix.Services.DelayFinder;
-using MineLix.Services.DelayFinder.Hardware;
-using MineLix.Services.Eq;
 using MineLix.Services.Export;
 using MineLix.Services.Measurement;
 using MineLix.Services.MeasurementPackage;
-using MineLix.Services.LiveRta;
-using MineLix.Services.Session;
-using MineLix.Services.Recording;
-using MineLix.Services.RoomAnalysis;
-using MineLix.Services.NoiseTf;
-using MineLix.Services.Sweep;
-using MineLix.Services.VirtualCables;
-using MineLix.Services.Startup;
-using MineLix.Services.PreflightCheck;
-using MineLix.Services.Simulation;
 
 namespace MineLix.ViewModels
 {
@@ -348,16 +323,16 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                     null,
                     null,
                     false,
-                    displayPhase: null,
+                    null,
                     -180d,
                     180d,
                     null,
-                    useEnergyTimeCurvePhaseScale: false,
-                    centerPhaseAtSweepPeak: false,
-                    useWideShowPhasePresentation: false,
-                    insertDynamicPhaseBreaksForLobeDisplay: false,
-                    phaseCellStepUnwrapHostility: 1d,
-                    activeSeriesIndex: null);
+                    false,
+                    false,
+                    false,
+                    false,
+                    1d,
+                    null);
             }
         }
         catch (Exception ex)

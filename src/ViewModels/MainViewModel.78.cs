@@ -21,20 +21,20 @@ using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Legends;
 using OxyPlot.Series;
-using MineLix.Engine;
 using MineLix.Models;
+using MineLix.Services.Diagnostics;
 
 namespace MineLix.ViewModels;
 
 public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCenterHost, IIoConfigRoutingSink
 {
     /// <summary>Pink-noise / gate / strategy / AutoEQ trust bars (parity with <c>AUTOEQ_ASSISTANT_200.PY</c> palette).</summary>
-    private static readonly OxyColor OxyAmBrass = GetPyPaletteColor("AM_BRASS", 0xC9, 0xA8, 0x4C);
-    private static readonly OxyColor OxyNvGreen = GetPyPaletteColor("NV_GREEN", 0x39, 0xFF, 0x14);
-    private static readonly OxyColor OxyAmberWarn = GetPyPaletteColor("AMBER_WARN", 0xFF, 0xB0, 0x00);
-    private static readonly OxyColor OxyCyanCyber = GetPyPaletteColor("CYAN_CYBER", 0x00, 0xFF, 0xFF);
-    private static readonly OxyColor OxyCritOrange = GetPyPaletteColor("CRIT_ORANGE", 0xFF, 0x45, 0x00);
-    private static readonly OxyColor OxyMonoBrass = GetPyPaletteColor("MONO_BRASS", 0xFF, 0xD7, 0x00);
+    private static readonly OxyColor OxyAmBrass = OxyColor.FromRgb(0xC9, 0xA8, 0x4C);
+    private static readonly OxyColor OxyNvGreen = OxyColor.FromRgb(0x39, 0xFF, 0x14);
+    private static readonly OxyColor OxyAmberWarn = OxyColor.FromRgb(0xFF, 0xB0, 0x00);
+    private static readonly OxyColor OxyCyanCyber = OxyColor.FromRgb(0x00, 0xFF, 0xFF);
+    private static readonly OxyColor OxyCritOrange = OxyColor.FromRgb(0xFF, 0x45, 0x00);
+    private static readonly OxyColor OxyMonoBrass = OxyColor.FromRgb(0xFF, 0xD7, 0x00);
 
     // Holds the most recent timestamp that Galbevel reported for state transitions. Used purely for
     // telemetry smoothness (duration label) and to drop duplicate polls.
@@ -47,8 +47,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private string _lastAppliedGalbevelTelemetryLine = "";
     /// <summary>When <see cref="AppendTelemetryLine"/> appends a new run to the Galbevel telemetry path (timestamped session files).</summary>
     private DateTime? _galbevelTelemetrySessionStartLocal;
-    /// <summary>Game/VOD instant replay: ~60s ring, Save Clip snapshot + 18s forward, 1080p30 H.264 + AAC (see <see cref="GalbevelReplayRecorder"/>).</summary>
-    private readonly GalbevelReplayRecorder _galbevelReplayRecorder = new();
 
     [ObservableProperty]
     private bool _isMeasuring;
@@ -56,36 +54,24 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [ObservableProperty]
     private bool _isToastVisible;
 
+    /// <summary>True while <see cref="RunCiModePipelineAsync"/> runs its measurement.</summary>
+    [ObservableProperty]
+    private bool _isOrchestratingPipeline;
+
+    /// <summary>Current stage of the producer lane; <see cref="RefreshProducerPipelineUi"/> derives the index and text.</summary>
+    [ObservableProperty]
+    private ProducerPipelineStages _producerPipelineStage = ProducerPipelineStages.Idle;
+
+    /// <summary>0 = Idle … 5 = Complete, for the stage strip.</summary>
+    [ObservableProperty]
+    private int _producerPipelineStageIndex;
+
+    [ObservableProperty]
+    private string _producerPipelineStatusText = "Ready for handoff";
+
     public MainViewModel()
         : this(CreateEngineFromStoredBackend(out var backendAdapter), backendAdapter)
     {
-        using (GalbevelStartupTrace.Measure("MainViewModel.PlotModel"))
-        {
-            // Both plot models share the brass text and border colour. PPG-specific styling is
-            // layered on afterwards.
-            PlotModel = new PlotModel
-            {
-                TextColor = OxyAmBrass,
-                PlotAreaBorderColor = OxyAmBrass,
-            };
-            GalbevelPpgPlotModel = new PlotModel
-            {
-                TextColor = OxyAmBrass,
-                PlotAreaBorderColor = OxyAmBrass,
-            };
-            ApplyPpgPlotAppearance();
-        }
-        using (GalbevelStartupTrace.Measure("MainViewModel.Engine"))
-        {
-            // Engine updates are wired before the IO Test Center loads, so early engine events
-            // already reach this view model.
-            _engine.Update += OnEngineUpdate;
-        }
-        using (GalbevelStartupTrace.Measure("MainViewModel.PortableMediaPlayers"))
-        {
-            BindPortableMediaPlayers();
-        }
-
         using (GalbevelStartupTrace.Measure("MainViewModel.IoTestCenter"))
         {
             // IO Test Center — router subscription, in-process managed assets, workbench settings, USB snapshot.

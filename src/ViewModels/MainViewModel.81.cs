@@ -1,6 +1,5 @@
 using System;
 using CommunityToolkit.Mvvm.ComponentModel;
-using MineLix.App;
 using MineLix.Models;
 using MineLix.Services;
 

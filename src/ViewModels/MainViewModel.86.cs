@@ -46,9 +46,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             || lo <= 0.3
             || hi >= 20000.0)
         {
-            // NaN clears the bounds, and the plot is still redrawn so a stale band disappears.
-            _plotController?.SetPhaseRegionBounds(double.NaN);
-            RequestPlotUpdate();
+            // Clearing the selection also redraws the overlay, so a stale band disappears.
+            ClearPhaseRegionSelection();
             return;
         }
 
@@ -57,14 +56,11 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         var fa = hi / lo;
         if (fa < 1.04 || fa > 720.0)
         {
-            _plotController?.SetPhaseRegionBounds(double.NaN);
-            RequestPlotUpdate();
+            ClearPhaseRegionSelection();
             return;
         }
 
-        // Only the low edge is passed on once the pair is valid.
-        _plotController?.SetPhaseRegionBounds(lo);
-        RequestPlotUpdate();
+        ApplyPhaseRegionBounds(new Models.PhaseRegionBounds(lo, hi));
     }
 
 }

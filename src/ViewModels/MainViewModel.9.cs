@@ -223,7 +223,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     /// lists grow as passes are accumulated.
     /// </summary>
     private readonly List<(double[], double[])> _galbevelLockedAccumulatedPasses = new();
-    private readonly List<(double[], double[])> _galbevelLockedAccumulatedRawPasses = new();
+    private readonly List<(double[] FreqHz, double[] Db)> _galbevelLockedAccumulatedRawPasses = new();
     /// <summary>
     /// Three slots, one per locked pass, matching the Pass 1–3 status lines.
     /// </summary>

@@ -56,8 +56,8 @@ public partial class MainViewModel
         partial void OnAsioMicInputChannelIndexChanged(int value) => OnAsioChannelMapIndexChanged();
 
         /// <summary>
-        /// The ASIO driver retry without a user selection happens only when unavailable drivers
-        /// become visible.
+        /// The forced refresh probes every ASIO driver only when unavailable drivers become
+        /// visible.
         /// </summary>
         partial void OnShowUnavailableAsioDriversChanged(bool value)
     {
@@ -66,8 +66,8 @@ public partial class MainViewModel
             return;
         }
 
-        RefreshAsioDriverList(preserveCurrent: false);
-        RequestRefreshAudioDevices(preserveSelection: true, retryAsioDriverWithoutUserSelection: value);
+        RefreshAsioDriverList(probeAvailability: false);
+        RequestRefreshAudioDevices(force: true, fullAsioProbe: value);
         SchedulePersistUserAppSettings();
     }
 
@@ -222,7 +222,7 @@ public partial class MainViewModel
         OnPropertyChanged(nameof(ShowAsioDriverSelector));
         if (AudioBackendDisplayHelper.IsAsioKind(value))
         {
-            RefreshAsioDriverList(preserveCurrent: false);
+            RefreshAsioDriverList(probeAvailability: false);
             if (!string.IsNullOrWhiteSpace(SelectedAsioDriverName))
             {
                 SyncAsioDriverToPinnedDeviceIds(SelectedAsioDriverName);
@@ -567,7 +567,7 @@ public partial class MainViewModel
             return;
         }
 
-        RequestPhaseToolsRefresh("Wrap mode changed", capturePreservation: true, isRunningModeChange: false);
+        RequestPhaseToolsRefresh("Wrap mode changed", userTriggered: true, immediate: false);
     }
 
         partial void OnPhaseToolsSmoothingModeChanged(string value)
@@ -583,7 +583,7 @@ public partial class MainViewModel
             return;
         }
 
-        RequestPhaseToolsRefresh("Smoothing changed", capturePreservation: true, isRunningModeChange: false);
+        RequestPhaseToolsRefresh("Smoothing changed", userTriggered: true, immediate: false);
     }
 
         partial void OnPhaseToolsShowAlignmentHelperChanged(bool value)
@@ -599,7 +599,7 @@ public partial class MainViewModel
             return;
         }
 
-        RequestPhaseToolsRefresh("Alignment helper toggled", capturePreservation: true, isRunningModeChange: false);
+        RequestPhaseToolsRefresh("Alignment helper toggled", userTriggered: true, immediate: false);
     }
 
         partial void OnIsPhaseToolsExpandedChanged(bool value)

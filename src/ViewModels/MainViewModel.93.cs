@@ -540,7 +540,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
         if (value?.Mode is >= MeasurementAnalysisMode.GalbevelLockedAutoEq and <= MeasurementAnalysisMode.GalbevelTripleSweep)
         {
-            ResetGalbevelLockedProgress(preserveCompletionHistory: true);
+            ResetGalbevelLockedProgress(resetUiLines: true);
             GalbevelLockedPhaseSummary = GetGalbevelTripleSweepIntroLine();
             RefreshGalbevelLockedSummaryText();
         }

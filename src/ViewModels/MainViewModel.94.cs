@@ -290,7 +290,7 @@ namespace MineLix.ViewModels
                 return;
             }
 
-            ApplyAppLanguage(value, persistSettings: true);
+            ApplyAppLanguage(value, persist: true);
         }
 
         partial void OnManualFirRegionLowHzInputChanged(string value)
@@ -325,11 +325,11 @@ namespace MineLix.ViewModels
             {
                 if (value == MeasurementSetupKind.SmaartAsioTf)
                 {
-                    ApplySmaartAsioMeasurementSetup(forceDevices: true);
+                    ApplySmaartAsioMeasurementSetup();
                 }
                 else
                 {
-                    ApplyStandardWasapiMeasurementSetup(forceDevices: true);
+                    ApplyStandardWasapiMeasurementSetup();
                 }
             }
             finally
@@ -443,7 +443,7 @@ namespace MineLix.ViewModels
                 SchedulePersistUserAppSettings();
             }
 
-            PublishNoiseTfDisplayRefresh();
+            PublishNoiseTfDisplayRefresh(gainOnly: false);
         }
 
         partial void OnSelectedNoiseTfPhaseDisplayComfortOptionChanged(string value)
@@ -467,7 +467,7 @@ namespace MineLix.ViewModels
             // Re-render only when a noise TF frame exists to redraw.
             if (_noiseTfLastMeasurementFrame != null)
             {
-                PublishNoiseTfDisplayRefresh();
+                PublishNoiseTfDisplayRefresh(gainOnly: false);
             }
             NotifyNoiseTfProfileUiChanged();
             NotifyPhaseAlignOnProfileMaybeChanged();
@@ -498,14 +498,14 @@ namespace MineLix.ViewModels
 
         partial void OnNoiseTfPhaseChartReadabilityModeChanged(NoiseTfPhaseChartReadabilityMode value)
         {
-            PublishNoiseTfDisplayRefresh();
+            PublishNoiseTfDisplayRefresh(gainOnly: false);
         }
 
         partial void OnIsNoiseTfBoldPhaseTraceEnabledChanged(bool value)
         {
             if (_noiseTfLastRenderedDisplayFrame != null)
             {
-                PublishNoiseTfDisplayRefresh();
+                PublishNoiseTfDisplayRefresh(gainOnly: false);
             }
         }
 

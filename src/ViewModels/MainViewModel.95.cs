@@ -131,7 +131,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         _rtaProfileFallbackFrom = null;
 
         ApplyRtaAnalysisProfileSettings(value, forceResolution: true);
-        ResetRtaDisplaySmoothState();
+        ResetRtaDisplaySmoothState(resetChartThrottle: false);
 
         OnPropertyChanged(nameof(RtaDisplayStatusLine));
         OnPropertyChanged(nameof(PinkNoiseStatusLine));
@@ -146,7 +146,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     partial void OnSelectedRtaChartTemporalSpeedChanged(string value)
     {
         ApplyChartCornerTemporalAveraging();
-        ResetRtaDisplaySmoothState();
+        ResetRtaDisplaySmoothState(resetChartThrottle: false);
         OnPropertyChanged(nameof(RtaDisplayStatusLine));
 
         // Redraw only when stored RTA bands drive the chart: pink noise selected, or the measured
@@ -169,7 +169,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
     partial void OnSelectedRtaLiveSourceIdChanged(string value)
     {
-        ResetRtaDisplaySmoothState();
+        ResetRtaDisplaySmoothState(resetChartThrottle: false);
         RedrawRtaChartFromStoredBands();
         OnPropertyChanged(nameof(RtaDisplayStatusLine));
     }
@@ -241,7 +241,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             }
 
             // The chart redraw is not forced synchronously here.
-            PublishNoiseTfDisplayRefresh();
+            PublishNoiseTfDisplayRefresh(gainOnly: false);
             ZenveTecDiag.Log(
                 $"[NoiseTF] chart octave -> {RtaDisplayResolutionHelper.ToLogLabel(value)} " +
                 $"halfWidthOct={OctaveSmoothingHelper.ResolveHalfWidthOct(value):0.####}");
@@ -270,7 +270,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         // The pink and sweep branches are not exclusive; both run when both flags are true.
         if (isPinkRta)
         {
-            ResetRtaDisplaySmoothState();
+            ResetRtaDisplaySmoothState(resetChartThrottle: false);
             _rtaBandingLoggedSession = 0;
             RefreshRoomEqResolutionMismatchWarning();
             ApplyPinkRtaOctaveDisplayImmediate();

@@ -104,14 +104,19 @@ namespace MineLix.ViewModels
             public void MarkMonitorGateWaitEnd() => _monitorGateWaitEndMs = _sw.ElapsedMilliseconds;
             public void MarkPreflightEnd() => _preflightEndMs = _sw.ElapsedMilliseconds;
             /// <summary>
-            /// The reuse flag set here decides whether EngineReuseReadyMs is computed.
+            /// The reuse flag set here, and updated by MarkIoReuseCheckDone, decides whether
+            /// EngineReuseReadyMs is computed.
             /// </summary>
             public void MarkIoInitStart(bool reused)
             {
                 _ioReused = reused;
                 _ioInitStartMs = _sw.ElapsedMilliseconds;
             }
-            public void MarkIoReuseCheckDone(bool reused) => _ioReuseCheckMs = _sw.ElapsedMilliseconds;
+            public void MarkIoReuseCheckDone(bool reused)
+            {
+                _ioReused = reused;
+                _ioReuseCheckMs = _sw.ElapsedMilliseconds;
+            }
             public void MarkStopMonitorCaptureDone() => _stopMonitorCaptureMs = _sw.ElapsedMilliseconds;
             public void MarkIoReady() => _ioReadyMs = _sw.ElapsedMilliseconds;
             public void MarkCaptureStart() => _captureStartMs = _sw.ElapsedMilliseconds;

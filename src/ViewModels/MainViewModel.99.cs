@@ -45,13 +45,13 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         public double[] ChartMags = Array.Empty<double>();
         public double[] ChartCoh = Array.Empty<double>();
 
-        public LiveMeterSnapshot? MeterSnap;
+        public LiveMeterSnapshot MeterSnap;
         /// <summary>
         /// Placeholder text kept until an SPL reading is written.
         /// </summary>
         public string SplLine = "SPL: —";
         public double SplOffsetDb;
-        public LiveSignalBand? MicBand;
+        public LiveSignalBand MicBand;
 
         public bool PaintChart;
         public bool CacheHidden;

@@ -697,7 +697,7 @@ public partial class MainViewModel
         _noiseTfPhaseAxisAppliedMax = double.NaN;
         if (AnalysisPlot is not null)
         {
-            AnalysisPlotFactory.TryApplyRtaSmaartLiveChartChrome(AnalysisPlot, enabled: false);
+            AnalysisPlotFactory.TryApplyRtaSmaartLiveChartChrome(AnalysisPlot, active: false);
             AnalysisPlotFactory.EnsureMagnitudeFrequencyAxisKey(AnalysisPlot);
             AnalysisPlotFactory.EnsureNoiseTfCoherenceSeries(AnalysisPlot);
             // NoiseTF coherence is a mandatory overlay, always visible when

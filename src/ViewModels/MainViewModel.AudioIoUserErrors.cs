@@ -52,7 +52,8 @@ public partial class MainViewModel
         var detail = BuildAudioIoTechnicalDetail(context);
         ShowUserFacingError(
             UserFacingErrorAdvisor.BuildNoAudioDeviceSelected(technicalDetail: detail),
-            modal: modal);
+            modal: modal,
+            useAudioLog: true);
     }
 
     internal void EmitAudioInitFailure(
@@ -65,7 +66,7 @@ public partial class MainViewModel
         // resolved or inferred.
         var detail = BuildAudioIoTechnicalDetail(context, ex, kind.ToString());
         var error = AudioIoUserErrorResolver.ResolveInitFailure(kind, technicalDetail: detail);
-        ShowUserFacingError(error, modal: modal);
+        ShowUserFacingError(error, modal: modal, useAudioLog: true);
     }
 
     internal void EmitAudioInitFailureFromException(
@@ -92,7 +93,7 @@ public partial class MainViewModel
         var error = AudioIoUserErrorResolver.ResolvePreflightBlockingMessage(
             backendError,
             technicalDetail: detail);
-        ShowUserFacingError(error, modal: true);
+        ShowUserFacingError(error, modal: true, useAudioLog: true);
     }
 
     /// <summary>
@@ -133,7 +134,7 @@ public partial class MainViewModel
         Exception ex,
         TraceExportMetadata metadata)
     {
-        // TreatedAs and DelayTrusted are fixed here and are not taken from the metadata.
+        // PhaseType and DelayCompensated are fixed here and are not taken from the metadata.
         var error = ExportImportUserErrorResolver.ResolveCannotWriteExportFile(
             new ExportImportUserErrorResolver.ExportWriteContext(
                 path,
@@ -141,8 +142,8 @@ public partial class MainViewModel
                 ShortError(ex),
                 metadata.SmartMeasureFinalMode,
                 metadata.Polarity,
-                TreatedAs: "RawTfWrapped",
-                DelayTrusted: false,
+                PhaseType: "RawTfWrapped",
+                DelayCompensated: false,
                 LastSweepValid: LastSweepValid));
         ShowExportImportUserError(error);
     }
@@ -253,18 +254,18 @@ public partial class MainViewModel
         // A null result means the check result needs no user error.
         if (error is not null)
         {
-            ShowUserFacingError(error, modal: false);
+            ShowUserFacingError(error, modal: false, useAudioLog: true);
         }
     }
 
     /// <summary>
-    /// Blocking uses the Error icon too. Any other severity falls back to Information.
+    /// Critical uses the Error icon too. Any other severity falls back to Information.
     /// </summary>
     private static MessageBoxImage ResolveMessageBoxImage(UserFacingErrorSeverity severity) =>
         severity switch
         {
             UserFacingErrorSeverity.Warning => MessageBoxImage.Warning,
-            UserFacingErrorSeverity.Error or UserFacingErrorSeverity.Blocking => MessageBoxImage.Error,
+            UserFacingErrorSeverity.Error or UserFacingErrorSeverity.Critical => MessageBoxImage.Error,
             _ => MessageBoxImage.Information
         };
 }

@@ -77,7 +77,8 @@ public partial class MainViewModel
         AnalysisPlotFactory.SetSweepDisplaySeriesVisibility(
             AnalysisPlot,
             showMagnitudeSeries: true,
-            showCoherenceSeries: false);
+            showCoherenceSeries: false,
+            useLightInvalidation: true);
         RefreshRtaMeasuredChartStyle();
         ApplyRtaMagnitudeAxisForCurrentMode(force: true);
         AnalysisPlot.InvalidatePlot(updateData: true);

@@ -315,7 +315,7 @@ public partial class MainViewModel
         // vertical navigation.
         if (IsNoiseTfMagnitudeViewportContext())
         {
-            NudgeNoiseTfMagnitudeViewportVisual(towardLouder: true, modifiers: 0);
+            NudgeNoiseTfMagnitudeViewportVisual(moveViewUp: true, modifiers: 0);
             return;
         }
 
@@ -327,7 +327,7 @@ public partial class MainViewModel
     {
         if (IsNoiseTfMagnitudeViewportContext())
         {
-            NudgeNoiseTfMagnitudeViewportVisual(towardLouder: false, modifiers: 0);
+            NudgeNoiseTfMagnitudeViewportVisual(moveViewUp: false, modifiers: 0);
             return;
         }
 

@@ -420,7 +420,7 @@ public sealed partial class MainViewModel
         }
 
         if (ioApplied)
-            SyncMeasurementReadinessWithCurrentIo(showChecklistToast: false);
+            SyncMeasurementReadinessWithCurrentIo(reloadFromDisk: false);
 
         AnalysisPlotFactory.RefitVerticalAxis(plot);
         RefreshGalbevelFamilySummaryLine();

@@ -264,13 +264,13 @@ public partial class MainViewModel
     internal void FinalizeLastMeasurementQualityFromCapture()
     {
         var ctx = new Services.Measurement.LastMeasurementQualityEvaluator.EvaluateInput(
-            IsInternalReference: RefMeterIsInternal,
-            Measurement: _lastSweepMeasurementResult,
-            Correlation: _lastSweepCorrelationDiagnostics,
+            RefMeterIsInternal: RefMeterIsInternal,
+            Result: _lastSweepMeasurementResult,
+            Diagnostics: _lastSweepCorrelationDiagnostics,
             CaptureSnapshot: _hasLastSweepCaptureSnapshot ? BuildCaptureSnapshotForQuality() : null,
-            SweepRefBand: _lastSweepCaptureRefBand,
-            SweepMicBand: _lastSweepCaptureMicBand,
-            PhaseRegionBounds: _phaseRegionBounds is { IsValid: true } pr ? pr : null);
+            CaptureRefBand: _lastSweepCaptureRefBand,
+            CaptureMicBand: _lastSweepCaptureMicBand,
+            SelectedRegion: _phaseRegionBounds is { IsValid: true } pr ? pr : null);
 
         _lastMeasurementQualitySnapshot = Services.Measurement.LastMeasurementQualityEvaluator.Evaluate(ctx);
 
@@ -704,7 +704,7 @@ public partial class MainViewModel
         }
 
         var snap = ResolveAppliedRoutingSnapshot();
-        if (LiveMonitorIoRefreshGatePolicy.ShouldBypassIoRefreshGate(isManualLiveMonitorSideEffect: true, snap))
+        if (LiveMonitorIoRefreshGatePolicy.ShouldBypassIoRefreshGate(ioRefreshInFlight: true, snap))
         {
             LogIoRefreshBypass(snap);
             return true;

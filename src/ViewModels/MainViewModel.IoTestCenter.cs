@@ -639,7 +639,9 @@ public partial class MainViewModel
         var checkMessage = "Chưa sẵn sàng đo: " + blockMessage;
         ShowUserFacingError(
             UserFacingErrorAdvisor.BuildCheckIoFailed(checkMessage, checkMessage,
-                BuildBetaIoCheckGateTechnicalDetail(contextLabel)));
+                BuildBetaIoCheckGateTechnicalDetail(contextLabel)),
+            modal: true,
+            useAudioLog: false);
         DiagnosticLog.Measure($"[MEASURE-GATE] blockReason={blockMessage} [{contextLabel}]");
         return false;
     }

@@ -66,7 +66,7 @@ public partial class MainViewModel
         SetAudioSessionOwner(ResolveInputMonitorSessionOwner(), reason);
         _inputMonitorActive = true;
         Volatile.Write(ref _monitorPauseRequested, 0);
-        _liveMicMonitor.BeginSession(routing, reason, resetDiagnosticsLog: true);
+        _liveMicMonitor.BeginSession(routing, reason);
         MarkInputMonitorStartRequested();
         if (_rtaCts is null || _rtaTimer is null || !_rtaTimer.IsEnabled)
         {

@@ -302,7 +302,7 @@ public partial class MainViewModel
         bool rtaOn = IsRtaListening;
         bool hfSuspected = EvaluateHighFrequencyReliability().Suspected;
         bool micLoaded = IsMicCalibrationLoaded;
-        double galbevelHfPass = _lastGalbevelInterPassHfMeanAbsDiffDb;
+        double? galbevelHfPass = _lastGalbevelInterPassHfMeanAbsDiffDb;
         // Arrays are cloned on the UI thread so the background formatter works on a fixed snapshot
         // even if a later measurement replaces these fields. Empty arrays become null.
         double[]? lastFreq = _lastMeasuredFreq is { Length: > 0 } lf ? (double[])lf.Clone() : null;
@@ -507,7 +507,7 @@ public partial class MainViewModel
             double[]? coh = _lastMeasuredCoherenceGamma2 is { Length: > 0 } gL && gL.Length == rtaFreq.Length
                 ? _lastMeasuredCoherenceGamma2
                 : null;
-            TryUpdateMeasuredSpectrumOnChart(rtaFreq, magWithSpl, adjustDbAxisToFit: false, MeasuredSeriesSourceKind.RtaMeasured, coh, useLightInvalidation: false);
+            TryUpdateMeasuredSpectrumOnChart(rtaFreq, magWithSpl, adjustDbAxisToFit: true, MeasuredSeriesSourceKind.RtaMeasured, coh, useLightInvalidation: false);
             if (IsGalbevelTripleSweepMode)
             {
                 RefreshGalbevelLockedTargetOverlay();

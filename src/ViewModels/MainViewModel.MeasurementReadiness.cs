@@ -278,13 +278,13 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         var evaluation = AcousticMeasurementTrustEvaluator.Evaluate(
             new AcousticMeasurementTrustEvaluator.EvaluationInput(
                 AttemptComplete: attemptComplete,
-                TrustWorkflowEligible: IsAcousticMeasurementTrustedEligible(),
-                ForcedUntrustedFromRepeat: _acousticMeasureForcedUntrusted,
+                ReadinessEligible: IsAcousticMeasurementTrustedEligible(),
+                ForcedUntrusted: _acousticMeasureForcedUntrusted,
                 HasTrustedSweepMeasurement: HasTrustedSweepMeasurement,
-                HasDiagnosticPreviewOnly: HasDiagnosticPreviewOnly,
+                DiagnosticPreviewOnly: HasDiagnosticPreviewOnly,
                 UsedAcousticTfPath: _lastSweepUsedAcousticTfPath,
-                Tf: _lastExternalTfMetrics,
-                SweepResult: _lastSweepMeasurementResult));
+                Metrics: _lastExternalTfMetrics,
+                Result: _lastSweepMeasurementResult));
 
         // If the evaluator gives no reason, the readiness state supplies it, so an untrusted
         // result never has an empty reason.
@@ -318,13 +318,13 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         var evaluation = AcousticMeasurementTrustEvaluator.Evaluate(
             new AcousticMeasurementTrustEvaluator.EvaluationInput(
                 AttemptComplete: true,
-                TrustWorkflowEligible: IsAcousticMeasurementTrustedEligible(),
-                ForcedUntrustedFromRepeat: false,
+                ReadinessEligible: IsAcousticMeasurementTrustedEligible(),
+                ForcedUntrusted: false,
                 HasTrustedSweepMeasurement: HasTrustedSweepMeasurement,
-                HasDiagnosticPreviewOnly: HasDiagnosticPreviewOnly,
+                DiagnosticPreviewOnly: HasDiagnosticPreviewOnly,
                 UsedAcousticTfPath: _lastSweepUsedAcousticTfPath,
-                Tf: _lastExternalTfMetrics,
-                SweepResult: _lastSweepMeasurementResult));
+                Metrics: _lastExternalTfMetrics,
+                Result: _lastSweepMeasurementResult));
 
         _lastAcousticMeasurementUntrusted = !evaluation.Trusted;
         _lastAcousticUntrustedReason = evaluation.Trusted

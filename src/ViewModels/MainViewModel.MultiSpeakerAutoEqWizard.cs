@@ -318,7 +318,7 @@ public partial class MainViewModel
         // The plotted capture is held on the chart until the next measure, unless ambient live RTA
         // is running.
         _freezeMeasuredUntilNextMeasure = plotted && !AmbientRtaLiveEnabled;
-        _measuredSeriesSource = plotted ? MeasuredSeriesSourceKind.WavImport : MeasuredSeriesSourceKind.None;
+        _measuredSeriesSource = plotted ? MeasuredSeriesSourceKind.RtaMeasured : MeasuredSeriesSourceKind.None;
 
         NotifyRtaChartOctaveSelectorChanged();
 
@@ -384,20 +384,20 @@ public partial class MainViewModel
 
         CacheAmbientRtaChartSnapshot(freqHz, plotMag);
         ApplyRtaChartPlotPoints(freqHz, plotMag, out var chartF, out var chartM);
-        // Last-measured fields are already set above. Ignoring the freeze lets this capture
-        // replace a chart held from an earlier measure.
+        // Last-measured fields are already set above.
         var spectrumPublished = TryUpdateMeasuredSpectrumOnChart(
             chartF,
             chartM,
             adjustDbAxisToFit: false,
             MeasuredSeriesSourceKind.RtaMeasured,
-            ignoreFreeze: true);
+            useLightInvalidation: true);
         if (spectrumPublished)
         {
             AnalysisPlotFactory.SetSweepDisplaySeriesVisibility(
                 AnalysisPlot,
                 showMagnitudeSeries: true,
-                showCoherenceSeries: false);
+                showCoherenceSeries: false,
+                useLightInvalidation: true);
             RefreshRtaMeasuredChartStyle();
             ReapplyAllMeasurementSnapshotOverlays();
         }

@@ -79,7 +79,7 @@ public sealed partial class MainViewModel
         RefreshNoiseTfSubBandEvaluation();
         // The display is republished only if a measurement frame exists.
         if (_noiseTfLastMeasurementFrame != null)
-            PublishNoiseTfDisplayRefresh();
+            PublishNoiseTfDisplayRefresh(gainOnly: false);
         NotifyNoiseTfProfileUiChanged();
     }
 

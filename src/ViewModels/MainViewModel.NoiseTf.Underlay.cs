@@ -97,9 +97,9 @@ public sealed partial class MainViewModel
 
         StopPinkNoisePlaybackOnly();
         IsNoiseTfRunning = false;
-        // When leaving the mode, chart overlays are kept and there is no handoff to live RTA; only
-        // the axis and UI are refreshed.
-        ResetNoiseTfSession(source, clearChartOverlays: !modeLeave);
+        // A plain stop keeps the delay results; leaving the mode resets them. When leaving there
+        // is no handoff to live RTA; only the axis and UI are refreshed.
+        ResetNoiseTfSession(source, preserveDelayResults: !modeLeave);
 
         if (modeLeave)
         {

@@ -242,7 +242,7 @@ namespace MineLix.ViewModels
             ClearLiveRtaBarCanvasOverlay();
             if (AnalysisPlot != null)
             {
-                AnalysisPlotFactory.TryApplyRtaSmaartLiveChartChrome(AnalysisPlot, hideLegend: false);
+                AnalysisPlotFactory.TryApplyRtaSmaartLiveChartChrome(AnalysisPlot, active: false);
             }
 
             RestoreFrozenSweepMeasurementDisplay();

@@ -106,10 +106,10 @@ public partial class MainViewModel
 
         var operatorDelayMs = ResolveOperatorCurrentDelaySettingMs(result);
         var displayMode     = ResolveTfPhaseDisplayMode();
-        // Locking needs a compensating or comparing mode and a finite delay; a NaN or infinite
-        // operator delay leaves it false.
+        // Locking needs a delay-compensating mode (Delay-Comp or Zero-Ref) and a finite delay;
+        // a NaN or infinite operator delay leaves it false.
         var sweepLooksLockedToActiveD =
-            displayMode is TfPhaseDisplayMode.Compensated or TfPhaseDisplayMode.OperatorCompare
+            displayMode is TfPhaseDisplayMode.DelayCompensated or TfPhaseDisplayMode.ZeroReference
             && double.IsFinite(operatorDelayMs);
 
         var smoothingHalfWidthOct = OctaveSmoothingHelper.ResolveHalfWidthOct(
@@ -127,21 +127,21 @@ public partial class MainViewModel
                 && regionBounds.HighHz <= 140
                 && regionBounds.LowHz <= 90);
         input = new TransferFunctionPhaseDisplayBuilder.BuildInput(
-            FrequenciesHz: freqs,
-            PhaseRadians: result.PhaseRadians,
-            ResultFrequenciesHz: result.FrequenciesHz,
-            ResultMagnitudeDb: result.MagnitudeDb,
-            OperatorDelayMs: operatorDelayMs,
-            SweepPerceivedDelayLocked: sweepLooksLockedToActiveD,
+            DisplayFrequenciesHz: freqs,
+            RawPhaseRadians: result.PhaseRadians,
+            RawFrequenciesHz: result.FrequenciesHz,
+            MagnitudeDb: result.MagnitudeDb,
+            CurrentDelaySettingMs: operatorDelayMs,
+            IsDelayInserted: sweepLooksLockedToActiveD,
             DisplayMode: displayMode,
             SmoothingHalfWidthOct: smoothingHalfWidthOct,
-            PhaseRegionBounds: regionBounds,
+            SelectedRegion: regionBounds,
             PhaseSource: phaseSource,
-            Convention: PhaseDisplayConvention,
-            MeasuredPolarityKind: _lastMeasuredPolarityReport?.Kind
-                                  ?? MeasuredPolarityKind.Unknown,
+            PhaseConvention: PhaseDisplayConvention,
+            MeasuredPolarity: _lastMeasuredPolarityReport?.Kind
+                              ?? MeasuredPolarityKind.Unknown,
             MagnitudeCoherenceGamma2: result.MagnitudeCoherenceGamma2,
-            RestrictSweepPhaseToSubBand: restrictToBand);
+            RestrictPhaseDisplayToSubBand: restrictToBand);
         return true;
     }
 
@@ -207,11 +207,11 @@ public partial class MainViewModel
         return PhaseDisplayHelper.FormatPhaseReportSection(
             phaseAvailable: meta?.PhaseAvailable == true,
             phaseSource: meta?.PhaseSource ?? "—",
-            delayCompensationApplied: meta?.DelayCompensationApplied == true,
+            delayCompensationOn: meta?.DelayCompensationApplied == true,
             delayMsUsed: meta?.DelayMsUsed ?? (_lastSweepMeasurementResult?.TotalMeasuredDelayMs ?? 0.0),
-            filteredResultShown: filteredResultShown,
+            displayPointCount: filteredResultShown,
             delayTrusted: meta?.DelayTrusted == true,
-            noDelayReason: "separate chart");
+            displayMode: "separate chart");
     }
 
     /// <summary>Diagnostic from last phase chart degree build (Fine Phase, display normalization).</summary>
@@ -283,8 +283,8 @@ public partial class MainViewModel
         var normalizationMode = maintainFineAnchor
                               || ShouldApplyDelayCompensationToPhaseChart()
                               || IsFinePhaseActive
-            ? PhaseDisplayNormalizer.PhaseDisplayMode.Relative
-            : PhaseDisplayNormalizer.PhaseDisplayMode.AbsoluteWrapped;
+            ? PhaseDisplayNormalizer.PhaseDisplayMode.ZeroReference
+            : PhaseDisplayNormalizer.PhaseDisplayMode.Wrapped;
 
         var anchorBand = ResolvePhaseChartAnchorBand();
 

@@ -33,7 +33,7 @@ namespace MineLix.ViewModels
                 await RunPhaseRegionAnalysisAsync().ConfigureAwait(true);
                 // A second analysis runs only when the smart delay lock did not lock. Trust and
                 // the correction are then built from the analysis that ran last.
-                var smartLocked = TrySmartAutoDelayLock(suppressToast: false);
+                var smartLocked = TrySmartAutoDelayLock(refreshRegionAnalysis: false);
                 if (!smartLocked)
                     await RunPhaseRegionAnalysisAsync().ConfigureAwait(true);
 
@@ -83,9 +83,9 @@ namespace MineLix.ViewModels
                     IsOperatorMode
                         ? $"Fine Phase · slope {analysis.PhaseSlopeDegPerOctave:0.0}°/oct"
                         : $"Auto Phase · slope {analysis.PhaseSlopeDegPerOctave:0.0}°/oct",
-                    showWarning: !applied && !IsOperatorMode,
-                    phaseSlopeAbs: slopeAbs,
-                    kind: IsOperatorMode ? "fine phase" : "auto phase");
+                    lowQuality: !applied && !IsOperatorMode,
+                    trebleRmseDeg: slopeAbs,
+                    source: IsOperatorMode ? "fine phase" : "auto phase");
 
                 // CanApplyPhaseFine is checked again after the preview is set. If it fails, the
                 // preview-label branch runs even though the gate passed.
@@ -195,7 +195,7 @@ namespace MineLix.ViewModels
                 // Export defaults are applied before analysis, so the preview is built with them.
                 ApplyDefaultAutoFirExportSettings();
                 await RunPhaseRegionAnalysisAsync().ConfigureAwait(true);
-                if (!TrySmartAutoDelayLock(suppressToast: false))
+                if (!TrySmartAutoDelayLock(refreshRegionAnalysis: false))
                     await RunPhaseRegionAnalysisAsync().ConfigureAwait(true);
 
                 // Without trust and a valid region, nothing is previewed. This command never
@@ -219,7 +219,7 @@ namespace MineLix.ViewModels
             // Restore clears previews and the applied fine correction only. The base or manual
             // delay, the measurement and the region are kept.
             if (HasActiveFinePreview)
-                ClearFinePreviewInternal(clearAutoPhaseMessage: false);
+                ClearFinePreviewInternal(log: false);
 
             if (CanUndoAppliedFine)
             {

@@ -287,7 +287,7 @@ namespace MineLix.ViewModels
             ZenveTecDiag.Log($"[PhaseRegion] FIR export started taps={exportOptions.TapCount} sr={exportOptions.SampleRateHz:0} region={_phaseRegionBounds.LowHz:0}-{_phaseRegionBounds.HighHz:0}");
 
             // The taps are built against the display delay without any pending fine preview.
-            var phaseDisplayDelayMs = ResolvePhaseDisplayDelayMs(last, includeFinePreview: false);
+            var phaseDisplayDelayMs = ResolvePhaseDisplayDelayMs(last, includePreview: false);
             var inverse = PhaseFirCorrectionBuilder.TryBuild(
                 last.FrequenciesHz,
                 last.PhaseRadians,

@@ -197,7 +197,7 @@ public partial class MainViewModel
                 fftSize,
                 sampleRateHz,
                 out double[] freshGamma2,
-                minEffectiveSegments: 4))
+                minFrameCount: 4))
         {
             return false;
         }

@@ -284,8 +284,7 @@ namespace MineLix.ViewModels;
                     LiveChannelMetersIndicateReadiness: ComputeLiveInputReadinessForPreflight());
             }
 
-            var ioNonAsio = MeasurementPreflightIoKind.Unknown;
-            // For non-ASIO setups the IO kind is left as Unknown.
+            var ioNonAsio = MeasurementPreflightIoKind.WasapiStandard;
             return new MeasurementPreFlightSnapshot(
                 ioNonAsio,
                 MicInputs.Count,
@@ -367,7 +366,8 @@ namespace MineLix.ViewModels;
             {
                 ShowUserFacingError(
                     UserFacingErrorAdvisor.BuildCheckIoInProgress(BuildBetaIoCheckGateTechnicalDetail(contextLabel)),
-                    modal: false);
+                    modal: true,
+                    useAudioLog: false);
                 return false;
             }
 
@@ -379,20 +379,20 @@ namespace MineLix.ViewModels;
                 var detailPf =
                     $"context={contextLabel} ioKind={snap.IoKind} micCh={snap.MicChannelIndexUi} refCh={snap.RefChannelIndexUi}";
                 // Only the first issue that a resolver recognises is shown, and the gate stops
-                // there. Device issues get a dialog, IO-check issues do not.
+                // there. Both kinds get a dialog; device issues go to the audio log.
                 foreach (var issue in pf.BlockingIssues)
                 {
                     var dev = AudioIoUserErrorResolver.TryResolvePreFlightIssue(issue.Code, detailPf);
                     if (dev != null)
                     {
-                        ShowUserFacingError(dev, modal: true);
+                        ShowUserFacingError(dev, modal: true, useAudioLog: true);
                         return false;
                     }
 
                     var pfBeta = BetaIoCheckUserErrorResolver.TryResolvePreFlightIssue(issue.Code, detailPf);
                     if (pfBeta != null)
                     {
-                        ShowUserFacingError(pfBeta, modal: false);
+                        ShowUserFacingError(pfBeta, modal: true, useAudioLog: false);
                         return false;
                     }
                 }
@@ -448,7 +448,7 @@ namespace MineLix.ViewModels;
                     var devPf = BetaIoCheckUserErrorResolver.TryResolvePreFlightIssue(blk.Code, detail);
                     if (devPf != null)
                     {
-                        ShowUserFacingError(devPf, modal: false);
+                        ShowUserFacingError(devPf, modal: true, useAudioLog: false);
                         return false;
                     }
                 }
@@ -490,7 +490,7 @@ namespace MineLix.ViewModels;
                     var devPf = BetaIoCheckUserErrorResolver.TryResolvePreFlightIssue(blk.Code, detail);
                     if (devPf != null)
                     {
-                        ShowUserFacingError(devPf, modal: false);
+                        ShowUserFacingError(devPf, modal: true, useAudioLog: false);
                         GalbevelLockedPhaseSummary = devPf.MessageVi;
                         ShowSweepMeasureFailureOverlay(devPf.MessageVi);
                         return false;
@@ -626,8 +626,8 @@ namespace MineLix.ViewModels;
                     timeoutHave,
                     timeoutRequired,
                     isCaptureTimeout: isTimeout),
-                logToUi: true,
-                showDialog: false);
+                toast: true,
+                replaceStatusMessage: false);
         }
 
         /// <summary>

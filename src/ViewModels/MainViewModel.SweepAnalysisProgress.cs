@@ -118,7 +118,7 @@ public partial class MainViewModel
                         false,
                         true,
                         timedOut),
-                    allowRepeat: true);
+                    toast: true);
             else if (!cancelled && analysisSuccess && diagnosticPreviewSuccess)
                 TryEmitSweepUserError(
                     BuildSweepUserErrorContext(
@@ -126,7 +126,7 @@ public partial class MainViewModel
                         correlation: _lastSweepCaptureCorrelation != 0
                             ? _lastSweepCaptureCorrelation
                             : null),
-                    allowRepeat: true);
+                    toast: true);
         }
         catch (Exception ex)
         {

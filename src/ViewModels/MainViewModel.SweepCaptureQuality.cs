@@ -134,7 +134,7 @@ public partial class MainViewModel
                 BuildSweepUserErrorContext(
                     correlation: result.AlignmentCorrelation,
                     qualityKind: kind),
-                allowRepeat: true);
+                toast: true);
             return;
         }
 
@@ -145,7 +145,7 @@ public partial class MainViewModel
             TryEmitSweepUserError(
                 BuildSweepUserErrorContext(
                     correlation: result.AlignmentCorrelation),
-                allowRepeat: true);
+                toast: true);
             return;
         }
 
@@ -156,7 +156,7 @@ public partial class MainViewModel
                 BuildSweepUserErrorContext(
                     correlation: ext.AlignmentCorrelationAtForcedDelay,
                     delayTrusted: false),
-                allowRepeat: true);
+                toast: true);
         }
     }
 

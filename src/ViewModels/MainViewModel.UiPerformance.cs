@@ -581,7 +581,7 @@ namespace MineLix.ViewModels
             if (IsOperatorLiveRtaMode() && LiveRtaMonitorRequested)
             {
                 RebuildLiveRtaDisplayStatusLine();
-                NotifyLiveRtaStatusUi(forceLog: true);
+                NotifyLiveRtaStatusUi(force: true);
             }
 
             // Persists only on user-driven changes, not while settings are being applied or

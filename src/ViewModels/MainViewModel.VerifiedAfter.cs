@@ -113,7 +113,7 @@ public partial class MainViewModel
             _verifiedAfterPhase.FrequenciesHz,
             _verifiedAfterPhase.PhaseDegrees,
             region,
-            showVerifiedAfter: true);
+            visible: true);
     }
 
     /// <summary>

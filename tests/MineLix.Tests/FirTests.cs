@@ -44,14 +44,16 @@ public class FirTests
         CorrelationSearchMaxDelaySamples = 2048
     };
 
-    private static PhaseZeroFirPlan BuildAutoFirPlan()
+    private static readonly Lazy<PhaseZeroFirPlan> AutoFirPlan = new(() =>
     {
         var (f, p) = KnownPhaseError();
         Assert.True(PhaseZeroFirPlanBuilder.TryBuild(
             Sweep(f, p), Region.LowHz, Region.HighHz, 1024, 48000, 0, true, "test", 0,
             null, null, true, 1.0 / 12, out var plan, out var error), error);
         return plan!;
-    }
+    });
+
+    private static PhaseZeroFirPlan BuildAutoFirPlan() => AutoFirPlan.Value;
 
     private static string TempDir()
     {

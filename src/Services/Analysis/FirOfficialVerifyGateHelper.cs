@@ -9,8 +9,8 @@ public static class FirOfficialVerifyGateHelper
     public const string OfficialVerifiedReadyMessage = "Official FIR verified: ready for official export.";
 
     /// <summary>
-    /// Only a completed multi-pass whose aggregated view reports VerifyPass counts. A missing view
-    /// counts as a failure.
+    /// Only a multi-pass that ended FirWorking and whose aggregated view reports VerifyPass counts.
+    /// A missing view counts as a failure.
     /// </summary>
     public static bool IsVerifyPassForOfficialExport(FirVerifyMultiPassResult? multi)
     {

@@ -182,7 +182,7 @@ public static class PhaseFirResidualPreviewHelper
         }
 
         // Weak needs no RMS improvement. It accepts a predicted max up to 75° only when magnitude
-        // status is Safe or NearFlatError.
+        // status is Safe.
         if (MeetsWeakThresholds(metrics, magnitudeStatus))
         {
             return new PhasePreviewResult(

@@ -92,6 +92,64 @@ public static class GalbevelMeasurementSessionMapper
     }
 
     /// <summary>
+    /// Inverse of <see cref="ToMeasurementSnapshot"/>: clones every array into a package DTO. The
+    /// type comes from the mode text ("Noise TF", "Sweep" or an enum name), else Unknown.
+    /// </summary>
+    public static GalbevelSnapshotDto FromMeasurementSnapshot(MeasurementSnapshot snap)
+    {
+        var mode = snap.MeasurementMode ?? "";
+        var type = mode.Replace(" ", "", StringComparison.Ordinal) switch
+        {
+            var m when m.Equals("NoiseTF", StringComparison.OrdinalIgnoreCase) => GalbevelMeasurementTypeDto.NoiseTf,
+            var m when Enum.TryParse<GalbevelMeasurementTypeDto>(m, true, out var parsed) => parsed,
+            _ => GalbevelMeasurementTypeDto.Unknown
+        };
+        return new GalbevelSnapshotDto
+        {
+            SnapshotId = snap.Id.ToString("N"),
+            DisplayName = snap.Name,
+            TimestampUtc = snap.TimestampUtc,
+            MeasurementType = type,
+            MeasurementMode = string.IsNullOrWhiteSpace(mode) ? null : mode,
+            MeasurementProfile = snap.MeasurementProfile switch
+            {
+                SnapshotMeasurementProfile.Full => GalbevelMeasurementProfileDto.Full,
+                SnapshotMeasurementProfile.Sub => GalbevelMeasurementProfileDto.Sub,
+                _ => GalbevelMeasurementProfileDto.Unknown
+            },
+            SnapshotRole = snap.DisplayRole switch
+            {
+                SnapshotDisplayRole.FullReference => GalbevelSnapshotRoleDto.FullReference,
+                SnapshotDisplayRole.SubAdjust => GalbevelSnapshotRoleDto.SubAdjust,
+                _ => GalbevelSnapshotRoleDto.None
+            },
+            ColorArgb = snap.ColorArgb,
+            IsVisible = snap.IsVisible,
+            FrequencyHz = (double[])snap.MagnitudeFrequenciesHz.Clone(),
+            MagnitudeDb = (double[])snap.MagnitudeDb.Clone(),
+            PhaseFrequencyHz = snap.PhaseFrequenciesHz is { Length: > 0 } pf ? (double[])pf.Clone() : null,
+            PhaseDeg = snap.PhaseDegrees is { Length: > 0 } ph ? (double[])ph.Clone() : null,
+            RawPhaseDeg = snap.RawPhaseDegrees is { Length: > 0 } rawPh ? (double[])rawPh.Clone() : null,
+            Coherence01 = snap.CoherenceGamma2 is { Length: > 0 } gam ? (double[])gam.Clone() : null,
+            RawMagnitudeFrequencyHz = snap.RawMagnitudeFrequenciesHz is { Length: > 0 } rf ? (double[])rf.Clone() : null,
+            RawMagnitudeDb = snap.RawMagnitudeDb is { Length: > 0 } rdb ? (double[])rdb.Clone() : null,
+            PolarityResult = string.IsNullOrEmpty(snap.PolarityLine) ? null : snap.PolarityLine,
+            Correlation = snap.Correlation,
+            NoiseTfGenerationId = snap.NoiseTfGenerationId,
+            NoiseTfSessionId = snap.NoiseTfSessionId,
+            MicDigitalTrimDbAtCapture = snap.MicDigitalTrimDbAtCapture,
+            RefDigitalTrimDbAtCapture = snap.RefDigitalTrimDbAtCapture,
+            NoiseTfPhaseDisplayModeAtCapture = snap.NoiseTfPhaseDisplayModeAtCapture?.ToString(),
+            NoiseTfLockedPhaseConventionAtCapture = snap.NoiseTfLockedPhaseConventionAtCapture?.ToString(),
+            Delay = new GalbevelDelayMetadataDto
+            {
+                FoundDelayMs = snap.DelayMs,
+                EffectiveDelayMs = snap.NoiseTfEffectiveDelayMsAtCapture ?? snap.DelayMs
+            }
+        };
+    }
+
+    /// <summary>
     /// Fills in a new id, a default name and a default color when the measurement lacks them. Phase
     /// is always given the magnitude frequency grid.
     /// </summary>

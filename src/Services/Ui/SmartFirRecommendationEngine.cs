@@ -344,7 +344,7 @@ public static class SmartFirRecommendationEngine
 
     /// <summary>
     /// Built directly rather than through Base. CanExportLab and CanVerify come from the input, not
-    /// from arguments. Lab export needs an OfficialReady or LabOnlyReady preview, and verify needs
+    /// from arguments. Lab export needs an OfficialReady or LabOnly preview, and verify needs
     /// a session plus acknowledged import. SuggestedTaps is exactly the argument, so passing null
     /// shows no suggestion.
     /// </summary>
