@@ -174,7 +174,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 MeasurementId = Guid.NewGuid().ToString("N"),
                 DisplayName = "Noise TF (live)",
                 MeasurementType = GalbevelMeasurementTypeDto.NoiseTf,
-                MeasurementProfile = dto.MeasurementProfile,
+                MeasurementProfile = dto.MeasurementProfile ?? GalbevelMeasurementProfileDto.Unknown,
                 TimestampUtc = DateTime.UtcNow,
                 FrequencyHz = dto.FrequencyHz,
                 MagnitudeDb = dto.MagnitudeDb,

@@ -58,11 +58,11 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     [ObservableProperty]
     private bool _isOrchestratingPipeline;
 
-    /// <summary>Current stage of the producer lane; <see cref="RefreshProducerPipelineUi"/> derives the index and text.</summary>
+    /// <summary>Current producer stage; RefreshProducerPipelineUi derives index and text.</summary>
     [ObservableProperty]
     private ProducerPipelineStages _producerPipelineStage = ProducerPipelineStages.Idle;
 
-    /// <summary>0 = Idle … 5 = Complete, for the stage strip.</summary>
+    /// <summary>0 = Idle … 5 = Complete.</summary>
     [ObservableProperty]
     private int _producerPipelineStageIndex;
 
@@ -74,15 +74,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     {
         using (GalbevelStartupTrace.Measure("MainViewModel.IoTestCenter"))
         {
-            // IO Test Center — router subscription, in-process managed assets, workbench settings, USB snapshot.
-            GalbevelPackageIoRouter.Instance.AddSink(this);
-            // The value is discarded; the read exists only to touch the USB monitor singleton
-            // during startup.
-            _ = UsbIoMonitor.Instance;
-            // Settings load before the dependency state refresh, which then sees the persisted
-            // workbench values.
-            LoadIoTestCenterSettingsFromDisk();
-            RefreshIoTestCenterDependencyState();
+            // IO Test Center: its settings were applied with the user settings in the main
+            // constructor, so the status refresh sees the persisted workbench values.
+            RefreshIoTestCenterStatus();
         }
     }
 

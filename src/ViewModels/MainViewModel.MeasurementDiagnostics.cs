@@ -335,17 +335,9 @@ public partial class MainViewModel
                     preferDetailedFrequencyCommas: widerHf,
                     forceAlwaysShowRatio: false);
                 var extra = $"stage={stageLabel} capture_fmt={capDesc} capSr={capSr} playbackSr={playSr} rta_smooth={rtaSmooth} rtaListening={rtaOn} hfSuspected={hfSuspected} micCalFile={micLoaded} galbevel_inter_hf_meanAbs={galbevelHfPass:F4} galbevel_raw_pts={trunFreq?.Length ?? 0} solver_pts={solBins} disp_pts={dispBins}";
-                string tail = "\n";
-                // When the rollup is enabled, its tail replaces the plain trailing newline in the
-                // on-screen text only.
-                if (MicCalServices.IsMicCalMatchMachineRollupEnabled())
-                {
-                    tail = MicCalServices.PeekLastPersistedMatchMachineRollupTail();
-                }
-
-                string full = sb + "\n" + extra + tail;
+                string full = sb + "\n" + extra + "\n";
                 MeasurementDiagnosticsText = full;
-                // The file body never includes the rollup tail and always ends with one newline.
+                // The file body always ends with one newline.
                 string logBody = sb + "\n" + extra + "\n";
                 var writeSw = Stopwatch.StartNew();
                 DiagnosticFileLog.ReplaceAudioDiagnosticsFile(logBody);
