@@ -114,6 +114,14 @@ public sealed partial class MultiSplMonitorCardViewModel : ObservableObject
     private System.Windows.Media.Brush _accentBorderBrush = System.Windows.Media.Brushes.Gray;
     [ObservableProperty]
     private double _traceDotOpacity = 0.55;
+    [ObservableProperty]
+    private string _primaryValueText = "—";
+    [ObservableProperty]
+    private string _unitText = "";
+    [ObservableProperty]
+    private string _peakLineText = "";
+    [ObservableProperty]
+    private string _statusText = "";
 
     public void Apply(SplMonitorUiSnapshot snap, OxyColor traceColor, int colorIndex, bool traceVisible = true)
     {
@@ -128,6 +136,11 @@ public sealed partial class MultiSplMonitorCardViewModel : ObservableObject
             ? snap.ChannelLabel + " · " + Services.Ui.Loc.T("MultiSpl_RunningSuffix")
             : snap.ChannelLabel;
         IsRunning = snap.IsRunning;
+        // The monitor's reading, so the card shows the level it measures.
+        PrimaryValueText = snap.PrimaryValueText;
+        UnitText = snap.UnitText;
+        PeakLineText = snap.PeakLineText;
+        StatusText = snap.StatusText;
         PlayStopIcon = snap.IsRunning ? "■" : "▶";
         PlayStopTooltip = snap.IsRunning
             ? Services.Ui.Loc.T("MultiSpl_HideTrace")

@@ -518,6 +518,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         OnPropertyChanged(nameof(ResetButtonTooltip));
         ToggleCalToneCommand.NotifyCanExecuteChanged();
         MicCal5SecondsCommand.NotifyCanExecuteChanged();
+        // Pink RTA and Noise TF play are gated on the measurement and the selected mic as well.
+        TogglePinkRtaPlayCommand.NotifyCanExecuteChanged();
+        ToggleNoiseTfPlayCommand.NotifyCanExecuteChanged();
         RunBetaIoCheckCommand.NotifyCanExecuteChanged();
         MeasureCommand.NotifyCanExecuteChanged();
         NotifyReadinessMeasureCommands();

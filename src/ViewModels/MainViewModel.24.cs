@@ -211,6 +211,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             RefreshSplWorkflowStatusUi();
             RefreshMeasurementHealth();
             UpdateTargetCurveOnPlot();
+            // UI performance and language are applied apart from ApplyUserAppSettings, as at
+            // startup, so the reset brings them back to their defaults here.
+            InitializeUiPerformanceFromSettings(UserAppSettings.MergeWithDeserialized(null));
+            InitializeAppLanguageFromSettings(UserAppSettings.MergeWithDeserialized(null));
             InitializeAppThemeFromSettings(UserAppSettings.MergeWithDeserialized(null));
         }
         finally

@@ -653,7 +653,10 @@ public partial class MainViewModel
     [RelayCommand]
     private void ToggleTheme()
     {
-        StatusMessage = "Theme — hiện chỉ dark; light sẽ bổ sung sau.";
+        // Switches away from the theme actually painted, so Follow Windows also flips.
+        SelectedAppTheme = GalbevelThemeManager.IsLightEffective
+            ? AppThemeKind.GalbevelDark
+            : AppThemeKind.GalbevelLight;
     }
 
     [RelayCommand]

@@ -76,11 +76,12 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             fftDb.Length,
             peakSignalAvailable);
 
-        PublishBandSplFftFrameIfOpen(fftFreqHz, fftDb, sampleRateHz);
+        // TryPublishLiveRtaFftFrame also hands the frame to the band SPL dashboard, once; a second
+        // hand-over would count the frame's time twice in the dashboard's Leq and dose.
         TryPublishLiveRtaFftFrame(fftFreqHz, fftDb, sampleRateHz, fftSize, nyquist);
         RequestCoalescedLiveRtaMeterUiUpdate(splLine, meterSnap, splOffsetDb);
-        // Stopped after publishing, so the recorded time covers the scan, all three publishes and
-        // the meter request.
+        // Stopped after publishing, so the recorded time covers the scan, the publish and the
+        // meter request.
         profileTick.Stop();
         PerformanceModuleProfiler.Record(PerformanceMonitorModule.RtaFft, profileTick.Elapsed.TotalMilliseconds);
         LiveRtaWorkerDiagnostics.LogSlimThrottled(profileTick.Elapsed.TotalMilliseconds);

@@ -117,8 +117,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             convention);
         PublishNoiseTfDelayState(state);
         StatusMessage = msg;
-        // Latch and refresh only on a successful insert. refreshCharts is false because the
-        // explicit refresh on the next line covers it.
+        // Latch and refresh only on a successful insert. An insert is no rejected Fine, so the
+        // latch is not marked complete by one.
         if (ok)
         {
             LatchNoiseTfLockedAutoResult(fineRejectedAsComplete: false);

@@ -600,12 +600,13 @@ namespace MineLix.ViewModels
         }
 
         /// <summary>
-        /// Forwards one FFT frame to the dashboard, and only while its window is open and visible.
+        /// Forwards one FFT frame to the dashboard, and only while its window is open. This runs on
+        /// the RTA worker thread, so the window is not asked for its visibility (a UI-thread-only
+        /// read); the field is set when the window is shown and cleared when it closes.
         /// </summary>
         private void PublishBandSplFftFrameIfOpen(double[] fftFreqHz, double[] fftDb, double sampleRateHz)
         {
-            var dashboard = _bandSplDashboardWindow;
-            if (dashboard is null || !dashboard.IsVisible || _bandSplDashboardViewModel is null)
+            if (_bandSplDashboardWindow is null || _bandSplDashboardViewModel is null)
                 return;
 
             bool micSplOffset = MicSplCalibrationEnabled;

@@ -263,7 +263,11 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                     var slice = ir.Length > MaxIrSamplesForLazyWaterfall
                         ? ir.AsSpan(0, MaxIrSamplesForLazyWaterfall).ToArray()
                         : ir;
-                    waterfall = WaterfallDecayService.BuildWaterfallImage(slice, resultRef.SampleRate, 700, 320);
+                    // Built in its own buffer and frozen: a bitmap made on this pool thread can
+                    // only be shown by the UI thread once frozen, and the shared buffer belongs
+                    // to the UI thread.
+                    waterfall = WaterfallDecayService.CreateBuffer().Build(slice, resultRef.SampleRate, 700, 320);
+                    waterfall.Freeze();
                 }
             }
             catch (Exception ex)

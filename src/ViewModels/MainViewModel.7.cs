@@ -299,10 +299,14 @@ namespace MineLix.ViewModels
         public bool IsCableTestModeExternalDspSelected => SelectedCableTestMode == CableTestMode.ExternalDsp;
 
         /// <summary>
-        /// Single source of truth for whether the cable-test Start button is enabled.
+        /// Single source of truth for whether the cable-test Start button is enabled. The loopback
+        /// calibration and the OUT→IN diagnostic share the cable I/O gate and capture buffer, so
+        /// the sweep cannot start while either runs.
         /// </summary>
         private bool CanStartCableSweepTest() =>
             !IsOfflineMeasurementSession
+            && !IsCableLoopbackCalibrationRunning
+            && !IsCableLoopbackDiagnosticRunning
             && CableTestStartGateHelper.Evaluate(BuildCableTestStartGateInput()).CanStart;
 
         private bool CanStopCableSweepTest() => IsCableTestRunning;

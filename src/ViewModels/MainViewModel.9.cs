@@ -2067,6 +2067,15 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 MeasureCommand.NotifyCanExecuteChanged();
                 NotifyReadinessMeasureCommands();
             };
+            // The readiness commands and the CI pipeline share CanMeasure, which also reads the
+            // run gate and the analysis state, and the mic raw test reads the same mic, measuring
+            // and gate state; they follow every re-query of the Measure command.
+            MeasureCommand.CanExecuteChanged += (_, _) =>
+            {
+                NotifyReadinessMeasureCommands();
+                RunCiModePipelineCommand.NotifyCanExecuteChanged();
+                RunMainMicRawTestCommand.NotifyCanExecuteChanged();
+            };
 
             WizardSteps.Add(new WizardStepViewModel { StepNumber = 1, Title = "Setup" });
             WizardSteps.Add(new WizardStepViewModel { StepNumber = 2, Title = "Measure" });

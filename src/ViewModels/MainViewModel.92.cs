@@ -318,6 +318,8 @@ public partial class MainViewModel
         }
         ToggleCalToneCommand.NotifyCanExecuteChanged();
         MicCal5SecondsCommand.NotifyCanExecuteChanged();
+        TogglePinkRtaPlayCommand.NotifyCanExecuteChanged();
+        ToggleNoiseTfPlayCommand.NotifyCanExecuteChanged();
         RunBetaIoCheckCommand.NotifyCanExecuteChanged();
         MeasureCommand.NotifyCanExecuteChanged();
         RefreshStatusBarSummaries();

@@ -178,7 +178,7 @@ public partial class MainViewModel
         _cableTestStartedPlayback = false;
 
         // Capture starts before the tone is queued so the tone onset lands in the buffer.
-        if (!await StartCableTestCaptureAsync(CancellationToken.None).ConfigureAwait(false))
+        if (!await StartCableTestCaptureAsync(CancellationToken.None).ConfigureAwait(true))
             return null;
 
         var playback = SignalGeneratorService.InterleavedFloatToPlaybackBytes(interleavedTone, wf, out _);

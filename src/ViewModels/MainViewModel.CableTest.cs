@@ -195,7 +195,7 @@ public sealed partial class MainViewModel
         _cableTestStartedPlayback = false;
 
         // NaN is the failure signal; the caller rejects any non-finite delay.
-        if (!await StartCableTestCaptureAsync().ConfigureAwait(false))
+        if (!await StartCableTestCaptureAsync().ConfigureAwait(true))
             return double.NaN;
 
         var playBytes = SignalGeneratorService.InterleavedFloatToPlaybackBytes(
@@ -269,8 +269,9 @@ public sealed partial class MainViewModel
         OnPropertyChanged(nameof(IsCableLoopbackCalibrationRunning));
         OnPropertyChanged(nameof(CableLoopbackCalibrationGateNote));
         OnPropertyChanged(nameof(CableTestCalibrateButtonToolTip));
-        // Refreshes the calibrate command's CanExecute along with the bound text and flags.
-        RunCableLoopbackCalibrationCommand.NotifyCanExecuteChanged();
+        // Refreshes the cable commands' CanExecute (calibration, OUT→IN test, Start and Stop share
+        // the cable I/O) along with the bound text and flags.
+        NotifyCableTestStartGateChanged();
         NotifyOperatorSidebarCableMeterBindings();
     }
 

@@ -187,7 +187,6 @@ public partial class MainViewModel
         try
         {
             await TryStartPlaybackForMeasureAsync().ConfigureAwait(true);
-            _measureStartupTiming?.MarkPlaybackStart();
         }
         catch (Exception ex)
         {
@@ -197,6 +196,8 @@ public partial class MainViewModel
 
         // Returns a line describing the enqueued signal, or why nothing could be enqueued.
         var enqueueLine = TryEnqueueTestTone();
+        // The startup timing counts to the moment the signal is queued (sweep generation included).
+        _measureStartupTiming?.MarkPlaybackStart();
         DiagnosticLog.Measure("measure_enqueue " + enqueueLine);
 
         MarkMeasureDisplaySweepStart();
@@ -376,7 +377,13 @@ public partial class MainViewModel
     private void InsertOperatorDelay() => InsertOperatorDelayCore();
 
     [RelayCommand(CanExecute = nameof(CanOpenDelayFinder))]
-    private void OpenOperatorDelayFinder() => IsOperatorDelayFinderOpen = true;
+    private void OpenOperatorDelayFinder()
+    {
+        // The ETC chart is drawn only while the finder is open; a build that arrived while it was
+        // closed is drawn now.
+        UpdateDelayFinderEtcPlot();
+        IsOperatorDelayFinderOpen = true;
+    }
 
     /// <summary>Measures the delay of the last sweep again and shows it in the Delay Finder.</summary>
     [RelayCommand(CanExecute = nameof(CanOperatorFindDelay))]
@@ -462,6 +469,9 @@ public partial class MainViewModel
     /// </summary>
     internal void TryOperatorAutoInsertDelayForFastPlot()
     {
+        // The finder still holds the previous sweep's state; the badge seeds a new one only from
+        // an empty state, so an insert here would otherwise lock the old delay.
+        _delayFinderState = DelayFinderState.Empty;
         ApplyDelayFinderBadgeFromMeasurement(notifyUi: false);
         TryOperatorAutoInsertDelayAfterMeasure();
     }

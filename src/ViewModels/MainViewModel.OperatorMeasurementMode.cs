@@ -47,6 +47,8 @@ namespace MineLix.ViewModels
             OnPropertyChanged(nameof(NoiseTfPhaseHintForRtaMode));
             OnPropertyChanged(nameof(ShowCableTestPanel));
             RefreshRtaChartDisplaySelectors();
+            // The Phase Align commands and chart title are enabled only in the noise TF mode.
+            NotifyPhaseAlignPreviewUiChanged();
         }
 
         internal void InitializeOperatorMeasurementModeFromSettings(string selectedSignalType)

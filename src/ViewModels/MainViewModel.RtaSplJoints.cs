@@ -5,6 +5,18 @@ namespace MineLix.ViewModels;
 
 public partial class MainViewModel
 {
+    private bool _spectrogramViewShown;
+
+    /// <summary>
+    /// Called by the spectrogram view when it is shown or hidden (its tab selected or left), so
+    /// live frames are drawn into the spectrogram only while someone can see it.
+    /// </summary>
+    internal void SetSpectrogramViewShown(bool shown)
+    {
+        _spectrogramViewShown = shown;
+        RefreshUiPanelActiveFlags();
+    }
+
     /// <summary>
     /// Redraws the live RTA chart from the last published band frame, so an axis, offset or
     /// presentation change shows at once instead of with the next FFT frame. Without force this

@@ -71,6 +71,7 @@ public partial class MainViewModel
 
         NotifyMeasurementSnapshotCollectionChanged();
         ClearMeasurementSnapshotsCommand.NotifyCanExecuteChanged();
+        NotifyWorkingSessionSnapshotsChanged();
     }
 
     /// <summary>

@@ -324,6 +324,7 @@ public partial class MainViewModel
         }
 
         OnPropertyChanged(nameof(SelectedMeasurementSnapshotInfo));
+        NotifyWorkingSessionSnapshotsChanged();
     }
 
     [RelayCommand(CanExecute = nameof(HasMeasurementSnapshots))]

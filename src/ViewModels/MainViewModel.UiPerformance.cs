@@ -459,9 +459,10 @@ namespace MineLix.ViewModels
             // These flags are cached in fields so ShouldUpdateSpectrogramUi is a plain field read.
             // They must be refreshed when the inspector visibility or the selected tab changes.
             _isInspectorPanelActive = IsInspectorPanelVisuallyActive;
-            // The spectrogram counts as active only while the inspector is visually active and tab
-            // index 4 is selected.
-            _isSpectrogramPanelActive = IsInspectorPanelVisuallyActive && SelectedInspectorTabIndex == 4;
+            // The spectrogram counts as active while the inspector is visually active with tab
+            // index 4 selected, or while the main window's spectrogram view is shown.
+            _isSpectrogramPanelActive = (IsInspectorPanelVisuallyActive && SelectedInspectorTabIndex == 4)
+                || _spectrogramViewShown;
         }
 
         internal bool ShouldUpdateSpectrogramUi() => _isSpectrogramPanelActive;
@@ -612,18 +613,25 @@ namespace MineLix.ViewModels
                 app.Dispatcher.BeginInvoke(new Action(ApplyPerformanceVisualTree), DispatcherPriority.Loaded);
                 return;
             }
+
+            ApplyUiPerformanceToMainWindow(app);
         }
 
         [RelayCommand]
-        private void SetUiPerformanceStandard()
-        {
-            ApplyUiPerformanceOptions(UiPerformanceOptions.CreateStandard(), persist: true);
-        }
+        private void SetUiPerformanceStandard() => ApplyUiPerformanceModePreset(UiPerformanceMode.Standard);
 
         [RelayCommand]
-        private void SetUiPerformanceLite()
+        private void SetUiPerformanceLite() => ApplyUiPerformanceModePreset(UiPerformanceMode.Lite);
+
+        /// <summary>
+        /// A mode switch takes the mode's preset but keeps the software-rendering choice, which
+        /// only a restart applies.
+        /// </summary>
+        private void ApplyUiPerformanceModePreset(UiPerformanceMode mode)
         {
-            ApplyUiPerformanceOptions(UiPerformanceOptions.CreateLite(), persist: true);
+            var options = new UiPerformanceOptions { ForceSoftwareRendering = UiPerformance.ForceSoftwareRendering };
+            options.ApplyModePreset(mode);
+            ApplyUiPerformanceOptions(options, persist: true);
         }
 
         public void ApplyPerformanceVisualTreeAfterWindowReady() => ApplyPerformanceVisualTree();

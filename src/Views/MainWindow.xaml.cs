@@ -38,7 +38,8 @@ public partial class MainWindow : Window
         // The parameterless constructor takes the engine of the stored backend setting.
         var vm = new MainViewModel();
         DataContext = vm;
-        ApplyWindowPerformanceEffects(vm.UiPerformance);
+        // Render mode and bitmap scaling of this window, and the effects of its bound subtree.
+        vm.ApplyPerformanceVisualTreeAfterWindowReady();
         return vm;
     }
 
@@ -71,6 +72,18 @@ public partial class MainWindow : Window
         PhaseToolsHost.Content = new PhaseToolsView();
         SpectrogramHost.Content = new SpectrogramView();
         WaterfallHost.Content = new WaterfallDecayView();
+        OperatorSidebarHost.Content = new SafeShell.OperatorLeftSidebar();
+
+        // Result cards of the phase match and the full/sub phase align float over the workspace;
+        // each shows itself when its result is published.
+        MeasurementWorkspaceRoot.Children.Add(new SafeShell.PhaseMatchResultOverlay());
+        MeasurementWorkspaceRoot.Children.Add(new SafeShell.FullSubPhaseAlignResultOverlay());
+
+        // Audio setup (backend, devices, rate), the Delay Finder and the audio I/O alert open over
+        // the workspace when their view-model flag is set (Fix I/O, Settings, Delay finder, a lost device).
+        MeasurementWorkspaceRoot.Children.Add(new SafeShell.AdvancedSetupFlyout());
+        MeasurementWorkspaceRoot.Children.Add(new SafeShell.DelayFinderFlyout());
+        MeasurementWorkspaceRoot.Children.Add(new SafeShell.AudioIoAlertOverlay());
     }
 
     private void OnExitClick(object sender, RoutedEventArgs e) => Close();

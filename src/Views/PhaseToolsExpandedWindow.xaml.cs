@@ -103,7 +103,7 @@ public partial class PhaseToolsExpandedWindow : Window
     /// <summary>Right-click a snapshot chip to open its context menu.</summary>
     private void SnapshotChip_OnPreviewMouseRightButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
-        if (sender is not Button button || button.ContextMenu is not { } menu)
+        if (sender is not System.Windows.Controls.Primitives.ButtonBase button || button.ContextMenu is not { } menu)
         {
             return;
         }

@@ -46,9 +46,9 @@ public partial class TargetCurveEditorWindow : Window
     {
         if (DataContext is TargetCurveEditorViewModel viewModel)
         {
-            // This event fires before the cell value is committed, and also when an edit is
-            // cancelled.
-            viewModel.NotifyPointEditedFromGrid();
+            // This event fires before the cell value is committed (and also when an edit is
+            // cancelled), so the re-sort and redraw are queued to run after the commit.
+            Dispatcher.InvokeAsync(viewModel.NotifyPointEditedFromGrid, System.Windows.Threading.DispatcherPriority.Background);
         }
     }
 }

@@ -65,6 +65,13 @@ public partial class UpdateAvailableWindow : Window
             return;
         }
 
+        // Starting the installer shuts the app down, which has closed this window already;
+        // DialogResult can no longer be set then.
+        if (!IsVisible)
+        {
+            return;
+        }
+
         // True is returned only once the update flow has begun.
         DialogResult = true;
         Close();

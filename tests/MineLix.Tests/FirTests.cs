@@ -174,6 +174,39 @@ public class FirTests
         }
     }
 
+    [Fact]
+    public void LegacyRegionFirExportWritesLabCsvTapsFromTheChosenExtension()
+    {
+        // As ExportPhaseFirCorrectionAsync: taps for the region, the format taken from the saved
+        // file's extension, and a lab-marked write through the guarded export.
+        var (f, p) = KnownPhaseError();
+        var options = new PhaseFirExportOptions { TapCount = 1024, Format = PhaseFirExportFormat.TxtOneTapPerLine };
+        var build = PhaseFirCorrectionBuilder.TryBuild(f, p, new double[f.Length], Region, 0, options);
+        Assert.True(build.Success, build.Message);
+        var dir = TempDir();
+        try
+        {
+            var result = FirGuardedExportService.Execute(new FirGuardedExportService.Request
+            {
+                Taps = build.Taps,
+                Plan = BuildAutoFirPlan(),
+                Region = Region,
+                Options = options with { Format = PhaseFirExportFormat.CsvIndexValue },
+                FilePath = Path.Combine(dir, "legacy.csv"),
+                IsLabPreview = true,
+                GateReason = "Legacy phase FIR export — lab only."
+            });
+
+            Assert.True(result.Success, result.Message);
+            Assert.Contains(FirExportFilenameHelper.LabNotOfficialMarker, result.FilePath);
+            Assert.Equal(build.Taps.Length, File.ReadAllLines(result.FilePath!).Count(l => l.Length > 0 && char.IsDigit(l[0])));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
     [Theory]
     [InlineData("count")]
     [InlineData("header")]

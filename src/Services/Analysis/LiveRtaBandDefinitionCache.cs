@@ -59,13 +59,16 @@ public sealed class LiveRtaBandDefinitionCache
         // The top band is capped at 20 kHz or 1 Hz below Nyquist, whichever is lower. For example,
         // Nyquist 22050 gives 20000, and Nyquist 16000 gives 15999.
         double maxHz = Math.Min(20000.0, nyquistHz > 1.0 ? nyquistHz - 1.0 : nyquistHz);
-        IReadOnlyList<double> centers = RtaFractionalOctaveBanding.BuildBandCenters(31.5, maxHz, fraction);
-        if (centers.Count == 0)
-            return false;
-
         // Each band's edge factor is 2^(1/(2·fraction)). At 1/3 octave this is about 1.1225, so
         // the 1000 Hz band spans about 890.9 to 1122.5 Hz.
         double half = Math.Pow(2.0, 0.5 / fraction);
+        // BuildBandCenters takes the lowest band's lower edge, so the first centre lands on the
+        // 31.5 Hz band and the grid runs through the 1 kHz band (nominally 1008 Hz) that the mic
+        // calibration looks for.
+        IReadOnlyList<double> centers = RtaFractionalOctaveBanding.BuildBandCenters(31.5 / half, maxHz, fraction);
+        if (centers.Count == 0)
+            return false;
+
         var built = new List<BandDefinition>(centers.Count);
         foreach (double center in centers)
         {

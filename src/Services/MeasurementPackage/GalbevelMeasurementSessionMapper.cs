@@ -85,6 +85,8 @@ public static class GalbevelMeasurementSessionMapper
             MicDigitalTrimDbAtCapture = dto.MicDigitalTrimDbAtCapture,
             RefDigitalTrimDbAtCapture = dto.RefDigitalTrimDbAtCapture,
             NoiseTfEffectiveDelayMsAtCapture = dto.Delay.EffectiveDelayMs,
+            NoiseTfPhaseDisplayModeAtCapture = Enum.TryParse<NoiseTfPhaseDisplayMode>(dto.NoiseTfPhaseDisplayModeAtCapture, out var pdm) ? pdm : null,
+            NoiseTfLockedPhaseConventionAtCapture = Enum.TryParse<Services.Analysis.PhaseCompensationConvention>(dto.NoiseTfLockedPhaseConventionAtCapture, out var pcc) ? pcc : null,
             DisplayPointCount = dto.FrequencyHz.Length,
             RawPointCount = dto.RawMagnitudeDb?.Length ?? dto.FrequencyHz.Length
         };

@@ -29,7 +29,9 @@ public static class GalbevelAnalysisPlotSvgExporter
 
             using var ms = new MemoryStream();
             exporter.Export(model, ms);
-            var raw = Encoding.UTF8.GetString(ms.ToArray());
+            // The exporter writes a byte-order mark, which GetString keeps as U+FEFF; it is dropped
+            // so the declaration check below sees the text start.
+            var raw = Encoding.UTF8.GetString(ms.ToArray()).TrimStart('\uFEFF');
             // Strips the XML declaration so the SVG can be placed inline inside an HTML body.
             if (raw.StartsWith("<?xml", StringComparison.Ordinal))
             {

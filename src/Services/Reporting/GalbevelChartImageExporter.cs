@@ -60,7 +60,9 @@ public static class GalbevelChartImageExporter
             }
         }
 
-        var rtb = new RenderTargetBitmap(width, height, 192, 192, PixelFormats.Pbgra32);
+        // The canvas is laid out in pixels (one unit per pixel), so it renders at 96 DPI; a higher
+        // DPI would scale it past the bitmap and keep only its top-left part.
+        var rtb = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
         rtb.Render(canvas);
 
         // Creates the target folder when it does not exist yet.

@@ -223,6 +223,9 @@ public sealed class StartupCoordinator
             _main.ShowInTaskbar = true;
             _main.ShowActivated = true;
             await FadeInWindowAsync(_main, SplashStartupHelper.MainFadeInDuration).ConfigureAwait(true);
+            // The base value under the held animation: Lite mode removes opacity animations from
+            // the window, which would otherwise drop it back to the 0 it started with.
+            _main.Opacity = 1;
 
             _main.IsEnabled = true;
             _main.Activate();

@@ -23,6 +23,21 @@ public partial class ExportGalbevelMeasurementDialog : Window
     public ExportGalbevelMeasurementDialog()
     {
         InitializeComponent();
+        // The boxes start from the defaults of the options model.
+        var d = new GalbevelMeasurementExportOptions();
+        ChkFull.IsChecked = d.IncludeFullSnapshots;
+        ChkSub.IsChecked = d.IncludeSubSnapshots;
+        ChkFullSub.IsChecked = d.IncludeFullSubSnapshots;
+        ChkNoiseTf.IsChecked = d.IncludeLiveNoiseTf;
+        ChkSweep.IsChecked = d.IncludeLiveSweep;
+        ChkDevice.IsChecked = d.IncludeDevice;
+        ChkMicCal.IsChecked = d.IncludeMicCal;
+        ChkNotes.IsChecked = d.IncludeNotes;
+        ChkScreen.IsChecked = d.CaptureMeasurementScreen;
+        ChkCharts.IsChecked = d.CaptureChartsOnly;
+        ChkSnapImages.IsChecked = d.CaptureSelectedSnapshots;
+        ChkEmbedPng.IsChecked = d.EmbedPngInPackage;
+        ChkSaveBeside.IsChecked = d.SavePngBesidePackage;
     }
 
     private void Cancel_Click(object sender, RoutedEventArgs e)

@@ -1,0 +1,66 @@
+using MineLix.Models;
+using MineLix.Services;
+using MineLix.Services.Analysis;
+using MineLix.Services.Audio;
+using MineLix.Services.Measurement;
+using OxyPlot.Series;
+
+namespace MineLix.Tests;
+
+/// <summary>
+/// Job 10: the Impulse tab as RefreshAnalysisIrChartFromLastSweep fills it (IR snapshot of the
+/// last sweep, then the IR chart in the viewport the Fit/Full IR commands pick).
+/// </summary>
+public class Job10ImpulseChartTests
+{
+    private const int Sr = 48000;
+
+    private static SweepMeasurementResult Measure(float gain)
+    {
+        var sweep = SweepMeasurementService.GenerateLogSweep(20, 20000, 1.0, Sr, 1);
+        var cap = new float[480 + sweep.Length + Sr / 4];
+        for (var i = 0; i < sweep.Length; i++)
+            cap[480 + i] = sweep[i] * gain;
+        Assert.True(SweepMeasurementService.TryAnalyzeInterleavedCapture(
+            cap, 1, 1, Sr, Sr, 1.0, new SignalGeneratorService(default(int?)), 280d,
+            SweepReferenceSourceKind.InternalSoftware, 0, 0, out var res, out var error, null, sweep), error);
+        return res!;
+    }
+
+    [Theory]
+    [InlineData(AnalysisChartLayoutHelper.IrChartViewportPreset.Direct, 0.5f, -0.75, 2.5)]
+    [InlineData(AnalysisChartLayoutHelper.IrChartViewportPreset.Wide, 0.5f, -1.0, 5.0)]
+    [InlineData(AnalysisChartLayoutHelper.IrChartViewportPreset.Direct, -0.5f, -0.75, 2.5)]
+    public void IrChartShowsTheDirectArrivalInsideTheViewport(
+        AnalysisChartLayoutHelper.IrChartViewportPreset viewport, float gain, double loMs, double hiMs)
+    {
+        var snap = SweepIrPolarityChartSnapshotBuilder.TryBuild(Measure(gain));
+        Assert.True(snap.HasData);
+
+        var model = AnalysisPlotFactory.CreateAnalysisIrChartModel();
+        var build = AnalysisPlotFactory.UpdateAnalysisIrChart(model, snap, showPolarityOverlay: true, viewport);
+        Assert.True(build.PointCount > 10);
+
+        var line = model.Series.OfType<LineSeries>().Single(s => Equals(s.Tag, AnalysisPlotFactory.TagSeriesIrPolarity));
+        Assert.All(line.Points, p => Assert.InRange(p.X, loMs - 0.05, hiMs + 0.05));
+        // The direct arrival sits at x = 0 and is the largest excursion, with the sweep's sign.
+        var peak = line.Points.MaxBy(p => Math.Abs(p.Y));
+        Assert.InRange(peak.X, -0.1, 0.1);
+        Assert.Equal(Math.Sign(gain), Math.Sign(peak.Y));
+    }
+
+    [Fact]
+    public void FullViewportSpansTheWholeIrAndNoSweepLeavesTheChartEmpty()
+    {
+        var snap = SweepIrPolarityChartSnapshotBuilder.TryBuild(Measure(0.5f));
+        var model = AnalysisPlotFactory.CreateAnalysisIrChartModel();
+        var direct = AnalysisPlotFactory.UpdateAnalysisIrChart(model, snap, true, AnalysisChartLayoutHelper.IrChartViewportPreset.Direct);
+        var full = AnalysisPlotFactory.UpdateAnalysisIrChart(model, snap, true, AnalysisChartLayoutHelper.IrChartViewportPreset.Full);
+        Assert.True(full.PointCount > direct.PointCount);
+
+        var empty = AnalysisPlotFactory.UpdateAnalysisIrChart(model, SweepIrPolarityChartSnapshotBuilder.TryBuild(null!), true,
+            AnalysisChartLayoutHelper.IrChartViewportPreset.Direct);
+        Assert.Equal(0, empty.PointCount);
+        Assert.All(model.Series.OfType<LineSeries>(), s => Assert.Empty(s.Points));
+    }
+}

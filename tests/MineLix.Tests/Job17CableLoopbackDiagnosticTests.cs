@@ -1,0 +1,39 @@
+using MineLix.Services.CableTest;
+
+namespace MineLix.Tests;
+
+/// <summary>The OUT→IN diagnostic that must pass before the loopback calibration (job 17).</summary>
+public class Job17CableLoopbackDiagnosticTests
+{
+    private const int Sr = 48000;
+
+    /// <summary>Two seconds at the diagnostic level (−18 dBFS): the 1 kHz tone, a 3 kHz tone, or silence.</summary>
+    private static float[] Signal(string kind)
+    {
+        var amp = Math.Pow(10, CableLoopbackDiagnosticToneSpec.LevelDbFs / 20);
+        double hz = kind == "tone" ? CableLoopbackDiagnosticToneSpec.FrequencyHz : 3000;
+        return Enumerable.Range(0, 2 * Sr)
+            .Select(i => kind == "silent" ? 0f : (float)(amp * Math.Sin(2 * Math.PI * hz * i / Sr)))
+            .ToArray();
+    }
+
+    [Theory]
+    [InlineData("silent", "tone", true, CableLoopbackDiagnosticHelper.CleanToneVerdictVi)]
+    [InlineData("tone", "silent", false, CableLoopbackDiagnosticHelper.RightChannelHasToneHintVi)]
+    [InlineData("silent", "tone3k", false, CableLoopbackDiagnosticHelper.SignalPresentButNo1kHintVi)]
+    public void OnlyACleanToneOnTheMicChannelAllowsTheCalibration(string ch0Kind, string ch1Kind, bool allowed, string verdict)
+    {
+        var ch0 = Signal(ch0Kind);
+        var ch1 = Signal(ch1Kind);
+
+        var result = CableLoopbackDiagnosticHelper.Analyze(
+            ch0, ch1, Sr,
+            CableLoopbackDiagnosticHelper.ComputePeakAbs(ch0),
+            CableLoopbackDiagnosticHelper.ComputePeakAbs(ch1),
+            selectedMicChannelIndex: 1,
+            excitationOutputChannelIndex: 0);
+
+        Assert.Equal(allowed, result.AllowsBaselineSave);
+        Assert.Equal(verdict, result.PrimaryVerdict);
+    }
+}

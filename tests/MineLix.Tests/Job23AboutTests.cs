@@ -1,0 +1,45 @@
+using MineLix.Services.Update;
+
+namespace MineLix.Tests;
+
+/// <summary>
+/// About (job 23): its Updates tab shows the update coordinator's last snapshot, and "Copy
+/// diagnostics" copies that snapshot's text.
+/// </summary>
+public class Job23AboutTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), $"job23-about-{Guid.NewGuid():N}");
+
+    public Job23AboutTests() => Directory.CreateDirectory(_dir);
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    [Fact]
+    public async Task AboutShowsNotCheckedUntilACheckThenItsResultInTheDiagnostics()
+    {
+        var coordinator = new UpdateCoordinator();
+        var before = coordinator.LastSnapshot;
+        Assert.Null(before.LastCheckedUtc);
+        Assert.Equal(UpdateSettings.ResolveCurrentVersion(), before.CurrentVersion);
+        Assert.EndsWith("Message: " + UpdateStatusMessages.NotChecked, before.BuildDiagnosticsClipboardText());
+
+        var manifestPath = Path.Combine(_dir, "update.json");
+        File.WriteAllText(manifestPath, """
+            { "productId": "toolsanalyzer", "latestVersion": "9.1.0", "downloadUrl": "ftp://example.invalid/setup.exe",
+              "sha256": "", "notes": [ "Help texts" ] }
+            """);
+        var settings = UpdateSettings.CreateDefault();
+        settings.AllowLocalManifestForDebug = true;
+        settings.LocalManifestPath = manifestPath;
+
+        await coordinator.CheckAsync(UpdateCheckSource.Manual, settings);
+
+        var text = coordinator.LastSnapshot.BuildDiagnosticsClipboardText();
+        Assert.Contains("Status: Available", text);
+        Assert.Contains("Latest version: 9.1.0", text);
+        // The installer address is no web address, so the message tells that the file is missing
+        // rather than offering the update.
+        Assert.Contains("Download probe: download_404", text);
+        Assert.EndsWith(UpdateStatusMessages.DescribeFailure("download_404"), text);
+    }
+}
