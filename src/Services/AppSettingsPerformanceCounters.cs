@@ -1,4 +1,5 @@
 using System.Threading;
+using MineLix.Services.Ui;
 
 namespace MineLix.Services;
 
@@ -52,12 +53,7 @@ public static class AppSettingsPerformanceCounters
     {
         long ticks = elapsed.Ticks;
         Interlocked.Exchange(ref _loadDurationLastTicks, ticks);
-        long max;
-        while (ticks > (max = Interlocked.Read(ref _loadDurationMaxTicks)))
-        {
-            if (Interlocked.CompareExchange(ref _loadDurationMaxTicks, ticks, max) == max)
-                break;
-        }
+        UiPerformanceCounters.UpdateMax(ref _loadDurationMaxTicks, ticks);
     }
 
     /// <summary>
@@ -67,12 +63,7 @@ public static class AppSettingsPerformanceCounters
     public static void BeginSave()
     {
         long now = Interlocked.Increment(ref _concurrentSaves);
-        long peak;
-        while (now > (peak = Interlocked.Read(ref _concurrentSavePeak)))
-        {
-            if (Interlocked.CompareExchange(ref _concurrentSavePeak, now, peak) == peak)
-                break;
-        }
+        UiPerformanceCounters.UpdateMax(ref _concurrentSavePeak, now);
     }
 
     public static void EndSave() => Interlocked.Decrement(ref _concurrentSaves);

@@ -21,9 +21,8 @@ public static class AppSettingsStore
     private static string? _directoryOverride;
     private static UserAppSettings? _current;
 
-    public static string SettingsDirectory =>
-        _directoryOverride
-        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalbevelAutoEQ");
+    /// <summary>The app's data folder (<see cref="StorageRoot.Root"/>) unless a test points it elsewhere.</summary>
+    public static string SettingsDirectory => _directoryOverride ?? StorageRoot.Root;
 
     public static string SettingsFilePath => Path.Combine(SettingsDirectory, SettingsFileName);
 

@@ -33,6 +33,23 @@ namespace MineLix.ViewModels;
 public partial class MainViewModel
 {
     /// <summary>
+    /// The capture rate comes from the format the device actually opened, with the UI rate as
+    /// fallback. Playback falls back to the capture rate. Channel counts default to 2 and never
+    /// go below 1, so later divisions by channel count cannot be by zero.
+    /// </summary>
+    private void CaptureMeasureDeviceFormats()
+    {
+        _measureCaptureSampleRate = _audioEngine.CaptureWaveFormat?.SampleRate > 0
+            ? _audioEngine.CaptureWaveFormat!.SampleRate
+            : (int)ParseSampleRateHz(SelectedSampleRate);
+        _measureCaptureChannels = Math.Max(1, _audioEngine.CaptureWaveFormat?.Channels ?? 2);
+        _measurePlaybackSampleRate = _audioEngine.PlaybackWaveFormat?.SampleRate > 0
+            ? _audioEngine.PlaybackWaveFormat!.SampleRate
+            : _measureCaptureSampleRate;
+        _measurePlaybackChannels = Math.Max(1, _audioEngine.PlaybackWaveFormat?.Channels ?? 2);
+    }
+
+    /// <summary>
     /// Runs one of the three locked sweep passes per call. Each call opens I/O, captures one sweep,
     /// checks it, and stores it. On the third valid pass it averages all three, compares with the
     /// target and solves PEQ bands.
@@ -90,22 +107,8 @@ public partial class MainViewModel
 
         // The handoff from the monitor is cancellable. Both the success path and the device-init
         // failure path release the handoff gate and end the cancellation scope.
-        BeginMeasureHandoffCancellation();
-        try
-        {
-            var handoffOutcome =
-                await AcquireMonitorHandoffForMeasureAsync(_measureHandoffCts!.Token).ConfigureAwait(true);
-            if (handoffOutcome != MonitorHandoffResult.Success)
-            {
-                FailMeasureHandoff(handoffOutcome);
-                return;
-            }
-        }
-        catch (OperationCanceledException)
-        {
-            FailMeasureHandoff(MonitorHandoffResult.Cancelled);
+        if (!await TryAcquireMeasureHandoffAsync().ConfigureAwait(true))
             return;
-        }
 
         // Once all three passes are stored, or the step is Completed, the next Measure press
         // starts a fresh set at pass 1. After this, the pass count is always below 3.
@@ -183,17 +186,7 @@ public partial class MainViewModel
             _sweepCaptureBuffer.Clear();
         }
 
-        // The capture rate comes from the format the device actually opened, with the UI rate as
-        // fallback. Playback falls back to the capture rate. Channel counts default to 2 and never
-        // go below 1, so later divisions by channel count cannot be by zero.
-        _measureCaptureSampleRate = _audioEngine.CaptureWaveFormat?.SampleRate > 0
-            ? _audioEngine.CaptureWaveFormat!.SampleRate
-            : (int)ParseSampleRateHz(SelectedSampleRate);
-        _measureCaptureChannels = Math.Max(1, _audioEngine.CaptureWaveFormat?.Channels ?? 2);
-        _measurePlaybackSampleRate = _audioEngine.PlaybackWaveFormat?.SampleRate > 0
-            ? _audioEngine.PlaybackWaveFormat!.SampleRate
-            : _measureCaptureSampleRate;
-        _measurePlaybackChannels = Math.Max(1, _audioEngine.PlaybackWaveFormat?.Channels ?? 2);
+        CaptureMeasureDeviceFormats();
         RefreshAsioChannelMapUi();
 
         // This second pre-flight runs after the devices are open, because the real capture and

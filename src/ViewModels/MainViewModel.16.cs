@@ -82,28 +82,10 @@ public partial class MainViewModel
         {
             lock (_sweepCaptureLock)
             {
-                var appendCount = span.Length;
-                if (appendCount > 0)
-                {
-                    // Ghi trực tiếp vào List<float> qua AsSpan(start,length) — tránh AddRange() scalar loop
-                    // (framework generic giả định chưa biết type cụ thể). SetCount chỉ grow/xoá đuôi O(delta).
-                    var buf = _sweepCaptureBuffer;
-                    var oldLen = buf.Count;
-                    // SetCount grows the list first, then the new tail is filled through a span.
-                    // Both steps stay inside the lock so readers never see the grown count before
-                    // the samples are written.
-                    CollectionsMarshal.SetCount(buf, oldLen + appendCount);
-                    var targetSpan = CollectionsMarshal.AsSpan(buf).Slice(oldLen, appendCount);
-                    span.CopyTo(targetSpan);
-                }
-
-                // Hard ceiling of 24,960,000 floats. Once exceeded, the oldest samples are dropped
-                // from the front, so the buffer keeps only the newest audio.
+                // Hard ceiling of 24,960,000 floats.
                 // ReserveSweepCaptureListCapacity_NoLock clamps to the same figure, so the two
                 // must change together.
-                var excess = _sweepCaptureBuffer.Count - 24960000;
-                if (excess > 0)
-                    _sweepCaptureBuffer.RemoveRange(0, excess);
+                AppendCaptureBlockCapped_NoLock(_sweepCaptureBuffer, span, 24960000);
             }
 
             // Runs before the finally block returns the rented array, because span may point into
@@ -119,6 +101,32 @@ public partial class MainViewModel
                 ArrayPool<float>.Shared.Return(rentedForConvert);
             }
         }
+    }
+
+    /// <summary>
+    /// Appends a capture block to a capture list whose lock the caller holds. Once the list
+    /// exceeds maxFloats the oldest samples are dropped from the front, so it keeps only the
+    /// newest audio.
+    /// </summary>
+    private static void AppendCaptureBlockCapped_NoLock(List<float> buf, ReadOnlySpan<float> span, int maxFloats)
+    {
+        var appendCount = span.Length;
+        if (appendCount > 0)
+        {
+            // Ghi trực tiếp vào List<float> qua AsSpan(start,length) — tránh AddRange() scalar loop
+            // (framework generic giả định chưa biết type cụ thể). SetCount chỉ grow/xoá đuôi O(delta).
+            var oldLen = buf.Count;
+            // SetCount grows the list first, then the new tail is filled through a span.
+            // Both steps stay inside the lock so readers never see the grown count before
+            // the samples are written.
+            CollectionsMarshal.SetCount(buf, oldLen + appendCount);
+            var targetSpan = CollectionsMarshal.AsSpan(buf).Slice(oldLen, appendCount);
+            span.CopyTo(targetSpan);
+        }
+
+        var excess = buf.Count - maxFloats;
+        if (excess > 0)
+            buf.RemoveRange(0, excess);
     }
 
     /// <summary>

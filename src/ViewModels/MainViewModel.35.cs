@@ -619,6 +619,32 @@ namespace MineLix.ViewModels
             }
         }
 
+        /// <summary>
+        /// Opens the handoff cancellation scope and takes the monitor handoff. A refused or
+        /// cancelled handoff is undone by FailMeasureHandoff and gives false.
+        /// </summary>
+        private async Task<bool> TryAcquireMeasureHandoffAsync()
+        {
+            BeginMeasureHandoffCancellation();
+            try
+            {
+                var handoffOutcome =
+                    await AcquireMonitorHandoffForMeasureAsync(_measureHandoffCts!.Token).ConfigureAwait(true);
+                if (handoffOutcome != MonitorHandoffResult.Success)
+                {
+                    FailMeasureHandoff(handoffOutcome);
+                    return false;
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                FailMeasureHandoff(MonitorHandoffResult.Cancelled);
+                return false;
+            }
+
+            return true;
+        }
+
         private void FailMeasureHandoff(MonitorHandoffResult result)
         {
             // Releases the gate first, so the deferred monitor resume below can take it.

@@ -1,6 +1,5 @@
 using System;
 using System.Buffers;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using MineLix.Models;
@@ -385,15 +384,7 @@ public partial class MainViewModel
         try
         {
             lock (_cableTestCaptureLock)
-            {
-                var buf = _cableTestCaptureBuffer;
-                var oldLen = buf.Count;
-                CollectionsMarshal.SetCount(buf, oldLen + span.Length);
-                span.CopyTo(CollectionsMarshal.AsSpan(buf).Slice(oldLen, span.Length));
-                var excess = buf.Count - MaxCableCaptureFloats;
-                if (excess > 0)
-                    buf.RemoveRange(0, excess);
-            }
+                AppendCaptureBlockCapped_NoLock(_cableTestCaptureBuffer, span, MaxCableCaptureFloats);
         }
         finally
         {

@@ -72,21 +72,8 @@ public partial class MainViewModel
         _measurementFlowTracker.Preparing = true;
         SyncMeasurementFlowState();
 
-        BeginMeasureHandoffCancellation();
-        try
-        {
-            var handoff = await AcquireMonitorHandoffForMeasureAsync(_measureHandoffCts!.Token).ConfigureAwait(true);
-            if (handoff != MonitorHandoffResult.Success)
-            {
-                FailMeasureHandoff(handoff);
-                return;
-            }
-        }
-        catch (OperationCanceledException)
-        {
-            FailMeasureHandoff(MonitorHandoffResult.Cancelled);
+        if (!await TryAcquireMeasureHandoffAsync().ConfigureAwait(true))
             return;
-        }
 
         try
         {
@@ -110,16 +97,7 @@ public partial class MainViewModel
         PrepareCleanSweepMeasureState("measure_start");
         StopSweepCaptureListener();
 
-        // The capture rate comes from the format the device opened, with the UI rate as fallback;
-        // playback falls back to the capture rate. Channel counts never go below 1.
-        _measureCaptureSampleRate = _audioEngine.CaptureWaveFormat?.SampleRate > 0
-            ? _audioEngine.CaptureWaveFormat!.SampleRate
-            : (int)ParseSampleRateHz(SelectedSampleRate);
-        _measureCaptureChannels = Math.Max(1, _audioEngine.CaptureWaveFormat?.Channels ?? 2);
-        _measurePlaybackSampleRate = _audioEngine.PlaybackWaveFormat?.SampleRate > 0
-            ? _audioEngine.PlaybackWaveFormat!.SampleRate
-            : _measureCaptureSampleRate;
-        _measurePlaybackChannels = Math.Max(1, _audioEngine.PlaybackWaveFormat?.Channels ?? 2);
+        CaptureMeasureDeviceFormats();
         RefreshAsioChannelMapUi();
 
         if (!ApplyPreFlightAfterDeviceOpenForSweep())

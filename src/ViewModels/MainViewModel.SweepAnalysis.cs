@@ -511,7 +511,7 @@ namespace MineLix.ViewModels;
             return true;
         }
 
-        private GalbevelMeasurementReportDocument BuildMeasurementReportDocument()
+        internal GalbevelMeasurementReportDocument BuildMeasurementReportDocument()
         {
             var refIdx = Math.Clamp(SweepReferenceSelectionIndex, 0, 2);
             var refLine = SweepReferenceModeLabels[refIdx];

@@ -8,9 +8,6 @@ namespace MineLix.Tests;
 /// <summary>Sub alignment, Full/Sub phase align and two-speaker alignment (job 13).</summary>
 public class AlignTests
 {
-    private static double[] LogGrid(double lo, double hi, int n) =>
-        Enumerable.Range(0, n).Select(i => lo * Math.Pow(hi / lo, i / (double)(n - 1))).ToArray();
-
     private static SubAlignTrace Trace(double[] f, Func<double, double> phaseRad) => new()
     {
         Id = Guid.NewGuid(),
@@ -28,7 +25,7 @@ public class AlignTests
     {
         // The sub trails the full-range by delayMs (the analyzer's own delay model) and may be wired
         // inverted; the full-range needs that delay and the sub its polarity turned back.
-        var f = LogGrid(20, 400, 240);
+        var f = TestSignals.LogGrid(20, 400, 240);
         var full = Trace(f, _ => 0.0);
         var sub = Trace(f, hz => 2 * Math.PI * hz * delayMs / 1000.0 + (invertedSub ? Math.PI : 0));
 
@@ -50,8 +47,8 @@ public class AlignTests
     [Fact]
     public void PhaseMatchWithoutOverlapReportsInsufficientData()
     {
-        var full = Trace(LogGrid(1000, 20000, 100), _ => 0.0);
-        var sub = Trace(LogGrid(20, 60, 100), _ => 0.0);
+        var full = Trace(TestSignals.LogGrid(1000, 20000, 100), _ => 0.0);
+        var sub = Trace(TestSignals.LogGrid(20, 60, 100), _ => 0.0);
 
         var r = SubAlignAnalyzer.AnalyzeForPhaseMatch(full, sub)!;
 
@@ -81,7 +78,7 @@ public class AlignTests
     [InlineData(1.5, true, FullSubPolarityRecommendation.CheckInvert)]
     public void FullSubAlignFindsTheDelayAndPolarityOfTheSub(double delayMs, bool invert, FullSubPolarityRecommendation expected)
     {
-        var f = LogGrid(30, 300, 200);
+        var f = TestSignals.LogGrid(30, 300, 200);
         var selection = FullSubPhaseAlignSelection.TryCreate(50, 200)!;
 
         var r = FullSubPhaseAlignService.Analyze(Snapshot(f, _ => 0), Snapshot(f, SubNeeding(delayMs, invert)), selection);
@@ -96,7 +93,7 @@ public class AlignTests
     [Fact]
     public void TwoSpeakersWithAKnownOffsetAreAligned()
     {
-        var f = LogGrid(100, 2000, 200);
+        var f = TestSignals.LogGrid(100, 2000, 200);
         var request = new TwoSpeakerAlignRequest
         {
             Speaker1 = CommonReferencePhaseService.FromPayload(Guid.NewGuid(), "L", Snapshot(f, _ => 0)),
@@ -118,7 +115,7 @@ public class AlignTests
     [InlineData("mode")]     // not a Noise TF snapshot
     public void TwoSpeakerAlignRefusesWhatCannotBeCompared(string fault)
     {
-        var f = LogGrid(100, 2000, 50);
+        var f = TestSignals.LogGrid(100, 2000, 50);
         var id = Guid.NewGuid();
         var s2 = fault switch
         {

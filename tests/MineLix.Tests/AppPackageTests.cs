@@ -8,17 +8,16 @@ namespace MineLix.Tests;
 /// <summary>Measurement package (job 20): written, read back, and refused when damaged.</summary>
 public class AppPackageTests : IDisposable
 {
-    private readonly string _path = Path.Combine(Path.GetTempPath(), $"package-{Guid.NewGuid():N}.titanmeasure");
+    private readonly TempFolder _tmp = new();
+    private readonly string _path;
 
-    public void Dispose()
-    {
-        if (File.Exists(_path))
-            File.Delete(_path);
-    }
+    public AppPackageTests() => _path = _tmp.File("package.titanmeasure");
+
+    public void Dispose() => _tmp.Dispose();
 
     private static GalbevelMeasurementSessionDto Session()
     {
-        var freq = Enumerable.Range(0, 64).Select(i => 20.0 * Math.Pow(1000.0, i / 63.0)).ToArray();
+        var freq = TestSignals.LogGrid(20, 20000, 64);
         return new GalbevelMeasurementSessionDto
         {
             Project = new GalbevelProjectMetadataDto { ProjectName = "Main hall", CustomerName = "Studio A" },

@@ -5,21 +5,17 @@ using MineLix.Services.Orchestration;
 namespace MineLix.Tests;
 
 /// <summary>Session presets, the working session and workspace templates (job 20).</summary>
-[Collection("AppSettingsStore")]
+[Collection(ProcessWideStateCollection.Name)]
 public class AppSessionTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), $"app-session-{Guid.NewGuid():N}");
+    private readonly TempFolder _tmp = new();
 
-    public AppSessionTests()
-    {
-        Directory.CreateDirectory(_dir);
-        AppSettingsStore.SetDirectoryForTests(_dir);
-    }
+    public AppSessionTests() => AppSettingsStore.SetDirectoryForTests(_tmp.Path);
 
     public void Dispose()
     {
         AppSettingsStore.SetDirectoryForTests(null);
-        Directory.Delete(_dir, recursive: true);
+        _tmp.Dispose();
     }
 
     private static GalbevelSessionDocument Document() =>
@@ -38,7 +34,7 @@ public class AppSessionTests : IDisposable
     [Fact]
     public async Task PresetSavedAndOpenedBackKeepsTheSession()
     {
-        var path = Path.Combine(_dir, "hall.titanaeq");
+        var path = _tmp.File("hall.titanaeq");
 
         await GalbevelSessionJson.WriteAsync(path, Document());
 
@@ -85,7 +81,7 @@ public class AppSessionTests : IDisposable
         };
 
         Assert.True(WorkingSessionStore.TrySaveSession(wrapper, out var error), error);
-        Assert.StartsWith(_dir, WorkingSessionStore.SessionFilePath);
+        Assert.StartsWith(_tmp.Path, WorkingSessionStore.SessionFilePath);
         Assert.True(WorkingSessionStore.TryLoadSession(out var loaded));
         Assert.Equal("Main hall · v2", loaded!.Session!.SessionName);
         Assert.Equal(wrapper.RoutingFingerprint, loaded.RoutingFingerprint);

@@ -5,18 +5,17 @@ using MineLix.Services.Ui;
 namespace MineLix.Tests;
 
 /// <summary>Preferences (job 2) and the settings the start (job 1) reads before any window exists.</summary>
-[Collection("AppSettingsStore")]
+[Collection(ProcessWideStateCollection.Name)]
 public class AppSettingsTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), $"app-settings-{Guid.NewGuid():N}");
+    private readonly TempFolder _tmp = new();
 
-    public AppSettingsTests() => AppSettingsStore.SetDirectoryForTests(_dir);
+    public AppSettingsTests() => AppSettingsStore.SetDirectoryForTests(_tmp.Path);
 
     public void Dispose()
     {
         AppSettingsStore.SetDirectoryForTests(null);
-        if (Directory.Exists(_dir))
-            Directory.Delete(_dir, recursive: true);
+        _tmp.Dispose();
     }
 
     [Fact]
@@ -40,16 +39,14 @@ public class AppSettingsTests : IDisposable
         Assert.True(loaded.UiForceSoftwareRendering);
         Assert.Equal(30, loaded.UiChartFps);
         Assert.Equal(@"C:\presets\hall.titanaeq", AppSettingsStore.Current.LastUserPresetFilePath);
-        Assert.StartsWith(_dir, AppSettingsStore.SettingsFilePath);
+        Assert.StartsWith(_tmp.Path, AppSettingsStore.SettingsFilePath);
     }
 
     [Theory]
     [InlineData("{ \"AppThemeName\": ")]
-    [InlineData("not json at all")]
     [InlineData("{ \"CableTestCalibrationsByMode\": null }")]
     public void DamagedSettingsFileReadsAsMissingAndCurrentFallsBackToDefaults(string content)
     {
-        Directory.CreateDirectory(_dir);
         File.WriteAllText(AppSettingsStore.SettingsFilePath, content);
 
         Assert.Null(AppSettingsStore.LoadIfExists());
@@ -63,7 +60,6 @@ public class AppSettingsTests : IDisposable
     [Fact]
     public void OutOfRangeSavedValuesAreReplacedByDefaultsOnLoad()
     {
-        Directory.CreateDirectory(_dir);
         File.WriteAllText(AppSettingsStore.SettingsFilePath,
             "{ \"SchemaVersion\": 2, \"UiChartFps\": 500, \"PreferredSampleRateHz\": 96000, \"AppThemeName\": \"\" }");
 

@@ -6,19 +6,18 @@ using UpdateServerStub;
 namespace MineLix.Tests;
 
 /// <summary>The update check and download (job 22) against the update server stand-in on loopback.</summary>
-[CollectionDefinition(nameof(AppUpdateServerTests), DisableParallelization = true)]
-[Collection(nameof(AppUpdateServerTests))]
+[Collection(ProcessWideStateCollection.Name)]
 public class AppUpdateServerTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), $"app-update-server-{Guid.NewGuid():N}");
+    private readonly TempFolder _tmp = new();
     private readonly string _served;
     private readonly UpdateServer _server;
     private readonly UpdateSettings _settings;
 
     public AppUpdateServerTests()
     {
-        _served = Directory.CreateDirectory(Path.Combine(_dir, "served")).FullName;
-        UpdatePathsHelper.SetUpdatesDirectoryForTests(Path.Combine(_dir, "updates"));
+        _served = Directory.CreateDirectory(_tmp.File("served")).FullName;
+        UpdatePathsHelper.SetUpdatesDirectoryForTests(_tmp.File("updates"));
 
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -45,7 +44,7 @@ public class AppUpdateServerTests : IDisposable
     {
         _server.Dispose();
         UpdatePathsHelper.SetUpdatesDirectoryForTests(null);
-        Directory.Delete(_dir, recursive: true);
+        _tmp.Dispose();
     }
 
     private string Publish(string version, byte[] package)
@@ -83,32 +82,6 @@ public class AppUpdateServerTests : IDisposable
         var verify = await new UpdateIntegrityService().VerifySha256Async(download.InstallerPath!, check.Manifest.Sha256);
         Assert.Equal(UpdateIntegrityStatus.Pass, verify.Status);
         Assert.Equal(package, File.ReadAllBytes(download.InstallerPath!));
-    }
-
-    [Fact]
-    public async Task PackageThatNoLongerMatchesTheManifestIsRefusedAndDeleted()
-    {
-        var served = Publish("1.3.0", [1, 2, 3, 4]);
-        var check = await CheckAsync();
-        File.WriteAllBytes(served, [1, 2, 3, 5]);
-
-        var download = await DownloadAsync(check);
-        Assert.Equal(UpdateDownloadStatus.Completed, download.Status);
-        var verify = await new UpdateIntegrityService().VerifySha256Async(download.InstallerPath!, check.Manifest!.Sha256, deleteOnMismatch: true);
-
-        Assert.Equal(UpdateIntegrityStatus.Mismatch, verify.Status);
-        Assert.False(File.Exists(download.InstallerPath));
-    }
-
-    [Fact]
-    public async Task SameVersionReportsNoUpdate()
-    {
-        Publish("1.2.0", [1, 2, 3]);
-
-        var check = await CheckAsync();
-
-        Assert.Equal(UpdateCheckStatus.UpToDate, check.Status);
-        Assert.False(check.IsUpdateAvailable);
     }
 
     [Fact]

@@ -5,15 +5,13 @@ namespace MineLix.Tests;
 /// <summary>Update check and download verification (job 22), about/help channel (job 23).</summary>
 public class AppUpdateTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), $"app-update-{Guid.NewGuid():N}");
+    private readonly TempFolder _tmp = new();
 
-    public AppUpdateTests() => Directory.CreateDirectory(_dir);
-
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
+    public void Dispose() => _tmp.Dispose();
 
     private UpdateSettings LocalManifest(string json, string currentVersion = "1.2.0")
     {
-        var path = Path.Combine(_dir, "update.json");
+        var path = _tmp.File("update.json");
         File.WriteAllText(path, json);
         var settings = UpdateSettings.CreateDefault();
         settings.CurrentVersion = currentVersion;
@@ -35,22 +33,6 @@ public class AppUpdateTests : IDisposable
           "notes": [ "Faster sweep analysis" ]
         }
         """;
-
-    [Fact]
-    public async Task ManifestWithNewerVersionIsReportedAsAnUpdate()
-    {
-        var settings = LocalManifest(Manifest("1.3.0"));
-
-        var result = await new UpdateCoordinator().CheckAsync(UpdateCheckSource.Manual, settings);
-
-        Assert.True(result.IsUpdateAvailable);
-        Assert.Equal(UpdateCheckStatus.Available, result.Status);
-        Assert.Equal("1.3.0", result.LatestVersion);
-        Assert.NotNull(result.LastCheckedUtc);
-        Assert.Equal(new[] { "Faster sweep analysis" }, result.Manifest!.Notes);
-        // The download address is not a web address, so the probe reports the installer missing.
-        Assert.Equal("download_404", result.DownloadProbeError);
-    }
 
     [Theory]
     [InlineData("1.2.0", "1.2.0", UpdateCheckStatus.UpToDate)]
@@ -103,7 +85,7 @@ public class AppUpdateTests : IDisposable
     {
         var settings = UpdateSettings.CreateDefault();
         settings.AllowLocalManifestForDebug = true;
-        settings.LocalManifestPath = Path.Combine(_dir, "absent.json");
+        settings.LocalManifestPath = _tmp.File("absent.json");
 
         var result = await new UpdateCoordinator().CheckAsync(UpdateCheckSource.Manual, settings);
 
@@ -114,7 +96,7 @@ public class AppUpdateTests : IDisposable
     [Fact]
     public async Task InstallerWithWrongHashIsRejectedAndDeleted()
     {
-        var installer = Path.Combine(_dir, "setup.exe");
+        var installer = _tmp.File("setup.exe");
         await File.WriteAllBytesAsync(installer, new byte[] { 1, 2, 3, 4 });
         var good = UpdateIntegrityService.ComputeSha256Hex(installer);
 

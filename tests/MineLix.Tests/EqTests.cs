@@ -11,25 +11,18 @@ using MineLix.Services.Ui;
 namespace MineLix.Tests;
 
 /// <summary>Auto EQ wizard (job 14), room EQ (job 15), manual EQ, presets and target curves (job 16).</summary>
-[Collection("StorageRoot")]
+[Collection(ProcessWideStateCollection.Name)]
 public class EqTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), $"eq-{Guid.NewGuid():N}");
+    private readonly TempFolder _tmp = new();
 
-    public EqTests()
-    {
-        Directory.CreateDirectory(_dir);
-        StorageRoot.SetRootForTests(_dir);
-    }
+    public EqTests() => StorageRoot.SetRootForTests(_tmp.Path);
 
     public void Dispose()
     {
         StorageRoot.SetRootForTests(null);
-        Directory.Delete(_dir, recursive: true);
+        _tmp.Dispose();
     }
-
-    private static double[] LogGrid(double min, double max, int n) =>
-        Enumerable.Range(0, n).Select(i => min * Math.Pow(max / min, i / (double)(n - 1))).ToArray();
 
     /// <summary>A flat 0 dB response with a bell of bumpDb centred on centerHz (about 1/2 octave wide).</summary>
     private static double[] Bump(double[] f, double centerHz, double bumpDb) =>
@@ -47,7 +40,7 @@ public class EqTests : IDisposable
 
     private static (AutoEqPlan Plan, AutoEqTargetCurve Target) SolveBump()
     {
-        var grid = LogGrid(20, 20000, 200);
+        var grid = TestSignals.LogGrid(20, 20000, 200);
         var measured = Bump(grid, 1000, 6.0);
         var store = new AutoEqSessionSnapshotStore();
         foreach (var step in new[] { AutoEqWizardStep.Center, AutoEqWizardStep.Left, AutoEqWizardStep.Right })
@@ -88,7 +81,7 @@ public class EqTests : IDisposable
         var i = Array.FindIndex(plan.PredictedFrequencyHz, f => f >= 1000);
         Assert.True(Math.Abs(plan.PredictedAfterDb[i] - plan.TargetDb[i]) < Math.Abs(plan.PredictedBeforeDb[i] - plan.TargetDb[i]) - 2);
 
-        var folder = Path.Combine(_dir, "export");
+        var folder = _tmp.File("export");
         var result = new AutoEqPeqExportService().TryExportPack(ExportContext(plan, target), folder, "Hall A", new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc));
         Assert.True(result.Success, result.BlockReason);
         Assert.EndsWith("Hall A_autoeq_20240501_120000.peq.json", result.JsonPath);
@@ -117,15 +110,15 @@ public class EqTests : IDisposable
 
         Assert.False(AutoEqPeqExportGate.TryValidate(context, out var reason, out _));
         Assert.NotNull(reason);
-        var result = new AutoEqPeqExportService().TryExportPack(context, _dir, "s", DateTime.UtcNow);
+        var result = new AutoEqPeqExportService().TryExportPack(context, _tmp.Path, "s", DateTime.UtcNow);
         Assert.False(result.Success);
-        Assert.Empty(Directory.GetFiles(_dir, "*.peq.*"));
+        Assert.Empty(Directory.GetFiles(_tmp.Path, "*.peq.*"));
     }
 
     [Fact]
     public void RetakeDropsLaterSnapshotsAndInvalidatesThePlan()
     {
-        var grid = LogGrid(20, 20000, 50);
+        var grid = TestSignals.LogGrid(20, 20000, 50);
         var session = AutoEqWizardStateMachine.CreateSession();
         var machine = new AutoEqWizardStateMachine();
         foreach (var step in Enum.GetValues<AutoEqWizardStep>())
@@ -191,7 +184,7 @@ public class EqTests : IDisposable
     [Fact]
     public void RoomEqFitsACutOnARoomModeAndExportsDspCsv()
     {
-        var grid = LogGrid(20, 20000, 160);
+        var grid = TestSignals.LogGrid(20, 20000, 160);
         var room = RoomAverage(grid, Bump(grid, 200, 6.0));
         var target = RoomEqTargetCurveBuilder.FromPreset(new TargetCurveService(), TargetCurvePreset.Flat, "Flat", grid);
 
@@ -214,7 +207,7 @@ public class EqTests : IDisposable
     [InlineData("no_eq_plan")]
     public void RoomEqExportGateGivesTheFirstBlockingReason(string expected)
     {
-        var grid = LogGrid(20, 20000, 160);
+        var grid = TestSignals.LogGrid(20, 20000, 160);
         var target = RoomEqTargetCurveBuilder.FromPreset(new TargetCurveService(), TargetCurvePreset.Flat, "Flat", grid);
         var room = RoomAverage(grid, Bump(grid, 200, 6.0),
             expected == "mic_level" ? RoomEqMicLevelStatus.Clip : RoomEqMicLevelStatus.Good,
@@ -231,7 +224,7 @@ public class EqTests : IDisposable
     [Fact]
     public void TargetCurveImportsFromTextAndReportsAMalformedLine()
     {
-        var good = Path.Combine(_dir, "house.txt");
+        var good = _tmp.File("house.txt");
         File.WriteAllText(good, "# name: My House\nFrequency,Gain\n20 3\n1000,0\n20000\t-4\n");
         var service = new CustomTargetCurveService();
 
@@ -241,7 +234,7 @@ public class EqTests : IDisposable
         Assert.Equal(20000, diag.MaxHz);
         Assert.Equal(1.5, service.InterpolateOntoMeasuredGrid(new[] { Math.Sqrt(20 * 1000) }, curve)[0], 6);
 
-        var bad = Path.Combine(_dir, "bad.csv");
+        var bad = _tmp.File("bad.csv");
         File.WriteAllText(bad, "20,0\n1000,0\n500 abc\n20000,0\n");
         Assert.False(service.TryLoadFromFile(bad, out _, out error));
         Assert.StartsWith("Line 3:", error);
@@ -257,7 +250,7 @@ public class EqTests : IDisposable
     public void TargetCurveSavedAsJsonLoadsBackSortedAndRejectsTooFewPoints()
     {
         var service = new CustomTargetCurveService();
-        var path = Path.Combine(_dir, "t.json");
+        var path = _tmp.File("t.json");
         Assert.True(service.TrySaveToFile(path, "Tilt", new[] { (8000.0, -2.0), (50.0, 1.0), (1000.0, 0.0) }, out _));
         Assert.True(service.TryLoadFromFile(path, out var curve, out _));
         Assert.Equal(new[] { 50.0, 1000.0, 8000.0 }, curve!.Anchors.Select(a => a.freq));
@@ -273,7 +266,7 @@ public class EqTests : IDisposable
     {
         var library = new TargetPresetLibraryService();
         library.EnsureDirectoryAndSeedBuiltIns();
-        var external = Path.Combine(_dir, "elsewhere.json");
+        var external = _tmp.File("elsewhere.json");
 
         var items = library.ListPresets(external);
 
@@ -287,7 +280,7 @@ public class EqTests : IDisposable
     public void ManualAndGalbevelEqPresetsSaveAndLoadBack()
     {
         var manual = new ManualEqPresetFileService();
-        var path = Path.Combine(_dir, "m.json");
+        var path = _tmp.File("m.json");
         var doc = new ManualEqPresetDocument
         {
             Name = "Vocal",

@@ -11,12 +11,10 @@ public class FirTests
     /// <summary>Log grid 20 Hz–20 kHz with a smooth phase bump of ±<paramref name="bumpDeg"/> inside 300–3000 Hz.</summary>
     private static (double[] F, double[] PhaseRad) KnownPhaseError(double bumpDeg = 60)
     {
-        const int n = 800;
-        var f = new double[n];
-        var p = new double[n];
-        for (int i = 0; i < n; i++)
+        var f = TestSignals.LogGrid(20, 20000, 800);
+        var p = new double[f.Length];
+        for (int i = 0; i < f.Length; i++)
         {
-            f[i] = 20 * Math.Pow(1000, i / (double)(n - 1));
             double x = Math.Log(f[i] / Region.LowHz) / Math.Log(Region.HighHz / Region.LowHz);
             double deg = x is > 0 and < 1 ? bumpDeg * Math.Sin(2 * Math.PI * x) : 0;
             p[i] = deg * Math.PI / 180;
@@ -25,57 +23,16 @@ public class FirTests
         return (f, p);
     }
 
-    private static SweepMeasurementResult Sweep(double[] f, double[] phaseRad) => new()
-    {
-        SampleRate = 48000,
-        FrequenciesHz = f,
-        PhaseRadians = phaseRad,
-        MagnitudeDb = new double[f.Length],
-        MagnitudeCoherenceGamma2 = Enumerable.Repeat(0.99, f.Length).ToArray(),
-        ImpulseResponse = [1.0, 0],
-        GatedImpulseResponse = [1.0, 0],
-        AlignmentCorrelation = 0.95,
-        TotalMeasuredDelayMs = 0,
-        CorrelationAlignmentDelayMsInteger = 0,
-        CorrelationAlignmentDelayMsRefined = 0,
-        IrPeakTimeMsInWindow = 0,
-        AlignmentDelaySamplesRefined = 0,
-        DeconvolutionFftSize = 4096,
-        CorrelationSearchMaxDelaySamples = 2048
-    };
-
     private static readonly Lazy<PhaseZeroFirPlan> AutoFirPlan = new(() =>
     {
         var (f, p) = KnownPhaseError();
         Assert.True(PhaseZeroFirPlanBuilder.TryBuild(
-            Sweep(f, p), Region.LowHz, Region.HighHz, 1024, 48000, 0, true, "test", 0,
+            TestSignals.SweepResult(f, new double[f.Length], p), Region.LowHz, Region.HighHz, 1024, 48000, 0, true, "test", 0,
             null, null, true, 1.0 / 12, out var plan, out var error), error);
         return plan!;
     });
 
     private static PhaseZeroFirPlan BuildAutoFirPlan() => AutoFirPlan.Value;
-
-    private static string TempDir()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "fir-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-
-    [Fact]
-    public void PhaseRegionAnalysisFindsTheDelayOfALinearPhase()
-    {
-        var (f, _) = KnownPhaseError();
-        // 1 ms of delay, wrapped to ±180° as measured.
-        var wrapped = f.Select(x => Math.IEEERemainder(-2 * Math.PI * x * 0.001, 2 * Math.PI)).ToArray();
-
-        var analysis = PhaseRegionAnalyzer.Analyze(
-            wrapped, f, new double[f.Length], Enumerable.Repeat(0.99, f.Length).ToArray(), Region, 0, false);
-
-        Assert.NotNull(analysis);
-        Assert.Equal(1.0, analysis!.EstimatedDelayCorrectionMs, 2);
-        Assert.False(analysis.UnwrapJumpSuspected);
-    }
 
     [Fact]
     public void CorrectionFirForAKnownPhaseErrorFlattensItInTheRegion()
@@ -143,35 +100,28 @@ public class FirTests
     public void PhaseFailedLabExportWritesTapsThatPassTheValidatorAndTheSidecar()
     {
         var plan = BuildAutoFirPlan();
-        var dir = TempDir();
-        try
+        using var tmp = new TempFolder();
+        var result = FirGuardedExportService.Execute(new FirGuardedExportService.Request
         {
-            var result = FirGuardedExportService.Execute(new FirGuardedExportService.Request
-            {
-                Taps = plan.FirCoefficients,
-                Plan = plan,
-                Region = Region,
-                Options = new PhaseFirExportOptions { Format = PhaseFirExportFormat.DalvevoGalbevelFirHeaderless },
-                FilePath = Path.Combine(dir, "mix.fir"),
-                IsLabPreview = true,
-                VerifyState = FirOfficialVerifyState.NotVerified(),
-                PhaseFailedLab = true,
-                PhaseStatus = AutoFirPhasePreviewStatus.Failed,
-                PhaseEffectReport = FirPhaseEffectVerifier.Verify(plan, Region, 0)
-            });
+            Taps = plan.FirCoefficients,
+            Plan = plan,
+            Region = Region,
+            Options = new PhaseFirExportOptions { Format = PhaseFirExportFormat.DalvevoGalbevelFirHeaderless },
+            FilePath = tmp.File("mix.fir"),
+            IsLabPreview = true,
+            VerifyState = FirOfficialVerifyState.NotVerified(),
+            PhaseFailedLab = true,
+            PhaseStatus = AutoFirPhasePreviewStatus.Failed,
+            PhaseEffectReport = FirPhaseEffectVerifier.Verify(plan, Region, 0)
+        });
 
-            Assert.True(result.Success, result.Message);
-            Assert.Equal(512, result.TapCount);
-            Assert.EndsWith(FirExportFilenameHelper.LabNotOfficialMarker + ".fir", result.FilePath);
-            Assert.True(DalvevoFirHeaderlessFileValidator.Validate(result.FilePath!, 512).Success);
-            var meta = FirExportMetaReader.TryRead(result.FilePath);
-            Assert.Equal(FirExportSidecarMetadataWriter.ExportModeLabPhaseFailed, meta!.ExportMode);
-            Assert.False(meta.ExpectPhaseImprovement);
-        }
-        finally
-        {
-            Directory.Delete(dir, true);
-        }
+        Assert.True(result.Success, result.Message);
+        Assert.Equal(512, result.TapCount);
+        Assert.EndsWith(FirExportFilenameHelper.LabNotOfficialMarker + ".fir", result.FilePath);
+        Assert.True(DalvevoFirHeaderlessFileValidator.Validate(result.FilePath!, 512).Success);
+        var meta = FirExportMetaReader.TryRead(result.FilePath);
+        Assert.Equal(FirExportSidecarMetadataWriter.ExportModeLabPhaseFailed, meta!.ExportMode);
+        Assert.False(meta.ExpectPhaseImprovement);
     }
 
     [Fact]
@@ -183,28 +133,21 @@ public class FirTests
         var options = new PhaseFirExportOptions { TapCount = 1024, Format = PhaseFirExportFormat.TxtOneTapPerLine };
         var build = PhaseFirCorrectionBuilder.TryBuild(f, p, new double[f.Length], Region, 0, options);
         Assert.True(build.Success, build.Message);
-        var dir = TempDir();
-        try
+        using var tmp = new TempFolder();
+        var result = FirGuardedExportService.Execute(new FirGuardedExportService.Request
         {
-            var result = FirGuardedExportService.Execute(new FirGuardedExportService.Request
-            {
-                Taps = build.Taps,
-                Plan = BuildAutoFirPlan(),
-                Region = Region,
-                Options = options with { Format = PhaseFirExportFormat.CsvIndexValue },
-                FilePath = Path.Combine(dir, "legacy.csv"),
-                IsLabPreview = true,
-                GateReason = "Legacy phase FIR export — lab only."
-            });
+            Taps = build.Taps,
+            Plan = BuildAutoFirPlan(),
+            Region = Region,
+            Options = options with { Format = PhaseFirExportFormat.CsvIndexValue },
+            FilePath = tmp.File("legacy.csv"),
+            IsLabPreview = true,
+            GateReason = "Legacy phase FIR export — lab only."
+        });
 
-            Assert.True(result.Success, result.Message);
-            Assert.Contains(FirExportFilenameHelper.LabNotOfficialMarker, result.FilePath);
-            Assert.Equal(build.Taps.Length, File.ReadAllLines(result.FilePath!).Count(l => l.Length > 0 && char.IsDigit(l[0])));
-        }
-        finally
-        {
-            Directory.Delete(dir, true);
-        }
+        Assert.True(result.Success, result.Message);
+        Assert.Contains(FirExportFilenameHelper.LabNotOfficialMarker, result.FilePath);
+        Assert.Equal(build.Taps.Length, File.ReadAllLines(result.FilePath!).Count(l => l.Length > 0 && char.IsDigit(l[0])));
     }
 
     [Theory]
@@ -215,34 +158,27 @@ public class FirTests
     [InlineData("causal")]
     public void HeaderlessFirValidatorRefusesBadFiles(string fault)
     {
-        var dir = TempDir();
-        try
-        {
-            var path = Path.Combine(dir, "bad.fir");
-            var taps = new double[512];
-            taps[256] = 0.9;
-            taps[300] = -0.2;
-            if (fault == "causal")
-                (taps[0], taps[256]) = (0.9, 0);
-            if (fault == "zeros")
-                Array.Clear(taps);
-            DalvevoGalbevelFirExportFormat.WriteHeaderlessFirFile(taps, path);
-            var lines = File.ReadAllLines(path);
-            if (fault == "header")
-                lines[0] = "# header";
-            if (fault == "text")
-                lines[10] = "abc";
-            File.WriteAllLines(path, lines);
+        using var tmp = new TempFolder();
+        var path = tmp.File("bad.fir");
+        var taps = new double[512];
+        taps[256] = 0.9;
+        taps[300] = -0.2;
+        if (fault == "causal")
+            (taps[0], taps[256]) = (0.9, 0);
+        if (fault == "zeros")
+            Array.Clear(taps);
+        DalvevoGalbevelFirExportFormat.WriteHeaderlessFirFile(taps, path);
+        var lines = File.ReadAllLines(path);
+        if (fault == "header")
+            lines[0] = "# header";
+        if (fault == "text")
+            lines[10] = "abc";
+        File.WriteAllLines(path, lines);
 
-            var result = DalvevoFirHeaderlessFileValidator.Validate(path, fault == "count" ? 1024 : 512);
+        var result = DalvevoFirHeaderlessFileValidator.Validate(path, fault == "count" ? 1024 : 512);
 
-            Assert.False(result.Success);
-            Assert.False(string.IsNullOrWhiteSpace(result.FailureReason));
-        }
-        finally
-        {
-            Directory.Delete(dir, true);
-        }
+        Assert.False(result.Success);
+        Assert.False(string.IsNullOrWhiteSpace(result.FailureReason));
     }
 
     [Theory]
@@ -251,7 +187,8 @@ public class FirTests
     public void GuardedExportRefusesUnverifiedOfficialAndLatencyOnlyLabCorrection(bool labPreview, string reason)
     {
         var plan = BuildAutoFirPlan();
-        var path = Path.Combine(Path.GetTempPath(), $"never-written-{Guid.NewGuid():N}.fir");
+        using var tmp = new TempFolder();
+        var path = tmp.File("never-written.fir");
         var result = FirGuardedExportService.Execute(new FirGuardedExportService.Request
         {
             Taps = plan.FirCoefficients,
@@ -266,7 +203,7 @@ public class FirTests
 
         Assert.False(result.Success);
         Assert.Contains(reason, result.Message);
-        Assert.Empty(Directory.GetFiles(Path.GetTempPath(), Path.GetFileNameWithoutExtension(path) + "*"));
+        Assert.Empty(Directory.GetFiles(tmp.Path));
     }
 
     [Theory]

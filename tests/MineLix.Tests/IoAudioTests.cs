@@ -1,5 +1,4 @@
 using MineLix.Models;
-using MineLix.Models.AutoEq;
 using MineLix.Services.Analysis.AutoEq;
 using MineLix.Services.Audio;
 using MineLix.Services.Audio.Backends;
@@ -141,8 +140,7 @@ public class IoAudioTests
     public void MicLevelGuideClassifiesTheCapture(double amplitude, BetaIoCheckLevelGuideHelper.MicLevelKind expected)
     {
         var metrics = ToneMetrics(amplitude);
-        var samples = Enumerable.Range(0, Rate).Select(i => (float)(amplitude * Math.Sin(2 * Math.PI * 1000.0 * i / Rate))).ToArray();
-        var tone = AutoEqSignalPreflightToneAnalyzer.MeasureTonePowerDbFs(samples, Rate, 1000.0);
+        var tone = AutoEqSignalPreflightToneAnalyzer.MeasureTonePowerDbFs(TestSignals.Sine(1000, amplitude, 1), Rate, 1000.0);
         Assert.Equal(expected, BetaIoCheckLevelGuideHelper.ClassifyMicLevel(metrics, tone));
         Assert.Equal(expected == BetaIoCheckLevelGuideHelper.MicLevelKind.Healthy,
             BetaIoCheckLevelGuideHelper.CollectLevelGuideHints(metrics, tone).Count == 0);
@@ -223,9 +221,7 @@ public class IoAudioTests
 
     private static AutoEqSignalPreflightChannelMetrics ToneMetrics(double amplitude)
     {
-        var samples = new float[Rate];
-        for (int i = 0; i < samples.Length; i++)
-            samples[i] = (float)(amplitude * Math.Sin(2 * Math.PI * 1000.0 * i / Rate));
+        var samples = TestSignals.Sine(1000, amplitude, 1);
         var rmsDb = InputChannelLevelHelper.LinearToDbfs(InputChannelLevelHelper.ComputeRmsLinear(samples, 1, 0));
         var peak = InputChannelLevelHelper.ComputePeakAbs(samples, 1, 0);
         var rmsSeries = Enumerable.Repeat(rmsDb, 30).ToList();

@@ -1,7 +1,5 @@
-using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Analysis;
-using MineLix.Services.Audio;
 using MineLix.Services.Measurement;
 using OxyPlot.Series;
 
@@ -13,20 +11,6 @@ namespace MineLix.Tests;
 /// </summary>
 public class Job10ImpulseChartTests
 {
-    private const int Sr = 48000;
-
-    private static SweepMeasurementResult Measure(float gain)
-    {
-        var sweep = SweepMeasurementService.GenerateLogSweep(20, 20000, 1.0, Sr, 1);
-        var cap = new float[480 + sweep.Length + Sr / 4];
-        for (var i = 0; i < sweep.Length; i++)
-            cap[480 + i] = sweep[i] * gain;
-        Assert.True(SweepMeasurementService.TryAnalyzeInterleavedCapture(
-            cap, 1, 1, Sr, Sr, 1.0, new SignalGeneratorService(default(int?)), 280d,
-            SweepReferenceSourceKind.InternalSoftware, 0, 0, out var res, out var error, null, sweep), error);
-        return res!;
-    }
-
     [Theory]
     [InlineData(AnalysisChartLayoutHelper.IrChartViewportPreset.Direct, 0.5f, -0.75, 2.5)]
     [InlineData(AnalysisChartLayoutHelper.IrChartViewportPreset.Wide, 0.5f, -1.0, 5.0)]
@@ -34,7 +18,7 @@ public class Job10ImpulseChartTests
     public void IrChartShowsTheDirectArrivalInsideTheViewport(
         AnalysisChartLayoutHelper.IrChartViewportPreset viewport, float gain, double loMs, double hiMs)
     {
-        var snap = SweepIrPolarityChartSnapshotBuilder.TryBuild(Measure(gain));
+        var snap = SweepIrPolarityChartSnapshotBuilder.TryBuild(TestSignals.MeasuredSweep(480, gain));
         Assert.True(snap.HasData);
 
         var model = AnalysisPlotFactory.CreateAnalysisIrChartModel();
@@ -52,7 +36,7 @@ public class Job10ImpulseChartTests
     [Fact]
     public void FullViewportSpansTheWholeIrAndNoSweepLeavesTheChartEmpty()
     {
-        var snap = SweepIrPolarityChartSnapshotBuilder.TryBuild(Measure(0.5f));
+        var snap = SweepIrPolarityChartSnapshotBuilder.TryBuild(TestSignals.MeasuredSweep(480, 0.5f));
         var model = AnalysisPlotFactory.CreateAnalysisIrChartModel();
         var direct = AnalysisPlotFactory.UpdateAnalysisIrChart(model, snap, true, AnalysisChartLayoutHelper.IrChartViewportPreset.Direct);
         var full = AnalysisPlotFactory.UpdateAnalysisIrChart(model, snap, true, AnalysisChartLayoutHelper.IrChartViewportPreset.Full);

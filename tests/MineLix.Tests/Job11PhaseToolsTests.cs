@@ -11,38 +11,19 @@ namespace MineLix.Tests;
 /// <summary>Phase tools (job 11): auto phase region, fine delay and apply, align preview, snapshots.</summary>
 public class Job11PhaseToolsTests
 {
-    private static double[] LogGrid(double lo, double hi, int n) =>
-        Enumerable.Range(0, n).Select(i => lo * Math.Pow(hi / lo, i / (double)(n - 1))).ToArray();
-
     /// <summary>Measured phase of a pure delay, wrapped to ±π.</summary>
     private static double[] DelayPhaseRad(double[] f, double delayMs) =>
         f.Select(hz => Math.IEEERemainder(-2 * Math.PI * hz * delayMs / 1000.0, 2 * Math.PI)).ToArray();
 
-    private static SweepMeasurementResult Sweep(double[] f, double[] phaseRad, double[] coherence, double correlation) => new()
-    {
-        SampleRate = 48000,
-        FrequenciesHz = f,
-        PhaseRadians = phaseRad,
-        MagnitudeDb = new double[f.Length],
-        MagnitudeCoherenceGamma2 = coherence,
-        ImpulseResponse = [1.0, 0],
-        GatedImpulseResponse = [1.0, 0],
-        AlignmentCorrelation = correlation,
-        TotalMeasuredDelayMs = 5.0,
-        CorrelationAlignmentDelayMsInteger = 5,
-        CorrelationAlignmentDelayMsRefined = 5.0,
-        IrPeakTimeMsInWindow = 5.0,
-        AlignmentDelaySamplesRefined = 240,
-        DeconvolutionFftSize = 4096,
-        CorrelationSearchMaxDelaySamples = 2048
-    };
+    private static SweepMeasurementResult Sweep(double[] f, double[] phaseRad, double[] coherence, double correlation) =>
+        TestSignals.SweepResult(f, new double[f.Length], phaseRad, coherence, correlation, delayMs: 5.0);
 
     [Fact]
     public void AutoPhasePicksTheCoherentRegionAndFindsItsDelayCorrection()
     {
         // As AutoPhaseAsync: without a region the best-coherence window in 300–2000 Hz is picked,
         // then the region analysis gives the residual delay correction there.
-        var f = LogGrid(20, 20000, 600);
+        var f = TestSignals.LogGrid(20, 20000, 600);
         var coh = f.Select(hz => hz is >= 800 and <= 2000 ? 0.98 : 0.4).ToArray();
 
         var region = PhaseRegionAutoPicker.TryFindBestCoherenceRegion(f, coh, 300, 2000);
@@ -59,7 +40,7 @@ public class Job11PhaseToolsTests
     {
         // As FinePhaseDelayAsync and ApplyPhaseFine: the treble fit finds the true delay from a
         // coarse hint, the preview is its difference to the base, and Apply commits it.
-        var f = LogGrid(20, 20000, 800);
+        var f = TestSignals.LogGrid(20, 20000, 800);
         var sweep = Sweep(f, DelayPhaseRad(f, 5.3), Enumerable.Repeat(0.98, f.Length).ToArray(), 0.95);
 
         var seed = PhaseDelayFineTuner.TryFindWithHints(sweep.PhaseRadians, f, [sweep.TotalMeasuredDelayMs]);
@@ -87,7 +68,7 @@ public class Job11PhaseToolsTests
     public void FineApplyGateFollowsCorrelationCoherenceAndLevels(
         DelayLockMode mode, bool smartLocked, double corr, double? regionCoh, bool clip, bool expected, string? reason)
     {
-        var f = LogGrid(20, 20000, 64);
+        var f = TestSignals.LogGrid(20, 20000, 64);
         var sweep = Sweep(f, new double[f.Length], new double[f.Length], corr);
         var input = new PhaseFineApplyGate.Input(sweep, mode, true, true, clip, false, regionCoh, smartLocked);
 
@@ -103,7 +84,7 @@ public class Job11PhaseToolsTests
         // adjusted trace only, and the anchor comparison then reports a match.
         const double needMs = 1.2;
         const double anchorHz = 80;
-        var f = LogGrid(20, 400, 200);
+        var f = TestSignals.LogGrid(20, 400, 200);
         var reference = new double[f.Length];
         var adjust = f.Select(hz => CircularPhaseMath.WrapTo180(-PhaseDelayCompensationHelper.CompensationDegreesAtFrequency(
             hz, needMs, PhaseCompensationConvention.AddDelayPhase))).ToArray();
@@ -124,7 +105,7 @@ public class Job11PhaseToolsTests
     public void SnapshotOverlayIsDrawnWhenCheckedAndRemovedWhenUnchecked()
     {
         // As SavePhaseToolsExpandedSnapshot and TogglePhaseToolsSnapshotOverlay on the expanded plots.
-        var f = LogGrid(20, 20000, 50);
+        var f = TestSignals.LogGrid(20, 20000, 50);
         var item = new PhaseToolsSnapshotItemViewModel(new PhaseToolsExpandedSnapshot
         {
             Id = Guid.NewGuid(),

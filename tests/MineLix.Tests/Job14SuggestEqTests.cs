@@ -9,7 +9,7 @@ public class Job14SuggestEqTests
     public void SuggestEqCutsARoomBumpAndTheSimulatedResponseComesCloserToTheTarget()
     {
         // A measured response with a +6 dB, half-octave-wide bump at 1 kHz on a 400-point log grid.
-        var freq = Enumerable.Range(0, 400).Select(i => 20.0 * Math.Pow(1000.0, i / 399.0)).ToArray();
+        var freq = TestSignals.LogGrid(20, 20000, 400);
         var measured = freq.Select(f => 6.0 * Math.Exp(-Math.Pow(Math.Log2(f / 1000.0) / 0.25, 2))).ToArray();
 
         var target = new TargetCurveService().BuildLogSpaced(TargetCurvePreset.Flat, 20.0, 20000.0, 180);

@@ -8,14 +8,9 @@ public class Job17CableLoopbackDiagnosticTests
     private const int Sr = 48000;
 
     /// <summary>Two seconds at the diagnostic level (−18 dBFS): the 1 kHz tone, a 3 kHz tone, or silence.</summary>
-    private static float[] Signal(string kind)
-    {
-        var amp = Math.Pow(10, CableLoopbackDiagnosticToneSpec.LevelDbFs / 20);
-        double hz = kind == "tone" ? CableLoopbackDiagnosticToneSpec.FrequencyHz : 3000;
-        return Enumerable.Range(0, 2 * Sr)
-            .Select(i => kind == "silent" ? 0f : (float)(amp * Math.Sin(2 * Math.PI * hz * i / Sr)))
-            .ToArray();
-    }
+    private static float[] Signal(string kind) => TestSignals.Sine(
+        kind == "tone" ? CableLoopbackDiagnosticToneSpec.FrequencyHz : 3000,
+        kind == "silent" ? 0 : Math.Pow(10, CableLoopbackDiagnosticToneSpec.LevelDbFs / 20), 2);
 
     [Theory]
     [InlineData("silent", "tone", true, CableLoopbackDiagnosticHelper.CleanToneVerdictVi)]

@@ -1,4 +1,3 @@
-using MineLix.Models;
 using MineLix.Services;
 using MineLix.ViewModels;
 using OxyPlot;

@@ -7,41 +7,35 @@ using OxyPlot.Series;
 
 namespace MineLix.Tests;
 
-/// <summary>Job 19: trace files (FRD, trace JSON) read back through the trace importer; HTML report.</summary>
+/// <summary>Job 19: trace files (CSV, FRD, trace JSON) read back through the trace importer; HTML report.</summary>
 public class Job19ExportsTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("job19-").FullName;
+    private readonly TempFolder _tmp = new();
 
-    public void Dispose() => Directory.Delete(_dir, true);
+    public void Dispose() => _tmp.Dispose();
 
     private static SweepMeasurementResult Sweep()
     {
         var f = Enumerable.Range(0, 40).Select(i => 10.0 * Math.Pow(2, i / 4.0)).ToArray();
-        double[] Zeros() => new double[f.Length];
-        return new SweepMeasurementResult
-        {
-            SampleRate = 48000, ImpulseResponse = Zeros(), GatedImpulseResponse = Zeros(),
-            FrequenciesHz = f,
-            MagnitudeDb = f.Select(x => -6 * Math.Log2(x / 1000)).ToArray(),
-            PhaseRadians = f.Select(x => -2 * Math.PI * x * 0.001).ToArray(),
-            MagnitudeCoherenceGamma2 = f.Select(_ => 0.9).ToArray(),
-            TotalMeasuredDelayMs = 1, CorrelationAlignmentDelayMsInteger = 1, CorrelationAlignmentDelayMsRefined = 1,
-            IrPeakTimeMsInWindow = 1, AlignmentDelaySamplesRefined = 48, DeconvolutionFftSize = 65536,
-            CorrelationSearchMaxDelaySamples = 4800,
-        };
+        return TestSignals.SweepResult(f, f.Select(x => -6 * Math.Log2(x / 1000)).ToArray(),
+            f.Select(x => -2 * Math.PI * x * 0.001).ToArray(), delayMs: 1, fftSize: 65536);
     }
 
     [Theory]
+    [InlineData(".csv")]
     [InlineData(".frd")]
     [InlineData(".json")]
     public void SweepTraceExportReadsBackAsTheSameTrace(string ext)
     {
         var payload = SweepTraceExportService.BuildPayload(Sweep(), false);
         var meta = new TraceExportMetadata { MeasurementMode = "Sweep", SampleRateHz = 48000, DelayMs = 1, DateUtc = DateTime.UtcNow, AppVersion = "t" };
-        var text = ext == ".frd"
-            ? SweepTraceExportService.BuildFrd(payload, meta)
-            : SweepTraceExportService.BuildGalbevelJson(payload, meta);
-        var path = Path.Combine(_dir, "trace" + ext);
+        var text = ext switch
+        {
+            ".csv" => SweepTraceExportService.BuildCsv(payload, meta),
+            ".frd" => SweepTraceExportService.BuildFrd(payload, meta),
+            _ => SweepTraceExportService.BuildGalbevelJson(payload, meta),
+        };
+        var path = _tmp.File("trace" + ext);
         File.WriteAllText(path, text);
 
         var imported = SmaartAsciiTraceImportService.ImportFile(path);

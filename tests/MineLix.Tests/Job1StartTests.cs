@@ -9,20 +9,24 @@ namespace MineLix.Tests;
 /// Start (job 1) as App.OnStartup and StartupCoordinator run it: the settings read before any
 /// window, the file passed on the command line, and the two gates that end the splash.
 /// </summary>
-[Collection("AppSettingsStore")]
+[Collection(ProcessWideStateCollection.Name)]
 public class Job1StartTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), $"job1-start-{Guid.NewGuid():N}");
+    private readonly TempFolder _tmp = new();
+    private readonly string _dir;
 
-    public Job1StartTests() => AppSettingsStore.SetDirectoryForTests(_dir);
+    public Job1StartTests()
+    {
+        _dir = _tmp.File("settings"); // not made yet: the start makes it
+        AppSettingsStore.SetDirectoryForTests(_dir);
+    }
 
     public void Dispose()
     {
         AppSettingsStore.SetDirectoryForTests(null);
         StartupMeasurementPackageContext.TakePendingPackagePath();
         StartupPresetContext.TakePendingPresetPath();
-        if (Directory.Exists(_dir))
-            Directory.Delete(_dir, recursive: true);
+        _tmp.Dispose();
     }
 
     [Fact]

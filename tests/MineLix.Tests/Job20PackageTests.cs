@@ -1,6 +1,5 @@
 using MineLix.Models;
 using MineLix.Models.MeasurementPackage;
-using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Imaging;
 using MineLix.Services.MeasurementPackage;
@@ -8,12 +7,8 @@ using MineLix.Services.MeasurementPackage;
 namespace MineLix.Tests;
 
 /// <summary>Job 20: snapshots and an attachment go into a .titanmeasure and come back as snapshots.</summary>
-public class Job20PackageTests : IDisposable
+public class Job20PackageTests
 {
-    private readonly string _path = Path.Combine(Path.GetTempPath(), $"job20-{Guid.NewGuid():N}.titanmeasure");
-
-    public void Dispose() => File.Delete(_path);
-
     private static MeasurementSnapshot Snap(SnapshotMeasurementProfile profile) => new()
     {
         Id = Guid.NewGuid(),
@@ -46,8 +41,10 @@ public class Job20PackageTests : IDisposable
         session.Attachments.Add(AttachmentImageMetadataFactory.Create("..\\shots/charts one.png",
             GalbevelAttachmentKind.ChartsOnly, png, 1600, 900, 192, 192, "Charts", "test"));
 
-        await GalbevelMeasurementPackageWriter.WriteAsync(_path, session);
-        var (read, validation) = await GalbevelMeasurementPackageReader.ReadAsync(_path);
+        using var tmp = new TempFolder();
+        var path = tmp.File("job20.titanmeasure");
+        await GalbevelMeasurementPackageWriter.WriteAsync(path, session);
+        var (read, validation) = await GalbevelMeasurementPackageReader.ReadAsync(path);
 
         Assert.True(validation.Ok, validation.Message);
         var back = GalbevelMeasurementSessionMapper.ToMeasurementSnapshot(Assert.Single(read!.Snapshots));

@@ -8,11 +8,9 @@ namespace MineLix.Tests;
 /// </summary>
 public class Job23AboutTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), $"job23-about-{Guid.NewGuid():N}");
+    private readonly TempFolder _tmp = new();
 
-    public Job23AboutTests() => Directory.CreateDirectory(_dir);
-
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
+    public void Dispose() => _tmp.Dispose();
 
     [Fact]
     public async Task AboutShowsNotCheckedUntilACheckThenItsResultInTheDiagnostics()
@@ -23,7 +21,7 @@ public class Job23AboutTests : IDisposable
         Assert.Equal(UpdateSettings.ResolveCurrentVersion(), before.CurrentVersion);
         Assert.EndsWith("Message: " + UpdateStatusMessages.NotChecked, before.BuildDiagnosticsClipboardText());
 
-        var manifestPath = Path.Combine(_dir, "update.json");
+        var manifestPath = _tmp.File("update.json");
         File.WriteAllText(manifestPath, """
             { "productId": "toolsanalyzer", "latestVersion": "9.1.0", "downloadUrl": "ftp://example.invalid/setup.exe",
               "sha256": "", "notes": [ "Help texts" ] }

@@ -116,26 +116,19 @@ public class Job24LoopbackValidationTests
 
         var bundle = SweepRawCaptureExportService.BuildBundleFromCaptureCopy(
             run.Capture, 2, Sr, SweepReferenceSourceKind.ExternalInputChannel, 0, 1, run.Reference);
-        var dir = Directory.CreateTempSubdirectory("minelix-sweep-export-");
-        try
-        {
-            var wav = Path.Combine(dir.FullName, "capture.wav");
-            var csv = Path.Combine(dir.FullName, "capture.csv");
-            var gen = Path.Combine(dir.FullName, "generated.wav");
-            SweepRawCaptureExportService.WriteCaptureWav(bundle, wav);
-            SweepRawCaptureExportService.WriteCaptureCsv(bundle, csv);
-            SweepRawCaptureExportService.WriteGeneratedSweepWav(bundle, gen);
+        using var tmp = new TempFolder();
+        var wav = tmp.File("capture.wav");
+        var csv = tmp.File("capture.csv");
+        var gen = tmp.File("generated.wav");
+        SweepRawCaptureExportService.WriteCaptureWav(bundle, wav);
+        SweepRawCaptureExportService.WriteCaptureCsv(bundle, csv);
+        SweepRawCaptureExportService.WriteGeneratedSweepWav(bundle, gen);
 
-            var header = File.ReadAllBytes(wav).AsSpan(0, 44).ToArray();
-            Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(header, 0, 4));
-            Assert.Equal(2, BitConverter.ToInt16(header, 22));
-            Assert.Equal(Sr, BitConverter.ToInt32(header, 24));
-            Assert.True(File.ReadLines(csv).Count() > run.Capture.Length / 2);
-            Assert.True(new FileInfo(gen).Length > run.Reference.Length * 2);
-        }
-        finally
-        {
-            dir.Delete(true);
-        }
+        var header = File.ReadAllBytes(wav).AsSpan(0, 44).ToArray();
+        Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(header, 0, 4));
+        Assert.Equal(2, BitConverter.ToInt16(header, 22));
+        Assert.Equal(Sr, BitConverter.ToInt32(header, 24));
+        Assert.True(File.ReadLines(csv).Count() > run.Capture.Length / 2);
+        Assert.True(new FileInfo(gen).Length > run.Reference.Length * 2);
     }
 }

@@ -8,18 +8,17 @@ namespace MineLix.Tests;
 /// Settings.json through the view model's debounced scheduler, as SchedulePersistUserAppSettings
 /// uses it.
 /// </summary>
-[Collection("AppSettingsStore")]
+[Collection(ProcessWideStateCollection.Name)]
 public class Job2PreferencesTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), $"job2-prefs-{Guid.NewGuid():N}");
+    private readonly TempFolder _tmp = new();
 
-    public Job2PreferencesTests() => AppSettingsStore.SetDirectoryForTests(_dir);
+    public Job2PreferencesTests() => AppSettingsStore.SetDirectoryForTests(_tmp.Path);
 
     public void Dispose()
     {
         AppSettingsStore.SetDirectoryForTests(null);
-        if (Directory.Exists(_dir))
-            Directory.Delete(_dir, recursive: true);
+        _tmp.Dispose();
     }
 
     private static async Task WaitUntilAsync(Func<bool> condition)

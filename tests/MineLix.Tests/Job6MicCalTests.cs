@@ -15,12 +15,6 @@ public class Job6MicCalTests
     private const int Rate = 48000;
     private const int Fft = 8192;
 
-    private static float[] Tone(double hz, double rmsDbfs, double seconds)
-    {
-        var a = Math.Sqrt(2) * Math.Pow(10, rmsDbfs / 20);
-        return Enumerable.Range(0, (int)(Rate * seconds)).Select(i => (float)(a * Math.Sin(2 * Math.PI * hz * i / Rate))).ToArray();
-    }
-
     /// <summary>
     /// One live session as ProcessMicCal94LiveSample sees it: third-octave live RTA bands, and the
     /// mic RMS of each 100 ms block fed to the stability tracker.
@@ -64,7 +58,7 @@ public class Job6MicCalTests
     [Fact]
     public void CalibratorToneIsSavedAsOffsetThatMetersNinetyFourAndSplOffsetMovesItToTheReference()
     {
-        var tone = Tone(1000, -20, 2.5);
+        var tone = TestSignals.Tone(1000, -20, 2.5);
         var (frame, avgRms) = Session(tone);
 
         Assert.True(frame.CanSave, frame.Reason.ToString());
@@ -89,7 +83,7 @@ public class Job6MicCalTests
     [InlineData(500, -20.0, MicCal94DbAnalyzer.InvalidReason.No1Khz)]
     public void UnusableCalibratorSignalIsNotSaved(double hz, double rmsDbfs, MicCal94DbAnalyzer.InvalidReason expected)
     {
-        var (frame, _) = Session(Tone(hz, rmsDbfs, 2.5));
+        var (frame, _) = Session(TestSignals.Tone(hz, rmsDbfs, 2.5));
         Assert.False(frame.CanSave);
         Assert.Equal(expected, frame.Reason);
     }
@@ -97,7 +91,7 @@ public class Job6MicCalTests
     [Fact]
     public void LevelThatKeepsChangingIsUnstable()
     {
-        var rising = Tone(1000, -30, 2.5);
+        var rising = TestSignals.Tone(1000, -30, 2.5);
         for (var i = 0; i < rising.Length; i++)
             rising[i] *= (float)Math.Pow(10, 6.0 * i / rising.Length / 20);
         Assert.Equal(MicCal94DbAnalyzer.InvalidReason.Unstable, Session(rising).Frame.Reason);

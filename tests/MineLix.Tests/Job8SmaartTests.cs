@@ -1,5 +1,4 @@
 using MineLix.Models;
-using MineLix.Services.Analysis;
 using MineLix.Services.Export;
 using MineLix.Services.Import;
 
@@ -11,26 +10,16 @@ namespace MineLix.Tests;
 /// </summary>
 public class Job8SmaartTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("job8-").FullName;
+    private readonly TempFolder _tmp = new();
 
-    public void Dispose() => Directory.Delete(_dir, true);
+    public void Dispose() => _tmp.Dispose();
 
     /// <summary>400 log-spaced bins from 10 Hz to 24 kHz: -6 dB/octave through 0 dB at 1 kHz, 1 ms delay.</summary>
     private static SweepMeasurementResult Sweep()
     {
-        var f = Enumerable.Range(0, 400).Select(i => 10.0 * Math.Pow(2400, i / 399.0)).ToArray();
-        double[] Zeros() => new double[f.Length];
-        return new SweepMeasurementResult
-        {
-            SampleRate = 48000, ImpulseResponse = Zeros(), GatedImpulseResponse = Zeros(),
-            FrequenciesHz = f,
-            MagnitudeDb = f.Select(x => -6 * Math.Log2(x / 1000)).ToArray(),
-            PhaseRadians = f.Select(x => -2 * Math.PI * x * 0.001).ToArray(),
-            MagnitudeCoherenceGamma2 = f.Select(_ => 0.95).ToArray(),
-            TotalMeasuredDelayMs = 1, DeconvolutionFftSize = 65536,
-            CorrelationAlignmentDelayMsInteger = 1, CorrelationAlignmentDelayMsRefined = 1,
-            IrPeakTimeMsInWindow = 1, AlignmentDelaySamplesRefined = 48, CorrelationSearchMaxDelaySamples = 4800,
-        };
+        var f = TestSignals.LogGrid(10, 24000, 400);
+        return TestSignals.SweepResult(f, f.Select(x => -6 * Math.Log2(x / 1000)).ToArray(),
+            f.Select(x => -2 * Math.PI * x * 0.001).ToArray(), f.Select(_ => 0.95).ToArray(), delayMs: 1, fftSize: 65536);
     }
 
     private static double NearestMagnitude(ImportedTrace trace, double hz)
@@ -48,7 +37,7 @@ public class Job8SmaartTests : IDisposable
     public async Task SweepSmaartExportReadsBackThroughTraceImport(string form)
     {
         var result = Sweep();
-        var path = Path.Combine(_dir, form + ".txt");
+        var path = _tmp.File(form + ".txt");
         int rows;
         if (form == "full")
         {

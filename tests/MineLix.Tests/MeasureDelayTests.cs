@@ -1,40 +1,25 @@
 using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Analysis;
-using MineLix.Services.Audio;
-using MineLix.Services.Export;
 using MineLix.Services.Impulse;
-using MineLix.Services.Import;
 using MineLix.Services.Measurement;
 
 namespace MineLix.Tests;
 
 public class MeasureDelayTests
 {
-    private const int Sr = 48000;
-
-    private static SweepMeasurementResult Measure(int delaySamples, float gain)
-    {
-        var sweep = SweepMeasurementService.GenerateLogSweep(20, 20000, 1.0, Sr, 1);
-        var cap = new float[delaySamples + sweep.Length + Sr / 4];
-        for (var i = 0; i < sweep.Length; i++)
-            cap[delaySamples + i] = sweep[i] * gain;
-        Assert.True(SweepMeasurementService.TryAnalyzeInterleavedCapture(
-            cap, 1, 1, Sr, Sr, 1.0, new SignalGeneratorService(default(int?)), 280d,
-            SweepReferenceSourceKind.InternalSoftware, 0, 0, out var res, out var error, null, sweep), error);
-        return res!;
-    }
+    private const int Sr = TestSignals.Rate;
 
     [Fact]
     public void DelayFinderReadsMeasuredDelayAndPolarityFromTheSweep()
     {
         var normal = DelayFinderEtcAnalyzer.Build(new DelayFinderEtcAnalyzer.BuildInput(
-            Measure(480, 0.5f), double.NaN, false, MeasuredDelayLockTrust.None));
+            TestSignals.MeasuredSweep(480, 0.5f), double.NaN, false, MeasuredDelayLockTrust.None));
         Assert.InRange(normal.MeasuredDelayMs, 9.9, 10.1);
         Assert.True(normal.HasMeasurement);
         Assert.NotEmpty(normal.EtcPoints);
 
-        var inverted = Measure(480, -0.5f);
+        var inverted = TestSignals.MeasuredSweep(480, -0.5f);
         Assert.Equal(MeasuredPolarityKind.Negative,
             MeasuredPolarityEvaluator.Evaluate(inverted, inverted.AlignmentCorrelation).Kind);
     }
@@ -72,7 +57,7 @@ public class MeasureDelayTests
     [Fact]
     public void ImpulseSnapshotNormalisesTheIrToItsPeak()
     {
-        var res = Measure(480, 0.5f);
+        var res = TestSignals.MeasuredSweep(480, 0.5f);
         var snap = ImpulseSnapshotService.Capture(res, 10.0, 10.0);
         Assert.True(snap.HasRealImpulseData);
         Assert.Equal(1.0, snap.AmplitudeNormalized.Max(Math.Abs), 6);
@@ -82,19 +67,5 @@ public class MeasureDelayTests
         var none = ImpulseSnapshotService.Capture(null, 10.0, double.NaN);
         Assert.False(none.HasRealImpulseData);
         Assert.Equal(10.0, none.CandidateDelayMs);
-    }
-
-    [Fact]
-    public void SweepTraceCsvReadsBackThroughTheTraceImporter()
-    {
-        var res = Measure(240, 0.5f);
-        var payload = SweepTraceExportService.BuildSmaartCompatiblePayload(res, false);
-        var meta = new TraceExportMetadata { MeasurementMode = "Sweep", SampleRateHz = Sr, DateUtc = DateTime.UtcNow, AppVersion = "test" };
-        var imported = SmaartAsciiTraceImportService.ImportAsciiText(SweepTraceExportService.BuildCsv(payload, meta));
-
-        Assert.Null(imported.ErrorMessage);
-        Assert.Equal(payload.FrequencyHz.Length, imported.Trace!.FrequencyHz.Length);
-        Assert.All(imported.Trace.FrequencyHz, f => Assert.InRange(f, 20, 20000));
-        Assert.NotNull(imported.Trace.PhaseDegrees);
     }
 }

@@ -6,32 +6,22 @@ namespace MineLix.Tests;
 
 public class MeasureTests
 {
-    private const int Sr = 48000;
+    private const int Sr = TestSignals.Rate;
     private const double SweepSeconds = 1.0;
 
-    /// <summary>Mono capture: silence, then the sweep scaled by gain, then a silent tail.</summary>
-    private static float[] Capture(float[] sweep, int delaySamples, float gain)
-    {
-        var cap = new float[delaySamples + sweep.Length + Sr / 4];
-        for (var i = 0; i < sweep.Length; i++)
-            cap[delaySamples + i] = sweep[i] * gain;
-        return cap;
-    }
-
-    private static bool Analyse(float[] capture, float[] reference, out SweepMeasurementResult? result, out string? error) =>
-        SweepMeasurementService.TryAnalyzeInterleavedCapture(
-            capture, 1, 1, Sr, Sr, SweepSeconds, new SignalGeneratorService(default(int?)), 280d,
-            SweepReferenceSourceKind.InternalSoftware, 0, 0, out result, out error,
-            null, reference);
-
     [Fact]
-    public void DelayedScaledSweepGivesDelayLevelAndFlatResponse()
+    public void PlayedSweepCapturedWithDelayAndGainGivesDelayLevelFlatResponseAndPassesQuality()
     {
-        var sweep = SweepMeasurementService.GenerateLogSweep(20, 20000, SweepSeconds, Sr, 1);
-        var capture = Capture(sweep, delaySamples: 240, gain: 0.5f);
+        // As the measurement does: the played sweep and the reference come from the same
+        // generator and quality profile; the result then goes through the post-analysis check.
+        var gen = new SignalGeneratorService(default(int?));
+        var settings = SweepQualityProfile.Get(SweepQuality.Fast64k);
+        var played = SweepPlaybackReferenceGenerator.GenerateMonoReference(gen, settings, Sr);
+        var reference = SweepPlaybackReferenceGenerator.GenerateMonoReference(gen, SweepPlaybackReferenceGenerator.ResolveSettings(SweepQuality.Fast64k, 0, Sr), Sr);
+        var dur = SweepPlaybackReferenceGenerator.DurationSeconds(settings, Sr);
 
-        Assert.True(Analyse(capture, sweep, out var res, out var error), error);
-        Assert.InRange(res!.TotalMeasuredDelayMs, 4.9, 5.1);
+        Assert.True(TestSignals.TryAnalyse(TestSignals.Delayed(played, 480, 0.5f), reference, dur, out var res, out var error), error);
+        Assert.InRange(res!.TotalMeasuredDelayMs, 9.9, 10.1);
         Assert.True(res.AlignmentCorrelation > 0.9, $"corr={res.AlignmentCorrelation}");
 
         var band = Enumerable.Range(0, res.FrequenciesHz.Length)
@@ -42,39 +32,22 @@ public class MeasureTests
         var median = band.OrderBy(x => x).ElementAt(band.Length / 2);
         Assert.InRange(median, -7.0, -5.0);
         Assert.All(band, db => Assert.InRange(db, median - 1.5, median + 1.5));
-    }
-
-    [Fact]
-    public void SilentCaptureFailsWithReason()
-    {
-        var sweep = SweepMeasurementService.GenerateLogSweep(20, 20000, SweepSeconds, Sr, 1);
-        var capture = new float[sweep.Length + Sr / 2];
-
-        Assert.False(Analyse(capture, sweep, out var res, out var error));
-        Assert.Null(res);
-        Assert.False(string.IsNullOrWhiteSpace(error));
-    }
-    [Fact]
-    public void PlaybackReferenceChainPassesPostAnalysisQuality()
-    {
-        // As the measurement does: the played sweep and the reference come from the same
-        // generator and quality profile; the result then goes through the post-analysis check.
-        var gen = new SignalGeneratorService(default(int?));
-        var settings = SweepQualityProfile.Get(SweepQuality.Fast64k);
-        var played = SweepPlaybackReferenceGenerator.GenerateMonoReference(gen, settings, Sr);
-        var reference = SweepPlaybackReferenceGenerator.GenerateMonoReference(gen, SweepPlaybackReferenceGenerator.ResolveSettings(SweepQuality.Fast64k, 0, Sr), Sr);
-        var capture = Capture(played, delaySamples: 480, gain: 0.3f);
-        var dur = SweepPlaybackReferenceGenerator.DurationSeconds(settings, Sr);
-
-        Assert.True(SweepMeasurementService.TryAnalyzeInterleavedCapture(
-            capture, 1, 1, Sr, Sr, dur, gen, 280d, SweepReferenceSourceKind.InternalSoftware, 0, 0,
-            out var res, out var error, null, reference), error);
-        Assert.InRange(res!.TotalMeasuredDelayMs, 9.9, 10.1);
 
         var quality = SweepPostAnalysisQualityEvaluator.Evaluate(new SweepPostAnalysisQualityEvaluator.EvaluateInput(
             res, ReferenceIsInternal: true,
             SweepStartHz: SweepPostAnalysisQualityEvaluator.ResolveSweepStartHz(SweepQuality.Fast64k), SweepEndHz: 20000));
         Assert.True(quality.AllowsMagnitudePlot, quality.PrimaryFailureMessage);
+    }
+
+    [Fact]
+    public void SilentCaptureFailsWithReason()
+    {
+        var sweep = TestSignals.LogSweep();
+        var capture = new float[sweep.Length + Sr / 2];
+
+        Assert.False(TestSignals.TryAnalyse(capture, sweep, SweepSeconds, out var res, out var error));
+        Assert.Null(res);
+        Assert.False(string.IsNullOrWhiteSpace(error));
     }
 
     [Theory]
@@ -84,8 +57,7 @@ public class MeasureTests
     [InlineData(Sr, 2, SweepReferenceSourceKind.ExternalInputChannel, 0, 5)] // mic channel out of range
     public void CaptureSetupErrorsAreRefusedWithReason(int playSr, int capCh, SweepReferenceSourceKind refKind, int refCh, int micCh)
     {
-        var sweep = SweepMeasurementService.GenerateLogSweep(20, 20000, SweepSeconds, Sr, 1);
-        var mono = Capture(sweep, 100, 0.5f);
+        var mono = TestSignals.Delayed(TestSignals.LogSweep(), 100, 0.5f);
         var capture = new float[mono.Length * capCh];
         for (var i = 0; i < mono.Length; i++)
             for (var c = 0; c < capCh; c++)

@@ -8,7 +8,8 @@ public class MicCalibrationTests
     [Fact]
     public void LoadsCalibrationFileSkippingCommentsHeaderAndMalformedLine()
     {
-        var path = Path.Combine(Path.GetTempPath(), $"mic-cal-{Guid.NewGuid():N}.txt");
+        using var tmp = new TempFolder();
+        var path = tmp.File("mic-cal.txt");
         File.WriteAllLines(path, new[]
         {
             "# UMIK calibration",
@@ -19,36 +20,25 @@ public class MicCalibrationTests
             "-5 3.0",
             "1.2E4 2.5",
         });
-        try
-        {
-            Assert.True(MicCalibrationParser.TryLoad(path, out var profile, out var error));
-            Assert.Null(error);
-            Assert.Equal(new[] { 20.0, 1000.0, 12000.0 }, profile!.Points.Select(p => p.FrequencyHz));
-            Assert.Equal(-1.5, profile.Points[0].CorrectionDb);
-            Assert.Equal(20.0, profile.MinHz);
-            Assert.Equal(12000.0, profile.MaxHz);
-        }
-        finally
-        {
-            File.Delete(path);
-        }
+
+        Assert.True(MicCalibrationParser.TryLoad(path, out var profile, out var error));
+        Assert.Null(error);
+        Assert.Equal(new[] { 20.0, 1000.0, 12000.0 }, profile!.Points.Select(p => p.FrequencyHz));
+        Assert.Equal(-1.5, profile.Points[0].CorrectionDb);
+        Assert.Equal(20.0, profile.MinHz);
+        Assert.Equal(12000.0, profile.MaxHz);
     }
 
     [Fact]
     public void FileWithFewerThanTwoValidPointsIsRefused()
     {
-        var path = Path.Combine(Path.GetTempPath(), $"mic-cal-{Guid.NewGuid():N}.txt");
+        using var tmp = new TempFolder();
+        var path = tmp.File("mic-cal.txt");
         File.WriteAllLines(path, new[] { "1000 0.0", "garbage" });
-        try
-        {
-            Assert.False(MicCalibrationParser.TryLoad(path, out var profile, out var error));
-            Assert.Null(profile);
-            Assert.False(string.IsNullOrEmpty(error));
-        }
-        finally
-        {
-            File.Delete(path);
-        }
+
+        Assert.False(MicCalibrationParser.TryLoad(path, out var profile, out var error));
+        Assert.Null(profile);
+        Assert.False(string.IsNullOrEmpty(error));
     }
 
     [Fact]

@@ -149,32 +149,25 @@ public class NoiseTfTests
         Assert.True(NoiseTfTransferFunctionExportSnapshotProvider.TryCreate(
             display, session, "Noise TF test", Sr, Fft, "Off", out var export, out var error), error);
 
-        var dir = Directory.CreateTempSubdirectory("noisetf");
-        try
-        {
-            var path = Path.Combine(dir.FullName, "trace.txt");
-            var result = await SmaartAsciiTransferFunctionExporter.ExportAsync(export!, path, default, resolution);
-            Assert.True(result.Success, result.ErrorMessage);
-            Assert.Equal(resolution, result.Resolution);
+        using var tmp = new TempFolder();
+        var path = tmp.File("trace.txt");
+        var result = await SmaartAsciiTransferFunctionExporter.ExportAsync(export!, path, default, resolution);
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal(resolution, result.Resolution);
 
-            var imported = SmaartAsciiTraceImportService.ImportFile(path);
-            Assert.NotNull(imported.Trace);
-            var trace = imported.Trace!;
-            Assert.Equal(result.RowsWritten, trace.FrequencyHz.Length);
-            Assert.True(trace.HasPhase && trace.HasCoherence);
-            Assert.InRange(MedianInBand(trace.FrequencyHz, trace.MagnitudeDb, 300, 8000), -6.6, -5.5);
-            Assert.True(MedianInBand(trace.FrequencyHz, trace.Coherence!, 300, 8000) > 0.9);
+        var imported = SmaartAsciiTraceImportService.ImportFile(path);
+        Assert.NotNull(imported.Trace);
+        var trace = imported.Trace!;
+        Assert.Equal(result.RowsWritten, trace.FrequencyHz.Length);
+        Assert.True(trace.HasPhase && trace.HasCoherence);
+        Assert.InRange(MedianInBand(trace.FrequencyHz, trace.MagnitudeDb, 300, 8000), -6.6, -5.5);
+        Assert.True(MedianInBand(trace.FrequencyHz, trace.Coherence!, 300, 8000) > 0.9);
 
-            // Full resolution is a Sweep-only form: a Noise TF snapshot is refused, no file written.
-            var full = await SmaartAsciiTransferFunctionExporter.ExportAsync(
-                export!, Path.Combine(dir.FullName, "full.txt"), default, SmaartExportResolution.FullResolution);
-            Assert.False(full.Success);
-            Assert.False(File.Exists(Path.Combine(dir.FullName, "full.txt")));
-        }
-        finally
-        {
-            dir.Delete(true);
-        }
+        // Full resolution is a Sweep-only form: a Noise TF snapshot is refused, no file written.
+        var full = await SmaartAsciiTransferFunctionExporter.ExportAsync(
+            export!, tmp.File("full.txt"), default, SmaartExportResolution.FullResolution);
+        Assert.False(full.Success);
+        Assert.False(File.Exists(tmp.File("full.txt")));
     }
 
     [Theory]

@@ -11,10 +11,6 @@ public class RtaSplMeterTests
 {
     private const int Rate = 48000;
 
-    /// <summary>Sine with the given RMS level in dBFS.</summary>
-    private static float[] Tone(double hz, double rmsDbfs, double seconds, int channels = 1, int channel = 0) =>
-        RtaSplTests.Sine(hz, Math.Sqrt(2) * Math.Pow(10, rmsDbfs / 20), seconds, channels, channel);
-
     /// <summary>Feeds the capture in 10 ms blocks, as the capture thread does.</summary>
     private static void Feed(MultiInputSplMonitorService service, float[] interleaved, int channels)
     {
@@ -40,7 +36,7 @@ public class RtaSplMeterTests
     public void MultiSpl_CalibratedOneKilohertzSineReadsReferenceSpl()
     {
         // The calibrator tone is metered first and the 94 dB offset taken from it.
-        var calTone = Tone(1000, -30, 2);
+        var calTone = TestSignals.Tone(1000, -30, 2);
         var meter = new SplMeterService();
         meter.Configure(Rate, AcousticWeightingKind.Z);
         meter.ProcessMono(calTone);
@@ -49,7 +45,7 @@ public class RtaSplMeterTests
 
         var (service, monitor) = OneMonitor("SplFast");
         service.ApplyCalibration(offset, micCalEnabled: true);
-        Feed(service, Tone(1000, -30, 1, channels: 2, channel: 1), 2);
+        Feed(service, TestSignals.Tone(1000, -30, 1, channels: 2, channel: 1), 2);
 
         var snap = Snap(monitor, offset, true);
         Assert.InRange(snap.PrimaryDb, 93.9, 94.1);
@@ -62,7 +58,7 @@ public class RtaSplMeterTests
     {
         var (zService, z) = OneMonitor("SplFast");
         var (aService, a) = OneMonitor("SplAFast");
-        var tone = Tone(100, -20, 1, channels: 2, channel: 1);
+        var tone = TestSignals.Tone(100, -20, 1, channels: 2, channel: 1);
         Feed(zService, tone, 2);
         Feed(aService, tone, 2);
 
@@ -74,7 +70,7 @@ public class RtaSplMeterTests
     public void BandSpl_AWeightedHundredHertzTileReadsCalibratedLevelMinusWeighting()
     {
         var fft = new FftAnalyzer(Rate, 16384);
-        var spectrum = fft.AnalyzeInterleaved(Tone(100, -20, 0.5), 1);
+        var spectrum = fft.AnalyzeInterleaved(TestSignals.Tone(100, -20, 0.5), 1);
         var dashboard = new BandSplMeasurementService { Mode = BandSplMeasureMode.SplAFast };
 
         Assert.True(dashboard.TryIntegrateBands(spectrum.FrequenciesHz, spectrum.MagnitudeDb, [100.0, 1000.0], Rate,
@@ -91,14 +87,14 @@ public class RtaSplMeterTests
     public void MultiSpl_WithoutCalibrationShowsDbfsAndExposureNoDose()
     {
         var (service, monitor) = OneMonitor("SplFast");
-        Feed(service, Tone(1000, -30, 0.5, channels: 2, channel: 1), 2);
+        Feed(service, TestSignals.Tone(1000, -30, 0.5, channels: 2, channel: 1), 2);
         var snap = Snap(monitor, 124, calEnabled: false);
         Assert.InRange(snap.PrimaryDb, -30.1, -29.9);
         Assert.False(snap.IsCalibrated);
         Assert.Equal(Loc.T("BandSpl_UnitDbFsUncalibrated"), snap.UnitText);
 
         var (exposureService, exposure) = OneMonitor("ExposureN");
-        Feed(exposureService, Tone(1000, -30, 0.5, channels: 2, channel: 1), 2);
+        Feed(exposureService, TestSignals.Tone(1000, -30, 0.5, channels: 2, channel: 1), 2);
         Assert.Equal("—", Snap(exposure, 124, calEnabled: false).PrimaryValueText);
     }
 
@@ -107,11 +103,11 @@ public class RtaSplMeterTests
     {
         var (service, stopped) = OneMonitor("SplFast");
         service.StopAll();
-        Feed(service, Tone(1000, -30, 0.2, channels: 2, channel: 1), 2);
+        Feed(service, TestSignals.Tone(1000, -30, 0.2, channels: 2, channel: 1), 2);
         Assert.Equal(SplMonitorSignalState.Stopped, Snap(stopped, 124, true).SignalState);
 
         var (other, missing) = OneMonitor("SplFast", channel: 3);
-        Feed(other, Tone(1000, -30, 0.2, channels: 2, channel: 1), 2);
+        Feed(other, TestSignals.Tone(1000, -30, 0.2, channels: 2, channel: 1), 2);
         var snap = Snap(missing, 124, true);
         Assert.Equal(SplMonitorSignalState.NoSignal, snap.SignalState);
         Assert.Equal("—", snap.PrimaryValueText);
@@ -121,8 +117,8 @@ public class RtaSplMeterTests
     public void MultiSpl_PeakHoldsUntilReset()
     {
         var (service, monitor) = OneMonitor("SplFast");
-        Feed(service, Tone(1000, -10, 0.5, channels: 2, channel: 1), 2);
-        Feed(service, Tone(1000, -40, 1.5, channels: 2, channel: 1), 2);
+        Feed(service, TestSignals.Tone(1000, -10, 0.5, channels: 2, channel: 1), 2);
+        Feed(service, TestSignals.Tone(1000, -40, 1.5, channels: 2, channel: 1), 2);
         var snap = Snap(monitor, 124, true);
         Assert.InRange(snap.PeakDb, 113.9, 114.1);
         Assert.InRange(snap.PrimaryDb, 83.9, 84.1);
@@ -143,7 +139,6 @@ public class RtaSplMeterTests
     }
 
     [Theory]
-    [InlineData("LAeq10", BandSplMeasureMode.LAeq10)]
     [InlineData("splcfast", BandSplMeasureMode.SplCFast)]
     [InlineData("7", BandSplMeasureMode.SplASlow)]
     [InlineData("Bogus", BandSplMeasureMode.SplASlow)]

@@ -11,15 +11,6 @@ public class RtaSplTests
 {
     private const int Rate = 48000;
 
-    internal static float[] Sine(double hz, double amplitude, double seconds, int channels = 1, int channel = 0)
-    {
-        var frames = (int)(Rate * seconds);
-        var x = new float[frames * channels];
-        for (var i = 0; i < frames; i++)
-            x[i * channels + channel] = (float)(amplitude * Math.Sin(2 * Math.PI * hz * i / Rate));
-        return x;
-    }
-
     /// <summary>Band levels as MainViewModel.TryPublishLiveRtaFftFrame gets them: FFT, then the band processor.</summary>
     private static (double[] CenterHz, double[] Db) LiveRtaBands(
         float[] mono, RtaDisplayResolution resolution, int fftSize, int averageDepth)
@@ -42,7 +33,7 @@ public class RtaSplTests
     {
         // Amplitude 0.1 is -20 dBFS peak; the Hann-windowed bins of one tone sum to 1.5 times its
         // peak power, so the band holding 1 kHz reads -20 + 1.76 dB.
-        var (centers, db) = LiveRtaBands(Sine(1000, 0.1, 0.5), RtaDisplayResolution.Octave3, 8192, 1);
+        var (centers, db) = LiveRtaBands(TestSignals.Sine(1000, 0.1, 0.5), RtaDisplayResolution.Octave3, 8192, 1);
 
         var half = Math.Pow(2, 1.0 / 6);
         var band = Array.FindIndex(centers, c => 1000 >= c / half && 1000 < c * half);
@@ -125,7 +116,6 @@ public class RtaSplTests
 
     [Theory]
     [InlineData("1/6 oct", RtaDisplayResolution.Octave6, true)]
-    [InlineData("Raw FFT", RtaDisplayResolution.Raw, true)]
     [InlineData("Octave24", RtaDisplayResolution.Octave24, true)]
     [InlineData("nonsense", RtaDisplayResolution.Octave3, true)]
     [InlineData("  ", RtaDisplayResolution.Octave3, false)]

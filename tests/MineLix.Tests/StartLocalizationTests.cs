@@ -10,7 +10,7 @@ namespace MineLix.Tests;
 /// Start (job 1) and language switch (job 2): the saved language, the string catalogs embedded as
 /// MineLix.Resources.strings.&lt;culture&gt;.json, and the lookup rules of LocalizationManager.
 /// </summary>
-[Collection("Localization")]
+[Collection(ProcessWideStateCollection.Name)]
 public class StartLocalizationTests : IDisposable
 {
     private static readonly string[] Cultures = { "vi-VN", "en-US" };

@@ -672,17 +672,8 @@ public sealed class AsioDuplexAudioEngine : IAudioEngine
         return scratch;
     }
 
-    private void ReportQueueOverflowIfNeeded()
-    {
-        // The queue's drop total only grows. Only the increase since the last report is recorded,
-        // so no drop is counted twice.
-        long totalDropped = _captureSampleQueue.OverflowDroppedSamples;
-        long reported = Interlocked.Read(ref _lastOverflowReported);
-        if (totalDropped <= reported)
-            return;
-        Interlocked.Exchange(ref _lastOverflowReported, totalDropped);
-        AudioIoPerformanceCounters.Shared.RecordDroppedBuffers(totalDropped - reported);
-    }
+    private void ReportQueueOverflowIfNeeded() =>
+        AudioIoPerformanceCounters.Shared.RecordQueueOverflow(_captureSampleQueue, ref _lastOverflowReported);
 
     private void LogCallbackHeartbeatThrottled(long callbackCount, int frames, bool hasInput, bool capturing)
     {

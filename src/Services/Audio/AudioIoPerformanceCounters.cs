@@ -173,6 +173,21 @@ public sealed class AudioIoPerformanceCounters
         PublishDrop(count);
     }
 
+    /// <summary>
+    /// Records the samples <paramref name="queue"/> dropped since <paramref name="lastReported"/>
+    /// (the engine's watermark of its queue's drop total, which only grows) and moves the
+    /// watermark, so no drop is counted twice.
+    /// </summary>
+    public void RecordQueueOverflow(AudioBufferQueue queue, ref long lastReported)
+    {
+        long totalDropped = queue.OverflowDroppedSamples;
+        long reported = Interlocked.Read(ref lastReported);
+        if (totalDropped <= reported)
+            return;
+        Interlocked.Exchange(ref lastReported, totalDropped);
+        RecordDroppedBuffers(totalDropped - reported);
+    }
+
     public void RecordOutputUnderrun()
     {
         Interlocked.Increment(ref _outputUnderruns);

@@ -15,7 +15,7 @@ namespace MineLix.Services.Audio;
 public sealed class WasapiAudioEngine : IAudioEngine
 {
     /// <summary>Same capacity as the ASIO engine: 30 s of mono or 15 s of stereo at 48 kHz.</summary>
-    public const int DefaultCaptureQueueCapacity = 48000 * 30;
+    public const int DefaultCaptureQueueCapacity = AsioDuplexAudioEngine.DefaultCaptureQueueCapacity;
 
     private const int CaptureBufferMilliseconds = 20;
     private const int RenderLatencyMilliseconds = 50;
@@ -87,13 +87,13 @@ public sealed class WasapiAudioEngine : IAudioEngine
     public IReadOnlyList<AudioEndpointDescriptor> GetCaptureEndpoints()
     {
         lock (_sync)
-            return ListEndpoints(DataFlow.Capture, out _captureEndpointIds);
+            return ListEndpoints(DataFlow.Capture);
     }
 
     public IReadOnlyList<AudioEndpointDescriptor> GetRenderEndpoints()
     {
         lock (_sync)
-            return ListEndpoints(DataFlow.Render, out _renderEndpointIds);
+            return ListEndpoints(DataFlow.Render);
     }
 
     public bool IsCaptureEndpointActive(int deviceIndex)
@@ -333,10 +333,11 @@ public sealed class WasapiAudioEngine : IAudioEngine
 
     private MMDeviceEnumerator Enumerator => _enumerator ??= new MMDeviceEnumerator();
 
-    private IReadOnlyList<AudioEndpointDescriptor> ListEndpoints(DataFlow flow, out List<string> ids)
+    /// <summary>Lists the active endpoints of the flow and keeps their ids for index lookups.</summary>
+    private IReadOnlyList<AudioEndpointDescriptor> ListEndpoints(DataFlow flow)
     {
         var list = new List<AudioEndpointDescriptor>();
-        ids = new List<string>();
+        var ids = new List<string>();
         try
         {
             foreach (var device in Enumerator.EnumerateAudioEndPoints(flow, DeviceState.Active))
@@ -351,8 +352,15 @@ public sealed class WasapiAudioEngine : IAudioEngine
             DiagnosticLog.Audio("WasapiAudioEngine: " + _lastError);
         }
 
+        if (flow == DataFlow.Capture)
+            _captureEndpointIds = ids;
+        else
+            _renderEndpointIds = ids;
         return list;
     }
+
+    private List<string> EndpointIds(DataFlow flow) =>
+        flow == DataFlow.Capture ? _captureEndpointIds : _renderEndpointIds;
 
     /// <summary>
     /// The id cached for the index by the last listing must still name an active endpoint. With no
@@ -360,16 +368,10 @@ public sealed class WasapiAudioEngine : IAudioEngine
     /// </summary>
     private bool IsEndpointActive(DataFlow flow, int deviceIndex)
     {
-        var ids = flow == DataFlow.Capture ? _captureEndpointIds : _renderEndpointIds;
-        if (ids.Count == 0)
-        {
-            ListEndpoints(flow, out ids);
-            if (flow == DataFlow.Capture)
-                _captureEndpointIds = ids;
-            else
-                _renderEndpointIds = ids;
-        }
+        if (EndpointIds(flow).Count == 0)
+            ListEndpoints(flow);
 
+        var ids = EndpointIds(flow);
         if (deviceIndex < 0 || deviceIndex >= ids.Count)
             return false;
         try
@@ -387,16 +389,10 @@ public sealed class WasapiAudioEngine : IAudioEngine
         if (deviceIndex is null or < 0)
             return Enumerator.GetDefaultAudioEndpoint(flow, Role.Multimedia);
 
-        var ids = flow == DataFlow.Capture ? _captureEndpointIds : _renderEndpointIds;
-        if (deviceIndex.Value >= ids.Count)
-        {
-            ListEndpoints(flow, out ids);
-            if (flow == DataFlow.Capture)
-                _captureEndpointIds = ids;
-            else
-                _renderEndpointIds = ids;
-        }
+        if (deviceIndex.Value >= EndpointIds(flow).Count)
+            ListEndpoints(flow);
 
+        var ids = EndpointIds(flow);
         if (deviceIndex.Value >= ids.Count)
             throw new InvalidOperationException($"WASAPI {flow} device index {deviceIndex} not available ({ids.Count} active).");
         return Enumerator.GetDevice(ids[deviceIndex.Value]);
@@ -492,7 +488,7 @@ public sealed class WasapiAudioEngine : IAudioEngine
             int channels = Math.Max(1, format.Channels);
             count -= count % channels;
             _captureSampleQueue.AddSamples(scratch.AsSpan(0, count));
-            ReportQueueOverflowIfNeeded();
+            AudioIoPerformanceCounters.Shared.RecordQueueOverflow(_captureSampleQueue, ref _lastOverflowReported);
             AudioIoPerformanceCounters.Shared.SetQueueDepth(_captureSampleQueue.AvailableSamples, _captureSampleQueue.Capacity);
             AudioIoPerformanceCounters.Shared.SetBufferFrames(count / channels, format.SampleRate);
 
@@ -511,16 +507,6 @@ public sealed class WasapiAudioEngine : IAudioEngine
             long periodTicks = format.SampleRate > 0 ? (long)(frames * (double)Stopwatch.Frequency / format.SampleRate) : 0L;
             AudioIoPerformanceCounters.Shared.OnCallback(end, end - start, periodTicks);
         }
-    }
-
-    private void ReportQueueOverflowIfNeeded()
-    {
-        long total = _captureSampleQueue.OverflowDroppedSamples;
-        long reported = Interlocked.Read(ref _lastOverflowReported);
-        if (total <= reported)
-            return;
-        Interlocked.Exchange(ref _lastOverflowReported, total);
-        AudioIoPerformanceCounters.Shared.RecordDroppedBuffers(total - reported);
     }
 
     private void OnRecordingStopped(object? sender, StoppedEventArgs e)

@@ -35,7 +35,7 @@ public sealed class WorkspaceWorkflow
 
     public Task ExportHtmlReportAsync() =>
         ExportTextAsync("HTML report (*.html)|*.html", ".html", "_report.html",
-            () => GalbevelMeasurementHtmlReportBuilder.BuildHtml(BuildReportDocument()), "HTML report");
+            () => GalbevelMeasurementHtmlReportBuilder.BuildHtml(_owner.BuildMeasurementReportDocument()), "HTML report");
 
     /// <summary>Renders the analysis chart with header and footer into a PNG of the chosen export size.</summary>
     public void ExportChartPng()
@@ -135,32 +135,6 @@ public sealed class WorkspaceWorkflow
         _owner.PushToast("Đã áp dụng workspace template.");
         DiagnosticLog.Export("workspace template applied → " + Path.GetFileName(dlg.FileName));
     }
-
-    private GalbevelMeasurementReportDocument BuildReportDocument() =>
-        new()
-        {
-            SessionName = _owner.SessionName,
-            GeneratedAtUtc = DateTimeOffset.Now,
-            ProjectOrCustomerNotes = _owner.NoteSetup,
-            MeasurementModeDisplay = _owner.SelectedAnalysisModeItem?.DisplayName ?? "—",
-            SignalType = _owner.SelectedSignalType ?? "—",
-            InputDevice = _owner.SelectedMic?.DisplayName ?? "—",
-            OutputDevice = _owner.SelectedOutput?.DisplayName ?? "—",
-            SampleRateDisplay = _owner.SelectedSampleRateDisplay ?? "—",
-            SweepReferenceSummary = _owner.RefChannelRoleLine,
-            ResultSummary = string.IsNullOrWhiteSpace(_owner.SweepLastSummary) ? "—" : _owner.SweepLastSummary,
-            AnalysisPlotSvg = GalbevelAnalysisPlotSvgExporter.TryExport(_owner.AnalysisPlot),
-            SuggestedEqBands = _owner.PeqBands.Select(b => new GalbevelMeasurementReportPeqRow
-            {
-                Band = b.Band,
-                Type = b.Type,
-                FrequencyHz = b.Frequency,
-                GainDb = b.Gain,
-                Q = b.Q,
-                Enabled = b.IsEnabled,
-                Note = b.Note ?? string.Empty,
-            }).ToList(),
-        };
 
     private async Task ExportTextAsync(string filter, string defaultExt, string fileSuffix, Func<string> buildContent, string kind)
     {

@@ -569,7 +569,7 @@ public static class UiPerformanceCounters
     /// <summary>
     /// Same rise-only compare-and-swap pattern as UpdatePendingRenderMax, for long values.
     /// </summary>
-    private static void UpdateMax(ref long location, long value)
+    internal static void UpdateMax(ref long location, long value)
     {
         long current;
         do
