@@ -9,8 +9,10 @@ public class MeasureTests
     private const int Sr = TestSignals.Rate;
     private const double SweepSeconds = 1.0;
 
-    [Fact]
-    public void PlayedSweepCapturedWithDelayAndGainGivesDelayLevelFlatResponseAndPassesQuality()
+    [Theory]
+    [InlineData(480)]
+    [InlineData(240)] // off the 32-sample coarse grid of the delay search
+    public void PlayedSweepCapturedWithDelayAndGainGivesDelayLevelFlatResponseAndPassesQuality(int delaySamples)
     {
         // As the measurement does: the played sweep and the reference come from the same
         // generator and quality profile; the result then goes through the post-analysis check.
@@ -20,8 +22,8 @@ public class MeasureTests
         var reference = SweepPlaybackReferenceGenerator.GenerateMonoReference(gen, SweepPlaybackReferenceGenerator.ResolveSettings(SweepQuality.Fast64k, 0, Sr), Sr);
         var dur = SweepPlaybackReferenceGenerator.DurationSeconds(settings, Sr);
 
-        Assert.True(TestSignals.TryAnalyse(TestSignals.Delayed(played, 480, 0.5f), reference, dur, out var res, out var error), error);
-        Assert.InRange(res!.TotalMeasuredDelayMs, 9.9, 10.1);
+        Assert.True(TestSignals.TryAnalyse(TestSignals.Delayed(played, delaySamples, 0.5f), reference, dur, out var res, out var error), error);
+        Assert.InRange(res!.TotalMeasuredDelayMs, delaySamples / 48.0 - 0.1, delaySamples / 48.0 + 0.1);
         Assert.True(res.AlignmentCorrelation > 0.9, $"corr={res.AlignmentCorrelation}");
 
         var band = Enumerable.Range(0, res.FrequenciesHz.Length)

@@ -84,16 +84,23 @@ public static class SweepMeasurementService
         // least 256.
         globalMax = System.Math.Clamp(globalMax, 64, 200_000);
 
-        // Bước coarse: vài chục mẫu — đủ rộng để không bỏ sót peak, đủ nhanh vì iStride=2.
+        // Bước coarse: vài chục mẫu, đủ nhanh vì iStride=2. The peak of a broadband sweep is only a
+        // few samples wide, so each cell [d, d + coarse) is scored at the lag where the FFT
+        // cross-correlation |Σ ref[i]·rec[i+d]| peaks inside it, not at d itself.
         int coarse = globalMax > 24_000 ? 64 : globalMax > 10_000 ? 48 : 32;
+        var xc = CrossCorrelationAbs(referenceMono, recordedMono, globalMax + 1);
         bestNormalizedCorrelation = 0;
         double bestAbs = 0;
         int bestD = 0;
 
-        // Delays tested are 0, coarse, 2·coarse and so on, so the last one may stop short of
-        // globalMax. The refine pass covers ±coarse around the winner.
-        for (int d = 0; d <= globalMax; d += coarse)
+        // Cells start at 0, coarse, 2·coarse and so on up to globalMax. The refine pass covers
+        // ±coarse around the winner.
+        for (int d0 = 0; d0 <= globalMax; d0 += coarse)
         {
+            var d = d0;
+            for (var k = d0 + 1; k < System.Math.Min(d0 + coarse, globalMax + 1); k++)
+                if (xc[k] > xc[d])
+                    d = k;
             ScoreAlignmentAtDelay(referenceMono, recordedMono, d, iStride: 2, out var c);
             var abs = System.Math.Abs(c);
             // Ưu tiên |corr| lớn hơn; cùng magnitude thì ưu tiên tương quan dương (đường chủ đạo)
@@ -125,6 +132,29 @@ public static class SweepMeasurementService
         }
 
         return bestD;
+    }
+
+    /// <summary>|Σ a[i]·b[i+d]| over the common samples for d in [0, count), by zero-padded FFT.</summary>
+    private static float[] CrossCorrelationAbs(ReadOnlySpan<float> a, ReadOnlySpan<float> b, int count)
+    {
+        var size = 1;
+        while (size < a.Length + b.Length)
+            size <<= 1;
+        var fa = new Complex32[size];
+        var fb = new Complex32[size];
+        for (var i = 0; i < a.Length; i++)
+            fa[i] = new Complex32(a[i], 0);
+        for (var i = 0; i < b.Length; i++)
+            fb[i] = new Complex32(b[i], 0);
+        Fourier.Forward(fa, FourierOptions.NoScaling);
+        Fourier.Forward(fb, FourierOptions.NoScaling);
+        for (var k = 0; k < size; k++)
+            fb[k] = fb[k] * fa[k].Conjugate();
+        Fourier.Inverse(fb, FourierOptions.NoScaling);
+        var r = new float[count];
+        for (var d = 0; d < count; d++)
+            r[d] = fb[d].Magnitude;
+        return r;
     }
 
     /// <summary>
