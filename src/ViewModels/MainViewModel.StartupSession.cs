@@ -15,8 +15,8 @@ using MineLix.Services.Update;
 namespace MineLix.ViewModels;
 
 /// <summary>
-/// Startup gate, user preset files, the working session and session reset: the joints between
-/// StartupCoordinator / SessionSaveCoordinator and the rest of the view model.
+/// Startup gate, user preset files, the working session and session reset, as the view model
+/// hands them to StartupCoordinator and SessionSaveCoordinator.
 /// </summary>
 public partial class MainViewModel
 {
