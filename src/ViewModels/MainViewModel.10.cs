@@ -25,6 +25,20 @@ namespace MineLix.ViewModels;
 public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCenterHost, IIoConfigRoutingSink
 {
     /// <summary>
+    /// Runs once the operator has confirmed the exit dialog, before the window closes: no new
+    /// input monitor start is scheduled, the beta I/O check is cancelled and a running measurement
+    /// stopped. With <paramref name="saveSession"/> false, Dispose writes no session over the
+    /// stored one.
+    /// </summary>
+    internal async Task PrepareForExitAsync(bool saveSession)
+    {
+        _exitWithoutSavingSession = !saveSession;
+        _audioShutdownInProgress = true;
+        CancelBetaIoCheckInternal("app_exit");
+        await TryAbortMeasureForShutdownAsync().ConfigureAwait(true);
+    }
+
+    /// <summary>
     /// Safe to call more than once, and the teardown below runs only on the first call. Each step
     /// has its own try or null check, so one failure does not skip the steps after it.
     /// </summary>
@@ -36,9 +50,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
 
         // Settings still waiting in the scheduler, the working session and the snapshots are
-        // written before any teardown, so the next start restores them. Each step catches its own
-        // failure.
-        _sessionCoordinator.SaveCoordinator.TrySaveFullSession("shutdown", overwriteLastGoodRouting: true);
+        // written before any teardown, so the next start restores them, unless the operator chose
+        // to exit without saving. Each step catches its own failure.
+        if (!_exitWithoutSavingSession)
+            _sessionCoordinator.SaveCoordinator.TrySaveFullSession("shutdown", overwriteLastGoodRouting: true);
 
         // This is set before the persist scheduler is drained. A queued save then fails its
         // `!_disposed` guard and is skipped instead of writing settings in mid-teardown.

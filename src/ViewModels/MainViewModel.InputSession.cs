@@ -27,7 +27,7 @@ public partial class MainViewModel
     }
 
     /// <summary>Any owned session or a running stream counts as active audio.</summary>
-    private bool IsAudioSessionActive() =>
+    internal bool IsAudioSessionActive() =>
         AudioSessionOwner != AudioSessionOwner.None
         || _audioEngine.IsCapturing
         || _audioEngine.IsPlaying;

@@ -289,6 +289,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
     private bool _mainViewModelInitializing;
     private bool _restoringSession;
     private volatile bool _audioShutdownInProgress;
+    private bool _exitWithoutSavingSession;
     private string _sessionCreatedAtIso;
     private DispatcherTimer _toastDismissTimer;
     private DispatcherTimer _sweepFailureOverlayDismissTimer;

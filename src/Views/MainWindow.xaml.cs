@@ -1,10 +1,13 @@
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using OxyPlot.Wpf;
 using MineLix.Models;
+using MineLix.Services.Ui;
 using MineLix.ViewModels;
 
 namespace MineLix.Views;
@@ -15,10 +18,18 @@ namespace MineLix.Views;
 /// </summary>
 public partial class MainWindow : Window
 {
+    // Confirmed: the exit dialog was answered Save or Discard. Ready: the shutdown steps are done,
+    // so the next Closing goes through.
+    private bool _exitConfirmed;
+    private bool _exitReady;
+    private bool _closed;
+
     public MainWindow()
     {
         InitializeComponent();
         PlaceViews();
+        KeyDown += OnKeyDown;
+        Closing += OnClosing;
         Closed += OnClosed;
     }
 
@@ -88,9 +99,125 @@ public partial class MainWindow : Window
 
     private void OnExitClick(object sender, RoutedEventArgs e) => Close();
 
-    /// <summary>Stops the audio engine and saves pending settings when the window goes.</summary>
+    /// <summary>
+    /// The keys the view model's texts name: G measure/stop (a pending or running sweep is
+    /// cancelled), Q live RTA, V fresh RTA/TF average, C coherence, Space/F8 snapshot, Del delete
+    /// the selected snapshot, ←/→ phase align preview (Shift, Ctrl), ↑/↓ chart Y (Shift coarse) and
+    /// Ctrl+0 reset. Keys a control handled, a text field or an open drop-down keep theirs.
+    /// </summary>
+    private void OnKeyDown(object sender, KeyEventArgs e)
+    {
+        if (DataContext is not MainViewModel vm
+            || ChartKeyboardNavigationHelper.ShouldIgnoreChartKeyboardShortcut(Keyboard.FocusedElement))
+            return;
+
+        var modifiers = Keyboard.Modifiers;
+        if (ChartKeyboardNavigationHelper.IsChartVerticalOffsetReset(e.Key, modifiers))
+        {
+            vm.ResetRtaMagnitudeAxisViewCommand.Execute(null);
+            e.Handled = true;
+            return;
+        }
+
+        if (ChartKeyboardNavigationHelper.IsChartVerticalOffsetKey(e.Key))
+        {
+            if (!vm.CanAdjustChartVerticalDisplayOffset)
+                return;
+            if ((modifiers & ModifierKeys.Shift) != 0)
+                vm.NudgeChartVerticalNavigation(e.Key == Key.Up ? 1 : -1, modifiers);
+            else if (e.Key == Key.Up)
+                vm.ScrollRtaMagnitudeAxisUpCommand.Execute(null);
+            else
+                vm.ScrollRtaMagnitudeAxisDownCommand.Execute(null);
+            e.Handled = true;
+            return;
+        }
+
+        if (e.Key is Key.Left or Key.Right)
+        {
+            e.Handled = vm.TryHandlePhaseAlignKeyboard(
+                e.Key == Key.Right ? 1 : -1,
+                shift: (modifiers & ModifierKeys.Shift) != 0,
+                ctrl: (modifiers & ModifierKeys.Control) != 0);
+            return;
+        }
+
+        if (modifiers != ModifierKeys.None)
+            return;
+
+        switch (e.Key)
+        {
+            case Key.G:
+                // A pink measure keeps the toggle, which leaves an Auto EQ wizard capture running.
+                if (vm.IsMeasureRunGateBusy && !vm.IsPinkNoiseMeasureInFlight())
+                    vm.CancelPendingMeasureFromHotkey();
+                else
+                    vm.MeasureToggleFromHotkey();
+                break;
+            case Key.Q:
+                vm.ToggleAmbientRtaLiveFromHotkey();
+                break;
+            case Key.V:
+                vm.RefreshPinkRtaTransferFunctionFromHotkey();
+                break;
+            case Key.C:
+                vm.ToggleSweepCoherenceFromHotkey();
+                break;
+            case Key.Space:
+            case Key.F8:
+                vm.CaptureSnapshotFromHotkey();
+                break;
+            case Key.Delete:
+                vm.DeleteSelectedSnapshotFromHotkey();
+                break;
+            default:
+                return;
+        }
+
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// Asks Save and exit / Exit without saving / Cancel. A confirmed exit stops the measurement
+    /// and the beta I/O check first, then closes; Dispose saves the session unless it was discarded.
+    /// </summary>
+    private void OnClosing(object? sender, CancelEventArgs e)
+    {
+        if (_exitReady || DataContext is not MainViewModel vm)
+            return;
+
+        e.Cancel = true;
+        if (_exitConfirmed)
+            return;
+
+        var dialog = new ExitSessionDialog(vm.IsAudioSessionActive()) { Owner = this };
+        dialog.ShowDialog();
+        if (dialog.Result == ExitSessionDialogResult.Cancel)
+            return;
+
+        _exitConfirmed = true;
+        _ = ExitAsync(vm, dialog.Result == ExitSessionDialogResult.SaveAndExit);
+    }
+
+    private async Task ExitAsync(MainViewModel vm, bool saveSession)
+    {
+        try
+        {
+            await vm.PrepareForExitAsync(saveSession).ConfigureAwait(true);
+        }
+        finally
+        {
+            _exitReady = true;
+            // An application shutdown may have closed the window meanwhile.
+            if (!_closed)
+                Close();
+        }
+    }
+
+    /// <summary>Stops the audio engine and, unless the exit discarded it, saves the session when the window goes.</summary>
     private void OnClosed(object? sender, EventArgs e)
     {
+        _closed = true;
         if (DataContext is MainViewModel vm)
             vm.Dispose();
     }
