@@ -102,8 +102,8 @@ public partial class MainWindow : Window
     /// <summary>
     /// The keys the view model's texts name: G measure/stop (a pending or running sweep is
     /// cancelled), Q live RTA, V fresh RTA/TF average, C coherence, Space/F8 snapshot, Del delete
-    /// the selected snapshot, ←/→ phase align preview (Shift, Ctrl), ↑/↓ chart Y (Shift coarse) and
-    /// Ctrl+0 reset. Keys a control handled, a text field or an open drop-down keep theirs.
+    /// the selected snapshot, Esc close/stop the cable test, ←/→ phase align preview (Shift, Ctrl),
+    /// ↑/↓ chart Y (Shift coarse) and Ctrl+0 reset. Keys a control handled, a text field or an open drop-down keep theirs.
     /// </summary>
     private void OnKeyDown(object sender, KeyEventArgs e)
     {
@@ -169,6 +169,9 @@ public partial class MainWindow : Window
                 break;
             case Key.Delete:
                 vm.DeleteSelectedSnapshotFromHotkey();
+                break;
+            case Key.Escape:
+                vm.HandleCableTestEscapeKey();
                 break;
             default:
                 return;
