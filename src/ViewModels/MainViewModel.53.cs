@@ -357,8 +357,23 @@ namespace MineLix.ViewModels
         public bool ShowDalvevoFirExportHint =>
             PhaseFirExportFormatIndex == 4;
 
+        /// <summary>
+        /// A chart-drawn region goes through the Low/High inputs, so it ends up as if typed: edges
+        /// rounded to whole hertz. The mini toolbar opens at the release point, given in the phase
+        /// chart's coordinates.
+        /// </summary>
         internal void SetPhaseRegionFromChart(double lowHz, double highHz, bool showMiniToolbar = false, Point? toolbarScreenPosition = null)
         {
+            PhaseRegionLowHzInput = lowHz.ToString("0", System.Globalization.CultureInfo.InvariantCulture);
+            PhaseRegionHighHzInput = highHz.ToString("0", System.Globalization.CultureInfo.InvariantCulture);
+            // Unchanged input texts raise no change, so the typed path is run once more here.
+            TryApplyManualPhaseRegion();
+
+            if (showMiniToolbar && toolbarScreenPosition is { } position)
+            {
+                ShowPhaseRegionMiniToolbar = true;
+                ShowPhaseRegionMiniToolbarAt(new Thickness(position.X, position.Y, 0, 0));
+            }
         }
 
         internal void HidePhaseRegionMiniToolbar()

@@ -648,6 +648,7 @@ namespace MineLix.ViewModels
             ExportFirCorrectionFromMainMenuCommand.NotifyCanExecuteChanged();
             ExportPeqPresetFromOperatorMenuCommand.NotifyCanExecuteChanged();
             OperatorExportPeqCommand.NotifyCanExecuteChanged();
+            AcknowledgeDalvevoImportCommand.NotifyCanExecuteChanged();
         }
 
         internal (double delayMs, bool trusted, string source) ResolvePhaseZeroFirDelayForPlan(SweepMeasurementResult result)

@@ -124,12 +124,14 @@ namespace MineLix.Views
 
         private void AttachPhaseChartVerticalPanHandlers()
         {
-            PhasePlot.PreviewMouseLeftButtonDown -= PhasePlot_OnPhaseYPanPreviewLeftDown;
+            // The press also arms the pan when the left region drag has marked it handled; the
+            // first move then decides between the two.
+            PhasePlot.RemoveHandler(PreviewMouseLeftButtonDownEvent, (MouseButtonEventHandler)PhasePlot_OnPhaseYPanPreviewLeftDown);
             PhasePlot.PreviewMouseMove -= PhasePlot_OnPhaseYPanMouseMove;
             PhasePlot.PreviewMouseLeftButtonUp -= PhasePlot_OnPhaseYPanLeftUp;
             PhasePlot.LostMouseCapture -= PhasePlot_OnPhaseYPanLostCapture;
 
-            PhasePlot.PreviewMouseLeftButtonDown += PhasePlot_OnPhaseYPanPreviewLeftDown;
+            PhasePlot.AddHandler(PreviewMouseLeftButtonDownEvent, (MouseButtonEventHandler)PhasePlot_OnPhaseYPanPreviewLeftDown, true);
             PhasePlot.PreviewMouseMove += PhasePlot_OnPhaseYPanMouseMove;
             PhasePlot.PreviewMouseLeftButtonUp += PhasePlot_OnPhaseYPanLeftUp;
             PhasePlot.LostMouseCapture += PhasePlot_OnPhaseYPanLostCapture;
@@ -1248,9 +1250,10 @@ namespace MineLix.Views
         private MainViewModel? ViewModel => DataContext as MainViewModel;
 
         /// <summary>
-        /// Returns false, so the region-selection branches that depend on it never arm.
+        /// Region selection works on the phase chart outside noise TF mode, where the right button
+        /// belongs to the full-sub band drag and the phase-align context menu.
         /// </summary>
-        private bool CanSelectPhaseRegionOnChart() => false;
+        private bool CanSelectPhaseRegionOnChart() => ViewModel is { } vm && !vm.IsNoiseTfOperatorMode();
 
         private void PhasePlot_OnPreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
         {
@@ -1527,6 +1530,8 @@ namespace MineLix.Views
 
             _phaseRegionDragging = true;
             _phaseRegionDragStartHz = f;
+            // The toolbar of the previous region goes while the new one is drawn.
+            ViewModel?.HidePhaseRegionMiniToolbar();
 
             // Any previous phase-region overlay is removed first, so only one selection rectangle
             // is shown.

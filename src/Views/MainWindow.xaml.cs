@@ -84,6 +84,8 @@ public partial class MainWindow : Window
         MeasurementWorkspaceRoot.Children.Add(new SafeShell.AdvancedSetupFlyout());
         MeasurementWorkspaceRoot.Children.Add(new SafeShell.DelayFinderFlyout());
         MeasurementWorkspaceRoot.Children.Add(new SafeShell.AudioIoAlertOverlay());
+        // The Smart FIR guide opens over the workspace when IsOperatorSmartFirGuideOpen is set.
+        MeasurementWorkspaceRoot.Children.Add(new SafeShell.SmartFirGuideFlyout());
     }
 
     private void OnExitClick(object sender, RoutedEventArgs e) => Close();
