@@ -484,10 +484,15 @@ public partial class MainViewModel
         OnPropertyChanged(nameof(DelayFinderTrustedInsertDiagnosticLine));
         OnPropertyChanged(nameof(DelayFinderLabInsertDiagnosticLine));
         OnPropertyChanged(nameof(DelayFinderOfficialFirDiagnosticLine));
+        OnPropertyChanged(nameof(OperatorFinePhaseBlockedReasonLine));
         RefreshTechnicianDelayOverrideUi();
         OperatorAutoInsertDelayCommand.NotifyCanExecuteChanged();
         LockOperatorDelayCommand.NotifyCanExecuteChanged();
         OpenOperatorDelayFinderCommand.NotifyCanExecuteChanged();
+        // The finder's own Find, Insert and Continue buttons read the same state.
+        FindOperatorDelayCommand.NotifyCanExecuteChanged();
+        InsertOperatorDelayCommand.NotifyCanExecuteChanged();
+        ContinueOperatorToFinePhaseCommand.NotifyCanExecuteChanged();
     }
 
     internal void RefreshTechnicianDelayOverrideUi()

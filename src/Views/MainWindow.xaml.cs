@@ -73,6 +73,8 @@ public partial class MainWindow : Window
         SpectrogramHost.Content = new SpectrogramView();
         WaterfallHost.Content = new WaterfallDecayView();
         OperatorSidebarHost.Content = new SafeShell.OperatorLeftSidebar();
+        ((SafeShell.OperatorLeftSidebar)OperatorSidebarHost.Content).SubAlignHost.Content =
+            new SafeShell.SubAlignPanel { EmbedInSidebar = true };
 
         // Result cards of the phase match and the full/sub phase align float over the workspace;
         // each shows itself when its result is published.
@@ -84,6 +86,17 @@ public partial class MainWindow : Window
         MeasurementWorkspaceRoot.Children.Add(new SafeShell.AdvancedSetupFlyout());
         MeasurementWorkspaceRoot.Children.Add(new SafeShell.DelayFinderFlyout());
         MeasurementWorkspaceRoot.Children.Add(new SafeShell.AudioIoAlertOverlay());
+
+        // The operator inspector (region, delay, fine phase, FIR, export) stands at the workspace's
+        // right edge while ShowOperatorInspectorPanel is set (Measure → Operator → Inspector).
+        var inspector = new SafeShell.OperatorInspectorPanel { HorizontalAlignment = HorizontalAlignment.Right };
+        inspector.SetResourceReference(BackgroundProperty, "Safe.Brush.Panel");
+        inspector.SetBinding(WidthProperty, new Binding(nameof(MainViewModel.InspectorPanelWidth)));
+        inspector.SetBinding(VisibilityProperty, new Binding(nameof(MainViewModel.ShowOperatorInspectorPanel))
+        {
+            Converter = new System.Windows.Controls.BooleanToVisibilityConverter(),
+        });
+        MeasurementWorkspaceRoot.Children.Add(inspector);
     }
 
     private void OnExitClick(object sender, RoutedEventArgs e) => Close();
