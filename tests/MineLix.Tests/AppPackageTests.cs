@@ -1,11 +1,14 @@
 using System.IO.Compression;
 using System.Text;
+using MineLix.Models;
 using MineLix.Models.MeasurementPackage;
+using MineLix.Services.Analysis;
+using MineLix.Services.Imaging;
 using MineLix.Services.MeasurementPackage;
 
 namespace MineLix.Tests;
 
-/// <summary>Measurement package (job 20): written, read back, and refused when damaged.</summary>
+/// <summary>Measurement package (job 20): measurements, snapshots and an attachment written and read back; refused when damaged.</summary>
 public class AppPackageTests : IDisposable
 {
     private readonly TempFolder _tmp = new();
@@ -35,10 +38,37 @@ public class AppPackageTests : IDisposable
         };
     }
 
+    private static MeasurementSnapshot Snap(SnapshotMeasurementProfile profile) => new()
+    {
+        Id = Guid.NewGuid(),
+        Name = profile + " top",
+        MeasurementMode = "Noise TF",
+        MeasurementProfile = profile,
+        ColorArgb = 0xFFEF5350,
+        MagnitudeFrequenciesHz = new[] { 100.0, 1000, 10000 },
+        MagnitudeDb = new[] { -2.0, 0, 1 },
+        PhaseFrequenciesHz = new[] { 100.0, 1000, 10000 },
+        PhaseDegrees = new[] { 10.0, -20, 30 },
+        NoiseTfEffectiveDelayMsAtCapture = 4.5,
+        NoiseTfPhaseDisplayModeAtCapture = NoiseTfPhaseDisplayMode.DelayCompensated,
+        NoiseTfLockedPhaseConventionAtCapture = PhaseCompensationConvention.SubtractDelayPhase,
+    };
+
     [Fact]
-    public async Task PackageWrittenAndReadBackKeepsItsMeasurements()
+    public async Task PackageWrittenAndReadBackKeepsItsMeasurementsSnapshotsAndAttachment()
     {
         var session = Session();
+        var options = new GalbevelMeasurementExportOptions { IncludeSubSnapshots = false };
+        foreach (var s in new[] { Snap(SnapshotMeasurementProfile.Full), Snap(SnapshotMeasurementProfile.Sub) })
+        {
+            var dto = GalbevelMeasurementSessionMapper.FromMeasurementSnapshot(s);
+            if (GalbevelMeasurementSessionMapper.MatchesProfileFilter(dto, options))
+                session.Snapshots.Add(dto);
+        }
+
+        byte[] png = { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
+        session.Attachments.Add(AttachmentImageMetadataFactory.Create("..\\shots/charts one.png",
+            GalbevelAttachmentKind.ChartsOnly, png, 1600, 900, 192, 192, "Charts", "test"));
 
         await GalbevelMeasurementPackageWriter.WriteAsync(_path, session);
         var (read, validation) = await GalbevelMeasurementPackageReader.ReadAsync(_path);
@@ -51,6 +81,20 @@ public class AppPackageTests : IDisposable
         Assert.Equal(session.Measurements[0].MagnitudeDb, m.MagnitudeDb);
         Assert.Equal(session.Measurements[0].PhaseDeg, m.PhaseDeg);
         Assert.All(read.Manifest.Entries, e => Assert.Equal(64, e.Sha256.Length));
+
+        var back = GalbevelMeasurementSessionMapper.ToMeasurementSnapshot(Assert.Single(read.Snapshots));
+        Assert.Equal("Full top", back.Name);
+        Assert.Equal(SnapshotMeasurementProfile.Full, back.MeasurementProfile);
+        Assert.Equal(new[] { 10.0, -20, 30 }, back.PhaseDegrees);
+        Assert.Equal(4.5, back.NoiseTfEffectiveDelayMsAtCapture);
+        Assert.Equal(NoiseTfPhaseDisplayMode.DelayCompensated, back.NoiseTfPhaseDisplayModeAtCapture);
+        Assert.Equal(PhaseCompensationConvention.SubtractDelayPhase, back.NoiseTfLockedPhaseConventionAtCapture);
+
+        var att = Assert.Single(read.Attachments);
+        Assert.Equal("shots/charts_one.png", att.FileName);
+        Assert.Equal(png, att.Data);
+        Assert.Equal(1, MeasurementScreenshotService.CountEmbeddedPngAttachments(read.Attachments));
+        Assert.Equal("charts", MeasurementScreenshotService.ResolveSidecarSuffix(att));
     }
 
     [Fact]

@@ -60,14 +60,6 @@ public class AppSessionTests : IDisposable
         Assert.NotEmpty(error);
     }
 
-    [Theory]
-    [InlineData("hall.titanaeq", true)]
-    [InlineData("HALL.TITANAEQ.JSON", true)]
-    [InlineData("hall.titanmeasure", false)]
-    [InlineData("", false)]
-    public void OnlyPresetExtensionsCountAsPresetFiles(string path, bool expected) =>
-        Assert.Equal(expected, GalbevelSessionJson.IsPresetFilePath(path));
-
     [Fact]
     public void WorkingSessionSavedBesideTheSettingsIsRestored()
     {

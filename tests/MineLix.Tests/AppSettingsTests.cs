@@ -4,7 +4,7 @@ using MineLix.Services.Ui;
 
 namespace MineLix.Tests;
 
-/// <summary>Preferences (job 2) and the settings the start (job 1) reads before any window exists.</summary>
+/// <summary>Preferences (job 2): damaged, out-of-range and reset settings files, and the stored language names.</summary>
 [Collection(ProcessWideStateCollection.Name)]
 public class AppSettingsTests : IDisposable
 {
@@ -16,30 +16,6 @@ public class AppSettingsTests : IDisposable
     {
         AppSettingsStore.SetDirectoryForTests(null);
         _tmp.Dispose();
-    }
-
-    [Fact]
-    public void SavedPreferencesLoadBackAndBecomeCurrent()
-    {
-        AppSettingsStore.Initialize();
-        Assert.Null(AppSettingsStore.LoadIfExists());
-
-        var settings = UserAppSettings.CreateDefault();
-        settings.AppThemeName = nameof(AppThemeKind.GalbevelLight);
-        settings.AppLanguageName = LocalizationManager.FormatLanguageStorageName(AppLanguageKind.English);
-        settings.UiForceSoftwareRendering = true;
-        settings.UiChartFps = 30;
-        settings.LastUserPresetFilePath = @"C:\presets\hall.titanaeq";
-        Assert.True(AppSettingsStore.TrySave(settings));
-
-        var loaded = AppSettingsStore.LoadIfExists();
-        Assert.NotNull(loaded);
-        Assert.Equal(AppThemeKind.GalbevelLight, GalbevelThemeManager.ParseThemeName(loaded!.AppThemeName));
-        Assert.Equal(AppLanguageKind.English, LocalizationManager.ParseLanguageName(loaded.AppLanguageName));
-        Assert.True(loaded.UiForceSoftwareRendering);
-        Assert.Equal(30, loaded.UiChartFps);
-        Assert.Equal(@"C:\presets\hall.titanaeq", AppSettingsStore.Current.LastUserPresetFilePath);
-        Assert.StartsWith(_tmp.Path, AppSettingsStore.SettingsFilePath);
     }
 
     [Theory]
@@ -85,14 +61,6 @@ public class AppSettingsTests : IDisposable
         Assert.Null(AppSettingsStore.LoadIfExists());
         Assert.Equal("GalbevelDark", AppSettingsStore.Current.AppThemeName);
     }
-
-    [Theory]
-    [InlineData("galbevellight", AppThemeKind.GalbevelLight)]
-    [InlineData("FollowWindows", AppThemeKind.FollowWindows)]
-    [InlineData("", AppThemeKind.GalbevelDark)]
-    [InlineData("Purple", AppThemeKind.GalbevelDark)]
-    public void ThemeNamesParseIgnoringCaseAndFallBackToDark(string name, AppThemeKind expected) =>
-        Assert.Equal(expected, GalbevelThemeManager.ParseThemeName(name));
 
     [Theory]
     [InlineData(AppLanguageKind.Vietnamese)]

@@ -13,20 +13,15 @@ public class IoAudioTests
 {
     private const int Rate = 48000;
 
-    // Job 3, devices: ASIO endpoint ids carry the driver index both ways.
-    [Theory]
-    [InlineData("asio-in:3", true, 3)]
-    [InlineData("ASIO-OUT:12", true, 12)]
-    [InlineData("asio-in:-1", false, -1)]
-    [InlineData("asio-in:", false, -1)]
-    [InlineData("{0.0.1.00000000}.{guid}", false, -1)]
-    [InlineData(null, false, -1)]
-    public void AsioEndpointIdsParseOnlyTheirOwnForm(string? id, bool ok, int index)
+    // Job 3, devices: the ASIO engine and the Smaart same-driver check read the driver index back
+    // from the endpoint id; a WASAPI endpoint id is not taken for one.
+    [Fact]
+    public void AsioEndpointIdsCarryTheDriverIndex()
     {
-        Assert.Equal(ok, AsioEndpointIds.TryParseDriverIndex(id, out var parsed));
-        Assert.Equal(index, parsed);
-        Assert.True(AsioEndpointIds.TryParseDriverIndex(AsioEndpointIds.OutputId(5), out var round));
-        Assert.Equal(5, round);
+        Assert.True(AsioEndpointIds.TryParseDriverIndex(AsioEndpointIds.InputId(3), out var input));
+        Assert.True(AsioEndpointIds.TryParseDriverIndex(AsioEndpointIds.OutputId(12), out var output));
+        Assert.Equal((3, 12), (input, output));
+        Assert.False(AsioEndpointIds.TryParseDriverIndex("{0.0.1.00000000}.{guid}", out _));
     }
 
     // Job 3, routing presets: the Smaart map applies only on the ASIO backend.

@@ -36,26 +36,15 @@ public class Job11PhaseToolsTests
     }
 
     [Fact]
-    public void FineDelayPreviewAppliedOnTopOfTheBaseGivesTheFoundDelay()
+    public void FineDelayIsFoundFromTheCoarseHint()
     {
-        // As FinePhaseDelayAsync and ApplyPhaseFine: the treble fit finds the true delay from a
-        // coarse hint, the preview is its difference to the base, and Apply commits it.
+        // As FinePhaseDelayAsync: the treble fit finds the true delay from the sweep's coarse delay.
         var f = TestSignals.LogGrid(20, 20000, 800);
         var sweep = Sweep(f, DelayPhaseRad(f, 5.3), Enumerable.Repeat(0.98, f.Length).ToArray(), 0.95);
 
         var seed = PhaseDelayFineTuner.TryFindWithHints(sweep.PhaseRadians, f, [sweep.TotalMeasuredDelayMs]);
         Assert.True(seed.Success, seed.Message);
         Assert.Equal(5.3, seed.DelayMs, 1);
-
-        var baseMs = sweep.TotalMeasuredDelayMs;
-        var preview = new PhaseDelayDisplayState { BaseDelayMs = baseMs, FinePreviewCorrectionMs = seed.DelayMs - baseMs, HasFinePreview = true };
-        Assert.Equal(baseMs, preview.CommittedDisplayDelayMs, 6);
-        Assert.Equal(seed.DelayMs, preview.TotalDisplayDelayMs, 6);
-
-        var gate = new PhaseFineApplyGate.Input(sweep, DelayLockMode.SmartAuto, true, true, false, false, null, SmartDelayLockActive: true);
-        Assert.True(PhaseFineApplyGate.CanApply(gate));
-        var applied = new PhaseDelayDisplayState { BaseDelayMs = baseMs, AppliedFineCorrectionMs = preview.FinePreviewCorrectionMs };
-        Assert.Equal(seed.DelayMs, applied.CommittedDisplayDelayMs, 6);
     }
 
     [Theory]

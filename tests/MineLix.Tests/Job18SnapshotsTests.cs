@@ -47,14 +47,20 @@ public class Job18SnapshotsTests
     }
 
     [Fact]
-    public void SelectedSnapshotInfoListsWhatWasCaptured()
+    public void CapturedSnapshotKeepsItsOwnCopyAndItsInfoListsWhatWasCaptured()
     {
-        var snap = MeasurementSnapshotCaptureHelper.Build(F, new double[4], null, null,
-            "Sweep", 1.234, "(+)", double.NaN, 4, "Snapshot 1", 0);
+        double[] m = { 1, -1, 0, 1 };
+        var snap = MeasurementSnapshotCaptureHelper.Build(F, m, new double[] { 100, 1000 }, new double[] { 0, 10, 20 },
+            "Sweep", double.NaN, "(+)", 0.9, 4, MeasurementSnapshotCaptureHelper.DefaultName(2), 0);
+        m[0] = 99;
+
+        Assert.Equal("Snapshot 3", snap.Name);
+        Assert.Equal(1, snap.MagnitudeDb[0]);
+        Assert.Null(snap.PhaseDegrees); // phase that does not match its frequencies is dropped
         var info = MeasurementSnapshotCaptureHelper.FormatSelectedInfo(snap, "  Mains ");
         Assert.StartsWith("Mains · ", info);
-        Assert.Contains("delay 1.23 ms", info);
-        Assert.DoesNotContain("corr", info);
+        Assert.Contains("corr 0.90", info);
+        Assert.DoesNotContain("delay", info);
         Assert.EndsWith("4 pts", info);
         Assert.Equal(string.Empty, MeasurementSnapshotCaptureHelper.FormatSelectedInfo(null, "x"));
     }

@@ -30,7 +30,7 @@ public class Job1StartTests : IDisposable
     }
 
     [Fact]
-    public void CleanFirstStartTakesDefaultsAndLeavesTheSplashOnlyWhenBothGatesAreOpen()
+    public void StartTakesDefaultsThenSavedPreferencesAndLeavesTheSplashOnlyWhenBothGatesAreOpen()
     {
         // No settings file: the folder is made, nothing is loaded, and the language and theme
         // App.OnStartup prepares are the defaults.
@@ -42,6 +42,23 @@ public class Job1StartTests : IDisposable
         Assert.Equal(AppThemeKind.GalbevelDark, GalbevelThemeManager.ParseThemeName(startupSettings?.AppThemeName!));
         // The engine the view model builds follows the stored backend: WASAPI on a first start.
         Assert.Equal(AudioBackendKind.Wasapi, AudioBackendFactory.ParseOrDefault(AppSettingsStore.Current.AudioBackendName));
+
+        // Preferences saved in this session are what the next start reads.
+        var settings = UserAppSettings.CreateDefault();
+        settings.AppThemeName = nameof(AppThemeKind.GalbevelLight);
+        settings.AppLanguageName = LocalizationManager.FormatLanguageStorageName(AppLanguageKind.English);
+        settings.UiForceSoftwareRendering = true;
+        settings.UiChartFps = 30;
+        settings.LastUserPresetFilePath = @"C:\presets\hall.titanaeq";
+        Assert.True(AppSettingsStore.TrySave(settings));
+        var loaded = AppSettingsStore.LoadIfExists();
+        Assert.NotNull(loaded);
+        Assert.Equal(AppThemeKind.GalbevelLight, GalbevelThemeManager.ParseThemeName(loaded!.AppThemeName));
+        Assert.Equal(AppLanguageKind.English, LocalizationManager.ParseLanguageName(loaded.AppLanguageName));
+        Assert.True(loaded.UiForceSoftwareRendering);
+        Assert.Equal(30, loaded.UiChartFps);
+        Assert.Equal(@"C:\presets\hall.titanaeq", AppSettingsStore.Current.LastUserPresetFilePath);
+        Assert.StartsWith(_dir, AppSettingsStore.SettingsFilePath);
 
         var gates = new SplashStartupCoordinator();
         var raised = 0;

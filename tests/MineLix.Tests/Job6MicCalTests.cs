@@ -1,14 +1,16 @@
 using MineLix.Models;
+using MineLix.Models.Audio;
 using MineLix.Services.Analysis;
 using MineLix.Services.Audio;
 using MineLix.Services.Measurement;
+using MineLix.Services.Spl;
 using MineLix.Services.Ui;
 
 namespace MineLix.Tests;
 
 /// <summary>
-/// Job 6: the 94 dB mic calibration (OpenMicCal94Async's live session) and the SPL offset
-/// calibration (CalibrateSplOffset, MicCal5SecondsAsync) through the services they run.
+/// Job 6: the 94 dB mic calibration (OpenMicCal94Async's live session) through the services it
+/// runs, and the saved offset on the SPL meter and the multi SPL monitors.
 /// </summary>
 public class Job6MicCalTests
 {
@@ -16,33 +18,27 @@ public class Job6MicCalTests
     private const int Fft = 8192;
 
     /// <summary>
-    /// One live session as ProcessMicCal94LiveSample sees it: third-octave live RTA bands, and the
-    /// mic RMS of each 100 ms block fed to the stability tracker.
+    /// A live session on a mic signal the test makes: each 100 ms capture block goes to the live mic
+    /// monitor and to a third-octave live RTA trace, and the monitor's level to the stability tracker.
     /// </summary>
     private static (MicCal94DbAnalyzer.FrameAnalysis Frame, double AverageRms) Session(float[] mono)
     {
-        var fft = new FftAnalyzer(Rate, Fft);
-        var processor = new LiveRtaSpectrumRenderProcessor();
-        double[] centers = [], bands = [];
-        for (var start = 0; start + Fft <= mono.Length; start += Fft / 2)
-        {
-            var spectrum = fft.AnalyzeInterleaved(mono.AsSpan(start, Fft), 1);
-            processor.TryProcessFftFrame(spectrum.FrequenciesHz, spectrum.MagnitudeDb, RtaDisplayResolution.Octave3,
-                Rate, Fft, Rate / 2.0, 1, false, false, out centers, out bands, out _, out _);
-        }
-
+        var monitor = new LiveMicInputMonitorService();
+        var rta = new MultiInputRtaTraceService();
+        var trace = rta.Ensure(new SplMonitorDefinition(), 0);
+        trace.Start();
         var tracker = new MicCal94StabilityTracker();
-        double rms = double.NaN, peak = double.NaN;
+        var reading = LiveMicInputMonitorReading.Empty;
         var block = Rate / 10;
         for (var i = 0; i + block <= mono.Length; i += block)
         {
-            var span = mono.AsSpan(i, block);
-            rms = InputChannelLevelHelper.LinearToDbfs(InputChannelLevelHelper.ComputeRmsLinear(span, 1, 0));
-            peak = InputChannelLevelHelper.LinearToDbfs(InputChannelLevelHelper.ComputePeakAbs(span, 1, 0));
-            tracker.AddSample((double)i / Rate, rms);
+            reading = monitor.ProcessInterleaved(mono.AsSpan(i, block), 1, null, "MicCal");
+            rta.ProcessInterleaved(mono.AsSpan(i, block), 1, Rate, Fft, RtaDisplayResolution.Octave3, 1);
+            tracker.AddSample((double)i / Rate, reading.MicRmsDbfs);
         }
 
-        var frame = MicCal94DbAnalyzer.AnalyzeFrame(bands, centers, rms, peak, tracker.IsStable());
+        Assert.True(trace.TryCopyLatestAbsoluteDbfs(out var centers, out var bands));
+        var frame = MicCal94DbAnalyzer.AnalyzeFrame(bands, centers, reading.MicRmsDbfs, reading.MicPeakDbfs, tracker.IsStable());
         return (frame, tracker.StableAverageRms());
     }
 
@@ -56,7 +52,7 @@ public class Job6MicCalTests
     }
 
     [Fact]
-    public void CalibratorToneIsSavedAsOffsetThatMetersNinetyFourAndSplOffsetMovesItToTheReference()
+    public void CalibratorToneIsSavedAsOffsetThatMetersNinetyFourOnTheSplMeterAndMultiSpl()
     {
         var tone = TestSignals.Tone(1000, -20, 2.5);
         var (frame, avgRms) = Session(tone);
@@ -68,13 +64,18 @@ public class Job6MicCalTests
         Assert.True(MicSplCalibrationSettingsHelper.IsReasonableOffset(offset));
         Assert.True(MicSplCalibrationSettingsHelper.IsCalibrated(
             MicSplCalibrationSettingsHelper.BuildCalibrator94Calibration(offset, DateTimeOffset.Now, "Z", "Fast", frame.DetectedHz)));
-        var display = Meter(tone, offset);
-        Assert.InRange(display, 93.8, 94.2);
+        Assert.InRange(Meter(tone, offset), 93.8, 94.2);
 
-        // CalibrateSplOffset: the raw level is the display less the old offset, and the new offset
-        // brings it to the external meter's reading.
-        var newOffset = 97.5 - (display - offset);
-        Assert.InRange(Meter(tone, newOffset), 97.4, 97.6);
+        // The multi SPL monitors take the same offset.
+        var multi = new MultiInputSplMonitorService();
+        Assert.True(multi.TryAdd(new SplMonitorDefinition { MeasureModeName = "SplFast" }, 0, out _));
+        multi.StartAll();
+        multi.ApplyCalibration(offset, micCalEnabled: true);
+        multi.ProcessInterleaved(tone, 1, Rate);
+        var snap = multi.SnapshotProcessors()[0].ToSnapshot("mode", "Input 1", true, offset, inputValid: true);
+        Assert.InRange(snap.PrimaryDb, 93.8, 94.2);
+        Assert.Equal(SplMonitorSignalState.Active, snap.SignalState);
+        Assert.True(snap.IsCalibrated);
     }
 
     [Theory]

@@ -1,5 +1,4 @@
 using MineLix.Models;
-using MineLix.Services;
 using MineLix.Services.Analysis;
 using MineLix.Services.Impulse;
 using MineLix.Services.Measurement;
@@ -35,23 +34,6 @@ public class MeasureDelayTests
         var decision = DelayTrustPolicy.Evaluate(25.0, corr, 1200, Sr, last, mode, manualDelayMs: 3.0);
         Assert.Equal(action, decision.Action);
         Assert.Equal(effectiveMs, decision.EffectiveDelayMs, 6);
-    }
-
-    [Fact]
-    public void SnapshotCopiesTheTraceAndDropsMismatchedPhase()
-    {
-        double[] f = { 100, 1000, 10000 };
-        double[] m = { -1, 0, 1 };
-        var snap = MeasurementSnapshotCaptureHelper.Build(
-            f, m, new double[] { 100, 1000 }, new double[] { 0, 10, 20 }, "Sweep", double.NaN, "(+)", 0.9,
-            3, MeasurementSnapshotCaptureHelper.DefaultName(2), MeasurementSnapshotColorPalette.NextArgb());
-        m[0] = 99;
-
-        Assert.Equal("Snapshot 3", snap.Name);
-        Assert.Equal(-1, snap.MagnitudeDb[0]);
-        Assert.Null(snap.PhaseDegrees);
-        Assert.Null(snap.DelayMs);
-        Assert.Equal(0.9, snap.Correlation);
     }
 
     [Fact]

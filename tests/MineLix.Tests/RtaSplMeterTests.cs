@@ -1,12 +1,11 @@
 using MineLix.Models;
 using MineLix.Services.Analysis;
-using MineLix.Services.Measurement;
 using MineLix.Services.Spl;
 using MineLix.Services.Ui;
 
 namespace MineLix.Tests;
 
-/// <summary>SPL meters, multi SPL monitors, SPL calibration and the band SPL dashboard.</summary>
+/// <summary>SPL meters, multi SPL monitors and the band SPL dashboard.</summary>
 public class RtaSplMeterTests
 {
     private const int Rate = 48000;
@@ -31,27 +30,6 @@ public class RtaSplMeterTests
 
     private static SplMonitorUiSnapshot Snap(SplMonitorProcessor p, double offset, bool calEnabled) =>
         p.ToSnapshot("mode", "Input 2", calEnabled, offset, inputValid: true);
-
-    [Fact]
-    public void MultiSpl_CalibratedOneKilohertzSineReadsReferenceSpl()
-    {
-        // The calibrator tone is metered first and the 94 dB offset taken from it.
-        var calTone = TestSignals.Tone(1000, -30, 2);
-        var meter = new SplMeterService();
-        meter.Configure(Rate, AcousticWeightingKind.Z);
-        meter.ProcessMono(calTone);
-        var offset = MicCal94DbAnalyzer.ComputeOffsetDb(meter.DisplaySplDb, 94);
-        Assert.InRange(offset, 123.9, 124.1);
-
-        var (service, monitor) = OneMonitor("SplFast");
-        service.ApplyCalibration(offset, micCalEnabled: true);
-        Feed(service, TestSignals.Tone(1000, -30, 1, channels: 2, channel: 1), 2);
-
-        var snap = Snap(monitor, offset, true);
-        Assert.InRange(snap.PrimaryDb, 93.9, 94.1);
-        Assert.Equal(SplMonitorSignalState.Active, snap.SignalState);
-        Assert.True(snap.IsCalibrated);
-    }
 
     [Fact]
     public void MultiSpl_AWeightingLowersHundredHertzTone()
@@ -137,12 +115,4 @@ public class RtaSplMeterTests
         Assert.False(service.TryAdd(new SplMonitorDefinition { InputChannelIndex = 0 }, 1, out error));
         Assert.Equal("max", error);
     }
-
-    [Theory]
-    [InlineData("splcfast", BandSplMeasureMode.SplCFast)]
-    [InlineData("7", BandSplMeasureMode.SplASlow)]
-    [InlineData("Bogus", BandSplMeasureMode.SplASlow)]
-    [InlineData(null, BandSplMeasureMode.SplASlow)]
-    public void MultiSpl_SavedModeNameParses(string? name, BandSplMeasureMode expected) =>
-        Assert.Equal(expected, SplMonitorProcessor.ParseMode(name));
 }

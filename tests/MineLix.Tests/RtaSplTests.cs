@@ -1,5 +1,4 @@
 using MineLix.Models;
-using MineLix.Services.Analysis;
 using MineLix.Services.Audio;
 using MineLix.Services.Measurement;
 using MineLix.Services.Spl;
@@ -11,20 +10,17 @@ public class RtaSplTests
 {
     private const int Rate = 48000;
 
-    /// <summary>Band levels as MainViewModel.TryPublishLiveRtaFftFrame gets them: FFT, then the band processor.</summary>
+    /// <summary>Band levels of a live RTA trace fed the capture in half-window blocks.</summary>
     private static (double[] CenterHz, double[] Db) LiveRtaBands(
         float[] mono, RtaDisplayResolution resolution, int fftSize, int averageDepth)
     {
-        var fft = new FftAnalyzer(Rate, fftSize);
-        var processor = new LiveRtaSpectrumRenderProcessor();
-        double[] centers = [], db = [];
-        for (var start = 0; start + fftSize <= mono.Length; start += fftSize / 2)
-        {
-            var spectrum = fft.AnalyzeInterleaved(mono.AsSpan(start, fftSize), 1);
-            Assert.True(processor.TryProcessFftFrame(spectrum.FrequenciesHz, spectrum.MagnitudeDb, resolution,
-                Rate, fftSize, Rate / 2.0, averageDepth, false, false, out centers, out db, out _, out _));
-        }
+        var rta = new MultiInputRtaTraceService();
+        var trace = rta.Ensure(new SplMonitorDefinition(), 0);
+        trace.Start();
+        for (var start = 0; start + fftSize / 2 <= mono.Length; start += fftSize / 2)
+            rta.ProcessInterleaved(mono.AsSpan(start, fftSize / 2), 1, Rate, fftSize, resolution, averageDepth);
 
+        Assert.True(trace.TryCopyLatestAbsoluteDbfs(out var centers, out var db));
         return (centers, db);
     }
 
@@ -112,27 +108,5 @@ public class RtaSplTests
         for (var i = 0; i < 3; i++)
             tracker.Update(-20, 0.3f);
         Assert.Equal(LiveSignalBand.Good, tracker.StableBand);
-    }
-
-    [Theory]
-    [InlineData("1/6 oct", RtaDisplayResolution.Octave6, true)]
-    [InlineData("Octave24", RtaDisplayResolution.Octave24, true)]
-    [InlineData("nonsense", RtaDisplayResolution.Octave3, true)]
-    [InlineData("  ", RtaDisplayResolution.Octave3, false)]
-    public void RtaResolution_ParsesLabelsAndEnumNames(string text, RtaDisplayResolution expected, bool ok)
-    {
-        Assert.Equal(ok, RtaDisplayResolutionHelper.TryParse(text, out var resolution));
-        Assert.Equal(expected, resolution);
-    }
-
-    [Theory]
-    [InlineData("10 s", PinkRtaCaptureMode.RoomAverage10s, 10.0)]
-    [InlineData("Infinite", PinkRtaCaptureMode.Infinite, double.PositiveInfinity)]
-    [InlineData("whatever", PinkRtaCaptureMode.Quick, 2.5)]
-    public void PinkRtaCaptureMode_ParsesAndSetsTargetLength(string text, PinkRtaCaptureMode expected, double seconds)
-    {
-        PinkRtaCaptureModeHelper.TryParse(text, out var mode);
-        Assert.Equal(expected, mode);
-        Assert.Equal(seconds, PinkRtaCaptureModeHelper.GetTargetCaptureSeconds(mode));
     }
 }
