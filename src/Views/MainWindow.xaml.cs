@@ -79,6 +79,8 @@ public partial class MainWindow : Window
         analysis.PhasePlot.SetBinding(PlotView.ModelProperty, new Binding(nameof(MainViewModel.AnalysisPhasePlot)));
         analysis.SetBinding(AnalysisPlotView.ManualEqEditorProperty, new Binding(nameof(MainViewModel.ManualEq)));
         MeasurementChartsCaptureRoot.Content = analysis;
+        // The sweep polarity card beside the chart; it shows itself in the operator layout.
+        ChartRightSidebarHost.Content = new SafeShell.ChartRightSidebarPanel();
 
         PhaseToolsHost.Content = new PhaseToolsView();
         SpectrogramHost.Content = new SpectrogramView();
