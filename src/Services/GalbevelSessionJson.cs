@@ -13,7 +13,7 @@ public static class GalbevelSessionJson
 {
     public const string PresetExtension = ".titanaeq";
     public const string LegacyPresetExtension = ".titanaeq.json";
-    public const int CurrentSchemaVersion = 4;
+    public const int CurrentSchemaVersion = 5;
 
     private static readonly JsonSerializerOptions Options = new()
     {

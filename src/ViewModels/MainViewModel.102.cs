@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading;
@@ -706,6 +707,24 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                          css.QueueDeferredPostMeasureUi(measureSeqDeferred, resultDeferred, "after-fastplot");
                          css.QueueDeepMeasurementDisplayRefresh(measureSeqDeferred, resultDeferred, "measure-complete");
                          css.ScheduleLazySweepHeavyDiagnostics(resultDeferred);
+                         // The impulse response is written off the UI thread as IEEE-float mono at
+                         // the capture rate. Two sweeps finishing in the same second share a name.
+                         _ = Task.Run(() =>
+                         {
+                             try
+                             {
+                                 string tag = DateTime.Now.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture);
+                                 string folder = Directory.CreateDirectory(StorageRoot.Sub("MeasurementsSession")).FullName;
+                                 string targetIrWav = Path.Combine(folder, $"sweep_{tag}_ref_as_ir.wav");
+                                 SweepRawCaptureExportService.WriteFloatWav(targetIrWav, Array.ConvertAll(resultDeferred.ImpulseResponse, x => (float)x), 1, capSr);
+                                 ZenveTecDiag.Log($"[SweepIR] saved target IR wav → {targetIrWav}");
+                             }
+                             catch (Exception ex)
+                             {
+                                 ZenveTecDiag.Log("[SweepIR] target IR save skipped " + ex.Message);
+                             }
+                         });
+                         css._sessionCoordinator.SaveCoordinator.TrySaveFullSession("sweep", overwriteLastGoodRouting: false);
                      }, DispatcherPriority.Background);
                 }
                 else if (!string.IsNullOrEmpty(failSnap))
@@ -723,6 +742,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                         failSnap,
                         diagnosticDetail: $"TryAnalyze/finalize: {failSnap}",
                         previewApplied: previewSaved);
+                    css.RefreshMeasurementDiagnosticsSnapshot($"Sweep — {analysisFailureStageSnap}");
                     css.CompleteSweepAnalysisSession(
                         false,
                         timedOutSnap,

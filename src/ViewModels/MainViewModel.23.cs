@@ -59,7 +59,7 @@ namespace MineLix.ViewModels
             // invalid. The plotted Target is not saved in triple-sweep mode.
             var doc = new GalbevelSessionDocument
             {
-                SchemaVersion = 5,
+                SchemaVersion = GalbevelSessionJson.CurrentSchemaVersion,
                 App = "MineLix",
                 SessionName = SessionName,
                 CreatedAt = createdAtIso,

@@ -45,7 +45,9 @@ public partial class MainViewModel
         // Upper band edge stays just under Nyquist and never above 20 kHz. For example, Nyquist
         // 24000 gives 20000 and Nyquist 8000 gives 7999. A Nyquist of 1 or less is used unchanged.
         var fMax = Math.Min(20_000.0, nyquistHz > 1.0 ? nyquistHz - 1.0 : nyquistHz);
-        const double fMin = 31.5;
+        // The lowest band's lower edge sits half a band under 31.5 Hz, as on the live RTA grid,
+        // so the centres run through the 31.5 Hz and 1 kHz bands.
+        var fMin = 31.5 / Math.Pow(2.0, 0.5 / fraction);
         var options = new RtaFractionalOctaveBanding.Options(fraction, fMin, fMax, RtaBandPowerMode);
 
         if (!RtaFractionalOctaveBanding.TryBand(

@@ -201,16 +201,10 @@ namespace MineLix.ViewModels
             (RoomAverageReady || _roomEqPinkCaptureReady) &&
             IsRoomEqPinkCaptureReady(MicLiveBand, out _);
 
-        public bool CanLoadRoomEqTarget => HasRoomEqMeasurement;
-        public bool CanSuggestRoomEqPeq => MeasurementTrustGateHelper.CanRoomEqPeqSuggest(
-            _lastRtaMeasurementUntrusted,
-            LastRtaMeasurementValid,
-            RoomAverageReady,
-            _roomEqMeasurement?.IsTrustedForEq == true,
-            _roomEqTarget != null,
-            MicLiveBand);
-        public bool CanExportRoomEqDsp => _roomEqPlan is { Bands.Count: > 0 };
-        public bool CanPreviewRoomEq => _roomEqPlan != null;
+        public bool CanLoadRoomEqTarget => false;
+        public bool CanSuggestRoomEqPeq => false;
+        public bool CanExportRoomEqDsp => false;
+        public bool CanPreviewRoomEq => false;
 
         private RoomEqPlanOptions BuildRoomEqPlanOptions()
         {

@@ -35,8 +35,10 @@ public class AppSessionTests : IDisposable
     public async Task PresetSavedAndOpenedBackKeepsTheSession()
     {
         var path = _tmp.File("hall.titanaeq");
+        var saved = Document();
+        saved.SchemaVersion = 5; // the schema SaveSessionAsync writes
 
-        await GalbevelSessionJson.WriteAsync(path, Document());
+        await GalbevelSessionJson.WriteAsync(path, saved);
 
         Assert.True(GalbevelSessionJson.IsPresetFilePath(path));
         Assert.True(GalbevelSessionJson.TryRead(path, out var doc, out var error), error);
@@ -49,7 +51,7 @@ public class AppSessionTests : IDisposable
     }
 
     [Theory]
-    [InlineData("{ \"SchemaVersion\": 5, \"SessionName\": \"future\" }")]
+    [InlineData("{ \"SchemaVersion\": 6, \"SessionName\": \"future\" }")]
     [InlineData("{ \"SchemaVersion\": 0 }")]
     [InlineData("{ \"SessionName\": ")]
     [InlineData("   ")]

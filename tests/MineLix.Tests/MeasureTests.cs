@@ -39,6 +39,14 @@ public class MeasureTests
             res, ReferenceIsInternal: true,
             SweepStartHz: SweepPostAnalysisQualityEvaluator.ResolveSweepStartHz(SweepQuality.Fast64k), SweepEndHz: 20000));
         Assert.True(quality.AllowsMagnitudePlot, quality.PrimaryFailureMessage);
+
+        // The finished sweep keeps its impulse response as an IEEE-float mono WAV at the capture rate.
+        using var tmp = new TempFolder();
+        var irWav = tmp.File("sweep_ref_as_ir.wav");
+        SweepRawCaptureExportService.WriteFloatWav(irWav, Array.ConvertAll(res.ImpulseResponse, x => (float)x), 1, Sr);
+        using var ir = new NAudio.Wave.WaveFileReader(irWav);
+        Assert.Equal((NAudio.Wave.WaveFormatEncoding.IeeeFloat, 1, Sr), (ir.WaveFormat.Encoding, ir.WaveFormat.Channels, ir.WaveFormat.SampleRate));
+        Assert.Equal(res.ImpulseResponse.Length, ir.SampleCount);
     }
 
     [Fact]

@@ -157,7 +157,7 @@ public static class SweepRawCaptureExportService
         WriteFloatWav(path, bundle.GeneratedSweepMono, 1, bundle.SampleRate);
     }
 
-    private static void WriteFloatWav(string path, IReadOnlyList<float> samples, int channels, int sampleRate)
+    public static void WriteFloatWav(string path, IReadOnlyList<float> samples, int channels, int sampleRate)
     {
         // 32-bit IEEE float WAV, so samples are stored without scaling or clipping.
         var fmt = WaveFormat.CreateIeeeFloatWaveFormat(sampleRate, channels);
