@@ -302,8 +302,11 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
             // The correction is relative to base plus applied fine, so a new preview replaces the
             // old one instead of stacking. Example: base 5.0 ms, applied 0.3 ms, found 5.5 ms
-            // gives a preview of +0.2 ms. Applying it makes the applied total 0.5 ms.
-            var correctionMs = seed.DelayMs - baseMs - _appliedFineCorrectionMs;
+            // gives a preview of +0.2 ms. Applying it makes the applied total 0.5 ms. A sweep phase
+            // that already has the base removed holds only the residual, so no base is taken off.
+            var correctionMs = seed.DelayMs
+                - PhaseDisplayPostAlignmentDetector.DelayLeftInSweepPhaseMs(result, baseMs, baseMs, _phaseRegionBounds)
+                - _appliedFineCorrectionMs;
             SetFinePreview(correctionMs, seed.Message, seed.LowQuality, seed.TrebleRmseDeg, "global treble");
             // A fresh preview is not visible in magnitude-only view, so the chart switches to
             // showing phase.

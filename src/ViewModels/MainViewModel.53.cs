@@ -167,7 +167,8 @@ namespace MineLix.ViewModels
             }
 
             var sweep = _lastSweepMeasurementResult;
-            double delayMs = ResolvePhaseZeroFirDelayForPlan(sweep).Item1;
+            double delayMs = PhaseDisplayPostAlignmentDetector.DelayLeftInSweepPhaseMs(
+                sweep, ResolvePhaseZeroFirDelayForPlan(sweep).Item1, ResolveBaseDelayMs(sweep), bounds);
             var phaseDelayCompensationOn = ShouldApplyDelayCompensationToPhaseChart();
             var phase = sweep.PhaseRadians;
             var freqs = sweep.FrequenciesHz;
@@ -198,7 +199,8 @@ namespace MineLix.ViewModels
             }
 
             var sweep = _lastSweepMeasurementResult;
-            double delayMs = ResolvePhaseZeroFirDelayForPlan(sweep).Item1;
+            double delayMs = PhaseDisplayPostAlignmentDetector.DelayLeftInSweepPhaseMs(
+                sweep, ResolvePhaseZeroFirDelayForPlan(sweep).Item1, ResolveBaseDelayMs(sweep), bounds);
             var phaseDelayCompensationOn = ShouldApplyDelayCompensationToPhaseChart();
             _phaseRegionAnalysis = PhaseRegionAnalyzer.Analyze(
                 sweep.PhaseRadians,

@@ -297,13 +297,11 @@ public partial class MainViewModel
         _phaseAlignPreview.ReferenceTraceId = PhaseAlignTraceId.Snapshot(result.FullSnapshotId);
         _phaseAlignPreview.AdjustedTraceId = PhaseAlignTraceId.Snapshot(result.SubSnapshotId);
 
-        // Preview overlay only; the delay is shown on the Sub trace.
-        double previewMs = result.ApplyDelayToFullInstead
-            ? -result.ApplyDelayMs
-            : result.ApplyDelayMs;
-        // When the delay belongs on Full, the preview shifts Sub the other way instead. For
-        // example, ApplyDelayMs 1.5 with ApplyDelayToFullInstead gives −1.50 ms on Sub, which
-        // keeps the same relative offset between the two traces.
+        // Preview overlay only; the shift is shown on the Sub trace. The preview advances Sub's
+        // captured phase by the advised delay on Full, less the arrival prior the two captures
+        // already differ by. For example, RecommendedDelayMs −1.5 (1.50 ms on Full) with no prior
+        // advances Sub by 1.50 ms, which keeps the same relative offset between the two traces.
+        double previewMs = -result.RecommendedDelayMs - (result.ArrivalPriorMs ?? 0);
         _phaseAlignPreview.SetPreviewDelayMs(
             PhaseAlignTraceId.Snapshot(result.SubSnapshotId),
             previewMs);

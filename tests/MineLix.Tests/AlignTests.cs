@@ -55,12 +55,14 @@ public class AlignTests
         Assert.Equal(SubAlignMatchStatus.InsufficientData, r.Status);
     }
 
-    private static MeasurementSnapshot Snapshot(double[] f, Func<double, double> phaseDeg, long session = 7, double delayMs = 10) => new()
+    private static MeasurementSnapshot Snapshot(double[] f, Func<double, double> phaseDeg, long session = 7, double delayMs = 10,
+        double? compensatedMs = null) => new()
     {
         Id = Guid.NewGuid(),
         MeasurementMode = "Noise TF",
         NoiseTfSessionId = session,
         DelayMs = delayMs,
+        NoiseTfEffectiveDelayMsAtCapture = compensatedMs,
         MagnitudeFrequenciesHz = f,
         MagnitudeDb = f.Select(_ => 0.0).ToArray(),
         PhaseFrequenciesHz = f,
@@ -68,26 +70,33 @@ public class AlignTests
         CoherenceGamma2 = f.Select(_ => 0.95).ToArray(),
     };
 
-    /// <summary>Sub phase such that delaying the sub by delayMs (and inverting it) matches the full.</summary>
-    private static Func<double, double> SubNeeding(double delayMs, bool invert) =>
+    /// <summary>Captured phase of a trace arriving delayMs late (a delay lags the phase), maybe inverted.</summary>
+    private static Func<double, double> Late(double delayMs, bool invert = false) =>
         hz => -PhaseDelayCompensationHelper.CompensationDegreesAtFrequency(hz, delayMs, PhaseCompensationConvention.AddDelayPhase)
               + (invert ? 180 : 0);
 
     [Theory]
-    [InlineData(1.5, false, FullSubPolarityRecommendation.Keep)]
-    [InlineData(1.5, true, FullSubPolarityRecommendation.CheckInvert)]
-    public void FullSubAlignFindsTheDelayAndPolarityOfTheSub(double delayMs, bool invert, FullSubPolarityRecommendation expected)
+    [InlineData(1.2, 2.0, 2.0, false, FullSubPolarityRecommendation.Keep)]
+    [InlineData(1.5, 0.0, 0.0, true, FullSubPolarityRecommendation.CheckInvert)]
+    [InlineData(-2.4, 0.0, 0.0, false, FullSubPolarityRecommendation.Keep)]
+    [InlineData(3.0, 2.0, 5.0, false, FullSubPolarityRecommendation.Keep)]
+    public void FullSubAlignAdvisesTheDelayOnTheSideThatArrivesFirst(
+        double subLateMs, double fullCompensatedMs, double subCompensatedMs, bool invert, FullSubPolarityRecommendation expected)
     {
+        // Each capture has its compensation removed, as Noise TF does: the full arrives at its
+        // compensation, the sub subLateMs later. A late sub gets the delay on the full.
         var f = TestSignals.LogGrid(30, 300, 200);
         var selection = FullSubPhaseAlignSelection.TryCreate(50, 200)!;
+        var full = Snapshot(f, _ => 0, compensatedMs: fullCompensatedMs);
+        var sub = Snapshot(f, Late(fullCompensatedMs + subLateMs - subCompensatedMs, invert), compensatedMs: subCompensatedMs);
 
-        var r = FullSubPhaseAlignService.Analyze(Snapshot(f, _ => 0), Snapshot(f, SubNeeding(delayMs, invert)), selection);
+        var r = FullSubPhaseAlignService.Analyze(full, sub, selection);
 
         Assert.True(r.Success, r.ErrorKey);
-        Assert.Equal(delayMs, r.RecommendedDelayMs, 1);
-        Assert.False(r.ApplyDelayToFullInstead);
+        Assert.Equal(-subLateMs, r.RecommendedDelayMs, 1);
+        Assert.Equal(subLateMs > 0, r.ApplyDelayToFullInstead);
+        Assert.Equal(Math.Abs(subLateMs), r.ApplyDelayMs, 1);
         Assert.Equal(expected, r.Polarity);
-        Assert.True(r.MeanAbsDiffAfterDeg < r.MeanAbsDiffBeforeDeg);
     }
 
     [Fact]
@@ -97,7 +106,7 @@ public class AlignTests
         var request = new TwoSpeakerAlignRequest
         {
             Speaker1 = CommonReferencePhaseService.FromPayload(Guid.NewGuid(), "L", Snapshot(f, _ => 0)),
-            Speaker2 = CommonReferencePhaseService.FromPayload(Guid.NewGuid(), "R", Snapshot(f, SubNeeding(0.8, false), delayMs: 10.8)),
+            Speaker2 = CommonReferencePhaseService.FromPayload(Guid.NewGuid(), "R", Snapshot(f, Late(0.8), delayMs: 10.8)),
             Band = new AlignFrequencyBand { LowHz = 200, HighHz = 1000 },
         };
 
@@ -106,7 +115,7 @@ public class AlignTests
         Assert.True(r.Success, r.ErrorMessage);
         Assert.Equal(0.8, r.EngineResult!.ApplyDelayMs, 1);
         Assert.Equal(0.8, r.TimeDeltaMs, 6);
-        Assert.False(r.EngineResult.ApplyDelayToFullInstead); // speaker 2 gets the delay
+        Assert.True(r.EngineResult.ApplyDelayToFullInstead); // speaker 2 arrives late, so speaker 1 gets the delay
     }
 
     [Theory]

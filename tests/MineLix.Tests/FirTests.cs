@@ -23,14 +23,18 @@ public class FirTests
         return (f, p);
     }
 
-    private static readonly Lazy<PhaseZeroFirPlan> AutoFirPlan = new(() =>
+    /// <summary>Auto FIR plan for the known phase error, lifted by offsetDeg.</summary>
+    private static PhaseZeroFirPlan BuildPlan(double offsetDeg)
     {
         var (f, p) = KnownPhaseError();
+        var phase = p.Select(r => r + offsetDeg * Math.PI / 180).ToArray();
         Assert.True(PhaseZeroFirPlanBuilder.TryBuild(
-            TestSignals.SweepResult(f, new double[f.Length], p), Region.LowHz, Region.HighHz, 1024, 48000, 0, true, "test", 0,
+            TestSignals.SweepResult(f, new double[f.Length], phase), Region.LowHz, Region.HighHz, 1024, 48000, 0, true, "test", 0,
             null, null, true, 1.0 / 12, out var plan, out var error), error);
         return plan!;
-    });
+    }
+
+    private static readonly Lazy<PhaseZeroFirPlan> AutoFirPlan = new(() => BuildPlan(0));
 
     private static PhaseZeroFirPlan BuildAutoFirPlan() => AutoFirPlan.Value;
 
@@ -94,6 +98,17 @@ public class FirTests
 
         Assert.True(plan.CorrectionStrengthUsed > 0);
         Assert.True(after < 0.85 * before, $"residual energy {before:0} -> {after:0}");
+    }
+
+    [Fact]
+    public void EffectCheckMeasuresAfterAgainstTheSameBaselineAsBefore()
+    {
+        // As the FIR effect check after Auto FIR: the FIR flattens the error around the phase's
+        // baseline line and leaves the line's 90° offset, so "after" is measured from that line too.
+        var report = FirPhaseEffectVerifier.Verify(BuildPlan(90), Region, 0);
+
+        Assert.True(report.AfterMedianAbsPhaseDeg < 0.5 * report.BeforeMedianAbsPhaseDeg,
+            $"before {report.BeforeMedianAbsPhaseDeg:0.0}°, after {report.AfterMedianAbsPhaseDeg:0.0}°");
     }
 
     [Fact]

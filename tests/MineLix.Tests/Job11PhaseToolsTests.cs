@@ -58,6 +58,25 @@ public class Job11PhaseToolsTests
         Assert.Equal(seed.DelayMs, applied.CommittedDisplayDelayMs, 6);
     }
 
+    [Fact]
+    public void RegionAnalysisOnAMeasuredSweepDoesNotRemoveItsDelayAgain()
+    {
+        // As RunPhaseRegionAnalysisAsync after a fine correction of 0.2 ms was applied: a measured
+        // sweep's phase already has its delay removed, so only the applied fine is left to remove.
+        var sweep = TestSignals.MeasuredSweep(150, 0.5f); // 3.125 ms
+        var region = new PhaseRegionBounds(1000, 4000);
+        var baseMs = sweep.TotalMeasuredDelayMs;
+
+        var left = PhaseDisplayPostAlignmentDetector.DelayLeftInSweepPhaseMs(sweep, baseMs + 0.2, baseMs, region);
+        var analysis = PhaseRegionAnalyzer.Analyze(
+            sweep.PhaseRadians, sweep.FrequenciesHz, sweep.MagnitudeDb, sweep.MagnitudeCoherenceGamma2, region, left, true);
+        Assert.Equal(-0.2, analysis!.EstimatedDelayCorrectionMs, 2);
+
+        // A phase that still holds the delay has all of it removed.
+        var held = TestSignals.SweepResult(sweep.FrequenciesHz, sweep.MagnitudeDb, DelayPhaseRad(sweep.FrequenciesHz, baseMs));
+        Assert.Equal(baseMs + 0.2, PhaseDisplayPostAlignmentDetector.DelayLeftInSweepPhaseMs(held, baseMs + 0.2, baseMs, region), 6);
+    }
+
     [Theory]
     [InlineData(DelayLockMode.Auto, false, 0.5, null, false, false, "low corr")]
     [InlineData(DelayLockMode.SmartAuto, false, 0.95, null, false, true, null)]

@@ -165,7 +165,11 @@ public static class FullSubPhaseAlignService
         if (tier == FullSubConfidenceTier.Insufficient)
             return Fail("FullSubAlign_Err_InsufficientPhase", selection);
 
-        BuildDelayAdvice(best.DelayMs,
+        // The search shift advances the sub's captured phase onto the full's, so the sub arrives
+        // that much later than the full, plus the arrival prior when the two captures removed
+        // different delays. A late sub is advised as a delay on FULL.
+        var delayOnSubMs = -(best.DelayMs + (arrivalPriorMs ?? 0));
+        BuildDelayAdvice(delayOnSubMs,
             out var applyToFull, out var applyMs, out var relative, out var practical);
 
         // Normal and inverted winners come first. The list is then filled to 3 from the separation
@@ -189,7 +193,7 @@ public static class FullSubPhaseAlignService
             SubName = string.IsNullOrWhiteSpace(sub.Name) ? "SUB" : sub.Name,
             FullSnapshotId = full.Id,
             SubSnapshotId = sub.Id,
-            RecommendedDelayMs = Math.Round(best.DelayMs, 2),
+            RecommendedDelayMs = Math.Round(delayOnSubMs, 2),
             ApplyDelayToFullInstead = applyToFull,
             ApplyDelayMs = Math.Round(applyMs, 2),
             RelativeResultLine = relative,
@@ -423,8 +427,8 @@ public static class FullSubPhaseAlignService
         {
             var b = active[i];
             var sub = b.SubPhase;
-            // Inversion and delay are applied only to the sub, in this order; the full phase stays
-            // the reference.
+            // Inversion and the shift are applied only to the sub, in this order; the full phase
+            // stays the reference. The shift removes delayMs as the capture's compensation does.
             if (invert) sub = CircularPhaseMath.ApplyPolarityInvert(sub);
             sub = CircularPhaseMath.ApplyDelayDegrees(sub, b.FreqHz, delayMs, convention);
             var signed = CircularPhaseMath.AbsoluteShortestDifferenceDegrees(b.FullPhase, sub);

@@ -191,8 +191,9 @@ public static class FirPhaseEffectVerifier
         "Chart phase still needs correction but FIR is near identity — rebuilding from chart phase reference.";
 
     /// <summary>
-    /// "Before" is the original phase's deviation from its baseline line. "After" is the predicted
-    /// phase against the target. The FIR's own correction is measured from the coefficients.
+    /// "Before" is the original phase's deviation from its baseline line, "after" the predicted
+    /// phase's deviation from the same line. The FIR's own correction is measured from the
+    /// coefficients.
     /// </summary>
     public static FirPhaseEffectVerificationReport Verify(
         PhaseZeroFirPlan plan,
@@ -216,16 +217,15 @@ public static class FirPhaseEffectVerifier
             useAbsResidualFromBaseline: true,
             interceptDeg: plan.BaselineInterceptDeg,
             slopeDegPerHz: plan.BaselineSlopeDegPerHz);
-        // Predicted residuals are wrapped to ±180° around the target before taking the absolute
-        // value.
+        // The predicted phase is the baseline plus the residual the FIR leaves, so it is measured
+        // against the same baseline line.
         var afterSamples = CollectRegionSamples(
             plan.FrequenciesHz,
             plan.PredictedPhaseDegrees,
             region,
-            useAbsResidualFromBaseline: false,
-            interceptDeg: 0,
-            slopeDegPerHz: 0,
-            targetPhaseDeg: targetPhaseDeg);
+            useAbsResidualFromBaseline: true,
+            interceptDeg: plan.BaselineInterceptDeg,
+            slopeDegPerHz: plan.BaselineSlopeDegPerHz);
 
         var beforeMedian = MedianAbs(beforeSamples);
         var afterMedian = MedianAbs(afterSamples);

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using MineLix.Models;
 
 namespace MineLix.Services.Analysis;
 
@@ -81,5 +83,25 @@ public static class PhaseDisplayPostAlignmentDetector
         // With the default of 0.12, the band counts as flat when its slope is under 12% of the
         // expected ramp, for example under about 99° when 829° is expected.
         return Math.Abs(slope) < Math.Abs(expected) * slopeRatioThreshold;
+    }
+
+    /// <summary>
+    /// The part of delayMs still in the sweep phase. A phase already alignment-flat against the
+    /// base delay in the evaluation band, as the TF phase chart checks, has the base removed, so
+    /// only the rest of delayMs is left; otherwise all of it is. The phase tools remove this part.
+    /// </summary>
+    public static double DelayLeftInSweepPhaseMs(
+        SweepMeasurementResult sweep,
+        double delayMs,
+        double baseDelayMs,
+        PhaseRegionBounds? region)
+    {
+        var unwrapped = PhaseDelayCompensationSignResolver.UnwrapPhaseDegreesForEvaluation(
+            sweep.FrequenciesHz,
+            sweep.PhaseRadians.Select(r => PhaseDisplayNormalizer.WrapTo180Degrees(r * (180.0 / Math.PI))).ToArray());
+        var band = PhaseDelayCompensationSignResolver.ResolveEvaluationBandFromMeasurement(sweep, region);
+        return IsAlreadyAlignmentFlat(sweep.FrequenciesHz, unwrapped, baseDelayMs, band)
+            ? delayMs - baseDelayMs
+            : delayMs;
     }
 }
