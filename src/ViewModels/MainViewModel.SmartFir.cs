@@ -3,6 +3,7 @@ using System.Windows;
 using CommunityToolkit.Mvvm.Input;
 using MineLix.Models;
 using MineLix.Services.Audio;
+using MineLix.Services.Ui;
 
 namespace MineLix.ViewModels;
 
@@ -41,6 +42,38 @@ public partial class MainViewModel
 
     internal void RefreshSmartFirAssistant()
     {
+        _smartFirRecommendation = SmartFirRecommendationEngine.Evaluate(
+            new SmartFirRecommendationEngine.Input(
+                LastSweepValid,
+                _phaseRegionBounds is { IsValid: true },
+                IsMeasuring,
+                IsPhaseToolsBusy,
+                IsFirVerifyRunning,
+                AutoFirPreviewActive,
+                HasActiveFinePreview,
+                _smartFirDalvevoImportAcknowledged,
+                MeasuredDelayLockPolicy.IsOfficialTrusted(_operatorMeasuredDelayLockTrust),
+                PhaseToolsUi.ModeLine,
+                _phaseRegionTrust,
+                _phaseRegionAnalysis,
+                _phaseRegionBounds,
+                _lastSweepMeasurementResult,
+                _cachedPhaseZeroFirPlan,
+                _autoFirPreviewSafety,
+                _autoFirPreviewQualityReport,
+                _firVerifySession,
+                _firVerifySession?.LastMultiPassResult,
+                _verifiedAfterPhase,
+                IsOperatorMode,
+                OperatorWorkflowSteps));
+        OnPropertyChanged(nameof(SmartFir));
+        OnPropertyChanged(nameof(ShowSmartFirDalvevoChecklist));
+        OnPropertyChanged(nameof(ShowSmartFirPrimaryAction));
+        OnPropertyChanged(nameof(ShowSmartFirSecondaryAction));
+        AcknowledgeDalvevoImportCommand.NotifyCanExecuteChanged();
+        SmartFirPrimaryActionCommand.NotifyCanExecuteChanged();
+        SmartFirSecondaryActionCommand.NotifyCanExecuteChanged();
+        RefreshOperatorSmartStatus();
     }
 
     internal void ResetSmartFirDalvevoImportAcknowledgement()

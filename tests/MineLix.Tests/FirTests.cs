@@ -1,6 +1,7 @@
 using MineLix.Models;
 using MineLix.Services;
 using MineLix.Services.Analysis;
+using MineLix.Services.Ui;
 
 namespace MineLix.Tests;
 
@@ -243,6 +244,20 @@ public class FirTests
         Assert.Equal(expected == FirVerifyOverallStatus.FirWorking, result.VerifyPass);
         if (phaseFlattened)
             Assert.True(result.ImprovementPercent > 80, $"improvement {result.ImprovementPercent:0}%");
+    }
+
+    [Fact]
+    public void SmartFirGuideNamesAutoFirAsNextStepAfterFinePhaseOnARegion()
+    {
+        // A measured sweep, a selected region and Fine Phase done, with a trusted delay and no FIR plan yet.
+        var rec = SmartFirRecommendationEngine.Evaluate(new SmartFirRecommendationEngine.Input(
+            true, true, false, false, false, false, true, false, true, "SMART",
+            null, null, Region, null, null, null, null, null, null));
+
+        Assert.Equal(SmartFirWorkflowState.FinePhaseReady, rec.State);
+        Assert.Equal((SmartFirPrimaryAction.AutoFir, SmartFirPrimaryAction.FinePhase), (rec.PrimaryAction, rec.SecondaryAction));
+        Assert.Equal(("SMART", "Selected", "Not run"), (rec.DelayBadge, rec.RegionBadge, rec.VerifyBadge));
+        Assert.StartsWith("Region: 300 Hz → 3000 Hz · Taps: 0", rec.WorkflowInfoLine);
     }
 
     [Fact]
