@@ -18,8 +18,7 @@ public sealed class UserAppSettings
     public string BandSplMeasureModeName { get; set; }
 
     /// <summary>
-    /// None of the BandSpl values are copied by MergeWithDeserialized. A merged instance therefore
-    /// holds these initializer values, and null for the array and the names.
+    /// All BandSpl values are copied from the file by MergeWithDeserialized.
     /// </summary>
     public bool BandSplPeakHoldEnabled { get; set; } = true;
 
@@ -340,6 +339,7 @@ public sealed class UserAppSettings
 
         d.ShowRawMeasuredOverlay = fromFile.ShowRawMeasuredOverlay;
         d.ShowSolverMeasuredOverlay = fromFile.ShowSolverMeasuredOverlay;
+        d.ShowTargetReferenceCurve = fromFile.ShowTargetReferenceCurve;
         // This decision reads the file's own schema version, not the raised one set near the end
         // of this method.
         if (fromFile.SchemaVersion >= 2)
@@ -441,6 +441,16 @@ public sealed class UserAppSettings
         d.CableTestCalibrationOutputDeviceId = fromFile.CableTestCalibrationOutputDeviceId;
         d.CableTestCalibrationInputDeviceId = fromFile.CableTestCalibrationInputDeviceId;
         d.CableTestCalibrationUtc = fromFile.CableTestCalibrationUtc;
+
+        d.BandSplSelectedCentersHz = fromFile.BandSplSelectedCentersHz;
+        d.BandSplPresetName = fromFile.BandSplPresetName;
+        d.BandSplMeasureModeName = fromFile.BandSplMeasureModeName;
+        d.BandSplPeakHoldEnabled = fromFile.BandSplPeakHoldEnabled;
+        d.BandSplWarnThresholdDb = fromFile.BandSplWarnThresholdDb;
+        d.BandSplDangerThresholdDb = fromFile.BandSplDangerThresholdDb;
+        d.MultiSplMonitors = fromFile.MultiSplMonitors;
+        d.IoTestCenterRequireBaselineBeforeMeasure = fromFile.IoTestCenterRequireBaselineBeforeMeasure;
+        d.LastUserPresetFilePath = fromFile.LastUserPresetFilePath;
 
         // Canonical mic SPL calibration: gộp từ bộ cấu hình đã lưu hoặc từ legacy shape.
         d.MicCalibration = MicSplCalibrationSettingsHelper.MergeFromLegacy(fromFile).Clone();
@@ -602,9 +612,6 @@ public sealed class UserAppSettings
 
     public bool ManualEqShowPredicted { get; set; } = true;
 
-    /// <summary>
-    /// MergeWithDeserialized does not copy this flag, so a merged instance always has false.
-    /// </summary>
     public bool ShowTargetReferenceCurve { get; set; }
 
     public bool GalbevelLockedShowAdvancedOverlays { get; set; }
@@ -660,8 +667,5 @@ public sealed class UserAppSettings
     /// </summary>
     public int SchemaVersion { get; set; } = 4;
 
-    /// <summary>
-    /// MergeWithDeserialized does not copy this path, so a merged instance holds null.
-    /// </summary>
     public string LastUserPresetFilePath { get; set; }
 }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using MineLix.Models;
 using MineLix.Services.Diagnostics;
 
@@ -16,7 +17,12 @@ public static class AppSettingsStore
 {
     public const string SettingsFileName = "Settings.json";
 
-    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
+    // An SPL monitor's calibration offset is NaN until one is assigned, so NaN must be writable.
+    private static readonly JsonSerializerOptions JsonOptions = new()
+    {
+        WriteIndented = true,
+        NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals,
+    };
     private static readonly object Gate = new();
     private static string? _directoryOverride;
     private static UserAppSettings? _current;

@@ -49,6 +49,29 @@ public class AppSettingsTests : IDisposable
     }
 
     [Fact]
+    public void BandSplMonitorsAndPresetPathSurviveSaveAndLoad()
+    {
+        var settings = UserAppSettings.CreateDefault();
+        settings.BandSplPresetName = "Vocal";
+        settings.BandSplPeakHoldEnabled = false;
+        settings.BandSplWarnThresholdDb = 85.0;
+        settings.MultiSplMonitors = [new SplMonitorDefinition { DisplayName = "FOH", InputChannelIndex = 3 }];
+        settings.LastUserPresetFilePath = "hall.json";
+        Assert.True(AppSettingsStore.TrySave(settings));
+
+        var loaded = AppSettingsStore.LoadIfExists();
+
+        Assert.NotNull(loaded);
+        Assert.Equal("Vocal", loaded!.BandSplPresetName);
+        Assert.False(loaded.BandSplPeakHoldEnabled);
+        Assert.Equal(85.0, loaded.BandSplWarnThresholdDb);
+        var monitor = Assert.Single(loaded.MultiSplMonitors);
+        Assert.Equal(3, monitor.InputChannelIndex);
+        Assert.True(double.IsNaN(monitor.CalibrationOffsetDb));
+        Assert.Equal("hall.json", loaded.LastUserPresetFilePath);
+    }
+
+    [Fact]
     public void ResetDeletesTheFileAndCurrentReturnsToDefaults()
     {
         var settings = UserAppSettings.CreateDefault();
