@@ -247,7 +247,7 @@ public static class AcousticDelayInsertGate
         // only for strengths of 0.50 or more that still lack lab eligibility.
         if (IsBlockedCorrelation(corr))
         {
-            // The literal 0.50 in these messages must be kept in step with
+            // The literal 0.50 in this message must be kept in step with
             // HardBlockCorrelationThreshold.
             return "Force Lab Insert hidden: delay strength below 0.50.";
         }
@@ -267,7 +267,7 @@ public static class AcousticDelayInsertGate
             return "Force Lab Insert hidden: no valid measured delay.";
         }
 
-        return "Force Lab Insert hidden: delay strength below 0.50.";
+        return "Force Lab Insert hidden: trusted delay candidate — use Insert Delay.";
     }
 
     public static (double LowHz, double HighHz) ResolvePassband(
