@@ -19,9 +19,9 @@ public static class AutoEqLevelTelemetryHelper
         if (!double.IsFinite(rawDb))
             return double.NegativeInfinity;
 
-        // Only raw values from -300 to -100 are taken as tenths of a dB: -250 becomes -25.0. All
+        // Only raw values from -900 to -100 are taken as tenths of a dB: -250 becomes -25.0. All
         // other values pass through unchanged.
-        if (rawDb <= -100.0 && Math.Abs(rawDb) <= 300.0)
+        if (rawDb <= -100.0 && rawDb >= AbsoluteSilenceRmsDbFs * 10.0)
         {
             var scaled = rawDb / 10.0;
             if (scaled >= AbsoluteSilenceRmsDbFs && scaled <= -3.0)
