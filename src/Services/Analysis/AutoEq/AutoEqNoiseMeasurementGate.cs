@@ -83,7 +83,7 @@ public static class AutoEqNoiseMeasurementGate
             return new AutoEqNoiseCaptureEvaluation
             {
                 Outcome = AutoEqNoiseCaptureOutcome.Warning,
-                Snapshot = snapshot,
+                Snapshot = snapshot with { ResponseSanityStatus = AutoEqResponseSanityStatus.NotApplied },
                 Summary = $"Captured with warning — stability {stability:0}/100.",
                 Detail = "Noise stability borderline — review before Auto EQ.",
             };
