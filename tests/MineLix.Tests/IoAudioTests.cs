@@ -1,4 +1,5 @@
 using MineLix.Models;
+using MineLix.Models.AutoEq;
 using MineLix.Services.Analysis.AutoEq;
 using MineLix.Services.Audio;
 using MineLix.Services.Audio.Backends;
@@ -139,6 +140,17 @@ public class IoAudioTests
         Assert.Equal(expected, BetaIoCheckLevelGuideHelper.ClassifyMicLevel(metrics, tone));
         Assert.Equal(expected == BetaIoCheckLevelGuideHelper.MicLevelKind.Healthy,
             BetaIoCheckLevelGuideHelper.CollectLevelGuideHints(metrics, tone).Count == 0);
+    }
+
+    // A low MIC beside a missing REF fails the preflight rather than passing with a warning.
+    [Fact]
+    public void PreflightFailsWhenOneChannelIsLowAndTheOtherMissing()
+    {
+        var result = AutoEqSignalPreflightEvaluator.Evaluate(ToneMetrics(0.007), ToneMetrics(0.0), new AutoEqSignalPreflightRoutingContext());
+
+        Assert.Equal(AutoEqSignalChannelStatus.Low, result.MicStatus);
+        Assert.Equal(AutoEqSignalPreflightStatus.Fail, result.Status);
+        Assert.Equal(AutoEqSignalPreflightEvaluator.RefMissingMessage, result.FailReason);
     }
 
     // A saved pass survives a settings round trip; unreadable or fingerprint-less JSON does not.

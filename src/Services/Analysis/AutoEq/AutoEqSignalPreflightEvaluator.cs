@@ -187,7 +187,8 @@ public static class AutoEqSignalPreflightEvaluator
         // Pass requires both channels Ok.
         if (mic == AutoEqSignalChannelStatus.Ok && reference == AutoEqSignalChannelStatus.Ok)
             return AutoEqSignalPreflightStatus.Pass;
-        if (mic == AutoEqSignalChannelStatus.Low || reference == AutoEqSignalChannelStatus.Low)
+        if ((mic == AutoEqSignalChannelStatus.Low || mic == AutoEqSignalChannelStatus.Ok) &&
+            (reference == AutoEqSignalChannelStatus.Low || reference == AutoEqSignalChannelStatus.Ok))
             return AutoEqSignalPreflightStatus.Warning;
         return AutoEqSignalPreflightStatus.Fail;
     }
