@@ -142,6 +142,19 @@ public class IoAudioTests
             BetaIoCheckLevelGuideHelper.CollectLevelGuideHints(metrics, tone).Count == 0);
     }
 
+    // AutoEQ signal preflight: room noise alone is not taken for the 1 kHz tone.
+    [Fact]
+    public void BroadbandNoiseWithoutToneIsNotTakenForTheTone()
+    {
+        var rng = new Random(1);
+        var noise = Enumerable.Range(0, Rate).Select(_ => (float)(0.01 * (rng.NextDouble() * 2 - 1))).ToArray();
+
+        var (tone, wrong, _) = AutoEqSignalPreflightToneAnalyzer.Analyze(noise, Rate, 1000.0, Array.Empty<double>());
+
+        Assert.False(tone);
+        Assert.False(wrong);
+    }
+
     // A low MIC beside a missing REF fails the preflight rather than passing with a warning.
     [Fact]
     public void PreflightFailsWhenOneChannelIsLowAndTheOtherMissing()

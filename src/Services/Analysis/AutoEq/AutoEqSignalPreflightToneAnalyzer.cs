@@ -38,7 +38,7 @@ public static class AutoEqSignalPreflightToneAnalyzer
 
         // Max(…, 0) absorbs rounding below zero, and the 1e-15 floor turns silence into -300 dB
         // instead of -∞.
-        var magnitude = Math.Sqrt(Math.Max(q1 * q1 + q2 * q2 - (coeff * q1 * q2), 0.0) / n);
+        var magnitude = Math.Sqrt(2.0 * Math.Max(q1 * q1 + q2 * q2 - (coeff * q1 * q2), 0.0)) / n;
         return 20.0 * Math.Log10(Math.Max(magnitude, 1e-15));
     }
 
