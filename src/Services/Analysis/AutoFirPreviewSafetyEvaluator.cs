@@ -652,12 +652,13 @@ public static class AutoFirPreviewSafetyEvaluator
         bool isPhaseFailedLabExport = false)
     {
         // A phase-failed lab export keeps "Lab Only". Otherwise a near-identity or latency-test
-        // effect shows "Lab Latency Test Only" even when the status is OfficialReady or Locked.
+        // effect shows "Lab Latency Test Only" even when the status is OfficialReady, but not when Locked.
         if (isPhaseFailedLabExport && status == AutoFirExportStatus.LabOnly)
             return "Export: Lab Only";
 
         if (status == AutoFirExportStatus.LabOnlyLatencyTest
-            || firEffect?.EffectStatus is FirEffectStatus.NearIdentity or FirEffectStatus.LatencyTestOnly)
+            || (status != AutoFirExportStatus.Locked
+                && firEffect?.EffectStatus is FirEffectStatus.NearIdentity or FirEffectStatus.LatencyTestOnly))
         {
             return "Export: Lab Latency Test Only";
         }
@@ -697,7 +698,8 @@ public static class AutoFirPreviewSafetyEvaluator
             return PhaseFailedLabExportSummary;
 
         if (phaseStatus == AutoFirPhasePreviewStatus.Weak
-            && magnitudeStatus == AutoFirMagnitudeSafetyStatus.Safe)
+            && magnitudeStatus == AutoFirMagnitudeSafetyStatus.Safe
+            && export.ExportStatus is AutoFirExportStatus.LabOnly or AutoFirExportStatus.LabOnlyLatencyTest)
         {
             return "Phase: Weak, FIR magnitude safe — Lab Export allowed.";
         }
@@ -732,7 +734,8 @@ public static class AutoFirPreviewSafetyEvaluator
         }
 
         if (phaseStatus is AutoFirPhasePreviewStatus.Ok or AutoFirPhasePreviewStatus.Weak or AutoFirPhasePreviewStatus.AlreadyFlat
-            && magnitudeStatus == AutoFirMagnitudeSafetyStatus.LabOnly)
+            && magnitudeStatus == AutoFirMagnitudeSafetyStatus.LabOnly
+            && export.ExportStatus != AutoFirExportStatus.Locked)
         {
             return "Phase OK, FIR is lab-only. Export Lab Preview for DALVEVO test.";
         }
