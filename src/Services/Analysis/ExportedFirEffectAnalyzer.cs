@@ -122,7 +122,9 @@ public static class ExportedFirEffectAnalyzer
             warnings.Add("FIR phase response is linear delay only (no residual correction).");
         // Analyze never sets Meaningful; its status is only PureDelay or NearIdentity, and the
         // plan policy may change it.
-        if (!isIdentityLike && !isPureDelayLike)
+        if (!isIdentityLike && !isPureDelayLike
+            && phaseDiffRms < MeaningfulCorrectionThresholdDeg
+            && phaseCorrectionRms < MeaningfulCorrectionThresholdDeg)
             warnings.Add("Phase correction energy is below meaningful threshold.");
 
         return new ExportedFirEffectReport
