@@ -80,9 +80,13 @@ public static class PhaseChartRegionUnwrapHelper
         IReadOnlyList<int> regionIndices,
         bool forward)
     {
+        var anchorPosition = 0;
+        while (regionIndices[anchorPosition] != anchorIndex)
+            anchorPosition++;
+
         if (forward)
         {
-            for (var i = 1; i < regionIndices.Count; i++)
+            for (var i = anchorPosition + 1; i < regionIndices.Count; i++)
             {
                 var previousIndex = regionIndices[i - 1];
                 var currentIndex = regionIndices[i];
@@ -93,7 +97,7 @@ public static class PhaseChartRegionUnwrapHelper
             return;
         }
 
-        for (var i = regionIndices.Count - 2; i >= 0; i--)
+        for (var i = anchorPosition - 1; i >= 0; i--)
         {
             var nextIndex = regionIndices[i + 1];
             var currentIndex = regionIndices[i];
