@@ -120,7 +120,7 @@ public static class PhaseDisplayHelper
         if (smoothingHalfWidthOct <= 1.0 / 12.0) return 4;
         if (smoothingHalfWidthOct <= 1.0 / 6.0) return 12;
         if (smoothingHalfWidthOct <= 0.5) return 24;
-        return 8;
+        return 24;
     }
 
     /// <summary>
