@@ -66,11 +66,34 @@ public static class PhaseDisplayPipeline
             return copy;
         }
 
-        // Grids differ: resample on log(f) with the same rule as magnitude.
-        return SpectrumPlotDisplayPipeline.ResampleLinearLogMagnitude(
+        // Grids differ: resample on log(f) with the same rule as magnitude, on continuous phase,
+        // then wrap back to [-π, π].
+        var resampled = SpectrumPlotDisplayPipeline.ResampleLinearLogMagnitude(
             sourceFreqHz,
-            sourcePhaseRad,
+            UnwrapSequential(sourcePhaseRad),
             targetFreqHz);
+        for (var i = 0; i < resampled.Length; i++)
+            resampled[i] = Math.IEEERemainder(resampled[i], 2 * Math.PI);
+        return resampled;
+    }
+
+    private static double[] UnwrapSequential(IReadOnlyList<double> phase)
+    {
+        var result = new double[phase.Count];
+        var offset = 0.0;
+        for (var i = 0; i < phase.Count; i++)
+        {
+            if (i > 0)
+            {
+                var step = phase[i] - phase[i - 1];
+                if (double.IsFinite(step))
+                    offset -= 2 * Math.PI * Math.Round(step / (2 * Math.PI));
+            }
+
+            result[i] = phase[i] + offset;
+        }
+
+        return result;
     }
 
     private static bool FrequenciesAligned(
