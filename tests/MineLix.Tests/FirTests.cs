@@ -75,6 +75,22 @@ public class FirTests
     }
 
     [Fact]
+    public void MagnitudeAndPhaseFirCutsAMeasuredPeak()
+    {
+        // A measured +6 dB peak at 1 kHz must come out as a cut there, not be reproduced.
+        var f = TestSignals.LogGrid(20, 20000, 800);
+        var magnitudeDb = f.Select(hz => 6 * Math.Exp(-2 * Math.Pow(Math.Log2(hz / 1000), 2))).ToArray();
+        var options = new PhaseFirExportOptions { TapCount = 2048, Mode = PhaseFirExportMode.MagnitudeAndPhase };
+
+        var build = PhaseFirCorrectionBuilder.TryBuild(f, new double[f.Length], magnitudeDb, Region, 0, options);
+        Assert.True(build.Success, build.Message);
+
+        var response = FirFrequencyResponse.Compute(build.Taps, 48000, 512);
+        double At(double hz) => Interp(response.FrequenciesHz, response.MagnitudeDb, hz);
+        Assert.True(At(1000) - At(8000) < -4, $"1 kHz {At(1000):0.0} dB, 8 kHz {At(8000):0.0} dB");
+    }
+
+    [Fact]
     public void AutoFirPlanTapsReduceTheKnownPhaseErrorInTheRegion()
     {
         var plan = BuildAutoFirPlan();

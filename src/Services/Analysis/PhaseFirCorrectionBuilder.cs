@@ -98,7 +98,7 @@ public static class PhaseFirCorrectionBuilder
                 {
                     // Converts dB to linear gain. Boosts are capped at MaxMagnitudeBoostDb (3 dB ≈
                     // 1.413×), while cuts pass unlimited.
-                    mag = Math.Pow(10, refDb / 20.0);
+                    mag = Math.Pow(10, -refDb / 20.0);
                     mag = Math.Min(mag, Math.Pow(10, MaxMagnitudeBoostDb / 20.0));
                 }
             }
