@@ -36,6 +36,17 @@ public class Job11PhaseToolsTests
     }
 
     [Fact]
+    public void RegionAnalysisReportsItsSlopePerOctave()
+    {
+        // A phase falling 20° per octave reads -20°/oct, as the region info line shows it.
+        var f = TestSignals.LogGrid(20, 20000, 600);
+        var p = f.Select(hz => -20 * Math.Log2(hz / 1000) * Math.PI / 180).ToArray();
+
+        var analysis = PhaseRegionAnalyzer.Analyze(p, f, null, null, new PhaseRegionBounds(500, 4000), 0, false);
+        Assert.Equal(-20, analysis!.PhaseSlopeDegPerOctave, 1);
+    }
+
+    [Fact]
     public void FineDelayIsFoundFromTheCoarseHint()
     {
         // As FinePhaseDelayAsync: the treble fit finds the true delay from the sweep's coarse delay.

@@ -205,7 +205,7 @@ public static class PhaseRegionAnalyzer
 
         var logFreq = new double[freqHz.Count];
         for (var i = 0; i < freqHz.Count; i++)
-            logFreq[i] = freqHz[i] > 0 ? Math.Log10(freqHz[i]) : double.NaN;
+            logFreq[i] = freqHz[i] > 0 ? Math.Log2(freqHz[i]) : double.NaN;
 
         return LinearSlopeHz(logFreq, phaseDeg);
     }
