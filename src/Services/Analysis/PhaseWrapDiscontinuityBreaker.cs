@@ -43,7 +43,7 @@ public static class PhaseWrapDiscontinuityBreaker
                 continue;
             }
 
-            var delta = Math.Abs(PhaseDisplayNormalizer.WrapTo180Degrees(curr - prev));
+            var delta = Math.Abs(curr - prev);
             cleaned[i] = delta > thresholdDeg ? double.NaN : curr;
         }
 
@@ -130,7 +130,7 @@ public static class PhaseWrapDiscontinuityBreaker
                 continue;
             }
 
-            if (Math.Abs(PhaseDisplayNormalizer.WrapTo180Degrees(curr - prev)) > thresholdDeg)
+            if (Math.Abs(curr - prev) > thresholdDeg)
             {
                 count++;
             }
