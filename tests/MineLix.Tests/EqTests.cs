@@ -199,6 +199,17 @@ public class EqTests : IDisposable
         Assert.Equal(plan.Bands.Count, csv.Count(l => l.Contains(",true,PEQ,")));
     }
 
+    [Fact]
+    public void RoomEqKeepsABroadCorrectionBesideAFlatRegion()
+    {
+        var grid = TestSignals.LogGrid(20, 20000, 160);
+        var measured = grid.Select(f => f is >= 300 and <= 3000 ? 4.0 : 0.0).ToArray();
+
+        var correction = RoomEqCorrectionLimiter.BuildCorrectionDb(grid, measured, new double[grid.Length], new RoomEqPlanOptions());
+
+        Assert.Equal(-4.0, correction[Array.FindIndex(grid, f => f >= 1000)], 6);
+    }
+
     [Theory]
     [InlineData("no_room_average")]
     [InlineData("mic_not_trusted")]

@@ -224,6 +224,7 @@ public static class RoomEqCorrectionLimiter
             return;
         }
 
+        var original = (double[])correction.Clone();
         for (var i = 1; i < count - 1; i++)
         {
             var value = correction[i];
@@ -233,7 +234,7 @@ public static class RoomEqCorrectionLimiter
                 continue;
             }
 
-            var left = correction[i - 1];
+            var left = original[i - 1];
             var right = correction[i + 1];
             // A point counts as a peak when its sign differs from either neighbour; a zero
             // neighbour counts as different. Corrections of at least bypassDb are kept whatever
