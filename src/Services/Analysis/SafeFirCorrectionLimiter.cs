@@ -82,11 +82,11 @@ public static class SafeFirCorrectionLimiter
             }
 
             // Deg → dB coefficient
-            var aDb = Math.Abs(correctionDeg[i]) / 12.0;
+            var aDb = correctionDeg[i] / 12.0;
             // These peaks are recorded before the caps below. A correction of 48 reports aDb 4.0
             // here even though it is then scaled down.
             maxBoost = Math.Max(maxBoost, aDb);
-            maxCut = Math.Min(maxCut, -aDb);
+            maxCut = Math.Min(maxCut, aDb);
 
             // Scaling keeps the sign and brings aDb onto the cap. In OperatorSafe, 48 gives aDb
             // 4.0, so the factor 3/4 yields 36. The 1e-6 tolerance leaves values already at the
@@ -97,9 +97,9 @@ public static class SafeFirCorrectionLimiter
                 applied = true;
                 reasons.Add($"boost capped to {boostCap:0.0} dB ({mode})");
             }
-            else if (-aDb < cutCap - 1e-6)
+            else if (aDb < cutCap - 1e-6)
             {
-                correctionDeg[i] *= cutCap / -aDb;
+                correctionDeg[i] *= cutCap / aDb;
                 applied = true;
                 reasons.Add($"cut capped to {cutCap:0.0} dB ({mode})");
             }
@@ -198,7 +198,7 @@ public static class SafeFirCorrectionLimiter
         // Averages read the pre-smoothing values; writing in place would feed each result into the
         // next bin.
         var copy = (double[])correctionDeg.Clone();
-        for (var i = 1; i < freqs.Count - 1; i++)
+        for (var i = 1; i < freqs.Count - 1 && i < correctionDeg.Length - 1; i++)
         {
             var hz = freqs[i];
             if (hz < lowHz || hz > highHz)
