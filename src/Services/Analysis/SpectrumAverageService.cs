@@ -207,7 +207,9 @@ public static class SpectrumAverageService
 
             var f0 = freq[hi];
             var f1 = freq[hi + 1];
-            var t = (Math.Log10(f) - Math.Log10(f0)) / (Math.Log10(f1) - Math.Log10(f0));
+            var t = f0 > 0
+                ? (Math.Log10(f) - Math.Log10(f0)) / (Math.Log10(f1) - Math.Log10(f0))
+                : (f - f0) / (f1 - f0);
             out_[i] = mag[hi] + (t * (mag[hi + 1] - mag[hi]));
         }
 
