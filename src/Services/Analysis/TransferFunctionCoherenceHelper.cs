@@ -236,13 +236,13 @@ public static class TransferFunctionCoherenceHelper
             return false;
         }
 
-        // Only the first fftSize frames are extracted and analysed.
+        // All whole frames are extracted and analysed.
         if (!TryExtractRefMicMono(
                 interleaved,
                 channels,
                 ri,
                 mi,
-                fftSize,
+                interleaved.Length / channels,
                 out var refM,
                 out var micM))
         {
