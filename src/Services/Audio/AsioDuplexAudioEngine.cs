@@ -627,7 +627,7 @@ public sealed class AsioDuplexAudioEngine : IAudioEngine
                 handler(this, new AudioBufferEventArgs(
                     Array.Empty<byte>(),
                     sampleCount * 4,
-                    _waveFormat,
+                    _cachedCaptureWaveFormat ?? _waveFormat,
                     scratch,
                     sampleCount));
             }
