@@ -12,6 +12,7 @@ internal sealed class AsioStaThreadHost : IDisposable
 {
     private readonly Thread _thread;
     private readonly AutoResetEvent _ready = new(false);
+    private readonly ManualResetEventSlim _started = new(false);
     private readonly ConcurrentQueue<WorkItem> _queue = new();
     private volatile bool _running = true;
     private volatile bool _disposed;
@@ -29,8 +30,8 @@ internal sealed class AsioStaThreadHost : IDisposable
         };
         _thread.SetApartmentState(ApartmentState.STA);
         _thread.Start();
-        // Blocks until RunLoop has started. The same event later serves as the work wakeup.
-        _ready.WaitOne();
+        // Blocks until RunLoop has started.
+        _started.Wait();
     }
 
     public void Post(Action action)
@@ -156,7 +157,7 @@ internal sealed class AsioStaThreadHost : IDisposable
 
     private void RunLoop()
     {
-        _ready.Set();
+        _started.Set();
         while (_running)
         {
             // The 50 ms wait also lets the loop see _running cleared and pick up work if a pulse
