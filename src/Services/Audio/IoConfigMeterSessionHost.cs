@@ -180,6 +180,7 @@ public sealed class IoConfigMeterSessionHost : IDisposable
     {
         if (_session is not null && _levelsUpdatedHandler is not null)
         {
+            _session.LevelsUpdated -= OnSessionLevelsUpdated;
             _session.LevelsUpdated += OnSessionLevelsUpdated;
         }
     }
