@@ -14,7 +14,7 @@ public class Job17CableLoopbackDiagnosticTests
 
     [Theory]
     [InlineData("silent", "tone", true, CableLoopbackDiagnosticHelper.CleanToneVerdictVi)]
-    [InlineData("tone", "silent", false, CableLoopbackDiagnosticHelper.RightChannelHasToneHintVi)]
+    [InlineData("tone", "silent", false, CableLoopbackDiagnosticHelper.LeftChannelHasToneHintVi)]
     [InlineData("silent", "tone3k", false, CableLoopbackDiagnosticHelper.SignalPresentButNo1kHintVi)]
     public void OnlyACleanToneOnTheMicChannelAllowsTheCalibration(string ch0Kind, string ch1Kind, bool allowed, string verdict)
     {

@@ -16,6 +16,8 @@ public static class CableLoopbackDiagnosticHelper
         "Loopback quá nóng — giảm output/input gain.";
     public const string RightChannelHasToneHintVi =
         "Có thể dây vào kênh Right, đổi MIC channel sang IN2/Right.";
+    public const string LeftChannelHasToneHintVi =
+        "Có thể dây vào kênh Left, đổi MIC channel sang IN1/Left.";
     public const string NoiseCrosstalkHintVi =
         "Tín hiệu vào là noise/crosstalk, kiểm tra dây TRS/TRRS hoặc dùng LINE IN.";
     public const string CleanToneVerdictVi =
@@ -157,7 +159,7 @@ public static class CableLoopbackDiagnosticHelper
         else if (selectedMicChannelIndex == 1 &&
             IsOtherChannelMuchStronger(ch1.Goertzel1kDbFs, ch0.Goertzel1kDbFs))
         {
-            lines.Add(RightChannelHasToneHintVi);
+            lines.Add(LeftChannelHasToneHintVi);
         }
 
         // Needs rms above -45 dBFS with the tone missing or below -55 dBFS.
