@@ -115,6 +115,18 @@ public class CableTests
         Assert.Equal("Insufficient capture data.", r.Notes);
     }
 
+    [Fact]
+    public void SweepLongerThanTheLargestFftIsStillAnalysed()
+    {
+        // 3 s at 48 kHz is 144,000 samples, past the 131,072-point FFT cap.
+        var sweep = new SignalGeneratorService(1).GenerateLogSweep(20, 20000, 3.0, Sr, 1);
+
+        var t = CableSweepTransferAnalyzer.AnalyzeTransfer(sweep, sweep, Sr, 20, 20000);
+
+        Assert.NotEmpty(t.FrequencyHz);
+        Assert.All(t.MagnitudeDb.Where(double.IsFinite), m => Assert.InRange(m, -1.0, 1.0));
+    }
+
     [Theory]
     [InlineData("Asio", "out", "in", Sr, false)]    // other backend
     [InlineData("Wasapi", "out2", "in", Sr, false)]  // other output device

@@ -79,6 +79,7 @@ public static class CableSweepTransferAnalyzer
         // nFft is a power of two of at least 4096. For example, 48000 used samples give 65536,
         // with zero padding after the signal.
         int nFft = NextPow2(Math.Clamp(used, 4096, 131072));
+        used = Math.Min(used, nFft);
 
         Complex[] refSpec = ForwardFftPadded(referenceMono, used, nFft);
         Complex[] capSpec = ForwardFftPadded(alignedCapturedMono, used, nFft);
