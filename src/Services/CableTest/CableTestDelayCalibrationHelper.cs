@@ -104,7 +104,7 @@ public static class CableTestDelayCalibrationHelper
             : PassiveZeroHelper.NotCalibrated;
 
         double? netDelayMs = null;
-        double? interfaceOffsetMs = null;
+        double? interfaceOffsetMs = appliedOffsetMs;
         double? interfaceBaselineMs = null;
         double? incrementalDspDelayMs = null;
         string displayDelayValue;
