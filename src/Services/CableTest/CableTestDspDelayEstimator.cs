@@ -349,20 +349,20 @@ public static class CableTestDspDelayEstimator
         int maxLag = (int)Math.Min(n - 64, sampleRate * MaxGccSearchMs / 1000);
         maxLag = Math.Max(64, maxLag);
 
-        // Windowed energy of the aligned capture per lag — find lag of maximum energy
+        // Cross-correlation of reference and aligned capture per lag — find lag of maximum magnitude
         var corrEnv = new double[maxLag + 1];
         for (int lag = 0; lag <= maxLag; lag++)
         {
             double s = 0;
-            // Each lag sums squared samples over a window of at most 4096 samples starting at that
-            // lag.
-            int cnt = Math.Min(n - lag, 4096);
+            // Each lag sums reference × capture products over the whole overlap, with the capture
+            // window starting at that lag. A shorter window holds only the sweep's first few Hz.
+            int cnt = n - lag;
             for (int i = 0; i < cnt; i++)
             {
                 float a = alignedCaptured[lag + i];
-                s += a * a;
+                s += referenceMono[i] * a;
             }
-            corrEnv[lag] = s;
+            corrEnv[lag] = Math.Abs(s);
         }
 
         int peakLag = 0;
