@@ -173,12 +173,12 @@ public static class CableTestDspVerdictHelper
                 : CableOverallResult.Pass;
 
         if (overall == CableOverallResult.Pass
-            && HasMeasuredDelay(result)
-            && HasGoodConfidence(result)
-            && result.PhaseStatus == CablePhaseStatus.Normal
-            && IsResponseUsable(result))
+            && !(HasMeasuredDelay(result)
+                 && HasGoodConfidence(result)
+                 && result.PhaseStatus == CablePhaseStatus.Normal
+                 && IsResponseUsable(result)))
         {
-            overall = CableOverallResult.Pass;
+            overall = CableOverallResult.Check;
         }
 
         // Reason lists fails, else evidence, joined by "|".
