@@ -127,7 +127,7 @@ public sealed class CandidateStabilityTracker
         if (_heldEligible is null)
         {
             // The caller decides how to render "no eligible estimate" — return null.
-            return (live is not null && live.IsCandidateEligible) ? live : null;
+            return liveEligible ? live : null;
         }
 
         var held = liveEligible ? live! : _heldEligible;
