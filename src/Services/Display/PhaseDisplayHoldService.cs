@@ -19,8 +19,8 @@ public static class PhaseDisplayHoldService
             return double.NaN;
         }
 
-        // Any finite incoming phase refreshes the hold, even when the bin is not visible.
-        if (double.IsFinite(incomingPhaseDegrees))
+        // Only a finite incoming phase on a visible bin refreshes the hold.
+        if (binVisible && double.IsFinite(incomingPhaseDegrees))
         {
             state.HeldPhaseDegrees[index] = incomingPhaseDegrees;
             state.LastValidTicks[index] = nowTicks;
