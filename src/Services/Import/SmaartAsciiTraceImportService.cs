@@ -342,14 +342,14 @@ public static class SmaartAsciiTraceImportService
 
     private static List<string> Tokenize(string line)
     {
-        // Tab takes priority; semicolon is used only when no comma appears; whitespace is the
+        // Tab takes priority; semicolon takes priority over comma; whitespace is the
         // fallback when no delimiter character is present.
         if (line.Contains('\t'))
         {
             return line.Split('\t', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
         }
 
-        if (line.Contains(';') && !line.Contains(','))
+        if (line.Contains(';'))
         {
             return line.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
         }
