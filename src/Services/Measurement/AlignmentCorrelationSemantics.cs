@@ -146,14 +146,15 @@ public static class AlignmentCorrelationSemantics
         double best = broadbandAtForcedDelay;
 
         // Fallbacks replace it only when clearly stronger.
-        if (double.IsFinite(bandLimitedAtChosenPeak) && Math.Abs(bandLimitedAtChosenPeak) > Math.Abs(best) + 0.03)
+        if (double.IsFinite(bandLimitedAtChosenPeak)
+            && (!double.IsFinite(best) || Math.Abs(bandLimitedAtChosenPeak) > Math.Abs(best) + 0.03))
             best = bandLimitedAtChosenPeak;
 
         // Compared with the already updated best, so the diagnostic value must beat both earlier
         // values by 0.03. For example, broadband 0.70 stays unless an alternative exceeds 0.73 in
         // magnitude.
         if (diagnosticRefMicAtBestDelay is { } diagRaw && double.IsFinite(diagRaw)
-            && Math.Abs(diagRaw) > Math.Abs(best) + 0.03)
+            && (!double.IsFinite(best) || Math.Abs(diagRaw) > Math.Abs(best) + 0.03))
             best = diagRaw;
 
         // Returns the winner's signed value, not its magnitude.
