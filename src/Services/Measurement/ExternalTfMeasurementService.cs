@@ -287,7 +287,7 @@ public static class ExternalTfMeasurementService
         }
 
         var tier = DelayTrustPolicy.ClassifyCorrelation(metrics.AlignmentCorrelationAtForcedDelay);
-        return tier == DelayTrustTier.Warning ? "Trusted" : "Trusted";
+        return tier == DelayTrustTier.Warning ? "Warning" : "Trusted";
     }
 
     private static bool TryAnalyzeExternalTfDspInterleaved(
