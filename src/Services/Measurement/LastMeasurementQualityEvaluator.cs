@@ -100,7 +100,7 @@ public static class LastMeasurementQualityEvaluator
             effectiveCorrelation = subMetrics.EffectiveAlignmentCorrelation;
         }
 
-        var refClip = MeasurementLevelTrustHelper.IsClip(refPeakDbfs);
+        var refClip = !input.RefMeterIsInternal && MeasurementLevelTrustHelper.IsClip(refPeakDbfs);
         // In SUB mode the mic clip is judged on the in-band peak, while the REF clip is always
         // judged on the broadband peak.
         var micClip = MeasurementLevelTrustHelper.IsClip(usesSubLowBand && subMetrics != null ? subMetrics.MicBandPeakDbfs : micPeakDbfs);
