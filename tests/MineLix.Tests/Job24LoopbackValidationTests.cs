@@ -100,6 +100,17 @@ public class Job24LoopbackValidationTests
     }
 
     [Fact]
+    public void DspPathValidationAcceptsAnInvertedOutput()
+    {
+        // The DSP output is polarity inverted: 5 ms processing delay at -6 dB, sign flipped.
+        var run = Analyse(SweepTestMeasurementMode.ExternalTfDsp, 240, -0.25f);
+
+        Assert.True(run.Result is not null, run.Error);
+        var gate = DspPathValidationHelper.EvaluateFirGate(run.Result!, run.Metrics, run.Diagnostics);
+        Assert.True(gate.Tier != MeasurementFirGateTier.Fail, gate.FailureDetail);
+    }
+
+    [Fact]
     public void SweepResultIsDisplayedAndItsRawCaptureExported()
     {
         var run = Analyse(SweepTestMeasurementMode.ElectricalLoopback, 0, 0.5f);

@@ -248,7 +248,7 @@ public static class MeasurementFirGateEvaluator
         SweepMeasurementResult result)
     {
         var refMicCorr = diagnostics.RefVsMicCorrelationAfterBestDelay ?? 0d;
-        var generatedCorrMetric = metrics.AlignmentCorrelationAtForcedDelay;
+        var generatedCorrMetric = AlignmentCorrelationSemantics.Abs(metrics.AlignmentCorrelationAtForcedDelay);
         var refCore = diagnostics.RefVsGeneratedSweepCorrelation ?? 0d;
         var micCore = diagnostics.MicVsGeneratedSweepCorrelation;
 
