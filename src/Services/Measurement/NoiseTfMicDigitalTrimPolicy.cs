@@ -58,7 +58,9 @@ public static class NoiseTfMicDigitalTrimPolicy
         // Each trim is clamped on its own before subtracting. For example, MIC +3 and REF -2 give
         // a net +5 dB offset.
         var net = ClampTrimDb(micDigitalTrimDb) - ClampTrimDb(refDigitalTrimDb);
-        return ApplyMagnitudeTrim(rawMagnitudeDb, net);
+        var result = new double[rawMagnitudeDb.Count];
+        ApplyNetOffsetInto(rawMagnitudeDb, net, result);
+        return result;
     }
 
     /// <summary>In-place form of <see cref="ApplyTfMagnitudeTrim(IReadOnlyList{double}, double, double)"/>.</summary>
@@ -69,7 +71,22 @@ public static class NoiseTfMicDigitalTrimPolicy
         double[] destination)
     {
         var net = ClampTrimDb(micDigitalTrimDb) - ClampTrimDb(refDigitalTrimDb);
-        ApplyMagnitudeTrimInto(rawMagnitudeDb, net, destination);
+        ApplyNetOffsetInto(rawMagnitudeDb, net, destination);
+    }
+
+    private static void ApplyNetOffsetInto(
+        IReadOnlyList<double> rawMagnitudeDb,
+        double netDb,
+        double[] destination)
+    {
+        if (destination.Length < rawMagnitudeDb.Count)
+            throw new ArgumentException("Destination too short.", nameof(destination));
+
+        for (var i = 0; i < rawMagnitudeDb.Count; i++)
+        {
+            var mag = rawMagnitudeDb[i];
+            destination[i] = double.IsFinite(mag) ? mag + netDb : mag;
+        }
     }
 
     public static double NetTfTrimDb(double micDigitalTrimDb, double refDigitalTrimDb)
