@@ -252,8 +252,8 @@ public static class SubLowBandQualityGateHelper
         IReadOnlyList<double> magnitudeDb)
     {
         var lowEdge = PhaseDisplaySubModePolicy.Analyze(frequenciesHz, magnitudeDb, null);
-        if (!lowEdge.IsSubMode)
-            return false;
+        if (lowEdge.IsSubMode)
+            return true;
 
         // With no coherence passed in, ValidBins equals the count of magnitude-valid bins in
         // 30–120 Hz.
