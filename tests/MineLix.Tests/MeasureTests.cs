@@ -60,6 +60,18 @@ public class MeasureTests
         Assert.False(string.IsNullOrWhiteSpace(error));
     }
 
+    [Fact]
+    public void CaptureLevelsOfABurstInTheShortLastHopAreMeasured()
+    {
+        // Silence, then a burst in the last 100 samples, after the last full 480-sample hop.
+        var capture = new float[4900];
+        Array.Fill(capture, 0.5f, 4800, 100);
+
+        var snap = SweepCaptureLevelSnapshotService.TryCompute(capture, 1, Sr, 0, SweepReferenceSourceKind.InternalSoftware, 0, 0);
+
+        Assert.Equal((4800, 100), (snap.ActiveWindowStartSample, snap.ActiveWindowLengthSamples));
+    }
+
     [Theory]
     [InlineData(44100, 1, SweepReferenceSourceKind.InternalSoftware, 0, 0)] // playback/capture rates differ
     [InlineData(Sr, 1, SweepReferenceSourceKind.ExternalInputChannel, 0, 0)] // external ref needs two inputs

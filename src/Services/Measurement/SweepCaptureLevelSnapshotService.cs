@@ -221,7 +221,7 @@ public static class SweepCaptureLevelSnapshotService
             : Math.Min(n - winStart, sampleRate * 3);
         // Keeps the window inside the buffer, so a duration longer than the remaining audio is cut
         // at the end.
-        winLen = Math.Clamp(winLen, hop, n - winStart);
+        winLen = Math.Clamp(winLen, Math.Min(hop, n - winStart), n - winStart);
         return (winStart, winLen);
     }
 
