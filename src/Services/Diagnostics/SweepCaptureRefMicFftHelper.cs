@@ -42,8 +42,8 @@ internal static class SweepCaptureRefMicFftHelper
         try
         {
             // With an external reference, both signals come from the capture. Otherwise the
-            // reference is a regenerated 20 Hz–20 kHz log sweep downmixed to mono. It is compared
-            // sample for sample with the mic from index 0.
+            // reference is a regenerated 20 Hz–20 kHz log sweep downmixed to mono, read from its
+            // own start.
             if (bundle.ReferenceSource == SweepReferenceSourceKind.ExternalInputChannel)
             {
                 // Separate reference and mic channels cannot exist in a mono capture.
@@ -99,7 +99,7 @@ internal static class SweepCaptureRefMicFftHelper
         // guarantees is possible. The length is then capped at the end of the data.
         winStart = Math.Clamp(winStart, 0, len - 512);
         winLength = Math.Min(winLength, len - winStart);
-        ReadOnlySpan<float> refWin = rawRef.AsSpan(winStart, winLength);
+        ReadOnlySpan<float> refWin = rawRef.AsSpan(bundle.ReferenceSource == SweepReferenceSourceKind.ExternalInputChannel ? winStart : 0, winLength);
         ReadOnlySpan<float> micWin = rawMic.AsSpan(winStart, winLength);
         return TryFftMagnitudeDb(
             refWin,

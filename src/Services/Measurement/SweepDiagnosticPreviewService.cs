@@ -76,7 +76,7 @@ public static class SweepDiagnosticPreviewService
         if (activeLen < 512)
             return false;
 
-        var xSpan = refMono.AsSpan(offsetIn, activeLen);
+        var xSpan = refMono.AsSpan(referenceSource == SweepReferenceSourceKind.ExternalInputChannel ? offsetIn : 0, activeLen);
         var ySpan = micMono.AsSpan(offsetIn, activeLen);
 
         // FFT length is activeLen rounded up to a power of two within 1024..65536. For example,
