@@ -1369,7 +1369,7 @@ public static class SweepMeasurementService
         for (var i = taperStart; i < gateEndExclusive; i++)
         {
             var t = (double)(i - taperStart) / (taperSamples - 1);
-            var w = 0.5 - 0.5 * System.Math.Cos(System.Math.PI * t);
+            var w = 0.5 + 0.5 * System.Math.Cos(System.Math.PI * t);
             ir[i] *= w;
         }
 
