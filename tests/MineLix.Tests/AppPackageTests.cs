@@ -98,6 +98,21 @@ public class AppPackageTests : IDisposable
     }
 
     [Fact]
+    public async Task TwoAttachmentsWithTheSameNameAreBothReadBack()
+    {
+        var session = Session();
+        foreach (var data in new[] { new byte[] { 0x89, 0x50, 1 }, new byte[] { 0x89, 0x50, 2 } })
+            session.Attachments.Add(AttachmentImageMetadataFactory.Create("chart.png",
+                GalbevelAttachmentKind.ChartsOnly, data, 1600, 900, 96, 96, "Charts", "test"));
+
+        await GalbevelMeasurementPackageWriter.WriteAsync(_path, session);
+        var (read, validation) = await GalbevelMeasurementPackageReader.ReadAsync(_path);
+
+        Assert.True(validation.Ok, validation.Message);
+        Assert.Equal(new[] { 1, 2 }, read!.Attachments.Select(a => (int)a.Data[2]));
+    }
+
+    [Fact]
     public async Task EntryChangedAfterWritingFailsTheChecksum()
     {
         await GalbevelMeasurementPackageWriter.WriteAsync(_path, Session());

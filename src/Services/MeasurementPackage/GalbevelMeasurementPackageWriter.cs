@@ -102,10 +102,11 @@ public static class GalbevelMeasurementPackageWriter
                     AdvanceProgress();
                 }
 
+                var usedAttachmentPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var att in session.Attachments)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    var rel = AttachmentRelativePath(att.FileName);
+                    var rel = UniqueAttachmentPath(AttachmentRelativePath(att.FileName), usedAttachmentPaths);
                     var path = "attachments/" + rel;
                     // The caller's attachment name is replaced with the normalized relative path.
                     // The index and manifest AttachmentNames then match the entry under
@@ -149,12 +150,9 @@ public static class GalbevelMeasurementPackageWriter
                 AdvanceProgress();
             }
 
-            // File.Move without the overwrite flag throws when the target exists, so an existing
-            // package is deleted first. The target is touched only after the temp file has been
-            // fully written and closed.
-            if (File.Exists(filePath))
-                File.Delete(filePath);
-            File.Move(tempPath, filePath);
+            // File.Move with the overwrite flag replaces an existing package in one step. The
+            // target is touched only after the temp file has been fully written and closed.
+            File.Move(tempPath, filePath, overwrite: true);
             progress?.Report(1);
         }
         catch
@@ -261,7 +259,7 @@ public static class GalbevelMeasurementPackageWriter
             PhasePointCount = s.PhaseDeg?.Length ?? 0,
             HasCoherence = s.Coherence01 is { Length: > 0 },
             HasRawPhase = s.RawPhaseDeg is { Length: > 0 },
-            HasRawMagnitude = s.RawMagnitudeDb is { Length: > 0 },
+            HasRawMagnitude = s.RawMagnitudeDb is { Length: > 0 } && s.RawMagnitudeFrequencyHz is { Length: > 0 },
             PolarityResult = s.PolarityResult,
             Correlation = s.Correlation,
             Delay = s.Delay,
@@ -372,6 +370,18 @@ public static class GalbevelMeasurementPackageWriter
         if (safe.Count == 0)
             return "attachment.bin";
         return string.Join('/', safe);
+    }
+
+    private static string UniqueAttachmentPath(string rel, HashSet<string> used)
+    {
+        var candidate = rel;
+        var slash = rel.LastIndexOf('/');
+        var dot = rel.LastIndexOf('.');
+        if (dot <= slash + 1)
+            dot = rel.Length;
+        for (var n = 2; !used.Add(candidate); n++)
+            candidate = rel[..dot] + "-" + n + rel[dot..];
+        return candidate;
     }
 
     private static string SanitizeFileName(string name)
