@@ -65,5 +65,5 @@ public static class NoiseTfChartUiPolicy
             : "Noise TF — chạy Noise TF với REF + MIC trước khi chụp snapshot.";
 
     public static string ResolveCableTestWarningBlockedForNoiseTf()
-        => "Noise TF snapshot saved";
+        => "Noise TF — cable test is not available in Noise TF mode.";
 }
