@@ -580,17 +580,6 @@ public sealed class BandSplMeasurementService
             return BandSplLevelKind.NoSignal;
         }
 
-        // Exposure values use fixed limits of 50 and 100 instead of WarnThresholdDb and
-        // DangerThresholdDb.
-        if (BandSplMeasureModePolicy.IsExposure(_mode))
-        {
-            return displayDb >= 100
-                ? BandSplLevelKind.Warn
-                : displayDb >= 50
-                    ? BandSplLevelKind.High
-                    : BandSplLevelKind.Normal;
-        }
-
         return BandSplLayoutPolicy.ResolveLevelKind(
             displayDb,
             calibrated || !requiresCal,
