@@ -27,7 +27,7 @@ public class AlignTests
         // inverted; the full-range needs that delay and the sub its polarity turned back.
         var f = TestSignals.LogGrid(20, 400, 240);
         var full = Trace(f, _ => 0.0);
-        var sub = Trace(f, hz => 2 * Math.PI * hz * delayMs / 1000.0 + (invertedSub ? Math.PI : 0));
+        var sub = Trace(f, hz => -2 * Math.PI * hz * delayMs / 1000.0 + (invertedSub ? Math.PI : 0));
 
         var r = SubAlignAnalyzer.AnalyzeForPhaseMatch(full, sub)!;
 

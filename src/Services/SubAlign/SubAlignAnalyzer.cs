@@ -775,9 +775,9 @@ public static class SubAlignAnalyzer
 
             double delayRad = 2.0 * Math.PI * f * (delayMs / 1000.0);
             if (target == SubAlignDelayTarget.Full)
-                phiFull += delayRad;
+                phiFull -= delayRad;
             else
-                phiSub += delayRad;
+                phiSub -= delayRad;
 
             double re = (a * Math.Cos(phiFull)) + (b * Math.Cos(phiSub));
             double im = (a * Math.Sin(phiFull)) + (b * Math.Sin(phiSub));
@@ -849,7 +849,7 @@ public static class SubAlignAnalyzer
             return SubAlignMatchStatus.NeedDelay;
 
         // The negated comparison also sends a NaN gain to NeedDelay.
-        if (!(sumGain >= CheckPolaritySumGainDb))
+        if (!(sumGain >= CheckPolaritySumGainDb) && best != baseline)
             return SubAlignMatchStatus.NeedDelay;
 
         return SubAlignMatchStatus.Good;
@@ -1038,7 +1038,7 @@ public static class SubAlignAnalyzer
             // For example, 1 ms at 100 Hz is 36°.
             double delayOffsetDeg = 360.0 * f * (best.DelayMs / 1000.0);
             if (best.Target == SubAlignDelayTarget.Sub)
-                alignedSub += delayOffsetDeg;
+                alignedSub -= delayOffsetDeg;
 
             alignedPhaseWrapped.Add(
                 PhaseDisplayNormalizer.WrapTo180Degrees(alignedSub));
@@ -1092,9 +1092,9 @@ public static class SubAlignAnalyzer
 
         double delayRad = 2.0 * Math.PI * frequencyHz * (candidate.DelayMs / 1000.0);
         if (candidate.Target == SubAlignDelayTarget.Full)
-            phiFull += delayRad;
+            phiFull -= delayRad;
         else
-            phiSub += delayRad;
+            phiSub -= delayRad;
 
         double re = (amp * Math.Cos(phiFull)) + (ampSub * Math.Cos(phiSub));
         double im = (amp * Math.Sin(phiFull)) + (ampSub * Math.Sin(phiSub));
