@@ -104,20 +104,22 @@ public static class IoConfigChannelRoutingHelper
         }
 
         var micIndex = routing.ResolveMicInputChannelIndex();
-        // The resolved value is used as a list position here and is bounds-checked. A negative or
-        // too-large index leaves no channel with MIC.
-        if (micIndex >= 0 && micIndex < channels.Count)
+        // The resolved value is matched against ChannelIndex. A negative or unmatched index leaves
+        // no channel with MIC.
+        var micChannel = micIndex >= 0 ? channels.FirstOrDefault(c => c.ChannelIndex == micIndex) : null;
+        if (micChannel is not null)
         {
-            channels[micIndex].InputRole = IoInputChannelRole.Mic;
+            micChannel.InputRole = IoInputChannelRole.Mic;
         }
 
         // With internal REF playback, no input channel is given the REF role.
         if (!routing.UsesInternalRefPlayback)
         {
             var refIndex = routing.ResolveRefInputChannelIndex();
-            if (refIndex >= 0 && refIndex < channels.Count)
+            var refChannel = refIndex >= 0 ? channels.FirstOrDefault(c => c.ChannelIndex == refIndex) : null;
+            if (refChannel is not null)
             {
-                channels[refIndex].InputRole = IoInputChannelRole.Ref;
+                refChannel.InputRole = IoInputChannelRole.Ref;
             }
         }
 
@@ -140,15 +142,17 @@ public static class IoConfigChannelRoutingHelper
         }
 
         var outIndex = routing.ResolveExcitationOutputChannelIndex();
-        if (outIndex >= 0 && outIndex < channels.Count)
+        var outChannel = outIndex >= 0 ? channels.FirstOrDefault(c => c.ChannelIndex == outIndex) : null;
+        if (outChannel is not null)
         {
-            channels[outIndex].OutputRole = IoOutputChannelRole.ExcitationOut;
+            outChannel.OutputRole = IoOutputChannelRole.ExcitationOut;
         }
 
         var refSendIndex = routing.ResolveReferenceOutputChannelIndex();
-        if (refSendIndex >= 0 && refSendIndex < channels.Count)
+        var refSendChannel = refSendIndex >= 0 ? channels.FirstOrDefault(c => c.ChannelIndex == refSendIndex) : null;
+        if (refSendChannel is not null)
         {
-            channels[refSendIndex].OutputRole = IoOutputChannelRole.RefOut;
+            refSendChannel.OutputRole = IoOutputChannelRole.RefOut;
         }
 
         EnforceChannelUseForAssignedRoles(channels, AudioDeviceDirection.Output, null);
