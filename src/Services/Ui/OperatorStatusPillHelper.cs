@@ -134,8 +134,8 @@ public static class OperatorStatusPillHelper
 
     /// <summary>
     /// Blank text or "Delay: —" yields "—", and text without "ms" yields the trimmed remainder.
-    /// Otherwise the result runs from the last space before the first "ms" to the end, e.g. "Locked
-    /// 12.5ms" gives "12.5ms".
+    /// Otherwise the result runs from the last space before the number ahead of the first "ms" to
+    /// the end, e.g. "Locked 12.5ms" gives "12.5ms" and "Locked 12.50 ms" gives "12.50 ms".
     /// </summary>
     private static string ExtractDelayMs(string delayLine)
     {
@@ -147,7 +147,8 @@ public static class OperatorStatusPillHelper
         var msIdx = s.IndexOf("ms", StringComparison.OrdinalIgnoreCase);
         if (msIdx < 0)
             return s.Trim();
-        var space = s.LastIndexOf(' ', msIdx);
+        var numEnd = s[..msIdx].TrimEnd().Length;
+        var space = numEnd > 0 ? s.LastIndexOf(' ', numEnd - 1) : -1;
         return space >= 0 ? s[(space + 1)..].Trim() : s.Trim();
     }
 }

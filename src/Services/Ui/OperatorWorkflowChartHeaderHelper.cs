@@ -278,10 +278,12 @@ public static class OperatorWorkflowChartHeaderHelper
             return (DelayProvisionalPill, OperatorStatusKind.Warning, false);
         }
         // Trust comes from the safety snapshot or from a case-insensitive substring match on the
-        // status line, so either source alone is enough.
+        // status line, so either source alone is enough. A Provisional line ("no trusted
+        // candidate") is not taken as trusted, as in OperatorStatusPillHelper.
         if (safety?.DelayTrustStatus == AutoFirDelayTrustStatus.Trusted
-            || delayStatusLine.Contains("Locked", StringComparison.OrdinalIgnoreCase)
-            || delayStatusLine.Contains("Trusted", StringComparison.OrdinalIgnoreCase))
+            || !delayStatusLine.Contains("Provisional", StringComparison.OrdinalIgnoreCase)
+               && (delayStatusLine.Contains("Locked", StringComparison.OrdinalIgnoreCase)
+                   || delayStatusLine.Contains("Trusted", StringComparison.OrdinalIgnoreCase)))
         {
             return (DelayTrustedPill, OperatorStatusKind.Ready, true);
         }
