@@ -154,7 +154,7 @@ public static class PolarityPhaseTrustDisplayHelper
         if (report.Kind == MeasuredPolarityKind.Positive)
             return OperatorStatusKind.Ready;
 
-        return OperatorStatusKind.Ready;
+        return OperatorStatusKind.Warning;
     }
 
     public static PolarityMeasureDisplayHelper.Display ResolvePolarityDisplay(
