@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media;
 using MineLix.Services.Diagnostics;
@@ -60,6 +61,8 @@ public static class ThemeBrushResourceHelper
         ("Safe.Brush.TextSecondary", "Galbevel.Color.TextSecondary", "#FFAAB8CC"),
     };
 
+    private static readonly ConditionalWeakTable<Brush, string> CreatedBrushes = new();
+
     public static void EnsureRequiredBrushes(ResourceDictionary root)
     {
         // Each dictionary in the merged tree, root first, gets its own copy of any brush it lacks.
@@ -84,15 +87,22 @@ public static class ThemeBrushResourceHelper
     {
         foreach ((string brushKey, string colorKey, string darkFallbackHex) in BrushSpecs)
         {
-            // An existing brush is never replaced; an entry holding null or a non-brush value is
+            // A brush not created here is never replaced; an entry holding null or a non-brush value is
             // overwritten.
+            if (dict.Contains(brushKey) && dict[brushKey] is Brush own && CreatedBrushes.TryGetValue(own, out _))
+            {
+                dict.Remove(brushKey);
+            }
+
             if (dict.Contains(brushKey) && IsValidBrush(dict[brushKey]))
             {
                 continue;
             }
 
             Color color = ResolveColor(dict, colorKey, darkFallbackHex, brushKey);
-            dict[brushKey] = new SolidColorBrush(color);
+            var brush = new SolidColorBrush(color);
+            CreatedBrushes.Add(brush, brushKey);
+            dict[brushKey] = brush;
         }
     }
 
