@@ -53,11 +53,19 @@ public sealed class UiRenderWakeCoalescer
         executeSession = sessionAtSchedule;
         if (sessionAtSchedule != Volatile.Read(ref _session))
         {
-            // Only Posted is returned to Idle here, so a render already running keeps its
-            // Rendering state.
-            Interlocked.CompareExchange(ref _state, StateIdle, StatePosted);
-            UiPerformanceCounters.RecordStaleSessionRenderSkipped();
-            return false;
+            // A repost marked under the new session is served by this post under that session.
+            if (Volatile.Read(ref _needsRepost) != 0)
+            {
+                executeSession = Volatile.Read(ref _session);
+            }
+            else
+            {
+                // Only Posted is returned to Idle here, so a render already running keeps its
+                // Rendering state.
+                Interlocked.CompareExchange(ref _state, StateIdle, StatePosted);
+                UiPerformanceCounters.RecordStaleSessionRenderSkipped();
+                return false;
+            }
         }
 
         // This fails when the state is no longer Posted, for example after AbortToIdle.
