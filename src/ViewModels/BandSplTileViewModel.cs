@@ -69,6 +69,7 @@ namespace MineLix.ViewModels
         /// <summary>言語切替時の文言再生成。</summary>
         public void RefreshLocalized(BandSplMeasureMode mode)
         {
+            _lastPrimaryKey = string.Empty;
             ApplyReading(_lastReading, _lastCalibrated, mode);
         }
 
