@@ -344,7 +344,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                     displayDbRaw = (double[])displayDbFs.Clone();
                 }
 
-                if (micProfileSnap != null)
+                if (micProfileSnap != null && (rawAlt != null || !applyMicCalToRtaSnap))
                     _micCalibration.ApplyToMeasuredSpectrum(micProfileSnap, displayFrequenciesRaw, displayDbRaw);
             }
             else

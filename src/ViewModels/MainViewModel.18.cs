@@ -612,7 +612,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                 // When the RTA source channel is not the sweep mic channel, the mic channel is
                 // analysed again. Accumulators, insights and the 1 kHz band use that spectrum,
                 // while the display uses the source channel. The calibration here depends only on
-                // a profile being loaded.
+                // a profile being loaded; a fallback copy that is already calibrated is not
+                // calibrated again.
                 if (rtaAnalyzeCh != overlaySweepMicCh)
                 {
                     var cohAnalyze = FftRtaQueueExample.TryAnalyzeMicChannelInterleaved(
@@ -633,7 +634,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
                         rtaMagForChart = (double[])magForPeakDetect.Clone();
                     }
 
-                    if (micProfileSnap is not null)
+                    if (micProfileSnap is not null && (cohAnalyze.Spectrum is not null || !applyMicCalToRtaSnap))
                     {
                         _micCalibration.ApplyToMeasuredSpectrum(
                             micProfileSnap,
