@@ -518,6 +518,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             WayType = context.WayType,
             WaySourceKind = context.WaySourceKind,
             WaySafeRangeSource = context.WaySafeRangeSource,
+            MeasuredPolarity = context.MeasuredPolarity,
+            PolarityChangedSinceLastStable = context.PolarityChangedSinceLastStable,
             PreRingingRisk = preRinging,
             SubLatencyStatusLine = string.IsNullOrWhiteSpace(subLatency.StatusLine) ? null : subLatency.StatusLine,
             SubLinearPhaseOfficialBlocked = subLatency.OfficialLiveBlocked,
