@@ -184,6 +184,11 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             var micDisplay = OperatorAutoPanelUiHelper.ResolveMicSmartMeterDisplay(MicLiveBand, IsLiveMeterIdleAfterSweep);
             OperatorMicSmartStatusText = micDisplay.StatusText;
             OperatorMicSmartMeterVisualKind = micDisplay.VisualKind;
+            OperatorRefLevelPillKind = OperatorStatusPillHelper.BuildRefPill(
+                RefMeterIsInternal, RefLiveBand, IsLiveMeterIdleAfterSweep,
+                OperatorRoutingStatusKind, _lastMeasurementQualitySnapshot).Kind;
+            OperatorMicLevelPillKind = OperatorStatusPillHelper.BuildMicPill(
+                MicLiveBand, IsLiveMeterIdleAfterSweep, _lastMeasurementQualitySnapshot).Kind;
 
             var showHint = OperatorAutoPanelUiHelper.ShouldShowOperatorSignalStatusHint(
                 IsTechnicianMode, RefLiveBand, MicLiveBand);
