@@ -373,12 +373,18 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
 
         // Undo drops the whole applied total, not just the last Apply.
         var baseMs = ResolveBaseDelayMs(_lastSweepMeasurementResult);
+        // A pending preview was measured relative to base plus applied fine, so it is moved onto
+        // the base alone to keep the same target delay.
+        if (_hasFinePreview)
+            _finePreviewCorrectionMs += _appliedFineCorrectionMs;
         _appliedFineCorrectionMs = 0.0;
         _appliedFineWasTrusted = false;
 
         ZenveTecDiag.Log($"[PhaseFine] Undo fine applied · baseDelayMs={baseMs:0.###} preserved");
 
-        PhaseFineStatusLine = string.Empty;
+        PhaseFineStatusLine = _hasFinePreview
+            ? $"Fine preview: {_finePreviewCorrectionMs:+0.000;-0.000;0.000} ms"
+            : string.Empty;
         StatusMessage = "Undo fine — restored phase to base delay.";
         PushToast(StatusMessage);
 
