@@ -814,7 +814,7 @@ public partial class MainViewModel
                 return false;
             }
 
-            statusMessage = $"Room Average ready — {seconds:0.1} s, {frames} frames";
+            statusMessage = $"Room Average ready — {seconds:0.0} s, {frames} frames";
             return true;
         }
 
