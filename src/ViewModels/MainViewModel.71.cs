@@ -106,6 +106,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         };
         if (save.ShowDialog() != true)
         {
+            _offlineMeasurementSession.Revisions.Remove(revision);
+            _offlineMeasurementSession.Manifest.RevisionCount = _offlineMeasurementSession.Revisions.Count;
             return;
         }
 
@@ -118,6 +120,11 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         }
         catch (Exception ex)
         {
+            if (_offlineMeasurementSession?.Revisions.Remove(revision) == true)
+            {
+                _offlineMeasurementSession.Manifest.RevisionCount = _offlineMeasurementSession.Revisions.Count;
+            }
+
             PushToast(Loc.T("GalbevelMeasure_ExportFail", ShortError(ex)));
         }
     }
