@@ -513,7 +513,18 @@ public partial class MainViewModel
                 var prev = SelectedAsioDriverName;
                 SelectedAsioDriverName = preferred;
                 if (!string.IsNullOrWhiteSpace(prev) && !string.Equals(prev, preferred, StringComparison.OrdinalIgnoreCase))
-                    InvalidateIoStateOnAsioDriverChange(prev, preferred);
+                {
+                    // This method's own reconcile scope is lifted for the call so the invalidation runs.
+                    _asioDriverReconcileDepth--;
+                    try
+                    {
+                        InvalidateIoStateOnAsioDriverChange(prev, preferred);
+                    }
+                    finally
+                    {
+                        _asioDriverReconcileDepth++;
+                    }
+                }
             }
         }
 
