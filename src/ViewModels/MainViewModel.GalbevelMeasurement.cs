@@ -290,6 +290,8 @@ public sealed partial class MainViewModel
                 var mf = doc.Measured.FrequenciesHz.ToArray();
                 var md = doc.Measured.MagnitudeDb.ToArray();
                 _lastMeasuredFreq = mf;
+                _lastMeasuredDisplayCanonicalDb = null;
+                _lastMeasuredDisplayUncalibratedDb = null;
                 _lastMeasuredDb = md;
                 // Coherence and phase are not part of the session, so their cache and plot series
                 // are cleared even when a measured curve is restored.
