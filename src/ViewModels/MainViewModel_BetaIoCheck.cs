@@ -396,7 +396,7 @@ public partial class MainViewModel
 
     private float[] BetaIoCheckRouteToneInterleaved(float[] mono, WaveFormat wf)
     {
-        var outCh = AsioEngineChannelHelper.ResolveCaptureChannels(_audioEngine);
+        var outCh = wf.Channels;
         var mapping = ResolveActiveChannelMapping();
         return BetaIoCheckSessionHelper.RouteCheckIoToneToOutputs(
             mono,
