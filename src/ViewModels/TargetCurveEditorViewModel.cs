@@ -392,12 +392,18 @@ public sealed partial class TargetCurveEditorViewModel : ObservableObject
         }
 
         // The first anchors go at 1 kHz; after that, 1.5 times the highest frequency. 12 kHz gives
-        // 18 kHz, while 16 kHz is clamped to 20 kHz and replaces an anchor already there.
+        // 18 kHz; when the 20 kHz clamp leaves no room above the highest anchor, the new one goes
+        // at the log midpoint between the two highest anchors.
         double f = 1000;
         if (Points.Count >= 2)
         {
             var maxF = Points.Max(p => p.FrequencyHz);
             f = Clamp(maxF * 1.5, 20, 20000);
+            if (f - maxF < 1e-9)
+            {
+                var secondF = Points.Select(p => p.FrequencyHz).Where(x => x < maxF).DefaultIfEmpty(20).Max();
+                f = Math.Sqrt(secondF * maxF);
+            }
         }
 
         Points.Add(new TargetCurveEditorPointRow(f, 0));
