@@ -555,6 +555,16 @@ namespace MineLix.Views
             ApplyChartCursorTheme();
             Services.Ui.GalbevelThemeManager.ThemeChanged += OnChartThemeChanged;
 
+            if (_manualEqController is null && ManualEqEditor is { } editor)
+            {
+                _manualEqController = new ManualEqGraphController(Plot, () => editor);
+            }
+
+            if (_attachedLiveRtaVm is null && DataContext is MainViewModel liveVm)
+            {
+                AttachLiveRtaBarCanvasHost(liveVm);
+            }
+
             PlotWellGrid.SizeChanged += (_, _) =>
             {
                 if (DelayFinderOverlayRoot.IsVisible)
