@@ -26,7 +26,7 @@ public partial class SmartSignalMeterRow : UserControl
 
     public static readonly DependencyProperty StatusTextProperty =
         DependencyProperty.Register(nameof(StatusText), typeof(string), typeof(SmartSignalMeterRow),
-            new PropertyMetadata(string.Empty));
+            new PropertyMetadata(string.Empty, OnVisualChanged));
 
     public static readonly DependencyProperty DbTextProperty =
         DependencyProperty.Register(nameof(DbText), typeof(string), typeof(SmartSignalMeterRow),
