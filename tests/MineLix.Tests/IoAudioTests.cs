@@ -14,7 +14,7 @@ public class IoAudioTests
 {
     private const int Rate = 48000;
 
-    // Job 3, devices: the ASIO engine and the Smaart same-driver check read the driver index back
+    // Devices: the ASIO engine and the Smaart same-driver check read the driver index back
     // from the endpoint id; a WASAPI endpoint id is not taken for one.
     [Fact]
     public void AsioEndpointIdsCarryTheDriverIndex()
@@ -25,7 +25,7 @@ public class IoAudioTests
         Assert.False(AsioEndpointIds.TryParseDriverIndex("{0.0.1.00000000}.{guid}", out _));
     }
 
-    // Job 3, routing presets: the Smaart map applies only on the ASIO backend.
+    // Routing presets: the Smaart map applies only on the ASIO backend.
     [Theory]
     [InlineData("SmaartStyleAsioTf", AudioBackendKind.AsioExperimental, "Smaart ASIO TF channel map")]
     [InlineData("smaartstyleasiotf", AudioBackendKind.Wasapi, "WASAPI default stereo map")]
@@ -95,7 +95,7 @@ public class IoAudioTests
         Assert.StartsWith("ASIO channel map:", error);
     }
 
-    // Job 3, beta I/O check: the verdict for a clean tone, silence and a clipped tone on the MIC.
+    // Beta I/O check: the verdict for a clean tone, silence and a clipped tone on the MIC.
     [Theory]
     [InlineData(0.09, BetaIoCheckState.Pass, BetaIoCheckDisplayHelper.MicMissingToneMessageVi, false)]
     [InlineData(0.0, BetaIoCheckState.Fail, BetaIoCheckDisplayHelper.MicMissingToneMessageVi, true)]
@@ -191,7 +191,7 @@ public class IoAudioTests
         Assert.Equal(expected, BetaIoCheckPersistence.TryReadPassFromSettings(settings, out _));
     }
 
-    // Job 3, I/O test center: ready only with applied routing and passing OUT, MIC and REF.
+    // I/O test center: ready only with applied routing and passing OUT, MIC and REF.
     [Theory]
     [InlineData(true, true, IoTestCenterChannelProbeState.Ok, true, "YES")]
     [InlineData(false, true, IoTestCenterChannelProbeState.Ok, false, "NO")]

@@ -6,7 +6,7 @@ namespace MineLix.Tests;
 
 public class IoBackendTests
 {
-    // Job 3, backend: the stored name picks the adapter, and the adapter builds that backend.
+    // Backend: the stored name picks the adapter, and the adapter builds that backend.
     [Theory]
     [InlineData("AsioExperimental", AudioBackendKind.AsioExperimental)]
     [InlineData("asio", AudioBackendKind.AsioExperimental)]

@@ -9,11 +9,11 @@ namespace MineLix.Tests;
 /// uses it.
 /// </summary>
 [Collection(ProcessWideStateCollection.Name)]
-public class Job2PreferencesTests : IDisposable
+public class PreferencesTests : IDisposable
 {
     private readonly TempFolder _tmp = new();
 
-    public Job2PreferencesTests() => AppSettingsStore.SetDirectoryForTests(_tmp.Path);
+    public PreferencesTests() => AppSettingsStore.SetDirectoryForTests(_tmp.Path);
 
     public void Dispose()
     {

@@ -6,7 +6,7 @@ namespace MineLix.Tests;
 /// About (job 23): its Updates tab shows the update coordinator's last snapshot, and "Copy
 /// diagnostics" copies that snapshot's text.
 /// </summary>
-public class Job23AboutTests : IDisposable
+public class AboutTests : IDisposable
 {
     private readonly TempFolder _tmp = new();
 

@@ -4,8 +4,8 @@ using MineLix.Services.Ui;
 
 namespace MineLix.Tests;
 
-/// <summary>Job 21: the run report's summary, text (Copy) and JSON (Save) forms.</summary>
-public class Job21ReportTests
+/// <summary>The run report's summary, text (Copy) and JSON (Save) forms.</summary>
+public class ReportTests
 {
     private static MeasurementReportBuilder.BuildInput Input(MeasurementRunOutcomeKind outcome, bool ok, string? reason = null) =>
         new(outcome, ok, ok, false, false, ok ? null : "Analysis", reason, null, ok ? "Good" : "Bad", ok ? "Trusted" : "Not trusted",

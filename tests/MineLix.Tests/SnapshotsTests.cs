@@ -5,8 +5,8 @@ using OxyPlot.Series;
 
 namespace MineLix.Tests;
 
-/// <summary>Job 18: a captured snapshot is drawn on both charts, hidden and removed by its id.</summary>
-public class Job18SnapshotsTests
+/// <summary>A captured snapshot is drawn on both charts, hidden and removed by its id.</summary>
+public class SnapshotsTests
 {
     private static readonly double[] F = { 0, 100, 1000, 10000 };
 

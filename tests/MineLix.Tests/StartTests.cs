@@ -10,12 +10,12 @@ namespace MineLix.Tests;
 /// window, the file passed on the command line, and the two gates that end the splash.
 /// </summary>
 [Collection(ProcessWideStateCollection.Name)]
-public class Job1StartTests : IDisposable
+public class StartTests : IDisposable
 {
     private readonly TempFolder _tmp = new();
     private readonly string _dir;
 
-    public Job1StartTests()
+    public StartTests()
     {
         _dir = _tmp.File("settings"); // not made yet: the start makes it
         AppSettingsStore.SetDirectoryForTests(_dir);

@@ -9,7 +9,7 @@ using MineLix.ViewModels;
 namespace MineLix.Tests;
 
 /// <summary>Phase tools (job 11): auto phase region, fine delay and apply, align preview, snapshots.</summary>
-public class Job11PhaseToolsTests
+public class PhaseToolsTests
 {
     /// <summary>Measured phase of a pure delay, wrapped to ±π.</summary>
     private static double[] DelayPhaseRad(double[] f, double delayMs) =>

@@ -7,11 +7,11 @@ using MineLix.Services.Ui;
 namespace MineLix.Tests;
 
 /// <summary>
-/// Jobs 4 and 24: the sweep analysis chain as SweepAnalysisWork.RunAnalysis joins it (reference,
+/// The sweep analysis chain as SweepAnalysisWork.RunAnalysis joins it (reference,
 /// capture levels, correlation diagnostics, profile resolution, deconvolution, post-analysis
 /// check), then the validation verdict, the display spectrum and the raw capture export.
 /// </summary>
-public class Job24LoopbackValidationTests
+public class LoopbackValidationTests
 {
     private const int Sr = 48000;
     private const SweepQuality Quality = SweepQuality.Fast64k;

@@ -5,10 +5,10 @@ using MineLix.Services.Import;
 namespace MineLix.Tests;
 
 /// <summary>
-/// Job 8: the four Smaart exports of a sweep, built as the ExportSweepForSmaart*Async commands
+/// The four Smaart exports of a sweep, built as the ExportSweepForSmaart*Async commands
 /// build them, read back through the trace import that ImportSmaartTraceAsync runs.
 /// </summary>
-public class Job8SmaartTests : IDisposable
+public class SmaartTests : IDisposable
 {
     private readonly TempFolder _tmp = new();
 

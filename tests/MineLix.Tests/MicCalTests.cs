@@ -9,10 +9,10 @@ using MineLix.Services.Ui;
 namespace MineLix.Tests;
 
 /// <summary>
-/// Job 6: the 94 dB mic calibration (OpenMicCal94Async's live session) through the services it
+/// The 94 dB mic calibration (OpenMicCal94Async's live session) through the services it
 /// runs, and the saved offset on the SPL meter and the multi SPL monitors.
 /// </summary>
-public class Job6MicCalTests
+public class MicCalTests
 {
     private const int Rate = 48000;
     private const int Fft = 8192;

@@ -3,7 +3,7 @@ using MineLix.Services.Analysis;
 namespace MineLix.Tests;
 
 /// <summary>Suggested EQ (job 14): target → error → solver → simulated, as SuggestEqAsync joins them.</summary>
-public class Job14SuggestEqTests
+public class SuggestEqTests
 {
     [Fact]
     public void SuggestEqCutsARoomBumpAndTheSimulatedResponseComesCloserToTheTarget()

@@ -7,8 +7,8 @@ using OxyPlot.Series;
 
 namespace MineLix.Tests;
 
-/// <summary>Job 19: trace files (CSV, FRD, trace JSON) read back through the trace importer; HTML report.</summary>
-public class Job19ExportsTests : IDisposable
+/// <summary>Trace files (CSV, FRD, trace JSON) read back through the trace importer; HTML report.</summary>
+public class ExportsTests : IDisposable
 {
     private readonly TempFolder _tmp = new();
 

@@ -3,7 +3,7 @@ using MineLix.Services.CableTest;
 namespace MineLix.Tests;
 
 /// <summary>The OUT→IN diagnostic that must pass before the loopback calibration (job 17).</summary>
-public class Job17CableLoopbackDiagnosticTests
+public class CableLoopbackDiagnosticTests
 {
     private const int Sr = 48000;
 

@@ -6,10 +6,10 @@ using OxyPlot.Series;
 namespace MineLix.Tests;
 
 /// <summary>
-/// Job 10: the Impulse tab as RefreshAnalysisIrChartFromLastSweep fills it (IR snapshot of the
+/// The Impulse tab as RefreshAnalysisIrChartFromLastSweep fills it (IR snapshot of the
 /// last sweep, then the IR chart in the viewport the Fit/Full IR commands pick).
 /// </summary>
-public class Job10ImpulseChartTests
+public class ImpulseChartTests
 {
     [Theory]
     [InlineData(AnalysisChartLayoutHelper.IrChartViewportPreset.Direct, 0.5f, -0.75, 2.5)]
