@@ -590,9 +590,9 @@ public partial class MainViewModel
             || DelayTrustPolicy.IsDelayTrustedForTf(alignmentCorrelation);
         bool hasKnownPolarity = IsCurrentMeasuredPolarityKnownForFirGate();
 
-        // An SNR source needs successful correlation diagnostics and at least one peak at or above
-        // 0 dBFS.
-        bool hasSnrSource = _lastSweepCorrelationDiagnostics is { Success: true }
+        // Clipping is suspected with successful correlation diagnostics and at least one peak at
+        // or above 0 dBFS.
+        bool clippingSuspected = _lastSweepCorrelationDiagnostics is { Success: true }
             && (_lastSweepCorrelationDiagnostics.RefPeakDbfs >= 0
                 || _lastSweepCorrelationDiagnostics.MicPeakDbfs >= 0);
 
@@ -606,7 +606,7 @@ public partial class MainViewModel
             effectiveTier,
             alignmentMagnitude,
             hasKnownPolarity,
-            hasSnrSource,
+            clippingSuspected,
             delayActive,
             true);
     }

@@ -102,7 +102,7 @@ public static class PhaseDelayCompensationSignResolver
             : PhaseCompensationConvention.AddDelayPhase;
 
         var signLabel = compensationConvention == PhaseCompensationConvention.AddDelayPhase ? "+" : "-";
-        var slopeBefore = EstimateBandSlopeDegPerOctave(freqHz, phaseUnwrapped, band.LowHz, band.HighHz);
+        var slopeBefore = EstimateBandSlopeDegPerDecade(freqHz, phaseUnwrapped, band.LowHz, band.HighHz);
 
         var compensated = PhaseDelayCompensationHelper.ApplyDelayCompensationDegrees(
             freqHz,
@@ -117,7 +117,7 @@ public static class PhaseDelayCompensationSignResolver
             .ToArray();
 
         var compensatedUnwrapped = UnwrapPhaseDegreesForEvaluation(freqHz, compensatedWrapped);
-        var slopeAfter = EstimateBandSlopeDegPerOctave(freqHz, compensatedUnwrapped, band.LowHz, band.HighHz);
+        var slopeAfter = EstimateBandSlopeDegPerDecade(freqHz, compensatedUnwrapped, band.LowHz, band.HighHz);
 
         if (PhaseDisplayConventionPolicy.UseSmaartSignTest(convention))
         {
@@ -217,7 +217,7 @@ public static class PhaseDelayCompensationSignResolver
     }
 
     /// <summary>Least-squares slope dφ/d log10(f) in degrees per log10 decade within the band.</summary>
-    internal static double EstimateBandSlopeDegPerOctave(
+    internal static double EstimateBandSlopeDegPerDecade(
         IReadOnlyList<double> freqHz,
         IReadOnlyList<double> phaseDeg,
         double bandLowHz,

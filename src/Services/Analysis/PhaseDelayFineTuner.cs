@@ -213,7 +213,7 @@ public static class PhaseDelayFineTuner
         // scanStep is never below stepMs, so the parabola probes at the requested fine step even
         // when the scan grid was coarser.
         best = RefineParabolic(phaseRadians, frequenciesHz, hfIndices, best, Math.Min(stepMs, scanStep), lo, hi);
-        var slopeAfter = ComputeTrebleSlopeDegPerOctave(phaseRadians, frequenciesHz, hfIndices, best);
+        var slopeAfter = ComputeTrebleSlopeDegPerDecade(phaseRadians, frequenciesHz, hfIndices, best);
         // A non-finite slope at the refined delay is reported as non-convergence and keeps the
         // start delay.
         if (!double.IsFinite(slopeAfter))
@@ -247,7 +247,7 @@ public static class PhaseDelayFineTuner
         IReadOnlyList<int> hfIndices,
         double delayMs)
     {
-        var slopeAfter = ComputeTrebleSlopeDegPerOctave(phaseRadians, frequenciesHz, hfIndices, delayMs);
+        var slopeAfter = ComputeTrebleSlopeDegPerDecade(phaseRadians, frequenciesHz, hfIndices, delayMs);
         if (!double.IsFinite(slopeAfter))
         {
             return double.PositiveInfinity;
@@ -329,7 +329,7 @@ public static class PhaseDelayFineTuner
         return count <= 0 ? double.NaN : Math.Sqrt(sse / count);
     }
 
-    internal static double ComputeTrebleSlopeDegPerOctave(
+    internal static double ComputeTrebleSlopeDegPerDecade(
         IReadOnlyList<double> phaseRadians,
         IReadOnlyList<double> frequenciesHz,
         IReadOnlyList<int> hfIndices,

@@ -61,7 +61,7 @@ public static class PhaseDisplayPostAlignmentDetector
             return false;
         }
 
-        var slope = PhaseDelayCompensationSignResolver.EstimateBandSlopeDegPerOctave(
+        var slope = PhaseDelayCompensationSignResolver.EstimateBandSlopeDegPerDecade(
             freqHz,
             unwrappedPhaseDeg,
             band.LowHz,

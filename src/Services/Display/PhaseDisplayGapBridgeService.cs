@@ -1,6 +1,6 @@
 namespace MineLix.Services.Display;
 
-/// <summary>Bridges missing unwrapped phase values (NaN) across short gaps in the sweep.</summary>
+/// <summary>Bridges missing wrapped phase values (NaN) across short gaps in the sweep.</summary>
 public static class PhaseDisplayGapBridgeService
 {
     /// <summary>Max missing bins to bridge on the fast-sweep path (fft mid/high).</summary>
@@ -9,7 +9,7 @@ public static class PhaseDisplayGapBridgeService
     /// <summary>SUB / Find Band bridging — scan hops often skip bin NaNs between painted edges.</summary>
     public const int SubMaxBridgeBins = 4;
 
-    /// <param name="phaseDegreesInOut">Unwrapped phase per bin (°), NaN = gap. Modified in place.</param>
+    /// <param name="phaseDegreesInOut">Phase per bin wrapped to ±180°, NaN = gap. Modified in place.</param>
     public static void BridgeShortGaps(double[] phaseDegreesInOut, int maxBridgeBins = MaxBridgeBins)
     {
         // Bridging needs a finite value on each side, so an array shorter than 3 cannot hold a

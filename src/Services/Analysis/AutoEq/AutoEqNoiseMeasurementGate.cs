@@ -89,7 +89,7 @@ public static class AutoEqNoiseMeasurementGate
             };
         }
 
-        // When response sanity is off, the snapshot stays NotChecked and the capture passes on
+        // When response sanity is off, the snapshot stays NotApplied and the capture passes on
         // stability alone.
         if (applyResponseSanity)
         {
