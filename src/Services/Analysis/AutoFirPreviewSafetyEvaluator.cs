@@ -652,7 +652,8 @@ public static class AutoFirPreviewSafetyEvaluator
         bool isPhaseFailedLabExport = false)
     {
         // A phase-failed lab export keeps "Lab Only". Otherwise a near-identity or latency-test
-        // effect shows "Lab Latency Test Only" even when the status is OfficialReady, but not when Locked.
+        // effect shows "Lab Latency Test Only" even when the status is OfficialReady, but not when
+        // it is Locked.
         if (isPhaseFailedLabExport && status == AutoFirExportStatus.LabOnly)
             return "Export: Lab Only";
 

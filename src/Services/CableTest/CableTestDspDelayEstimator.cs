@@ -349,7 +349,8 @@ public static class CableTestDspDelayEstimator
         int maxLag = (int)Math.Min(n - 64, sampleRate * MaxGccSearchMs / 1000);
         maxLag = Math.Max(64, maxLag);
 
-        // Cross-correlation of reference and aligned capture per lag — find lag of maximum magnitude
+        // Cross-correlation of reference and aligned capture per lag — find the lag of maximum
+        // magnitude.
         var corrEnv = new double[maxLag + 1];
         for (int lag = 0; lag <= maxLag; lag++)
         {

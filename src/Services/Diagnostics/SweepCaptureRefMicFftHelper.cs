@@ -99,7 +99,9 @@ internal static class SweepCaptureRefMicFftHelper
         // guarantees is possible. The length is then capped at the end of the data.
         winStart = Math.Clamp(winStart, 0, len - 512);
         winLength = Math.Min(winLength, len - winStart);
-        ReadOnlySpan<float> refWin = rawRef.AsSpan(bundle.ReferenceSource == SweepReferenceSourceKind.ExternalInputChannel ? winStart : 0, winLength);
+        ReadOnlySpan<float> refWin = rawRef.AsSpan(
+            bundle.ReferenceSource == SweepReferenceSourceKind.ExternalInputChannel ? winStart : 0,
+            winLength);
         ReadOnlySpan<float> micWin = rawMic.AsSpan(winStart, winLength);
         return TryFftMagnitudeDb(
             refWin,
