@@ -18,6 +18,7 @@ public sealed partial class BandSplDashboardViewModel : ObservableObject
     private readonly List<double> _selectedCentersHz = new(BandSplLayoutPolicy.GetPreset(BandSplPresetKind.Sub).CenterHz);
     private readonly object _gate = new();
     private double _sampleRateHz = 48000;
+    private double _viewportWidth = 1200;
     private long _lastUiPublishTicks;
     private bool _paused;
     private Action? _requestPersist;
@@ -360,6 +361,7 @@ public sealed partial class BandSplDashboardViewModel : ObservableObject
 
     public void OnViewportWidthChanged(double width)
     {
+        _viewportWidth = width;
         ColumnCount = BandSplLayoutPolicy.ResolveColumnCount(width, VisibleTiles.Count);
     }
 
@@ -382,7 +384,7 @@ public sealed partial class BandSplDashboardViewModel : ObservableObject
                 VisibleTiles[i] = new BandSplTileViewModel(tiles[i].CenterHz);
         }
 
-        ColumnCount = BandSplLayoutPolicy.ResolveColumnCount(1200, VisibleTiles.Count);
+        ColumnCount = BandSplLayoutPolicy.ResolveColumnCount(_viewportWidth, VisibleTiles.Count);
     }
 
     private void RebuildVisibleTiles()
@@ -408,7 +410,7 @@ public sealed partial class BandSplDashboardViewModel : ObservableObject
             VisibleTiles.Add(tile);
         }
 
-        ColumnCount = BandSplLayoutPolicy.ResolveColumnCount(1200, VisibleTiles.Count);
+        ColumnCount = BandSplLayoutPolicy.ResolveColumnCount(_viewportWidth, VisibleTiles.Count);
     }
 
     private void RebuildPresetOptions()

@@ -416,9 +416,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
         var delayStable = delayInserted || _operatorMeasuredDelayLockTrust != MeasuredDelayLockTrust.None;
 
         var sc = _lastSweepCorrelationDiagnostics;
-        // Coherence is ready only after a successful correlation diagnostic with a reference or
-        // mic peak at or above 0 dBFS.
-        var coherenceReady = sc is { Success: true } && (sc.RefPeakDbfs >= 0 || sc.MicPeakDbfs >= 0);
+        // Clipping is suspected after a successful correlation diagnostic with a reference or mic
+        // peak at or above 0 dBFS.
+        var clippingSuspected = sc is { Success: true } && (sc.RefPeakDbfs >= 0 || sc.MicPeakDbfs >= 0);
 
         // Only the delay in ms from the tuple is used.
         var forcedDelayMs = ResolvePhaseZeroFirDelayForPlan(sweep).Item1;
@@ -438,7 +438,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IIoTestCente
             sweep.FrequenciesHz,
             corr,
             IsCurrentMeasuredPolarityKnownForFirGate(),
-            coherenceReady,
+            clippingSuspected,
             delayStable,
             analysis,
             _operatorMeasuredDelayLockTrust);

@@ -4,6 +4,8 @@ public partial class MainViewModel
 {
     private const int DefaultUiMaxBands = 8;
     private const double DefaultUiMaxBoostDb = 3.0;
+    /// <summary>Boost cap for a triple pass of Low reliability confidence.</summary>
+    private const double GalbevelLowConfidenceMaxBoostDb = 2.5;
     private const double DefaultUiMaxCutDb = -4.0;
 
     /// <summary>Band count from the UI text; blank, unparsable or below 1 gives 8. "7.6" rounds to 8.</summary>

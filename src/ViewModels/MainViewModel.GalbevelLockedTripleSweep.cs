@@ -614,7 +614,7 @@ public partial class MainViewModel
             var maxBoost = ParseUiMaxBoost(MaxBoostDb);
             if (reliability.Confidence == GalbevelLockedConfidenceLevel.Low)
             {
-                maxBoost = Math.Min(maxBoost, MeasureTestSignalDurationSeconds);
+                maxBoost = Math.Min(maxBoost, GalbevelLowConfidenceMaxBoostDb);
             }
             var maxCut = ParseUiMaxCut(MaxCutDb);
             var maxQ = ParseUiMaxQ(MaxQ);

@@ -197,7 +197,7 @@ namespace MineLix.ViewModels
         }
 
         /// <summary>
-        /// UI-thread completion of a run. It disposes the token source, drops superseded outcomes,
+        /// UI-thread completion of a run. It drops superseded outcomes, disposes the token source,
         /// then publishes a result, a failure reason or a fallback failure.
         /// </summary>
         private void FinishPhaseMatchAnalysisOnUi(
@@ -207,11 +207,12 @@ namespace MineLix.ViewModels
             double bandLowHz,
             double bandHighHz)
         {
-            CancelPhaseMatchAnalysisRun();
-            // A newer run or ResetPhaseMatchWorkflowState bumped the generation. This outcome is
-            // discarded and the flags are left to that owner.
+            // A newer run or ResetPhaseMatchWorkflowState bumped the generation and already
+            // disposed this run's token source. This outcome is discarded, and the newer run's
+            // token source and flags are left to that owner.
             if (generation != Volatile.Read(ref _phaseMatchAnalysisGeneration))
                 return;
+            CancelPhaseMatchAnalysisRun();
 
             if (result is not null)
             {

@@ -520,16 +520,18 @@ public partial class MainViewModel
 
         IReadOnlyList<double> smoothed = phaseRadians;
         // Only phase arrays longer than MinCableCaptureInterleavedSamples go through the display
-        // pipeline. The radian values are fed in as its magnitude input, and its MagnitudeDb
-        // output is read back as the smoothed phase. Shorter arrays skip this step.
+        // pipeline. The unwrapped radian values are fed in as its magnitude input, so no wrap is
+        // averaged, and its MagnitudeDb output is read back onto the caller's frequencies as the
+        // smoothed phase. Shorter arrays skip this step.
         if (phaseRadians.Count > MinCableCaptureInterleavedSamples)
         {
             SpectrumPlotDisplayPipeline.DisplaySpectrum display = SpectrumPlotDisplayPipeline.BuildDisplaySpectrum(
                 frequenciesHz,
-                phaseRadians,
+                PhaseAnalysisTools.UnwrapRadians(phaseRadians.ToArray()),
                 ResolveSweepDisplayQuality(),
                 0.0);
-            smoothed = display.MagnitudeDb;
+            smoothed = SpectrumPlotDisplayPipeline.ResampleLinearLogMagnitude(
+                display.FrequenciesHz, display.MagnitudeDb, frequenciesHz);
         }
 
         // Copy into a fresh array so the unwrap, wrap and smooth steps never write into

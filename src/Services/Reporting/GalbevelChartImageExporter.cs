@@ -66,7 +66,7 @@ public static class GalbevelChartImageExporter
         rtb.Render(canvas);
 
         // Creates the target folder when it does not exist yet.
-        Directory.CreateDirectory(Path.GetDirectoryName(options.OutputPath) ?? ".");
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(options.OutputPath))!);
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(rtb));
 
